@@ -13,6 +13,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using CadQuantityTakeoffToolbox.Host.AutoCAD;
 using CadQuantityTakeoffToolbox.PluginKit;
+using Exception = System.Exception;
 
 namespace CadQuantityTakeoffToolbox
 {
@@ -467,7 +468,7 @@ namespace CadQuantityTakeoffToolbox
                 });
             }
 
-            // 诊断：统计 Assembly 里直接登录的 [CommandMethod] 数目 + 加载上下文名
+            // 诊断：统计 Assembly 里直接登录的 [CommandMethod] 数目（Mono 没有加载上下文可报）
             try
             {
                 // Counts static methods of any visibility that carry CommandMethod, across all
@@ -476,8 +477,6 @@ namespace CadQuantityTakeoffToolbox
                 var cmdCount = asm.GetTypes().SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
                     .Count(m => m.GetCustomAttributes(typeof(CommandMethodAttribute), false).Length > 0);
                 WriteLog($"[命令注册] 程序集 {asm.GetName().Name} 含 [CommandMethod] {cmdCount} 个");
-                var ctxInfo = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(asm);
-                WriteLog($"[命令注册] 加载上下文 = {ctxInfo?.Name ?? "(null)"}");
             }
             catch (Exception ex) { WriteLog("[命令注册] 统计失败：" + ex.Message); }
 

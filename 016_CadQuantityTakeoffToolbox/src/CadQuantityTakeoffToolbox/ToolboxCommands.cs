@@ -535,11 +535,11 @@ namespace CadQuantityTakeoffToolbox
             // shown below.
             var gate = CadQuantityTakeoffToolbox.PluginKit.LicenseGate.Inspect();
             ed0.WriteMessage("\n--- 登录与授权 ---\n");
-            // Only Granted and Expired are told apart; every other kind is reported as not logged
+            // Only Valid and Expired are told apart; every other kind is reported as not logged
             // in together with the gate's message.
             switch (gate.Kind)
             {
-                case CadQuantityTakeoffToolbox.PluginKit.GateStatusKind.Granted:
+                case CadQuantityTakeoffToolbox.PluginKit.GateStatusKind.Valid:
                     {
                         var s = gate.State;
                         // A null ExpiresAt means a permanent licence; otherwise the date is

@@ -32,11 +32,11 @@ namespace RibbonCommands
 
         private static void TryAppendDebugLog(string message)
         {
-            AppEntry.WriteDebugLog("[Ribbon] " + message);
+            AppEntry.WriteLog("[Ribbon] " + message);
         }
 
         /// <summary>移除主功能页签及各专业页签。</summary>
-        public static void RemoveRibbonTab()
+        public static void ResetRibbonTab()
         {
             try
             {
@@ -54,7 +54,7 @@ namespace RibbonCommands
         /// <summary>向宿主适配器登记 Ribbon 页签，菜单变化时重建 Ribbon，并立即构建一次。</summary>
         public static void RegisterRibbon()
         {
-            var host = FeatureHostBootstrap.Adapter;
+            var host = FeatureRuntime.Adapter;
             if (host == null)
                 return;
             host.SetHostRibbonTab(RibbonTabId, MainTabTitle);
@@ -96,7 +96,7 @@ namespace RibbonCommands
                 // Keeps a feature when it has no Order, when the host year is unknown, or when the
                 // host year is not above Order. Order acts as the last host year the feature
                 // supports: with Order 2025, a 2027 host hides it and a 2021 host shows it.
-                var entries = FeaturePackages.Features().Where(x => x.Order == 0 || hostYear == 0 || !(hostYear > x.Order)).ToList();
+                var entries = FeaturePackages.Features.Where(x => x.Order == 0 || hostYear == 0 || !(hostYear > x.Order)).ToList();
                 TryAppendDebugLog($"Entries count={entries.Count}");
 
                 TryAppendDebugLog("building tab");
@@ -287,17 +287,17 @@ namespace RibbonCommands
         /// <summary>把适配器中属于「通用」的菜单条目挂到主功能 Ribbon 页签上，置顶面板插在最前。</summary>
         private static void AddContractEntriesToTab(RibbonTab tab, Dictionary<string, RibbonPanelSource> panels)
         {
-            var items = FeatureHostBootstrap.Adapter?.Items;
+            var items = FeatureRuntime.Adapter?.Items;
             if (items == null || items.Count == 0)
                 return;
             var generalItems = items.Where(x => string.IsNullOrEmpty(x.Tab) || x.Tab == GeneralCategory).ToList();
             if (generalItems.Count == 0)
                 return;
-            AppEntry.WriteDebugLog($"[Ribbon] 主选项卡「{MainTabTitle}」：功能条目 {generalItems.Count} 项");
+            AppEntry.WriteLog($"[Ribbon] 主选项卡「{MainTabTitle}」：功能条目 {generalItems.Count} 项");
             // Panels named in FeatureKeys go to the front of the tab in the order they are met.
             // Other new panels go to the end. A title that matches an existing feature panel only
             // adds buttons to it and keeps that panel's position.
-            var pinnedPanels = FeaturePackages.FeatureKeys() ?? Array.Empty<string>();
+            var pinnedPanels = FeaturePackages.FeatureKeys ?? Array.Empty<string>();
             var insertIndex = 0;
             foreach (var panelGroup in generalItems.GroupBy(x => !string.IsNullOrEmpty(x.Panel) ? x.Panel : MainTabTitle))
             {
@@ -312,7 +312,7 @@ namespace RibbonCommands
                         tab.Panels.Insert(insertIndex++, ribbonPanel);
                         // insertIndex has already been incremented here, so the logged position is
                         // 1-based.
-                        AppEntry.WriteDebugLog($"[Ribbon] 置顶面板「{panelTitle}」→ 第 {insertIndex} 位");
+                        AppEntry.WriteLog($"[Ribbon] 置顶面板「{panelTitle}」→ 第 {insertIndex} 位");
                     }
                     else
                     {
@@ -321,7 +321,7 @@ namespace RibbonCommands
                 }
                 var iconKey = GetModulePanelId(panelGroup.Key);
                 var panelItems = panelGroup.ToList();
-                AppEntry.WriteDebugLog($"[Ribbon] 通用面板 {panelGroup.Key}：{panelItems.Count} 项");
+                AppEntry.WriteLog($"[Ribbon] 通用面板 {panelGroup.Key}：{panelItems.Count} 项");
                 AddMenuItemsToGrid(panelSource, panelItems, panelGroup.Key, iconKey);
             }
         }
@@ -400,7 +400,7 @@ namespace RibbonCommands
             var description = entry.Item + "（" + tabName + "）";
             // A command-specific icon key wins. Otherwise the label text chooses one, and the
             // panel default is the last fallback.
-            iconKey = CodeResolver.Resolve(entry.Command) ?? ResolveIconKeyFromLabel(StripMenuShortcutSuffix(entry.Item), iconKey);
+            iconKey = BlockKeyResolver.Resolve(entry.Command) ?? ResolveIconKeyFromLabel(StripMenuShortcutSuffix(entry.Item), iconKey);
             var button = new RibbonButton
             {
                 Text = StripMenuShortcutSuffix(entry.Item),
@@ -410,7 +410,7 @@ namespace RibbonCommands
                 ShowText = true,
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Size = RibbonItemSize.Standard,
-                CommandHandler = new RouteRibbonCommand(),
+                CommandHandler = new FeatureCommand(),
                 CommandParameter = entry.Command
             };
             return button;
@@ -446,7 +446,7 @@ namespace RibbonCommands
                 Size = RibbonItemSize.Standard,
                 Image = icon,
                 LargeImage = icon,
-                CommandHandler = new RibbonStringCommand(),
+                CommandHandler = new StringCommand(),
                 CommandParameter = "_." + entry.Description + " "
             };
             // Zero means no override, so the button keeps its natural width.
@@ -508,14 +508,14 @@ namespace RibbonCommands
         {
             try
             {
-                var items = FeatureHostBootstrap.Adapter?.Items;
+                var items = FeatureRuntime.Adapter?.Items;
                 if (items == null || items.Count == 0)
                 {
-                    AppEntry.WriteDebugLog("[Ribbon] AppendModuleTabs: adapter 无条目");
+                    AppEntry.WriteLog("[Ribbon] AppendModuleTabs: adapter 无条目");
                     return;
                 }
 
-                AppEntry.WriteDebugLog($"[Ribbon] AppendModuleTabs: 条目 {items.Count}，带页签 {items.Count(x => !string.IsNullOrWhiteSpace(x.Tab))}");
+                AppEntry.WriteLog($"[Ribbon] AppendModuleTabs: 条目 {items.Count}，带页签 {items.Count(x => !string.IsNullOrWhiteSpace(x.Tab))}");
 
                 var contractMenuItems = items
                     .Where(x => !string.IsNullOrWhiteSpace(x.Tab))
@@ -539,7 +539,7 @@ namespace RibbonCommands
                         domain.Panels.Add(new RibbonPanel { Source = panelSource });
                     }
                     ribbon.Tabs.Add(domain);
-                    AppEntry.WriteDebugLog($"[Ribbon] module tab: {tabGrp.Key}（{tabGrp.Count()} 项）");
+                    AppEntry.WriteLog($"[Ribbon] module tab: {tabGrp.Key}（{tabGrp.Count()} 项）");
                 }
             }
             catch (Exception ex)
@@ -578,7 +578,7 @@ namespace RibbonCommands
         }
 
         /// <summary>读取 CADQTO_ACTIVE_TAB 环境变量，激活标题包含该值的页签。</summary>
-        public static void ActivateTabFromEnv()
+        public static void ActivateTabFromEnvironment()
         {
             try
             {
@@ -595,15 +595,15 @@ namespace RibbonCommands
                     if (!string.IsNullOrEmpty(tab.Title) && tab.Title.IndexOf(disp, StringComparison.Ordinal) >= 0)
                     {
                         ribbon.ActiveTab = tab;
-                        AppEntry.WriteDebugLog($"[UI] ActiveTab -> { tab.Title}");
+                        AppEntry.WriteLog($"[UI] ActiveTab -> { tab.Title}");
                         return;
                     }
                 }
-                AppEntry.WriteDebugLog("[UI] 未找到页签: " + disp);
+                AppEntry.WriteLog("[UI] 未找到页签: " + disp);
             }
             catch (Exception ex)
             {
-                AppEntry.WriteDebugLog($"[UI] ActivateTabFromEnv 失败: { ex.Message }");
+                AppEntry.WriteLog($"[UI] ActivateTabFromEnvironment 失败: { ex.Message }");
             }
         }
 

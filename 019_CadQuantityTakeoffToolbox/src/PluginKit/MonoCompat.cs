@@ -7,3 +7,22 @@ namespace System.Runtime.CompilerServices
     /// <summary>Lets init accessors and records compile against Mono's mscorlib.</summary>
     public static class IsExternalInit { }
 }
+
+namespace System.Net.Http
+{
+    public static class MonoHttpCompat
+    {
+        extension(HttpClient client)
+        {
+            /// <summary>Synchronous send (.NET 5+).</summary>
+            public HttpResponseMessage Send(HttpRequestMessage request, HttpCompletionOption completionOption, System.Threading.CancellationToken cancellationToken = default) =>
+                client.SendAsync(request, completionOption, cancellationToken).GetAwaiter().GetResult();
+        }
+
+        extension(HttpContent content)
+        {
+            /// <summary>Synchronous body stream (.NET 5+).</summary>
+            public System.IO.Stream ReadAsStream() => content.ReadAsStreamAsync().GetAwaiter().GetResult();
+        }
+    }
+}

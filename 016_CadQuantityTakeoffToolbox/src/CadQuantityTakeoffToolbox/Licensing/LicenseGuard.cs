@@ -87,7 +87,7 @@ namespace CadQuantityTakeoffToolbox.Licensing
             var ok = InspectAndCache();
             try
             {
-                FeatureHostBootstrap.DebugLog($"[LicenseGuard] {(ok ? "已授权" : "未授权")}：{_lastStatus.Message}（State={_lastStatus.State}）");
+                FeatureRuntime.DebugLog($"[LicenseGuard] {(ok ? "已授权" : "未授权")}：{_lastStatus.Message}（State={_lastStatus.State}）");
             }
             catch { }
 

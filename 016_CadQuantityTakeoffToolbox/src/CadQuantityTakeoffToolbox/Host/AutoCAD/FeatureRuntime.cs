@@ -11,7 +11,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using CadQuantityTakeoffToolbox.PluginKit;
 
 namespace CadQuantityTakeoffToolbox.Host.AutoCAD;
@@ -98,12 +97,9 @@ public sealed class FeatureRuntime : IDisposable
                 return null;
             }
 
-            // ① 预挂原生库解析。
+            // ① 原生库解析：Mono 没有 AssemblyLoadContext，原生库按 Mono 自身的探测路径解析（见 README），
+            // 这里不挂钩，resolution 保持 null。
             IDisposable? resolution = null;
-            // This runs before LoadFrom, with the host directory as the only path. A failure is
-            // swallowed, and loading goes on with resolution still null.
-            try { resolution = NativeLibraryResolution.HookDefaultContext(new[] { dir }); }
-            catch { /* 解析路径挂接失败不影响装载 */ }
 
             Assembly asm = Assembly.LoadFrom(featuresDll);
             // Two different failures throw here: the entry type is absent, or it exists but does

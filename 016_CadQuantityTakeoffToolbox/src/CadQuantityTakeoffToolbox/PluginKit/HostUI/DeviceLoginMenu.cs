@@ -18,6 +18,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using CadQuantityTakeoffToolbox.PluginKit;
+using Exception = System.Exception;
 
 namespace CadQuantityTakeoffToolbox.PluginKit.HostUI
 {

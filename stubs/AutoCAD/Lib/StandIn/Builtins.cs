@@ -1,0 +1,82 @@
+// Part of the CAD host stand-in: the host's own commands that plug-ins and scripts use.
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.AutoCAD.StandIn
+{
+    public static class Builtins
+    {
+        private static Document Doc => Application.DocumentManager.MdiActiveDocument;
+
+        public static void Register()
+        {
+            CadSession.AddBuiltin("NETLOAD", () =>
+            {
+                var path = CadSession.ReadAnswer("\n选择要加载的程序集: ");
+                if (string.IsNullOrWhiteSpace(path)) return;
+                try { CadSession.NetLoad(path.Trim().Trim('"')); }
+                catch (Exception ex) { CadSession.WriteMessage("\n无法加载程序集: " + (ex.InnerException ?? ex).Message + "\n"); }
+            });
+            CadSession.AddBuiltin("OPEN", () =>
+            {
+                var path = CadSession.ReadAnswer("\n要打开的图形文件: ");
+                if (string.IsNullOrWhiteSpace(path)) return;
+                try { Application.DocumentManager.Open(path.Trim().Trim('"')); }
+                catch (Exception ex) { CadSession.WriteMessage("\n无法打开: " + ex.Message + "\n"); }
+            });
+            CadSession.AddBuiltin("NEW", () => Application.DocumentManager.Add("acad.dwt"));
+            CadSession.AddBuiltin("QSAVE", Save);
+            CadSession.AddBuiltin("SAVE", Save);
+            CadSession.AddBuiltin("SAVEAS", () =>
+            {
+                var path = CadSession.ReadAnswer("\n另存为: ");
+                if (string.IsNullOrWhiteSpace(path) || Doc == null) return;
+                Doc.Database.SaveAs(path.Trim().Trim('"'), DwgVersion.Current);
+                Doc.Name = Doc.Database.Filename;
+                CadSession.WriteMessage("已保存: " + Doc.Name + "\n");
+            });
+            CadSession.AddBuiltin("CLOSE", () => { if (Doc != null) Doc.CloseAndDiscard(); });
+            CadSession.AddBuiltin("QUIT", () => Application.Quit());
+            CadSession.AddBuiltin("EXIT", () => Application.Quit());
+            CadSession.AddBuiltin("ERASE", () =>
+            {
+                var r = Doc.Editor.GetSelection();
+                if (r.Status != EditorInput.PromptStatus.OK) return;
+                using (var tr = Doc.Database.TransactionManager.StartTransaction())
+                {
+                    foreach (var id in r.Value.GetObjectIds()) tr.GetObject(id, OpenMode.ForWrite).Erase();
+                    tr.Commit();
+                }
+            });
+            CadSession.AddBuiltin("ZOOM", () => { });
+            CadSession.AddBuiltin("REGEN", () => { });
+            CadSession.AddBuiltin("LIST", List);
+        }
+
+        private static void Save()
+        {
+            if (Doc == null) return;
+            var name = Doc.Database.Filename;
+            if (string.IsNullOrEmpty(name)) name = Path.GetFullPath(Doc.Name);
+            Doc.Database.SaveAs(name, DwgVersion.Current);
+            Doc.Name = name;
+            CadSession.WriteMessage("已保存: " + name + "\n");
+        }
+
+        /// <summary>Lists the entities of the current space, one line each, as the drawing file has them.</summary>
+        private static void List()
+        {
+            if (Doc == null) return;
+            var space = (BlockTableRecord)Doc.Database.CurrentSpaceId.Target;
+            foreach (var e in space.Entities.Where(x => !x.IsErased))
+            {
+                var f = new DwgFields(DxfNames.Of(e.GetType()));
+                e.SaveFields(f);
+                CadSession.WriteMessage(f.ToLine() + "\n");
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+// Part of the CAD host stand-in: the typed input (commands and prompt answers).
+using System.Collections.Generic;
+using System.Threading;
+
+namespace Autodesk.AutoCAD.StandIn
+{
+    /// <summary>Lines typed on standard input (or a script), with lines queued by the program in front.</summary>
+    public sealed class InputQueue
+    {
+        private readonly LinkedList<string> _lines = new LinkedList<string>();
+        private bool _closed;
+
+        public void Add(string line) { lock (_lines) { _lines.AddLast(line); Monitor.PulseAll(_lines); } }
+        public void PushFront(IList<string> lines)
+        {
+            lock (_lines)
+            {
+                for (int i = lines.Count - 1; i >= 0; i--) _lines.AddFirst(lines[i]);
+                Monitor.PulseAll(_lines);
+            }
+        }
+        /// <summary>No more lines will come (end of standard input or of the script).</summary>
+        public void Close() { lock (_lines) { _closed = true; Monitor.PulseAll(_lines); } }
+        public bool IsClosed { get { lock (_lines) return _closed && _lines.Count == 0; } }
+        public bool HasLine { get { lock (_lines) return _lines.Count > 0; } }
+        public string Peek() { lock (_lines) return _lines.First?.Value; }
+
+        public bool TryTake(out string line, int millisecondsTimeout)
+        {
+            lock (_lines)
+            {
+                if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
+                if (_lines.Count == 0) { line = null; return false; }
+                line = _lines.First.Value; _lines.RemoveFirst();
+                return true;
+            }
+        }
+    }
+}
