@@ -12,30 +12,30 @@ using Autodesk.AutoCAD.StandIn;
 namespace Autodesk.AutoCAD.ApplicationServices
 {
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
-    public class SystemVariableChangedEventArgs : EventArgs
+    public partial class SystemVariableChangedEventArgs : EventArgs
     {
         public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
         public string Name { get; }
         public bool Changed { get; }
     }
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
-    public class DocumentCollectionEventArgs : EventArgs
+    public partial class DocumentCollectionEventArgs : EventArgs
     {
         public DocumentCollectionEventArgs(Document document) { Document = document; }
         public Document Document { get; }
     }
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
-    public class CommandEventArgs : EventArgs
+    public partial class CommandEventArgs : EventArgs
     {
         public CommandEventArgs(string name) { GlobalCommandName = name; }
         public string GlobalCommandName { get; }
     }
     public delegate void DocumentBeginCloseEventHandler(object sender, DocumentBeginCloseEventArgs e);
-    public class DocumentBeginCloseEventArgs : EventArgs { public void Veto() { } }
+    public partial class DocumentBeginCloseEventArgs : EventArgs { public void Veto() { } }
     public enum DocumentLockMode { NotLocked = 0, Write = 4, ProtectedAutoWrite = 20, Read = 32, AutoWrite = 64, ExclusiveWrite = 128 }
 
     /// <summary>The CAD application: documents, system variables, dialogs and the Idle event.</summary>
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
         public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
@@ -62,13 +62,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal static void RaiseIdle() => Core.Application.RaiseIdle();
     }
 
-    public sealed class DocumentLock : IDisposable
+    public sealed partial class DocumentLock : IDisposable
     {
         public void Dispose() { }
     }
 
     /// <summary>One open drawing with its database and command line.</summary>
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         internal Document(Database db, string name)
         {
@@ -128,14 +128,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public override string ToString() => Name;
     }
 
-    public class DocumentWindow
+    public partial class DocumentWindow
     {
         public string Text { get; set; } = "";
         public bool Visible => true;
         public IntPtr Handle => IntPtr.Zero;
     }
 
-    public class DocumentCollection : IEnumerable
+    public partial class DocumentCollection : IEnumerable
     {
         private readonly List<Document> _docs = new List<Document>();
         private Document _active;
@@ -206,7 +206,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     }
     public delegate void ExecuteInApplicationContextCallback(object userData);
 
-    public static class DocumentExtension
+    public static partial class DocumentExtension
     {
         public static object GetAcadDocument(this Document doc) => StandIn.AcadComApplication.Instance.ActiveDocument;
     }
@@ -214,7 +214,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
         public static event EventHandler Idle;
@@ -243,7 +243,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public static class DocumentCollectionExtension
+    public static partial class DocumentCollectionExtension
     {
         /// <summary>Runs the callback at once, as the command context of the stand-in is the caller's.</summary>
         public static Document Add(this DocumentCollection docs, string templateFileName, bool dummy) => docs.Add(templateFileName);

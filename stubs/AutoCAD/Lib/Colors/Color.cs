@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.Colors
 {
     public enum ColorMethod { ByBlock = 193, ByLayer = 192, ByColor = 194, ByAci = 195, ByPen = 196, Foreground = 197, LayerOff = 198, LayerFrozen = 199, None = 200 }
 
-    public sealed class Color : IEquatable<Color>
+    public sealed partial class Color : IEquatable<Color>
     {
         private Color(ColorMethod method, short index, byte r, byte g, byte b) { ColorMethod = method; ColorIndex = index; Red = r; Green = g; Blue = b; }
         public ColorMethod ColorMethod { get; }
@@ -64,7 +64,7 @@ namespace Autodesk.AutoCAD.Colors
         public override string ToString() => ColorNameForDisplay;
     }
 
-    public struct EntityColor
+    public partial struct EntityColor
     {
         public EntityColor(ColorMethod method, short index) { ColorMethod = method; ColorIndex = index; }
         public EntityColor(byte r, byte g, byte b) { ColorMethod = ColorMethod.ByColor; ColorIndex = -1; }
@@ -72,7 +72,7 @@ namespace Autodesk.AutoCAD.Colors
         public short ColorIndex { get; }
     }
 
-    public struct Transparency
+    public partial struct Transparency
     {
         public Transparency(byte alpha) { Alpha = alpha; IsByAlpha = true; }
         public byte Alpha { get; }

@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A database handle: the object's number, shown in hexadecimal.</summary>
-    public struct Handle : IEquatable<Handle>
+    public partial struct Handle : IEquatable<Handle>
     {
         public Handle(long value) { Value = value; }
         public long Value { get; }
@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Points at an object of a database; two ids are equal when they name the same object.</summary>
-    public struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
+    public partial struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
     {
         internal readonly DBObject Target;
         internal ObjectId(DBObject target) { Target = target; }
@@ -113,7 +113,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + Handle.Value + ")";
     }
 
-    public class ObjectIdCollection : IList<ObjectId>, IList, IDisposable
+    public partial class ObjectIdCollection : IList<ObjectId>, IList, IDisposable
     {
         private readonly List<ObjectId> _items = new List<ObjectId>();
         public ObjectIdCollection() { }
@@ -147,13 +147,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public class DBObjectCollection : System.Collections.ObjectModel.Collection<DBObject>, IDisposable
+    public partial class DBObjectCollection : System.Collections.ObjectModel.Collection<DBObject>, IDisposable
     {
         public void Dispose() { }
     }
 
     /// <summary>One (code, value) pair of XData, an Xrecord or a selection filter.</summary>
-    public struct TypedValue : IEquatable<TypedValue>
+    public partial struct TypedValue : IEquatable<TypedValue>
     {
         public TypedValue(int typeCode) { TypeCode = (short)typeCode; Value = null; }
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
@@ -167,7 +167,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + TypeCode + "," + Convert.ToString(Value, CultureInfo.InvariantCulture) + ")";
     }
 
-    public class ResultBuffer : DisposableWrapper, IEnumerable<TypedValue>, IEnumerable
+    public partial class ResultBuffer : DisposableWrapper, IEnumerable<TypedValue>, IEnumerable
     {
         private readonly List<TypedValue> _values = new List<TypedValue>();
         public ResultBuffer() { }
@@ -182,7 +182,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => string.Join(",", _values);
     }
 
-    public sealed class ResultBufferEnumerator : IEnumerator<TypedValue>
+    public sealed partial class ResultBufferEnumerator : IEnumerator<TypedValue>
     {
         private readonly List<TypedValue> _values; private int _i = -1;
         internal ResultBufferEnumerator(List<TypedValue> values) { _values = values; }
@@ -195,12 +195,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
     public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
-    public class ObjectEventArgs : EventArgs
+    public partial class ObjectEventArgs : EventArgs
     {
         public ObjectEventArgs(DBObject dbObject) { DBObject = dbObject; }
         public DBObject DBObject { get; }
     }
-    public class ObjectErasedEventArgs : EventArgs
+    public partial class ObjectErasedEventArgs : EventArgs
     {
         public ObjectErasedEventArgs(DBObject dbObject, bool erased) { DBObject = dbObject; Erased = erased; }
         public DBObject DBObject { get; }
@@ -208,7 +208,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Which working database new objects default to.</summary>
-    public abstract class HostApplicationServices
+    public abstract partial class HostApplicationServices
     {
         private static Database _working;
         public static Database WorkingDatabase
@@ -223,7 +223,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public enum FindFileHint { Default = 0, FontFile = 1, CompiledShapeFile = 2, TrueTypeFontFile = 3, EmbeddedImageFile = 4, XRefDrawing = 5, PatternFile = 6, ArxApplication = 7, FontMapFile = 8, UnderlayFile = 9 }
 
-    public static class SymbolUtilityServices
+    public static partial class SymbolUtilityServices
     {
         public const string LayerZeroName = "0";
         public static ObjectId GetBlockModelSpaceId(Database db) => db.ModelSpaceRecord.ObjectId;

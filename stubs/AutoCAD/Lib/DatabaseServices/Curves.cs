@@ -15,7 +15,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// A curve over a parameter range. The base class works on a fine sampling of the curve;
     /// line, arc, circle and polyline override it with exact formulas.
     /// </summary>
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         public abstract Point3d GetPointAtParameter(double value);
         public abstract double StartParam { get; }
@@ -139,7 +139,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         private Point3d _start, _end;
         public Line() { }
@@ -180,7 +180,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); _start = f.Pt("start"); _end = f.Pt("end"); }
     }
 
-    public class Circle : Curve
+    public partial class Circle : Curve
     {
         private Point3d _center; private double _radius;
         public Circle() { }
@@ -219,7 +219,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); _center = f.Pt("center"); _radius = f.Dbl("radius"); }
     }
 
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         private Point3d _center; private double _radius, _start, _end;
         public Arc() { }
@@ -271,9 +271,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
 
     /// <summary>Lightweight polyline: 2D vertices with bulges at an elevation.</summary>
-    public class Polyline : Curve
+    public partial class Polyline : Curve
     {
-        internal struct Vtx { public Point2d P; public double Bulge, StartWidth, EndWidth; }
+        internal partial struct Vtx { public Point2d P; public double Bulge, StartWidth, EndWidth; }
         private readonly List<Vtx> _v = new List<Vtx>();
         private bool _closed;
         public Polyline() { }
@@ -552,7 +552,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.Geometry
 {
-    public class LineSegment2d
+    public partial class LineSegment2d
     {
         public LineSegment2d(Point2d a, Point2d b) { StartPoint = a; EndPoint = b; }
         public Point2d StartPoint { get; }

@@ -11,7 +11,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// Every object of a database. Its state is written to and read from <see cref="DwgFields"/>
     /// (SaveFields/LoadFields), which serves both the drawing file and a transaction's undo.
     /// </summary>
-    public abstract class DBObject : GraphicsInterface.Drawable
+    public abstract partial class DBObject : GraphicsInterface.Drawable
     {
         internal Database Db;
         internal long HandleValue;
@@ -212,7 +212,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Maps ids of the source of a deep clone to the copies.</summary>
-    public class IdMapping : DisposableWrapper, IEnumerable<IdPair>
+    public partial class IdMapping : DisposableWrapper, IEnumerable<IdPair>
     {
         private readonly List<IdPair> _pairs = new List<IdPair>();
         public void Add(IdPair pair) => _pairs.Add(pair);
@@ -221,7 +221,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IEnumerator<IdPair> GetEnumerator() => _pairs.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _pairs.GetEnumerator();
     }
-    public struct IdPair
+    public partial struct IdPair
     {
         public IdPair(ObjectId key, ObjectId value, bool isCloned) { Key = key; Value = value; IsCloned = isCloned; IsPrimary = true; IsOwnerXlated = true; }
         public ObjectId Key { get; }

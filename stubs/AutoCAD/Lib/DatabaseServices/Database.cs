@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// handle. ReadDwgFile/SaveAs use the stand-in's plain text format, whatever the file's
     /// extension.
     /// </summary>
-    public class Database : DisposableWrapper
+    public partial class Database : DisposableWrapper
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 1;

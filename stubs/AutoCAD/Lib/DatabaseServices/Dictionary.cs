@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.StandIn;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public struct DBDictionaryEntry
+    public partial struct DBDictionaryEntry
     {
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; m_value = value; }
         public string Key { get; }
@@ -17,7 +17,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Keyed container of objects (the named-object dictionary, extension dictionaries, ...).</summary>
-    public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>, IEnumerable
+    public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>, IEnumerable
     {
         internal readonly List<KeyValuePair<string, DBObject>> Entries = new List<KeyValuePair<string, DBObject>>();
 
@@ -119,7 +119,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Arbitrary data kept in a dictionary: a list of typed values.</summary>
-    public class Xrecord : DBObject
+    public partial class Xrecord : DBObject
     {
         private List<TypedValue> _data = new List<TypedValue>();
         public ResultBuffer Data

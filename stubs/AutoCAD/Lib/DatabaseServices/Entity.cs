@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.StandIn;
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     /// <summary>A graphical object in a block (model space, paper space or a block definition).</summary>
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         private string _layer = "0";
         private Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);

@@ -11,7 +11,7 @@ using Autodesk.AutoCAD.StandIn;
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     /// <summary>A named-record table: records are looked up by name, case-insensitively.</summary>
-    public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>, IEnumerable
+    public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>, IEnumerable
     {
         internal readonly List<SymbolTableRecord> Records = new List<SymbolTableRecord>();
 
@@ -49,7 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void Adopt(SymbolTableRecord r) { if (!Records.Contains(r)) Records.Add(r); }
     }
 
-    public sealed class SymbolTableEnumerator : IEnumerable<ObjectId>, IEnumerator<ObjectId>
+    public sealed partial class SymbolTableEnumerator : IEnumerable<ObjectId>, IEnumerator<ObjectId>
     {
         private readonly List<ObjectId> _ids; private int _i = -1;
         internal SymbolTableEnumerator(List<ObjectId> ids) { _ids = ids; }
@@ -62,7 +62,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => _ids.GetEnumerator();
     }
 
-    public abstract class SymbolTableRecord : DBObject
+    public abstract partial class SymbolTableRecord : DBObject
     {
         private string _name = "";
         public string Name
@@ -81,22 +81,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); _name = f.Str("name", ""); }
     }
 
-    public sealed class BlockTable : SymbolTable { }
-    public sealed class LayerTable : SymbolTable
+    public sealed partial class BlockTable : SymbolTable { }
+    public sealed partial class LayerTable : SymbolTable
     {
         public void GenerateUsageData() { }
     }
-    public sealed class TextStyleTable : SymbolTable { }
-    public sealed class LinetypeTable : SymbolTable { }
-    public sealed class RegAppTable : SymbolTable { }
-    public sealed class DimStyleTable : SymbolTable { }
-    public sealed class UcsTable : SymbolTable { }
-    public sealed class ViewTable : SymbolTable { }
-    public sealed class ViewportTable : SymbolTable { }
+    public sealed partial class TextStyleTable : SymbolTable { }
+    public sealed partial class LinetypeTable : SymbolTable { }
+    public sealed partial class RegAppTable : SymbolTable { }
+    public sealed partial class DimStyleTable : SymbolTable { }
+    public sealed partial class UcsTable : SymbolTable { }
+    public sealed partial class ViewTable : SymbolTable { }
+    public sealed partial class ViewportTable : SymbolTable { }
 
-    public sealed class RegAppTableRecord : SymbolTableRecord { }
+    public sealed partial class RegAppTableRecord : SymbolTableRecord { }
 
-    public sealed class LayerTableRecord : SymbolTableRecord
+    public sealed partial class LayerTableRecord : SymbolTableRecord
     {
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
         public bool IsOff { get; set; }
@@ -135,7 +135,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class TextStyleTableRecord : SymbolTableRecord
+    public sealed partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "txt";
         public string BigFontFileName { get; set; } = "";
@@ -150,7 +150,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); FileName = f.Str("font", "txt"); TextSize = f.Dbl("size"); XScale = f.Dbl("xscale", 1); }
     }
 
-    public sealed class LinetypeTableRecord : SymbolTableRecord
+    public sealed partial class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; } = "";
         public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
@@ -160,7 +160,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); AsciiDescription = f.Str("description", ""); }
     }
 
-    public sealed class DimStyleTableRecord : SymbolTableRecord
+    public sealed partial class DimStyleTableRecord : SymbolTableRecord
     {
         public double Dimscale { get; set; } = 1.0;
         public double Dimtxt { get; set; } = 2.5;
@@ -171,7 +171,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); Dimscale = f.Dbl("dimscale", 1); Dimtxt = f.Dbl("dimtxt", 2.5); }
     }
 
-    public sealed class UcsTableRecord : SymbolTableRecord
+    public sealed partial class UcsTableRecord : SymbolTableRecord
     {
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; } = Vector3d.XAxis;
@@ -180,7 +180,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); Origin = f.Pt("origin"); XAxis = f.Vec("xaxis", Vector3d.XAxis); YAxis = f.Vec("yaxis", Vector3d.YAxis); }
     }
 
-    public abstract class AbstractViewTableRecord : SymbolTableRecord
+    public abstract partial class AbstractViewTableRecord : SymbolTableRecord
     {
         public Point2d CenterPoint { get; set; }
         public double Height { get; set; } = 100;
@@ -191,11 +191,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void SaveFields(DwgFields f) { base.SaveFields(f); f.Set("center", new Point3d(CenterPoint.X, CenterPoint.Y, 0)); f.Set("height", Height); f.Set("width", Width); }
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); var c = f.Pt("center"); CenterPoint = new Point2d(c.X, c.Y); Height = f.Dbl("height", 100); Width = f.Dbl("width", 100); }
     }
-    public sealed class ViewTableRecord : AbstractViewTableRecord { }
-    public sealed class ViewportTableRecord : AbstractViewTableRecord { }
+    public sealed partial class ViewTableRecord : AbstractViewTableRecord { }
+    public sealed partial class ViewportTableRecord : AbstractViewTableRecord { }
 
     /// <summary>A block definition (model space, paper space, or a named block) holding entities.</summary>
-    public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>, IEnumerable
+    public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>, IEnumerable
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -261,7 +261,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public struct FontDescriptor
+    public partial struct FontDescriptor
     {
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
         { TypeFace = typeFace; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily; }

@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum FlowDirection { LeftToRight = 1, RightToLeft = 2, TopToBottom = 3, BottomToTop = 4, ByStyle = 5 }
 
     /// <summary>Single-line text. Extents assume characters as wide as WidthFactor × height.</summary>
-    public class DBText : Entity
+    public partial class DBText : Entity
     {
         public Point3d Position { get; set; }
         public Point3d AlignmentPoint { get; set; }
@@ -79,7 +79,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Multi-line text; Text is Contents without formatting codes.</summary>
-    public class MText : Entity
+    public partial class MText : Entity
     {
         public Point3d Location { get; set; }
         public string Contents { get; set; } = "";
@@ -143,7 +143,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class DBPoint : Entity
+    public partial class DBPoint : Entity
     {
         public DBPoint() { }
         public DBPoint(Point3d position) { Position = position; }
@@ -157,7 +157,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>An insert of a block definition; its extents and explosion follow the block's entities.</summary>
-    public class BlockReference : Entity
+    public partial class BlockReference : Entity
     {
         internal readonly List<AttributeReference> Attributes = new List<AttributeReference>();
         private ObjectId _block;
@@ -270,7 +270,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class AttributeCollection : IEnumerable<ObjectId>, IEnumerable
+    public partial class AttributeCollection : IEnumerable<ObjectId>, IEnumerable
     {
         private readonly BlockReference _owner;
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
@@ -281,7 +281,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class AttributeReference : DBText
+    public partial class AttributeReference : DBText
     {
         internal BlockReference OwnerRef;
         public string Tag { get; set; } = "";
@@ -300,7 +300,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); Tag = f.Str("tag", ""); Invisible = f.Bool("invisible"); }
     }
 
-    public class AttributeDefinition : DBText
+    public partial class AttributeDefinition : DBText
     {
         public string Tag { get; set; } = "";
         public string Prompt { get; set; } = "";
@@ -313,8 +313,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); Tag = f.Str("tag", ""); Prompt = f.Str("prompt", ""); Invisible = f.Bool("invisible"); }
     }
 
-    public class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty> { }
-    public class DynamicBlockReferenceProperty
+    public partial class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty> { }
+    public partial class DynamicBlockReferenceProperty
     {
         public string PropertyName { get; set; } = "";
         public object Value { get; set; }

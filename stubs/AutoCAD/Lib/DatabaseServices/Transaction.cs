@@ -11,7 +11,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// Groups changes: objects opened for write are remembered as they were, so Abort (or Dispose
     /// without Commit) puts them back and takes out the objects the transaction added.
     /// </summary>
-    public class Transaction : DisposableWrapper
+    public partial class Transaction : DisposableWrapper
     {
         internal readonly TransactionManager Manager;
         internal readonly Dictionary<DBObject, DwgFields> Snapshots = new Dictionary<DBObject, DwgFields>();
@@ -73,12 +73,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A transaction outside the manager's stack (same undo behaviour).</summary>
-    public class OpenCloseTransaction : Transaction
+    public partial class OpenCloseTransaction : Transaction
     {
         internal OpenCloseTransaction(TransactionManager manager) : base(manager) { }
     }
 
-    public class TransactionManager : RXObject
+    public partial class TransactionManager : RXObject
     {
         internal readonly Database Db;
         private readonly List<Transaction> _stack = new List<Transaction>();

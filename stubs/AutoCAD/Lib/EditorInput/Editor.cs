@@ -13,20 +13,20 @@ using Autodesk.AutoCAD.StandIn;
 namespace Autodesk.AutoCAD.EditorInput
 {
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
-    public class PointMonitorEventArgs : EventArgs
+    public partial class PointMonitorEventArgs : EventArgs
     {
         internal PointMonitorEventArgs(Point3d p) { Context = new InputPointContext(p); }
         public InputPointContext Context { get; }
         public void AppendToolTipText(string text) => CadSession.WriteMessage("\n" + text);
     }
-    public class InputPointContext
+    public partial class InputPointContext
     {
         internal InputPointContext(Point3d p) { ComputedPoint = p; RawPoint = p; }
         public Point3d ComputedPoint { get; }
         public Point3d RawPoint { get; }
     }
 
-    public class Editor
+    public partial class Editor
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         private readonly Document _doc;
@@ -361,7 +361,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    internal static class PromptExtensions
+    internal static partial class PromptExtensions
     {
         public static PromptDoubleOptions WithKeywords(this PromptDoubleOptions o, KeywordCollection k)
         {

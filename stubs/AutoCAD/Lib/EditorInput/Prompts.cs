@@ -10,7 +10,7 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
 
-    public class Keyword
+    public partial class Keyword
     {
         internal Keyword(string global, string local, string display) { GlobalName = global; LocalName = local; DisplayName = display; }
         public string GlobalName { get; set; }
@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool IsReadOnly => false;
     }
 
-    public class KeywordCollection : IEnumerable<Keyword>, IEnumerable
+    public partial class KeywordCollection : IEnumerable<Keyword>, IEnumerable
     {
         private readonly List<Keyword> _items = new List<Keyword>();
         public void Add(string globalName) => Add(globalName, globalName, globalName);
@@ -46,7 +46,7 @@ namespace Autodesk.AutoCAD.EditorInput
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 
-    public abstract class PromptOptions
+    public abstract partial class PromptOptions
     {
         protected PromptOptions(string message) { Message = message ?? ""; }
         public string Message { get; set; }
@@ -62,11 +62,11 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string FullMessage => Message + (AppendKeywordsToMessage && Keywords.Count > 0 && !Message.Contains("[") ? " " + Keywords.GetDisplayString(true) : "") + ": ";
     }
 
-    public abstract class PromptEditorOptions : PromptOptions
+    public abstract partial class PromptEditorOptions : PromptOptions
     {
         protected PromptEditorOptions(string message) : base(message) { }
     }
-    public abstract class PromptCornerOptionsBase : PromptEditorOptions
+    public abstract partial class PromptCornerOptionsBase : PromptEditorOptions
     {
         protected PromptCornerOptionsBase(string message) : base(message) { }
         public Point3d BasePoint { get; set; }
@@ -76,16 +76,16 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowArbitraryInput { get; set; }
         public bool LimitsChecked { get; set; }
     }
-    public class PromptPointOptions : PromptCornerOptionsBase
+    public partial class PromptPointOptions : PromptCornerOptionsBase
     {
         public PromptPointOptions(string message) : base(message) { }
         public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
     }
-    public class PromptCornerOptions : PromptCornerOptionsBase
+    public partial class PromptCornerOptions : PromptCornerOptionsBase
     {
         public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; UseBasePoint = true; }
     }
-    public abstract class PromptNumericalOptions : PromptEditorOptions
+    public abstract partial class PromptNumericalOptions : PromptEditorOptions
     {
         protected PromptNumericalOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
@@ -94,13 +94,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowArbitraryInput { get; set; }
         public bool UseDefaultValue { get; set; }
     }
-    public class PromptDoubleOptions : PromptNumericalOptions
+    public partial class PromptDoubleOptions : PromptNumericalOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
         public PromptDoubleOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public double DefaultValue { get; set; }
     }
-    public class PromptDistanceOptions : PromptDoubleOptions
+    public partial class PromptDistanceOptions : PromptDoubleOptions
     {
         public PromptDistanceOptions(string message) : base(message) { }
         public Point3d BasePoint { get; set; }
@@ -108,13 +108,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDashedLine { get; set; }
         public bool Only2d { get; set; }
     }
-    public class PromptAngleOptions : PromptDoubleOptions
+    public partial class PromptAngleOptions : PromptDoubleOptions
     {
         public PromptAngleOptions(string message) : base(message) { }
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
     }
-    public class PromptIntegerOptions : PromptNumericalOptions
+    public partial class PromptIntegerOptions : PromptNumericalOptions
     {
         public PromptIntegerOptions(string message) : base(message) { }
         public PromptIntegerOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
@@ -122,21 +122,21 @@ namespace Autodesk.AutoCAD.EditorInput
         public int LowerLimit { get; set; } = int.MinValue;
         public int UpperLimit { get; set; } = int.MaxValue;
     }
-    public class PromptStringOptions : PromptEditorOptions
+    public partial class PromptStringOptions : PromptEditorOptions
     {
         public PromptStringOptions(string message) : base(message) { }
         public bool AllowSpaces { get; set; }
         public string DefaultValue { get; set; } = "";
         public bool UseDefaultValue { get; set; }
     }
-    public class PromptKeywordOptions : PromptEditorOptions
+    public partial class PromptKeywordOptions : PromptEditorOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowNone { get; set; }
         public bool AllowArbitraryInput { get; set; }
     }
-    public class PromptEntityOptions : PromptEditorOptions
+    public partial class PromptEntityOptions : PromptEditorOptions
     {
         internal readonly List<Type> Allowed = new List<Type>();
         internal string RejectMessage = "\n对象类型不允许。";
@@ -148,13 +148,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add(type);
         public void RemoveAllowedClass(Type type) => Allowed.Remove(type);
     }
-    public class PromptNestedEntityOptions : PromptEntityOptions
+    public partial class PromptNestedEntityOptions : PromptEntityOptions
     {
         public PromptNestedEntityOptions(string message) : base(message) { }
         public bool UseNonInteractivePickPoint { get; set; }
         public Point3d NonInteractivePickPoint { get; set; }
     }
-    public class PromptSelectionOptions : PromptOptions
+    public partial class PromptSelectionOptions : PromptOptions
     {
         public PromptSelectionOptions() : base("") { }
         public string MessageForAdding { get; set; } = "选择对象";
@@ -172,64 +172,64 @@ namespace Autodesk.AutoCAD.EditorInput
         public event SelectionTextInputEventHandler UnknownInput;
     }
     public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
-    public class SelectionTextInputEventArgs : EventArgs
+    public partial class SelectionTextInputEventArgs : EventArgs
     {
         public string Input { get; set; }
         public void AddObjects(ObjectId[] ids) { }
     }
 
-    public class PromptResult
+    public partial class PromptResult
     {
         internal PromptResult(PromptStatus status, string text) { Status = status; StringResult = text; }
         public PromptStatus Status { get; }
         public string StringResult { get; }
         public override string ToString() => "(" + Status + "," + StringResult + ")";
     }
-    public class PromptPointResult : PromptResult
+    public partial class PromptPointResult : PromptResult
     {
         internal PromptPointResult(PromptStatus s, string text, Point3d value) : base(s, text) { Value = value; }
         public Point3d Value { get; }
     }
-    public class PromptDoubleResult : PromptResult
+    public partial class PromptDoubleResult : PromptResult
     {
         internal PromptDoubleResult(PromptStatus s, string text, double value) : base(s, text) { Value = value; }
         public double Value { get; }
     }
-    public class PromptIntegerResult : PromptResult
+    public partial class PromptIntegerResult : PromptResult
     {
         internal PromptIntegerResult(PromptStatus s, string text, int value) : base(s, text) { Value = value; }
         public int Value { get; }
     }
-    public class PromptEntityResult : PromptResult
+    public partial class PromptEntityResult : PromptResult
     {
         internal PromptEntityResult(PromptStatus s, string text, ObjectId id, Point3d picked) : base(s, text) { ObjectId = id; PickedPoint = picked; }
         public ObjectId ObjectId { get; }
         public Point3d PickedPoint { get; }
     }
-    public class PromptNestedEntityResult : PromptEntityResult
+    public partial class PromptNestedEntityResult : PromptEntityResult
     {
         internal PromptNestedEntityResult(PromptStatus s, string text, ObjectId id, Point3d picked) : base(s, text, id, picked) { }
         public ObjectId[] GetContainers() => Array.Empty<ObjectId>();
         public Matrix3d Transform => Matrix3d.Identity;
     }
-    public class PromptSelectionResult
+    public partial class PromptSelectionResult
     {
         internal PromptSelectionResult(PromptStatus status, SelectionSet value) { Status = status; Value = value; }
         public PromptStatus Status { get; }
         public SelectionSet Value { get; }
     }
 
-    public class SelectedObject
+    public partial class SelectedObject
     {
         internal SelectedObject(ObjectId id) { ObjectId = id; }
         public ObjectId ObjectId { get; }
         public SelectionMethod SelectionMethod => SelectionMethod.PickPoint;
         public SelectedSubObject[] GetSubentities() => Array.Empty<SelectedSubObject>();
     }
-    public class SelectedSubObject { }
+    public partial class SelectedSubObject { }
     public enum SelectionMethod { NonGraphical = 0, PickPoint = 1, Window = 2, Crossing = 3, Fence = 4, Unavailable = -1 }
 
-    public class SelectionSet : IEnumerable<SelectedObject>, IEnumerable
+    public partial class SelectionSet : IEnumerable<SelectedObject>, IEnumerable
     {
         private readonly List<ObjectId> _ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.ToList(); }
@@ -241,7 +241,7 @@ namespace Autodesk.AutoCAD.EditorInput
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class SelectionFilter
+    public partial class SelectionFilter
     {
         public SelectionFilter(TypedValue[] value) { Values = value ?? Array.Empty<TypedValue>(); }
         internal TypedValue[] Values { get; }

@@ -3,19 +3,19 @@ using System;
 
 namespace Autodesk.AutoCAD.Geometry
 {
-    public abstract class Entity3d : IDisposable
+    public abstract partial class Entity3d : IDisposable
     {
         public void Dispose() { }
     }
 
-    public abstract class Curve3d : Entity3d
+    public abstract partial class Curve3d : Entity3d
     {
         public abstract Point3d StartPoint { get; }
         public abstract Point3d EndPoint { get; }
         public abstract double GetLength();
     }
 
-    public class Line3d : Curve3d
+    public partial class Line3d : Curve3d
     {
         public Line3d(Point3d p, Vector3d dir) { PointOnLine = p; Direction = dir; }
         public Line3d(Point3d a, Point3d b) { PointOnLine = a; Direction = b - a; }
@@ -32,7 +32,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class LineSegment3d : Line3d
+    public partial class LineSegment3d : Line3d
     {
         public LineSegment3d(Point3d a, Point3d b) : base(a, b) { }
         public override double GetLength() => Direction.Length;
@@ -40,7 +40,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d MidPoint => PointOnLine + Direction * 0.5;
     }
 
-    public class CircularArc3d : Curve3d
+    public partial class CircularArc3d : Curve3d
     {
         public CircularArc3d(Point3d center, Vector3d normal, double radius) : this(center, normal, normal.GetPerpendicularVector(), radius, 0, 2 * Math.PI) { }
         public CircularArc3d(Point3d center, Vector3d normal, Vector3d refVec, double radius, double startAngle, double endAngle)

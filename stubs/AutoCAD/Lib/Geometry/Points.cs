@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
 {
-    public sealed class Tolerance
+    public sealed partial class Tolerance
     {
         public Tolerance(double equalVector, double equalPoint) { EqualVector = equalVector; EqualPoint = equalPoint; }
         public double EqualVector { get; }
@@ -13,7 +13,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Tolerance Global { get; set; } = new Tolerance(1e-10, 1e-10);
     }
 
-    public struct Point2d : IEquatable<Point2d>
+    public partial struct Point2d : IEquatable<Point2d>
     {
         public Point2d(double x, double y) { X = x; Y = y; }
         public Point2d(double[] xy) { X = xy[0]; Y = xy[1]; }
@@ -44,7 +44,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => "(" + X.ToString(CultureInfo.InvariantCulture) + "," + Y.ToString(CultureInfo.InvariantCulture) + ")";
     }
 
-    public struct Vector2d : IEquatable<Vector2d>
+    public partial struct Vector2d : IEquatable<Vector2d>
     {
         public Vector2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => new Point2d(X, Y).ToString();
     }
 
-    public struct Point3d : IEquatable<Point3d>
+    public partial struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(double[] xyz) { X = xyz[0]; Y = xyz[1]; Z = xyz.Length > 2 ? xyz[2] : 0; }
@@ -120,7 +120,7 @@ namespace Autodesk.AutoCAD.Geometry
         public string ToString(IFormatProvider provider) => ToString();
     }
 
-    public struct Vector3d : IEquatable<Vector3d>
+    public partial struct Vector3d : IEquatable<Vector3d>
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(double[] xyz) { X = xyz[0]; Y = xyz[1]; Z = xyz.Length > 2 ? xyz[2] : 0; }
@@ -185,7 +185,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => new Point3d(X, Y, Z).ToString();
     }
 
-    public struct Scale3d
+    public partial struct Scale3d
     {
         public Scale3d(double s) { X = s; Y = s; Z = s; }
         public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => new Point3d(X, Y, Z).ToString();
     }
 
-    public struct Interval
+    public partial struct Interval
     {
         public Interval(double lower, double upper, double tolerance) { LowerBound = lower; UpperBound = upper; Tolerance = tolerance; }
         public double LowerBound { get; }
@@ -205,27 +205,27 @@ namespace Autodesk.AutoCAD.Geometry
         public bool Contains(double v) => v >= LowerBound - Tolerance && v <= UpperBound + Tolerance;
     }
 
-    public class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
+    public partial class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
     {
         public Point3dCollection() { }
         public Point3dCollection(Point3d[] points) { foreach (var p in points) Add(p); }
         public Point3d[] ToArray() { var a = new Point3d[Count]; CopyTo(a, 0); return a; }
     }
 
-    public class Point2dCollection : System.Collections.ObjectModel.Collection<Point2d>
+    public partial class Point2dCollection : System.Collections.ObjectModel.Collection<Point2d>
     {
         public Point2dCollection() { }
         public Point2dCollection(Point2d[] points) { foreach (var p in points) Add(p); }
         public Point2d[] ToArray() { var a = new Point2d[Count]; CopyTo(a, 0); return a; }
     }
 
-    public class IntegerCollection : System.Collections.ObjectModel.Collection<int>
+    public partial class IntegerCollection : System.Collections.ObjectModel.Collection<int>
     {
         public IntegerCollection() { }
         public IntegerCollection(int[] values) { foreach (var v in values) Add(v); }
     }
 
-    public class DoubleCollection : System.Collections.ObjectModel.Collection<double>
+    public partial class DoubleCollection : System.Collections.ObjectModel.Collection<double>
     {
         public DoubleCollection() { }
         public DoubleCollection(double[] values) { foreach (var v in values) Add(v); }

@@ -2,7 +2,7 @@
 // are only registered, nothing is rendered.
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public abstract class Drawable : Runtime.RXObject
+    public abstract partial class Drawable : Runtime.RXObject
     {
         public virtual bool IsPersistent => false;
         public virtual DatabaseServices.ObjectId Id => DatabaseServices.ObjectId.Null;

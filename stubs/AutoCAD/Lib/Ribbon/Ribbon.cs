@@ -13,18 +13,18 @@ namespace Autodesk.Windows
     public enum RibbonRowPanelResizeStyle { NoResize = 0, Fixed = 1, Resizable = 2 }
 
     /// <summary>Collections that tell the ribbon window when they change.</summary>
-    public class RibbonCollection<T> : Collection<T>
+    public partial class RibbonCollection<T> : Collection<T>
     {
         protected override void InsertItem(int index, T item) { base.InsertItem(index, item); ComponentManager.Touch(); }
         protected override void RemoveItem(int index) { base.RemoveItem(index); ComponentManager.Touch(); }
         protected override void SetItem(int index, T item) { base.SetItem(index, item); ComponentManager.Touch(); }
         protected override void ClearItems() { base.ClearItems(); ComponentManager.Touch(); }
     }
-    public class RibbonTabCollection : RibbonCollection<RibbonTab> { }
-    public class RibbonPanelCollection : RibbonCollection<RibbonPanel> { }
-    public class RibbonItemCollection : RibbonCollection<RibbonItem> { }
+    public partial class RibbonTabCollection : RibbonCollection<RibbonTab> { }
+    public partial class RibbonPanelCollection : RibbonCollection<RibbonPanel> { }
+    public partial class RibbonItemCollection : RibbonCollection<RibbonItem> { }
 
-    public static class ComponentManager
+    public static partial class ComponentManager
     {
         /// <summary>The ribbon; the stand-in program creates it in its window (none in the console engine).</summary>
         public static RibbonControl Ribbon { get; set; }
@@ -34,7 +34,7 @@ namespace Autodesk.Windows
         public static event EventHandler ItemInitialized;
     }
 
-    public class RibbonControl
+    public partial class RibbonControl
     {
         public RibbonTabCollection Tabs { get; } = new RibbonTabCollection();
         private RibbonTab _active;
@@ -42,7 +42,7 @@ namespace Autodesk.Windows
         public RibbonTab FindTab(string id) => Tabs.FirstOrDefault(t => t.Id == id);
     }
 
-    public class RibbonTab
+    public partial class RibbonTab
     {
         public string Id { get; set; }
         public string Title { get; set; }
@@ -53,14 +53,14 @@ namespace Autodesk.Windows
         public RibbonPanelCollection Panels { get; } = new RibbonPanelCollection();
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; }
         public RibbonResizeStyles ResizeStyle { get; set; }
         public bool IsVisible { get; set; } = true;
     }
 
-    public class RibbonPanelSource
+    public partial class RibbonPanelSource
     {
         public string Id { get; set; }
         public string Title { get; set; }
@@ -68,7 +68,7 @@ namespace Autodesk.Windows
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
     }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         public string Id { get; set; }
         public string Name { get; set; }
@@ -89,13 +89,13 @@ namespace Autodesk.Windows
         public RibbonItemResizeStyles ResizeStyle { get; set; }
     }
 
-    public class RibbonCommandItem : RibbonItem
+    public partial class RibbonCommandItem : RibbonItem
     {
         public ICommand CommandHandler { get; set; }
         public object CommandParameter { get; set; }
     }
 
-    public class RibbonButton : RibbonCommandItem
+    public partial class RibbonButton : RibbonCommandItem
     {
         /// <summary>What the CAD application does on a click: the handler gets the button itself.</summary>
         public void PerformClick()
@@ -105,16 +105,16 @@ namespace Autodesk.Windows
         }
     }
 
-    public class RibbonRowPanel : RibbonItem
+    public partial class RibbonRowPanel : RibbonItem
     {
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
         public RibbonRowPanelResizeStyle SubPanelResizeStyle { get; set; }
     }
-    public class RibbonSplitButton : RibbonButton
+    public partial class RibbonSplitButton : RibbonButton
     {
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
     }
-    public class RibbonRowBreak : RibbonItem { }
-    public class RibbonPanelBreak : RibbonItem { }
-    public class RibbonSeparator : RibbonItem { }
+    public partial class RibbonRowBreak : RibbonItem { }
+    public partial class RibbonPanelBreak : RibbonItem { }
+    public partial class RibbonSeparator : RibbonItem { }
 }

@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class CommandMethodAttribute : Attribute
+    public sealed partial class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) : this(null, globalName, null, CommandFlags.Modal) { }
         public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, null, flags) { }
@@ -37,14 +37,14 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = false)]
-    public sealed class ExtensionApplicationAttribute : Attribute
+    public sealed partial class ExtensionApplicationAttribute : Attribute
     {
         public ExtensionApplicationAttribute(Type type) { Type = type; }
         public Type Type { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class CommandClassAttribute : Attribute
+    public sealed partial class CommandClassAttribute : Attribute
     {
         public CommandClassAttribute(Type type) { Type = type; }
         public Type Type { get; }
@@ -61,7 +61,7 @@ namespace Autodesk.AutoCAD.Runtime
         UserBreak = 7400,
     }
 
-    public class Exception : System.Exception
+    public partial class Exception : System.Exception
     {
         public Exception() : this(ErrorStatus.NotApplicable) { }
         public Exception(ErrorStatus status) : base("e" + status) { ErrorStatus = status; }
@@ -69,7 +69,7 @@ namespace Autodesk.AutoCAD.Runtime
         public ErrorStatus ErrorStatus { get; }
     }
 
-    public abstract class DisposableWrapper : MarshalByRefObject, IDisposable
+    public abstract partial class DisposableWrapper : MarshalByRefObject, IDisposable
     {
         public bool IsDisposed { get; private set; }
         public IntPtr UnmanagedObject => IntPtr.Zero;
@@ -78,14 +78,14 @@ namespace Autodesk.AutoCAD.Runtime
         protected virtual void DeleteUnmanagedObject() { }
     }
 
-    public class RXObject : DisposableWrapper
+    public partial class RXObject : DisposableWrapper
     {
         public static RXClass GetClass(Type type) => RXClass.GetClass(type);
         public virtual RXClass GetRXClass() => RXClass.GetClass(GetType());
     }
 
     /// <summary>Run-time class of a managed wrapper type; names follow the host's "AcDb" prefix.</summary>
-    public class RXClass : RXObject
+    public partial class RXClass : RXObject
     {
         private static readonly System.Collections.Generic.Dictionary<Type, RXClass> Classes = new System.Collections.Generic.Dictionary<Type, RXClass>();
         private RXClass(Type type) { ManagedType = type; }

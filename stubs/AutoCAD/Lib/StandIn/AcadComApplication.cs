@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace Autodesk.AutoCAD.StandIn
 {
-    public sealed class AcadComApplication
+    public sealed partial class AcadComApplication
     {
         public static AcadComApplication Instance { get; } = new AcadComApplication();
         public AcadMenuGroups MenuGroups { get; } = new AcadMenuGroups();
@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.StandIn
         internal static void RaiseMenuBarChanged() => MenuBarChanged?.Invoke();
     }
 
-    public sealed class AcadMenuGroups
+    public sealed partial class AcadMenuGroups
     {
         internal readonly List<AcadMenuGroup> Groups = new List<AcadMenuGroup>();
         public int Count => Groups.Count;
@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.StandIn
         }
     }
 
-    public sealed class AcadMenuGroup
+    public sealed partial class AcadMenuGroup
     {
         private readonly AcadMenuGroups _owner;
         internal AcadMenuGroup(AcadMenuGroups owner) { _owner = owner; }
@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.StandIn
         }
     }
 
-    public sealed class AcadPopupMenus
+    public sealed partial class AcadPopupMenus
     {
         internal readonly List<AcadPopupMenu> Items = new List<AcadPopupMenu>();
         public int Count => Items.Count;
@@ -79,7 +79,7 @@ namespace Autodesk.AutoCAD.StandIn
         public AcadPopupMenu Item(object index) => index is string s ? Items.First(m => m.Name == s) : Items[Convert.ToInt32(index)];
     }
 
-    public sealed class AcadPopupMenu
+    public sealed partial class AcadPopupMenu
     {
         internal AcadPopupMenu(AcadMenuGroup group) { Parent = group; }
         public AcadMenuGroup Parent { get; }
@@ -101,7 +101,7 @@ namespace Autodesk.AutoCAD.StandIn
         }
     }
 
-    public sealed class AcadPopupMenuItem
+    public sealed partial class AcadPopupMenuItem
     {
         public string Label { get; internal set; }
         /// <summary>The menu macro, e.g. "^C^C_CDTJ": cancel characters, then the command.</summary>
@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.StandIn
         public string CommandText => Macro.Replace("^C", "\x03").Replace(";", " ") + " ";
     }
 
-    public sealed class AcadMenuBar
+    public sealed partial class AcadMenuBar
     {
         public List<AcadPopupMenu> Menus { get; } = new List<AcadPopupMenu>();
         public int Count => Menus.Count;

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.StandIn
 {
-    public static class Builtins
+    public static partial class Builtins
     {
         private static Document Doc => Application.DocumentManager.MdiActiveDocument;
 

@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace Autodesk.AutoCAD.StandIn
 {
     /// <summary>Record names of the drawing file, one per object class.</summary>
-    public static class DxfNames
+    public static partial class DxfNames
     {
         private static readonly Dictionary<Type, string> Names = new Dictionary<Type, string>
         {
@@ -48,7 +48,7 @@ namespace Autodesk.AutoCAD.StandIn
     }
 
     /// <summary>Hooks that add further default objects (layouts, styles) to a new drawing.</summary>
-    public static class DefaultObjects
+    public static partial class DefaultObjects
     {
         public static readonly List<Action<Database>> Builders = new List<Action<Database>>();
         internal static void Add(Database db) { foreach (var b in Builders) b(db); }
@@ -61,7 +61,7 @@ namespace Autodesk.AutoCAD.StandIn
     /// (an existing record of the same name is updated), and an XRECORD or DICTIONARY with
     /// dict=A/B and key=K to that path under the named-object dictionary.
     /// </summary>
-    internal static class DrawingReader
+    internal static partial class DrawingReader
     {
         public static void Read(Database db, DwgFields header, List<DwgFields> records)
         {
@@ -119,6 +119,9 @@ namespace Autodesk.AutoCAD.StandIn
                 if (defaultOwner.TryGetValue(o, out var block))
                 {
                     block = block ?? db.ModelSpaceRecord;
+                    // a hand-written drawing may use a layer it does not declare
+                    var layer = ((Entity)o).Layer;
+                    if (!db.LayerExists(layer)) ((LayerTable)db.LayerTableId.Target).Add(new LayerTableRecord { Name = layer });
                     o.Owner = block.ObjectId;
                     block.Adopt((Entity)o);
                     continue;

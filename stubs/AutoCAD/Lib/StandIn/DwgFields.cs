@@ -13,7 +13,7 @@ namespace Autodesk.AutoCAD.StandIn
     /// The fields of one object: an ordered list of key=value pairs. It is what a drawing file line
     /// holds, and what a transaction keeps to restore an object on Abort.
     /// </summary>
-    public sealed class DwgFields
+    public sealed partial class DwgFields
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         public string Type { get; set; }

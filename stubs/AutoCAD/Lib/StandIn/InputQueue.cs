@@ -5,7 +5,7 @@ using System.Threading;
 namespace Autodesk.AutoCAD.StandIn
 {
     /// <summary>Lines typed on standard input (or a script), with lines queued by the program in front.</summary>
-    public sealed class InputQueue
+    public sealed partial class InputQueue
     {
         private readonly LinkedList<string> _lines = new LinkedList<string>();
         private bool _closed;

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.StandIn
 {
-    internal static class Intersections
+    internal static partial class Intersections
     {
         /// <summary>Crossings of two curves in plan, found on their sampled segments.</summary>
         public static void Find(Curve a, Entity other, Intersect mode, Point3dCollection result)

@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.StandIn
 {
-    public static class SelectionFilters
+    public static partial class SelectionFilters
     {
         public static bool Matches(Entity e, IList<TypedValue> filter)
         {

@@ -12,21 +12,21 @@ namespace Autodesk.AutoCAD.Windows
     public enum DockSides { None = 0, Left = 4096, Right = 8192, Top = 16384, Bottom = 32768 }
     public enum StateEventIndex { Show = 0, Hide = 1, ThemeChange = 2 }
 
-    public class Palette
+    public partial class Palette
     {
         internal Palette(string name, Control control) { Name = name; Control = control; }
         public string Name { get; set; }
         public Control Control { get; }
     }
 
-    public class PaletteSetStateEventArgs : EventArgs
+    public partial class PaletteSetStateEventArgs : EventArgs
     {
         internal PaletteSetStateEventArgs(StateEventIndex state) { NewState = state; }
         public StateEventIndex NewState { get; }
     }
     public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
 
-    public class PaletteSet : IDisposable
+    public partial class PaletteSet : IDisposable
     {
         private readonly Form _form;
         private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };

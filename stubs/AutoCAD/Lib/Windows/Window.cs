@@ -5,7 +5,7 @@ using System.Drawing;
 namespace Autodesk.AutoCAD.Windows
 {
     /// <summary>The application's main window; the stand-in program sets its handle.</summary>
-    public class Window : System.Windows.Forms.IWin32Window
+    public partial class Window : System.Windows.Forms.IWin32Window
     {
         public static Window Main { get; } = new Window();
         public static System.Windows.Forms.Form MainForm { get; set; }

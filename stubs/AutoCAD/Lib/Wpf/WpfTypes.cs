@@ -2,7 +2,7 @@
 // ribbon items carry; Mono has no WPF. Images are only held, never drawn.
 namespace System.Windows.Media
 {
-    public abstract class ImageSource
+    public abstract partial class ImageSource
     {
         public virtual double Width => 0;
         public virtual double Height => 0;
@@ -11,7 +11,7 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
-    public class BitmapImage : ImageSource
+    public partial class BitmapImage : ImageSource
     {
         public BitmapImage() { }
         public BitmapImage(Uri uriSource) { UriSource = uriSource; }
