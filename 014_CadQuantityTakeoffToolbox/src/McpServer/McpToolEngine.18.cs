@@ -19,7 +19,6 @@ using System.Text.Json;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using DocumentCollection = Autodesk.AutoCAD.ApplicationServices.DocumentCollection;
-using AcGeEntity = Autodesk.AutoCAD.Geometry.Entity;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using BlockReference = Autodesk.AutoCAD.DatabaseServices.BlockReference;
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
