@@ -16,7 +16,7 @@ namespace RibbonCommands
     /// <summary>
     /// 账户命令（CADQTO_AUTH）：本机已有有效登录态时显示账户信息，否则转交 CADLOGIN 做浏览器登录。
     /// </summary>
-    internal static class LoginCommands
+    public static class LoginCommands
     {
         private const int TrialDays = 7;
 

@@ -26,7 +26,7 @@ namespace CadQuantityTakeoffToolbox.Licensing
         /// </summary>
         private static readonly HashSet<string> _pluginInternalCommands = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "CADQTO_LICENSE", "SoftwareLicense", "LoginAuthorize"
+            "CADQTO_LICENSE", "SoftwareLicense", "LoginAuthorize", "CADQTO_AUTH", "CADLOGIN"
         };
 
         private static readonly HashSet<string> _freeCommands = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
