@@ -71,8 +71,11 @@ namespace Autodesk.AutoCAD.Runtime
 
     public abstract partial class DisposableWrapper : MarshalByRefObject, IDisposable
     {
+        private static long _lastPointer;
+        private readonly IntPtr _pointer = new IntPtr(System.Threading.Interlocked.Increment(ref _lastPointer));
         public bool IsDisposed { get; private set; }
-        public IntPtr UnmanagedObject => IntPtr.Zero;
+        /// <summary>A value of its own for every wrapper, as the native object's address is.</summary>
+        public IntPtr UnmanagedObject => _pointer;
         public bool AutoDelete { get; set; } = true;
         public void Dispose() { if (IsDisposed) return; IsDisposed = true; DeleteUnmanagedObject(); }
         protected virtual void DeleteUnmanagedObject() { }
