@@ -21,6 +21,7 @@ namespace CadStandIn
         private readonly TextBox _history = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font(FontFamily.GenericMonospace, 9f) };
         private readonly TextBox _commandLine = new TextBox { Dock = DockStyle.Bottom };
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 30 };
+        private readonly System.Windows.Forms.Timer _modalTimer = new System.Windows.Forms.Timer { Interval = 50 };
         private int _ribbonVersion = -1;
         private bool _menuDirty = true;
         private readonly List<string> _plugins;
@@ -60,8 +61,9 @@ namespace CadStandIn
             };
             AcadComApplication.MenuBarChanged += () => _menuDirty = true;
             _timer.Tick += (s, e) => Tick();
-            Shown += (s, e) => _timer.Start();
-            FormClosed += (s, e) => { _timer.Stop(); CadSession.Terminate(); };
+            _modalTimer.Tick += (s, e) => ModalTick();
+            Shown += (s, e) => { _timer.Start(); _modalTimer.Start(); };
+            FormClosed += (s, e) => { _timer.Stop(); _modalTimer.Stop(); CadSession.Terminate(); };
         }
 
         private void Tick()
@@ -84,6 +86,17 @@ namespace CadStandIn
                 return;
             }
             Autodesk.AutoCAD.ApplicationServices.Application.RaiseIdle();
+        }
+
+        /// <summary>While a command waits in a modal dialog, the window directives typed next act on it.</summary>
+        private void ModalTick()
+        {
+            if (!CadSession.Busy || !Application.OpenForms.Cast<Form>().Any(f => f.Modal)) return;
+            var next = CadSession.Input.Peek();
+            if (next == null || !next.TrimStart().StartsWith(">") || !CadSession.Input.TryTake(out var line, 0)) return;
+            _modalTimer.Stop();
+            try { Directives.Handle(line.Trim(), this); }
+            finally { if (!IsDisposed) _modalTimer.Start(); }
         }
 
         internal IEnumerable<RibbonButton> RibbonButtons(RibbonTab tab)
