@@ -204,7 +204,7 @@ public sealed partial class McpHttpServer
 
             if (path == "/rpc" && method == "POST")
             {
-                await PostRpc(ctx);
+                await HandleOneAsync(ctx);
                 return;
             }
 

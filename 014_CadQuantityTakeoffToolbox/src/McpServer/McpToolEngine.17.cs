@@ -17,7 +17,6 @@ using System.Text.Encodings.Web;
 
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows.Automation;
 using System.Windows.Threading;
 using System.Xml.Linq;
 

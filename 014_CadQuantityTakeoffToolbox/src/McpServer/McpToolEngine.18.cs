@@ -584,7 +584,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             return v.GetString();
         }
 
-        private static object StyFail(string kind, string message, string hint)
+        private static object StyFail(string kind, string message, string hint = null)
         {
             return new { ok = false, kind = kind, message = message, hint = hint };
         }

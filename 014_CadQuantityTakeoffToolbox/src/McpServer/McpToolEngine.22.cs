@@ -297,7 +297,7 @@ public sealed partial class McpToolEngine
     /// </summary>
     public object ImageList(JsonElement point)
     {
-        return RunInDoc<object>(ListImageDefinitions);
+        return RunInDoc<object>(ListRasterImages);
     }
 
     /// <summary>

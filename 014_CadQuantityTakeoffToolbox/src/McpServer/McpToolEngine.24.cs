@@ -52,7 +52,7 @@ public sealed partial class McpToolEngine
             // This check depends only on the reply's fields count, items[].handle and
             // scannedCurves; the -1 given for count is what the detail text below reads as an
             // unreadable count.
-            string sub = QaZeroLength(StyArg("{\"space\":\"all\",\"limit\":20}"));
+            object sub = QaZeroLength(StyArg("{\"space\":\"all\",\"limit\":20}"));
             JsonElement zr = StyToJson(sub);
             zero_count = StyJsInt(zr, "count", -1);
             List<string> zero_ev = new List<string>();
@@ -91,7 +91,7 @@ public sealed partial class McpToolEngine
         // ② 重复实体：委托 quality_duplicate，容差 1e-6；只统计不删除。
         try
         {
-            string sub = QaDuplicate(StyArg("{\"space\":\"all\",\"limit\":10,\"tolerance\":1e-6}"));
+            object sub = QaDuplicate(StyArg("{\"space\":\"all\",\"limit\":10,\"tolerance\":1e-6}"));
             JsonElement dr = StyToJson(sub);
             // An explicit ok:false reply means the duplicate scan did not run; dup_count then
             // stays -1 and the row value is null, so a skipped scan costs no score.
@@ -521,7 +521,7 @@ public sealed partial class McpToolEngine
             return Send(command, false);
         }
 
-        public bool Send(string line, bool force)
+        public bool Send(string line, bool force = false)
         {
             // Each call passes a one-line list; the reply is a dictionary whose keys are read
             // defensively below.

@@ -282,7 +282,7 @@ public sealed partial class McpToolEngine
 
         return RunInDoc<object>(() =>
         {
-            Document? doc = Core.Application.DocumentManager.MdiActiveDocument;
+            Document? doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return new { ok = false, kind = "unsupported", message = "没有活动文档" };
             Database db = doc.Database;
             int read = 0, applied = 0;

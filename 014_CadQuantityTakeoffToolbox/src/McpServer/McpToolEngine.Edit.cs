@@ -17,7 +17,6 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using System.Windows.Automation;
 
 namespace CadQuantityTakeoffToolbox.McpServer
 {

@@ -16,9 +16,9 @@ public sealed partial class McpToolEngine
     /// <summary>坐标系：原点 + X 轴 + Y 轴（Z 轴由两者叉乘得到）。</summary>
     private struct VwSys
     {
-        public Point3d Origin;
-        public Vector3d X;
-        public Vector3d Y;
+        public Point3d? Origin;
+        public Vector3d? X;
+        public Vector3d? Y;
     }
 
     /// <summary>出图文件在某一时刻的状态：是否存在、字节数、最后写入时间。</summary>

@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Reflection.Metadata;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using CadQuantityTakeoffToolbox.Core.Orchestration;
 
 namespace CadQuantityTakeoffToolbox.McpServer;
 

@@ -26,3 +26,54 @@ namespace System.Net.Http
         }
     }
 }
+
+namespace System
+{
+    public static class MonoProcessCompat
+    {
+        extension(Environment)
+        {
+            /// <summary>Id of the current process (.NET 5+).</summary>
+            public static int ProcessId => Diagnostics.Process.GetCurrentProcess().Id;
+        }
+
+        extension(Convert)
+        {
+            /// <summary>Upper-case hexadecimal text of the bytes (.NET 5+).</summary>
+            public static string ToHexString(byte[] inArray) => BitConverter.ToString(inArray).Replace("-", "");
+        }
+    }
+}
+
+namespace System.Security.Cryptography
+{
+    public static class MonoRandomCompat
+    {
+        extension(RandomNumberGenerator)
+        {
+            /// <summary>That many cryptographically strong random bytes (.NET 6+).</summary>
+            public static byte[] GetBytes(int count)
+            {
+                var bytes = new byte[count];
+                using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
+                return bytes;
+            }
+        }
+    }
+}
+
+namespace System.IO
+{
+    public static class MonoFileCompat
+    {
+        extension(File)
+        {
+            /// <summary>Moves a file, replacing the destination when overwrite is set (.NET Core 3.0+).</summary>
+            public static void Move(string sourceFileName, string destFileName, bool overwrite)
+            {
+                if (overwrite && File.Exists(destFileName)) File.Delete(destFileName);
+                File.Move(sourceFileName, destFileName);
+            }
+        }
+    }
+}
