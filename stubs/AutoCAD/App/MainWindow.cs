@@ -61,7 +61,7 @@ namespace CadStandIn
             };
             AcadComApplication.MenuBarChanged += () => _menuDirty = true;
             _timer.Tick += (s, e) => Tick();
-            _modalTimer.Tick += (s, e) => ModalTick();
+            _modalTimer.Tick += (s, e) => { CadSession.PumpWpfDispatcher(); ModalTick(); };
             Shown += (s, e) => { _timer.Start(); _modalTimer.Start(); };
             FormClosed += (s, e) => { _timer.Stop(); _modalTimer.Stop(); CadSession.Terminate(); };
         }
@@ -114,11 +114,10 @@ namespace CadStandIn
 
         private void RebuildRibbon()
         {
-            _ribbonVersion = ComponentManager.Version;
             var ribbon = ComponentManager.Ribbon;
             var selected = _ribbon.SelectedTab?.Text;
             _ribbon.TabPages.Clear();
-            if (ribbon == null) return;
+            if (ribbon == null) { _ribbonVersion = ComponentManager.Version; return; }
             foreach (var tab in ribbon.Tabs.Where(t => t.IsVisible))
             {
                 var page = new TabPage(tab.Title ?? tab.Id) { Tag = tab, AutoScroll = true };
@@ -140,8 +139,10 @@ namespace CadStandIn
                 }
                 page.Controls.Add(flow);
                 _ribbon.TabPages.Add(page);
-                if (ribbon.ActiveTab == tab || page.Text == selected) _ribbon.SelectedTab = page;
+                if (ribbon.ActiveTab != null ? ribbon.ActiveTab == tab : page.Text == selected) _ribbon.SelectedTab = page;
             }
+            // taken after the walk above, whose scratch tabs count as ribbon changes too
+            _ribbonVersion = ComponentManager.Version;
         }
 
         /// <summary>A ribbon click: the button's command handler runs with the button as its parameter.</summary>
