@@ -173,6 +173,8 @@ public sealed class FeatureRuntime : IDisposable
 
         // Each release step has its own try. A failure in one still lets the later steps run and
         // the static state be cleared.
+        // 先解除宿主菜单变更回调：撤销菜单项时直接移除其 Ribbon 按钮与空页签。
+        if (Host is AutoCadHostAdapter adapter) adapter.HostMenuChanged = null;
         try { _context.Dispose(); }
         catch (Exception ex) { DebugLog("[Features] 撤销注册失败：" + ex.Message); }
 
