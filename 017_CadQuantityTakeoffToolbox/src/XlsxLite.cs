@@ -6,7 +6,6 @@
  * file with FileShare.ReadWrite so a workbook held open elsewhere can still be read, and both
  * catch every exception, returning null or an empty list instead.
  */
-using CadQuantityTakeoffToolbox.Features.Civil;
 using System;
 using System.Collections.Generic;
 using System.Data;

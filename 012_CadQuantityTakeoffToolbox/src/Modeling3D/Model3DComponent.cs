@@ -12,7 +12,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
     /// A 3D member described by its kind, material, position, dimensions, path and openings.
     /// Sparse extra fields live in Props.
     /// </summary>
-    public sealed class Model3DComponent
+    public sealed partial class Model3DComponent
     {
         // -- identity --
         [JsonPropertyName("kind")] public string Kind { get; set; } = string.Empty;
@@ -83,6 +83,8 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 {
                     case "meter": case "metre": case "m": case "米": return 1.0;
                     case "centimeter": case "cm": case "厘米": return 0.01;
+                    case "inch": case "in": case "英寸": return 0.0254;
+                    case "feet": case "foot": case "ft": case "英尺": return 0.3048;
                     // Any unit that is not recognized, including a misspelled one, falls back to
                     // 0.001 and is treated as millimeters.
                     default: return 0.001; // mm
@@ -200,7 +202,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
     }
 
     /// <summary>A door/window opening on a wall.</summary>
-    public sealed class Model3DOpening
+    public sealed partial class Model3DOpening
     {
         [JsonPropertyName("width")] public double Width { get; set; }
         [JsonPropertyName("height")] public double Height { get; set; }
@@ -247,7 +249,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         public static string N(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);
     }
 
-    public sealed class Model3DQuantities
+    public sealed partial class Model3DQuantities
     {
         public double Volume { get; set; }
         public double Area { get; set; }

@@ -9,7 +9,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
     /// Describes one component kind: its family, area basis, layer, axis anchor and the formulas
     /// used for its quantities. Unit defaults to "m3".
     /// </summary>
-    public sealed class Model3DKindSpec
+    public sealed partial class Model3DKindSpec
     {
         public string Kind { get; set; }
         public string Title { get; set; }

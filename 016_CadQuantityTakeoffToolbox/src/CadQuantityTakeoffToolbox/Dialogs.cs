@@ -99,7 +99,7 @@ namespace CadQuantityTakeoffToolbox
         public static float DpiScale(Control control)
         {
             int dpi = 0;
-            try { if (control != null && control.IsHandleCreated) dpi = control.DeviceDpi; }
+            try { if (control != null && control.IsHandleCreated) using (Graphics g = control.CreateGraphics()) dpi = (int)Math.Round(g.DpiX); }
             catch { }
             if (dpi <= 0)
             {
@@ -455,7 +455,7 @@ namespace CadQuantityTakeoffToolbox
             try { DialogStyle.EnsureNoClippedText(this); } catch { }
 
             // One-shot deferred re-check: fires once size/layout is final, then stops and disposes itself.
-            Timer timer = new Timer { Interval = 400 };
+            var timer = new System.Windows.Forms.Timer { Interval = 400 };
             timer.Tick += (sender, args) =>
             {
                 timer.Stop();

@@ -94,7 +94,7 @@ namespace CadQuantityTakeoffToolbox
         {
             if (_options.LayoutScaleOverride > 0f) return _options.LayoutScaleOverride;
             // Scale is clamped to at least 1, so layouts never shrink below their 96-DPI size.
-            try { return Math.Max(1f, DeviceDpi / 96f); } catch { return 1f; }
+            try { return Math.Max(1f, DialogStyle.DpiScale(this)); } catch { return 1f; }
         }
 
         /// <summary>构造期估值：取窗口 DPI 与屏幕图形上下文 DPI 中的较大者。</summary>
@@ -104,7 +104,7 @@ namespace CadQuantityTakeoffToolbox
             int dpi = 0;
             // Reading Handle forces window creation so DeviceDpi reflects this window; before that
             // it can report a default.
-            try { if (!IsHandleCreated) { var _ = Handle; } dpi = DeviceDpi; } catch { }
+            try { if (!IsHandleCreated) { var _ = Handle; } dpi = (int)Math.Round(DialogStyle.DpiScale(this) * 96); } catch { }
             try
             {
                 using (var g = Graphics.FromHwnd(IntPtr.Zero))

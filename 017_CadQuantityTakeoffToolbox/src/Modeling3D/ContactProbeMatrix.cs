@@ -12,8 +12,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace CadQuantityTakeoffToolbox.Modeling3D
 {
-    /// <summary>哪条路径负责给这具实体定性：包围盒判定 / 包围盒提示 / 整体切片。</summary>
-    public enum ProbeKind { BoxCertain, BoxHint, SliceDerived }
+    // ProbeKind: the copy built is Modeling3DEnums.cs's (Normal/Replace, which GeometryEngineTests uses).
 
     /// <summary>
     /// 一个自测用例：Build 构造待测实体，Run 对它执行并给出结果。

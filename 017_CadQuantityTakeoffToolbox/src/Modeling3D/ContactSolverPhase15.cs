@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using CadQuantityTakeoffToolbox.Core.Compute.Modeling3D;
 
 namespace CadQuantityTakeoffToolbox.Modeling3D;
 
@@ -198,8 +197,8 @@ internal sealed class ContactEntry
     /// </summary>
     public Extents3d Box;
     /// <summary>Face profiles keyed for the polygon overlap measure.</summary>
-    public List<Core.Compute.Modeling3D.ContactFacePoly> Faces = null!;
-    public Core.Compute.Modeling3D.ContactAreaResult FaceStats = null!;
+    public List<ContactFacePoly> Faces = null!;
+    public ContactAreaResult FaceStats = null!;
     /// <summary>
     /// Both flags start false, so a false IsBoxShape cannot tell an unchecked solid from a non-box
     /// one unless BoxShapeKnown is read too.

@@ -7,24 +7,7 @@ using System.Collections.Generic;
 
 namespace CadQuantityTakeoffToolbox.Modeling3D
 {
-    /// <summary>各族在自动规则里的立场；未登记的 Kind 一律 <see cref="KindBehavior.Custom"/>。</summary>
-    public enum KindBehavior
-    {
-        /// <summary>墙族：能被洞口扣、能被梁压顶。</summary>
-        Wall,
-        /// <summary>梁族：两端可缩到柱侧。</summary>
-        Beam,
-        /// <summary>板族：可被柱/洞扣体积。</summary>
-        Slab,
-        /// <summary>柱族：只扣别人。</summary>
-        Column,
-        /// <summary>洞口族：扣宿主。</summary>
-        Opening,
-        /// <summary>线性族：端点可修剪。</summary>
-        Linear,
-        /// <summary>自定义：无自动行为。</summary>
-        Custom,
-    }
+    // KindBehavior: the copy built is Modeling3DEnums.cs's (same names, Custom = 0).
 
     public static class KindBehaviorMap
     {

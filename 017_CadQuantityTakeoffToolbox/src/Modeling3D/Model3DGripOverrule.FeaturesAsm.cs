@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using ADocument = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace CadQuantityTakeoffToolbox.Modeling3D
@@ -333,7 +334,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             // The end opposite the dragged face stays fixed: a Neg grip anchors the positive end,
             // a Pos grip the negative end.
             var anchor = (kind == SolidGripKind.NegX || kind == SolidGripKind.NegY || kind == SolidGripKind.NegZ)
-                ? SculptAnchor.PositiveEnd : SculptAnchor.NegativeEnd;
+                ? SculptAnchor.Max : SculptAnchor.Min;
 
             // 同一实体同一根轴已经排过队的话，沿用那一次的基准尺寸
             double baseSpan = grip.GenericSpan;

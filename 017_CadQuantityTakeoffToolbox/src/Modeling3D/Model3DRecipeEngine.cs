@@ -65,7 +65,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                         // used for Start and End.
                         geometry.Point = new[] { point.X, point.Y, point.Z };
                         break;
-                    case ModelInputKind.Segment:
+                    case ModelInputKind.TwoPoints:
                         var pair = Model3DCommandHelpers.PTwoPoints(ed, recipe.Prefix,
                             recipe.StartPrompt ?? recipe.Title + "起点",
                             recipe.EndPrompt ?? recipe.Title + "终点");
@@ -80,13 +80,13 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                         geometry.End = path.Item2;
                         geometry.Path = path.Item3;
                         break;
-                    case ModelInputKind.Face:
+                    case ModelInputKind.Outline:
                         geometry.Outline = Model3DCommandHelpers.POutline(
                             ed, doc, recipe.Prefix, recipe.OutlinePrompt ?? recipe.Title, false);
                         break;
                     // These kinds need no picks, so the constructor works from panel values alone.
-                    case ModelInputKind.None:
-                    case ModelInputKind.Panel:
+                    case ModelInputKind.Section:
+                    case ModelInputKind.Custom:
                         break;
                     default:
                         // An unrecognised kind throws before any constructor runs.

@@ -77,7 +77,7 @@ public static class Model3DSolidFactory
         // switch runs only for cases that break out.
         switch (spec.Family)
         {
-            case Model3DFamily.ExtrudedPlan:
+            case Model3DFamily.Section:
             {
                 // 拉伸高度取兜底链（见 ResolveExtrudeHeight）
                 var height = Model3DMath.ResolveExtrudeHeight(component, spec);
@@ -109,7 +109,7 @@ public static class Model3DSolidFactory
                 // Top-anchored kinds hang from TopElevation: top 10 with height 3 puts the base at
                 // 7. Without TopElevation the expression reduces to BaseElevation (or 0), the same
                 // as the bottom-anchored branch.
-                var baseZ = spec.VerticalAnchor == Model3DVerticalAnchor.TopAnchored
+                var baseZ = spec.VerticalAnchor == Model3DVerticalAnchor.Top
                     ? (component.TopElevation ?? (component.BaseElevation ?? 0) + height) - height
                     : (component.BaseElevation ?? 0);
 
@@ -122,7 +122,7 @@ public static class Model3DSolidFactory
                 break;
             }
 
-            case Model3DFamily.PathSwept:
+            case Model3DFamily.AxisRect:
             {
                 // 拱涵有自己的形状（半圆拱 + 直墙），先判；折线逐段铺开合并
                 if (string.Equals(component.SectionShape, "arch", StringComparison.OrdinalIgnoreCase))
@@ -183,8 +183,8 @@ public static class Model3DSolidFactory
                 // Offset of the section bottom from the axis: BaseLevel sits the section on the
                 // axis, Inverted hangs it fully below, and any other anchor centres it. With a
                 // height of 2 these give 0, −2 and −1.
-                var bottom = spec.AxisAnchor == Model3DAxisAnchor.BaseLevel ? 0
-                    : spec.AxisAnchor == Model3DAxisAnchor.Inverted ? -sectionHeight
+                var bottom = spec.AxisAnchor == Model3DAxisAnchor.Bottom ? 0
+                    : spec.AxisAnchor == Model3DAxisAnchor.Top ? -sectionHeight
                     : -sectionHeight / 2;
 
                 Solid3d? pathSolid;
@@ -258,7 +258,7 @@ public static class Model3DSolidFactory
                 break;
             }
 
-            case Model3DFamily.RevolveWall:
+            case Model3DFamily.AxisRing:
             {
                 // Diameters are halved to radii; an inner radius at or below 1e-6 gives a solid
                 // bar in both branches.
@@ -309,7 +309,7 @@ public static class Model3DSolidFactory
                 break;
             }
 
-            case Model3DFamily.Slab:
+            case Model3DFamily.Plate:
             {
                 // 板状构件：轮廓优先、否则外包矩形；按厚度拉伸，顶面对齐顶标高
                 var thickness = spec.ExtrudeHeight == Model3DExtrudeHeight.Thickness
@@ -334,7 +334,7 @@ public static class Model3DSolidFactory
                 break;
             }
 
-            case Model3DFamily.LoftSolid:
+            case Model3DFamily.Loft:
             {
                 var solid = LoftOrWarn(result, component);
                 if (solid == null) return result;
@@ -358,7 +358,7 @@ public static class Model3DSolidFactory
 
             // 树冠 + 树干：圆柱树干（半径 = 直径/2，高 = 总高 × 0.65）
             // + 在树干顶部合并的球形树冠
-            case Model3DFamily.CanopyTree:
+            case Model3DFamily.Tree:
             {
                 // A total height of 5 gives a trunk of 5 × 0.65 = 3.25; the crown sphere is
                 // centred at that height, so its lower half overlaps the trunk.
@@ -487,7 +487,7 @@ public static class Model3DSolidFactory
                 break;
             }
 
-            case Model3DFamily.Box:
+            case Model3DFamily.Count:
             {
                 // The box is centred on the origin in plan, with Width along local x and Length
                 // along local y, and rises Height from the base level.

@@ -111,7 +111,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             // 声明盒在排序之前核对，对不上的退回实测。
             // 只在 Verify 下做 —— Trust 的时候声明盒的 GeometricExtents 一次都不读。
             if (result.BoxesDeclared > 0
-                && opt.BoxPolicy == BoxContractPolicy.Verify)
+                && opt.BoxPolicy == DeclaredBoxPolicy.Verify)
             {
                 VerifyDeclaredBoxes(entries, sources, opt, result,
                     fromDeclared: 1, fromMeasured: 0);
@@ -422,7 +422,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     result.VerifiedPairs++;
                     // If the relation check finds the solids apart, the pair is dropped entirely
                     // and only counted as refuted.
-                    if (v.Kind == RelationKind.Disjoint)
+                    if (v.Kind == RelationKind.Separated)
                     {
                         result.Refuted++;
                         return;

@@ -6,7 +6,6 @@
  * the shared Result. When the sweep ends or is cancelled, Finalise records the timing and the note
  * once.
  */
-using CadQuantityTakeoffToolbox.Features.Civil;
 using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using CadQuantityTakeoffToolbox.Core;
 
 namespace CadQuantityTakeoffToolbox.Modeling3D;
 

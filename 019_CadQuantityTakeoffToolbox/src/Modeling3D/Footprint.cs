@@ -185,7 +185,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         /// member is reduced to its center line, so its width is ignored. The result is null unless
         /// both footprints are boxes, and (0,0) when the line misses the host.
         /// </summary>
-        public (double fromStart, double fromEnd)? TrimEndsInside(Footprint host)
+        public (double Start, double End)? TrimEndsInside(Footprint host)
         {
             if (_kind != BoxKind || host == null) { return null; }
             if (host._kind != BoxKind) { return null; }

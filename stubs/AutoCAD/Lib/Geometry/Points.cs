@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => new Point3d(X, Y, Z).ToString();
     }
 
-    public partial struct Interval
+    public partial class Interval
     {
         public Interval(double lower, double upper, double tolerance) { LowerBound = lower; UpperBound = upper; Tolerance = tolerance; }
         public double LowerBound { get; }

@@ -16,6 +16,7 @@ namespace Autodesk.AutoCAD.StandIn
             [typeof(DBText)] = "TEXT", [typeof(MText)] = "MTEXT", [typeof(BlockReference)] = "INSERT",
             [typeof(AttributeReference)] = "ATTRIB", [typeof(AttributeDefinition)] = "ATTDEF", [typeof(DBPoint)] = "POINT",
             [typeof(DBDictionary)] = "DICTIONARY", [typeof(Xrecord)] = "XRECORD",
+            [typeof(Solid3d)] = "3DSOLID", [typeof(Region)] = "REGION", [typeof(Face)] = "3DFACE", [typeof(Polyline3d)] = "POLYLINE3D",
             [typeof(BlockTableRecord)] = "BLOCK_RECORD", [typeof(LayerTableRecord)] = "LAYER", [typeof(TextStyleTableRecord)] = "STYLE",
             [typeof(LinetypeTableRecord)] = "LTYPE", [typeof(RegAppTableRecord)] = "APPID", [typeof(DimStyleTableRecord)] = "DIMSTYLE",
             [typeof(UcsTableRecord)] = "UCS", [typeof(ViewTableRecord)] = "VIEW", [typeof(ViewportTableRecord)] = "VPORT",

@@ -13,6 +13,7 @@ using Autodesk.AutoCAD.Windows;
 using Zuby.ADGV;
 using CadQuantityTakeoffToolbox.Features.Sdk;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using FlowDirection = System.Windows.Forms.FlowDirection;
 
 namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels;
 

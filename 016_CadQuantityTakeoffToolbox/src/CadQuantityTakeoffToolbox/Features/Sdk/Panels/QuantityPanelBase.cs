@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using CadQuantityTakeoffToolbox.Features.Core;
+using Autodesk.AutoCAD.Geometry;
 
 namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
 {
