@@ -494,6 +494,6 @@ public static class Model3DCommandHelpers
 
     /// <summary>问参数。共用助手。</summary>
     public static ParamInput Input(FeatureContext? context, string prefix, string shortcut,
-        string title, IEnumerable<ParamField> fields)
+        string title, params ParamField[] fields)
         => ParamPanel.Begin(context, prefix, shortcut, title, fields);
 }
