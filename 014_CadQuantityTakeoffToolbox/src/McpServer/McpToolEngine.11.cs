@@ -19,9 +19,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Windows.Data;
-using CadQuantityTakeoffToolbox.Models;
-using CadQuantityTakeoffToolbox.Services;
 
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 

@@ -107,14 +107,25 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
             if (command == null) return;
+            // ESC cancels as Ctrl+C does.
+            command = command.Replace("\x1B", "\x03");
             if (command.Contains("\x03") && StartingCommand) CancelPending = true;
-            var text = command.Replace("\x03", "");
+            // While a command waits for input, a cancel character cancels that prompt (one "^C" line
+            // for a run of them); otherwise cancel characters are dropped.
+            bool cancelRunning = CadSession.Busy && !StartingCommand;
+            var text = cancelRunning ? command : command.Replace("\x03", "");
             if (text.Length == 0) return;
             var lines = new List<string>();
             var cur = new System.Text.StringBuilder();
-            foreach (var ch in text)
+            for (int i = 0; i < text.Length; i++)
             {
-                if (ch == ' ' || ch == '\n' || ch == '\r') { if (ch == '\r') continue; lines.Add(cur.ToString()); cur.Clear(); }
+                var ch = text[i];
+                if (ch == '\x03')
+                {
+                    if (cur.Length > 0) { lines.Add(cur.ToString()); cur.Clear(); }
+                    if (i == 0 || text[i - 1] != '\x03') lines.Add("^C");
+                }
+                else if (ch == ' ' || ch == '\n' || ch == '\r') { if (ch == '\r') continue; lines.Add(cur.ToString()); cur.Clear(); }
                 else cur.Append(ch);
             }
             if (cur.Length > 0) lines.Add(cur.ToString());

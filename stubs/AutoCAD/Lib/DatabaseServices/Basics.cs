@@ -175,7 +175,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Add(TypedValue value) => _values.Add(value);
         public void Add(object value) => _values.Add((TypedValue)value);
         public TypedValue[] AsArray() => _values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => _values.GetEnumerator();
+        public ResultBufferEnumerator GetEnumerator() => new ResultBufferEnumerator(_values);
+        IEnumerator<TypedValue> IEnumerable<TypedValue>.GetEnumerator() => _values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _values.GetEnumerator();
         public ResultBufferEnumerator GetEnumeratorTyped() => new ResultBufferEnumerator(_values);
         internal ResultBuffer CloneBuffer() => new ResultBuffer(_values.ToArray());

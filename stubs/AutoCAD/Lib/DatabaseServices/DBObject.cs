@@ -128,6 +128,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ResultBuffer GetXDataForApplication(string appName)
         {
+            // A null application name asks for the XData of every application, as the host does.
+            if (appName == null) return XData;
             foreach (var app in XDataApps)
                 if (string.Equals(app.Key, appName, StringComparison.OrdinalIgnoreCase))
                 {

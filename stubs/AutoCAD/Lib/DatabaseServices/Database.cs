@@ -47,7 +47,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MLeaderStyleDictionaryId => NodEntry("ACAD_MLEADERSTYLE");
         public ObjectId TableStyleDictionaryId => NodEntry("ACAD_TABLESTYLE");
         public ObjectId VisualStyleDictionaryId => NodEntry("ACAD_VISUALSTYLE");
-        public ObjectId CurrentSpaceId => TileMode ? ModelSpaceRecord.ObjectId : PaperSpaceRecord.ObjectId;
+        public ObjectId CurrentSpaceId => TileMode ? ModelSpaceRecord.ObjectId : (CurrentPaperSpace ?? PaperSpaceRecord).ObjectId;
         public bool TileMode { get; set; } = true;
 
         // ---------- header variables ----------
@@ -69,8 +69,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Pdmode { get; set; }
         public double Pdsize { get; set; }
         public MeasurementValue Measurement { get; set; } = MeasurementValue.Metric;
-        public Point3d Limmin { get; set; } = Point3d.Origin;
-        public Point3d Limmax { get; set; } = new Point3d(420, 297, 0);
+        public Point2d Limmin { get; set; } = new Point2d(0, 0);
+        public Point2d Limmax { get; set; } = new Point2d(420, 297);
         public Point2d Plimmin { get; set; }
         public Point2d Plimmax { get; set; } = new Point2d(12, 9);
         public Point3d Ucsorg { get; set; } = Point3d.Origin;

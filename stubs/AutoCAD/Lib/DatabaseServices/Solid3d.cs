@@ -181,7 +181,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 if (Model == null) return new Solid3dMassProperties();
                 var m = Model.MassProps();
-                return new Solid3dMassProperties(m, () => Model.SecondMoments());
+                return new Solid3dMassProperties(m, () => Model.SecondMoments()) { Extents = GeometricExtents };
             }
         }
 

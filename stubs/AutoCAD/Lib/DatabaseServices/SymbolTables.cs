@@ -247,6 +247,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (Origin != Point3d.Origin) f.Set("base", Origin);
             if (Comments.Length > 0) f.Set("comments", Comments);
             if (IsDynamicBlock) f.Set("dynamic", true);
+            if (IsFromExternalReference) { f.Set("xref", PathName); f.Set("xrefstatus", (int)XrefStatus); }
         }
         protected internal override void LoadFields(DwgFields f)
         {
@@ -254,6 +255,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Origin = f.Pt("base");
             Comments = f.Str("comments", "");
             IsDynamicBlock = f.Bool("dynamic");
+            IsFromExternalReference = f.Has("xref");
+            PathName = f.Str("xref", "");
+            XrefStatus = (XrefStatus)f.Int("xrefstatus");
         }
     }
     public enum BlockScaling { Any = 0, Uniform = 1 }

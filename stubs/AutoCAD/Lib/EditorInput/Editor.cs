@@ -51,8 +51,17 @@ namespace Autodesk.AutoCAD.EditorInput
         public void UpdateTiledViewportsInDatabase() { }
         public void DrawVector(Point3d from, Point3d to, int color, bool drawHighlighted) { }
         public void DrawVectors(ResultBuffer rb, Matrix3d transform) { }
-        public ViewTableRecord GetCurrentView() => new ViewTableRecord { CenterPoint = new Point2d(0, 0), Height = 1000, Width = 1000 };
-        public void SetCurrentView(ViewTableRecord value) { }
+        private ViewTableRecord _view = new ViewTableRecord { CenterPoint = new Point2d(0, 0), Height = 1000, Width = 1000 };
+        /// <summary>A copy of the current view; SetCurrentView makes a view's centre, size, direction and UCS current.</summary>
+        public ViewTableRecord GetCurrentView() => CopyView(_view);
+        public void SetCurrentView(ViewTableRecord value) { if (value != null) _view = CopyView(value); }
+        private static ViewTableRecord CopyView(ViewTableRecord v)
+        {
+            var c = new ViewTableRecord { CenterPoint = v.CenterPoint, Height = v.Height, Width = v.Width, Target = v.Target, ViewDirection = v.ViewDirection, ViewTwist = v.ViewTwist,
+                PerspectiveEnabled = v.PerspectiveEnabled, LensLength = v.LensLength, Elevation = v.Elevation, VisualStyleId = v.VisualStyleId };
+            if (!v.UcsName.IsNull) c.SetUcs(v.UcsName);
+            return c;
+        }
         public void TurnForcedPickOn() { }
         public void TurnForcedPickOff() { }
 

@@ -205,8 +205,9 @@ namespace Autodesk.AutoCAD.Geometry
         public bool Contains(double v) => v >= LowerBound - Tolerance && v <= UpperBound + Tolerance;
     }
 
-    public partial class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
+    public partial class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>, IDisposable
     {
+        public void Dispose() { }
         public Point3dCollection() { }
         public Point3dCollection(Point3d[] points) { foreach (var p in points) Add(p); }
         public Point3d[] ToArray() { var a = new Point3d[Count]; CopyTo(a, 0); return a; }
