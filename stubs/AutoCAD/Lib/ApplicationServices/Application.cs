@@ -125,7 +125,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                     if (cur.Length > 0) { lines.Add(cur.ToString()); cur.Clear(); }
                     if (i == 0 || text[i - 1] != '\x03') lines.Add("^C");
                 }
-                else if (ch == ' ' || ch == '\n' || ch == '\r') { if (ch == '\r') continue; lines.Add(cur.ToString()); cur.Clear(); }
+                else if (ch == ' ' || ch == '\n' || ch == '\r') { if (ch == '\r') continue; lines.Add(cur.ToString() + (ch == ' ' ? InputQueue.SpaceFollows.ToString() : "")); cur.Clear(); }
                 else cur.Append(ch);
             }
             if (cur.Length > 0) lines.Add(cur.ToString());

@@ -109,6 +109,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void DxfIn(string fileName, string logFilename) => ReadDwgFile(fileName, FileShare.Read, true, null);
 
+        /// <summary>The whole drawing in the stand-in's file format (what UNDO BEgin keeps).</summary>
+        internal string TextImage()
+        {
+            var tmp = Path.Combine(Path.GetTempPath(), "cadstandin_undo_" + Guid.NewGuid().ToString("N") + ".dwg");
+            var keep = Filename;
+            try { Write(tmp); return File.ReadAllText(tmp); }
+            finally { Filename = keep; try { File.Delete(tmp); } catch { } }
+        }
+
+        /// <summary>Puts the drawing back as the image holds it.</summary>
+        internal void LoadTextImage(string image)
+        {
+            var tmp = Path.Combine(Path.GetTempPath(), "cadstandin_undo_" + Guid.NewGuid().ToString("N") + ".dwg");
+            var keep = Filename;
+            try { File.WriteAllText(tmp, image, new System.Text.UTF8Encoding(false)); Read(tmp); }
+            finally { Filename = keep; try { File.Delete(tmp); } catch { } }
+        }
+
         // ---------- external references ----------
 
         public ObjectId AttachXref(string fileName, string blockName)

@@ -55,6 +55,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var model = new Layout { _name = "Model", TabOrder = 0 };
             model.ModelType = true;
             model.PlotConfigurationName = "无";
+            // the model layout plots its extents fitted to the paper
+            model.PlotType = PlotType.Extents;
+            model.StdScaleType = StdScaleType.ScaleToFit;
             dict.SetAt("Model", model);
             model.Attach((BlockTableRecord)bt.Find(BlockTableRecord.ModelSpace));
             var paper = new Layout { _name = "Layout1", TabOrder = 1 };

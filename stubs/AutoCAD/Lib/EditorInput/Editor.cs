@@ -185,7 +185,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptResult GetString(PromptStringOptions options)
         {
             var msg = options.Message + (options.UseDefaultValue ? " <" + options.DefaultValue + ">" : "") + ": ";
-            var a = Ask(msg);
+            var a = CadSession.ReadAnswer(msg, options.AllowSpaces);
             if (a == null) return new PromptResult(PromptStatus.Cancel, null);
             if (a.Length == 0 && options.UseDefaultValue) return new PromptResult(PromptStatus.OK, options.DefaultValue);
             return new PromptResult(PromptStatus.OK, a);

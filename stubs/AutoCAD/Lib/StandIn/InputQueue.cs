@@ -25,13 +25,40 @@ namespace Autodesk.AutoCAD.StandIn
         public bool HasLine { get { lock (_lines) return _lines.Count > 0; } }
         public string Peek() { lock (_lines) return _lines.First?.Value; }
 
+        /// <summary>Ends a word of sent text that a space (not Enter) followed (see TryTakeWithSpaces).</summary>
+        internal const char SpaceFollows = '\u0001';
+
+        /// <summary>
+        /// Like TryTake, but words of one sent text that were separated by spaces come back joined,
+        /// as a prompt that accepts spaces reads them.
+        /// </summary>
+        public bool TryTakeWithSpaces(out string line, int millisecondsTimeout)
+        {
+            lock (_lines)
+            {
+                if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
+                if (_lines.Count == 0) { line = null; return false; }
+                var sb = new System.Text.StringBuilder();
+                while (_lines.Count > 0)
+                {
+                    var w = _lines.First.Value; _lines.RemoveFirst();
+                    bool more = w.Length > 0 && w[w.Length - 1] == SpaceFollows;
+                    sb.Append(w.TrimEnd(SpaceFollows));
+                    if (!more) break;
+                    sb.Append(' ');
+                }
+                line = sb.ToString();
+                return true;
+            }
+        }
+
         public bool TryTake(out string line, int millisecondsTimeout)
         {
             lock (_lines)
             {
                 if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
                 if (_lines.Count == 0) { line = null; return false; }
-                line = _lines.First.Value; _lines.RemoveFirst();
+                line = _lines.First.Value.TrimEnd(SpaceFollows); _lines.RemoveFirst();
                 return true;
             }
         }
