@@ -30,14 +30,17 @@ namespace Autodesk.AutoCAD.StandIn
 
         public SolidBody Transformed(Matrix3d m) => Op == BodyOp.Leaf ? Of(Leaf.Transformed(m)) : new SolidBody { Op = Op, Kids = Kids.Select(k => k.Transformed(m)).ToList() };
 
-        public bool Contains(Point3d p)
+        public bool Contains(Point3d p) => Contains(p, null, false);
+
+        /// <summary>Membership with one shape's answer given (a point just inside or outside a face of that shape).</summary>
+        private bool Contains(Point3d p, Shape given, bool givenValue)
         {
             switch (Op)
             {
-                case BodyOp.Leaf: return Leaf.Contains(p);
-                case BodyOp.Union: case BodyOp.Disjoint: return Kids.Any(k => k.Contains(p));
-                case BodyOp.Subtract: return Kids[0].Contains(p) && !Kids.Skip(1).Any(k => k.Contains(p));
-                default: return Kids.All(k => k.Contains(p));
+                case BodyOp.Leaf: return ReferenceEquals(Leaf, given) ? givenValue : Leaf.Contains(p);
+                case BodyOp.Union: case BodyOp.Disjoint: return Kids.Any(k => k.Contains(p, given, givenValue));
+                case BodyOp.Subtract: return Kids[0].Contains(p, given, givenValue) && !Kids.Skip(1).Any(k => k.Contains(p, given, givenValue));
+                default: return Kids.All(k => k.Contains(p, given, givenValue));
             }
         }
 
@@ -200,6 +203,23 @@ namespace Autodesk.AutoCAD.StandIn
             if (leaves.Count == 1) return leaves[0].ExactMass();
             var planes = leaves.Select(l => l.ConvexPlanes()).ToList();
             if (planes.All(p => p != null)) return ConvexPoly.Clip(planes.SelectMany(p => p).ToList(), leaves.Select(l => l.Bounds()).Aggregate(Meet)).Mass();
+            // one convex body with arcs (followed by fine straight edges) cut by convex polyhedra
+            if (planes.Count(p => p == null) == 1)
+            {
+                var curved = leaves[planes.FindIndex(p => p == null)];
+                var hull = curved.ConvexHullFaces();
+                if (hull != null)
+                {
+                    var poly = new ConvexPoly { Faces = hull };
+                    var cutTol = 1e-12 * Math.Max(1, Size(curved.Bounds()));
+                    foreach (var pl in planes.Where(p => p != null).SelectMany(p => p))
+                    {
+                        poly = poly.Cut(pl.N, pl.C, cutTol);
+                        if (poly.Faces.Count == 0) break;
+                    }
+                    return poly.Mass();
+                }
+            }
             return null;
         }
 
@@ -349,29 +369,22 @@ namespace Autodesk.AutoCAD.StandIn
                         // the face meets no other shape: it is kept whole or dropped whole
                         var probe = face.Facets.Count > 0 ? Shape.Centroid(face.Facets[0].Poly) : face.Center;
                         var n0 = face.Facets.Count > 0 ? face.Facets[0].Normal : face.Normal;
-                        bool inBehind = Contains(probe - n0 * eps), inFront = Contains(probe + n0 * eps);
+                        bool inBehind = Contains(probe - n0 * eps, leaves[li], true), inFront = Contains(probe + n0 * eps, leaves[li], false);
                         if (inBehind && !inFront) result.Add(face);
                         else if (!inBehind && inFront) result.Add(Flip(face));
                         continue;
                     }
-                    var cutPlanes = others.SelectMany(k => leafFaces[k].SelectMany(f => f.Facets).Select(f => (f.Normal, f.Normal.DotProduct(f.Poly[0].GetAsVector())))).ToList();
-                    // distinct planes only
-                    var planes = new List<(Vector3d N, double C)>();
-                    foreach (var pl in cutPlanes)
-                        if (!planes.Any(q => (q.N - pl.Normal).Length < 1e-9 && Math.Abs(q.C - pl.Item2) < tol) && !planes.Any(q => (q.N + pl.Normal).Length < 1e-9 && Math.Abs(q.C + pl.Item2) < tol))
-                            planes.Add((pl.Normal, pl.Item2));
                     foreach (var (poly, n) in face.Facets)
                     {
                         var pieces = new List<List<Point3d>> { poly };
-                        foreach (var pl in planes)
+                        foreach (var k in others)
                         {
-                            if (Math.Abs(Math.Abs(pl.N.DotProduct(n)) - 1) < 1e-12) continue; // parallel: no cut
                             var next = new List<List<Point3d>>();
                             foreach (var piece in pieces)
                             {
-                                var (below, above) = ConvexPoly.SplitPolygon(piece, pl.N, pl.C, tol);
-                                if (below != null) next.Add(below);
-                                if (above != null) next.Add(above);
+                                var pb = new Extents3d(); foreach (var x in piece) pb.AddPoint(x);
+                                if (Apart(leafBoxes[k], pb, tol)) { next.Add(piece); continue; }
+                                next.AddRange(leaves[k].IsConvex ? SplitConvex(piece, n, ConvexCut(leaves[k], leafFaces[k]), tol) : SplitAll(piece, n, leafFaces[k], pb, tol));
                             }
                             pieces = next;
                         }
@@ -380,7 +393,7 @@ namespace Autodesk.AutoCAD.StandIn
                             var av = Shape.AreaVector(piece);
                             if (av.Length <= tol * tol) continue;
                             var c = Shape.Centroid(piece);
-                            bool inBehind = Contains(c - n * eps), inFront = Contains(c + n * eps);
+                            bool inBehind = Contains(c - n * eps, leaves[li], true), inFront = Contains(c + n * eps, leaves[li], false);
                             if (inBehind == inFront) continue;
                             var outward = inBehind ? n : -n;
                             var loop = inBehind ? piece : Enumerable.Reverse(piece).ToList();
@@ -394,6 +407,49 @@ namespace Autodesk.AutoCAD.StandIn
                 }
             }
             return _faces = result;
+        }
+
+        /// <summary>The supporting planes of a convex shape (its own, or those of its facets).</summary>
+        private static List<(Vector3d N, double C)> ConvexCut(Shape shape, List<FaceDef> faces)
+            => shape.ConvexPlanes() ?? faces.SelectMany(f => f.Facets).Select(f => (f.Normal, f.Normal.DotProduct(f.Poly[0].GetAsVector()))).ToList();
+
+        /// <summary>A convex polygon cut into its part inside a convex shape and the parts outside it.</summary>
+        private static List<List<Point3d>> SplitConvex(List<Point3d> poly, Vector3d n, List<(Vector3d N, double C)> planes, double tol)
+        {
+            var result = new List<List<Point3d>>();
+            var rest = poly;
+            foreach (var pl in planes)
+            {
+                if (Math.Abs(Math.Abs(pl.N.DotProduct(n)) - 1) < 1e-12) continue; // parallel: no cut
+                var (below, above) = ConvexPoly.SplitPolygon(rest, pl.N, pl.C, tol);
+                if (above != null && below != null) result.Add(above);
+                else if (above != null) { result.Add(above); rest = null; break; }
+                rest = below;
+            }
+            if (rest != null) result.Add(rest);
+            return result;
+        }
+
+        /// <summary>A convex polygon cut by the planes of the facets of a shape that reach it.</summary>
+        private static List<List<Point3d>> SplitAll(List<Point3d> poly, Vector3d n, List<FaceDef> faces, Extents3d around, double tol)
+        {
+            var pieces = new List<List<Point3d>> { poly };
+            foreach (var (fp, fn) in faces.SelectMany(f => f.Facets))
+            {
+                if (Math.Abs(Math.Abs(fn.DotProduct(n)) - 1) < 1e-12) continue;
+                var fb = new Extents3d(); foreach (var x in fp) fb.AddPoint(x);
+                if (Apart(fb, around, tol)) continue;
+                var c = fn.DotProduct(fp[0].GetAsVector());
+                var next = new List<List<Point3d>>();
+                foreach (var piece in pieces)
+                {
+                    var (below, above) = ConvexPoly.SplitPolygon(piece, fn, c, tol);
+                    if (below != null) next.Add(below);
+                    if (above != null) next.Add(above);
+                }
+                pieces = next;
+            }
+            return pieces;
         }
 
         private static FaceDef Flip(FaceDef f)
@@ -491,6 +547,8 @@ namespace Autodesk.AutoCAD.StandIn
         /// <summary>Keeps the part with n·x ≤ c.</summary>
         public ConvexPoly Cut(Vector3d n, double c, double tol)
         {
+            // a plane that nothing lies beyond changes nothing (and adds no face on it)
+            if (!Faces.Any(f => f.Any(p => n.DotProduct(p.GetAsVector()) - c > tol))) return this;
             var r = new ConvexPoly(); var capPts = new List<Point3d>();
             foreach (var face in Faces)
             {
@@ -501,14 +559,16 @@ namespace Autodesk.AutoCAD.StandIn
             }
             if (r.Faces.Count == 0) return r;
             // cap polygon on the plane, ordered around its centre, facing +n
-            var uniq = new List<Point3d>();
-            foreach (var p in capPts) if (!uniq.Any(q => q.DistanceTo(p) <= tol * 100)) uniq.Add(p);
-            if (uniq.Count >= 3)
+            if (capPts.Count >= 3)
             {
-                var ctr = Shape.Centroid(uniq);
-                var ax = (uniq[0] - ctr).GetNormal(); var ay = n.GetNormal().CrossProduct(ax);
-                var ordered = uniq.OrderBy(p => Math.Atan2((p - ctr).DotProduct(ay), (p - ctr).DotProduct(ax))).ToList();
-                if (Shape.AreaVector(ordered).Length > tol * tol) r.Faces.Add(ordered);
+                var ctr = Shape.Centroid(capPts);
+                var far = capPts.OrderByDescending(p => (p - ctr).Length).First();
+                var ax = (far - ctr).GetNormal(); var ay = n.GetNormal().CrossProduct(ax);
+                var sorted = capPts.OrderBy(p => Math.Atan2((p - ctr).DotProduct(ay), (p - ctr).DotProduct(ax))).ToList();
+                var ordered = new List<Point3d>();
+                foreach (var p in sorted) if (ordered.Count == 0 || ordered[ordered.Count - 1].DistanceTo(p) > tol * 100) ordered.Add(p);
+                while (ordered.Count > 1 && ordered[0].DistanceTo(ordered[ordered.Count - 1]) <= tol * 100) ordered.RemoveAt(ordered.Count - 1);
+                if (ordered.Count >= 3 && Shape.AreaVector(ordered).Length > tol * tol) r.Faces.Add(ordered);
             }
             return r;
         }

@@ -76,6 +76,8 @@ namespace Autodesk.AutoCAD.StandIn
         public virtual List<(Vector3d N, double C)> ConvexPlanes() => null;
         /// <summary>Whether the body is convex (polyhedral or not).</summary>
         public virtual bool IsConvex => false;
+        /// <summary>Outward faces of a convex body, arcs followed closely by straight edges; null when not convex.</summary>
+        public virtual List<List<Point3d>> ConvexHullFaces() => null;
         public abstract string Encode();
 
         // ---------- shared helpers ----------
@@ -178,6 +180,12 @@ namespace Autodesk.AutoCAD.StandIn
                 outer2 = n2; outer3 = n3;
             }
             var tris = new List<List<Point3d>>();
+            if (loops.Count == 1 && IsConvex2(outer2))
+            {
+                // a convex loop is one convex piece already
+                tris.Add(outer3);
+                return tris;
+            }
             var idx = Enumerable.Range(0, outer2.Count).ToList();
             int guard = 0;
             while (idx.Count > 3 && guard++ < 100000)
@@ -205,6 +213,16 @@ namespace Autodesk.AutoCAD.StandIn
             }
             if (idx.Count == 3) tris.Add(new List<Point3d> { outer3[idx[0]], outer3[idx[1]], outer3[idx[2]] });
             return tris;
+        }
+
+        private static bool IsConvex2(List<V2> poly)
+        {
+            for (int i = 0; i < poly.Count; i++)
+            {
+                var a = poly[i]; var b = poly[(i + 1) % poly.Count]; var c = poly[(i + 2) % poly.Count];
+                if ((b - a).Cross(c - b) < -1e-12 * Math.Max(1e-30, (b - a).Length * (c - b).Length)) return false;
+            }
+            return true;
         }
 
         private static bool SegmentClear(List<V2> outer, List<V2> hole, V2 a, V2 b)
@@ -358,6 +376,30 @@ namespace Autodesk.AutoCAD.StandIn
 
         public override bool IsConvex => Prof.IsConvexSingle();
 
+        public override List<List<Point3d>> ConvexHullFaces()
+        {
+            if (!Prof.IsConvexSingle()) return null;
+            var poly = Prof.Loops[0].Polygon(4096);
+            var bottom = poly.Select(q => At(q, false)).ToList();
+            var top = poly.Select(q => At(q, true)).ToList();
+            var axis = F.E1.CrossProduct(F.E2) * Math.Sign(F.Det);
+            var faces = new List<List<Point3d>>();
+            if (AreaVector(bottom).DotProduct(axis) > 0) bottom.Reverse();
+            if (AreaVector(top).DotProduct(axis) < 0) top.Reverse();
+            faces.Add(bottom); faces.Add(top);
+            var centre = Centroid(bottom.Concat(top).ToList());
+            for (int i = 0; i < poly.Count; i++)
+            {
+                int j = (i + 1) % poly.Count;
+                var quad = new List<Point3d> { At(poly[i], false), At(poly[j], false), At(poly[j], true), At(poly[i], true) };
+                var av = AreaVector(quad);
+                if (av.Length == 0) continue;
+                if (av.DotProduct(Centroid(quad) - centre) < 0) quad.Reverse();
+                faces.Add(quad);
+            }
+            return faces;
+        }
+
         public override List<(Vector3d N, double C)> ConvexPlanes()
         {
             if (Prof.HasArcs || !Prof.IsConvexSingle()) return null;
@@ -431,7 +473,8 @@ namespace Autodesk.AutoCAD.StandIn
         {
             loop.Arc(i, out var c, out var r, out var a0, out var sw);
             var f = new FaceDef { Planar = false };
-            int n = Math.Max(4, (int)Math.Ceiling(Math.Abs(sw) / (2 * Math.PI) * 64));
+            // the same points as the profile's polygon (Profile2.Polygons), so faces and membership agree
+            int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sw) / (2 * Math.PI) * 256));
             var pts = new List<V2>();
             for (int k = 0; k <= n; k++) pts.Add(loop.At(i, (double)k / n));
             // facets: quads between consecutive samples

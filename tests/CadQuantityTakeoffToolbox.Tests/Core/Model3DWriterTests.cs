@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using CadQuantityTakeoffToolbox.Modeling3D;
+using CadQuantityTakeoffToolbox.Tests.Support;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.Core
+{
+    public class Model3DWriterTests
+    {
+        private static Model3DComponent WallWithDoor() => new Model3DComponent
+        {
+            Kind = "wall", Code = "Q1", StartPoint = new[] { 0.0, 0, 0 }, EndPoint = new[] { 6000.0, 0, 0 },
+            Thickness = 200, Height = 3000,
+            Openings = new List<Model3DOpening> { new Model3DOpening { Code = "M1", Width = 1000, Height = 2000, Offset = 2000, SillElevation = 0 } },
+        };
+
+        /// <summary>
+        /// A 6 m × 0.2 m × 3 m wall with a 1 m × 2 m door: 3.6 − 0.4 = 3.2 m³, face area 18 − 2 = 16 m²,
+        /// formwork 2 × 18 − 2 × 2 = 32 m²; the solid in the drawing is scaled by the drawing's units
+        /// and holds the same volume.
+        /// </summary>
+        [Theory]
+        [InlineData(4, 1000.0)]   // millimetres
+        [InlineData(6, 1.0)]      // metres
+        [InlineData(0, 1000.0)]   // unitless: taken as millimetres
+        public void WallWithDoorIsWrittenAtDrawingScaleAndItsSolidHoldsTheTakeoffVolume(int insunits, double unitsPerMetre)
+        {
+            var doc = Cad.Open($"HEADER insunits={insunits}\n");
+            var db = doc.Database;
+            Model3DWriteResult result;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                result = Model3DWriter.Append(tr, db, Model3DWriter.CurrentSpace(tr, db), WallWithDoor(), CoreSpecs.Wall(), "CADQTO_CIVIL");
+                tr.Commit();
+            }
+
+            Assert.Equal(3.2, result.Quantities.Volume, 9);
+            Assert.Equal(16.0, result.Quantities.Area, 9);
+            Assert.Equal(32.0, result.Quantities.Formwork, 9);
+            // the component is drawn in millimetres: scaled by 0.001 m/mm over the drawing's metres per unit
+            Assert.Equal(0.001 * unitsPerMetre, result.GeometryScale, 12);
+            Assert.Equal(3.2, result.SolidVolume, 6);
+            Assert.Empty(result.Warnings);
+
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var id = db.GetObjectId(false, new Handle(System.Convert.ToInt64(result.Handle, 16)), 0);
+                var solid = (Solid3d)tr.GetObject(id, OpenMode.ForRead);
+                var e = solid.GeometricExtents;
+                Assert.Equal(6.0 * unitsPerMetre, e.MaxPoint.X - e.MinPoint.X, 6);
+                Assert.Equal(0.2 * unitsPerMetre, e.MaxPoint.Y - e.MinPoint.Y, 6);
+                Assert.Equal(3.0 * unitsPerMetre, e.MaxPoint.Z - e.MinPoint.Z, 6);
+                Assert.Equal("土建-墙", solid.Layer);
+                Assert.True(Model3DXData.TryRead(solid, "CADQTO_CIVIL", out var tag));
+                Assert.Equal("wall", tag.Kind);
+                tr.Commit();
+            }
+        }
+    }
+}
