@@ -195,7 +195,7 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
 
     /// <summary>
     /// 土建构件几何工厂：在 WCS 建出 Solid3d。
-    ///   柱/梁：截面拉伸 + 先绕 Z 再平移
+    ///   柱：截面拉伸 + 先绕 Z 再平移；梁类：沿 StartPoint→EndPoint 的矩形拉伸，顶标高向下
     ///   板类：多边形轮廓拉伸，底标高=顶面-厚度
     ///   墙类：沿 StartPoint→EndPoint 的矩形拉伸
     ///   集水坑：底面矩形 + 放坡拉伸
@@ -227,7 +227,7 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
             switch (kind)
             {
                 case CivilComponentKind.Column:
-                case CivilComponentKind.Beam:
+                case CivilComponentKind.TieColumn:
                     {
                         var solid = ExtrudeOrWarn(result, SectionRegion(c), h);
                         if (solid == null) return result;
@@ -240,8 +240,8 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                         result.Entity = solid;
                         break;
                     }
-                case CivilComponentKind.Pier:
-                case CivilComponentKind.ColumnSinglePile:
+                case CivilComponentKind.Foundation:
+                case CivilComponentKind.PileCap:
                     {
                         var solid = ExtrudeOrWarn(result, SectionRegion(c), h);
                         if (solid == null) return result;
@@ -268,18 +268,18 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                         result.Entity = solid;
                         break;
                     }
-                case CivilComponentKind.Mat:
-                case CivilComponentKind.Border:
-                case CivilComponentKind.Canal:
-                case CivilComponentKind.Stair:
-                case CivilComponentKind.Flume:
+                case CivilComponentKind.Beam:
+                case CivilComponentKind.RingBeam:
+                case CivilComponentKind.Lintel:
+                case CivilComponentKind.PostCastStrip:
+                case CivilComponentKind.StripFoundation:
                     {
                         // 沿轴向/截面/高建矩形体
                         double len = c.AxisLength;
-                        double width = kind == CivilComponentKind.Stair ? c.Width : c.Width;
-                        // A stair takes its extrusion height from VerticalSize; the other kinds
-                        // take it from Height.
-                        double height = kind == CivilComponentKind.Stair ? h : c.Height;
+                        double width = kind == CivilComponentKind.PostCastStrip ? c.Width : c.Width;
+                        // A post-cast strip takes its extrusion height from VerticalSize (its
+                        // thickness); the other kinds take it from Height.
+                        double height = kind == CivilComponentKind.PostCastStrip ? h : c.Height;
                         // The rectangle runs along local +X from 0 to the axis length and is
                         // centred on the axis in Y, so after rotating by the axis angle it follows
                         // StartPoint→EndPoint.
@@ -294,8 +294,8 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                         result.Entity = solid;
                         break;
                     }
-                case CivilComponentKind.SiteWall: // 厚×高×长
-                case CivilComponentKind.Retaining:
+                case CivilComponentKind.Wall: // 厚×高×长
+                case CivilComponentKind.Parapet:
                     {
                         double len = c.AxisLength;
                         var solid = ExtrudeOrWarn(result, RectRegion(0, -c.Thickness / 2.0, len, c.Thickness), c.Height);
@@ -309,13 +309,13 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                         result.Entity = solid;
                         break;
                     }
-                case CivilComponentKind.Platform:
-                case CivilComponentKind.Floor:
-                case CivilComponentKind.Mudmat:
-                case CivilComponentKind.Cushion:
-                case CivilComponentKind.FootingIsolated:
-                case CivilComponentKind.FootingStrip:
-                case CivilComponentKind.PileCap:
+                case CivilComponentKind.Raft:
+                case CivilComponentKind.Stair:
+                case CivilComponentKind.Canopy:
+                case CivilComponentKind.Apron:
+                case CivilComponentKind.Step:
+                case CivilComponentKind.SlabOpening:
+                case CivilComponentKind.Earthwork:
                     {
                         // 土建板类：多边形轮廓 × 厚度（和 Slab 同）
                         var solid = ExtrudeOrWarn(result, RegionFromPoints(c.OutlinePoints), h);
@@ -325,9 +325,9 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                         result.Entity = solid;
                         break;
                     }
-                case CivilComponentKind.Wall:
+                case CivilComponentKind.Cushion:
                     {
-                        // The wall outline lies in XY and is extruded by its thickness, so
+                        // The cushion outline lies in XY and is extruded by its thickness, so
                         // Thickness is the vertical size here. Without an outline, the rectangle
                         // is centred on the origin.
                         Region region = c.HasOutline ? RegionFromPoints(c.OutlinePoints) : RectRegion(-c.Width / 2.0, -c.Length / 2.0, c.Width, c.Length);

@@ -38,7 +38,7 @@ internal static class EarthworkGridCommand
         Database database = doc.Database;
 
         // Step 1: 边界多段线
-        if (!GetClosedBoundary(ed, database, out List<Geometry.Point2D>? boundary, out (double MinX, double MinY, double MaxX, double MaxY) bbox))
+        if (!GetClosedBoundary(ed, database, out List<Point2D>? boundary, out (double MinX, double MinY, double MaxX, double MaxY) bbox))
         {
             ed.WriteMessage("\n未选择有效的闭合边界多段线，已取消。");
             return;
@@ -106,7 +106,7 @@ internal static class EarthworkGridCommand
 
     /// <summary>选择闭合边界多段线（多段线/二维多段线/三维多段线均可），取首个闭合者。</summary>
     private static bool GetClosedBoundary(Editor ed, Database database,
-        out List<Geometry.Point2D>? boundary,
+        out List<Point2D>? boundary,
         out (double MinX, double MinY, double MaxX, double MaxY) bbox)
     {
         boundary = null;
@@ -123,7 +123,7 @@ internal static class EarthworkGridCommand
         {
             if (id.IsNull || id.IsErased) continue;
             if (tr.GetObject(id, OpenMode.ForRead) is not Entity ent) continue;
-            if (!ExtractPolylinePoints(tr, ent, out List<Geometry.Point2D> pts)) continue;
+            if (!ExtractPolylinePoints(tr, ent, out List<Point2D> pts)) continue;
             if (pts.Count < 3) continue;
             boundary = pts;
             break;
@@ -135,7 +135,7 @@ internal static class EarthworkGridCommand
         // Axis-aligned bounds of the boundary vertices. Grid lines are drawn from MinX/MinY in
         // steps of one cell width.
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-        foreach (Geometry.Point2D p in boundary)
+        foreach (Point2D p in boundary)
         {
             if (p.X < minX) minX = p.X;
             if (p.X > maxX) maxX = p.X;
@@ -146,7 +146,7 @@ internal static class EarthworkGridCommand
         return true;
     }
 
-    private static bool ExtractPolylinePoints(Transaction tr, Entity entity, out List<Geometry.Point2D> pts)
+    private static bool ExtractPolylinePoints(Transaction tr, Entity entity, out List<Point2D> pts)
     {
         pts = [];
         switch (entity)
@@ -157,7 +157,7 @@ internal static class EarthworkGridCommand
                 for (int i = 0; i < pl.NumberOfVertices; i++)
                 {
                     Point2d p = pl.GetPoint2dAt(i);
-                    pts.Add(new Geometry.Point2D(p.X, p.Y));
+                    pts.Add(new Point2D(p.X, p.Y));
                 }
                 return true;
             // Vertices of old-style 2D and 3D polylines are opened one by one through the
@@ -166,14 +166,14 @@ internal static class EarthworkGridCommand
                 foreach (ObjectId vid in pl2d)
                 {
                     if (tr.GetObject(vid, OpenMode.ForRead) is Vertex2d v)
-                        pts.Add(new Geometry.Point2D(v.Position.X, v.Position.Y));
+                        pts.Add(new Point2D(v.Position.X, v.Position.Y));
                 }
                 return pts.Count >= 3;
             case Polyline3d pl3d when pl3d.Closed:
                 foreach (ObjectId vid in pl3d)
                 {
                     if (tr.GetObject(vid, OpenMode.ForRead) is PolylineVertex3d pv)
-                        pts.Add(new Geometry.Point2D(pv.Position.X, pv.Position.Y));
+                        pts.Add(new Point2D(pv.Position.X, pv.Position.Y));
                 }
                 return pts.Count >= 3;
             default:
@@ -397,7 +397,7 @@ internal static class EarthworkGridCommand
             ed.WriteMessage("\n⚠ 部分角点高程为外推值（超出已知点范围），结果仅供参考。");
     }
 
-    private static void DrawEarthwork(Database database, List<Geometry.Point2D> boundary,
+    private static void DrawEarthwork(Database database, List<Point2D> boundary,
         (double MinX, double MinY, double MaxX, double MaxY) bbox,
         EarthworkResult result, double width, bool annotate)
     {

@@ -37,6 +37,8 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
         [JsonPropertyName("quantity")] public int Quantity { get; set; } = 1;
         [JsonPropertyName("props")] public Dictionary<string, string>? Props { get; set; }
         [JsonPropertyName("rebar_rule")] public CivilRebarRule? RebarRule { get; set; }
+        /// <summary>墙上的门窗洞口（扣墙体积与模板）。</summary>
+        [JsonPropertyName("openings")] public List<Modeling3D.Model3DOpening>? Openings { get; set; }
 
         /// <summary>兼容旧版短键 JSON（x/y/b/h/d/...）。</summary>
         [JsonExtensionData] public Dictionary<string, JsonElement>? LegacyFields { get; set; }
@@ -53,6 +55,23 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
             _ => 0.001
         };
 
+
+        /// <summary>洞口总面积（构件自身单位²）；宽或高不为正的洞口不计，个数不足 1 按 1。</summary>
+        [JsonIgnore]
+        public double OpeningArea
+        {
+            get
+            {
+                if (Openings == null) return 0;
+                double sum = 0;
+                foreach (var op in Openings)
+                {
+                    if (op == null || op.Width <= 0 || op.Height <= 0) continue;
+                    sum += op.Width * op.Height * Math.Max(1, op.Count);
+                }
+                return sum;
+            }
+        }
 
         /// <summary>
         /// Three or more points are needed to enclose an area.
@@ -338,6 +357,18 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
             "step" => "台阶",
             "rebar" => "钢筋",
             _ => kindName ?? ""
+        };
+
+        /// <summary>土建构件 → 通用三维构件（同名字段逐一照搬，kind 取规范名），供三维构件关系求解。</summary>
+        public static Modeling3D.Model3DComponent ToModel3D(CivilComponent c, CivilComponentKind kind) => new()
+        {
+            Kind = KindName(kind), Code = c.Code, Level = c.Level, Material = c.Material, Unit = c.Unit,
+            SectionShape = c.SectionShape, Quantity = c.Quantity,
+            OriginX = c.OriginX, OriginY = c.OriginY, BaseElevation = c.BaseElevation, TopElevation = c.TopElevation,
+            RotationAngle = c.RotationAngle, SlopeAngle = c.SlopeAngle,
+            Width = c.Width, Length = c.Length, Height = c.Height, Thickness = c.Thickness, Diameter = c.Diameter,
+            OutlinePoints = c.OutlinePoints, StartPoint = c.StartPoint, EndPoint = c.EndPoint,
+            Openings = c.Openings, Props = c.Props,
         };
 
         /// <summary>

@@ -9,38 +9,6 @@ using CadQuantityTakeoffToolbox.Takeoff;
 
 namespace CadQuantityTakeoffToolbox.Features.Civil
 {
-    public sealed class CivilItemRule
-    {
-        public CivilKind Kind { get; set; }
-        public string? ItemCode { get; set; }
-        public string? ItemName { get; set; }
-        public string? Unit { get; set; }
-    }
-
-    public sealed class CivilLayerRule
-    {
-        public string? Layer { get; set; }
-        public CivilKind Kind { get; set; }
-        public double Thickness { get; set; }
-    }
-
-    /// <summary>
-    /// 图块（门、窗、卫生洁具、立面附属…）的归类，门窗是独立的清单项。
-    ///
-    /// 匹配的是**块名**；BlockContains 带 "|" 时是"任一命中"。
-    /// 数量是**块的引用次数**（一块门 = 1 樘）。
-    ///
-    /// 块名必须命中；设了 LayerContains（同样支持 | 任一命中）时，图层也必须命中。
-    /// </summary>
-    public sealed class CivilBlockRule
-    {
-        public string? BlockContains { get; set; }
-        public string? LayerContains { get; set; }
-        public string? ItemCode { get; set; }
-        public string? ItemName { get; set; }
-        public string? Unit { get; set; }
-    }
-
     public sealed class CivilRuleSet
     {
         /// <summary>

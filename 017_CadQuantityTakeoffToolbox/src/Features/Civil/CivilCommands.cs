@@ -46,6 +46,7 @@ internal static class MenuData
         new("2.场地地形与土方", "2.6假山体积(QM_JS)", "QM_JS"),
         new("2.场地地形与土方", "2.7放坡开挖(QM_FP)", "QM_FP"),
         new("2.场地地形与土方", "2.8土方(TJ_M_TF)", "TJ_M_TF"),
+        new("2.场地地形与土方", "2.9方格网土方(FGWTF)", "FGWTF"),
         new("3.建筑建模", "3.1柱(TJ_M_ZHU)", "TJ_M_ZHU"),
         new("3.建筑建模", "3.2梁(TJ_M_LIANG)", "TJ_M_LIANG"),
         new("3.建筑建模", "3.3板(TJ_M_BAN)", "TJ_M_BAN"),
@@ -110,10 +111,10 @@ public static class CivilEntityWriter
     public static CivilWriteResult Append(AutocadTransaction transaction, Database database, BlockTableRecord space, CivilComponent component, string? layer = null)
     {
         if (component is null) throw new System.ArgumentNullException(nameof(component));
-        // kind starts at its default only because Validate takes it by ref; Build then reassigns
-        // it through out, so the kind used from here on comes from Build.
+        // Validate and Build both set kind through out, so the kind used from here on comes from
+        // Build.
         CivilKind kind = default;
-        var validation = CivilComponentMath.Validate(component, ref kind);
+        var validation = CivilComponentMath.Validate(component, out kind);
         // Validate returns null when the component is acceptable and a message otherwise, which
         // becomes the exception text.
         if (validation is not null) throw new System.InvalidOperationException(validation);

@@ -140,11 +140,11 @@ public static class CivilModelRecipes
         {
             new()
             {
-                // Input is None, so the prompts table below has no row for TJ_M_ZHU; its starting
+                // Input is Section, so the prompts table below has no row for TJ_M_ZHU; its starting
                 // values appear both in Section and in the fields, with the fields reading the
                 // current CivilModelDefaults.
                 Kind = "column", ComponentKind = CivilKind.Column, Title = "柱", Command = "TJ_M_ZHU",
-                PanelTitle = "柱参数", Input = ModelInputKind.None, RebarKind = "column",
+                PanelTitle = "柱参数", Input = ModelInputKind.Section, RebarKind = "column",
                     Section = new SectionDefaults { Width = 500, Length = 500, Height = 3000, CodePrefix = "KZ", DefaultCode = "KZ1" },
                 Fields = new[]
                 {
@@ -163,7 +163,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "beam", ComponentKind = CivilKind.Beam, Title = "梁", Command = "TJ_M_LIANG",
-                PanelTitle = "梁参数", Input = ModelInputKind.Axis, RebarKind = "beam",
+                PanelTitle = "梁参数", Input = ModelInputKind.TwoPoints, RebarKind = "beam",
                 Fields = new[]
                 {
                     N("width", "梁宽", CivilModelDefaults.BeamWidth), N("height", "梁高", CivilModelDefaults.BeamHeight),
@@ -174,7 +174,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "ring_beam", ComponentKind = CivilKind.RingBeam, Title = "圈梁", Command = "TJ_M_QL",
-                PanelTitle = "圈梁参数", Input = ModelInputKind.Axis,
+                PanelTitle = "圈梁参数", Input = ModelInputKind.TwoPoints,
                 Fields = new[]
                 {
                     N("width", "圈梁宽", 240), N("height", "圈梁高", 180),
@@ -185,7 +185,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "lintel", ComponentKind = CivilKind.Lintel, Title = "过梁", Command = "TJ_M_GL",
-                PanelTitle = "过梁参数", Input = ModelInputKind.Axis,
+                PanelTitle = "过梁参数", Input = ModelInputKind.TwoPoints,
                 Fields = new[]
                 {
                     N("width", "过梁宽", 240), N("height", "过梁高", 180), I("quantity", "根数", 1, "根"),
@@ -205,7 +205,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "strip_foundation", ComponentKind = CivilKind.StripFoundation, Title = "条形基础",
-                Command = "TJ_M_TXJC", PanelTitle = "条形基础参数", Input = ModelInputKind.Axis,
+                Command = "TJ_M_TXJC", PanelTitle = "条形基础参数", Input = ModelInputKind.TwoPoints,
                 Fields = new[]
                 {
                     N("width", "条基宽", 600), N("height", "条基高", 300), T("code", "构件编号", "TJ1"),
@@ -215,7 +215,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "post_cast_strip", ComponentKind = CivilKind.PostCastStrip, Title = "后浇带",
-                Command = "TJ_M_HJD", PanelTitle = "后浇带参数", Input = ModelInputKind.Axis,
+                Command = "TJ_M_HJD", PanelTitle = "后浇带参数", Input = ModelInputKind.TwoPoints,
                 Fields = new[]
                 {
                     N("width", "带宽", 800), N("thickness", "带厚", 120),
@@ -232,7 +232,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "wall", ComponentKind = CivilKind.Wall, Title = "墙", Command = "TJ_M_QIANG",
-                PanelTitle = "墙参数", Input = ModelInputKind.Axis, RebarKind = "wall",
+                PanelTitle = "墙参数", Input = ModelInputKind.TwoPoints, RebarKind = "wall",
                 Fields = new[]
                 {
                     N("thickness", "墙厚", CivilModelDefaults.WallThickness), N("height", "墙高", CivilModelDefaults.WallHeight),
@@ -243,7 +243,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "parapet", ComponentKind = CivilKind.Parapet, Title = "女儿墙", Command = "TJ_M_NEQ",
-                PanelTitle = "女儿墙参数", Input = ModelInputKind.Axis,
+                PanelTitle = "女儿墙参数", Input = ModelInputKind.TwoPoints,
                 Fields = new[]
                 {
                     N("thickness", "墙厚", 200), N("height", "墙高", 1200),
@@ -254,7 +254,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "slab", ComponentKind = CivilKind.Slab, Title = "板", Command = "TJ_M_BAN",
-                PanelTitle = "板参数", Input = ModelInputKind.Boundary, RebarKind = "slab",
+                PanelTitle = "板参数", Input = ModelInputKind.Outline, RebarKind = "slab",
                 Fields = new[]
                 {
                     N("top_elevation", "板顶标高", CivilModelDefaults.SlabTop),
@@ -266,7 +266,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "raft", ComponentKind = CivilKind.Raft, Title = "筏板", Command = "TJ_M_FB",
-                PanelTitle = "筏板参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "筏板参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "筏板顶标高", -500), N("thickness", "筏板厚", CivilModelDefaults.RaftThickness),
@@ -277,7 +277,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "stair", ComponentKind = CivilKind.Stair, Title = "楼梯", Command = "TJ_M_LOUTI",
-                PanelTitle = "楼梯参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "楼梯参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "楼梯顶标高", 1500), N("thickness", "折算厚度", 150),
@@ -288,7 +288,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "canopy", ComponentKind = CivilKind.Canopy, Title = "雨篷", Command = "TJ_M_YP",
-                PanelTitle = "雨篷参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "雨篷参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "雨篷顶标高", 3000), N("thickness", "板厚", 120),
@@ -299,7 +299,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "apron", ComponentKind = CivilKind.Apron, Title = "散水", Command = "TJ_M_SS",
-                PanelTitle = "散水参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "散水参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "散水顶标高", 0), N("thickness", "散水厚", 60),
@@ -310,7 +310,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "step", ComponentKind = CivilKind.Step, Title = "台阶", Command = "TJ_M_TJ",
-                PanelTitle = "台阶参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "台阶参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "台阶顶标高", 450), N("thickness", "折算厚度", 150),
@@ -321,7 +321,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "slab_opening", ComponentKind = CivilKind.SlabOpening, Title = "板洞", Command = "TJ_M_DK",
-                PanelTitle = "板洞参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "板洞参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "所在板顶标高", CivilModelDefaults.SlabTop), N("thickness", "板厚", CivilModelDefaults.SlabThickness),
@@ -333,7 +333,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "cushion", ComponentKind = CivilKind.Cushion, Title = "垫层", Command = "TJ_M_DC",
-                PanelTitle = "垫层参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "垫层参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "垫层顶标高", -1500), N("thickness", "垫层厚", 100),
@@ -428,7 +428,7 @@ public static class CivilModelRecipes
             new()
             {
                 Kind = "earthwork", ComponentKind = CivilKind.Earthwork, Title = "土方", Command = "TJ_M_TF",
-                PanelTitle = "土方参数", Input = ModelInputKind.Boundary,
+                PanelTitle = "土方参数", Input = ModelInputKind.Outline,
                 Fields = new[]
                 {
                     N("top_elevation", "开挖顶标高", 0), N("height", "开挖深度", 3000),

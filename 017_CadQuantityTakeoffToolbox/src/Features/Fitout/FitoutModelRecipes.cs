@@ -121,7 +121,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "floor_finish", Title = "楼地面",
         Command = "ZS_M_FLOOR", PanelTitle = "楼地面参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.OutlineInput, // 楼地面以房间轮廓布置
+        Input = ModelInputKind.Outline, // 楼地面以房间轮廓布置
         OutlinePrompt = "楼地面",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -157,7 +157,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "wall_finish", Title = "墙面",
         Command = "ZS_M_WALLF", PanelTitle = "墙面饰面参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.PathInput,
+        Input = ModelInputKind.Path,
         PathPrompt = "墙面（z 取墙底）",
         RefreshDefaults = () => { }, // 沿用上次（含 _openingCount/_openingWidth 等）
         FieldsFactory = () => new[]
@@ -212,7 +212,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "ceiling_finish", Title = "天棚",
         Command = "ZS_M_CEIL", PanelTitle = "天棚参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.OutlineInput,
+        Input = ModelInputKind.Outline,
         OutlinePrompt = "天棚",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -244,7 +244,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "skirting", Title = "踢脚线",
         Command = "ZS_M_SKIRT", PanelTitle = "踢脚线参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.PathInput,
+        Input = ModelInputKind.Path,
         PathPrompt = "踢脚（z 取地面）",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -276,7 +276,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "partition", Title = "隔断",
         Command = "ZS_M_PART", PanelTitle = "隔断参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.PathInput,
+        Input = ModelInputKind.Path,
         PathPrompt = "隔断（z 取地面）",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -327,7 +327,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "door", Title = "门",
         Command = "ZS_M_DOOR", PanelTitle = "门参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.SinglePoint,
+        Input = ModelInputKind.Point,
         PointPrompt = "门洞中心（z 取地面）",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -366,7 +366,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "window", Title = "窗",
         Command = "ZS_M_WIN", PanelTitle = "窗参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.SinglePoint,
+        Input = ModelInputKind.Point,
         PointPrompt = "窗洞中心（z 取**窗台标高**）",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -404,7 +404,7 @@ public static class FitoutModelRecipes
         Industry = "装饰", Kind = "curtain_wall", Title = "幕墙",
         Command = "ZS_M_CURTAIN", PanelTitle = "幕墙参数", Prefix = Prefix,
         AppId = "CADQTO_FITOUT", Specs = FitoutModelKinds.Specs,
-        Input = ModelInputKind.PathInput,
+        Input = ModelInputKind.Path,
         PathPrompt = "幕墙（z 取底标高）",
         RefreshDefaults = () => { },
         FieldsFactory = () => new[]
@@ -436,7 +436,7 @@ public static class FitoutModelRecipes
     {
         Industry = "装饰", Kind = "ZS_M_SL", Title = "模型算量",
         Command = "ZS_M_SL", Prefix = Prefix,
-        Input = ModelInputKind.Action,
+        Input = ModelInputKind.Custom,
         Action = context =>
         {
             // An action recipe: it has no fields, Compose or Specs, and the provider marks it with

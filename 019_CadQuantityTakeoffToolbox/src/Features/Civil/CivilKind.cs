@@ -32,4 +32,5 @@ public enum CivilKind
     SlabOpening, // 楼板开洞
     Apron,       // 散水
     Step,        // 台阶
+    KzColumn,    // 框架柱（KZ，柱钢筋命令按柱接受）
 }
