@@ -14,13 +14,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Point3dCollection _vertices = new Point3dCollection();
         private readonly Int32Collection _faces = new Int32Collection();
 
-        public SubDMesh() { }
-
         public int SmoothLevel { get; private set; }
         public int NumberOfVertices => _vertices.Count;
         public int NumberOfFaces { get { int n = 0; for (int i = 0; i < _faces.Count; i += _faces[i] + 1) n++; return n; } }
         public Point3dCollection Vertices => new Point3dCollection(_vertices.ToArray());
-        public Int32Collection FaceArray => new Int32Collection(_faces.ToArray());
+        public Int32Collection FaceArray { get { var copy = new Int32Collection(); foreach (var i in _faces) copy.Add(i); return copy; } }
 
         public void SetSubDMesh(Point3dCollection vertexArray, Int32Collection indexArray, int smoothLevel)
         {
@@ -34,7 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                if (_vertices.Count == 0) throw new Runtime.Exception(ErrorStatus.InvalidExtents);
+                if (_vertices.Count == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidExtents);
                 return new Extents3d(
                     new Point3d(_vertices.Min(p => p.X), _vertices.Min(p => p.Y), _vertices.Min(p => p.Z)),
                     new Point3d(_vertices.Max(p => p.X), _vertices.Max(p => p.Y), _vertices.Max(p => p.Z)));
