@@ -1,7 +1,8 @@
 /*
- * Layer and block name matching for the rule sets: a name matches a pattern when it contains it,
- * ignoring case (blank patterns match nothing), and among rules whose pattern a name contains the
- * longest pattern wins, the first listed on a tie.
+ * Layer and block name matching for the rule sets: a name matches a pattern when it contains it
+ * (or one of its "|"-separated alternatives), ignoring case (blank patterns match nothing), and
+ * among rules whose pattern a name contains the longest contained alternative wins, the first
+ * listed on a tie.
  */
 using System;
 using System.Collections.Generic;
@@ -34,17 +35,24 @@ public static class TakeoffMatch
         foreach (var rule in rules)
         {
             if (rule == null) continue;
-            var p = patternOf(rule);
-            if (!Contains(name, p)) continue;
-            var length = p.Trim().Length;
+            var length = LongestContained(name, patternOf(rule));
             if (length > bestLength) { best = rule; bestLength = length; }
         }
         return best;
     }
 
-    private static bool Contains(string name, string pattern)
+    private static bool Contains(string name, string pattern) => LongestContained(name, pattern) > 0;
+
+    /// <summary>A pattern "柱|COLM|COLUMN" lists alternatives: the length of the longest one the name contains, 0 for none.</summary>
+    private static int LongestContained(string name, string pattern)
     {
-        if (string.IsNullOrWhiteSpace(pattern)) return false;
-        return name.IndexOf(pattern.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
+        if (string.IsNullOrWhiteSpace(pattern)) return 0;
+        var best = 0;
+        foreach (var part in pattern.Split('|'))
+        {
+            var token = part.Trim();
+            if (token.Length > best && name.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0) best = token.Length;
+        }
+        return best;
     }
 }

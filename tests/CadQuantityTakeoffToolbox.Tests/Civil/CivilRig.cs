@@ -21,16 +21,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         private static AutoCadHostAdapter _host;
 
         /// <summary>The data folder both modules write to (CADQTO_CIVIL_DIR / CADQTO_FITOUT_DIR).</summary>
-        public static string Dir { get; private set; }
+        public static string Dir { get { Ensure(); return _dir; } }
+        private static string _dir;
 
         private static void Ensure()
         {
             Cad.Start();
             if (_host != null) return;
-            Dir = Path.Combine(Path.GetTempPath(), "cadqto-civil-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Dir);
-            Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", Dir);
-            Environment.SetEnvironmentVariable("CADQTO_FITOUT_DIR", Dir);
+            _dir = Path.Combine(Path.GetTempPath(), "cadqto-civil-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_dir);
+            Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", _dir);
+            Environment.SetEnvironmentVariable("CADQTO_FITOUT_DIR", _dir);
             _host = new AutoCadHostAdapter(null);
             var context = new FeatureContext("cadqto.features", new ToolboxContext(null, "features"),
                 _host.Commands, _host.Menu, _host.Services, null, null);
@@ -57,7 +58,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         public static void AnswerPanels(params Dictionary<string, string>[] panels)
         {
             var queue = new Queue<Dictionary<string, string>>(panels);
-            var timer = new Timer { Interval = 100 };
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
                 var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.AcceptButton != null);
