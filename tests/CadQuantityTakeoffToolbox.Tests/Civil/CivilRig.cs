@@ -53,7 +53,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
 
         /// <summary>
         /// Answers the next parameter dialogs in turn: each entry fills the fields named by their
-        /// labels (label text without the colon) and presses 确定.
+        /// labels (label text without its unit) and presses 确定.
         /// </summary>
         public static void AnswerPanels(params Dictionary<string, string>[] panels)
         {
@@ -67,8 +67,8 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
                 var controls = Flatten(form).ToList();
                 foreach (var pair in values)
                 {
-                    var label = controls.FindIndex(c => c is Label && c.Text.Trim().TrimEnd('：', ':').Trim() == pair.Key);
-                    if (label < 0) throw new InvalidOperationException("no field labelled " + pair.Key);
+                    var label = controls.FindIndex(c => c is Label && (c.Text.Trim() == pair.Key || c.Text.StartsWith(pair.Key + "（")));
+                    if (label < 0) throw new InvalidOperationException("no field labelled " + pair.Key + ": " + string.Join(" | ", controls.Select(c => c.GetType().Name + "=" + c.Text)));
                     var editor = controls.Skip(label + 1).First(c => c is TextBox || c is ComboBox || c is CheckBox);
                     switch (editor)
                     {
