@@ -1,0 +1,110 @@
+// Terrain and earthwork (menu 2.x): a surface built from survey points, then analysed, compared
+// with a design level, coloured, contoured, measured and graded; the grid earthwork palette.
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using Autodesk.AutoCAD.DatabaseServices;
+using CadQuantityTakeoffToolbox.Tests.Support;
+using Xunit;
+using static CadQuantityTakeoffToolbox.Tests.Civil.CivilRig;
+
+namespace CadQuantityTakeoffToolbox.Tests.Civil
+{
+    public class CivilTerrainTests
+    {
+        /// <summary>
+        /// Survey points of the plane z = 100 + 0.05x + 0.02y every 10 m over 100 × 100 m (metres),
+        /// plus the extra lines given; the surface is built from all points (no preselection).
+        /// </summary>
+        private static void Terrain(string extra = "")
+        {
+            var text = new StringBuilder("HEADER insunits=6\n");
+            for (var i = 0; i <= 10; i++)
+                for (var j = 0; j <= 10; j++)
+                    text.Append(string.Format(CultureInfo.InvariantCulture, "POINT layer=GCD position={0},{1},{2}\n", i * 10, j * 10, 100 + 0.5 * i + 0.2 * j));
+            Cad.Open(text + extra);
+            AnswerPanels(Panel("曲面名称", "现状", "剔除畸形三角形", "否", "图面写统计文字", "0"));
+            var log = Invoke("CADQTO_QM_JL");
+            Assert.Contains("已写 1 个网格对象", log);
+        }
+
+        private static int Count<T>() where T : Entity
+        {
+            var db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
+            using var tr = db.TransactionManager.StartTransaction();
+            var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
+            return space.Cast<ObjectId>().Count(id => tr.GetObject(id, OpenMode.ForRead) is T);
+        }
+
+        [Fact]
+        public void SurveyPointsGiveCutAndFillAgainstADesignLevel()
+        {
+            Terrain();
+            AnswerPanels(Panel("计算方式", "Plane", "设计标高（相对基准）", "103"));
+            var log = Invoke("CADQTO_QM_TF", "last");
+            // The surface lies above 103 m over 6000 m² (fill 9333.333 m³) and below it over 4000 m².
+            Assert.Contains("挖方 4333.333 m³（4000.00 m²）｜填方 9333.333 m³（6000.00 m²）", log);
+            Assert.Contains("零线", log);
+            Assert.True(Count<Line>() > 0);
+        }
+
+        [Fact]
+        public void AnalysisReportsSlopeAndDrawsContours()
+        {
+            Terrain();
+            AnswerPanels(Panel("同时生成等高线", "1", "等高距", "1"));
+            var log = Invoke("CADQTO_QM_FX", "last");
+            Assert.Contains("投影面积 10000.00 m²", log);
+            Assert.Contains("高程 100.00~107.00 m", log);
+            Assert.Contains("等高线", log);
+        }
+
+        [Fact]
+        public void ContoursAreDrawnAtTheInterval()
+        {
+            Terrain();
+            AnswerPanels(Panel("等高距", "2"));
+            var log = Invoke("CADQTO_QM_DGX", "last");
+            Assert.Contains("标高 102.00~106.00 m", log);
+        }
+
+        [Fact]
+        public void ColouringPaintsTheSurface()
+        {
+            Terrain();
+            AnswerPanels(Panel("着色方式", "CutFill", "基准标高（挖填用）", "103"));
+            Assert.Contains("已着色 1 个面", Invoke("CADQTO_QM_ZS", "last"));
+        }
+
+        [Fact]
+        public void MeshVolumeAboveGroundLevel()
+        {
+            Terrain();
+            AnswerPanels(Panel("计算方式", "Plane", "地面标高", "100"));
+            // ∫(0.05x + 0.02y) over 100 × 100 m = 25000 + 10000 m³
+            Assert.Contains("体积 35000.000 m³", Invoke("CADQTO_QM_JS", "last"));
+        }
+
+        [Fact]
+        public void GradedPitReachesTheGroundAndIsMeasured()
+        {
+            Terrain("LWPOLYLINE handle=B1 layer=坑底 closed=1 vertices=40,40;60,40;60,60;40,60\n");
+            AnswerPanels(Panel("坑底标高 (m)", "98", "每级坡高 (m)", "3", "坡率 1:m（m=水平/垂直）", "1", "坡顶平台宽 (m)", "1"));
+            var log = Invoke("CADQTO_QM_FP");
+            Assert.Contains("已放至地面", log);
+            Assert.Contains("挖方", log);
+        }
+
+        [Fact]
+        public void GridEarthworkOpensItsPalette()
+        {
+            Terrain("LWPOLYLINE handle=B2 layer=边界 closed=1 vertices=0,0;100,0;100,100;0,100\n");
+            var log = Invoke("CADQTO_FGWTF", "B2", "20", "P", "layer=GCD", "P", "103", "N");
+            var palette = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => !f.Modal).ToList();
+            palette.ForEach(f => f.Close());
+            Assert.Contains("方格网土方计算完成", log);
+            Assert.Contains("总挖方", log);
+            Assert.NotEmpty(palette);
+        }
+    }
+}
