@@ -20,8 +20,10 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
     {
         private static AutoCadHostAdapter _host;
 
-        /// <summary>The data folder both modules write to (CADQTO_CIVIL_DIR / CADQTO_FITOUT_DIR).</summary>
+        /// <summary>The civil data folder (CADQTO_CIVIL_DIR).</summary>
         public static string Dir { get { Ensure(); return _dir; } }
+        /// <summary>The fitout data folder (CADQTO_FITOUT_DIR): its own, as both modules keep a rules.json.</summary>
+        public static string FitoutDir { get { Ensure(); return Path.Combine(_dir, "fitout"); } }
         private static string _dir;
 
         private static void Ensure()
@@ -31,7 +33,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             _dir = Path.Combine(Path.GetTempPath(), "cadqto-civil-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
             Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", _dir);
-            Environment.SetEnvironmentVariable("CADQTO_FITOUT_DIR", _dir);
+            Environment.SetEnvironmentVariable("CADQTO_FITOUT_DIR", Path.Combine(_dir, "fitout"));
             _host = new AutoCadHostAdapter(null);
             var context = new FeatureContext("cadqto.features", new ToolboxContext(null, "features"),
                 _host.Commands, _host.Menu, _host.Services, null, null);
