@@ -16,7 +16,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep;
 /// <summary>
 /// 安装算量（MEP）：按规则库把管道（延长米）与设备块（台）汇总成清单量。
 /// </summary>
-public sealed class MepFeature : IFeatureApi, IFeatureSelfTest
+public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
 {
     private FeatureMenuBinder.Result? _bind;
 
@@ -109,6 +109,18 @@ public sealed class MepFeature : IFeatureApi, IFeatureSelfTest
 
     [CadCommand("AZ_M_SCH")]
     public static void RunSystemSchematic(FeatureContext context) => MepSystemCommands.Schematic(context);
+
+    [CadCommand("AZ_M_CHK")]
+    public static void RunSystemCheck(FeatureContext context) => MepSystemCommands.Check(context);
+
+    [CadCommand("AZ_M_LOOP")]
+    public static void RunSystemLoop(FeatureContext context) => MepSystemCommands.Loop(context);
+
+    [CadCommand("AZ_M_SYSDEF")]
+    public static void RunDefineSystems(FeatureContext context) => MepSystemCommands.DefineSystems(context);
+
+    [CadCommand("AZ_M_HLCLR")]
+    public static void RunClearHighlight(FeatureContext context) => MepSystemCommands.ClearHighlight(context);
 
     public IReadOnlyList<FeatureApiOperation> ApiOperations => AllOps.Value;
 
@@ -413,7 +425,8 @@ public sealed class MepFeature : IFeatureApi, IFeatureSelfTest
     /// </summary>
     internal static MepRuleSet RulesFrom(System.Text.Json.JsonElement args)
     {
-        if (!FeatureApiArgs.TryGet(args, "rules", out var el) || el.ValueKind == System.Text.Json.JsonValueKind.Null)
+        var el = default(System.Text.Json.JsonElement);
+        if (!FeatureApiArgs.TryGet(args, "rules", ref el) || el.ValueKind == System.Text.Json.JsonValueKind.Null)
             return MepRuleSet.CreateDefault();
         return MepRuleSet.FromJson(el.ValueKind == System.Text.Json.JsonValueKind.String ? el.GetString()! : el.GetRawText());
     }
@@ -502,6 +515,35 @@ public sealed class MepFeature : IFeatureApi, IFeatureSelfTest
         if (!string.IsNullOrWhiteSpace(dir))
             return dir;
         return IoPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CadQto", "Mep");
+    }
+
+    /// <summary>系统表文件（系统定义 AZ_M_SYSDEF 维护）：数据目录下的 systems.json。</summary>
+    public static string CatalogPath() => IoPath.Combine(DataDir(), "systems.json");
+
+    /// <summary>读系统表；没有文件用内置表，文件坏了也退回内置表并把原因放进 error。</summary>
+    public static MepSystemCatalog LoadCatalog(out string error) => MepSystemCatalog.Load(CatalogPath(), out error);
+
+    /// <summary>把这些构件 XData 载荷里的 system 改成新名（系统改名时迁移），返回改写的个数。</summary>
+    public static int RewriteSystemNames(Autodesk.AutoCAD.ApplicationServices.Document doc, IEnumerable<string> handles, string name)
+    {
+        var count = 0;
+        using (doc.LockDocument())
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            foreach (var handle in handles)
+            {
+                var id = XDataManager.ResolveHandle(doc.Database, handle);
+                if (id.IsNull || id.IsErased || tr.GetObject(id, OpenMode.ForWrite) is not Entity entity) continue;
+                if (!Model3DXData.TryRead(entity, MepModelKinds.AppId, out var record) || record is null) continue;
+                var component = Model3DJson.FromJson(record.Payload);
+                if (component is null) continue;
+                component.System = name;
+                Model3DXData.Rewrite(entity, MepModelKinds.AppId, record.Kind, record.Code, Model3DJson.ToJson(component));
+                count++;
+            }
+            tr.Commit();
+        }
+        return count;
     }
 
     // ---------- 命令 ----------
@@ -936,7 +978,8 @@ public sealed class MepFeature : IFeatureApi, IFeatureSelfTest
     private static List<System.Text.Json.JsonElement> JsonItems(System.Text.Json.JsonElement args)
     {
         var list = new List<System.Text.Json.JsonElement>();
-        if (FeatureApiArgs.TryGet(args, "items", out var el) && el.ValueKind == System.Text.Json.JsonValueKind.Array)
+        var el = default(System.Text.Json.JsonElement);
+        if (FeatureApiArgs.TryGet(args, "items", ref el) && el.ValueKind == System.Text.Json.JsonValueKind.Array)
         {
             foreach (var item in el.EnumerateArray())
                 list.Add(item);
