@@ -26,3 +26,19 @@ namespace System.Net.Http
         }
     }
 }
+
+namespace System.Linq
+{
+    public static class MonoLinqCompat
+    {
+        extension<TSource>(System.Collections.Generic.IEnumerable<TSource> source)
+        {
+            /// <summary>The first element, or <paramref name="defaultValue"/> when there is none (.NET 6+).</summary>
+            public TSource FirstOrDefault(TSource defaultValue)
+            {
+                foreach (var item in source) return item;
+                return defaultValue;
+            }
+        }
+    }
+}

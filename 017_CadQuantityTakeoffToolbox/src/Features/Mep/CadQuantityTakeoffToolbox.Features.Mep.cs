@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using CadQuantityTakeoffToolbox.Core;
 using CadQuantityTakeoffToolbox.Features.Sdk;
 using CadQuantityTakeoffToolbox.Modeling3D;
 using CadQuantityTakeoffToolbox.PluginKit;
@@ -67,7 +66,7 @@ public sealed class MepModelRecipeProvider : IModelRecipeProvider
         Kind = "PLG",
         Title = "批量立管",
         Command = "PLG",
-        Input = ModelInputKind.None,
+        Input = ModelInputKind.Custom,
         Note = "多点批量：一次在一串柱位上生成多根立管",
         Run = _ => Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("_PLG ", true, false, false),
     };

@@ -324,7 +324,7 @@ public static List<MepBlockHit> Collect(Document doc, List<string>? errors = nul
                         }
                     };
                     // A blank resolved spec keeps the spec taken from the rule in Read.
-                    var spec = MepBlockBinding.ResolveSpec(component, binding.Host, ref specSource);
+                    var spec = MepBlockBinding.ResolveSpec(component, binding.Host, out specSource);
                     if (!string.IsNullOrWhiteSpace(spec))
                     {
                         component.Specification = spec;

@@ -10,7 +10,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using CadQuantityTakeoffToolbox.Core;
 using CadQuantityTakeoffToolbox.Modeling3D;
 using CadQuantityTakeoffToolbox.PluginKit;
 
@@ -83,7 +82,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
         {
             Industry = "安装", Kind = "pipe", Title = "管道", Command = "AZ_M_PIPE",
             PanelTitle = "管道参数", Prefix = Prefix, AppId = "CADQTO_MEP",
-            Specs = MepModelKinds.Specs, Input = ModelInputKind.PathPoints,
+            Specs = MepModelKinds.Specs, Input = ModelInputKind.Path,
             PathPrompt = "管道",
             FieldsFactory = () =>
             {
@@ -118,7 +117,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
         {
             Industry = "安装", Kind = "duct", Title = "风管", Command = "AZ_M_DUCT",
             PanelTitle = "风管参数", Prefix = Prefix, AppId = "CADQTO_MEP",
-            Specs = MepModelKinds.Specs, Input = ModelInputKind.PathPoints,
+            Specs = MepModelKinds.Specs, Input = ModelInputKind.Path,
             PathPrompt = "风管",
             FieldsFactory = () =>
             {
@@ -144,7 +143,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
         {
             Industry = "安装", Kind = "cable_tray", Title = "桥架", Command = "AZ_M_TRAY",
             PanelTitle = "桥架参数", Prefix = Prefix, AppId = "CADQTO_MEP",
-            Specs = MepModelKinds.Specs, Input = ModelInputKind.PathPoints,
+            Specs = MepModelKinds.Specs, Input = ModelInputKind.Path,
             PathPrompt = "桥架",
             FieldsFactory = () =>
             {
@@ -176,7 +175,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
         {
             Industry = "安装", Kind = "cable", Title = "线缆", Command = "AZ_M_CABLE",
             PanelTitle = "线缆参数", Prefix = Prefix, AppId = "CADQTO_MEP",
-            Specs = MepModelKinds.Specs, Input = ModelInputKind.PathPoints,
+            Specs = MepModelKinds.Specs, Input = ModelInputKind.Path,
             PathPrompt = "线缆",
             FieldsFactory = () =>
             {
@@ -311,7 +310,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
         public static readonly Model3DRecipe Takeoff = new Model3DRecipe
         {
             Industry = "安装", Kind = "AZ_M_SL", Title = "模型算量", Command = "AZ_M_SL",
-            Prefix = Prefix, Input = ModelInputKind.Takeoff,
+            Prefix = Prefix, Input = ModelInputKind.Custom,
             Action = context =>
             {
                 Model3DCommandHelpers.Run(context, Prefix, "模型算量", (doc, ed) =>

@@ -4,7 +4,6 @@
  * the report gathers issues, a summary of counts and lengths, notes and circuits. Passing depends
  * only on the error count.
  */
-using CadQuantityTakeoffToolbox.Core;
 
 namespace CadQuantityTakeoffToolbox.Features.Mep;
 
