@@ -188,7 +188,7 @@ public static class Ui
             d.BeginInvoke((Action)(() => d.Close()));
         }
         var still = WaitUntil(waitMs, () => OnUi(() => Forms().Count(f => f.Modal)));
-        var mainBlocked = OnUi(() => Forms().FirstOrDefault() is Form m && !m.Enabled);
+        var mainBlocked = OnUi(() => Forms().FirstOrDefault(IsMain) is Form m && !m.Enabled);
         var text = "已关闭 " + titles.Count + " 个对话框" + (titles.Count > 0 ? "（" + string.Join("、", titles) + "）" : "") + "；剩余 " + still + " 个";
         if (still > 0 || mainBlocked) text += "；主窗口仍被禁用";
         return text;
@@ -229,7 +229,12 @@ public static class Ui
 
     private static List<Form> Forms() => Application.OpenForms.Cast<Form>().Where(f => !f.IsDisposed).ToList();
 
-    private static bool IsMain(Form f) => Forms().FirstOrDefault() == f;
+    /// <summary>CAD 主窗口：句柄等于 Application.MainWindow.Handle 的那个窗体。</summary>
+    private static bool IsMain(Form f)
+    {
+        var main = Autodesk.AutoCAD.ApplicationServices.Application.MainWindow.Handle;
+        return main != IntPtr.Zero && f.IsHandleCreated && f.Handle == main;
+    }
 
     private static Form? FindForm(string title)
     {

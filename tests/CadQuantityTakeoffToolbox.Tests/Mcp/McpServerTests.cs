@@ -1,0 +1,196 @@
+// The MCP server's jobs, each through HTTP as a client uses it: the transports and the bearer
+// token, the tool list, the op journal, and one tool of every group on a drawing made here.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.Json;
+using System.Windows.Forms;
+using CadQuantityTakeoffToolbox.Tests.Support;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.Mcp
+{
+    public class McpServerTests
+    {
+        private const string Drawing = "HEADER insunits=4\nLINE handle=2A start=0,0,0 end=3000,4000,0\nLINE handle=2B start=500,500,0 end=500,500,0\nCIRCLE handle=2C center=9000,9000,0 radius=100\n";
+
+        private static JsonElement Rpc(string method, object @params, string session = null)
+        {
+            var req = Mcp.Post("mcp", JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 7, method, @params }));
+            if (session != null) req.Headers.Add("Mcp-Session-Id", session);
+            var resp = Mcp.Send(req);
+            return JsonDocument.Parse(resp.Content.ReadAsStringAsync().Result).RootElement.Clone();
+        }
+
+        [Fact]
+        public void InitializeNeedsTheTokenAndOpensASession()
+        {
+            Mcp.Start();
+            var refused = Mcp.Send(Mcp.Post("mcp", "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\"}", "wrong-token"));
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+            var ok = Mcp.Send(Mcp.Post("mcp", "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\"}"));
+            var session = ok.Headers.GetValues("Mcp-Session-Id").Single();
+            Assert.Equal("2025-03-26", JsonDocument.Parse(ok.Content.ReadAsStringAsync().Result).RootElement.GetProperty("result").GetProperty("protocolVersion").GetString());
+            // without the session a tools/call is refused; with it the lean list has the two doors
+            Assert.Equal(-32001, Rpc("tools/list", new { }).GetProperty("error").GetProperty("code").GetInt32());
+            var lean = Rpc("tools/list", new { }, session).GetProperty("result").GetProperty("tools").EnumerateArray().Select(t => t.GetProperty("name").GetString()).ToList();
+            Assert.Contains("cadqto_read", lean);
+            Assert.Contains("cadqto_write", lean);
+        }
+
+        [Fact]
+        public void EveryListedToolReachesAHandler()
+        {
+            Cad.Open(Drawing);
+            var all = JsonDocument.Parse(Mcp.Send(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, Mcp.BaseUrl + "rpc/tools") { Headers = { { "Authorization", "Bearer " + Mcp.Token } } })
+                .Content.ReadAsStringAsync().Result).RootElement.GetProperty("tools").EnumerateArray().Select(t => t.GetProperty("name").GetString()).ToList();
+            Assert.True(all.Count > 200);
+            var unreached = all.Except(new[] { "system_quit", "drawing_close" })
+                .Where(n => Mcp.Call(n).ToString().Contains("没有这个工具")).ToList();
+            Assert.Empty(unreached);
+        }
+
+        [Fact]
+        public void AnOpIdRunsAWriteOnceAndReplaysIt()
+        {
+            Cad.Open(Drawing);
+            var opId = "t-" + Guid.NewGuid().ToString("N");
+            var args = new { tool = "entity_create", args = new { type = "Circle", @params = new { center = new { x = 1, y = 1 }, radius = 5 } }, opId };
+            var first = Mcp.Call("cadqto_write", args);
+            var again = Mcp.Send(Mcp.Post("rpc", JsonSerializer.Serialize(new { tool = "cadqto_write", args })));
+            Assert.True(first.GetProperty("ok").GetBoolean());
+            Assert.Contains("\"replayed\":true", again.Content.ReadAsStringAsync().Result);
+            Assert.Equal(2, Mcp.Call("select_count", new { type = "Circle" }).GetProperty("count").GetInt32());
+            Assert.Equal("done", Mcp.Call("cadqto_op_status", new { opId }).GetProperty("state").GetString());
+        }
+
+        [Fact]
+        public void EntityCreatedIsQueriedAndMeasured()
+        {
+            Cad.Open(Drawing);
+            var created = Mcp.Call("entity_create", new { type = "Line", @params = new { start = new { x = 0, y = 0 }, end = new { x = 30, y = 40 } } });
+            var handle = created.GetProperty("created")[0].GetProperty("handle").GetString();
+            Assert.Equal(3, Mcp.Call("entity_query", new { type = "Line" }).GetProperty("count").GetInt32());
+            Assert.Equal(50, Mcp.Call("entity_measure", new { handle }).GetProperty("length").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void LayerCreatedIsListed()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("layer_create", new { name = "梁", color = "3" }).GetProperty("created").GetBoolean());
+            Assert.Contains("梁", Mcp.Call("layer_list").GetProperty("layers").EnumerateArray().Select(l => l.GetString()));
+        }
+
+        [Fact]
+        public void BlockMadeFromEntitiesIsInsertedAndCounted()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("block_create", new { name = "DOOR", handles = new[] { "2A" } }).GetProperty("ok").GetBoolean());
+            Mcp.Call("block_insert", new { name = "DOOR", position = new { x = 100, y = 0 } });
+            Assert.Equal(1, Mcp.Call("block_count", new { name = "DOOR" }).GetProperty("count").GetInt32());
+        }
+
+        [Fact]
+        public void DrawingIsSavedUnderANewName()
+        {
+            Cad.Open(Drawing);
+            var path = Path.Combine(Path.GetTempPath(), "mcp-saveas-" + Guid.NewGuid().ToString("N") + ".dwg");
+            Assert.True(Mcp.Call("drawing_saveas", new { path }).GetProperty("ok").GetBoolean());
+            Assert.Contains("LINE handle=2A", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void NamedViewIsSavedAndListed()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("entity_zoom_window", new { minx = 0, miny = 0, maxx = 3000, maxy = 4000 });
+            Mcp.Call("view_named_save", new { name = "一层" });
+            var item = Mcp.Call("view_named_list").GetProperty("items")[0];
+            Assert.Equal("一层", item.GetProperty("name").GetString());
+            Assert.Equal(4000, item.GetProperty("height").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void LayoutIsPlottedToAPdf()
+        {
+            Cad.Open(Drawing);
+            var path = Path.Combine(Path.GetTempPath(), "mcp-plot-" + Guid.NewGuid().ToString("N") + ".pdf");
+            var r = Mcp.Call("plot_layout", new { path, lines = new string[0] });
+            Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+            Assert.StartsWith("%PDF", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void AttachedImageIsListedWithItsPixels()
+        {
+            Cad.Open(Drawing);
+            var png = Path.Combine(Path.GetTempPath(), "mcp-image-" + Guid.NewGuid().ToString("N") + ".png");
+            using (var bmp = new System.Drawing.Bitmap(20, 10)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            Assert.True(Mcp.Call("image_attach", new { path = png, x = 0, y = 0 }).GetProperty("ok").GetBoolean());
+            var item = Mcp.Call("image_list").GetProperty("items")[0];
+            Assert.Equal(new[] { 20.0, 10.0 }, item.GetProperty("pixels").EnumerateArray().Select(p => p.GetDouble()));
+            Assert.Equal(1, item.GetProperty("references").GetInt32());
+        }
+
+        [Fact]
+        public void WindowSelectsOnlyWhatLiesInside()
+        {
+            Cad.Open(Drawing);
+            var handles = Mcp.Call("select_window", new { minx = -1, miny = -1, maxx = 3001, maxy = 4001 }).GetProperty("handles").EnumerateArray().Select(h => h.GetString()).ToList();
+            Assert.Contains("2A", handles);
+            Assert.DoesNotContain("2C", handles);
+        }
+
+        [Fact]
+        public void BoxVolumeComesFromMassProperties()
+        {
+            Cad.Open(Drawing);
+            var h = Mcp.Call("entity_create", new { type = "Box", @params = new { length = 10, width = 20, height = 30 } }).GetProperty("created")[0].GetProperty("handle").GetString();
+            Assert.Equal(6000, Mcp.Call("mass_properties", new { handles = new[] { h } }).GetProperty("totalVolume").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void ZeroLengthLineIsFound()
+        {
+            Cad.Open(Drawing);
+            var r = Mcp.Call("quality_zero_length", new { space = "model" });
+            Assert.Equal("2B", r.GetProperty("items")[0].GetProperty("handle").GetString());
+        }
+
+        [Fact]
+        public void DimensionStyleIsMadeCurrent()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("dimstyle_set", new { name = "算量", text_height = 3.5 });
+            var list = Mcp.Call("dim_style_list");
+            Assert.Equal("算量", list.GetProperty("current").GetString());
+        }
+
+        [Fact]
+        public void RollbackTakesTheDrawingBackToTheBegin()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("change_begin").GetProperty("ok").GetBoolean());
+            Mcp.Call("entity_create", new { type = "Line", @params = new { start = new { x = 0, y = 0 }, end = new { x = 1, y = 1 } } });
+            Assert.True(Mcp.Call("change_rollback").GetProperty("ok").GetBoolean());
+            Assert.Equal(2, Mcp.Call("select_count", new { type = "Line" }).GetProperty("count").GetInt32());
+        }
+
+        [Fact]
+        public void OpenWindowIsListedAndClosed()
+        {
+            Mcp.Start();
+            var form = new Form { Text = "测试对话框", ShowInTaskbar = false };
+            form.Show();
+            try
+            {
+                var windows = Mcp.Call("ui_windows").GetProperty("data").GetProperty("windows").EnumerateArray().Select(w => w.GetProperty("Title").GetString());
+                Assert.Contains("测试对话框", windows);
+                Assert.True(Mcp.Call("ui_close_window", new { window = "测试对话框" }).GetProperty("ok").GetBoolean());
+            }
+            finally { if (!form.IsDisposed) form.Close(); }
+        }
+    }
+}
