@@ -340,6 +340,9 @@ public sealed partial class McpToolEngine
             var db = doc.Database;
             using var t = db.TransactionManager.StartTransaction();
             var ids = new ObjectIdCollection();
+            // Purge only filters the ids it is given: offer every layer, block, text style and linetype.
+            foreach (var tableId in new[] { db.LayerTableId, db.BlockTableId, db.TextStyleTableId, db.LinetypeTableId })
+                foreach (ObjectId rid in (SymbolTable)t.GetObject(tableId, OpenMode.ForRead)) ids.Add(rid);
             // Whatever ids Purge leaves in the collection are then erased one by one.
             db.Purge(ids);
             var removed = 0;

@@ -179,6 +179,145 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void AttributeOfAnInsertIsWrittenAndRead()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("block_create", new { name = "房号", handles = new[] { "2C" } });
+            Mcp.Call("block_attdef_create", new { block = "房号", tag = "NO", prompt = "编号", x = 0, y = 0, height = 100 });
+            var insert = Mcp.Call("block_insert", new { name = "房号", position = new { x = 0, y = 0 } }).GetProperty("handle").GetString();
+            Assert.Equal(1, Mcp.Call("attribute_sync", new { block = "房号" }).GetProperty("added").GetInt32());
+            Assert.Equal(1, Mcp.Call("attribute_set", new { handle = insert, tag = "NO", text = "B7" }).GetProperty("matched").GetInt32());
+            Assert.Equal("B7", Mcp.Call("attribute_get", new { handle = insert }).GetProperty("attributes")[0].GetProperty("text").GetString());
+        }
+
+        [Fact]
+        public void ExplodedInsertLeavesItsEntities()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("block_create", new { name = "WIN", handles = new[] { "2A", "2C" } });
+            var insert = Mcp.Call("block_insert", new { name = "WIN", position = new { x = 0, y = 0 } }).GetProperty("handle").GetString();
+            Assert.Equal(2, Mcp.Call("explode", new { handle = insert }).GetProperty("created").GetArrayLength());
+        }
+
+        [Fact]
+        public void TextIsReplacedAcrossTheDrawing()
+        {
+            Cad.Open(Drawing + "TEXT handle=2D position=0,0,0 height=250 text=一层平面\n");
+            Assert.Equal(1, Mcp.Call("find_replace_text", new { find = "一层", replace = "二层" }).GetProperty("count").GetInt32());
+            Assert.Equal("二层平面", Mcp.Call("entity_query", new { type = "DBText" }).GetProperty("entities")[0].GetProperty("text").GetString());
+        }
+
+        [Fact]
+        public void CommandScriptAnswersThePrompts()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("command_script", new { lines = new[] { "_.ERASE", "2A" } }).GetProperty("ok").GetBoolean());
+            Assert.Equal(1, Mcp.Call("select_count", new { type = "Line" }).GetProperty("count").GetInt32());
+        }
+
+        [Fact]
+        public void EntitiesGoToExcelAndComeBack()
+        {
+            Cad.Open(Drawing);
+            var path = Path.Combine(Path.GetTempPath(), "mcp-data-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            Assert.Equal(3, Mcp.Call("data_excel_roundtrip", new { action = "export", path }).GetProperty("rows").GetInt32());
+            var read = Mcp.Call("data_excel_roundtrip", new { action = "read", path });
+            Assert.Equal("2A", read.GetProperty("preview")[0][0].GetString());
+        }
+
+        [Fact]
+        public void ViewportIsAddedToALayout()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("layout_viewport_create", new { layout = "Layout1", centerX = 100, centerY = 100, width = 150, height = 100, scale = "1:100" }).GetProperty("ok").GetBoolean());
+            var vp = Mcp.Call("layout_viewport_list", new { layout = "Layout1" }).GetProperty("viewports")[1];
+            Assert.Equal(25, vp.GetProperty("left").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void StylesAreCreatedAndListed()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("table_style_create", new { name = "算量表" });
+            Assert.Contains("算量表", Mcp.Call("table_style_list").GetProperty("items").EnumerateArray().Select(i => i.GetProperty("name").GetString()));
+            Mcp.Call("mleader_style_create", new { name = "引线", textHeight = 300 });
+            var ml = Mcp.Call("mleader_style_list").GetProperty("items").EnumerateArray().Single(i => i.GetProperty("name").GetString() == "引线");
+            Assert.Equal(300, ml.GetProperty("textHeight").GetDouble(), 6);
+            Assert.Equal("Standard", Mcp.Call("text_style_list").GetProperty("current").GetString());
+        }
+
+        [Fact]
+        public void UnusedLayerIsPurged()
+        {
+            Cad.Open("LAYER name=EMPTY color=3\n" + Drawing);
+            Assert.True(Mcp.Call("purge").GetProperty("purged").GetInt32() >= 1);
+            Assert.DoesNotContain("EMPTY", Mcp.Call("layer_list").GetProperty("layers").EnumerateArray().Select(l => l.GetString()));
+        }
+
+        [Fact]
+        public void HealthReportCountsTheZeroLengthLine()
+        {
+            Cad.Open(Drawing);
+            var item = Mcp.Call("qa_health_report").GetProperty("items").EnumerateArray().First(i => i.GetProperty("metric").GetString() == "零长度曲线");
+            Assert.Equal(1, item.GetProperty("value").GetInt32());
+        }
+
+        [Fact]
+        public void RegionLosesTheHoleSubtracted()
+        {
+            Cad.Open(Drawing);
+            string Region(double a, double b) => Mcp.Call("entity_create", new { type = "region", @params = new { points = new[] { new { x = a, y = a }, new { x = b, y = a }, new { x = b, y = b }, new { x = a, y = b } } } })
+                .GetProperty("created")[0].GetProperty("handle").GetString();
+            var outer = Region(0, 100);
+            var hole = Region(40, 60);
+            Assert.True(Mcp.Call("region_boolean", new { operation = "subtract", handles = new[] { outer, hole } }).GetProperty("ok").GetBoolean());
+            Assert.Equal(9600, Mcp.Call("entity_measure", new { handle = outer }).GetProperty("area").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void SceneDiffShowsWhatWasAdded()
+        {
+            Cad.Open(Drawing);
+            var snap = Mcp.Call("scene_snapshot").GetProperty("data").GetProperty("snapshotId").GetString();
+            Mcp.Call("entity_create", new { type = "Circle", @params = new { center = new { x = 0, y = 0 }, radius = 5 } });
+            var diff = Mcp.Call("scene_diff", new { since = snap }).GetProperty("data");
+            Assert.Equal(1, diff.GetProperty("addedCount").GetInt32());
+            Assert.Equal(0, diff.GetProperty("removedCount").GetInt32());
+        }
+
+        [Fact]
+        public void CircleExtrudesToACylinder()
+        {
+            Cad.Open(Drawing);
+            var r = Mcp.Call("solid_extrude", new { profile = "2C", height = 10 });
+            Assert.Equal(Math.PI * 100 * 100 * 10, r.GetProperty("volume").GetDouble(), 3);
+        }
+
+        [Fact]
+        public void UcsSetIsReadBack()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("ucs_set", new { origin = new { x = 100, y = 200 } });
+            var ucs = Mcp.Call("ucs_get");
+            Assert.False(ucs.GetProperty("world").GetBoolean());
+            Assert.Equal(new[] { 100.0, 200.0, 0.0 }, ucs.GetProperty("origin").EnumerateArray().Select(v => v.GetDouble()));
+        }
+
+        [Fact]
+        public void XrefAndUnderlayAreAttachedAndListed()
+        {
+            Cad.Open(Drawing);
+            var dwg = Path.Combine(Path.GetTempPath(), "mcp-xref-" + Guid.NewGuid().ToString("N") + ".dwg");
+            File.WriteAllText(dwg, "LINE start=0,0,0 end=10,0,0\n");
+            Mcp.Call("xref_attach", new { path = dwg, name = "底图" });
+            Assert.True(Mcp.Call("xref_list").GetProperty("items")[0].GetProperty("resolved").GetBoolean());
+            var pdf = Path.Combine(Path.GetTempPath(), "mcp-underlay-" + Guid.NewGuid().ToString("N") + ".pdf");
+            Mcp.Call("plot_layout", new { path = pdf, lines = new string[0] });
+            Assert.True(Mcp.Call("underlay_attach", new { kind = "pdf", path = pdf }).GetProperty("ok").GetBoolean());
+            Assert.Equal(1, Mcp.Call("underlay_list").GetProperty("count").GetInt32());
+        }
+
+        [Fact]
         public void OpenWindowIsListedAndClosed()
         {
             Mcp.Start();
