@@ -318,6 +318,55 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void GroupIsMadeListedAndDissolved()
+        {
+            Cad.Open(Drawing);
+            Assert.Equal(2, Mcp.Call("group_create", new { name = "G1", handles = new[] { "2A", "2C" } }).GetProperty("count").GetInt32());
+            Assert.Equal(new[] { "2A", "2C" }, Mcp.Call("group_list").GetProperty("items")[0].GetProperty("handles").EnumerateArray().Select(h => h.GetString()));
+            Mcp.Call("group_dissolve", new { name = "G1" });
+            Assert.Equal(0, Mcp.Call("group_list").GetProperty("count").GetInt32());
+            Assert.Equal(2, Mcp.Call("select_count", new { type = "Line" }).GetProperty("count").GetInt32());
+        }
+
+        [Fact]
+        public void SystemVariableSetIsReadBack()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("sysvar_set", new { name = "LTSCALE", value = 2 }).GetProperty("ok").GetBoolean());
+            Assert.Equal("2", Mcp.Call("sysvar_get", new { name = "LTSCALE" }).GetProperty("value").GetString());
+        }
+
+        private static readonly object Road = new
+        {
+            id = "A1", name = "主线", start_station = 0, start_x = 0, start_y = 0, start_azimuth_deg = 90, profile_start_elevation = 10,
+            curves = new[] { new { x = 300, y = 0, radius = 200, spiral = 40 }, new { x = 500, y = 200, radius = 0, spiral = 0 } },
+            profile = new[] { new { station = 200, elevation = 14, radius = 3000 }, new { station = 400, elevation = 12, radius = 0 } },
+        };
+
+        [Fact]
+        public void AlignmentPutIsReadBackAndWalked()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("alignment_put", Road).GetProperty("ok").GetBoolean());
+            Assert.Equal(200, Mcp.Call("alignment_get", new { id = "A1" }).GetProperty("curves")[0].GetProperty("radius").GetDouble());
+            var p = Mcp.Call("alignment_forward", new { id = "A1", station = 100 });
+            Assert.Equal(100, p.GetProperty("x").GetDouble(), 6);
+            Assert.Equal(12, p.GetProperty("z").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void TerrainPutCarriesTheRoadEarthwork()
+        {
+            Cad.Open(Drawing);
+            var tin = Mcp.Call("terrain_put", new { id = "T1", points = new[] { new[] { -50.0, -50, 8 }, new[] { 600.0, -50, 9 }, new[] { 600.0, 300, 11 }, new[] { -50.0, 300, 10 }, new[] { 250.0, 100, 9.5 } } });
+            Assert.Equal(4, tin.GetProperty("triangle_count").GetInt32());
+            Mcp.Call("alignment_put", Road);
+            var earth = Mcp.Call("alignment_earthwork", new { id = "A1", ground_mode = "tin", terrain_id = "T1" });
+            Assert.Equal(0, earth.GetProperty("missing_ground_sections").GetInt32());
+            Assert.True(earth.GetProperty("total_fill").GetDouble() > 0);
+        }
+
+        [Fact]
         public void OpenWindowIsListedAndClosed()
         {
             Mcp.Start();

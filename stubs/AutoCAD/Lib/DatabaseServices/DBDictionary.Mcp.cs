@@ -1,9 +1,9 @@
 // Stand-in for the CAD host's dictionary (Autodesk.AutoCAD.DatabaseServices.DBDictionary): the
-// indexer by key, which gives the entry's ObjectId (boxed, as the host's indexer returns object).
+// indexer by key, which gives the entry's ObjectId.
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     public partial class DBDictionary
     {
-        public object this[string key] => GetAt(key);
+        public ObjectId this[string key] => GetAt(key);
     }
 }

@@ -4,7 +4,8 @@
 // block, detaching erases it and its references), writing a block out as a drawing (Wblock),
 // reading a drawing in (DxfIn: the stand-in's text format), purging (the ids no object references
 // stay in the collection), loading linetypes by name from the host's standard acad.lin set, the
-// current UCS and the current viewport record.
+// current UCS and the current viewport record; AUDIT (entities on a layer the drawing lacks, group
+// members gone from the drawing).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -77,6 +78,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     || (o is DimStyleTableRecord dr && dr.Name == "Standard");
                 if (inUse) ids.Remove(id);
             }
+        }
+
+        // ---------- audit ----------
+
+        /// <summary>
+        /// Counts the errors AUDIT finds: entities whose layer is missing from the layer table, and
+        /// group members that are no longer in the drawing. With fixErrors the missing layers are
+        /// made and the groups cleaned. echo writes the count to the command line.
+        /// </summary>
+        public void Audit(bool fixErrors, bool echo)
+        {
+            var layers = (LayerTable)LayerTableId.Target;
+            var missing = AllObjects().OfType<Entity>().Where(e => !e.IsErased && !string.IsNullOrEmpty(e.Layer) && !layers.Has(e.Layer))
+                .Select(e => e.Layer).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            int errors = missing.Count;
+            foreach (var g in AllObjects().OfType<Group>().Where(x => !x.IsErased)) errors += g.ErasedMembers(fixErrors);
+            if (fixErrors) foreach (var name in missing) layers.Add(new LayerTableRecord { Name = name });
+            if (echo) CadSession.WriteMessage("\n找到 " + errors + " 个错误，已修复 " + (fixErrors ? errors : 0) + " 个\n");
         }
 
         // ---------- block out / drawing in ----------
