@@ -115,6 +115,9 @@ public sealed partial class McpToolEngine
             case "attribute_set": return AttributeSet(p);
             case "attribute_sync": return AttributeSync(p);
             case "attribute_export_csv": return AttributeExportCsv(p);
+            // 参数化约束：tools/list 不再列出（旧版服务列过），按名调用仍可达。
+            case "constraint_list": return ConstraintList(p);
+            case "constraint_delete": return ConstraintDelete(p);
 
             // ---- 图纸文件
             case "drawing_open": return DrawingOpen(p);
