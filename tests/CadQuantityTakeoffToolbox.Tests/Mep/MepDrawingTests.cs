@@ -36,7 +36,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         {
             MepSession.Open();
             Cad.CloseWindowsLater(result: DialogResult.OK);
-            MepSession.Click("CADQTO_AZ_WZZZ", "all", "");
+            MepSession.Click("CADQTO_AZ_WZZZ", "all", "550");
             var added = MepSession.Entities().Where(e => e is Wipeout || (e is Line l && l.Length == 450)).ToList();
             Assert.Equal(2, added.Count);
             Assert.Equal("CADQTO-TextMask", added.OfType<Wipeout>().Single().Layer);
@@ -51,7 +51,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         {
             MepSession.Open();
             var before = MepSession.Entities().Count;
-            Assert.Contains("发现 1 处文字断口", MepSession.Click("CADQTO_AZ_SMZDK", ""));
+            Assert.Contains("发现 1 处文字断口", MepSession.Click("CADQTO_AZ_SMZDK", "550"));
             Assert.Equal(before, MepSession.Entities().Count);
         }
 
@@ -76,7 +76,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         {
             MepSession.Open();
             Cad.CloseWindowsLater(result: DialogResult.OK);
-            MepSession.Click("CADQTO_GKBC", "layer=排水-DN100", "");
+            MepSession.Click("CADQTO_GKBC", "layer=排水-DN100", "550");
             var bridge = MepSession.Entities().OfType<Line>().Single(l => l.Layer == "CADQTO-GapBridge");
             Assert.Equal(300, bridge.Length, 6);
             Assert.Equal(4000, System.Math.Min(bridge.StartPoint.X, bridge.EndPoint.X), 6);
