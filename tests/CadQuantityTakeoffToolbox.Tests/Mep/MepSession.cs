@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.StandIn;
 using CadQuantityTakeoffToolbox.Features.Mep;
@@ -84,6 +85,35 @@ TEXT handle=E2 layer=标注 position=2030,4880,0 height=300 text=J
             while (CadSession.Input.TryTake(out _, 0)) { }
             return Cad.TakeOutput() + "\n" + _host.LogText.Substring(logBefore);
         }
+
+        /// <summary>
+        /// Answers the next dialog as the user does: optional field edits (label → value, the input
+        /// after that label), then its OK button.
+        /// </summary>
+        public static void AcceptDialogLater(params (string Label, string Value)[] edits)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 300 };
+            timer.Tick += (s, e) =>
+            {
+                var form = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                if (form?.AcceptButton == null) return;
+                timer.Stop();
+                var controls = All(form).ToList();
+                foreach (var (label, value) in edits)
+                {
+                    var at = controls.FindIndex(c => c is Label && c.Text.StartsWith(label));
+                    var input = controls.Skip(at + 1).First(c => c is TextBox || c is ComboBox || c is CheckBox);
+                    if (input is CheckBox box) box.Checked = value == "1";
+                    else if (input is ComboBox combo) combo.SelectedItem = combo.Items.Cast<object>().First(i => i.ToString().Contains(value));
+                    else input.Text = value;
+                }
+                form.AcceptButton.PerformClick();
+            };
+            timer.Start();
+        }
+
+        private static IEnumerable<Control> All(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         public static string Read(string file) => File.ReadAllText(Path.Combine(DataDir, file));
 
