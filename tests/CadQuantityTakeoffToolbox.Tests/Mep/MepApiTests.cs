@@ -1,0 +1,83 @@
+// MEP module, API routes (MepFeature.ApiInvoke): calculate, default rules, model, system and gap routes.
+using System.Linq;
+using System.Text.Json;
+using CadQuantityTakeoffToolbox.PluginKit;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.Mep
+{
+    public class MepApiTests
+    {
+        private static JsonElement Call(string route, string args = "{}")
+        {
+            var result = MepSession.Feature.ApiInvoke(route, args);
+            Assert.True(result.Ok, result.Error);
+            return JsonDocument.Parse(FeatureApiArgs.ToJson(result.Data)).RootElement;
+        }
+
+        private static double Quantity(JsonElement data, string code) =>
+            data.GetProperty("lines").EnumerateArray().Single(l => l.GetProperty("itemCode").GetString() == code).GetProperty("quantity").GetDouble();
+
+        private const string TwoPipes = @"{""items"":[
+            {""kind"":""pipe"",""code"":""G1"",""system"":""给水"",""specification"":""DN100"",""diameter"":114,""start_point"":[0,0,3000],""end_point"":[6000,0,3000]},
+            {""kind"":""pipe"",""code"":""G2"",""system"":""给水"",""specification"":""DN100"",""diameter"":114,""start_point"":[6000,0,3000],""end_point"":[6000,4000,3000]}]}";
+
+        [Fact]
+        public void CalculateSumsPipesCountsBlocksAndListsWhatHasNoRule()
+        {
+            var data = Call("mep.calculate", @"{""pipes"":[{""spec"":""给水-DN50"",""length"":6},{""spec"":""给水-DN50"",""length"":4},{""spec"":""未知层"",""length"":3}],
+                ""blocks"":[{""name"":""风机""},{""name"":""风机""}],""detail"":false}");
+            Assert.Equal(10, Quantity(data, "031001006"));
+            Assert.Equal(2, Quantity(data, "030108001"));
+            var unmatched = data.GetProperty("unmatchedPipes").EnumerateArray().Single();
+            Assert.Equal("未知层", unmatched.GetProperty("spec").GetString());
+            Assert.Equal(3, unmatched.GetProperty("meters").GetDouble());
+        }
+
+        [Fact]
+        public void DefaultRulesHoldPipeAndBlockRules()
+        {
+            var data = Call("mep.rules.default");
+            Assert.Contains(data.GetProperty("pipes").EnumerateArray(), r => r.GetProperty("layerContains").GetString() == "给水");
+            Assert.Contains(data.GetProperty("blocks").EnumerateArray(), r => r.GetProperty("blockContains").GetString() == "风机");
+        }
+
+        [Fact]
+        public void ModelRoutesCreateListAndTakeOff()
+        {
+            MepSession.Open();
+            Assert.Equal(8, Call("mep.model.schema").GetProperty("kinds").GetArrayLength());
+            Assert.Equal(2, Call("mep.model.create", TwoPipes).GetProperty("count").GetInt32());
+            Assert.Equal(2, Call("mep.model.list").GetProperty("count").GetInt32());
+            Assert.Equal(10, Quantity(Call("mep.model.takeoff"), "031001002"));
+        }
+
+        [Fact]
+        public void SystemRoutesDescribeDetectAndPlan()
+        {
+            MepSession.Open();
+            Call("mep.model.create", TwoPipes);
+            Assert.Equal(12, Call("mep.system.schema").GetProperty("systems").GetArrayLength());
+            var water = Call("mep.system.detect").GetProperty("systems").EnumerateArray().Single();
+            Assert.Equal("给水", water.GetProperty("system").GetString());
+            Assert.Equal(2, water.GetProperty("pipeCount").GetInt32());
+            var topology = Call("mep.system.topology");
+            Assert.Equal(3, topology.GetProperty("nodes").GetInt32());
+            Assert.Equal(2, topology.GetProperty("edges").GetInt32());
+            var plan = Call("mep.system.schematic", @"{""draw"":false}");
+            Assert.Equal(2, plan.GetProperty("segments").GetInt32());
+            Assert.Equal(0, plan.GetProperty("drawn").GetInt32());
+        }
+
+        [Fact]
+        public void GapRoutesDetectThenBridgeOnce()
+        {
+            MepSession.Open();
+            var gaps = Call("mep.gap.detect");
+            Assert.Equal(2, gaps.GetProperty("count").GetInt32());            // 排水 300 and 给水 450
+            Assert.Equal(0.75, gaps.GetProperty("totalGap").GetDouble() / 1000, 6);
+            Assert.Equal(2, Call("mep.gap.fill").GetProperty("created").GetInt32());
+            Assert.Equal(0, Call("mep.gap.detect").GetProperty("count").GetInt32());
+        }
+    }
+}
