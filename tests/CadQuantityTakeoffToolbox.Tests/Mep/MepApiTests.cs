@@ -70,6 +70,13 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         }
 
         [Fact]
+        public void SelfTestPassesOnTheActivatedModule()
+        {
+            MepSession.Open();
+            Assert.StartsWith("通过：给水 10 m / 风机 2 台", MepSession.Feature.SelfTest());
+        }
+
+        [Fact]
         public void GapRoutesDetectThenBridgeOnce()
         {
             MepSession.Open();

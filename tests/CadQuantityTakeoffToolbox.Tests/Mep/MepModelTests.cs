@@ -9,18 +9,18 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
     public class MepModelTests
     {
         [Theory]
-        [InlineData("CADQTO_AZ_M_PIPE", "管道 G1 已创建", "Line", "0,0,3000", "6000,0,3000")]
-        [InlineData("CADQTO_AZ_M_DUCT", "风管 F1 已创建", "Line", "0,2000,3500", "4000,2000,3500")]
-        [InlineData("CADQTO_AZ_M_TRAY", "桥架 QJ1 已创建", "Line", "0,4000,3500", "3000,4000,3500")]
-        [InlineData("CADQTO_AZ_M_CABLE", "线缆 L1 已创建", "Line", "0,5000,3500", "2000,5000,3500")]
-        [InlineData("CADQTO_AZ_M_EQUIP", "设备 SB1 已创建", "8000,0,0")]
-        [InlineData("CADQTO_AZ_M_VALVE", "阀门 FM1 已创建", "3000,0,3000")]
-        [InlineData("CADQTO_AZ_M_FIXTURE", "卫生器具 JJ1 已创建", "9000,2000,0")]
-        [InlineData("CADQTO_AZ_M_SUPPORT", "支吊架 ZJ1 已创建", "1500,0,2400")]
+        [InlineData("CADQTO_AZ_M_PIPE", "管道 T1 已创建", "Line", "0,0,3000", "6000,0,3000")]
+        [InlineData("CADQTO_AZ_M_DUCT", "风管 T1 已创建", "Line", "0,2000,3500", "4000,2000,3500")]
+        [InlineData("CADQTO_AZ_M_TRAY", "桥架 T1 已创建", "Line", "0,4000,3500", "3000,4000,3500")]
+        [InlineData("CADQTO_AZ_M_CABLE", "线缆 T1 已创建", "Line", "0,5000,3500", "2000,5000,3500")]
+        [InlineData("CADQTO_AZ_M_EQUIP", "设备 T1 已创建", "8000,0,0")]
+        [InlineData("CADQTO_AZ_M_VALVE", "阀门 T1 已创建", "3000,0,3000")]
+        [InlineData("CADQTO_AZ_M_FIXTURE", "卫生器具 T1 已创建", "9000,2000,0")]
+        [InlineData("CADQTO_AZ_M_SUPPORT", "支吊架 T1 已创建", "1500,0,2400")]
         public void ComponentIsModelledThroughItsParameterDialog(string route, string created, params string[] picks)
         {
             MepSession.Open();
-            MepSession.AcceptDialogLater();
+            MepSession.AcceptDialogLater(("构件编号", "T1"));   // the dialog opens with the last values used
             Assert.Contains(created, MepSession.Click(route, picks));
         }
 
@@ -28,9 +28,9 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         public void ModelTakeoffReportsTheModelledPipeAndDuct()
         {
             MepSession.Open();
-            MepSession.AcceptDialogLater();
+            MepSession.AcceptDialogLater(("规格（DN）", "DN100"));
             MepSession.Click("CADQTO_AZ_M_PIPE", "Line", "0,0,3000", "6000,0,3000");
-            MepSession.AcceptDialogLater();
+            MepSession.AcceptDialogLater(("风管宽", "800"), ("风管高", "320"));
             MepSession.Click("CADQTO_AZ_M_DUCT", "Line", "0,2000,3500", "4000,2000,3500");
             MepSession.Click("CADQTO_AZ_M_SL");
             var csv = MepSession.Read("模型算量.csv");

@@ -52,7 +52,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         public void CheckReportsTheConnectedCircuit()
         {
             ConnectedSystem();
-            MepSession.AcceptDialogLater();
+            MepSession.AcceptDialogLater(("端点合并容差", "50"));
             var output = MepSession.Click("CADQTO_AZ_M_CHK");
             Assert.Contains("合法性检查：管段 2 根 / 10.0 m，配件 1 个，回路 1 条", output);
             Assert.Contains("J-1（给水）：2 段 / 10.00 m", output);
@@ -62,7 +62,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         public void ClearHighlightRestoresTheColoursTheCheckChanged()
         {
             ConnectedSystem();
-            MepSession.AcceptDialogLater();
+            MepSession.AcceptDialogLater(("断头也算错误", "0"), ("问题高亮", "1"));
             MepSession.Click("CADQTO_AZ_M_CHK");
             Assert.Contains(MepSession.Entities(), e => e.Layer == "安装-管道" && e.ColorIndex == 2);
             Assert.Contains("已恢复 1 个构件颜色", MepSession.Click("CADQTO_AZ_M_HLCLR"));
@@ -73,7 +73,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         public void LoopHighlightsThePickedCircuitWithFlowArrowsAndRestoresOnExit()
         {
             var g1 = ConnectedSystem();
-            MepSession.AcceptDialogLater();
+            MepSession.AcceptDialogLater(("画水流方向箭头", "1"));
             var output = MepSession.Click("CADQTO_AZ_M_LOOP", g1, "");
             Assert.Contains("已高亮 3 个构件，2 个流向箭头", output);
             Assert.Contains("已恢复 3 个构件颜色，删除 2 个箭头", output);
@@ -87,6 +87,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
             MepSession.AcceptDialogLater(("系统名称", "中水"), ("改名前的名称", ""), ("代号", "ZS"), ("识别关键词", "中水,ZS-"), ("颜色号", "6"));
             Assert.Contains("已新增：中水（ZS）", MepSession.Click("CADQTO_AZ_M_SYSDEF"));
             Assert.Contains("\"name\": \"中水\"", MepSession.Read("systems.json"));
+        }
+
+        [Fact]
+        public void RenamingASystemMigratesTheComponentsOnTheDrawing()
+        {
+            ConnectedSystem();
+            MepSession.AcceptDialogLater(("系统名称", "生活给水"), ("改名前的名称", "给水"), ("代号", ""), ("识别关键词", ""),
+                ("颜色号", "4"), ("把图中构件属性改成新名", "1"));
+            Assert.Contains("已把 3 个构件的系统属性改成「生活给水」", MepSession.Click("CADQTO_AZ_M_SYSDEF"));
+            Assert.Contains("生活给水（?）：管段 2 根 / 10.0 m", MepSession.Click("CADQTO_AZ_M_SYS"));
         }
     }
 }
