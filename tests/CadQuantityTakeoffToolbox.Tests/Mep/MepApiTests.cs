@@ -35,6 +35,19 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         }
 
         [Fact]
+        public void OwnRulesGateBlocksByLayerAndRejectEntriesWithoutItemCode()
+        {
+            var data = Call("mep.calculate", @"{""rules"":{""pipes"":[],""blocks"":[{""blockContains"":""风机盘管"",""layerContains"":""设备"",""itemCode"":""X1"",""unit"":""台""}]},
+                ""blocks"":[{""name"":""风机盘管"",""layer"":""给水""},{""name"":""风机盘管"",""layer"":""暖通设备""}]}");
+            Assert.Equal(1, Quantity(data, "X1"));
+            Assert.Equal("给水", data.GetProperty("unmatchedBlocks")[0].GetProperty("layer").GetString());
+
+            var broken = MepSession.Feature.ApiInvoke("mep.calculate", @"{""rules"":{""pipes"":[{""layerContains"":""给水""}]},""pipes"":[]}");
+            Assert.False(broken.Ok);
+            Assert.Contains("缺少 itemCode/unit", broken.Error);
+        }
+
+        [Fact]
         public void DefaultRulesHoldPipeAndBlockRules()
         {
             var data = Call("mep.rules.default");
