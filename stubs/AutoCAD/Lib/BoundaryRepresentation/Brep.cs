@@ -77,12 +77,13 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
         }
 
         public FullSubentityPath SubentityPath { get; }
-        /// <summary>The surface: a plane through the face centre with its outward normal, or a cylinder, or a general surface.</summary>
+        /// <summary>The surface: a plane through a vertex of the face with its outward normal, or a cylinder, or a general surface.</summary>
         public Geometry.Surface Surface
         {
             get
             {
-                if (_def.Planar) return new ExternalBoundedSurface(new Plane(_def.Center, _def.Normal), _def);
+                // the plane passes through the first vertex of the face (a point of the plane, not its centre)
+                if (_def.Planar) return new ExternalBoundedSurface(new Plane(_def.Loops[0][0], _def.Normal), _def);
                 if (_def.IsCylinder) return new ExternalBoundedSurface(new Cylinder(_def), _def);
                 return new ExternalBoundedSurface(new FacetedSurface(_def), _def);
             }

@@ -17,7 +17,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal long HandleValue;
         internal ObjectId Owner;
         private bool _erased;
-        private OpenMode _openMode = OpenMode.ForRead;
+        // a new object is open for write until a transaction hands it out again
+        private OpenMode _openMode = OpenMode.ForWrite;
         /// <summary>XData per registered application, in the order they were added.</summary>
         internal readonly List<KeyValuePair<string, List<TypedValue>>> XDataApps = new List<KeyValuePair<string, List<TypedValue>>>();
         internal ObjectId ExtDict;

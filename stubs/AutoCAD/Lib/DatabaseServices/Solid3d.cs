@@ -215,16 +215,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var prism = EditablePrism();
             var faces = prism.Faces();
-            int caps = faces.Count(f => f.Planar) - prism.Prof.Loops.Sum(l => l.B.Count(b => b == 0));
             var prof = prism.Prof.Clone();
             double c0 = prism.C0, a0 = prism.A0, b0 = prism.B0, c1 = prism.C1, a1 = prism.A1, b1 = prism.B1;
             foreach (var id in faceSubentIds ?? new SubentityId[0])
             {
                 int index = (int)id.IndexPtr.ToInt64() - 1;
                 if (id.Type != SubentityType.Face || index < 0 || index >= faces.Count) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: face id");
-                if (index < caps)
+                var face = faces[index];
+                if (face.Cap != 0)
                 {
-                    bool top = index >= caps / 2;
+                    bool top = face.Cap > 0;
                     // three points of the end plane, moved, give the new plane t = c + a·u + b·v
                     var pts = new[] { new V2(0, 0), new V2(1, 0), new V2(0, 1) }
                         .Select(q => matrix.Apply(prism.F.World(q.X, q.Y, top ? prism.T1(q.X, q.Y) : prism.T0(q.X, q.Y)))).ToArray();
@@ -233,17 +233,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (top) (c1, a1, b1) = plane; else (c0, a0, b0) = plane;
                     continue;
                 }
-                // side face: the profile segment it was made from
-                int k = index - caps, loopIndex = 0, seg = -1;
-                for (; loopIndex < prof.Loops.Count; loopIndex++)
-                {
-                    var l = prof.Loops[loopIndex];
-                    if (k < l.Count) { seg = k; break; }
-                    k -= l.Count;
-                }
-                if (seg < 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: face id");
-                var loop = prof.Loops[loopIndex];
-                foreach (var vi in new[] { seg, (seg + 1) % loop.Count })
+                // a straight side face: move the two ends of its profile segment
+                if (face.Seg < 0) throw new Runtime.Exception(ErrorStatus.NotApplicable, "eNotApplicable: curved face cannot be moved");
+                var loop = prof.Loops[face.Loop];
+                foreach (var vi in new[] { face.Seg, (face.Seg + 1) % loop.Count })
                 {
                     var w = matrix.Apply(prism.F.World(loop.P[vi].X, loop.P[vi].Y, 0));
                     prism.F.Local(w, out var u, out var v, out _);
@@ -282,10 +275,33 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 int index = (int)id.IndexPtr.ToInt64() - 1;
                 if (index < 0 || index >= faces.Count) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: face id");
-                if (!faces[index].Planar) throw new Runtime.Exception(ErrorStatus.NotApplicable, "eNotApplicable: curved face");
-                TransformFaces(new[] { id }, Matrix3d.Displacement(faces[index].Normal * offsetDistance));
+                if (faces[index].Planar) TransformFaces(new[] { id }, Matrix3d.Displacement(faces[index].Normal * offsetDistance));
+                else OffsetArcFace(faces[index], offsetDistance);
                 faces = FaceList();
             }
+        }
+
+        /// <summary>A curved side face moves outwards by moving its arcs' ends away from their centre (same sweep, larger radius).</summary>
+        private void OffsetArcFace(FaceDef face, double distance)
+        {
+            var prism = EditablePrism();
+            if (face.Seg < 0) throw new Runtime.Exception(ErrorStatus.NotApplicable, "eNotApplicable: face cannot be offset");
+            var prof = prism.Prof.Clone();
+            var loop = prof.Loops[face.Loop];
+            loop.Arc(face.Seg, out var c, out _, out _, out var sw);
+            // outwards is away from the centre on a counter-clockwise arc (material inside)
+            var d = distance / prism.F.E1.Length * Math.Sign(sw);
+            var moved = new HashSet<int>();
+            for (int k = 0; k <= face.SegCount; k++)
+            {
+                int vi = (face.Seg + k) % loop.Count;
+                if (!moved.Add(vi)) continue;
+                var dir = (loop.P[vi] - c).Unit;
+                loop.P[vi] = loop.P[vi] + dir * d;
+            }
+            var edited = new PrismShape(prism.F, prof.Orient(), prism.C0, prism.A0, prism.B0, prism.C1, prism.A1, prism.B1);
+            if (edited.ExactMass().V <= 0) throw new Runtime.Exception(ErrorStatus.GeneralModelingFailure, "eGeneralModelingFailure: offset swallowed the face");
+            Set(SolidBody.Of(edited));
         }
 
         /// <summary>Extrudes planar faces outwards by height and unites the new parts with the solid.</summary>

@@ -61,6 +61,8 @@ namespace Autodesk.AutoCAD.StandIn
         public Point3d CylOrigin; public Vector3d CylAxis, CylRef; public double CylRadius, CylH0, CylH1, CylA0, CylA1; public bool IsCylinder;
         /// <summary>Convex planar pieces covering the face (for booleans), each with its outward normal.</summary>
         public List<(List<Point3d> Poly, Vector3d Normal)> Facets = new List<(List<Point3d>, Vector3d)>();
+        /// <summary>For a face of an extruded profile: which end (-1 start, +1 end, 0 side) and, for a straight side, its loop and segment.</summary>
+        public int Cap, Loop = -1, Seg = -1, SegCount = 1;
     }
 
     internal abstract class Shape
@@ -421,19 +423,20 @@ namespace Autodesk.AutoCAD.StandIn
                 foreach (var group in GroupLoops(loops, polys))
                 {
                     var f = PlanarFace(group, outward);
+                    f.Cap = ReferenceEquals(loops, bottom) ? -1 : 1;
                     faces.Add(f);
                 }
             }
             // the exact cap area (arcs included) replaces the polygon area
             if (faces.Count > 0)
             {
-                var m = Prof.Moments();
                 foreach (var f in faces.Take(faces.Count / 2)) f.Area = CapArea(f, false);
                 foreach (var f in faces.Skip(faces.Count / 2)) f.Area = CapArea(f, true);
             }
-            // lateral faces, one per profile segment
-            foreach (var loop in Prof.Loops)
+            // side faces: one per straight segment, one per run of arcs on the same circle
+            for (int li = 0; li < Prof.Loops.Count; li++)
             {
+                var loop = Prof.Loops[li];
                 for (int i = 0; i < loop.Count; i++)
                 {
                     var a = loop.P[i]; var b = loop.P[(i + 1) % loop.Count];
@@ -446,9 +449,23 @@ namespace Autodesk.AutoCAD.StandIn
                         var n = AreaVector(quad);
                         if (n.Length < 1e-300) continue;
                         if (n.DotProduct(outward) < 0) quad.Reverse();
-                        faces.Add(PlanarFace(new List<List<Point3d>> { quad }, outward));
+                        var f = PlanarFace(new List<List<Point3d>> { quad }, outward);
+                        f.Loop = li; f.Seg = i;
+                        faces.Add(f);
+                        continue;
                     }
-                    else faces.Add(ArcFace(loop, i));
+                    int count = 1;
+                    loop.Arc(i, out var c0, out var r0, out _, out _);
+                    while (i + count < loop.Count && loop.B[i + count] != 0)
+                    {
+                        loop.Arc(i + count, out var c1, out var r1, out _, out _);
+                        if ((c1 - c0).Length > 1e-9 * Math.Max(1, r0) || Math.Abs(r1 - r0) > 1e-9 * Math.Max(1, r0)) break;
+                        count++;
+                    }
+                    var arcFace = ArcFace(loop, i, count);
+                    arcFace.Loop = li; arcFace.Seg = i; arcFace.SegCount = count;
+                    faces.Add(arcFace);
+                    i += count - 1;
                 }
             }
             return faces;
@@ -469,55 +486,57 @@ namespace Autodesk.AutoCAD.StandIn
             return Math.Abs(area) * j;
         }
 
-        private FaceDef ArcFace(PLoop loop, int i)
+        /// <summary>The side face along arcs i .. i+count-1 of a loop (all on one circle).</summary>
+        private FaceDef ArcFace(PLoop loop, int first, int count)
         {
-            loop.Arc(i, out var c, out var r, out var a0, out var sw);
+            loop.Arc(first, out var c, out var r, out var a0, out _);
             var f = new FaceDef { Planar = false };
-            // the same points as the profile's polygon (Profile2.Polygons), so faces and membership agree
-            int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sw) / (2 * Math.PI) * 256));
-            var pts = new List<V2>();
-            for (int k = 0; k <= n; k++) pts.Add(loop.At(i, (double)k / n));
-            // facets: quads between consecutive samples
-            var outline = new List<Point3d>();
-            double area = 0;
-            for (int k = 0; k < n; k++)
+            var bottomLine = new List<Point3d>(); var topLine = new List<Point3d>();
+            double area = 0, sweep = 0;
+            for (int i = first; i < first + count; i++)
             {
-                var q = new List<Point3d> { At(pts[k], false), At(pts[k + 1], false), At(pts[k + 1], true), At(pts[k], true) };
-                var mid = loop.At(i, (k + 0.5) / n); var radial = (mid - c) * Math.Sign(sw);
-                var outward = F.E1 * radial.X + F.E2 * radial.Y;
-                var av = AreaVector(q);
-                if (av.DotProduct(outward) < 0) q.Reverse();
-                if (av.Length > 0) f.Facets.Add((q, av.GetNormal() * Math.Sign(av.DotProduct(outward))));
-            }
-            for (int k = 0; k <= n; k++) outline.Add(At(pts[k], false));
-            for (int k = n; k >= 0; k--) outline.Add(At(pts[k], true));
-            f.Loops.Add(outline);
-            // exact lateral area: ∫ |x_θ × x_t| dθ dt with t between the cut planes (Gauss over the sweep)
-            for (int g = 0; g < Gauss.X.Length; g++)
-                for (int piece = 0; piece < 16; piece++)
+                loop.Arc(i, out _, out _, out _, out var sw);
+                sweep += sw;
+                // the same points as the profile's polygon (Profile2.Polygons), so faces and membership agree
+                int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sw) / (2 * Math.PI) * 256));
+                var pts = new List<V2>();
+                for (int k = 0; k <= n; k++) pts.Add(loop.At(i, (double)k / n));
+                for (int k = 0; k < n; k++)
                 {
-                    double t0 = piece / 16.0, t1 = (piece + 1) / 16.0;
-                    var tt = t0 + (t1 - t0) * (Gauss.X[g] + 1) / 2; var w = Gauss.W[g] * (t1 - t0) / 2;
-                    var q = loop.At(i, tt); var tan = loop.Tangent(i, tt);
-                    var len = T1(q.X, q.Y) - T0(q.X, q.Y);
-                    var xs = F.E1 * tan.X + F.E2 * tan.Y + F.E3 * (0); // tangential direction along the arc (on the base cap)
-                    area += xs.CrossProduct(F.E3).Length * len * w;
+                    var q = new List<Point3d> { At(pts[k], false), At(pts[k + 1], false), At(pts[k + 1], true), At(pts[k], true) };
+                    var mid = loop.At(i, (k + 0.5) / n); var radial = (mid - c) * Math.Sign(sw);
+                    var outward = F.E1 * radial.X + F.E2 * radial.Y;
+                    var av = AreaVector(q);
+                    if (av.DotProduct(outward) < 0) q.Reverse();
+                    if (av.Length > 0) f.Facets.Add((q, av.GetNormal() * Math.Sign(av.DotProduct(outward))));
                 }
+                for (int k = i == first ? 0 : 1; k <= n; k++) { bottomLine.Add(At(pts[k], false)); topLine.Add(At(pts[k], true)); }
+                // exact side area: ∫ |x_θ × x_t| dθ dt with t between the cut planes (Gauss over the sweep)
+                for (int g = 0; g < Gauss.X.Length; g++)
+                    for (int piece = 0; piece < 16; piece++)
+                    {
+                        double t0 = piece / 16.0, t1 = (piece + 1) / 16.0;
+                        var tt = t0 + (t1 - t0) * (Gauss.X[g] + 1) / 2; var w = Gauss.W[g] * (t1 - t0) / 2;
+                        var q = loop.At(i, tt); var tan = loop.Tangent(i, tt);
+                        var len = T1(q.X, q.Y) - T0(q.X, q.Y);
+                        var xs = F.E1 * tan.X + F.E2 * tan.Y;
+                        area += xs.CrossProduct(F.E3).Length * len * w;
+                    }
+            }
+            topLine.Reverse();
+            f.Loops.Add(bottomLine.Concat(topLine).ToList());
             f.Area = area;
-            var midp = loop.At(i, 0.5); f.Center = F.World(midp.X, midp.Y, (T0(midp.X, midp.Y) + T1(midp.X, midp.Y)) / 2);
+            var midp = loop.At(first, 0.5); f.Center = F.World(midp.X, midp.Y, (T0(midp.X, midp.Y) + T1(midp.X, midp.Y)) / 2);
             // a true circular cylinder when E1, E2 are orthogonal of equal length and E3 is perpendicular to both
             double l1 = F.E1.Length, l2 = F.E2.Length;
             if (Math.Abs(l1 - l2) < 1e-9 * l1 && Math.Abs(F.E1.DotProduct(F.E2)) < 1e-9 * l1 * l2
                 && Math.Abs(F.E1.DotProduct(F.E3)) < 1e-9 * l1 * F.E3.Length && Math.Abs(F.E2.DotProduct(F.E3)) < 1e-9 * l2 * F.E3.Length)
             {
                 f.IsCylinder = true;
-                var axis = F.E3.GetNormal();
-                f.CylAxis = axis; f.CylRadius = r * l1; f.CylRef = F.E1.GetNormal();
-                var tMin = Math.Min(T0(c.X, c.Y), T1(c.X, c.Y));
+                f.CylAxis = F.E3.GetNormal(); f.CylRadius = r * l1; f.CylRef = F.E1.GetNormal();
                 f.CylOrigin = F.World(c.X, c.Y, T0(c.X, c.Y));
-                var lenAxis = (T1(c.X, c.Y) - T0(c.X, c.Y)) * F.E3.Length;
-                f.CylH0 = 0; f.CylH1 = lenAxis;
-                f.CylA0 = Math.Min(a0, a0 + sw); f.CylA1 = Math.Max(a0, a0 + sw);
+                f.CylH0 = 0; f.CylH1 = (T1(c.X, c.Y) - T0(c.X, c.Y)) * F.E3.Length;
+                f.CylA0 = Math.Min(a0, a0 + sweep); f.CylA1 = Math.Max(a0, a0 + sweep);
             }
             return f;
         }
