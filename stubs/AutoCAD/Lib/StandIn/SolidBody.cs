@@ -169,9 +169,55 @@ namespace Autodesk.AutoCAD.StandIn
                         }
                         var leaves = new List<Shape> { e.Leaf };
                         leaves.AddRange(c.Select(b => b.Leaf));
+                        if (leaves.Count > 1)
+                        {
+                            // a profile with holes or a concave outline: its convex pieces instead
+                            for (int i = 0; i < leaves.Count; i++)
+                            {
+                                var pieces = Pieces(leaves[i]);
+                                if (pieces == null) continue;
+                                return Exact(pieces, leaves.Where((_, k) => k != i).Select(Of).ToList(), ref budget);
+                            }
+                        }
                         return Base(leaves);
                     }
             }
+        }
+
+        /// <summary>
+        /// A prism whose profile has holes (outline minus holes) or a concave straight outline (its
+        /// triangles side by side), as a tree of simpler prisms of the same extent; null when the
+        /// profile is already one convex loop or has concave arcs.
+        /// </summary>
+        private static SolidBody Pieces(Shape shape)
+        {
+            if (!(shape is PrismShape p)) return null;
+            PrismShape Part(Profile2 prof) => new PrismShape(p.F, prof, p.C0, p.A0, p.B0, p.C1, p.A1, p.B1);
+            if (p.Prof.Loops.Count > 1)
+            {
+                var polys = p.Prof.Polygons;
+                var outers = new List<SolidBody>();
+                foreach (var o in Enumerable.Range(0, p.Prof.Loops.Count).Where(i => Shape.SignedArea(polys[i]) > 0))
+                {
+                    var outer = Of(Part(new Profile2(new[] { p.Prof.Loops[o].Clone() })));
+                    var holes = Enumerable.Range(0, p.Prof.Loops.Count)
+                        .Where(h => Shape.SignedArea(polys[h]) < 0 && Profile2.PointInPolygon(polys[o], polys[h][0]))
+                        .Select(h => { var l = p.Prof.Loops[h].Clone(); l.Reverse(); return Of(Part(new Profile2(new[] { l }))); })
+                        .ToList();
+                    outers.Add(holes.Count == 0 ? outer : Combine(BodyOp.Subtract, outer, holes.Count == 1 ? holes[0] : Combine(BodyOp.Disjoint, holes.ToArray())));
+                }
+                return outers.Count == 1 ? outers[0] : Combine(BodyOp.Disjoint, outers.ToArray());
+            }
+            if (p.Prof.IsConvexSingle() || p.Prof.HasArcs) return null;
+            var loop = p.Prof.Loops[0];
+            var tris = Shape.Triangulate(new List<List<Point3d>> { loop.P.Select(q => new Point3d(q.X, q.Y, 0)).ToList() }, Vector3d.ZAxis);
+            if (tris.Count < 2) return null;
+            return Combine(BodyOp.Disjoint, tris.Select(t =>
+            {
+                var tri = new PLoop(t.Select(q => new V2(q.X, q.Y)).ToArray(), new double[t.Count]);
+                if (tri.SignedArea() < 0) tri.Reverse();
+                return Of(Part(new Profile2(new[] { tri })));
+            }).ToArray());
         }
 
         private static List<SolidBody> With(List<SolidBody> c, params SolidBody[] more) { var l = new List<SolidBody>(c); l.AddRange(more); return l; }
@@ -203,12 +249,20 @@ namespace Autodesk.AutoCAD.StandIn
             if (leaves.Count == 1) return leaves[0].ExactMass();
             var planes = leaves.Select(l => l.ConvexPlanes()).ToList();
             if (planes.All(p => p != null)) return ConvexPoly.Clip(planes.SelectMany(p => p).ToList(), leaves.Select(l => l.Bounds()).Aggregate(Meet)).Mass();
-            // one convex body with arcs (followed by fine straight edges) cut by convex polyhedra
-            if (planes.Count(p => p == null) == 1)
+            // one convex body with arcs (followed by fine straight edges) cut by convex polyhedra; further
+            // convex bodies with arcs cut it along their faces followed a little less finely
+            if (planes.Count(p => p == null) >= 1)
             {
                 var curved = leaves[planes.FindIndex(p => p == null)];
-                var hull = curved.ConvexHullFaces();
-                if (hull != null)
+                bool several = planes.Count(p => p == null) > 1;
+                var hull = curved.ConvexHullFaces(several ? 1024 : 4096);
+                for (int i = 0; i < leaves.Count; i++)
+                {
+                    if (planes[i] != null || ReferenceEquals(leaves[i], curved)) continue;
+                    var other = leaves[i].ConvexHullFaces(512);
+                    planes[i] = other?.Select(f => { var n = Shape.AreaVector(f).GetNormal(); return (n, n.DotProduct(f[0].GetAsVector())); }).ToList();
+                }
+                if (hull != null && planes.Where((p, i) => !ReferenceEquals(leaves[i], curved)).All(p => p != null))
                 {
                     var poly = new ConvexPoly { Faces = hull };
                     var cutTol = 1e-12 * Math.Max(1, Size(curved.Bounds()));
@@ -355,7 +409,9 @@ namespace Autodesk.AutoCAD.StandIn
             var eps = 1e-7 * Math.Max(size, 1e-12);
             var tol = 1e-9 * Math.Max(size, 1e-12);
             var result = new List<FaceDef>();
-            var accepted = new List<(List<Point3d> poly, Vector3d n)>();
+            var accepted = new Dictionary<(long, long, long, long), List<(List<Point3d> poly, Vector3d n)>>();
+            (long, long, long, long) PlaneKey(Vector3d nn, Point3d at) =>
+                ((long)Math.Round(nn.X * 1e6), (long)Math.Round(nn.Y * 1e6), (long)Math.Round(nn.Z * 1e6), (long)Math.Round(nn.DotProduct(at.GetAsVector()) / Math.Max(tol * 1000, 1e-300)));
             var leafFaces = leaves.Select(l => l.Faces()).ToList();
             var leafBoxes = leaves.Select(l => l.Bounds()).ToList();
             for (int li = 0; li < leaves.Count; li++)
@@ -397,8 +453,10 @@ namespace Autodesk.AutoCAD.StandIn
                             if (inBehind == inFront) continue;
                             var outward = inBehind ? n : -n;
                             var loop = inBehind ? piece : Enumerable.Reverse(piece).ToList();
-                            if (accepted.Any(a => (a.n - outward).Length < 1e-9 && Math.Abs(outward.DotProduct(c - a.poly[0])) < tol && InConvex(a.poly, a.n, c))) continue;
-                            accepted.Add((loop, outward));
+                            var key = PlaneKey(outward, c);
+                            if (!accepted.TryGetValue(key, out var onPlane)) accepted[key] = onPlane = new List<(List<Point3d> poly, Vector3d n)>();
+                            if (onPlane.Any(a => (a.n - outward).Length < 1e-9 && Math.Abs(outward.DotProduct(c - a.poly[0])) < tol && InConvex(a.poly, a.n, c))) continue;
+                            onPlane.Add((loop, outward));
                             var f = new FaceDef { Planar = true, Normal = outward, Area = av.Length, Center = c };
                             f.Loops.Add(loop); f.Facets.Add((loop, outward));
                             result.Add(f);

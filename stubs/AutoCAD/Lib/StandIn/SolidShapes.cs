@@ -79,7 +79,7 @@ namespace Autodesk.AutoCAD.StandIn
         /// <summary>Whether the body is convex (polyhedral or not).</summary>
         public virtual bool IsConvex => false;
         /// <summary>Outward faces of a convex body, arcs followed closely by straight edges; null when not convex.</summary>
-        public virtual List<List<Point3d>> ConvexHullFaces() => null;
+        public virtual List<List<Point3d>> ConvexHullFaces(int perCircle = 4096) => null;
         public abstract string Encode();
 
         // ---------- shared helpers ----------
@@ -378,10 +378,10 @@ namespace Autodesk.AutoCAD.StandIn
 
         public override bool IsConvex => Prof.IsConvexSingle();
 
-        public override List<List<Point3d>> ConvexHullFaces()
+        public override List<List<Point3d>> ConvexHullFaces(int perCircle = 4096)
         {
             if (!Prof.IsConvexSingle()) return null;
-            var poly = Prof.Loops[0].Polygon(4096);
+            var poly = Prof.Loops[0].Polygon(perCircle);
             var bottom = poly.Select(q => At(q, false)).ToList();
             var top = poly.Select(q => At(q, true)).ToList();
             var axis = F.E1.CrossProduct(F.E2) * Math.Sign(F.Det);
