@@ -19,9 +19,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
     internal static class CivilRig
     {
         private static AutoCadHostAdapter _host;
+        private static CivilFeature _civil;
+        private static FitoutFeature _fitout;
 
-        /// <summary>The data folder both modules write to (CADQTO_CIVIL_DIR / CADQTO_FITOUT_DIR).</summary>
+        /// <summary>The activated modules (their API routes and self-tests).</summary>
+        public static CivilFeature CivilModule { get { Ensure(); return _civil; } }
+        public static FitoutFeature FitoutModule { get { Ensure(); return _fitout; } }
+
+        /// <summary>The data folders the modules write to (CADQTO_CIVIL_DIR, CADQTO_FITOUT_DIR).</summary>
         public static string Dir { get { Ensure(); return _dir; } }
+        public static string FitoutDir => Path.Combine(Dir, "fitout");
         private static string _dir;
 
         private static void Ensure()
@@ -31,12 +38,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             _dir = Path.Combine(Path.GetTempPath(), "cadqto-civil-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
             Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", _dir);
-            Environment.SetEnvironmentVariable("CADQTO_FITOUT_DIR", _dir);
+            Environment.SetEnvironmentVariable("CADQTO_FITOUT_DIR", Path.Combine(_dir, "fitout"));
             _host = new AutoCadHostAdapter(null);
             var context = new FeatureContext("cadqto.features", new ToolboxContext(null, "features"),
                 _host.Commands, _host.Menu, _host.Services, null, null);
-            new CivilFeature().Activate(context);
-            new FitoutFeature().Activate(context);
+            _civil = new CivilFeature();
+            _civil.Activate(context);
+            _fitout = new FitoutFeature();
+            _fitout.Activate(context);
         }
 
         /// <summary>Runs a route as a ribbon button does; returns the command line and the module log it wrote.</summary>

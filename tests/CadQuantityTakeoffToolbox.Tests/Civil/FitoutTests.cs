@@ -22,7 +22,7 @@ LWPOLYLINE handle=C5 layer=家装 closed=1 vertices=0,0;100,0;100,100;0,100
 ";
 
         private static double Quantity(string code) =>
-            TakeoffCsv.Read(Path.Combine(Dir, "result.csv")).Lines.Where(l => l.ItemCode == code).Sum(l => l.Quantity);
+            TakeoffCsv.Read(Path.Combine(FitoutDir, "result.csv")).Lines.Where(l => l.ItemCode == code).Sum(l => l.Quantity);
 
         [Fact]
         public void WholeDrawingTakeoffGivesFloorWallAndSkirting()
@@ -55,7 +55,7 @@ LWPOLYLINE handle=C5 layer=家装 closed=1 vertices=0,0;100,0;100,100;0,100
             Invoke("CADQTO_ZS_QT");
             Assert.Equal(0, Quantity("011204003"), 6);
             Assert.Equal(20, Quantity("011102003"), 6);
-            File.Delete(TakeoffExcludeStore.PathFor(Dir));
+            File.Delete(TakeoffExcludeStore.PathFor(FitoutDir));
         }
 
         public static TheoryData<string, string[], string> Members => new()
@@ -89,7 +89,7 @@ LWPOLYLINE handle=C5 layer=家装 closed=1 vertices=0,0;100,0;100,100;0,100
             AnswerPanels(Panel("踢脚高", "120", "厚度", "15", "构件编号", "TJ1"));
             Invoke("CADQTO_ZS_M_SKIRT", "Line", "0,0,0", "5000,0,0");
             var log = Invoke("CADQTO_ZS_M_SL");
-            var csv = File.ReadAllLines(Path.Combine(Dir, "模型算量.csv"));
+            var csv = File.ReadAllLines(Path.Combine(FitoutDir, "模型算量.csv"));
             Assert.Contains("011102003,块料楼地面,m2,20.000,1", csv);
             Assert.Contains("011105003,块料踢脚线,m,5.000,1", csv);
             Assert.Contains("2 个构件", log);
