@@ -54,6 +54,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Cad.Open("HEADER insunits=4\n");
             AnswerPanels(Panel("梁宽", "300", "梁高", "600", "上部通长筋根数", "2", "上部筋直径(mm)", "20", "下部纵筋根数", "3", "下部筋直径(mm)", "22"));
             Invoke("CADQTO_TJ_M_LIANG", "0,0,3000", "6000,0,3000");
+            CivilRebarView.Clear();   // bars another job previewed are not this test's
             Assert.Contains("钢筋预览：", Invoke("CADQTO_TJ_G_PREVIEW", "last"));
             Assert.True(CivilRebarView.IsVisible);
             Assert.Contains("已关闭钢筋预览", Invoke("CADQTO_TJ_G_PREVIEW"));
