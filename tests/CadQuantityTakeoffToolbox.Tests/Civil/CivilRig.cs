@@ -26,9 +26,10 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         public static CivilFeature CivilModule { get { Ensure(); return _civil; } }
         public static FitoutFeature FitoutModule { get { Ensure(); return _fitout; } }
 
-        /// <summary>The data folders the modules write to (CADQTO_CIVIL_DIR, CADQTO_FITOUT_DIR).</summary>
+        /// <summary>The civil data folder (CADQTO_CIVIL_DIR).</summary>
         public static string Dir { get { Ensure(); return _dir; } }
-        public static string FitoutDir => Path.Combine(Dir, "fitout");
+        /// <summary>The fitout data folder (CADQTO_FITOUT_DIR): its own, as both modules keep a rules.json.</summary>
+        public static string FitoutDir { get { Ensure(); return Path.Combine(_dir, "fitout"); } }
         private static string _dir;
 
         private static void Ensure()
