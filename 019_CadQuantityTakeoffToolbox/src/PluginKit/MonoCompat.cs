@@ -26,3 +26,55 @@ namespace System.Net.Http
         }
     }
 }
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = false, Inherited = false)]
+    public sealed class InterpolatedStringHandlerAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Parameter, AllowMultiple = false, Inherited = false)]
+    public sealed class InterpolatedStringHandlerArgumentAttribute : Attribute
+    {
+        public InterpolatedStringHandlerArgumentAttribute(string argument) => Arguments = new[] { argument };
+        public InterpolatedStringHandlerArgumentAttribute(params string[] arguments) => Arguments = arguments;
+        public string[] Arguments { get; }
+    }
+
+    /// <summary>Builds an interpolated string with a given format provider (for string.Create below).</summary>
+    [InterpolatedStringHandler]
+    public struct ProviderInterpolatedStringHandler
+    {
+        private readonly System.Text.StringBuilder _text;
+        private readonly IFormatProvider _provider;
+
+        public ProviderInterpolatedStringHandler(int literalLength, int formattedCount, IFormatProvider provider)
+        {
+            _text = new System.Text.StringBuilder(literalLength + formattedCount * 8);
+            _provider = provider;
+        }
+
+        public void AppendLiteral(string value) => _text.Append(value);
+
+        public void AppendFormatted<T>(T value, int alignment = 0, string format = null)
+        {
+            string text = value is IFormattable formattable ? formattable.ToString(format, _provider) : value?.ToString() ?? string.Empty;
+            _text.Append(alignment >= 0 ? text.PadLeft(alignment) : text.PadRight(-alignment));
+        }
+
+        public override string ToString() => _text.ToString();
+    }
+}
+
+namespace System
+{
+    public static class MonoStringCompat
+    {
+        extension(string)
+        {
+            /// <summary>Formats an interpolated string with the given culture (.NET 6+).</summary>
+            public static string Create(IFormatProvider provider,
+                [Runtime.CompilerServices.InterpolatedStringHandlerArgument("provider")] ref Runtime.CompilerServices.ProviderInterpolatedStringHandler handler)
+                => handler.ToString();
+        }
+    }
+}

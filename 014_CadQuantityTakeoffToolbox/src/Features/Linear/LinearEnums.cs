@@ -23,6 +23,10 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
         Trapezoid = 0,
         Rectangle = 1,
         Triangle = 2,
+        // The same shapes under the names the 017 dialogs and self-checks use.
+        Trapezoidal = Trapezoid,
+        Rectangular = Rectangle,
+        Triangular = Triangle,
     }
 
     public enum PrimitiveKind
@@ -31,6 +35,8 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
         Polyline = 1,
         Text = 2,
         Solid = 3,
+        Circle = 4,
+        Hatch = 5,
     }
 
     public enum RunoffShape
@@ -54,5 +60,8 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
         Vertical = 0,
         Raking = 1,
         Overhanging = 2,
+        // The same wall types under the names the 017 alignment palette uses.
+        RakingBackward = Raking,
+        OverhangingForward = Overhanging,
     }
 }

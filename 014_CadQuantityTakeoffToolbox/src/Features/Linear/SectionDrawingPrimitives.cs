@@ -38,21 +38,21 @@ public sealed class DrawPrimitive
     /// </summary>
     public bool Closed;
 
-    public static DrawPrimitive MakeLine(Pt2 start, Pt2 end, string layer, string note)
+    public static DrawPrimitive MakeLine(Pt2 start, Pt2 end, string layer, string tag)
     {
         return new DrawPrimitive
         {
             Kind = PrimitiveKind.Line,
             Points = new List<Pt2> { start, end },
             Layer = layer,
-            Note = note,
+            Note = tag,
         };
     }
 
     /// <summary>
     /// A null point sequence yields an empty polyline rather than throwing.
     /// </summary>
-    public static DrawPrimitive MakePolyline(IEnumerable<Pt2> points, bool closed, string layer, string note)
+    public static DrawPrimitive MakePolyline(IEnumerable<Pt2> points, bool closed, string layer, string tag)
     {
         return new DrawPrimitive
         {
@@ -60,7 +60,7 @@ public sealed class DrawPrimitive
             Points = new List<Pt2>(points ?? Array.Empty<Pt2>()),
             Closed = closed,
             Layer = layer,
-            Note = note,
+            Note = tag,
         };
     }
 

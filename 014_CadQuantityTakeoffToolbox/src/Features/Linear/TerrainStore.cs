@@ -12,7 +12,6 @@ using System.Collections.Generic;
 
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 using Autodesk.AutoCAD.EditorInput;
 
 namespace CadQuantityTakeoffToolbox.Features.Linear

@@ -178,7 +178,7 @@ internal static partial class AlignmentSelfCheckMenu
         // check further down.
         RoadSectionResult withoutDitch = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 105.0);
         RoadSectionResult withDitch = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 105.0,
-            alignment: CrossSectionState.Normal(0.0), extras: extras);
+            state: CrossSectionState.Normal(0.0), extras: extras);
         // The ditch cut is reported only in DitchCutArea. Two sides give 2 × 0.72 = 1.44 and 2 × 4
         // points, while the roadbed CutArea must stay the same as the no-ditch section.
         Ok("dt.ditch.cut.separate",
@@ -189,7 +189,7 @@ internal static partial class AlignmentSelfCheckMenu
         // 坡脚外移：无沟约 7 m，有沟 7.8 m
         RoadSectionResult shortCut = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 101.0);
         RoadSectionResult ditchedCut = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 101.0,
-            alignment: CrossSectionState.Normal(0.0), extras: extras);
+            state: CrossSectionState.Normal(0.0), extras: extras);
         // The 7.0 tolerance is loose. With the ditch, the width must be exactly 6 + 1.8 = 7.8, the
         // ditch's outer lip.
         Ok("dt.ditch.width.outward",
@@ -199,7 +199,7 @@ internal static partial class AlignmentSelfCheckMenu
         // 填方断面不设边沟；半挖半填只在挖方一侧设沟
         RoadSectionResult fill = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 95.0);
         RoadSectionResult fillDitch = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 95.0,
-            alignment: CrossSectionState.Normal(0.0), extras: extras);
+            state: CrossSectionState.Normal(0.0), extras: extras);
         // A full-fill section takes no ditch: fill area and width must match the no-ditch result.
         // The expected two notes match the two sides where the ditch is skipped.
         Ok("dt.ditch.fill.side.skip",
@@ -207,7 +207,7 @@ internal static partial class AlignmentSelfCheckMenu
             && Near(fillDitch.FillArea, fill.FillArea, 1e-12) && Near(fillDitch.Left.Width, fill.Left.Width, 1e-12),
             $"填方断面边沟挖方 {fillDitch.DitchCutArea:0.####}、note {fillDitch.Notes.Count} 条、填方 {fillDitch.FillArea:0.###}（无沟 {fill.FillArea:0.###}）");
         RoadSectionResult sideCross = RoadSectionSampler.Sample(template, 0.0, 100.0, offset => 100.0 + offset * 0.5,
-            alignment: CrossSectionState.Normal(0.0), extras: extras);
+            state: CrossSectionState.Normal(0.0), extras: extras);
         // Only the cut side takes a ditch: one side's 0.72 and 4 points, with one note for the
         // skipped fill side.
         Ok("dt.ditch.one.side",
@@ -217,7 +217,7 @@ internal static partial class AlignmentSelfCheckMenu
         // 深度 0 的沟不启用，与无沟断面逐位一致
         RoadDitch shallow = new() { BottomWidth = 0.6, Depth = 0, InnerSlope = 1, OuterSlope = 1 };
         RoadSectionResult shallowDitch = RoadSectionSampler.Sample(template, 0.0, 100.0, _ => 105.0,
-            alignment: CrossSectionState.Normal(0.0), extras: new RoadExtras { Ditch = shallow });
+            state: CrossSectionState.Normal(0.0), extras: new RoadExtras { Ditch = shallow });
         // BitEqual requires identical doubles, not a tolerance, so a zero-depth ditch must leave
         // every computed value unchanged and report Enabled as false.
         Ok("dt.ditch.none",
@@ -237,7 +237,7 @@ internal static partial class AlignmentSelfCheckMenu
         // Both runs use identical inputs, so the roadbed cut must match exactly. The ditch adds
         // 1.44 × 200 = 288 on top of it in TotalCutWithDitch.
         RoadEarthworkResult main = RoadEarthwork.Run(template, hz, vz, (_, __) => 101.0, 20.0);
-        RoadEarthworkResult combined = RoadEarthwork.Run(template, hz, vz, (_, __) => 101.0, 20.0, extras: extras);
+        RoadEarthworkResult combined = RoadEarthwork.Run(template, hz, vz, (_, __) => 101.0, 20.0, sectionExtras: extras);
         Ok("dt.ditch.volume",
             Near(combined.TotalDitchCut, 288.0, 1e-6) && BitEqual(combined.TotalCut, main.TotalCut)
             && Near(combined.TotalCutWithDitch, main.TotalCut + 288.0, 1e-6),

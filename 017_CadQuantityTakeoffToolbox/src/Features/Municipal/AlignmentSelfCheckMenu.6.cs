@@ -53,7 +53,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
             {
                 foreach (double z in new[] { 90, 93.125, 100 })
                 {
-                    geom.TryToScreen(a, z, ref s);
+                    geom.TryToScreen(a, z, out s);
                     geom.TryToModel(s, out double ra, out double rz);
                     worst = Math.Max(worst, Math.Abs(ra - a));
                     worst = Math.Max(worst, Math.Abs(rz - z));
@@ -189,7 +189,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
             if (vGentle == null || hLine == null) { Fail("dw.profile.grade.label", "纵/平曲线构造失败"); return; }
             var groundPts = ProfileDrawing.SampleGround(hLine, _ => 95, 20);
             var profOpts = new ProfileDrawingOptions();
-            var profile = ProfileDrawing.Build(hLine, vGentle, groundPts, profOpts, title: "自检纵断面");
+            var profile = ProfileDrawing.Build(hLine, vGentle, groundPts, profOpts, name: "自检纵断面");
             var gradeText = profile.FirstText("grade-label");
             // The first grade runs from station 0 at elevation 100 to the PI at 200 and 103. That
             // gives i = 3 / 200 = +1.5% over L = 200, printed with three decimals and two spaces
@@ -227,10 +227,10 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
             var cross = CrossSectionProfile.Build(align, 0.02, 5.0, new List<SuperElevationRecord>
             {
                 new SuperElevationRecord { CurveIndex = 1, Rate = 4.0 }
-            });
+            }, null);
             var vSimple = VerticalAlignment.FromPi(0, 100, new List<VerticalPi> { new VerticalPi(400, 103, 0) }, 0, out _);
             var groundPts2 = ProfileDrawing.SampleGround(align, _ => 95, 20);
-            var profile2 = ProfileDrawing.Build(align, vSimple, groundPts2, profOpts, cross, title: "超高纵断面");
+            var profile2 = ProfileDrawing.Build(align, vSimple, groundPts2, profOpts, cross, name: "超高纵断面");
             Ok("dw.profile.super.band",
                 profile2.CountOf("super-band") >= 2
                 && profile2.FirstText("super-band-label").Contains("4.0%") && cross.HasAny
@@ -249,7 +249,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
             var vMany = BuildProfile(manyPis);
             if (vMany == null) { Fail("dw.profile.table.rows", "纵曲线构造失败"); return; }
             var tableSheet = ProfileDrawing.Build(hLine, vMany, ProfileDrawing.SampleGround(hLine, _ => 95, 20),
-                                                  profOpts, title: "要素表");
+                                                  profOpts, name: "要素表");
             // Four of the five PIs must carry a curve, one more than the three table rows
             // expected. The table is therefore capped at TableRows, and its first row must begin
             // with "变坡点".

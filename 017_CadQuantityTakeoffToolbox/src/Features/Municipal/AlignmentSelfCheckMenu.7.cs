@@ -12,8 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
-using CadQuantityTakeoffToolbox.Core.AcadServices;
-using CadQuantityTakeoffToolbox.Core.Logging;
 using CadQuantityTakeoffToolbox.Features.Linear;
 using CB = CadQuantityTakeoffToolbox.Features.Linear;
 
@@ -80,13 +78,13 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // 纵坡 10% > 6% 应报 error.max-grade，3% 纵坡不该报错
             CB.VerticalAlignment steepProfile = BuildProfile(new List<CB.VerticalPi>
             {
-                new CB.VerticalPi(station: 300, elevation: 130, l: 0),
+                new CB.VerticalPi(station: 300, elevation: 130, curveRadius: 0),
             });
             // Each profile has one PI at station 300; the expected 10% matches a 30 m rise over
             // 300 m from elevation 100, and the 109 m PI gives 9/300 = 3%.
             CB.VerticalAlignment mildProfile = BuildProfile(new List<CB.VerticalPi>
             {
-                new CB.VerticalPi(station: 300, elevation: 109, l: 0),
+                new CB.VerticalPi(station: 300, elevation: 109, curveRadius: 0),
             });
             // A null profile aborts the rest of the method under the grade case name.
             if (steepProfile == null || mildProfile == null) { Fail("ck.grade.error", "纵曲线构造失败"); return; }
@@ -111,8 +109,8 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // 极限最小纵坡长度：坡长 < L_slmin 应报 error.min-grade-length
             // 坡长 L_slmin 是两变坡点的水平投影长，station 差就是它
             CB.VerticalAlignment glProfile = CB.VerticalAlignment.FromPi(
-                entryGrade: 0, elevation0: 100,
-                new List<CB.VerticalPi> { new CB.VerticalPi(station: 100, elevation: 103, l: 0) },
+                startStation: 0, startElevation: 100,
+                new List<CB.VerticalPi> { new CB.VerticalPi(station: 100, elevation: 103, curveRadius: 0) },
                 tailLength: 300, out _);
             // Built with FromPi directly so that the 300 m tail can be set: the first grade runs
             // from station 0 to the PI at 100, only 100 m against the 200 m limit, while the 300 m
@@ -134,7 +132,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // 末段长度为 0 不算违规
             CB.VerticalAlignment zeroTailProfile = BuildProfile(new List<CB.VerticalPi>
             {
-                new CB.VerticalPi(station: 300, elevation: 103, l: 0),
+                new CB.VerticalPi(station: 300, elevation: 103, curveRadius: 0),
             });
             // With one PI at 300, the only grade shorter than 200 m is the zero-length tail, so
             // any min-grade-length issue here means that empty segment was counted; a null build
@@ -148,9 +146,9 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // 凸形竖曲线 R = 1000 < 3000 应报 error.vertical-curve-radius
             CB.VerticalAlignment crestProfile = BuildProfile(new List<CB.VerticalPi>
             {
-                new CB.VerticalPi(station: 300, elevation: 103, l: 0),
-                new CB.VerticalPi(station: 600, elevation: 106, l: 1000),
-                new CB.VerticalPi(station: 900, elevation: 107.5, l: 0),
+                new CB.VerticalPi(station: 300, elevation: 103, curveRadius: 0),
+                new CB.VerticalPi(station: 600, elevation: 106, curveRadius: 1000),
+                new CB.VerticalPi(station: 900, elevation: 107.5, curveRadius: 0),
             });
             // From elevation 100 the grades are 3/300 = 1%, 3/300 = 1% and 1.5/300 = 0.5%, so the
             // grade falls at station 600, and the l value of 1000 set there must come back as the
@@ -174,9 +172,9 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // within the horizontal curve that follows the 400 m first leg.
             CB.VerticalAlignment flatProfile = BuildProfile(new List<CB.VerticalPi>
             {
-                new CB.VerticalPi(station: 300, elevation: 103, l: 0),
-                new CB.VerticalPi(station: 500, elevation: 105, l: 5000),
-                new CB.VerticalPi(station: 700, elevation: 105.5, l: 0),
+                new CB.VerticalPi(station: 300, elevation: 103, curveRadius: 0),
+                new CB.VerticalPi(station: 500, elevation: 105, curveRadius: 5000),
+                new CB.VerticalPi(station: 700, elevation: 105.5, curveRadius: 0),
             });
             if (flatCurve == null || flatProfile == null) { Fail("ck.flatinside.warning", "构造失败"); return; }
             CB.DesignCheckResult flatResult = CB.DesignCheck.Run(flatCurve, flatProfile, 80);
@@ -276,14 +274,14 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             {
                 speedRejected = true;
             }
-            // limits starts at its default and is passed by ref; TryGetLimits must return false
+            // limits starts at its default and is passed as out; TryGetLimits must return false
             // for 70, IsSupportedSpeed must agree, and it must accept 80.
             CB.DesignCheckLimits limits = default;
             Ok("ck.speed.rejected",
                 speedRejected
                     && !CB.DesignCheck.IsSupportedSpeed(70)
                     && CB.DesignCheck.IsSupportedSpeed(80)
-                    && !CB.DesignCheck.TryGetLimits(70, ref limits),
+                    && !CB.DesignCheck.TryGetLimits(70, out limits),
                 "70 km/h 不在规范表档次里，应抛异常而不是取整到 60/80");
 
             // 全部合规的线路一条都不该报
@@ -294,9 +292,9 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // severity is allowed, that crest curve must also stay outside the horizontal curves.
             CB.VerticalAlignment cleanProfile = BuildProfile(new List<CB.VerticalPi>
             {
-                new CB.VerticalPi(station: 400, elevation: 103, l: 0),
-                new CB.VerticalPi(station: 1000, elevation: 105, l: 5000),
-                new CB.VerticalPi(station: 1600, elevation: 104, l: 0),
+                new CB.VerticalPi(station: 400, elevation: 103, curveRadius: 0),
+                new CB.VerticalPi(station: 1000, elevation: 105, curveRadius: 5000),
+                new CB.VerticalPi(station: 1600, elevation: 104, curveRadius: 0),
             });
             if (cleanCurve == null || cleanProfile == null) { Fail("ck.compliant.clean", "构造失败"); return; }
             CB.DesignCheckResult cleanResult = CB.DesignCheck.Run(cleanCurve, cleanProfile, 80);
@@ -321,13 +319,13 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // The last PI has radius 0 and closes the alignment; FromPi's out value is discarded,
             // so callers see a failure only through the returned alignment.
             return CB.HorizontalAlignment.FromPi(
-                startStation: 0, start: new CB.Pt2(0, 0), startAzimuth: 0,
+                startStation: 0, startPoint: new CB.Pt2(0, 0), startAzimuth: 0,
                 pis: new List<CB.AlignmentPi>
                 {
                     new CB.AlignmentPi(pi1, radius: radius, spiral: spiral),
                     new CB.AlignmentPi(pi2, radius: 0, spiral: 0),
                 },
-                endAzimuth: 0, out _);
+                tailLength: 0, out _);
         }
 
         /// <summary>
@@ -348,14 +346,14 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // pi3 lies 400 m past pi2 on azimuth 2Δ, and with radius 0 it ends the alignment.
             CB.Pt2 pi3 = new CB.Pt2(pi2.X + 400 * Math.Sin(delta2), pi2.Y + 400 * Math.Cos(delta2));
             return CB.HorizontalAlignment.FromPi(
-                startStation: 0, start: new CB.Pt2(0, 0), startAzimuth: 0,
+                startStation: 0, startPoint: new CB.Pt2(0, 0), startAzimuth: 0,
                 pis: new List<CB.AlignmentPi>
                 {
                     new CB.AlignmentPi(pi1, radius: radius, spiral: spiral),
                     new CB.AlignmentPi(pi2, radius: radius, spiral: spiral),
                     new CB.AlignmentPi(pi3, radius: 0, spiral: 0),
                 },
-                endAzimuth: 0, out _);
+                tailLength: 0, out _);
         }
 
         /// <summary>

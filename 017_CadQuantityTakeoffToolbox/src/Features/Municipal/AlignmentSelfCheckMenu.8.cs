@@ -116,7 +116,7 @@ internal static partial class AlignmentSelfCheckMenu
             var fakeNow = new DateTime(2026, 11, 28, 10, 0, 0, DateTimeKind.Utc);
             // The lambda captures the local fakeNow, so reassigning fakeNow below moves the
             // throttle's clock without any real waiting.
-            var throttle = new PluginKit.DevicePollThrottle(() => fakeNow, serverIntervalSeconds: 2);
+            var throttle = new PluginKit.DevicePollThrottle(() => fakeNow, intervalSeconds: 2);
             throttle.MarkPolled();
             fakeNow = fakeNow.AddSeconds(1);                       // 才过 1 秒
             var waitEarly = throttle.DelayBeforeNext();
@@ -130,7 +130,7 @@ internal static partial class AlignmentSelfCheckMenu
             var freeAfter2 = !waitLate.HasValue;
             // The check below expects IntervalSeconds to be 4 after this call with these
             // arguments; the detail reports it as the interval after a 429.
-            throttle.Widen(newIntervalSeconds: 2, extraSeconds: 10);
+            throttle.Widen(extraSeconds: 2, maxSeconds: 10);
             Ok("da.poll.backoff",
                waited1s && freeAfter2 && throttle.IntervalSeconds == 4,
                $"1 秒时还要等 {(waitEarly?.TotalSeconds ?? -1):0.###} 秒；" +
@@ -157,8 +157,8 @@ internal static partial class AlignmentSelfCheckMenu
                && approved.State.IsTrial == false
                && approved.State.ExpiresAt.HasValue && approved.State.ExpiresAt.Value.Year == 2027
                && expiredResult.Status == PluginKit.DevicePollStatus.Expired
-               && denied.Status == PluginKit.DevicePollStatus.Denied && denied.Error.Contains("轮询过快")
-               && notJson.Status == PluginKit.DevicePollStatus.Denied,
+               && denied.Status == PluginKit.DevicePollStatus.Failed && denied.Error.Contains("轮询过快")
+               && notJson.Status == PluginKit.DevicePollStatus.Failed,
                $"pending={pendingResult.Status} approved={approved.Status} expired={expiredResult.Status} " +
                $"拒绝={denied.Status}（{denied.Error}）非 JSON={notJson.Status}");
 

@@ -61,9 +61,9 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             // normally.
             using (var transaction = database.TransactionManager.StartTransaction())
             {
-                foreach (ObjectId id in selection.Value.GetObjectIds())
+                foreach (ObjectId selectedId in selection.Value.GetObjectIds())
                 {
-                    reader.Read(transaction, id);
+                    reader.Read(transaction, selectedId);
                 }
 
                 transaction.Commit();

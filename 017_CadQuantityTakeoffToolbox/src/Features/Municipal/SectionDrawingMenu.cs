@@ -319,7 +319,7 @@ internal static class SectionDrawingMenu
         return result.Status == PromptStatus.OK ? result.Value : null;
     }
 
-    internal static string? PromptKeyword(Editor editor, string prompt, string keywords, string defaultKeyword)
+    internal static string? PromptKeyword(Editor editor, string prompt, string keywords, string defaultValue)
     {
         // An entry such as 默认(D) adds D as the global and local name, with 默认 as the display text.
         // An empty reply falls back to defaultKeyword, and cancel gives null.
@@ -338,16 +338,16 @@ internal static class SectionDrawingMenu
                 options.Keywords.Add(local, local, global);
             }
         }
-        options.Keywords.Default = defaultKeyword;
+        options.Keywords.Default = defaultValue;
         PromptResult result = editor.GetKeywords(options);
         if (result.Status != PromptStatus.OK)
         {
             return null;
         }
-        return string.IsNullOrEmpty(result.StringResult) ? defaultKeyword : result.StringResult;
+        return string.IsNullOrEmpty(result.StringResult) ? defaultValue : result.StringResult;
     }
 
-    internal static double AskDouble(Editor editor, string prompt, double defaultValue, System.Func<double, bool> validate, string? error)
+    internal static double AskDouble(Editor editor, string prompt, double defaultValue, System.Func<double, bool> validate, string? rejectMessage = null)
     {
         while (true)
         {
@@ -369,7 +369,7 @@ internal static class SectionDrawingMenu
             }
             // A null error text falls back to a generic message, so the user always sees why the
             // value was refused.
-            editor.WriteMessage($"\n{error ?? "取值不合法"}");
+            editor.WriteMessage($"\n{rejectMessage ?? "取值不合法"}");
         }
     }
 }

@@ -60,7 +60,7 @@ internal static class StationOffsetMenu
         PointMonitorEventHandler monitor = (_, args) =>
         {
             var point = args.Context.ComputedPoint;
-            var result = StationOffset.Inverse(horizontal, vertical, new Pt2(point.X, point.Y), out _);
+            var result = StationOffset.Inverse(horizontal, vertical, new Pt2(point.X, point.Y), out double _);
             // 变化很小就不刷，避免控制台日志里塞一堆一样的数
             if (!double.IsNaN(lastStation) && Math.Abs(result.Station - lastStation) < 0.5 && Math.Abs(result.Offset - lastOffset) < 0.5) return;
             lastStation = result.Station; lastOffset = result.Offset;
