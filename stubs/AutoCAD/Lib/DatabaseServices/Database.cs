@@ -101,8 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             o.Owner = owner;
             _objects[o.HandleValue] = o;
             TransactionManager.NoteAdded(o);
-            // objects made inside their owner before it joined (a polyline's vertices) join with it
-            foreach (var child in o.OwnedObjects().ToList()) if (child.Db == null) AddObject(child, o.ObjectId);
         }
 
         internal DBObject ByHandle(string hex) =>

@@ -1,6 +1,6 @@
 // Stand-in for the CAD host's old-style 2D polyline (Autodesk.AutoCAD.DatabaseServices.Polyline2d):
-// straight segments through vertex objects that the polyline owns, all at the polyline's
-// elevation; enumerating the polyline gives the vertex ids.
+// straight segments through its vertices at the polyline's elevation. Enumerating the polyline
+// gives ids of vertex objects (Vertex2d) that show the vertex positions.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public partial class Polyline2d : Curve, IEnumerable<ObjectId>, IEnumerable
     {
-        internal readonly List<Vertex2d> Vertices = new List<Vertex2d>();
+        private readonly List<Point2d> _pts = new List<Point2d>();
         private bool _closed;
 
         public Polyline2d() { }
@@ -23,64 +23,49 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId AppendVertex(Vertex2d vertex)
         {
             Db?.TransactionManager.NoteOpenForWrite(this);
-            Vertices.Add(vertex);
-            if (Db != null && vertex.Db == null) Db.AddObject(vertex, ObjectId);
-            return vertex.ObjectId;
+            _pts.Add(new Point2d(vertex.Position.X, vertex.Position.Y));
+            return ObjectId.Null;
         }
 
-        private List<Point3d> Points => Vertices.Where(v => !v.IsErased).Select(v => new Point3d(v.Position.X, v.Position.Y, Elevation)).ToList();
-        private int SegCount { get { int n = Points.Count; return n < 2 ? 0 : (_closed ? n : n - 1); } }
+        private Point3d At(int i) => new Point3d(_pts[i].X, _pts[i].Y, Elevation);
+        private int SegCount => _pts.Count < 2 ? 0 : (_closed ? _pts.Count : _pts.Count - 1);
 
-        public double Length { get { var p = Points; double s = 0; for (int i = 0; i < SegCount; i++) s += p[i].DistanceTo(p[(i + 1) % p.Count]); return s; } }
+        public double Length { get { double s = 0; for (int i = 0; i < SegCount; i++) s += At(i).DistanceTo(At((i + 1) % _pts.Count)); return s; } }
         public override double StartParam => 0;
         public override double EndParam => SegCount;
         public override Point3d GetPointAtParameter(double value)
         {
-            var p = Points;
-            if (p.Count == 0) return Point3d.Origin;
-            if (SegCount == 0) return p[0];
+            if (_pts.Count == 0) return Point3d.Origin;
+            if (SegCount == 0) return At(0);
             value = Math.Max(0, Math.Min(SegCount, value));
             int i = Math.Min(SegCount - 1, (int)Math.Floor(value));
-            var a = p[i]; var b = p[(i + 1) % p.Count];
+            var a = At(i); var b = At((i + 1) % _pts.Count);
             return a + (b - a) * (value - i);
         }
         internal override IEnumerable<Point3d> Sample(int perSpan = 64)
         {
-            var p = Points;
-            foreach (var q in p) yield return q;
-            if (_closed && p.Count > 0) yield return p[0];
+            for (int i = 0; i < _pts.Count; i++) yield return At(i);
+            if (_closed && _pts.Count > 0) yield return At(0);
         }
 
-        public IEnumerator<ObjectId> GetEnumerator() => Vertices.Where(v => !v.IsErased).Select(v => v.ObjectId).ToList().GetEnumerator();
+        /// <summary>Ids of vertex objects showing the vertices (owned by this polyline, not stored on their own).</summary>
+        public IEnumerator<ObjectId> GetEnumerator() =>
+            Enumerable.Range(0, _pts.Count).Select(i => new Vertex2d(At(i), 0, 0, 0, 0) { Db = Db, Owner = ObjectId }.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        internal override IEnumerable<DBObject> OwnedObjects() => Vertices;
-        internal override void RemoveOwned(DBObject child) { if (child is Vertex2d v) Vertices.Remove(v); }
 
         protected internal override void SaveFields(DwgFields f)
         {
             base.SaveFields(f);
+            f.Set("vertices", _pts.Select(p => new Point3d(p.X, p.Y, 0)));
             if (_closed) f.Set("closed", true);
             if (Elevation != 0) f.Set("elevation", Elevation);
-            f.Set("vertices", DwgFields.JoinList(Vertices.Where(v => !v.IsErased).Select(v => v.Handle.ToString())));
         }
         protected internal override void LoadFields(DwgFields f)
         {
             base.LoadFields(f);
+            _pts.Clear(); _pts.AddRange(f.Pts("vertices").Select(p => new Point2d(p.X, p.Y)));
             _closed = f.Bool("closed");
             Elevation = f.Dbl("elevation");
-            Vertices.Clear();
-            var list = f.Get("vertices");
-            if (!string.IsNullOrEmpty(list))
-                foreach (var h in DwgFields.SplitList(list))
-                    if (f.Resolve?.Invoke(h) is Vertex2d v) Vertices.Add(v);
-            // hand-written drawings may give the vertex positions directly
-            foreach (var p in f.Pts("points"))
-            {
-                var v = new Vertex2d(new Point3d(p.X, p.Y, Elevation), 0, 0, 0, 0);
-                Vertices.Add(v);
-                if (Db != null) Db.AddObject(v, ObjectId);
-            }
         }
     }
 
@@ -91,7 +76,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Bulge { get; set; }
         public override Extents3d GeometricExtents => new Extents3d(Position, Position);
-        protected internal override void SaveFields(DwgFields f) { base.SaveFields(f); f.Set("position", Position); if (Bulge != 0) f.Set("bulge", Bulge); }
-        protected internal override void LoadFields(DwgFields f) { base.LoadFields(f); Position = f.Pt("position"); Bulge = f.Dbl("bulge"); }
     }
 }
