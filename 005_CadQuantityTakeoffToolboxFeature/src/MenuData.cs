@@ -7,7 +7,7 @@ internal static class MenuData
 {
     /// <summary>
     /// Each entry pairs a menu group, a display label and a command name; the label repeats the
-    /// command name in brackets, so renaming a command means editing both strings. Groups 7 to 9
+    /// command name in brackets, so renaming a command means editing both strings. Groups 7 to 12
     /// restart their label numbering at 1 rather than carrying the group prefix, unlike groups 1 to
     /// 6.
     /// </summary>
@@ -59,5 +59,23 @@ internal static class MenuData
         // 9.涵洞建模
         new MenuEntry("9.涵洞建模", "1.拱涵(SZ_M_ACULV)", "SZ_M_ACULV"),
         new MenuEntry("9.涵洞建模", "2.涵洞洞口(SZ_M_CHEAD)", "SZ_M_CHEAD"),
+        // 10.市政土方
+        new MenuEntry("10.市政土方", "1.方格网土方(SZFGW)", "SZFGW"),
+        new MenuEntry("10.市政土方", "2.三角网土方(SZTIN)", "SZTIN"),
+        new MenuEntry("10.市政土方", "3.管道沟槽土方(GWTWF)", "GWTWF"),
+        // 11.线路设计
+        new MenuEntry("11.线路设计", "1.线路参数(XLCX)", "XLCX"),
+        new MenuEntry("11.线路设计", "2.平曲线(HPQX)", "HPQX"),
+        new MenuEntry("11.线路设计", "3.纵断面(ZQX)", "ZQX"),
+        new MenuEntry("11.线路设计", "4.重建线路(XLREB)", "XLREB"),
+        new MenuEntry("11.线路设计", "5.导出线路表(XLDC)", "XLDC"),
+        new MenuEntry("11.线路设计", "6.桩号偏距(ZHPC)", "ZHPC"),
+        new MenuEntry("11.线路设计", "7.规范检查(GFJC)", "GFJC"),
+        // 12.线路出图与土方
+        new MenuEntry("12.线路出图与土方", "1.地面模型(DMTJ)", "DMTJ"),
+        new MenuEntry("12.线路出图与土方", "2.纵断面图(ZDMX)", "ZDMX"),
+        new MenuEntry("12.线路出图与土方", "3.横断面图(DMTX)", "DMTX"),
+        new MenuEntry("12.线路出图与土方", "4.路基土方(LDTF)", "LDTF"),
+        new MenuEntry("12.线路出图与土方", "5.线路自检(XLZJ)", "XLZJ"),
     ];
 }

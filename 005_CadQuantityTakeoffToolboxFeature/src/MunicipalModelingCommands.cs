@@ -95,9 +95,9 @@ public static class MunicipalModelingCommands
         // The component code is not remembered: each run offers "Y1" again. Only the spec,
         // diameter and wall thickness persist.
         string code = p.Text("code", "Y1");
-        // ptsOnly: true means the path comes from picked points rather than a selected entity. The
+        // allowPath: true means the path may be picked as points rather than one straight axis. The
         // start, end and path are passed through to the component as given.
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "管道", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "管道", allowPath: true);
         var c = new Model3DComponent { Kind = "pipe", Code = code, Specification = _pipeSpec, StartPoint = start, EndPoint = end, PathPoints = path,
                                        Diameter = _pipeOuterDiameter, WallThickness = _pipeWallThickness };
         Model3DCommandHelpers.Write(doc, ed, Prefix, "市政管道", c, MunicipalModelKinds.Find("pipe"), XDataApp);
@@ -148,7 +148,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("code", "构件编号", "LYS1"));
         _curbWidth = p.Number("width", _curbWidth); _curbHeight = p.Number("height", _curbHeight);
         string code = p.Text("code", "LYS1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "路缘石", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "路缘石", allowPath: true);
         // The specification is built from width and height joined by "x", so the takeoff can group
         // curbs by section size.
         var c = new Model3DComponent { Kind = "curb", Code = code, Specification = Model3DJson.N(_curbWidth) + "x" + Model3DJson.N(_curbHeight),
@@ -167,7 +167,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("code", "构件编号", "PSG1"));
         _gutterWidth = p.Number("width", _gutterWidth); _gutterHeight = p.Number("height", _gutterHeight);
         string code = p.Text("code", "PSG1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "排水沟", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "排水沟", allowPath: true);
         // Gutters use the same width-by-height specification as curbs, built from clear width and
         // depth.
         var c = new Model3DComponent { Kind = "gutter", Code = code, Specification = Model3DJson.N(_gutterWidth) + "x" + Model3DJson.N(_gutterHeight),
@@ -187,7 +187,7 @@ public static class MunicipalModelingCommands
         // The top elevation is not remembered; it defaults to 0 on every run. Only the thickness
         // persists.
         double top = p.Number("top_elevation", 0); string spec = p.Text("specification", "透水砖"); string code = p.Text("code", "RXD1");
-        var outline = Model3DCommandHelpers.POutline(ed, doc, Prefix, "人行道", ptsOnly: false);
+        var outline = Model3DCommandHelpers.POutline(ed, doc, Prefix, "人行道", forcePolyline: false);
         var c = new Model3DComponent { Kind = "sidewalk", Code = code, OutlinePoints = outline, Specification = spec, TopElevation = top, Thickness = _sidewalkThickness };
         Model3DCommandHelpers.Write(doc, ed, Prefix, "人行道", c, MunicipalModelKinds.Find("sidewalk"), XDataApp);
     });
@@ -202,7 +202,7 @@ public static class MunicipalModelingCommands
         // are offered again each time.
         double d = p.Number("diameter", 1200); double wall = p.Number("wall_thickness", 120);
         string spec = p.Text("specification", "1-φ1000"); string code = p.Text("code", "GH1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "管涵", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "管涵", allowPath: true);
         var c = new Model3DComponent { Kind = "pipe_culvert", Code = code, Specification = spec, StartPoint = start, EndPoint = end, PathPoints = path, Diameter = d, WallThickness = wall };
         Model3DCommandHelpers.Write(doc, ed, Prefix, "管涵", c, MunicipalModelKinds.Find("pipe_culvert"), XDataApp);
     });
@@ -217,7 +217,7 @@ public static class MunicipalModelingCommands
         // A wall thickness of 0 means a solid box section, as the field label states.
         _culvertWidth = p.Number("width", _culvertWidth); _culvertHeight = p.Number("height", _culvertHeight); _culvertWall = p.Number("wall_thickness", _culvertWall);
         string spec = p.Text("specification", "2-3000×2500"); string code = p.Text("code", "XH1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "箱涵", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "箱涵", allowPath: true);
         var c = new Model3DComponent { Kind = "box_culvert", Code = code, Specification = spec, StartPoint = start, EndPoint = end, PathPoints = path,
                                        Width = _culvertWidth, Height = _culvertHeight, WallThickness = _culvertWall };
         Model3DCommandHelpers.Write(doc, ed, Prefix, "箱涵", c, MunicipalModelKinds.Find("box_culvert"), XDataApp);
@@ -231,7 +231,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("specification", "断面类型", "三心圆拱"), ParamField.Text("code", "构件编号", "SD1"));
         _tunnelWidth = p.Number("width", _tunnelWidth); _tunnelHeight = p.Number("height", _tunnelHeight);
         string spec = p.Text("specification", "三心圆拱"); string code = p.Text("code", "SD1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "隧道", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, Prefix, "隧道", allowPath: true);
         // The tunnel is the only command here that sets the "arch" section shape. Width is the
         // span and height includes the arch.
         var c = new Model3DComponent { Kind = "tunnel", Code = code, Specification = spec, StartPoint = start, EndPoint = end, PathPoints = path,
@@ -249,7 +249,7 @@ public static class MunicipalModelingCommands
         // and 0.
         double t = p.Number("thickness", 100); double top = p.Number("top_elevation", 0);
         string spec = p.Text("specification", "沥青混凝土"); string code = p.Text("code", "QM1");
-        var outline = Model3DCommandHelpers.POutline(ed, doc, Prefix, "桥面", ptsOnly: false);
+        var outline = Model3DCommandHelpers.POutline(ed, doc, Prefix, "桥面", forcePolyline: false);
         var c = new Model3DComponent { Kind = "bridge_deck", Code = code, Specification = spec, OutlinePoints = outline, TopElevation = top, Thickness = t };
         Model3DCommandHelpers.Write(doc, ed, Prefix, "桥面铺装", c, MunicipalModelKinds.Find("bridge_deck"), XDataApp);
     });
@@ -303,7 +303,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("code", "构件编号", "CP1"));
         _lawnThickness = p.Number("thickness", _lawnThickness);
         double top = p.Number("top_elevation", 0); string spec = p.Text("specification", "混播草坪"); string code = p.Text("code", "CP1");
-        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "草坪", ptsOnly: false);
+        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "草坪", forcePolyline: false);
         // The lawn thickness is the planting-soil depth below the given top elevation.
         var c = new Model3DComponent { Kind = "lawn", Code = code, OutlinePoints = outline, Specification = spec, TopElevation = top, Thickness = _lawnThickness };
         Model3DCommandHelpers.Write(doc, ed, GardenPrefix, "草坪", c, MunicipalModelKinds.Find("lawn"), XDataApp);
@@ -322,7 +322,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("code", "构件编号", "YL1"));
         _pavingThickness = p.Number("thickness", _pavingThickness);
         double top = p.Number("top_elevation", 0); string spec = p.Text("specification", "芝麻灰花岗岩"); string code = p.Text("code", "YL1");
-        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "铺装", ptsOnly: false);
+        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "铺装", forcePolyline: false);
         var c = new Model3DComponent { Kind = "paving", Code = code, Specification = spec, OutlinePoints = outline, TopElevation = top, Thickness = _pavingThickness };
         Model3DCommandHelpers.Write(doc, ed, GardenPrefix, "园路铺装", c, MunicipalModelKinds.Find("paving"), XDataApp);
     });
@@ -335,7 +335,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("specification", "材质", "镀锌钢"), ParamField.Text("code", "构件编号", "WL1"));
         _fenceWidth = p.Number("width", _fenceWidth); _fenceHeight = p.Number("height", _fenceHeight);
         string spec = p.Text("specification", "镀锌钢"); string code = p.Text("code", "WL1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, GardenPrefix, "围栏", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, GardenPrefix, "围栏", allowPath: true);
         var c = new Model3DComponent { Kind = "fence", Code = code, Specification = spec, StartPoint = start, EndPoint = end, PathPoints = path,
                                        Width = _fenceWidth, Height = _fenceHeight };
         Model3DCommandHelpers.Write(doc, ed, GardenPrefix, "围栏", c, MunicipalModelKinds.Find("fence"), XDataApp);
@@ -352,7 +352,7 @@ public static class MunicipalModelingCommands
             ParamField.Text("specification", "材质", "砖砌"), ParamField.Text("code", "构件编号", "JQ1"));
         _wallThickness = p.Number("width", _wallThickness); _wallHeight = p.Number("height", _wallHeight);
         string spec = p.Text("specification", "砖砌"); string code = p.Text("code", "JQ1");
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, GardenPrefix, "景墙", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, GardenPrefix, "景墙", allowPath: true);
         var c = new Model3DComponent { Kind = "landscape_wall", Code = code, Specification = spec, StartPoint = start, EndPoint = end, PathPoints = path,
                                        Width = _wallThickness, Height = _wallHeight };
         Model3DCommandHelpers.Write(doc, ed, GardenPrefix, "景墙", c, MunicipalModelKinds.Find("landscape_wall"), XDataApp);
@@ -370,7 +370,7 @@ public static class MunicipalModelingCommands
         _rockeryHeight = p.Number("height", _rockeryHeight); _rockeryTopScale = p.Number("top_scale", _rockeryTopScale);
         // The default seed is fixed, so rockeries made with defaults all share the same seed.
         int seed = p.Integer("random_seed", 20261115); string spec = p.Text("specification", "太湖石"); string code = p.Text("code", "JS1");
-        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "假山底面", ptsOnly: false);
+        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "假山底面", forcePolyline: false);
         // The rockery base elevation is asked for separately at the command line because the
         // outline pick gives only a plan shape. Pressing Enter gives 0.
         double bottom = Model3DCommandHelpers.PNum(ed, GardenPrefix, "底面标高 <0>", 0);
@@ -389,7 +389,7 @@ public static class MunicipalModelingCommands
         string spec = p.Text("specification", "钢筋混凝土"); string code = p.Text("code", "CB1");
         // The picked path is the centreline of the pool wall. The wall thickness is applied across
         // that line.
-        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, GardenPrefix, "池壁中线", ptsOnly: true);
+        var (start, end, path) = Model3DCommandHelpers.PAxisOrPath(ed, GardenPrefix, "池壁中线", allowPath: true);
         var c = new Model3DComponent { Kind = "pool_wall", Code = code, Specification = spec, StartPoint = start, EndPoint = end, PathPoints = path,
                                        Width = _poolWallThickness, Height = _poolWallHeight };
         Model3DCommandHelpers.Write(doc, ed, GardenPrefix, "水池池壁", c, MunicipalModelKinds.Find("pool_wall"), XDataApp);
@@ -406,7 +406,7 @@ public static class MunicipalModelingCommands
         // only if the wall was built from a ground level of 0.
         _poolFloorThickness = p.Number("thickness", _poolFloorThickness); double top = p.Number("top_elevation", -1500);
         string spec = p.Text("specification", "钢筋混凝土"); string code = p.Text("code", "CD1");
-        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "池底", ptsOnly: false);
+        var outline = Model3DCommandHelpers.POutline(ed, doc, GardenPrefix, "池底", forcePolyline: false);
         var c = new Model3DComponent { Kind = "pool_floor", Code = code, Specification = spec, OutlinePoints = outline,
                                        TopElevation = top, Thickness = _poolFloorThickness };
         Model3DCommandHelpers.Write(doc, ed, GardenPrefix, "水池池底", c, MunicipalModelKinds.Find("pool_floor"), XDataApp);
