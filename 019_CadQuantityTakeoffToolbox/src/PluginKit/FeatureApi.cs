@@ -58,7 +58,7 @@ public static class FeatureApiArgs
         return true;
     }
 
-    public static string String(JsonElement args, string name, string defaultValue)
+    public static string String(JsonElement args, string name, string defaultValue = null)
     {
         JsonElement v = default;
         if (!TryGet(args, name, ref v)) return defaultValue;
@@ -70,7 +70,7 @@ public static class FeatureApiArgs
         };
     }
 
-    public static double Double(JsonElement args, string name, double defaultValue)
+    public static double Double(JsonElement args, string name, double defaultValue = 0)
     {
         JsonElement v = default;
         if (!TryGet(args, name, ref v)) return defaultValue;
