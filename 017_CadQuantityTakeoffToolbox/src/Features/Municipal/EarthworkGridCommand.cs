@@ -330,8 +330,8 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
                 try
                 {
                     // The whole file is read at once; read or parse errors are caught, reported
-                    // and turned into null.
-                    var cloud = SurveyPointCloud.ParseDat(File.ReadAllText(dlg.FileName), true);
+                    // and turned into null. The east (Y) column comes first and is the drawing X.
+                    var cloud = SurveyPointCloud.ParseDat(File.ReadAllText(dlg.FileName), false);
                     ed.WriteMessage($"\n已解析 {cloud.Points.Count} 个测量点。");
                     return new List<SurveyPoint>(cloud.Points);
                 }
