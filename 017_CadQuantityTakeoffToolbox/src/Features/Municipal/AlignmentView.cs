@@ -252,10 +252,10 @@ internal sealed class AlignmentView : UserControl
         var curvePage = new TabPage("平曲线 交点") { BackColor = SystemColors.Window };
         _curvesGrid = CreateGrid(new[] { "序号", "X", "Y", "半径 R", "缓和 Ls", "切线 T", "曲线长 L", "外距 E" },
             readOnlyColumns: new[] { ColCurveT, ColCurveL, ColCurveE });
-        // Only real rows (RowIndex ≥ 0) and data columns (index > 0) trigger recalculation.
-        // Renumber writes column 0, so ignoring that column also keeps renumbering from looping
-        // back into RecalcCurves.
-        _curvesGrid.CellValueChanged += (_, e) => { if (!_loading && e.RowIndex >= 0 && e.ColumnIndex > 0) RecalcCurves(); };
+        // Only real rows (RowIndex ≥ 0) and input columns (after the index, before T/L/E) trigger
+        // recalculation. Renumber writes column 0 and RecalcCurves writes T/L/E, so ignoring those
+        // columns keeps both from looping back into RecalcCurves.
+        _curvesGrid.CellValueChanged += (_, e) => { if (!_loading && e.RowIndex >= 0 && e.ColumnIndex > 0 && e.ColumnIndex < ColCurveT) RecalcCurves(); };
         curvePage.Controls.Add(_curvesGrid);
         // The hint bar is docked Top while the grid is docked Fill; the BringToFront calls below
         // decide which one docking lays out first.
@@ -265,7 +265,7 @@ internal sealed class AlignmentView : UserControl
         var profilePage = new TabPage("纵曲线 变坡点") { BackColor = SystemColors.Window };
         _profileGrid = CreateGrid(new[] { "序号", "桩号", "高程", "竖曲线 R", "切线 T", "外距 E" },
             readOnlyColumns: new[] { ColProfileT, ColProfileE });
-        _profileGrid.CellValueChanged += (_, e) => { if (!_loading && e.RowIndex >= 0 && e.ColumnIndex > 0) RecalcProfile(); };
+        _profileGrid.CellValueChanged += (_, e) => { if (!_loading && e.RowIndex >= 0 && e.ColumnIndex > 0 && e.ColumnIndex < ColProfileT) RecalcProfile(); };
         profilePage.Controls.Add(_profileGrid);
         profilePage.Controls.Add(BuildGridHost(_profileGrid, "桩号必须递增；竖曲线半径填 0 = 该点不设竖曲线"));
         tabs.TabPages.Add(profilePage);
@@ -273,7 +273,7 @@ internal sealed class AlignmentView : UserControl
         var breakPage = new TabPage("断链") { BackColor = SystemColors.Window };
         _breaksGrid = CreateGrid(new[] { "序号", "新桩号", "老桩号", "类型", "断链值" },
             readOnlyColumns: new[] { ColBreakKind, ColBreakValue });
-        _breaksGrid.CellValueChanged += (_, e) => { if (!_loading && e.RowIndex >= 0 && e.ColumnIndex > 0) RecalcBreaks(); };
+        _breaksGrid.CellValueChanged += (_, e) => { if (!_loading && e.RowIndex >= 0 && e.ColumnIndex > 0 && e.ColumnIndex < ColBreakKind) RecalcBreaks(); };
         breakPage.Controls.Add(_breaksGrid);
         breakPage.Controls.Add(BuildGridHost(_breaksGrid,
             "写法 新桩号 = 老桩号（同一位置）：新>老 = 长链（桩号重叠），新<老 = 短链（桩号间断）"));

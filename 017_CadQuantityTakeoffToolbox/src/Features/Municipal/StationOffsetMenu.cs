@@ -118,15 +118,15 @@ internal static class StationOffsetMenu
                 // 偏距非零才画一条引线，零偏距画引线就是一个重叠的点
                 if (center.DistanceTo(at) > 1e-6)
                 {
-                    var leader = new Line(at, center) { Layer = layer };
-                    leader.SetDatabaseDefaults();
+                    var leader = new Line(at, center);
+                    leader.SetDatabaseDefaults(); leader.Layer = layer;
                     space.AppendEntity(leader);
                     transaction.AddNewlyCreatedDBObject(leader, true);
                 }
                 // The marker radius of 0.4, the text height of 2.5 and the 1.2 label shift are
                 // fixed drawing-unit sizes, independent of any scale.
-                var marker = new Circle(center, Vector3d.ZAxis, 0.4) { Layer = layer };
-                marker.SetDatabaseDefaults();
+                var marker = new Circle(center, Vector3d.ZAxis, 0.4);
+                marker.SetDatabaseDefaults(); marker.Layer = layer;
                 space.AppendEntity(marker);
                 transaction.AddNewlyCreatedDBObject(marker, true);
 
@@ -141,9 +141,8 @@ internal static class StationOffsetMenu
                     Height = 2.5,
                     TextString = string.Format(CultureInfo.InvariantCulture, "{0}  {1}{2:0.###}m  H={3:0.###}",
                         AlignmentMath.FormatStation(result.Station), side, Math.Abs(result.Offset), result.Elevation),
-                    Layer = layer
                 };
-                label.SetDatabaseDefaults();
+                label.SetDatabaseDefaults(); label.Layer = layer;
                 space.AppendEntity(label);
                 transaction.AddNewlyCreatedDBObject(label, true);
                 transaction.Commit();
