@@ -18,6 +18,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
     /// </summary>
     internal static class ComponentLibraryCommands
     {
+        [CadQuantityTakeoffToolbox.Features.Sdk.CadCommand("GJK")]
         public static void ComponentLibrary()
         {
             EditComponentsDialog();

@@ -12,13 +12,29 @@ namespace CadQuantityTakeoffToolbox.Features.General;
 //
 // 自检把“路由名 ↔ 菜单表”比对到人直接看得见（缺一条就列出来），
 // 比单读一个数字明确。
-public sealed class GeneralFeature : IFeatureApi, IFeatureSelfTest
+public sealed class GeneralFeature : IFeature, IFeatureApi, IFeatureSelfTest
 {
     // 自检读的是激活时记住的那份。
     private static GeneralFeature? Instance;
 
     private FeatureContext? _ctx;
     private FeatureMenuBinder.Result? _bind;
+
+    // 激活：绑定菜单（一张 MenuData），挂坐标标注随动与启动时的构件库模板同步，退出时清理属性面板。
+    public void Activate(FeatureContext context)
+    {
+        Instance = this;
+        _ctx = context;
+        _bind = FeatureMenuBinder.Bind(context, MenuData.Entries, GetType().Assembly);
+        // A binding problem is logged but does not stop activation; SelfTest reports it again.
+        if (!_bind.Ok) context.Services.Log("[通用] 菜单绑定异常：" + _bind.Describe());
+        HookCoordinateLabelReactor(context);
+        ComponentLibraryExcel.SyncOnStartup();
+        PropertyPaletteHost.Init();
+        context.Effect(PropertyPaletteHost.Terminate);
+        context.Effect(ComponentPropsHost.Terminate);
+        context.Services.Log($"[{context.FeatureId}] 已激活（{_bind.Registered} 个菜单项）");
+    }
 
     // 菜单入口：一键自检。本模块只读自检，不改图纸。
     [CadCommand("MKZJ")]
