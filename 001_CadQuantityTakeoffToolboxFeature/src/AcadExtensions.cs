@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Windows.OPM;
 using CadQuantityTakeoffToolbox.Features.Sdk.Panels;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using CadQuantityTakeoffToolbox;
 using CadQuantityTakeoffToolbox.Features.Boq;
-using CadQuantityTakeoffToolbox.Features.General.Core;
 using CadQuantityTakeoffToolbox.Features.Sdk;
 using CadQuantityTakeoffToolbox.PluginKit;
 using CadQuantityTakeoffToolbox.Takeoff;

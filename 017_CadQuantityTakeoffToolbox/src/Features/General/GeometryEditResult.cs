@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using RuntimeException = Autodesk.AutoCAD.Runtime.Exception;
-using CadQuantityTakeoffToolbox.Diagnostics;
 using CadQuantityTakeoffToolbox.Features.Sdk;
 using CadQuantityTakeoffToolbox.Modeling3D;
 

@@ -6,7 +6,6 @@
  */
 using System.Drawing;
 using System.Windows.Forms;
-using CadQuantityTakeoffToolbox.Features.Ui;
 using CadQuantityTakeoffToolbox.Modeling3D;
 
 namespace CadQuantityTakeoffToolbox.Features.General;
