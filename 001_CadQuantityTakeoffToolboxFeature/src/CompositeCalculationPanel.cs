@@ -126,6 +126,44 @@ public class CompositeCalculationPanel : UserControl
         return true;
     }
 
+    /// <summary>若有待导入的工程量文字（其他面板按算式转交过来），载入它的算式与关联图元。</summary>
+    public void ConsumePendingImport()
+    {
+        var id = XDataManager.PendingImport;
+        if (id.IsNull || id.IsErased || id.IsEffectivelyErased) return;
+        XDataManager.ClearPendingImport();
+        ImportFromText(id);
+    }
+
+    /// <summary>按工程量文字上的 QuantityType 算式与 LinkedHandles 重建算式（操作数按顺序对应句柄）。</summary>
+    internal void ImportFromText(ObjectId textId)
+    {
+        string expr;
+        List<string> handles;
+        using (var tr = textId.Database.TransactionManager.StartTransaction())
+        {
+            if (tr.GetObject(textId, OpenMode.ForRead) is not Entity text) return;
+            expr = XDataManager.GetQuantityType(text) ?? "";
+            handles = XDataManager.ReadLinkedHandles(text);
+            tr.Commit();
+        }
+        Clear();
+        int next = 0;
+        foreach (var token in XDataManager.TokenizeQuantityType(expr))
+        {
+            int dim = XDataManager.OperatorDimension(token);
+            if (dim == -2) { AddToken(token, token); continue; }
+            // 汇总记号（如 LengthSum）按单个同维度操作数逐个载入其余句柄
+            string single = token.EndsWith("Sum") ? token.Substring(0, token.Length - 3) : token;
+            int take = token.EndsWith("Sum") ? handles.Count - next : 1;
+            for (int i = 0; i < take && next < handles.Count; i++, next++)
+            {
+                if (i > 0) AddToken("+", "+");
+                AddOperand(textId.Database, handles[next], single, dim);
+            }
+        }
+    }
+
     private void Backspace()
     {
         if (_tokens.Count == 0) return;
