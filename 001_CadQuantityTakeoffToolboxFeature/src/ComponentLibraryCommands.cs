@@ -43,7 +43,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
             var searchPanel = new Panel { Dock = DockStyle.Top, Height = m.Px(2.6f), Padding = new Padding(m.Px(0.5f)) };
             var txtSearch = new TextBox { Dock = DockStyle.Fill, Font = m.Font };
-            txtSearch.PlaceholderText = "搜索构件（名称/转换系数）...";
+            new ToolTip().SetToolTip(txtSearch, "搜索构件（名称/转换系数）..."); // Mono 的 TextBox 没有 PlaceholderText
             searchPanel.Controls.Add(txtSearch);
 
             var grid = DialogStyle.CreateGrid();

@@ -189,7 +189,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 string searchPath = !string.IsNullOrEmpty(hostDir)
                     ? hostDir
                     : Path.GetDirectoryName(DbPath);
-                if (!string.IsNullOrEmpty(searchPath))
+                if (!string.IsNullOrEmpty(searchPath) && Environment.OSVersion.Platform == PlatformID.Win32NT) // kernel32 只在 Windows 上有
                     SetDllDirectory(searchPath);
                 SQLitePCL.Batteries_V2.Init();
                 _initialized = true;

@@ -922,7 +922,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
         null, new FormDialogOptions { Hint = "计算:(主量+附加)×系数 · 附加默认图纸单位" });
         // The placeholder is set only when the editor really is a TextBox.
         if (dialog.EditorOf("attach") is TextBox attachBox)
-            attachBox.PlaceholderText = "如 2.0+1.5 或 {主量}*0.025（与图纸单位相同）";
+            new ToolTip().SetToolTip(attachBox, "如 2.0+1.5 或 {主量}*0.025（与图纸单位相同）"); // Mono 的 TextBox 没有 PlaceholderText
         if (dialog.ShowDialog() != DialogResult.OK) return;
         qType = Value(dialog, "quantityType");
         conv = Value(dialog, "conv").Trim();
