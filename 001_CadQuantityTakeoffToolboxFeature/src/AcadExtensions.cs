@@ -643,7 +643,7 @@ internal static class PropertyPaletteCommands
         {
             // Every name is given dispid 0. The property is identified by its GUID and callbacks,
             // not by dispatch.
-            for (int i = 0; i < cNames; i++) rgDispId[i] = 0;
+            for (int i = 0; i < cNames; i++) rgDispId[i] = IntPtr.Zero;
             return S_OK;
         }
 

@@ -55,7 +55,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             {
                 grid.Rows.Add(c.Name, c.Get("Conv"));
             }
-            DialogStyle.DistributeColumnWidths(grid, dlg.ClientSize.Width, restore: true);
+            DialogStyle.DistributeColumnWidths(grid, dlg.ClientSize.Width, forceRecompute: true);
             dlg.Controls.Add(grid);
             txtSearch.TextChanged += (_, _) =>
             {
@@ -210,7 +210,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // 删除构件：仅从当前列表移除, 不改动 Excel
                 comps.RemoveAt(idx);
                 grid.Rows.RemoveAt(idx);
-                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, restore: true);
+                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, forceRecompute: true);
             };
 
             // 写入本图纸构件库字典（同名已存在则跳过）, 不写 Excel。
@@ -267,7 +267,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     grid.Rows.Add(c.Name, c.Get("Conv"));
                 }
                 // 刷新列表尺寸(列宽均分填满可用区)
-                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, restore: true);
+                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, forceRecompute: true);
             }
 
             // 挑选窗口（两库共用）
@@ -301,7 +301,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     g.Rows[idx].Cells["Sel"].ReadOnly = present;
                     if (present) { g.Rows[idx].Cells["Name"].Style.ForeColor = Color.Gray; }
                 }
-                DialogStyle.DistributeColumnWidths(g, pick.ClientSize.Width, restore: true);
+                DialogStyle.DistributeColumnWidths(g, pick.ClientSize.Width, forceRecompute: true);
                 pick.Controls.Add(g);
                 var btnHeight = pm.Px(1.9f);
                 var pickGap = pm.Px(0.8f);    // 底部按钮距底边间距

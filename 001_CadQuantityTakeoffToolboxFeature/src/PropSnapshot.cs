@@ -1,5 +1,6 @@
 // 构件属性面板（BMAP）的数据：选中图元合并后的一组属性行（ComponentPropsBuilder 生成，PropsView 显示与编辑）。
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace CadQuantityTakeoffToolbox.Features.General
@@ -13,6 +14,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
         public string Subtitle { get; set; } = "";
         /// <summary>有构件名、编码、构件类型或实例参数时为 true。</summary>
         public bool Recognized { get; set; }
+        /// <summary>某一类的属性行，按加入顺序。</summary>
+        public IEnumerable<PropRow> Of(PropKind kind) => Rows.Where(r => r.Kind == kind);
     }
 
     /// <summary>一行属性：键（qty:/model:/node:/comp:/ref:/inst:/payload:/xdump: 前缀）、显示名与合并值。</summary>

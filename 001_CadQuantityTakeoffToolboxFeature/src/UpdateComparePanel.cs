@@ -11,6 +11,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using FlowDirection = System.Windows.Forms.FlowDirection;
 
 namespace CadQuantityTakeoffToolbox.Features.General
 {

@@ -26,3 +26,16 @@ namespace System.Net.Http
         }
     }
 }
+
+namespace System.Linq
+{
+    public static class MonoLinqCompat
+    {
+        extension<TFirst>(System.Collections.Generic.IEnumerable<TFirst> first)
+        {
+            /// <summary>Pairs the two sequences as (First, Second) tuples (.NET Core 3+).</summary>
+            public System.Collections.Generic.IEnumerable<(TFirst First, TSecond Second)> Zip<TSecond>(System.Collections.Generic.IEnumerable<TSecond> second) =>
+                Enumerable.Zip(first, second, (a, b) => (a, b));
+        }
+    }
+}

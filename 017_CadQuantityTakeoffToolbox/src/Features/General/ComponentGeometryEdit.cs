@@ -325,7 +325,7 @@ public static class ComponentGeometryEdit
             // along its own side. Anchoring at the minimum end makes a Z resize grow from the
             // bottom, which the correction below assumes.
             SculptResult resized = SolidSculpt.ResizeAlong(
-                solid, AxisVector(axis, rotation), target, SculptAnchor.Min, atModelSpan: true, hasOpenings: hasOpenings);
+                solid, AxisVector(axis, rotation), target, SculptAnchor.Min, multiFace: true, outerOnly: hasOpenings);
             if (!resized.Ok)
             {
                 return $"{CadData.LabelOf(field)}改成 {target:0.###} 失败：" + resized.Error;

@@ -25,6 +25,7 @@ using Autodesk.AutoCAD.Geometry;
 using unvell.ReoGrid;
 using Zuby.ADGV;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
+using FlowDirection = System.Windows.Forms.FlowDirection;
 
 namespace CadQuantityTakeoffToolbox.Features.General;
 
@@ -1204,7 +1205,7 @@ internal static class DataExchangeCommand
                 // The table is appended to model space and registered with the transaction only
                 // after it has been filled and merged.
                 _ = modelSpace.AppendEntity(table);
-                _ = tr.AddNewlyCreatedDBObject(table, true);
+                tr.AddNewlyCreatedDBObject(table, true);
                 tr.Commit();
             }
             catch (Autodesk.AutoCAD.Runtime.Exception cadEx)
@@ -1344,7 +1345,7 @@ internal static class DataExchangeCommand
                     Attachment = AttachmentPoint.MiddleCenter
                 };
                 _ = modelSpace.AppendEntity(mtxt);
-                _ = tr.AddNewlyCreatedDBObject(mtxt, true);
+                tr.AddNewlyCreatedDBObject(mtxt, true);
                 currX += colWidth;
             }
             currY -= rH;
@@ -1439,7 +1440,7 @@ internal static class DataExchangeCommand
 
             mt.Attachment = center ? AttachmentPoint.MiddleCenter : AttachmentPoint.TopLeft;
             _ = modelSpace.AppendEntity(mt);
-            _ = tr.AddNewlyCreatedDBObject(mt, true);
+            tr.AddNewlyCreatedDBObject(mt, true);
         }
 
         // Whole-table paragraph: every cell of row 0 is written, empty ones included, while later
@@ -1564,7 +1565,7 @@ internal static class DataExchangeCommand
     {
         Line line = new(new Point3d(x1, y1, 0.0), new Point3d(x2, y2, 0.0));
         _ = modelSpace.AppendEntity(line);
-        _ = transaction.AddNewlyCreatedDBObject(line, true);
+        transaction.AddNewlyCreatedDBObject(line, true);
     }
 
     private static void CreateText(Transaction transaction, BlockTableRecord modelSpace, string text, double x, double y, double height)
@@ -1576,7 +1577,7 @@ internal static class DataExchangeCommand
             Height = height
         };
         _ = modelSpace.AppendEntity(dbText);
-        _ = transaction.AddNewlyCreatedDBObject(dbText, true);
+        transaction.AddNewlyCreatedDBObject(dbText, true);
     }
 
     /// <summary>

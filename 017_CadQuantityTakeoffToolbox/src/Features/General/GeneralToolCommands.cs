@@ -2,8 +2,8 @@
  * Menu handlers of the 校核与工具 group whose jobs are done by code elsewhere in the program and
  * that had no [CadCommand] yet: the geometry engine self-test (GeometryEngineTests), the generic
  * grip check and the simulated drag (Model3DGripOverrule), the clash check (SolidContactIndex),
- * generic modelling (CivilModelingCommands.Generic) and the door/window opening resync
- * (Model3DOpeningBinder.ResyncAll). Each one only gathers input, calls that code and reports.
+ * generic modelling (CivilModelingCommands.Generic, in GeneralToolCommands.Model.cs) and the
+ * door/window opening resync (Model3DOpeningBinder.ResyncAll). Each one only gathers input, calls that code and reports.
  */
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,6 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using CadQuantityTakeoffToolbox.Features.Civil;
 using CadQuantityTakeoffToolbox.Features.Sdk;
 using CadQuantityTakeoffToolbox.Modeling3D;
 using CadQuantityTakeoffToolbox.PluginKit;
@@ -19,7 +18,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace CadQuantityTakeoffToolbox.Features.General;
 
-internal static class GeneralToolCommands
+internal static partial class GeneralToolCommands
 {
     /// <summary>几何引擎验证：逐个用例构造实体（默认放进模型空间）、执行检查，报告通过/失败/边界。</summary>
     [CadCommand("QTOGEOM")]
@@ -136,10 +135,6 @@ internal static class GeneralToolCommands
         if (!string.IsNullOrEmpty(result.Note)) ed.WriteMessage("\n  " + result.Note);
         tr.Commit();
     }
-
-    /// <summary>通用建模：与土建「通用建模」同一参数面板与建模流程。</summary>
-    [CadCommand("MODEL")]
-    public static void GenericModel(FeatureContext context) => CivilModelingCommands.Generic(context);
 
     /// <summary>门窗洞同步：补平孤儿洞，逐樘重新开洞。</summary>
     [CadCommand("QTOSYNC")]

@@ -335,8 +335,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
         {
             // 1000 单位长的 Line
             var line = new Autodesk.AutoCAD.DatabaseServices.Line();
-            line.Start = new Point3d(0, 0, 0);
-            line.End = new Point3d(1000, 0, 0);
+            line.StartPoint = new Point3d(0, 0, 0);
+            line.EndPoint = new Point3d(1000, 0, 0);
 
             line.SetDatabaseDefaults();
             space.AppendEntity(line);

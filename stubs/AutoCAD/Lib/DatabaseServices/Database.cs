@@ -199,6 +199,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             header.Set("insunits", (int)Insunits);
             header.Set("clayer", ClayerName);
             header.Set("nod", NamedObjectsDictionaryId);
+            header.Set("fingerprintguid", FingerprintGuid);
             sb.Append(header.ToLine()).Append('\n');
             foreach (var o in _objects.Values.Where(x => !x.IsErased).OrderBy(x => x.HandleValue))
             {
@@ -223,6 +224,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!header.Bool("complete")) BuildDefaults();
             DrawingReader.Read(this, header, records.Where(r => r.Type != "HEADER").ToList());
             Insunits = (UnitsValue)header.Int("insunits", (int)UnitsValue.Millimeters);
+            FingerprintGuid = header.Str("fingerprintguid", FingerprintGuid);
             if (header.Has("clayer") && LayerExists(header.Str("clayer"))) Clayer = LayerNamed(header.Str("clayer"));
             Filename = Path.GetFullPath(fileName);
         }
