@@ -88,10 +88,10 @@ namespace CadStandIn
             Autodesk.AutoCAD.ApplicationServices.Application.RaiseIdle();
         }
 
-        /// <summary>While a command waits in a modal dialog, the window directives typed next act on it.</summary>
+        /// <summary>While a command (or a ribbon click: a line is running, so _timer waits) waits in a modal dialog, the window directives typed next act on it.</summary>
         private void ModalTick()
         {
-            if (!CadSession.Busy || !Application.OpenForms.Cast<Form>().Any(f => f.Modal)) return;
+            if (!(CadSession.Busy || !_timer.Enabled) || !Application.OpenForms.Cast<Form>().Any(f => f.Modal)) return;
             var next = CadSession.Input.Peek();
             if (next == null || !next.TrimStart().StartsWith(">") || !CadSession.Input.TryTake(out var line, 0)) return;
             _modalTimer.Stop();
