@@ -132,6 +132,7 @@ namespace CadStandIn
                 case ComboBox cb when cb.DropDownStyle == ComboBoxStyle.DropDownList: cb.SelectedIndex = cb.Items.Cast<object>().ToList().FindIndex(o => o.ToString() == value); break;
                 case CheckBox chk: chk.Checked = value == "1" || value.Equals("on", StringComparison.OrdinalIgnoreCase) || value.Equals("true", StringComparison.OrdinalIgnoreCase); break;
                 case null:
+                case Label _:
                     // a label followed by its field: set the next editable control after the label
                     var label = OpenForms().AsEnumerable().Reverse().SelectMany(All).FirstOrDefault(x => x is Label && Matches(x, key));
                     var field = label == null ? null : label.Parent.Controls.Cast<Control>().SkipWhile(x => x != label).Skip(1).FirstOrDefault(x => x is TextBoxBase || x is NumericUpDown || x is ComboBox);

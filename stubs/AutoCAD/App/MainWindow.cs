@@ -88,15 +88,29 @@ namespace CadStandIn
             Autodesk.AutoCAD.ApplicationServices.Application.RaiseIdle();
         }
 
-        /// <summary>While a command (or a ribbon click: a line is running, so _timer waits) waits in a modal dialog, the window directives typed next act on it.</summary>
+        /// <summary>Modal dialogs open when the directive being handled began (a dialog it opens is deeper).</summary>
+        private int _modalDepth;
+
+        /// <summary>
+        /// While a command (or a ribbon click: a line is running, so _timer waits) waits in a modal
+        /// dialog, the window directives typed next act on it; a modal dialog opened by such a
+        /// directive takes the directives after it.
+        /// </summary>
         private void ModalTick()
         {
-            if (!(CadSession.Busy || !_timer.Enabled) || !Application.OpenForms.Cast<Form>().Any(f => f.Modal)) return;
+            if (!(CadSession.Busy || !_timer.Enabled)) return;
+            int depth = Application.OpenForms.Cast<Form>().Count(f => f.Modal);
+            if (depth <= _modalDepth) return;
             var next = CadSession.Input.Peek();
             if (next == null || !next.TrimStart().StartsWith(">") || !CadSession.Input.TryTake(out var line, 0)) return;
-            _modalTimer.Stop();
+            int outer = _modalDepth;
+            _modalDepth = depth;
+            // a timer does not tick again while its handler runs: a dialog this directive opens gets its own
+            var nested = new System.Windows.Forms.Timer { Interval = 50 };
+            nested.Tick += (s, e) => ModalTick();
+            nested.Start();
             try { Directives.Handle(line.Trim(), this); }
-            finally { if (!IsDisposed) _modalTimer.Start(); }
+            finally { nested.Dispose(); _modalDepth = outer; }
         }
 
         internal IEnumerable<RibbonButton> RibbonButtons(RibbonTab tab)
