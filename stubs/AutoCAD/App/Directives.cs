@@ -65,6 +65,18 @@ namespace CadStandIn
                 var c = All(f).FirstOrDefault(x => Matches(x, key) && x.Visible);
                 if (c != null) return c;
             }
+            // "GROUP/TEXT": the control TEXT in the nearest container that also holds a control GROUP
+            // (a group's title label or box), for dialogs that repeat a label in several groups
+            var slash = key.IndexOf('/');
+            if (slash <= 0) return null;
+            string group = key.Substring(0, slash), name = key.Substring(slash + 1);
+            foreach (var f in OpenForms().AsEnumerable().Reverse())
+                foreach (var g in All(f).Where(x => Matches(x, group) && x.Visible))
+                    for (var p = (Control)g; p != null; p = p.Parent)
+                    {
+                        var c = All(p).FirstOrDefault(x => Matches(x, name) && x.Visible);
+                        if (c != null) return c;
+                    }
             return null;
         }
 
@@ -122,9 +134,11 @@ namespace CadStandIn
 
         private static void Set(string rest)
         {
-            var space = rest.IndexOf(' ');
-            var key = space < 0 ? rest : rest.Substring(0, space);
-            var value = space < 0 ? "" : rest.Substring(space + 1);
+            // a name with spaces is quoted: >set "File name:" value
+            var quoted = rest.StartsWith("\"") ? rest.IndexOf('"', 1) : -1;
+            var space = quoted > 0 ? quoted + 1 : rest.IndexOf(' ');
+            var key = quoted > 0 ? rest.Substring(1, quoted - 1) : space < 0 ? rest : rest.Substring(0, space);
+            var value = space < 0 || space >= rest.Length ? "" : rest.Substring(space + 1).TrimStart();
             var c = Find(key);
             switch (c)
             {
@@ -135,12 +149,22 @@ namespace CadStandIn
                 case Label _:
                     // a label followed by its field: set the next editable control after the label
                     var label = OpenForms().AsEnumerable().Reverse().SelectMany(All).FirstOrDefault(x => x is Label && Matches(x, key));
-                    var field = label == null ? null : label.Parent.Controls.Cast<Control>().SkipWhile(x => x != label).Skip(1).FirstOrDefault(x => x is TextBoxBase || x is NumericUpDown || x is ComboBox);
+                    var field = label == null ? null : FieldRightOf(label) ?? label.Parent.Controls.Cast<Control>().SkipWhile(x => x != label).Skip(1).FirstOrDefault(x => x is TextBoxBase || x is NumericUpDown || x is ComboBox);
                     if (field == null) { CadSession.WriteMessage("未找到控件“" + key + "”\n"); return; }
                     if (field is NumericUpDown nu) nu.Value = decimal.Parse(value, CultureInfo.InvariantCulture); else field.Text = value;
                     break;
                 default: c.Text = value; break;
             }
+        }
+
+        /// <summary>The editable field on the label's row, nearest to its right, as the user sees it.</summary>
+        private static Control FieldRightOf(Control label)
+        {
+            var l = label.RectangleToScreen(label.ClientRectangle);
+            return All(label.FindForm()).Where(x => x.Visible && (x is TextBoxBase || x is NumericUpDown || x is ComboBox))
+                .Select(x => (x, r: x.RectangleToScreen(x.ClientRectangle)))
+                .Where(t => t.r.Left >= l.Right - 2 && t.r.Top < l.Bottom && t.r.Bottom > l.Top)
+                .OrderBy(t => t.r.Left).Select(t => t.x).FirstOrDefault();
         }
 
         private static void Check(string rest)
