@@ -35,7 +35,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextStyleName => TextStyleId.Target is TextStyleTableRecord r ? r.Name : "Standard";
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
-        public AttachmentPoint Justify { get; set; } = AttachmentPoint.BaseLeft;
+        /// <summary>The justification as one value: it reads and sets HorizontalMode and VerticalMode together.</summary>
+        public AttachmentPoint Justify
+        {
+            get
+            {
+                int h = (int)HorizontalMode, v = (int)VerticalMode;
+                if (h <= 2) return v == 0 ? (AttachmentPoint)(10 + h) : (AttachmentPoint)((3 - v) * 3 + h + 1);
+                return (AttachmentPoint)(13 + (h == 3 ? 0 : h == 5 ? 1 : 2) * 4 + v);
+            }
+            set
+            {
+                int a = (int)value;
+                if (a <= 9) { HorizontalMode = (TextHorizontalMode)((a - 1) % 3); VerticalMode = (TextVerticalMode)(3 - (a - 1) / 3); }
+                else if (a <= 12) { HorizontalMode = (TextHorizontalMode)(a - 10); VerticalMode = TextVerticalMode.TextBase; }
+                else { int k = a - 13; HorizontalMode = k / 4 == 0 ? TextHorizontalMode.TextAlign : k / 4 == 1 ? TextHorizontalMode.TextFit : TextHorizontalMode.TextMid; VerticalMode = (TextVerticalMode)(k % 4); }
+            }
+        }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public bool IsMirroredInX { get; set; }
