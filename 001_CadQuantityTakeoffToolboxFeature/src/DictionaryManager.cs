@@ -65,11 +65,11 @@ internal static class DictionaryManager
     /// <summary>追加一对「字段名 + 值」；Number 型且能解析的值存为实数，其余存为字符串（null 存为空串）。</summary>
     public static void AppendPair(List<TypedValue> tvs, string field, string? value, string dataType = "Text")
     {
-        tvs.Add(new TypedValue((int)DxfCode.Text, field ?? ""));
+        tvs.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, field ?? ""));
         if (dataType == "Number" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
-            tvs.Add(new TypedValue((int)DxfCode.Real, number));
+            tvs.Add(new TypedValue((int)DxfCode.ExtendedDataReal, number));
         else
-            tvs.Add(new TypedValue((int)DxfCode.Text, value ?? ""));
+            tvs.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, value ?? ""));
     }
 
     /// <summary>按对读出 Xrecord 的「字段名 + 值」；名字不是字符串项的一对整体跳过。</summary>
@@ -79,7 +79,7 @@ internal static class DictionaryManager
         var vals = xrec?.Data?.Cast<TypedValue>().ToList() ?? new List<TypedValue>();
         for (int i = 0; i + 1 < vals.Count; i += 2)
         {
-            if (vals[i].TypeCode != (int)DxfCode.Text) continue;
+            if (vals[i].TypeCode != (int)DxfCode.ExtendedDataAsciiString) continue;
             var field = vals[i].Value?.ToString() ?? "";
             if (field.Length == 0) continue;
             result.Add((field, Convert.ToString(vals[i + 1].Value, CultureInfo.InvariantCulture) ?? ""));
