@@ -101,8 +101,7 @@ namespace CadStandIn
             if (!(CadSession.Busy || !_timer.Enabled)) return;
             int depth = Application.OpenForms.Cast<Form>().Count(f => f.Modal);
             if (depth <= _modalDepth) return;
-            var next = CadSession.Input.Peek();
-            if (next == null || !next.TrimStart().StartsWith(">") || !CadSession.Input.TryTake(out var line, 0)) return;
+            if (!CadSession.Input.TryTakeDirective(out var line)) return;
             int outer = _modalDepth;
             _modalDepth = depth;
             // a timer does not tick again while its handler runs: a dialog this directive opens gets its own

@@ -51,9 +51,15 @@ namespace Autodesk.AutoCAD.StandIn
                     tr.Commit();
                 }
             });
-            CadSession.AddBuiltin("ZOOM", () => { });
+            CadSession.AddBuiltin("ZOOM", () =>
+            {
+                // the view is not drawn: the option (and a window's corners) are read and dropped
+                var option = (CadSession.ReadAnswer("\n[全部(A)/中心(C)/范围(E)/上一个(P)/窗口(W)/对象(O)] <实时>: ") ?? "").Trim().TrimStart('_');
+                if (option.Equals("W", StringComparison.OrdinalIgnoreCase)) { CadSession.ReadAnswer("\n指定第一个角点: "); CadSession.ReadAnswer("\n指定对角点: "); }
+            });
             CadSession.AddBuiltin("REGEN", () => { });
             CadSession.AddBuiltin("LIST", List);
+            CadSession.AddBuiltin("PURGE", Purge);
         }
 
         private static void Save()

@@ -8,6 +8,8 @@ namespace Autodesk.AutoCAD.StandIn
     public sealed partial class InputQueue
     {
         private readonly LinkedList<string> _lines = new LinkedList<string>();
+        /// <summary>Lines the program queued in front (SendStringToExecute), not typed.</summary>
+        private readonly HashSet<LinkedListNode<string>> _queued = new HashSet<LinkedListNode<string>>();
         private bool _closed;
 
         public void Add(string line) { lock (_lines) { _lines.AddLast(line); Monitor.PulseAll(_lines); } }
@@ -15,7 +17,7 @@ namespace Autodesk.AutoCAD.StandIn
         {
             lock (_lines)
             {
-                for (int i = lines.Count - 1; i >= 0; i--) _lines.AddFirst(lines[i]);
+                for (int i = lines.Count - 1; i >= 0; i--) _queued.Add(_lines.AddFirst(lines[i]));
                 Monitor.PulseAll(_lines);
             }
         }
@@ -31,7 +33,24 @@ namespace Autodesk.AutoCAD.StandIn
             {
                 if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
                 if (_lines.Count == 0) { line = null; return false; }
-                line = _lines.First.Value; _lines.RemoveFirst();
+                line = _lines.First.Value; _queued.Remove(_lines.First); _lines.RemoveFirst();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The next typed window directive (a line starting with '>'), looking past the lines the
+        /// program queued in front: a user acts on an open dialog while queued commands wait.
+        /// </summary>
+        public bool TryTakeDirective(out string line)
+        {
+            lock (_lines)
+            {
+                var node = _lines.First;
+                while (node != null && _queued.Contains(node) && !node.Value.TrimStart().StartsWith(">")) node = node.Next;
+                line = node != null && node.Value.TrimStart().StartsWith(">") ? node.Value : null;
+                if (line == null) return false;
+                _queued.Remove(node); _lines.Remove(node);
                 return true;
             }
         }
