@@ -279,7 +279,7 @@ namespace Autodesk.AutoCAD.EditorInput
         private List<ObjectId> ParseSelection(string a)
         {
             if (a.Length == 0) return null;
-            var lower = a.ToLowerInvariant();
+            var lower = a.TrimStart('_').ToLowerInvariant();
             if (lower == "all") return ModelEntities().Select(e => e.ObjectId).ToList();
             if (lower == "p") return _previous.ToList();
             if (lower == "l") return ModelEntities().Reverse().Take(1).Select(e => e.ObjectId).ToList();

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 
@@ -33,6 +34,8 @@ namespace Autodesk.AutoCAD.StandIn
             CadSession.AddBuiltin("SAVEAS", () =>
             {
                 var path = CadSession.ReadAnswer("\n另存为: ");
+                // the command-line form asks the file format first ("" or 2018, R14, DXF ...), then the name
+                if (path != null && Regex.IsMatch(path.Trim(), @"^(_?(R14|20\d\d|LT\w*|Standards|DXF|Template))?$", RegexOptions.IgnoreCase)) path = CadSession.ReadAnswer("\n另存为: ");
                 if (string.IsNullOrWhiteSpace(path) || Doc == null) return;
                 Doc.Database.SaveAs(path.Trim().Trim('"'), DwgVersion.Current);
                 Doc.Name = Doc.Database.Filename;
@@ -57,9 +60,16 @@ namespace Autodesk.AutoCAD.StandIn
                 var option = (CadSession.ReadAnswer("\n[全部(A)/中心(C)/范围(E)/上一个(P)/窗口(W)/对象(O)] <实时>: ") ?? "").Trim().TrimStart('_');
                 if (option.Equals("W", StringComparison.OrdinalIgnoreCase)) { CadSession.ReadAnswer("\n指定第一个角点: "); CadSession.ReadAnswer("\n指定对角点: "); }
             });
-            CadSession.AddBuiltin("REGEN", () => { });
+            CadSession.AddBuiltin("REGEN", () =>
+            {
+                // a regeneration brings the drawing's extents (EXTMIN/EXTMAX) up to date
+                if (Doc == null) return;
+                CadSession.SystemVariables["EXTMIN"] = Doc.Database.Extmin;
+                CadSession.SystemVariables["EXTMAX"] = Doc.Database.Extmax;
+            });
             CadSession.AddBuiltin("LIST", List);
             CadSession.AddBuiltin("PURGE", Purge);
+            RegisterPdf();
         }
 
         private static void Save()
