@@ -34,6 +34,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (obj == null) throw new ArgumentNullException(nameof(obj));
             if (!add && obj.Db != null) obj.Erase();
+            // a new object stays open for write until the transaction ends, as the host has it
+            if (add) obj.OpenedFor(OpenMode.ForWrite);
         }
 
         public virtual void Commit()
@@ -47,6 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 outer.Added.AddRange(Added);
             }
             foreach (var o in Snapshots.Keys) { o.OpenedFor(OpenMode.ForRead); o.NotifyModified(); }
+            foreach (var o in Added) o.OpenedFor(OpenMode.ForRead);
         }
 
         public virtual void Abort()
