@@ -70,6 +70,7 @@ namespace Autodesk.AutoCAD.StandIn
             CadSession.AddBuiltin("LIST", List);
             CadSession.AddBuiltin("PURGE", Purge);
             RegisterPdf();
+            CadSession.AddBuiltin("PROPERTIES", PropertiesPalette.Command);
         }
 
         private static void Save()
