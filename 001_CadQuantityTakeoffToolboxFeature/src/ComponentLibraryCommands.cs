@@ -18,6 +18,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
     /// </summary>
     internal static class ComponentLibraryCommands
     {
+        [CadQuantityTakeoffToolbox.Features.Sdk.CadCommand("GJK")]
         public static void ComponentLibrary()
         {
             EditComponentsDialog();
@@ -42,7 +43,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
             var searchPanel = new Panel { Dock = DockStyle.Top, Height = m.Px(2.6f), Padding = new Padding(m.Px(0.5f)) };
             var txtSearch = new TextBox { Dock = DockStyle.Fill, Font = m.Font };
-            txtSearch.PlaceholderText = "搜索构件（名称/转换系数）...";
+            new ToolTip().SetToolTip(txtSearch, "搜索构件（名称/转换系数）..."); // Mono 的 TextBox 没有 PlaceholderText
             searchPanel.Controls.Add(txtSearch);
 
             var grid = DialogStyle.CreateGrid();
@@ -54,7 +55,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             {
                 grid.Rows.Add(c.Name, c.Get("Conv"));
             }
-            DialogStyle.DistributeColumnWidths(grid, dlg.ClientSize.Width, restore: true);
+            DialogStyle.DistributeColumnWidths(grid, dlg.ClientSize.Width, forceRecompute: true);
             dlg.Controls.Add(grid);
             txtSearch.TextChanged += (_, _) =>
             {
@@ -209,7 +210,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // 删除构件：仅从当前列表移除, 不改动 Excel
                 comps.RemoveAt(idx);
                 grid.Rows.RemoveAt(idx);
-                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, restore: true);
+                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, forceRecompute: true);
             };
 
             // 写入本图纸构件库字典（同名已存在则跳过）, 不写 Excel。
@@ -266,7 +267,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     grid.Rows.Add(c.Name, c.Get("Conv"));
                 }
                 // 刷新列表尺寸(列宽均分填满可用区)
-                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, restore: true);
+                DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, forceRecompute: true);
             }
 
             // 挑选窗口（两库共用）
@@ -300,7 +301,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     g.Rows[idx].Cells["Sel"].ReadOnly = present;
                     if (present) { g.Rows[idx].Cells["Name"].Style.ForeColor = Color.Gray; }
                 }
-                DialogStyle.DistributeColumnWidths(g, pick.ClientSize.Width, restore: true);
+                DialogStyle.DistributeColumnWidths(g, pick.ClientSize.Width, forceRecompute: true);
                 pick.Controls.Add(g);
                 var btnHeight = pm.Px(1.9f);
                 var pickGap = pm.Px(0.8f);    // 底部按钮距底边间距
