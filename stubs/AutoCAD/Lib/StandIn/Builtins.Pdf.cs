@@ -1,8 +1,8 @@
 // Part of the CAD host stand-in: the host commands a batch PDF import drives from the command line:
-// SETVAR (name, value), UNDO (option; Control takes a second answer, nothing is undone) and
-// -PDFIMPORT (File, path, page, insertion point, scale, rotation), which draws a page's vector paths
-// as lines and polylines and its literal text strings as texts. PDF points are taken as 1/72 drawing
-// unit at scale 1; curves are drawn as straight segments to their end points.
+// SETVAR (name, value) and -PDFIMPORT (File, path, page, insertion point, scale, rotation), which
+// draws a page's vector paths as lines and polylines and its literal text strings as texts. PDF
+// points are taken as 1/72 drawing unit at scale 1; curves are drawn as straight segments to their
+// end points. (UNDO, which the batch also sends, is in Builtins.Plot.cs.)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -35,11 +35,6 @@ namespace Autodesk.AutoCAD.StandIn
                 var ans = (CadSession.ReadAnswer("\n输入 " + name.ToUpperInvariant() + " 的新值 <" + Convert.ToString(cur, Inv) + ">: ") ?? "").Trim();
                 if (ans.Length == 0) return;
                 CadSession.SetVariable(name, cur is short ? (object)short.Parse(ans, Inv) : cur is double ? double.Parse(ans, Inv) : ans);
-            });
-            CadSession.AddBuiltin("UNDO", () =>
-            {
-                var option = (CadSession.ReadAnswer("\n输入要放弃的操作数目或 [自动(A)/控制(C)/开始(BE)/结束(E)/标记(M)/后退(B)] <1>: ") ?? "").Trim().TrimStart('_');
-                if (option.Equals("C", StringComparison.OrdinalIgnoreCase)) CadSession.ReadAnswer("\n输入 UNDO 控制选项 [全部(A)/无(N)/一个(O)/合并(C)/图层(L)] <全部>: ");
             });
             CadSession.AddBuiltin("PDFIMPORT", PdfImport);
         }

@@ -3,7 +3,8 @@
 // detailed branch the paper, units, orientation, area, scale, offset, style table and line weight
 // questions), then whether to write to a file, its name, whether to save the changes to the page
 // setup and whether to proceed, and writes the file (PlotWriter). UNDO BEgin keeps the drawing as
-// it is, UNDO End closes the group, and UNDO Back puts the drawing back as it was at BEgin.
+// it is, UNDO End closes the group, UNDO Back puts the drawing back as it was at BEgin, and UNDO
+// Control takes its second answer.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -131,7 +132,8 @@ namespace Autodesk.AutoCAD.StandIn
                 UndoMarks[db] = db.TextImage();
                 return;
             }
-            if (t == "E" || t == "END" || t == "A" || t == "AUTO" || t == "C" || t == "CONTROL") return;
+            if (t == "C" || t == "CONTROL") { CadSession.ReadAnswer("\n输入 UNDO 控制选项 [全部(A)/无(N)/一个(O)/合并(C)/图层(L)] <全部>: "); return; }
+            if (t == "E" || t == "END" || t == "A" || t == "AUTO") return;
             if (t == "B" || t == "BACK")
             {
                 if (!UndoMarks.TryGetValue(db, out var image)) { CadSession.WriteMessage("\n没有可后退到的标记。\n"); return; }
