@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Windows.OPM;
 using CadQuantityTakeoffToolbox.Features.Sdk.Panels;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
@@ -642,7 +643,7 @@ internal static class PropertyPaletteCommands
         {
             // Every name is given dispid 0. The property is identified by its GUID and callbacks,
             // not by dispatch.
-            for (int i = 0; i < cNames; i++) rgDispId[i] = 0;
+            for (int i = 0; i < cNames; i++) rgDispId[i] = IntPtr.Zero;
             return S_OK;
         }
 

@@ -83,6 +83,13 @@ namespace System.Linq
 {
     public static class MonoLinqCompat
     {
+        extension<TFirst>(System.Collections.Generic.IEnumerable<TFirst> first)
+        {
+            /// <summary>Pairs the two sequences as (First, Second) tuples (.NET Core 3+).</summary>
+            public System.Collections.Generic.IEnumerable<(TFirst First, TSecond Second)> Zip<TSecond>(System.Collections.Generic.IEnumerable<TSecond> second) =>
+                Enumerable.Zip(first, second, (a, b) => (a, b));
+        }
+
         extension<TSource>(System.Collections.Generic.IEnumerable<TSource> source)
         {
             /// <summary>The first element, or <paramref name="defaultValue"/> when there is none (.NET 6+).</summary>

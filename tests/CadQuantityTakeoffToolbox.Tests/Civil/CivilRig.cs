@@ -19,6 +19,12 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
     internal static class CivilRig
     {
         private static AutoCadHostAdapter _host;
+        private static CivilFeature _civil;
+        private static FitoutFeature _fitout;
+
+        /// <summary>The activated modules (their API routes and self-tests).</summary>
+        public static CivilFeature CivilModule { get { Ensure(); return _civil; } }
+        public static FitoutFeature FitoutModule { get { Ensure(); return _fitout; } }
 
         /// <summary>The civil data folder (CADQTO_CIVIL_DIR).</summary>
         public static string Dir { get { Ensure(); return _dir; } }
@@ -37,8 +43,10 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             _host = new AutoCadHostAdapter(null);
             var context = new FeatureContext("cadqto.features", new ToolboxContext(null, "features"),
                 _host.Commands, _host.Menu, _host.Services, null, null);
-            new CivilFeature().Activate(context);
-            new FitoutFeature().Activate(context);
+            _civil = new CivilFeature();
+            _civil.Activate(context);
+            _fitout = new FitoutFeature();
+            _fitout.Activate(context);
         }
 
         /// <summary>Runs a route as a ribbon button does; returns the command line and the module log it wrote.</summary>
