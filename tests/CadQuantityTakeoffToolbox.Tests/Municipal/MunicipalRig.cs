@@ -1,6 +1,6 @@
-// Test support for the Municipal module: the module activated once against a host gateway built the
-// way FeatureRuntime.Ensure builds it, routes invoked through that gateway as a ribbon click does,
-// prompt answers queued in CadSession.Input, and dialogs answered while the command waits on them.
+// Test support for the Municipal module: routes invoked through the features the host loaded at its
+// start (FeatureRuntime.Current.GatewayInvoke, as a ribbon click does), prompt answers queued in
+// CadSession.Input, and dialogs answered while the command waits on them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,45 +9,43 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.StandIn;
 using CadQuantityTakeoffToolbox.Features.Municipal;
 using CadQuantityTakeoffToolbox.Host.AutoCAD;
-using CadQuantityTakeoffToolbox.PluginKit;
 using CadQuantityTakeoffToolbox.Tests.Support;
 
 namespace CadQuantityTakeoffToolbox.Tests.Municipal
 {
     internal static class MunicipalRig
     {
-        private static AutoCadHostAdapter _host;
+        private static bool _ready;
 
         /// <summary>The module's data folder (CADQTO_MUNICIPAL_DIR).</summary>
         public static string Dir { get; private set; }
 
-        /// <summary>The module, activated once.</summary>
+        /// <summary>The module, for its API routes (ApiInvoke reads only its arguments and the active drawing).</summary>
         public static MunicipalFeature Feature { get; private set; }
 
         private static void Ensure()
         {
             Cad.Start();
-            if (_host != null) return;
+            if (_ready) return;
+            _ready = true;
             Dir = Path.Combine(Path.GetTempPath(), "cadqto-municipal-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("CADQTO_MUNICIPAL_DIR", Dir);
-            _host = new AutoCadHostAdapter(null);
-            var context = new FeatureContext("cadqto.features", new ToolboxContext(null, "features"),
-                _host.Commands, _host.Menu, _host.Services, null, null);
             Feature = new MunicipalFeature();
-            Feature.Activate(context);
         }
 
         /// <summary>Runs a route as a ribbon button does; returns the command line and the module log it wrote.</summary>
         public static string Invoke(string route, params string[] answers)
         {
             Ensure();
+            var runtime = FeatureRuntime.Current ?? throw new InvalidOperationException("features not loaded");
+            var host = (AutoCadHostAdapter)runtime.Host;
             Cad.TakeOutput();
-            var logStart = _host.LogText.Length;
+            var logStart = host.LogText.Length;
             CadSession.Input.PushFront(answers);
-            if (!_host.Invoke(route)) throw new InvalidOperationException("route not registered: " + route);
+            if (!runtime.GatewayInvoke(route)) throw new InvalidOperationException("route not registered: " + route);
             while (CadSession.Input.TryTake(out _, 0)) { }
-            return Cad.TakeOutput() + _host.LogText.Substring(logStart);
+            return Cad.TakeOutput() + host.LogText.Substring(logStart);
         }
 
         /// <summary>A drawing of the given records made the active document.</summary>
