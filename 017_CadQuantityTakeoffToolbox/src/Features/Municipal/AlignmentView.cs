@@ -658,6 +658,7 @@ internal sealed class AlignmentView : UserControl
         };
         grid.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = new Font("Microsoft YaHei UI", 9F),  // Mono's grid does not fill a missing font from the control
             SelectionBackColor = Color.FromArgb(210, 232, 252),
             SelectionForeColor = Color.Black,
             Padding = new Padding(2, 0, 2, 0),
