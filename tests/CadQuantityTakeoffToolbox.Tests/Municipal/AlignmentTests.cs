@@ -1,6 +1,6 @@
 // Alignment and road jobs of the Municipal module: the XLCX parameter palette, the horizontal and
 // vertical curve commands (HPQX, ZQX), station/offset (ZHPC), profile and section sheets (ZDMX,
-// DMTX) and road earthwork (LDTF), each run from its route on a small drawing.
+// DMTX), road earthwork (LDTF) and the alignment self-check (XLZJ), each run from its route.
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -107,6 +107,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             Assert.Contains("断面 3 个", log);                      // K0+000, K0+100, K0+200
             Assert.Equal(3, Entities("CADQTO-断面-图框").Count);
             Assert.NotEmpty(Entities("CADQTO-断面-填方"));
+        }
+
+        [Fact]
+        public void SelfCheckConfirmsTheRoadSectionEngineByHand()
+        {
+            MunicipalRig.Open("HEADER insunits=6\n");
+            var log = MunicipalRig.Invoke("CADQTO_XLZJ");
+            foreach (var tag in new[] { "s.fill.left=48.75", "s.volume=19500", "wd.area.grows", "se.area.changes", "dt.ditch.points",
+                "dt.ditch.volume", "rw.zone.inside", "rw.station.forced", "pv.area.reduce", "pv.volume.report", "gm.terrain.codec.chunks",
+                "gm.earthwork.tin.volume", "dw.section.text.content" })
+                Assert.Contains("OK   " + tag, log);
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 /*
  * Road earthwork along an alignment by the average-end-area method. Stations are laid every
- * interval over the part of the line that both the plan and the profile cover, with the
- * superelevation/widening key stations and the retaining-wall ends forced in. Each station is
+ * interval over the part of the line that both the plan and the profile cover, with the curve
+ * main points, the superelevation/widening key stations and the retaining-wall ends forced in. Each station is
  * sampled with RoadSectionSampler on a copy of the template (the extras' pavement, when it has a
  * thickness, replaces the template's), and neighbouring sections give the segment volumes of fill,
  * cut, ditch cut and pavement, plus the walled length. A section with ground missing under the
@@ -129,7 +129,7 @@ public static class RoadEarthwork
             working.PavementLayers = sectionExtras.Pavement;
         }
 
-        List<double> stations = StationsOf(start, end, interval, crossSections, sectionExtras?.RetainingWalls);
+        List<double> stations = StationsOf(start, end, interval, horizontal, crossSections, sectionExtras?.RetainingWalls);
         int truncated = 0;
         RoadSectionResult? previous = null;
         double cumulativeFill = 0, cumulativeCut = 0;
@@ -193,10 +193,10 @@ public static class RoadEarthwork
     }
 
     /// <summary>
-    /// 取样桩号：起点起每 <paramref name="interval"/> 一个（含终点），再并入超高/加宽关键桩与挡墙起终点，
-    /// 排序并合并 1e-6 以内的重复。
+    /// 取样桩号：起点起每 <paramref name="interval"/> 一个（含终点），再并入平曲线主点（ZH/HY/QZ/YH/HZ）、
+    /// 超高/加宽关键桩与挡墙起终点，排序并合并 1e-6 以内的重复。
     /// </summary>
-    private static List<double> StationsOf(double start, double end, double interval,
+    private static List<double> StationsOf(double start, double end, double interval, HorizontalAlignment horizontal,
         CrossSectionProfile? crossSections, List<RetainingWallRecord>? walls)
     {
         var stations = new List<double>();
@@ -207,6 +207,11 @@ public static class RoadEarthwork
             stations.Add(start + i * step);
         }
         stations.Add(end);
+        foreach (AlignmentCurve curve in horizontal.Curves)
+        {
+            if (!curve.HasCurve) continue;
+            stations.AddRange(new[] { curve.StationZh, curve.StationHy, curve.StationQz, curve.StationYh, curve.StationHz });
+        }
         if (crossSections is not null)
         {
             stations.AddRange(crossSections.KeyStations);
