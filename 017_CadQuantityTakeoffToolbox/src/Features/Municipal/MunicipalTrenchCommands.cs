@@ -380,15 +380,15 @@ internal static class MunicipalTrenchCommands
         }
 
         // Per-component Props values take precedence over the dialog defaults for sand, foundation
-        // and bottom width.
+        // and bottom width. Props are in the component's unit; the dialog values are already metres.
         pipe = new TrenchPipe
         {
             Code = component.Code,
             OuterDiameter = od,
-            SandThickness = PropOr(component, "sand_thickness", _sandThickness) * scale,
-            SandWidth = PropOr(component, "sand_width", _sandWidth) * scale,
-            FoundationThickness = PropOr(component, "foundation_thickness", _foundation) * scale,
-            BottomWidth = PropOr(component, "trench_bottom_width", _bottomWidth) * scale,
+            SandThickness = PropOr(component, "sand_thickness", _sandThickness / scale) * scale,
+            SandWidth = PropOr(component, "sand_width", _sandWidth / scale) * scale,
+            FoundationThickness = PropOr(component, "foundation_thickness", _foundation / scale) * scale,
+            BottomWidth = PropOr(component, "trench_bottom_width", _bottomWidth / scale) * scale,
             Path = path
         };
         return true;
