@@ -270,9 +270,9 @@ internal static class EarthworkGridCommand
         try
         {
             string text = System.IO.File.ReadAllText(dlg.FileName);
-            // The true flag is passed straight to ParseDat. The file is read as east(Y), north(X),
-            // elevation, as the dialog title says.
-            SurveyPointCloud cloud = SurveyPointCloud.ParseDat(text, true);
+            // The file is read as east(Y), north(X), elevation, as the dialog title says: the east
+            // column comes first and is the drawing X.
+            SurveyPointCloud cloud = SurveyPointCloud.ParseDat(text, false);
             ed.WriteMessage($"\n已解析 {cloud.Points.Count} 个测量点。");
             return new List<SurveyPoint>(cloud.Points);
         }

@@ -801,9 +801,9 @@ internal static class CivilSurfaceIO
             LayerId = layerId,
             ColorIndex = 7
         };
-        if (quantities != null) QuantityTag.AttachMany(tr, dbtext, quantities);
         var id = ms.AppendEntity(dbtext);
         tr.AddNewlyCreatedDBObject(dbtext, true);
+        if (quantities != null) QuantityTag.AttachMany(tr, dbtext, quantities);
         tr.Commit();
         return id;
     }
