@@ -69,14 +69,21 @@ namespace CadQuantityTakeoffToolbox.Tests.Support
             return Application.DocumentManager.Open(file);
         }
 
-        /// <summary>Closes every open window (dialog or palette) after <paramref name="delayMs"/>, answering with <paramref name="result"/>.</summary>
+        /// <summary>
+        /// Closes the windows (dialogs or palettes) that open after this call, once one is open,
+        /// answering with <paramref name="result"/>; gives up after 30 s.
+        /// </summary>
         public static void CloseWindowsLater(int delayMs = 300, DialogResult result = DialogResult.Cancel)
         {
             var timer = new System.Windows.Forms.Timer { Interval = delayMs };
+            var until = DateTime.Now.AddSeconds(30);
+            var before = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
             timer.Tick += (s, e) =>
             {
+                var open = System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible && !before.Contains(f)).ToList();
+                if (open.Count == 0 && DateTime.Now < until) return;
                 timer.Stop();
-                foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
+                foreach (var f in open)
                 {
                     f.DialogResult = result;
                     if (!f.Modal) f.Close();
