@@ -1,0 +1,63 @@
+// The General module's statistics jobs on the small drawing: count, length, area, volume and number
+// sum palettes (from the pick-first selection), quantity update and compare, quantity summary.
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using CadQuantityTakeoffToolbox.Tests.Support;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.General
+{
+    public class StatisticsTests
+    {
+        [Theory]
+        [InlineData("JSTJ", "计数统计", "201=1.00 202=1.00 203=1.00 204=1.00 205=1.00 206=1.00 207=1.00 208=1.00 209=1.00 20A=1.00 20B=1.00 20C=1.00")]
+        [InlineData("CDTJ", "长度统计", "201=4.00 202=3.00 203=14.00 204=1.57 209=1.00 20A=1.00 20B=3.00")]
+        [InlineData("MJTJ", "面积统计", "203=12.00 204=0.20")]
+        [InlineData("TJTJ", "体积统计", "20B=0.72")]
+        [InlineData("SZQH", "数字求和", "205=12.50 206=7.50")]
+        public void PaletteMeasuresThePickedEntities(string shortcut, string title, string expected)
+        {
+            var doc = Job.OpenSample();
+            var all = ((BlockTableRecord)doc.Database.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().ToArray();
+            doc.Editor.SetImpliedSelection(all);
+            Job.Run(shortcut);
+            doc.Editor.SetImpliedSelection(new ObjectId[0]);
+            var palette = Job.Window(title);
+            Assert.NotNull(palette);
+            var rows = Ui.Rows(palette);
+            Assert.Equal(expected, string.Join(" ", rows.Select(r => r[0] + "=" + r[4])));
+            palette.Hide();
+        }
+
+        [Fact]
+        public void QuantityUpdateComparesAQuantityTextWithItsChangedEntitiesAndAcceptsTheNewValue()
+        {
+            // a length text as the length palette writes it: linked to lines 201 (4 m) and 202 (3 m)
+            var doc = Job.OpenSample("TEXT handle=2F0 layer=0 position=0,-3000,0 height=250 text=7m " +
+                "xdata:LinkedHandles=\"1002:{;1005:201;1005:202;1002:}\" xdata:QuantityType=\"1002:{;1000:LengthSum;1002:}\" xdata:QuantityUnit=1000:m");
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                ((Line)tr.GetObject(Job.Get(doc, "201").ObjectId, OpenMode.ForWrite)).EndPoint = new Autodesk.AutoCAD.Geometry.Point3d(2000, 0, 0);
+                tr.Commit();
+            }
+            using var ui = new Ui().On("更新工程量", f => { Ui.Click(f, "全图扫描"); Ui.Click(f, "确定"); });
+            Job.Run("GCLGX");
+            var panel = Job.Window("更新对比");
+            var row = Ui.Rows(panel).Single();
+            Assert.Equal(new[] { "7", "5" }, new[] { row[1], row[2] }.Select(v => v.Split(' ')[0].Replace(".00", "").Replace("m", "")).ToArray());
+            ui.OnModal("更新对比", f => f.Close());
+            Ui.Click(panel, "全部接受");
+            for (int i = 0; i < 50 && !ui.Done; i++) Job.Pump(100);
+            Assert.Equal("5m", ((DBText)Job.Get(doc, "2F0")).TextString);
+            panel.Hide();
+        }
+
+        [Fact]
+        public void QuantitySummaryTellsWhyThereIsNothingToSum()
+        {
+            Job.OpenSample();
+            var output = Job.Run("HZTJ");
+            Assert.Contains("没有可汇总的记录", output);
+        }
+    }
+}
