@@ -121,7 +121,7 @@ namespace CadQuantityTakeoffToolbox.Tests.General
 
         // ---------- acting on a window ----------
 
-        private static IEnumerable<Control> All(Control root)
+        public static IEnumerable<Control> All(Control root)
         {
             foreach (Control c in root.Controls)
             {
