@@ -176,7 +176,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             if (database == null) return;
             var dict = DictionaryManager.GetOrCreateForWrite(tr, database, ParamsDictKey);
             if (dict.Contains(SettingsKey)) return;
-            dict.Remove(LegacySettingsKey);
+            if (dict.Contains(LegacySettingsKey)) dict.Remove(LegacySettingsKey);
             var xr = new Xrecord { Data = BuildSettingsBuffer(DefaultColumns()) };
             tr.AddNewlyCreatedDBObject(xr, true);
             dict.SetAt(SettingsKey, xr);

@@ -1,0 +1,68 @@
+// The General module's bill-of-quantities jobs: merging the trades' result.csv files, showing them,
+// and the bill tree palette's CSV import (under the picked node) and export.
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.General
+{
+    public class BillTests
+    {
+        [Fact]
+        public void MergeSumsEachTradesResultAndShowListsThem()
+        {
+            var root = Job.TempDir();
+            Directory.CreateDirectory(Path.Combine(root, "Civil"));
+            Directory.CreateDirectory(Path.Combine(root, "Mep"));
+            File.WriteAllText(Path.Combine(root, "Civil", "result.csv"),
+                "清单编码,清单名称,单位,工程量,项数\n010502001,矩形柱,m3,1.5,2\n010502001,矩形柱,m3,0.72,1\n010401003,实心砖墙,m3,12.25,3\n");
+            File.WriteAllText(Path.Combine(root, "Mep", "result.csv"), "清单编码,清单名称,单位,工程量,项数\n030108001,通风机,台,2,2\n");
+            var output = Path.Combine(root, "Boq");
+            Environment.SetEnvironmentVariable("CADQTO_BOQ_ROOT", root);
+            Environment.SetEnvironmentVariable("CADQTO_BOQ_DIR", output);
+            try
+            {
+                Job.OpenSample();
+                Job.Run("HBZB");
+                Assert.Equal(new[] { "专业,清单编码,清单名称,单位,工程量,项数", "土建,010401003,实心砖墙,m3,12.25,3", "土建,010502001,矩形柱,m3,2.22,3", "安装,030108001,通风机,台,2,2" },
+                    File.ReadAllLines(Path.Combine(output, "boq.csv")));
+                var before = Job.Log.Length;
+                Job.Run("CKZB");
+                var shown = Job.Log.Substring(before);
+                Assert.Contains("[总表] 土建：3 条", shown);
+                Assert.Contains("[总表] 安装：1 条", shown);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CADQTO_BOQ_ROOT", null);
+                Environment.SetEnvironmentVariable("CADQTO_BOQ_DIR", null);
+            }
+        }
+
+        [Fact]
+        public void BillTreeImportsRowsUnderThePickedNodeAndExportsTheTree()
+        {
+            Job.OpenSample();
+            var dir = Job.TempDir();
+            var import = Path.Combine(dir, "in.csv");
+            File.WriteAllText(import, "名称,编码\n混凝土,01050200101\n模板,01050200102\n");
+            var export = Path.Combine(dir, "out.csv");
+            Job.Run("GCLQDGL");
+            var palette = Job.Window("工程量清单管理");
+            var list = Ui.All(palette).OfType<ListView>().Single();
+            list.Items.Cast<ListViewItem>().Single(i => i.Text == "1.1").Selected = true;
+            using var ui = new Ui()
+                .On("导入清单", f => Ui.File(f, import))
+                .OnModal("导入完成", f => f.Close())
+                .On("导出工程量清单", f => Ui.File(f, export))
+                .OnModal("导出完成", f => f.Close());
+            Ui.Click(palette, "导入Excel");
+            Ui.Click(palette, "导出Excel");
+            var rows = File.ReadAllLines(export).Skip(1).Select(l => string.Join(",", l.Split(',').Take(3))).ToArray();
+            Assert.Equal(new[] { "1,01,土建工程", "1.1,010502001,矩形柱", "1.1.1,01050200101,混凝土", "1.1.2,01050200102,模板" }, rows);
+            palette.Hide();
+        }
+    }
+}
