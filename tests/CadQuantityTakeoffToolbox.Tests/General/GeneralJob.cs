@@ -86,24 +86,34 @@ namespace CadQuantityTakeoffToolbox.Tests.General
     /// </summary>
     internal sealed class Ui : IDisposable
     {
-        private readonly Queue<(string Title, bool Modal, Action<Form> Act)> _steps = new Queue<(string, bool, Action<Form>)>();
+        private readonly Queue<(string Title, bool Modal, Func<Form, bool> Ready, Action<Form> Act)> _steps = new Queue<(string, bool, Func<Form, bool>, Action<Form>)>();
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 60 };
         private DateTime _idleSince = DateTime.Now;
         public readonly List<string> Unexpected = new List<string>();
 
         public Ui() { _timer.Tick += (s, e) => Tick(); _timer.Start(); }
-        public Ui On(string title, Action<Form> act) { _steps.Enqueue((title, false, act)); return this; }
+        public Ui On(string title, Action<Form> act) { _steps.Enqueue((title, false, null, act)); return this; }
         /// <summary>A step on a modal window only (a message box titled like a palette that is open).</summary>
-        public Ui OnModal(string title, Action<Form> act) { _steps.Enqueue((title, true, act)); return this; }
+        public Ui OnModal(string title, Action<Form> act) { _steps.Enqueue((title, true, null, act)); return this; }
+        /// <summary>A step that waits until the window is <paramref name="ready"/> (a progress dialog that has finished).</summary>
+        public Ui When(string title, Func<Form, bool> ready, Action<Form> act) { _steps.Enqueue((title, false, ready, act)); return this; }
         public bool Done => _steps.Count == 0;
 
         private void Tick()
         {
             if (_steps.Count > 0)
             {
-                var (title, modal, act) = _steps.Peek();
+                var (title, modal, ready, act) = _steps.Peek();
                 var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && (f.Text ?? "").Contains(title) && (f.Modal || !modal));
-                if (form == null) return;
+                if (form == null || ready != null && !ready(form))
+                {
+                    // a step that never comes up: the open dialogs are cancelled so the job ends and the test fails
+                    if ((DateTime.Now - _idleSince).TotalSeconds < 20) return;
+                    Unexpected.Add("no “" + title + "”");
+                    _steps.Clear();
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList()) f.DialogResult = DialogResult.Cancel;
+                    return;
+                }
                 _steps.Dequeue();
                 _idleSince = DateTime.Now;
                 form.BeginInvoke(act, form);
@@ -134,6 +144,8 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             string.Equals(c.Name, key, StringComparison.OrdinalIgnoreCase) || string.Equals((c.Text ?? "").Replace("&", "").Trim(), key, StringComparison.OrdinalIgnoreCase);
 
         public static Control Find(Form f, string key) => All(f).FirstOrDefault(c => c.Visible && Named(c, key));
+        /// <summary>True when some control of the window shows text containing <paramref name="part"/>.</summary>
+        public static bool Shows(Form f, string part) => All(f).Any(c => c.Visible && (c.Text ?? "").Contains(part));
 
         /// <summary>Presses a button, a radio button or a tool-strip button by its text (or checks a box).</summary>
         public static void Click(Form f, string text)
