@@ -1,0 +1,184 @@
+// The General module's settings and tool jobs: unit settings, composite calculation and industry
+// library query (signed-in jobs: the route refuses, the code behind the check is run directly), BIM
+// parameters, component library, model tree, the module self-check, QTO maintenance and checks, and
+// the module's API routes.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using CadQuantityTakeoffToolbox.Features.General;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.General
+{
+    public class ToolsTests
+    {
+        [Fact]
+        public void UnitSettingsAskForSignInAndBehindItWriteTheDrawingUnit()
+        {
+            var doc = Job.OpenSample();
+            Assert.Contains("[UnitSettings] 需要先登录才能使用", Job.Run("UnitSettings"));
+            // behind the sign-in check: the dialog, then the drawing unit it chose
+            var commands = typeof(GeneralFeature).Assembly.GetType("CadQuantityTakeoffToolbox.Features.General.UnitSettingsCommands", true);
+            var dialogType = commands.GetNestedType("UnitSettingsDialog", BindingFlags.NonPublic);
+            var dialog = (Form)Activator.CreateInstance(dialogType, "mm", Features.Sdk.Panels.UnitSettings.Current);
+            using var ui = new Ui().On("单位设置", f => { Ui.Click(f, "米 (m)"); Ui.Click(f, "确定"); });
+            Assert.Equal(DialogResult.OK, Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog));
+            commands.GetMethod("SetDatabaseUnit", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { doc.Database, dialogType.GetProperty("SelectedDrawingUnit").GetValue(dialog) });
+            Assert.Equal(UnitsValue.Meters, doc.Database.Insunits);
+        }
+
+        [Fact]
+        public void CompositeCalculationAsksForSignInAndItsCalculatorEvaluates()
+        {
+            Job.OpenSample();
+            Assert.Contains("需要先登录才能使用", Job.Run("FHJS"));
+            Assert.Equal(31.2, CompositeCalculationPanel.Evaluate("(3.2*4.5+1.2)*2"), 9);
+            Assert.Throws<System.Data.SyntaxErrorException>(() => CompositeCalculationPanel.Evaluate("3.2*"));
+        }
+
+        [Fact]
+        public void IndustryLibraryQueryAsksForSignInAndBehindItBrowsesThePlainLibrary()
+        {
+            Job.OpenSample();
+            Assert.Contains("[清单检索] 需要先登录才能使用", Job.Run("QDJC"));
+            string[] provinces = null, categories = null;
+            using var ui = new Ui().On("行业清单检索", f =>
+            {
+                var boxes = Ui.All(f).OfType<ComboBox>().ToList();   // 地区, 行业, 专业, …
+                provinces = boxes[0].Items.Cast<object>().Select(o => o.ToString()).ToArray();
+                boxes[0].SelectedItem = "广东省";
+                boxes[2].SelectedIndex = 0;
+                categories = Ui.All(f).OfType<TreeView>().Single().Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                f.Close();
+            });
+            IndustryLibraryQueryCommand.Run();
+            Assert.Equal(new[] { "全国", "广东省" }, provinces.OrderBy(p => p, StringComparer.Ordinal));
+            Assert.NotEmpty(categories);
+            var encrypted = Path.Combine(Job.TempDir(), "x.db");
+            File.WriteAllBytes(encrypted, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17 });
+            Assert.True(LibCrypto.IsEncrypted(encrypted));
+            Assert.Equal(LibCrypto.RefusedMessage, Assert.Throws<InvalidDataException>(() => LibCrypto.DecryptFile(encrypted)).Message);
+        }
+
+        [Fact]
+        public void BimParametersAddAUserParameterToTheDrawing()
+        {
+            var doc = Job.OpenSample();
+            using var ui = new Ui()
+                .On("BIM参数管理", f => Ui.Click(f, "新增类型参数"))
+                .When("", f => f.Modal && Ui.Find(f, "参数名") != null, f => { Ui.Set(f, "参数名", "混凝土等级"); Ui.Click(f, "确定"); })
+                .On("BIM参数管理", f => Ui.Click(f, "保存"));
+            Job.Run("BIMCSGL");
+            var added = ProjectParameterManager.LoadColumns(doc.Database).Single(c => c.Name == "混凝土等级");
+            Assert.False(added.IsSystem);
+            Assert.Equal(1, added.Nature);
+        }
+
+        [Fact]
+        public void ComponentLibraryNewComponentGoesToTheDrawingAndTheProjectLibrary()
+        {
+            var doc = Job.OpenSample();
+            var excel = ComponentLibraryExcel.ExcelPath;
+            var kept = File.ReadAllBytes(excel);
+            try
+            {
+                using var ui = new Ui()
+                    .On("构件库", f => Ui.Click(f, "新建构件"))
+                    .On("新建构件", f =>
+                    {
+                        var boxes = Ui.All(f).OfType<TextBox>().ToList();
+                        boxes[0].Text = "HRB400 Φ12";
+                        boxes[1].Text = "0.888kg/m";
+                        Ui.Click(f, "确定");
+                    })
+                    .On("构件库", f => Ui.Click(f, "保存"))
+                    .OnModal("构件库", f => f.Close());
+                Job.Run("GJK");
+                Assert.Contains(ComponentLibraryExcel.ReadProject(), c => c.Name == "HRB400Φ12" && c.Values["Conv"] == "0.888kg/m");
+                using var tr = doc.Database.TransactionManager.StartTransaction();
+                var dict = (DBDictionary)tr.GetObject(((DBDictionary)tr.GetObject(doc.Database.NamedObjectsDictionaryId, OpenMode.ForRead)).GetAt("CadQuantityTakeoffToolbox.ComponentLibrary"), OpenMode.ForRead);
+                Assert.True(dict.Contains("HRB400Φ12"));
+            }
+            finally { File.WriteAllBytes(excel, kept); }
+        }
+
+        [Fact]
+        public void ModelTreeSaysWhenTheDrawingHasNoModelledComponents()
+        {
+            Job.OpenSample();
+            Job.Run("MXXS");
+            var palette = Job.Window("项目模型树");
+            Assert.True(Ui.Shows(palette, "当前图纸没有建模构件"));
+            palette.Hide();
+        }
+
+        [Fact]
+        public void SelfCheckNamesTheMenuEntriesWithoutAnImplementation()
+        {
+            Job.OpenSample();
+            var before = Job.Log.Length;
+            Job.Run("MKZJ");
+            var log = Job.Log.Substring(before);
+            Assert.Contains("缺实现：TYJB, DUMPXDATA, XOF, QCXDATA, QLSXHDATA, WLGXT, GLXDataTY, QTOGEOMTEST, MODEL", log);
+        }
+
+        [Fact]
+        public void QtoMaintenanceAndTagVerifyRunTheirChecks()
+        {
+            Job.OpenSample();
+            Assert.Contains("QTOINITTYPES → 扫描 0 个构件", Job.Run("QTOFIX", ""));
+            Assert.Contains("RESULT pass=48 fail=0", Job.Run("QTOTAG"));
+        }
+
+        [Fact]
+        public void SolidChecksReadGripsDragAFaceAndReportClashes()
+        {
+            var doc = Job.OpenSample("3DSOLID handle=2F1 layer=COL body=\"P[8600,0,0;600,0,0;0,400,0;0,0,3000;0,0,0;1,0,0;0,0,0 1,0,0 1,1,0 0,1,0]\"");
+            var grips = Job.Run("QTOGRIP", "20B");
+            Assert.Contains("通用夹点 7 个", grips);
+            Assert.Contains("PosX  (8600,200,1500)  轴 (1,0,0)  跨度 600", grips);
+            Assert.Contains("碰撞检查：2 个实体，检测 1 对；贴合 1 对，相交 0 对。", Job.Run("QTOCLASH", "20B 2F1"));
+            Assert.Contains("跨度 700.0", Job.Run("QTOGRIPREAL", "20B", "1", "8700,200,1500"));
+            Assert.Equal(0.84, ((Solid3d)Job.Get(doc, "20B")).MassProperties.Volume / 1e9, 9);
+            Assert.Contains("门窗洞同步完成。", Job.Run("QTOSYNC"));
+            Assert.Contains("几何引擎验证：40 例", Job.Run("QTOGEOM"));
+        }
+
+        [Theory]
+        [InlineData("general.expression.evaluate", "{\"expr\":\"(3.2*4.5+1.2)*2\"}", "value", "31.2")]
+        [InlineData("general.units.convert", "{\"value\":2.5,\"dim\":\"area\"}", "unit", "m²")]
+        [InlineData("general.units.current", "{}", "length", "m")]
+        [InlineData("general.quantity.stats", "{\"handles\":[\"201\",\"202\",\"203\"]}", "length", "21")]
+        [InlineData("tools.coordinate.format", "{\"x\":1000,\"y\":2000,\"decimals\":1}", "text", "1000.0\\P2000.0")]
+        [InlineData("tools.industry.libraries", "{\"query\":\"市政\"}", "returned", "1")]
+        [InlineData("general.component.library", "{\"scope\":\"industry\"}", "exists", "True")]
+        public void ApiRoutesAnswerFromTheModule(string route, string args, string field, string expected)
+        {
+            Job.OpenSample();
+            var result = new GeneralFeature().ApiInvoke(route, args);
+            Assert.True(result.Ok, result.Error);
+            var json = JsonSerializer.Serialize(result.Data);
+            using var doc = JsonDocument.Parse(json);
+            var actual = Find(doc.RootElement, field);
+            if (double.TryParse(expected, out var number)) Assert.Equal(number, double.Parse(actual), 9);
+            else Assert.Equal(expected, actual);
+        }
+
+        private static string Find(JsonElement e, string field)
+        {
+            if (e.ValueKind == JsonValueKind.Object)
+                foreach (var p in e.EnumerateObject())
+                {
+                    if (p.Name == field && p.Value.ValueKind != JsonValueKind.Object) return p.Value.ToString();
+                    var inner = Find(p.Value, field);
+                    if (inner != null) return inner;
+                }
+            return null;
+        }
+    }
+}
