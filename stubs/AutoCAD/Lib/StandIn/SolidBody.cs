@@ -30,14 +30,17 @@ namespace Autodesk.AutoCAD.StandIn
 
         public SolidBody Transformed(Matrix3d m) => Op == BodyOp.Leaf ? Of(Leaf.Transformed(m)) : new SolidBody { Op = Op, Kids = Kids.Select(k => k.Transformed(m)).ToList() };
 
-        public bool Contains(Point3d p)
+        public bool Contains(Point3d p) => Contains(p, null, false);
+
+        /// <summary>Membership with one shape's answer given (a point just inside or outside a face of that shape).</summary>
+        private bool Contains(Point3d p, Shape given, bool givenValue)
         {
             switch (Op)
             {
-                case BodyOp.Leaf: return Leaf.Contains(p);
-                case BodyOp.Union: case BodyOp.Disjoint: return Kids.Any(k => k.Contains(p));
-                case BodyOp.Subtract: return Kids[0].Contains(p) && !Kids.Skip(1).Any(k => k.Contains(p));
-                default: return Kids.All(k => k.Contains(p));
+                case BodyOp.Leaf: return ReferenceEquals(Leaf, given) ? givenValue : Leaf.Contains(p);
+                case BodyOp.Union: case BodyOp.Disjoint: return Kids.Any(k => k.Contains(p, given, givenValue));
+                case BodyOp.Subtract: return Kids[0].Contains(p, given, givenValue) && !Kids.Skip(1).Any(k => k.Contains(p, given, givenValue));
+                default: return Kids.All(k => k.Contains(p, given, givenValue));
             }
         }
 
@@ -166,9 +169,55 @@ namespace Autodesk.AutoCAD.StandIn
                         }
                         var leaves = new List<Shape> { e.Leaf };
                         leaves.AddRange(c.Select(b => b.Leaf));
+                        if (leaves.Count > 1)
+                        {
+                            // a profile with holes or a concave outline: its convex pieces instead
+                            for (int i = 0; i < leaves.Count; i++)
+                            {
+                                var pieces = Pieces(leaves[i]);
+                                if (pieces == null) continue;
+                                return Exact(pieces, leaves.Where((_, k) => k != i).Select(Of).ToList(), ref budget);
+                            }
+                        }
                         return Base(leaves);
                     }
             }
+        }
+
+        /// <summary>
+        /// A prism whose profile has holes (outline minus holes) or a concave straight outline (its
+        /// triangles side by side), as a tree of simpler prisms of the same extent; null when the
+        /// profile is already one convex loop or has concave arcs.
+        /// </summary>
+        private static SolidBody Pieces(Shape shape)
+        {
+            if (!(shape is PrismShape p)) return null;
+            PrismShape Part(Profile2 prof) => new PrismShape(p.F, prof, p.C0, p.A0, p.B0, p.C1, p.A1, p.B1);
+            if (p.Prof.Loops.Count > 1)
+            {
+                var polys = p.Prof.Polygons;
+                var outers = new List<SolidBody>();
+                foreach (var o in Enumerable.Range(0, p.Prof.Loops.Count).Where(i => Shape.SignedArea(polys[i]) > 0))
+                {
+                    var outer = Of(Part(new Profile2(new[] { p.Prof.Loops[o].Clone() })));
+                    var holes = Enumerable.Range(0, p.Prof.Loops.Count)
+                        .Where(h => Shape.SignedArea(polys[h]) < 0 && Profile2.PointInPolygon(polys[o], polys[h][0]))
+                        .Select(h => { var l = p.Prof.Loops[h].Clone(); l.Reverse(); return Of(Part(new Profile2(new[] { l }))); })
+                        .ToList();
+                    outers.Add(holes.Count == 0 ? outer : Combine(BodyOp.Subtract, outer, holes.Count == 1 ? holes[0] : Combine(BodyOp.Disjoint, holes.ToArray())));
+                }
+                return outers.Count == 1 ? outers[0] : Combine(BodyOp.Disjoint, outers.ToArray());
+            }
+            if (p.Prof.IsConvexSingle() || p.Prof.HasArcs) return null;
+            var loop = p.Prof.Loops[0];
+            var tris = Shape.Triangulate(new List<List<Point3d>> { loop.P.Select(q => new Point3d(q.X, q.Y, 0)).ToList() }, Vector3d.ZAxis);
+            if (tris.Count < 2) return null;
+            return Combine(BodyOp.Disjoint, tris.Select(t =>
+            {
+                var tri = new PLoop(t.Select(q => new V2(q.X, q.Y)).ToArray(), new double[t.Count]);
+                if (tri.SignedArea() < 0) tri.Reverse();
+                return Of(Part(new Profile2(new[] { tri })));
+            }).ToArray());
         }
 
         private static List<SolidBody> With(List<SolidBody> c, params SolidBody[] more) { var l = new List<SolidBody>(c); l.AddRange(more); return l; }
@@ -200,6 +249,31 @@ namespace Autodesk.AutoCAD.StandIn
             if (leaves.Count == 1) return leaves[0].ExactMass();
             var planes = leaves.Select(l => l.ConvexPlanes()).ToList();
             if (planes.All(p => p != null)) return ConvexPoly.Clip(planes.SelectMany(p => p).ToList(), leaves.Select(l => l.Bounds()).Aggregate(Meet)).Mass();
+            // one convex body with arcs (followed by fine straight edges) cut by convex polyhedra; further
+            // convex bodies with arcs cut it along their faces followed a little less finely
+            if (planes.Count(p => p == null) >= 1)
+            {
+                var curved = leaves[planes.FindIndex(p => p == null)];
+                bool several = planes.Count(p => p == null) > 1;
+                var hull = curved.ConvexHullFaces(several ? 1024 : 4096);
+                for (int i = 0; i < leaves.Count; i++)
+                {
+                    if (planes[i] != null || ReferenceEquals(leaves[i], curved)) continue;
+                    var other = leaves[i].ConvexHullFaces(512);
+                    planes[i] = other?.Select(f => { var n = Shape.AreaVector(f).GetNormal(); return (n, n.DotProduct(f[0].GetAsVector())); }).ToList();
+                }
+                if (hull != null && planes.Where((p, i) => !ReferenceEquals(leaves[i], curved)).All(p => p != null))
+                {
+                    var poly = new ConvexPoly { Faces = hull };
+                    var cutTol = 1e-12 * Math.Max(1, Size(curved.Bounds()));
+                    foreach (var pl in planes.Where(p => p != null).SelectMany(p => p))
+                    {
+                        poly = poly.Cut(pl.N, pl.C, cutTol);
+                        if (poly.Faces.Count == 0) break;
+                    }
+                    return poly.Mass();
+                }
+            }
             return null;
         }
 
@@ -335,7 +409,9 @@ namespace Autodesk.AutoCAD.StandIn
             var eps = 1e-7 * Math.Max(size, 1e-12);
             var tol = 1e-9 * Math.Max(size, 1e-12);
             var result = new List<FaceDef>();
-            var accepted = new List<(List<Point3d> poly, Vector3d n)>();
+            var accepted = new Dictionary<(long, long, long, long), List<(List<Point3d> poly, Vector3d n)>>();
+            (long, long, long, long) PlaneKey(Vector3d nn, Point3d at) =>
+                ((long)Math.Round(nn.X * 1e6), (long)Math.Round(nn.Y * 1e6), (long)Math.Round(nn.Z * 1e6), (long)Math.Round(nn.DotProduct(at.GetAsVector()) / Math.Max(tol * 1000, 1e-300)));
             var leafFaces = leaves.Select(l => l.Faces()).ToList();
             var leafBoxes = leaves.Select(l => l.Bounds()).ToList();
             for (int li = 0; li < leaves.Count; li++)
@@ -349,29 +425,22 @@ namespace Autodesk.AutoCAD.StandIn
                         // the face meets no other shape: it is kept whole or dropped whole
                         var probe = face.Facets.Count > 0 ? Shape.Centroid(face.Facets[0].Poly) : face.Center;
                         var n0 = face.Facets.Count > 0 ? face.Facets[0].Normal : face.Normal;
-                        bool inBehind = Contains(probe - n0 * eps), inFront = Contains(probe + n0 * eps);
+                        bool inBehind = Contains(probe - n0 * eps, leaves[li], true), inFront = Contains(probe + n0 * eps, leaves[li], false);
                         if (inBehind && !inFront) result.Add(face);
                         else if (!inBehind && inFront) result.Add(Flip(face));
                         continue;
                     }
-                    var cutPlanes = others.SelectMany(k => leafFaces[k].SelectMany(f => f.Facets).Select(f => (f.Normal, f.Normal.DotProduct(f.Poly[0].GetAsVector())))).ToList();
-                    // distinct planes only
-                    var planes = new List<(Vector3d N, double C)>();
-                    foreach (var pl in cutPlanes)
-                        if (!planes.Any(q => (q.N - pl.Normal).Length < 1e-9 && Math.Abs(q.C - pl.Item2) < tol) && !planes.Any(q => (q.N + pl.Normal).Length < 1e-9 && Math.Abs(q.C + pl.Item2) < tol))
-                            planes.Add((pl.Normal, pl.Item2));
                     foreach (var (poly, n) in face.Facets)
                     {
                         var pieces = new List<List<Point3d>> { poly };
-                        foreach (var pl in planes)
+                        foreach (var k in others)
                         {
-                            if (Math.Abs(Math.Abs(pl.N.DotProduct(n)) - 1) < 1e-12) continue; // parallel: no cut
                             var next = new List<List<Point3d>>();
                             foreach (var piece in pieces)
                             {
-                                var (below, above) = ConvexPoly.SplitPolygon(piece, pl.N, pl.C, tol);
-                                if (below != null) next.Add(below);
-                                if (above != null) next.Add(above);
+                                var pb = new Extents3d(); foreach (var x in piece) pb.AddPoint(x);
+                                if (Apart(leafBoxes[k], pb, tol)) { next.Add(piece); continue; }
+                                next.AddRange(leaves[k].IsConvex ? SplitConvex(piece, n, ConvexCut(leaves[k], leafFaces[k]), tol) : SplitAll(piece, n, leafFaces[k], pb, tol));
                             }
                             pieces = next;
                         }
@@ -380,12 +449,14 @@ namespace Autodesk.AutoCAD.StandIn
                             var av = Shape.AreaVector(piece);
                             if (av.Length <= tol * tol) continue;
                             var c = Shape.Centroid(piece);
-                            bool inBehind = Contains(c - n * eps), inFront = Contains(c + n * eps);
+                            bool inBehind = Contains(c - n * eps, leaves[li], true), inFront = Contains(c + n * eps, leaves[li], false);
                             if (inBehind == inFront) continue;
                             var outward = inBehind ? n : -n;
                             var loop = inBehind ? piece : Enumerable.Reverse(piece).ToList();
-                            if (accepted.Any(a => (a.n - outward).Length < 1e-9 && Math.Abs(outward.DotProduct(c - a.poly[0])) < tol && InConvex(a.poly, a.n, c))) continue;
-                            accepted.Add((loop, outward));
+                            var key = PlaneKey(outward, c);
+                            if (!accepted.TryGetValue(key, out var onPlane)) accepted[key] = onPlane = new List<(List<Point3d> poly, Vector3d n)>();
+                            if (onPlane.Any(a => (a.n - outward).Length < 1e-9 && Math.Abs(outward.DotProduct(c - a.poly[0])) < tol && InConvex(a.poly, a.n, c))) continue;
+                            onPlane.Add((loop, outward));
                             var f = new FaceDef { Planar = true, Normal = outward, Area = av.Length, Center = c };
                             f.Loops.Add(loop); f.Facets.Add((loop, outward));
                             result.Add(f);
@@ -394,6 +465,49 @@ namespace Autodesk.AutoCAD.StandIn
                 }
             }
             return _faces = result;
+        }
+
+        /// <summary>The supporting planes of a convex shape (its own, or those of its facets).</summary>
+        private static List<(Vector3d N, double C)> ConvexCut(Shape shape, List<FaceDef> faces)
+            => shape.ConvexPlanes() ?? faces.SelectMany(f => f.Facets).Select(f => (f.Normal, f.Normal.DotProduct(f.Poly[0].GetAsVector()))).ToList();
+
+        /// <summary>A convex polygon cut into its part inside a convex shape and the parts outside it.</summary>
+        private static List<List<Point3d>> SplitConvex(List<Point3d> poly, Vector3d n, List<(Vector3d N, double C)> planes, double tol)
+        {
+            var result = new List<List<Point3d>>();
+            var rest = poly;
+            foreach (var pl in planes)
+            {
+                if (Math.Abs(Math.Abs(pl.N.DotProduct(n)) - 1) < 1e-12) continue; // parallel: no cut
+                var (below, above) = ConvexPoly.SplitPolygon(rest, pl.N, pl.C, tol);
+                if (above != null && below != null) result.Add(above);
+                else if (above != null) { result.Add(above); rest = null; break; }
+                rest = below;
+            }
+            if (rest != null) result.Add(rest);
+            return result;
+        }
+
+        /// <summary>A convex polygon cut by the planes of the facets of a shape that reach it.</summary>
+        private static List<List<Point3d>> SplitAll(List<Point3d> poly, Vector3d n, List<FaceDef> faces, Extents3d around, double tol)
+        {
+            var pieces = new List<List<Point3d>> { poly };
+            foreach (var (fp, fn) in faces.SelectMany(f => f.Facets))
+            {
+                if (Math.Abs(Math.Abs(fn.DotProduct(n)) - 1) < 1e-12) continue;
+                var fb = new Extents3d(); foreach (var x in fp) fb.AddPoint(x);
+                if (Apart(fb, around, tol)) continue;
+                var c = fn.DotProduct(fp[0].GetAsVector());
+                var next = new List<List<Point3d>>();
+                foreach (var piece in pieces)
+                {
+                    var (below, above) = ConvexPoly.SplitPolygon(piece, fn, c, tol);
+                    if (below != null) next.Add(below);
+                    if (above != null) next.Add(above);
+                }
+                pieces = next;
+            }
+            return pieces;
         }
 
         private static FaceDef Flip(FaceDef f)
@@ -491,6 +605,8 @@ namespace Autodesk.AutoCAD.StandIn
         /// <summary>Keeps the part with n·x ≤ c.</summary>
         public ConvexPoly Cut(Vector3d n, double c, double tol)
         {
+            // a plane that nothing lies beyond changes nothing (and adds no face on it)
+            if (!Faces.Any(f => f.Any(p => n.DotProduct(p.GetAsVector()) - c > tol))) return this;
             var r = new ConvexPoly(); var capPts = new List<Point3d>();
             foreach (var face in Faces)
             {
@@ -501,14 +617,16 @@ namespace Autodesk.AutoCAD.StandIn
             }
             if (r.Faces.Count == 0) return r;
             // cap polygon on the plane, ordered around its centre, facing +n
-            var uniq = new List<Point3d>();
-            foreach (var p in capPts) if (!uniq.Any(q => q.DistanceTo(p) <= tol * 100)) uniq.Add(p);
-            if (uniq.Count >= 3)
+            if (capPts.Count >= 3)
             {
-                var ctr = Shape.Centroid(uniq);
-                var ax = (uniq[0] - ctr).GetNormal(); var ay = n.GetNormal().CrossProduct(ax);
-                var ordered = uniq.OrderBy(p => Math.Atan2((p - ctr).DotProduct(ay), (p - ctr).DotProduct(ax))).ToList();
-                if (Shape.AreaVector(ordered).Length > tol * tol) r.Faces.Add(ordered);
+                var ctr = Shape.Centroid(capPts);
+                var far = capPts.OrderByDescending(p => (p - ctr).Length).First();
+                var ax = (far - ctr).GetNormal(); var ay = n.GetNormal().CrossProduct(ax);
+                var sorted = capPts.OrderBy(p => Math.Atan2((p - ctr).DotProduct(ay), (p - ctr).DotProduct(ax))).ToList();
+                var ordered = new List<Point3d>();
+                foreach (var p in sorted) if (ordered.Count == 0 || ordered[ordered.Count - 1].DistanceTo(p) > tol * 100) ordered.Add(p);
+                while (ordered.Count > 1 && ordered[0].DistanceTo(ordered[ordered.Count - 1]) <= tol * 100) ordered.RemoveAt(ordered.Count - 1);
+                if (ordered.Count >= 3 && Shape.AreaVector(ordered).Length > tol * tol) r.Faces.Add(ordered);
             }
             return r;
         }
