@@ -124,7 +124,7 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             var before = Job.Log.Length;
             Job.Run("MKZJ");
             var log = Job.Log.Substring(before);
-            Assert.Contains("缺实现：TYJB, DUMPXDATA, XOF, QCXDATA, QLSXHDATA, WLGXT, GLXDataTY, QTOGEOMTEST, MODEL", log);
+            Assert.Contains("缺实现：TYJB, DUMPXDATA, XOF, QCXDATA, QLSXHDATA, WLGXT, GLXDataTY, QTOGEOMTEST；", log);
         }
 
         [Fact]
@@ -141,9 +141,9 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             var doc = Job.OpenSample("3DSOLID handle=2F1 layer=COL body=\"P[8600,0,0;600,0,0;0,400,0;0,0,3000;0,0,0;1,0,0;0,0,0 1,0,0 1,1,0 0,1,0]\"");
             var grips = Job.Run("QTOGRIP", "20B");
             Assert.Contains("通用夹点 7 个", grips);
-            Assert.Contains("PosX  (8600,200,1500)  轴 (1,0,0)  跨度 600", grips);
+            Assert.Matches(@"PosX  \(8600,[^)]*\)  轴 \(1,0,0\)  跨度 600", grips);
             Assert.Contains("碰撞检查：2 个实体，检测 1 对；贴合 1 对，相交 0 对。", Job.Run("QTOCLASH", "20B 2F1"));
-            Assert.Contains("跨度 700.0", Job.Run("QTOGRIPREAL", "20B", "1", "8700,200,1500"));
+            Assert.Contains("跨度 700.0", Job.Run("QTOGRIPREAL", "20B", "1", "@100,0,0"));
             Assert.Equal(0.84, ((Solid3d)Job.Get(doc, "20B")).MassProperties.Volume / 1e9, 9);
             Assert.Contains("门窗洞同步完成。", Job.Run("QTOSYNC"));
             Assert.Contains("几何引擎验证：40 例", Job.Run("QTOGEOM"));

@@ -1,6 +1,6 @@
 /*
  * The MODEL menu handler (generic modelling), apart from GeneralToolCommands.cs because it calls the
- * Civil part's CivilModelingCommands.Generic: it is compiled once Civil builds.
+ * Civil part's CivilModelingCommands.Generic.
  */
 using CadQuantityTakeoffToolbox.Features.Civil;
 using CadQuantityTakeoffToolbox.Features.Sdk;
