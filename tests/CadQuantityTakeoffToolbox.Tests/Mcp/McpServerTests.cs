@@ -367,6 +367,26 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void FeatureRouteOpensItsPanel()
+        {
+            Cad.Open(Drawing);
+            var run = Mcp.Call("cadqto_route_run", new { route = "CADQTO_CDTJ" });
+            Assert.True(run.GetProperty("data").GetProperty("executed").GetBoolean(), run.ToString());
+            var windows = Mcp.Call("ui_windows").GetProperty("data").GetProperty("windows").EnumerateArray().Select(w => w.GetProperty("Title").GetString());
+            Assert.Contains("长度统计 (CDTJ)", windows);
+            Mcp.Call("ui_close_window", new { window = "长度统计" });
+        }
+
+        [Fact]
+        public void ModelCheckReportsTheMissingComponent()
+        {
+            Cad.Open(Drawing);
+            var r = Mcp.Call("model_check_spec", new { expect = new[] { new { kind = "column", count = 1 } } });
+            Assert.Equal("fail", r.GetProperty("status").GetString());
+            Assert.Equal("missing", r.GetProperty("failures")[0].GetProperty("reason").GetString());
+        }
+
+        [Fact]
         public void OpenWindowIsListedAndClosed()
         {
             Mcp.Start();
