@@ -390,11 +390,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
                 // ---- 组装要改的字段 ----
                 // 没传的字段保持原值
-                title    = SelStr(point, "Title", title);
-                subject  = SelStr(point, "Subject", subject);
-                author   = SelStr(point, "Author", author);
-                keywords = SelStr(point, "Keywords", keywords);
-                comments = SelStr(point, "Comments", comments);
+                title    = SelStr(point, "title", title);
+                subject  = SelStr(point, "subject", subject);
+                author   = SelStr(point, "author", author);
+                keywords = SelStr(point, "keywords", keywords);
+                comments = SelStr(point, "comments", comments);
 
                 // ---- 以原值为底创建新 Builder ----
                 var sb = new DatabaseSummaryInfoBuilder(cur);
