@@ -102,6 +102,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void DrawingPropertiesAreWrittenAndReadBack()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("drawing_properties_set", new { title = "演示图", author = "mcp" });
+            var props = Mcp.Call("drawing_properties_get");
+            Assert.Equal("演示图", props.GetProperty("title").GetString());
+            Assert.Equal("mcp", props.GetProperty("author").GetString());
+        }
+
+        [Fact]
         public void NamedViewIsSavedAndListed()
         {
             Cad.Open(Drawing);
