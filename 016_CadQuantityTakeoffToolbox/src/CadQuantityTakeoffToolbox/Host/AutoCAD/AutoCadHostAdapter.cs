@@ -428,9 +428,15 @@ namespace CadQuantityTakeoffToolbox.Host.AutoCAD
         }
 
         /// <summary>
-        /// The log is kept in memory only and grows without bound for the lifetime of the adapter.
+        /// The log is kept in memory (LogText) for the lifetime of the adapter and shown on the
+        /// active drawing's command line, where the features report their results.
         /// </summary>
-        public void Log(string message) { logBuffer.AppendLine(message); }
+        public void Log(string message)
+        {
+            logBuffer.AppendLine(message);
+            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + message); }
+            catch { }
+        }
     }
 }
 
