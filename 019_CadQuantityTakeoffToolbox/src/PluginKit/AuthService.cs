@@ -8,16 +8,16 @@ using System.IO;
 
 namespace CadQuantityTakeoffToolbox.PluginKit;
 
-/// <summary>本机授权状态（auth.json，属性名按 PascalCase 落盘）。</summary>
+/// <summary>本机授权状态（auth.json，属性名按 PascalCase 落盘；缺的文字项读作空串）。</summary>
 public sealed class AuthState
 {
-    public string? Mode { get; set; }
-    public string? Token { get; set; }
-    public string? Edition { get; set; }
-    public string? Username { get; set; }
+    public string Mode { get; set; } = "";
+    public string Token { get; set; } = "";
+    public string Edition { get; set; } = "";
+    public string Username { get; set; } = "";
     public DateTime? ExpiresAt { get; set; }
-    public string? MachineId { get; set; }
-    public string? DeviceId { get; set; }
+    public string MachineId { get; set; } = "";
+    public string DeviceId { get; set; } = "";
     public DateTime? LastVerifyAt { get; set; }
     public bool IsTrial { get; set; }
     public bool FreePeriod { get; set; }
