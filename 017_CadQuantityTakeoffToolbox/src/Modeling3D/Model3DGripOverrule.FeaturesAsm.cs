@@ -331,10 +331,9 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
 
             var along = offset.DotProduct(grip.GenericAxis);
             if (Math.Abs(along) < 1e-9) return;
-            // The end opposite the dragged face stays fixed: a Neg grip anchors the positive end,
-            // a Pos grip the negative end.
-            var anchor = (kind == SolidGripKind.NegX || kind == SolidGripKind.NegY || kind == SolidGripKind.NegZ)
-                ? SculptAnchor.Max : SculptAnchor.Min;
+            // The end opposite the dragged face stays fixed. The grip's axis already points out of
+            // the dragged face (-X for NegX), so that end is the axis' Min side for every grip.
+            var anchor = SculptAnchor.Min;
 
             // 同一实体同一根轴已经排过队的话，沿用那一次的基准尺寸
             double baseSpan = grip.GenericSpan;

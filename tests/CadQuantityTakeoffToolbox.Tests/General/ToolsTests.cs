@@ -145,6 +145,10 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Contains("碰撞检查：2 个实体，检测 1 对；贴合 1 对，相交 0 对。", Job.Run("QTOCLASH", "20B 2F1"));
             Assert.Contains("跨度 700.0", Job.Run("QTOGRIPREAL", "20B", "1", "@100,0,0"));
             Assert.Equal(0.84, ((Solid3d)Job.Get(doc, "20B")).MassProperties.Volume / 1e9, 9);
+            // a NegX drag moves the -X face and keeps the +X face where it is
+            var maxX = ((Solid3d)Job.Get(doc, "20B")).GeometricExtents.MaxPoint.X;
+            Assert.Contains("跨度 800.0", Job.Run("QTOGRIPREAL", "20B", "2", "@-100,0,0"));
+            Assert.Equal(maxX, ((Solid3d)Job.Get(doc, "20B")).GeometricExtents.MaxPoint.X, 6);
             Assert.Contains("门窗洞同步完成。", Job.Run("QTOSYNC"));
             Assert.Contains("几何引擎验证：40 例", Job.Run("QTOGEOM"));
         }
