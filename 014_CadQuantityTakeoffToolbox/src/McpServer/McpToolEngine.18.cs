@@ -19,7 +19,6 @@ using System.Text.Json;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using DocumentCollection = Autodesk.AutoCAD.ApplicationServices.DocumentCollection;
-using AcGeEntity = Autodesk.AutoCAD.Geometry.Entity;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using BlockReference = Autodesk.AutoCAD.DatabaseServices.BlockReference;
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
@@ -585,7 +584,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             return v.GetString();
         }
 
-        private static object StyFail(string kind, string message, string hint)
+        private static object StyFail(string kind, string message, string hint = null)
         {
             return new { ok = false, kind = kind, message = message, hint = hint };
         }

@@ -51,8 +51,17 @@ namespace Autodesk.AutoCAD.EditorInput
         public void UpdateTiledViewportsInDatabase() { }
         public void DrawVector(Point3d from, Point3d to, int color, bool drawHighlighted) { }
         public void DrawVectors(ResultBuffer rb, Matrix3d transform) { }
-        public ViewTableRecord GetCurrentView() => new ViewTableRecord { CenterPoint = new Point2d(0, 0), Height = 1000, Width = 1000 };
-        public void SetCurrentView(ViewTableRecord value) { }
+        private ViewTableRecord _view = new ViewTableRecord { CenterPoint = new Point2d(0, 0), Height = 1000, Width = 1000 };
+        /// <summary>A copy of the current view; SetCurrentView makes a view's centre, size, direction and UCS current.</summary>
+        public ViewTableRecord GetCurrentView() => CopyView(_view);
+        public void SetCurrentView(ViewTableRecord value) { if (value != null) _view = CopyView(value); }
+        private static ViewTableRecord CopyView(ViewTableRecord v)
+        {
+            var c = new ViewTableRecord { CenterPoint = v.CenterPoint, Height = v.Height, Width = v.Width, Target = v.Target, ViewDirection = v.ViewDirection, ViewTwist = v.ViewTwist,
+                PerspectiveEnabled = v.PerspectiveEnabled, LensLength = v.LensLength, Elevation = v.Elevation, VisualStyleId = v.VisualStyleId };
+            if (!v.UcsName.IsNull) c.SetUcs(v.UcsName);
+            return c;
+        }
         public void TurnForcedPickOn() { }
         public void TurnForcedPickOff() { }
 
@@ -176,7 +185,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptResult GetString(PromptStringOptions options)
         {
             var msg = options.Message + (options.UseDefaultValue ? " <" + options.DefaultValue + ">" : "") + ": ";
-            var a = Ask(msg);
+            var a = CadSession.ReadAnswer(msg, options.AllowSpaces);
             if (a == null) return new PromptResult(PromptStatus.Cancel, null);
             if (a.Length == 0 && options.UseDefaultValue) return new PromptResult(PromptStatus.OK, options.DefaultValue);
             return new PromptResult(PromptStatus.OK, a);
@@ -279,7 +288,7 @@ namespace Autodesk.AutoCAD.EditorInput
         private List<ObjectId> ParseSelection(string a)
         {
             if (a.Length == 0) return null;
-            var lower = a.ToLowerInvariant();
+            var lower = a.TrimStart('_').ToLowerInvariant();
             if (lower == "all") return ModelEntities().Select(e => e.ObjectId).ToList();
             if (lower == "p") return _previous.ToList();
             if (lower == "l") return ModelEntities().Reverse().Take(1).Select(e => e.ObjectId).ToList();

@@ -8,6 +8,8 @@ namespace Autodesk.AutoCAD.StandIn
     public sealed partial class InputQueue
     {
         private readonly LinkedList<string> _lines = new LinkedList<string>();
+        /// <summary>Lines the program queued in front (SendStringToExecute), not typed.</summary>
+        private readonly HashSet<LinkedListNode<string>> _queued = new HashSet<LinkedListNode<string>>();
         private bool _closed;
 
         public void Add(string line) { lock (_lines) { _lines.AddLast(line); Monitor.PulseAll(_lines); } }
@@ -15,7 +17,7 @@ namespace Autodesk.AutoCAD.StandIn
         {
             lock (_lines)
             {
-                for (int i = lines.Count - 1; i >= 0; i--) _lines.AddFirst(lines[i]);
+                for (int i = lines.Count - 1; i >= 0; i--) _queued.Add(_lines.AddFirst(lines[i]));
                 Monitor.PulseAll(_lines);
             }
         }
@@ -25,13 +27,57 @@ namespace Autodesk.AutoCAD.StandIn
         public bool HasLine { get { lock (_lines) return _lines.Count > 0; } }
         public string Peek() { lock (_lines) return _lines.First?.Value; }
 
+        /// <summary>Ends a word of sent text that a space (not Enter) followed (see TryTakeWithSpaces).</summary>
+        internal const char SpaceFollows = '\u0001';
+
+        /// <summary>
+        /// Like TryTake, but words of one sent text that were separated by spaces come back joined,
+        /// as a prompt that accepts spaces reads them.
+        /// </summary>
+        public bool TryTakeWithSpaces(out string line, int millisecondsTimeout)
+        {
+            lock (_lines)
+            {
+                if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
+                if (_lines.Count == 0) { line = null; return false; }
+                var sb = new System.Text.StringBuilder();
+                while (_lines.Count > 0)
+                {
+                    var w = _lines.First.Value; _queued.Remove(_lines.First); _lines.RemoveFirst();
+                    bool more = w.Length > 0 && w[w.Length - 1] == SpaceFollows;
+                    sb.Append(w.TrimEnd(SpaceFollows));
+                    if (!more) break;
+                    sb.Append(' ');
+                }
+                line = sb.ToString();
+                return true;
+            }
+        }
+
         public bool TryTake(out string line, int millisecondsTimeout)
         {
             lock (_lines)
             {
                 if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
                 if (_lines.Count == 0) { line = null; return false; }
-                line = _lines.First.Value; _lines.RemoveFirst();
+                line = _lines.First.Value.TrimEnd(SpaceFollows); _queued.Remove(_lines.First); _lines.RemoveFirst();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The next typed window directive (a line starting with '>'), looking past the lines the
+        /// program queued in front: a user acts on an open dialog while queued commands wait.
+        /// </summary>
+        public bool TryTakeDirective(out string line)
+        {
+            lock (_lines)
+            {
+                var node = _lines.First;
+                while (node != null && _queued.Contains(node) && !node.Value.TrimStart().StartsWith(">")) node = node.Next;
+                line = node != null && node.Value.TrimStart().StartsWith(">") ? node.Value : null;
+                if (line == null) return false;
+                _queued.Remove(node); _lines.Remove(node);
                 return true;
             }
         }
