@@ -141,7 +141,8 @@ public sealed class GeneralFeature : IFeature, IFeatureApi, IFeatureSelfTest
                 + "\"limit\":{\"type\":\"integer\",\"description\":\"最多返回条数，默认 200\"}}}",
             ReadOnly = true,
             ReplacesRoutes = new[] { "CADQTO_GJK" }
-        }
+        },
+        GeneralClashApi.Operation
     };
 
     public IReadOnlyList<FeatureApiOperation> ApiOperations => ApiOps;
@@ -160,6 +161,7 @@ public sealed class GeneralFeature : IFeature, IFeatureApi, IFeatureSelfTest
                 "tools.coordinate.format"     => ApiCoordinateFormat(args),
                 "tools.industry.libraries"    => ApiIndustryLibraries(args),
                 "bim.component.library" or "general.component.library" => ApiComponentLibrary(args),
+                "general.clash.check"         => GeneralClashApi.Invoke(args),
                 _ => FeatureApiResult.Fail($"未知 API: {route}")
             };
         }

@@ -14,6 +14,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Web
     {
         private static JsonElement Takeoff(string drawing, string work)
         {
+            var civilDir = Environment.GetEnvironmentVariable("CADQTO_CIVIL_DIR");   // other tests' rig keeps its own
             Environment.SetEnvironmentVariable("CADQTO_HEADLESS_OUT", Path.Combine(work, "result.json"));
             Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", work);
             try
@@ -24,7 +25,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Web
             finally
             {
                 Environment.SetEnvironmentVariable("CADQTO_HEADLESS_OUT", null);
-                Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", null);
+                Environment.SetEnvironmentVariable("CADQTO_CIVIL_DIR", civilDir);
             }
             return JsonDocument.Parse(File.ReadAllText(Path.Combine(work, "result.json"))).RootElement;
         }
