@@ -217,7 +217,12 @@ namespace CadStandIn
         private static void Wait(string ms)
         {
             var until = DateTime.Now.AddMilliseconds(int.TryParse(ms, out var v) ? v : 500);
-            while (DateTime.Now < until) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+            while (DateTime.Now < until)
+            {
+                Application.DoEvents();
+                if (!CadSession.Busy) Autodesk.AutoCAD.ApplicationServices.Application.RaiseIdle(); // idle CAD: plug-ins' queued work runs
+                System.Threading.Thread.Sleep(10);
+            }
         }
 
         private static void ListRibbon(MainWindow main)

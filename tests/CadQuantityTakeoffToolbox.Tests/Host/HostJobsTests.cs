@@ -1,8 +1,11 @@
-// The host's own jobs beside the feature routes: the classic menu, table OCR, ribbon tab switching.
+// The start (NETLOAD → Initialize → features → ribbon) and the host's own jobs beside the feature
+// routes: the classic menu, table OCR, ribbon tab switching.
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.StandIn;
 using Autodesk.Windows;
+using CadQuantityTakeoffToolbox.Host.AutoCAD;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 
@@ -10,6 +13,44 @@ namespace CadQuantityTakeoffToolbox.Tests.Host
 {
     public class HostJobsTests
     {
+        [Fact]
+        public void StartActivatesTheFiveModulesAndARibbonButtonRunsItsJob()
+        {
+            Cad.Start();
+            Assert.Equal(new[] { "civil", "fitout", "general", "mep", "municipal" },
+                FeatureRuntime.Current.Features.LoadedIds.Select(i => i.Split('.').Last()).OrderBy(i => i));
+            IEnumerable<RibbonButton> Walk(IEnumerable<RibbonItem> items) =>
+                items.SelectMany(i => i is RibbonRowPanel row ? Walk(row.Items) : i is RibbonButton b ? new[] { b } : new RibbonButton[0]);
+            var button = ComponentManager.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => Walk(p.Source.Items))
+                .First(b => b.Text == "长度统计");
+            button.CommandHandler.Execute(button);
+            var palette = General.Job.Window("长度统计 (CDTJ)");
+            Assert.NotNull(palette);
+            palette.Hide();
+        }
+
+        [Fact]
+        public void RouteRunnerRunsATypedRoute()
+        {
+            Cad.Start();
+            CadSession.Input.PushFront(new[] { "hztj" });
+            Cad.TakeOutput();
+            ToolboxCommands.Cmd_Run();
+            Assert.Contains("没有可汇总的记录", Cad.TakeOutput());
+        }
+
+        [Fact]
+        public void SelfTestsReportTheFiveModules()
+        {
+            Cad.Start();
+            Cad.TakeOutput();
+            ToolboxCommands.SelfTestReport();
+            var report = Cad.TakeOutput();
+            Assert.Equal(5, report.Split('\n').Count(l => l.StartsWith("[PASS]") || l.StartsWith("[FAIL]")));
+            ToolboxCommands.FeatureManagerSelfTest();
+            Assert.Contains("=== HOST-SMOKE START ===", Cad.TakeOutput());
+        }
+
         [Fact]
         public void ClassicMenuIsLoadedOntoTheMenuBar()
         {
