@@ -89,6 +89,9 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Cad.Open("HEADER insunits=4\n");
             AnswerPanels(Panel("构件类型", "独立基础"), Panel("基础宽", "1000", "基础长", "1000", "基础高", "500"));
             Assert.Contains("JC1 已创建：0.500 m³", Invoke("CADQTO_TJ_M", "0,0,0"));
+            // the general tab's 通用建模 (MODEL) is the same flow
+            AnswerPanels(Panel("构件类型", "独立基础"), Panel("基础宽", "2000", "基础长", "1000", "基础高", "500"));
+            Assert.Contains("已创建：1.000 m³", General.Job.Run("MODEL", "5000,0,0"));
         }
     }
 }
