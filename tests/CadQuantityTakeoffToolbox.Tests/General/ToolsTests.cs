@@ -150,7 +150,7 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Contains("跨度 800.0", Job.Run("QTOGRIPREAL", "20B", "2", "@-100,0,0"));
             Assert.Equal(maxX, ((Solid3d)Job.Get(doc, "20B")).GeometricExtents.MaxPoint.X, 6);
             Assert.Contains("门窗洞同步完成。", Job.Run("QTOSYNC"));
-            Assert.Contains("几何引擎验证：40 例", Job.Run("QTOGEOM"));
+            Assert.Contains("几何引擎验证：40 例，通过 38，失败 0，边界 2", Job.Run("QTOGEOM"));
         }
 
         [Theory]

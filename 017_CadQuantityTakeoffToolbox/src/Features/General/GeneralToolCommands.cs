@@ -36,7 +36,7 @@ internal static partial class GeneralToolCommands
                 using var docLock = doc.LockDocument();
                 using var tr = doc.Database.TransactionManager.StartTransaction();
                 var solid = c.Build();
-                if (!c.SkipAppend)
+                if (!c.SkipAppend && solid != null)   // the null-input case builds nothing
                 {
                     var space = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
                     space.AppendEntity(solid);
