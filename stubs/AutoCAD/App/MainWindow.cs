@@ -26,11 +26,12 @@ namespace CadStandIn
         private bool _menuDirty = true;
         private readonly List<string> _plugins;
         private bool _started;
+        /// <summary>Typed input waits for the end of start-up (plug-ins' deferred work such as a ribbon retry).</summary>
+        private DateTime _readyAt;
 
         internal static int Run(List<string> plugins)
         {
             Application.EnableVisualStyles();
-            ComponentManager.Ribbon = new RibbonControl();
             CadSession.ShowAlerts = true;
             var window = new MainWindow(plugins);
             AcadWindow.MainForm = window;
@@ -72,11 +73,15 @@ namespace CadStandIn
             {
                 _started = true;
                 foreach (var p in _plugins) Program.Load(p);
+                // as in the CAD application, the ribbon comes up after the start-up plug-ins are initialised
+                ComponentManager.Ribbon = new RibbonControl();
                 Program.StartStdinReader();
+                _readyAt = DateTime.Now.AddMilliseconds(1500);
             }
             if (_ribbonVersion != ComponentManager.Version) RebuildRibbon();
             if (_menuDirty) RebuildMenu();
             if (CadSession.Busy) return;
+            if (DateTime.Now < _readyAt) { Autodesk.AutoCAD.ApplicationServices.Application.RaiseIdle(); return; }
             if (CadSession.QuitRequested || CadSession.Input.IsClosed) { Close(); return; }
             if (CadSession.Input.TryTake(out var line, 0))
             {
