@@ -1,8 +1,11 @@
 // Alignment and road jobs of the Municipal module: the XLCX parameter palette, the horizontal and
 // vertical curve commands (HPQX, ZQX), station/offset (ZHPC), profile and section sheets (ZDMX,
-// DMTX), road earthwork (LDTF) and the alignment self-check (XLZJ), each run from its route.
+// DMTX), road earthwork (LDTF), the alignment self-check (XLZJ), rebuild (XLREB), table export (XLDC),
+// design check (GFJC) and the ground model (DMTJ), each run from its route.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using CadQuantityTakeoffToolbox.Features.Linear;
@@ -14,18 +17,20 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
     public class AlignmentTests
     {
         /// <summary>A straight line north from the origin, 200 m long, level profile at 100 m.</summary>
-        private static void OpenWithStraightAlignment()
+        private static void OpenWithStraightAlignment() => OpenWith(new AlignmentRecord
+        {
+            Id = "A1", Name = "测试线",
+            Curves = new List<AlignmentPiRecord> { new() { X = 0, Y = 100 }, new() { X = 0, Y = 200 } },
+            TailLength = 100,
+            ProfileStartElevation = 100,
+        });
+
+        private static void OpenWith(AlignmentRecord record)
         {
             MunicipalRig.Open("HEADER insunits=6\n");
             var db = AcadApp.DocumentManager.MdiActiveDocument.Database;
             using var tr = db.TransactionManager.StartTransaction();
-            AlignmentStore.Write(tr, db, new AlignmentRecord
-            {
-                Id = "A1", Name = "测试线",
-                Curves = new List<AlignmentPiRecord> { new() { X = 0, Y = 100 }, new() { X = 0, Y = 200 } },
-                TailLength = 100,
-                ProfileStartElevation = 100,
-            });
+            AlignmentStore.Write(tr, db, record);
             tr.Commit();
         }
 
@@ -128,6 +133,48 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             var log = MunicipalRig.Invoke("CADQTO_LDTF", "5", "0", "1", "0", "1.5", "1", "H", "95", "20");
             Assert.Contains("填方 19500 m³　挖方 0 m³", log);
             Assert.Contains("地面缺失断面 0 / 11 个", log);
+        }
+
+        [Fact]
+        public void CurvedAlignmentIsRebuiltExportedAndCheckedAgainstTheSpeedTable()
+        {
+            // ZD(0,0) → JD1(0,300) R = 500, Ls = 80, turning 30° right toward (150,559.8), as in the HPQX test:
+            // T = 174.109, L = 341.799, ZH K0+125.891; the last PI only sets the direction, so the line ends at HZ.
+            OpenWith(new AlignmentRecord
+            {
+                Id = "A2", Name = "弯道",
+                Curves = new List<AlignmentPiRecord> { new() { X = 0, Y = 300, Radius = 500, Spiral = 80 }, new() { X = 150, Y = 559.8076211 } },
+            });
+            Assert.Contains("已重建「弯道」", MunicipalRig.Invoke("CADQTO_XLREB", "", "A2"));
+            var line = Entities("CADQTO-线路-平曲线").OfType<Polyline>().Single();
+            Assert.Equal(125.891 + 341.799, line.Length, 2);
+            Assert.Equal(line.Handle.ToString(), AlignmentStore.ReadAll(AcadApp.DocumentManager.MdiActiveDocument.Database).Single().DisplayHandle);
+            Assert.Contains(Entities("CADQTO-线路-主点").OfType<DBText>(), t => t.TextString == "ZH K0+125.891");
+
+            var export = MunicipalRig.Invoke("CADQTO_XLDC");
+            var table = Path.Combine(Regex.Match(export, "→ (.+)").Groups[1].Value.Trim(), Regex.Match(export, @"弯道_直曲表_\S+\.csv").Value);
+            Assert.Contains("JD1,K0+300.000,0,300,30,右,500,80,174.109,341.799", File.ReadAllText(table));
+
+            // At 100 km/h R ≥ 700 m and Ls ≥ max(R/9, 85) m: both fail.
+            var check = MunicipalRig.Invoke("CADQTO_GFJC", "100");
+            Assert.Contains("JD1 圆曲线半径 500 m 小于 100 km/h 的一般值 700 m（差 200 m）", check);
+            Assert.Contains("有 2 条错误项", check);
+            var csv = Regex.Match(check, @"检查表：(.+\.csv)").Groups[1].Value;
+            Assert.Contains("min-spiral,最小缓和曲线长,错误,K0+125.891,80,85,m", File.ReadAllText(csv));
+        }
+
+        [Fact]
+        public void GroundModelIsBuiltFromElevationPointsAndStored()
+        {
+            // Four corner points and a level text on the plane z = 1 + 0.2·y; a note text is skipped.
+            MunicipalRig.Open("HEADER insunits=6\nPOINT position=0,0,1\nPOINT position=10,0,1\nPOINT position=10,10,3\n" +
+                "POINT position=0,10,3\nTEXT position=5,5,0 height=1 text=\"▽2.0\"\nTEXT position=5,1,0 height=1 text=\"说明\"\n");
+            var log = MunicipalRig.Invoke("CADQTO_DMTJ", "all", "0", "T1", "现状地面");
+            Assert.Contains("高程点 5 个", log);
+            Assert.Contains("1 个文字/属性内容不是数字", log);
+            var terrain = TerrainStore.ReadAll(AcadApp.DocumentManager.MdiActiveDocument.Database).Single();
+            Assert.Equal(("T1", "现状地面", 5, 4), (terrain.Id, terrain.Name, terrain.Vertices.Count, terrain.Triangles.Count));
+            Assert.Equal(1 + 0.2 * 8, terrain.ToSurface().ZAt(2, 8), 6);
         }
     }
 }

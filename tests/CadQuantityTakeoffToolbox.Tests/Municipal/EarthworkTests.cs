@@ -1,5 +1,5 @@
 // Municipal earthwork jobs: the grid method (SZFGW) on a CASS .dat survey file against a design
-// plane.
+// plane; the TIN method (SZTIN) on elevation points, and the pipe trench (GWTWF) dug into that TIN.
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -33,6 +33,31 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             Assert.InRange(Read("总挖方"), 2800, 2825);   // 解析 2812.5
             Assert.InRange(Read("总填方"), 300, 325);     // 解析 312.5
             Assert.Contains("Y/X 顺序正常", log);        // 东(Y) 列落在图上 X
+        }
+
+        [Fact]
+        public void TinEarthworkThenATrenchDugIntoThatGround()
+        {
+            // Ground plane z = 1 + 0.2·y over a 10 × 10 m square, design level 1.5 m, zero line y = 2.5 (across
+            // both triangles). Ground above the level counts as fill (the form's 高于它=填方, as in QM_TF):
+            // fill = 10·∫(0.2y − 0.5)dy over 2.5..10 = 56.25, cut = 10·∫(0.5 − 0.2y)dy over 0..2.5 = 6.25.
+            MunicipalRig.Open("HEADER insunits=6\nPOINT position=0,0,1\nPOINT position=10,0,1\nPOINT position=10,10,3\nPOINT position=0,10,3\n");
+            MunicipalRig.AnswerPanels(MunicipalRig.Panel("图形单位", "米(m)", "设计标高（高于它=填方）（mm）", "1.5"));
+            var tin = MunicipalRig.Invoke("CADQTO_SZTIN");
+            Assert.Contains("挖方 6.250 m³（25.00 m²）｜填方 56.250 m³（75.00 m²）｜净方 -50.000 m³", tin);
+            Assert.Contains("零线 2 段 / 10.00 m", tin);
+
+            // DN600, centre z = 0, from x = 1 to 9 along y = 5 (ground 2.0): as the sz.trench.run test,
+            // bottom −0.3, depth 2.3, A = (1.2 + 0.33 × 2.3) × 2.3 = 4.5057 m²; cut 8 × A = 36.05,
+            // backfill = cut − pipe 8 × π × 0.09 = 33.78.
+            Assert.True(MunicipalRig.Feature.ApiInvoke("municipal.model.create", "{\"items\":[{\"kind\":\"pipe\",\"code\":\"W1\"," +
+                "\"unit\":\"meter\",\"diameter\":0.6,\"start_point\":[1,5,0],\"end_point\":[9,5,0]}]}").Ok);
+            MunicipalRig.AnswerPanels(MunicipalRig.Panel("构件标高基准", "管中心(Center)", "放坡系数 1:m（0=直槽）（mm）", "0.33",
+                "放坡起点深 (m)（mm）", "1.5", "无垫层单侧工作面 (m)（mm）", "0.3", "砂垫层厚 (m，0=无)（mm）", "0", "生成三维沟槽面", "1"));
+            var trench = MunicipalRig.Invoke("CADQTO_GWTWF");
+            Assert.Contains("沟槽长度 8.00 m｜挖方 36.05 m³", trench);
+            Assert.Contains("回填 33.78 m³", trench);
+            Assert.Contains("三维沟槽：1 个网格", trench);
         }
     }
 }
