@@ -49,9 +49,10 @@ internal static class GeneralClashApi
         if (handles.Count > 0)
         {
             foreach (var h in handles)
-                if (long.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out var v)
-                    && db.TryGetObjectId(new Handle(v), out var id) && tr.GetObject(id, OpenMode.ForRead) is Solid3d s)
-                    solids.Add(s);
+            {
+                var id = XDataManager.ResolveHandle(db, h);
+                if (!id.IsNull && tr.GetObject(id, OpenMode.ForRead) is Solid3d s) solids.Add(s);
+            }
         }
         else
         {

@@ -32,7 +32,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Host
         [Fact]
         public void RouteRunnerRunsATypedRoute()
         {
-            Cad.Start();
+            Cad.Open("HEADER insunits=4\n");
             CadSession.Input.PushFront(new[] { "hztj" });
             Cad.TakeOutput();
             ToolboxCommands.Cmd_Run();

@@ -167,13 +167,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Cad.Open(Drawing);
             string Box(double x) => Mcp.Call("entity_create", new { type = "Box", @params = new { length = 10, width = 10, height = 10, center = new { x, y = 0, z = 0 } } })
                 .GetProperty("created")[0].GetProperty("handle").GetString();
-            var a = Box(0); var b = Box(6); Box(100);
+            var a = Box(0); var b = Box(6); var c = Box(100);
             var r = Mcp.Call("clash_check", new { tolerance = 0.01 });
             Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
             Assert.Equal(3, r.GetProperty("solids").GetInt32());
             var pair = r.GetProperty("pairs").EnumerateArray().Single();
             Assert.Equal(new[] { a, b }, new[] { pair.GetProperty("a").GetString(), pair.GetProperty("b").GetString() }.OrderBy(h => h == b));
             Assert.Equal("Interpenetrating", pair.GetProperty("kind").GetString());
+            Assert.Equal(0, Mcp.Call("clash_check", new { handles = new[] { a, c } }).GetProperty("count").GetInt32());
         }
 
         [Fact]
