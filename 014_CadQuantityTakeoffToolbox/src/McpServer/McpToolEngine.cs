@@ -394,7 +394,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 // Each break's old station is mapped to a continuous distance from the start,
                 // which must fall within [0, TotalLength]. On a 2000 m line, a break that maps to
                 // 2150 m is rejected.
-                double continuousStation = converter.ToContinuous(record.Breaks[i].OldStation);
+                double continuousStation = converter.ToContinuous(record.Breaks[i].OldStation) - h.StartStation;
                 if (continuousStation < -GeomTolLen || continuousStation > h.TotalLength + GeomTolLen)
                 {
                     return AlignmentError($"断链 {i + 1} 超出线路范围：连续里程 {continuousStation:0.###} m，" +

@@ -21,7 +21,6 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         {
             Id = "A1", Name = "测试线",
             Curves = new List<AlignmentPiRecord> { new() { X = 0, Y = 100 }, new() { X = 0, Y = 200 } },
-            TailLength = 100,
             ProfileStartElevation = 100,
         });
 
@@ -72,7 +71,18 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             var log = MunicipalRig.Invoke("CADQTO_HPQX", "B1", "500", "80", "1", "20", "0", "N");
             Assert.Contains("T=174.109  L=341.799", log);
             Assert.Contains("ZH K0+125.891", log);
+            Assert.Contains("终点 K0+593.582", log);           // on to the last vertex: 300 + 300 − J 6.418
             Assert.Single(Entities("CADQTO-线路-平曲线"));
+        }
+
+        [Fact]
+        public void SecondCurveIsStationedLessTheFirstCurvesShortfall()
+        {
+            // (0,0)-(100,0)-(150,86.603)-(250,86.603), R 50: each curve T 28.868, L 52.36, J 5.375.
+            MunicipalRig.Open("HEADER insunits=6\nLWPOLYLINE handle=B1 layer=导线 vertices=0,0;100,0;150,86.60254037844386;250,86.60254037844386\n");
+            var log = MunicipalRig.Invoke("CADQTO_HPQX", "B1", "50", "0", "1", "20", "0", "N");
+            Assert.Contains("JD2  K0+194.625", log);
+            Assert.Contains(Entities("CADQTO-线路-主点").OfType<DBText>(), t => t.TextString == "HZ K0+218.117" && System.Math.Abs(t.Position.Y - 86.603) < 1);
         }
 
         [Fact]
@@ -123,6 +133,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
                 "dt.ditch.volume", "rw.zone.inside", "rw.station.forced", "pv.area.reduce", "pv.volume.report", "gm.terrain.codec.chunks",
                 "gm.earthwork.tin.volume", "dw.section.text.content" })
                 Assert.Contains("OK   " + tag, log);
+            Assert.Contains(" fail=0", log);
         }
 
         [Fact]
@@ -139,7 +150,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         public void CurvedAlignmentIsRebuiltExportedAndCheckedAgainstTheSpeedTable()
         {
             // ZD(0,0) → JD1(0,300) R = 500, Ls = 80, turning 30° right toward (150,559.8), as in the HPQX test:
-            // T = 174.109, L = 341.799, ZH K0+125.891; the last PI only sets the direction, so the line ends at HZ.
+            // T = 174.109, L = 341.799, ZH K0+125.891; the line runs on to the last PI (300 + 300 − J 6.418).
             OpenWith(new AlignmentRecord
             {
                 Id = "A2", Name = "弯道",
@@ -147,7 +158,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             });
             Assert.Contains("已重建「弯道」", MunicipalRig.Invoke("CADQTO_XLREB", "", "A2"));
             var line = Entities("CADQTO-线路-平曲线").OfType<Polyline>().Single();
-            Assert.Equal(125.891 + 341.799, line.Length, 2);
+            Assert.Equal(593.582, line.Length, 2);
             Assert.Equal(line.Handle.ToString(), AlignmentStore.ReadAll(AcadApp.DocumentManager.MdiActiveDocument.Database).Single().DisplayHandle);
             Assert.Contains(Entities("CADQTO-线路-主点").OfType<DBText>(), t => t.TextString == "ZH K0+125.891");
 

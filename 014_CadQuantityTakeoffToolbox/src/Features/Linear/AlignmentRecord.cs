@@ -156,7 +156,10 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             return VerticalAlignment.FromPi(StartStation, ProfileStartElevation, pis, TailLength, out error);
         }
 
-        public StationConverter CreateConverter() => StationConverter.Create(StartStation, Breaks);
+        /// <summary>
+        /// The alignments already count from StartStation, so the converter starts at 0.
+        /// </summary>
+        public StationConverter CreateConverter() => StationConverter.Create(0, Breaks);
 
         /// <summary>
         /// Superelevation and widening come from this record, while crown slope and half width are

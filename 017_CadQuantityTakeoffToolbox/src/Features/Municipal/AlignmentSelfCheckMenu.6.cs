@@ -88,14 +88,13 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
                 sheet.CountOf("grid-v") == 6 && sheet.CountOf("grid-h") == 3,
                 $"竖 {sheet.CountOf("grid-v")} 条（期望 6）、横 {sheet.CountOf("grid-h")} 条（期望 3）");
             // Besides the grid, the sheet must carry exactly one frame, one ground line and one
-            // design line, plus at least three circles, two texts and some hatching; Describe
+            // design line, plus at least two texts and some hatching (solid triangles); Describe
             // supplies the breakdown for the report.
             Ok("dw.section.primitives",
                 sheet.Primitives.Count > 10
                 && sheet.CountOfKind(PrimitiveKind.Polyline) > 0
-                && sheet.CountOfKind(PrimitiveKind.Circle) >= 3
                 && sheet.CountOfKind(PrimitiveKind.Text) >= 2
-                && sheet.CountOfKind(PrimitiveKind.Hatch) > 0
+                && sheet.CountOfKind(PrimitiveKind.Solid) > 0
                 && sheet.CountOf("frame") == 1 && sheet.CountOf("ground-line") == 1 && sheet.CountOf("design-line") == 1,
                 sheet.Describe());
             // 标准断面模板：设计高 100、地面 95，全填。
@@ -304,15 +303,14 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
         }
 
         /// <summary>
-        /// Starts at the origin with both PIs on x = 0 and zero radius, so the line runs straight
-        /// along +Y with no curve; length places the first PI.
+        /// Starts at the origin with one PI on x = 0 and zero radius, so the line runs straight
+        /// along +Y with no curve; length places the PI, where the line ends.
         /// </summary>
         private static HorizontalAlignment BuildStraightAlignment(double length)
         {
             var pis = new List<AlignmentPi>
             {
-                new AlignmentPi(new Pt2(0, length), 0, 0),
-                new AlignmentPi(new Pt2(0, length + 100), 0, 0)
+                new AlignmentPi(new Pt2(0, length), 0, 0)
             };
             return HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0, out _);
         }

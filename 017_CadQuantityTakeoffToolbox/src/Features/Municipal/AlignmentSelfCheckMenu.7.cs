@@ -336,9 +336,9 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
         {
             // Both curves turn right by turnDegrees, since the legs run at azimuths 0, Δ and 2Δ.
             double delta = CB.AlignmentMath.DegToRad(turnDegrees);
-            // t = R·Δ + Ls sets the extra PI spacing beyond straightLength; for R=500 at 30° it is
-            // 261.80 + 80 = 341.80, so the 300 m case puts pi1 and pi2 641.80 m apart.
-            double t = radius * delta + spiral;
+            // t = T1 + T2, the two curves' tangent lengths, sets the extra PI spacing beyond
+            // straightLength; for R=500, Ls=80 at 30° it is 2 × 174.109 = 348.22.
+            double t = 2 * BuildCurveAlignment(radius, spiral, turnDegrees, 400).Curves[0].Tangent;
             CB.Pt2 pi1 = new CB.Pt2(0, 400);
             double d1 = straightLength + t;
             CB.Pt2 pi2 = new CB.Pt2(pi1.X + d1 * Math.Sin(delta), pi1.Y + d1 * Math.Cos(delta));
