@@ -1,5 +1,5 @@
-// MEP module, system jobs on two connected water pipes and a pump: detect, topology, schematic,
-// check, loop, system definition and clearing the highlight.
+// MEP module, system jobs on two connected water pipes and a pump: detect, topology, schematic (its
+// symbols; a system of the user's own), check, loop, system definition and clearing the highlight.
 using System.Linq;
 using System.Text.Json;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -46,6 +46,31 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
             MepSession.AcceptDialogLater();
             Assert.Contains("系统图：", MepSession.Click("CADQTO_AZ_M_SCH", "20000,0,0"));
             Assert.Equal(2, MepSession.Entities().OfType<Line>().Count(l => l.Layer == "安装-系统图-给水" && l.Length > 1000));
+        }
+
+        [Fact]
+        public void SchematicDrawsTheSymbolsItsLegendNames()
+        {
+            ConnectedSystem();
+            MepSession.Feature.ApiInvoke("mep.model.create", @"{""items"":[{""kind"":""valve"",""code"":""F1"",""system"":""给水"",""specification"":""DN50"",""origin_x"":6000,""origin_y"":2000,""base_elevation"":3000,""width"":240,""length"":240,""height"":240}]}");
+            MepSession.AcceptDialogLater(("画设备/阀门/井符号", "1"));
+            MepSession.Click("CADQTO_AZ_M_SCH", "20000,0,0");
+            var lines = MepSession.Entities().OfType<Line>().Where(l => l.Layer == "安装-系统图-给水").ToList();
+            Assert.Equal(4, lines.Count(l => System.Math.Abs(l.Length - 300) < 1e-6));                      // □ the pump
+            Assert.Equal(4, lines.Count(l => System.Math.Abs(l.Length - 150 * System.Math.Sqrt(2)) < 1e-6)); // ◇ the valve
+        }
+
+        [Fact]
+        public void ACustomSystemIsFoundByNameAndDrawnOnItsLayer()
+        {
+            MepSession.Open();
+            MepSession.AcceptDialogLater(("系统名称", "中水"), ("改名前的名称", ""), ("代号", "ZS"), ("识别关键词", "中水"), ("颜色号", "6"));
+            MepSession.Click("CADQTO_AZ_M_SYSDEF");
+            MepSession.Feature.ApiInvoke("mep.model.create", @"{""items"":[{""kind"":""pipe"",""code"":""Z1"",""system"":""中水"",""specification"":""DN50"",""diameter"":60,""start_point"":[0,0,0],""end_point"":[4000,0,0]}]}");
+            Assert.Contains("中水（ZS）：管段 1 根 / 4.0 m", MepSession.Click("CADQTO_AZ_M_SYS"));
+            MepSession.AcceptDialogLater();
+            Assert.Contains("图层：安装-系统图-中水", MepSession.Click("CADQTO_AZ_M_SCH", "20000,0,0"));
+            Assert.Contains(MepSession.Entities(), e => e is Line && e.Layer == "安装-系统图-中水");
         }
 
         [Fact]
@@ -96,7 +121,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
             MepSession.AcceptDialogLater(("系统名称", "生活给水"), ("改名前的名称", "给水"), ("代号", ""), ("识别关键词", ""),
                 ("颜色号", "4"), ("把图中构件属性改成新名", "1"));
             Assert.Contains("已把 3 个构件的系统属性改成「生活给水」", MepSession.Click("CADQTO_AZ_M_SYSDEF"));
-            Assert.Contains("生活给水（?）：管段 2 根 / 10.0 m", MepSession.Click("CADQTO_AZ_M_SYS"));
+            Assert.Contains("生活给水（J）：管段 2 根 / 10.0 m", MepSession.Click("CADQTO_AZ_M_SYS"));
         }
     }
 }

@@ -1208,7 +1208,7 @@ public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
         });
     }
 
-    /// <summary>写图：线段 = Line（按系统各占一层），文字 = DBText。</summary>
+    /// <summary>写图：线段 = Line（按系统各占一层），文字 = DBText，符号 = 图例轮廓 + 标注。</summary>
     internal static int DrawSystemPlan(
         Autodesk.AutoCAD.ApplicationServices.Document doc,
         MepSchematicPlan plan,
@@ -1227,10 +1227,10 @@ public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
             var ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
             foreach (var seg in plan.Segments)
             {
-                // Each segment goes on its system's layer, or the shared fallback layer when the
-                // system name is unknown; EnsureLayer creates the layer on first use inside the
-                // same transaction.
-                var layer = EnsureLayer(tr, db, MepSystemRules.ByName(seg.System)?.Layer ?? "安装-系统图");
+                // Each segment goes on the layer the plan gives it (its system's layer in the catalog
+                // the plan was built with, or the shared fallback layer); EnsureLayer creates the
+                // layer on first use inside the same transaction.
+                var layer = EnsureLayer(tr, db, seg.Layer);
                 var line = new Line(
                     new Autodesk.AutoCAD.Geometry.Point3d(baseX + seg.X1, baseY + seg.Y1, 0),
                     new Autodesk.AutoCAD.Geometry.Point3d(baseX + seg.X2, baseY + seg.Y2, 0))
@@ -1252,14 +1252,32 @@ public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
                     Position = new Autodesk.AutoCAD.Geometry.Point3d(baseX + txt.X, baseY + txt.Y, 0),
                     Height = height,
                     TextString = txt.Text,
-                    Layer = EnsureLayer(tr, db, MepSystemRules.ByName(txt.System)?.Layer ?? "安装-系统图"),
+                    Layer = EnsureLayer(tr, db, txt.Layer),
                 };
                 ms.AppendEntity(app);
                 tr.AddNewlyCreatedDBObject(app, true);
                 count++;
             }
-            // The count covers lines and texts together, and everything is committed at once, so
-            // an exception leaves no partial drawing.
+            foreach (var sym in plan.Symbols)
+            {
+                // The outline the legend gives the symbol's kind, Size across, round its point
+                // (◇ valve, ○ well, ◎ water meter, ▭ fixture, □ equipment), and its label to the right.
+                double r = sym.Size / 2, h = sym.Kind == "sanitary_fixture" ? r / 2 : r;
+                Autodesk.AutoCAD.Geometry.Point3d At(double dx, double dy) => new(baseX + sym.X + dx, baseY + sym.Y + dy, 0);
+                var c = sym.Kind == "valve" ? new[] { At(r, 0), At(0, r), At(-r, 0), At(0, -r) } : new[] { At(r, h), At(-r, h), At(-r, -h), At(r, -h) };
+                IEnumerable<Entity> outline = sym.Kind is "well" or "water_meter"
+                    ? new[] { r, r / 2 }.Take(sym.Kind == "well" ? 1 : 2).Select(d => new Circle(At(0, 0), Autodesk.AutoCAD.Geometry.Vector3d.ZAxis, d))
+                    : c.Select((p, i) => new Line(p, c[(i + 1) % 4]));
+                foreach (var e in outline.Append(new DBText { Position = At(r * 1.2, -textHeight / 2), Height = textHeight, TextString = sym.Label }))
+                {
+                    e.Layer = EnsureLayer(tr, db, sym.Layer);
+                    ms.AppendEntity(e);
+                    tr.AddNewlyCreatedDBObject(e, true);
+                    count++;
+                }
+            }
+            // The count covers lines, texts and symbols together, and everything is committed at
+            // once, so an exception leaves no partial drawing.
             tr.Commit();
         }
         return count;

@@ -106,7 +106,7 @@ public static class MepSystemCommands
                 var specs = string.Join("、", lines.Select(c => c.Specification).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().Take(6));
                 // Shows the system code from the rules by name, or "?" when no definition has that
                 // name.
-                var code = MepSystemRules.ByName(kv.Key)?.Code ?? "?";
+                var code = MepSystemRules.ByName(kv.Key, catalog)?.Code ?? "?";
                 ed.WriteMessage("\n  " + kv.Key + "（" + code + "）：管段 " + lines.Count + " 根 / " + len.ToString("F1") + " m"
                     + (fit > 0 ? "，配件 " + fit + " 个" : "")
                     + (specs.Length > 0 ? "；规格 " + specs : ""));
@@ -215,7 +215,7 @@ public static class MepSystemCommands
                 // Lists the layer of each system that was drawn. Systems without a definition show
                 // the general schematic layer name.
                 ed.WriteMessage("\n  图层：" + string.Join("、", plan.Segments.Select(s => s.System).Distinct()
-                    .Select(s => MepSystemRules.ByName(s)?.Layer ?? "安装-系统图")));
+                    .Select(s => MepSystemRules.ByName(s, catalog)?.Layer ?? "安装-系统图")));
                 foreach (var n in plan.Notes.Take(5)) ed.WriteMessage("\n  · " + n);
             }
         });
