@@ -118,13 +118,12 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
-        public void SelfCheckNamesTheMenuEntriesWithoutAnImplementation()
+        public void SelfCheckPassesWithEveryMenuEntryBound()
         {
             Job.OpenSample();
             var before = Job.Log.Length;
             Job.Run("MKZJ");
-            var log = Job.Log.Substring(before);
-            Assert.Contains("缺实现：TYJB, DUMPXDATA, XOF, QCXDATA, QLSXHDATA, WLGXT, GLXDataTY, QTOGEOMTEST；", log);
+            Assert.Contains("[通用·自检] 通过：48 条路由；", Job.Log.Substring(before));
         }
 
         [Fact]
@@ -151,6 +150,7 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Equal(maxX, ((Solid3d)Job.Get(doc, "20B")).GeometricExtents.MaxPoint.X, 6);
             Assert.Contains("门窗洞同步完成。", Job.Run("QTOSYNC"));
             Assert.Contains("几何引擎验证：40 例，通过 38，失败 0，边界 2", Job.Run("QTOGEOM"));
+            Assert.Contains("[PASS] F 失败路径 · null 传入 Measure", Job.Run("QTOGEOMTEST"));
         }
 
         [Theory]

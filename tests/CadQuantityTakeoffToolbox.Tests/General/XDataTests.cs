@@ -1,9 +1,11 @@
 // The General module's XData and dictionary tools on the small drawing: overview, editor, cost
 // parameters, component properties on the Properties palette, named-dictionary dump, registered
-// applications.
+// applications, handles, XData dump, overflow check, clearing, dead links, link tree, highlight.
 using System.Linq;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.StandIn;
+using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 
 namespace CadQuantityTakeoffToolbox.Tests.General
@@ -75,6 +77,70 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Job.Run("LCZCYY");
             Assert.Contains(dicts, r => r[1] == "CadQuantityTakeoffToolbox.BillOfQuantities" && r[2] == "子字典(2)");
             Assert.Equal(new[] { "ACAD", "CADQTO_CIVIL", "ComponentName", "ProjectCode" }, apps.Select(r => r[1]));
+        }
+
+        [Fact]
+        public void HandlesAndXDataOfThePickedObjectsAreListed()
+        {
+            Job.OpenSample();
+            object[] listed = null;
+            using var ui = new Ui().On("关联句柄列表", f => { listed = Ui.All(f).OfType<ListBox>().Single().Items.Cast<object>().ToArray(); f.Close(); });
+            Assert.Contains("203  多段线  ROOM", Job.Run("TYJB", "202 203"));
+            Assert.Equal(new object[] { "202", "203" }, listed);
+            Assert.Contains("[ProjectCode]\n  组码 1000: 010101001\n[ComponentName]\n  组码 1000: 平整场地", Job.Run("DUMPXDATA", "203"));
+            Assert.Contains("未选择图元。", Job.Run("TYJB", ""));
+        }
+
+        [Fact]
+        public void OverflowCheckReportsTheObjectNearTheXDataLimit()
+        {
+            Job.OpenSample("APPID name=Remark\nLINE handle=2E2 start=0,0,0 end=1,0,0 xdata:Remark=" + string.Join(";", Enumerable.Repeat("1000:" + new string('x', 250), 56)));
+            var report = Job.Run("XOF");
+            Assert.Contains("2E2  直线  14120 字节（接近）", report);
+            Assert.Contains("接近上限 1 个，超出 0 个", report);
+        }
+
+        [Fact]
+        public void ClearRemovesTheNamedApplicationOrAllXDataOfTheSelection()
+        {
+            var doc = Job.OpenSample();
+            Assert.Contains("未选择图元。", Job.Run("QCXDATA", ""));
+            Assert.Contains("已清除 1 个图元的 ProjectCode XData。", Job.Run("QCXDATA", "202 203", "ProjectCode"));
+            Assert.Equal(new[] { "ComponentName" }, Job.Get(doc, "203").XData.AsArray().Where(v => v.TypeCode == 1001).Select(v => v.Value));
+            Job.Run("QCXDATA", "202 203", "");
+            Assert.Null(Job.Get(doc, "202").XData);
+            Assert.Null(Job.Get(doc, "203").XData);
+        }
+
+        [Fact]
+        public void LinkTreeShowsTheDeadLinksAndTheCleanupDropsThem()
+        {
+            // two quantity texts linking objects; 2FF is erased, so the second text's only link is dead
+            var doc = Job.OpenSample("APPID name=LinkedHandles\nCIRCLE handle=2FF center=0,0,0 radius=100\n"
+                + "TEXT handle=2E0 position=0,-2000,0 height=250 text=7 xdata:LinkedHandles=\"1002:{;1005:201;1005:202;1005:2FF;1002:}\"\n"
+                + "TEXT handle=2E1 position=0,-2500,0 height=250 text=3 xdata:LinkedHandles=\"1002:{;1005:2FF;1002:}\"");
+            Cad.Run("ERASE", "2FF");
+            string[] tree = null;
+            using var ui = new Ui().On("网络关系图", f =>
+            {
+                tree = Ui.All(f).OfType<TreeView>().Single().Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>().Prepend(n)).Select(n => n.Text).ToArray();
+                f.Close();
+            });
+            Assert.Contains("2 个工程量文字，关联 4 个图元（失效 2 个）", Job.Run("WLGXT"));
+            Assert.Equal(new[] { "2E0  7", "201  直线  WALL", "202  直线  WALL", "2FF  （已失效）", "2E1  3", "2FF  （已失效）" }, tree);
+            Assert.Contains("清理失效 XData：2 个图元，移除 2 个失效句柄。", Job.Run("QLSXHDATA"));
+            Assert.Equal(new[] { "201", "202" }, XDataManager.ReadLinkedHandles((Entity)Job.Get(doc, "2E0")));
+            Assert.Null(Job.Get(doc, "2E1").XData);
+        }
+
+        [Fact]
+        public void HighlightSelectsTheObjectsThatCarryXData()
+        {
+            var doc = Job.OpenSample();
+            Assert.Contains("已选中并高亮 2 个带 XData 的图元。", Job.Run("GLXDataTY", ""));
+            Job.Pump(1000);
+            Assert.Equal(new[] { "202", "203" }, doc.Editor.SelectImplied().Value.GetObjectIds().Select(id => id.Handle.ToString()));
+            Assert.Contains("没有带该 XData 的图元。", Job.Run("GLXDataTY", "Remark"));
         }
     }
 }

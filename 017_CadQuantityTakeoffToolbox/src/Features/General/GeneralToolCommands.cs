@@ -1,7 +1,7 @@
 /*
  * Menu handlers of the 校核与工具 group whose jobs are done by code elsewhere in the program and
- * that had no [CadCommand] yet: the geometry engine self-test (GeometryEngineTests), the generic
- * grip check and the simulated drag (Model3DGripOverrule), the clash check (SolidContactIndex),
+ * that had no [CadCommand] yet: the geometry engine self-test (GeometryEngineTests, also run as the
+ * robustness test QTOGEOMTEST), the generic grip check and the simulated drag (Model3DGripOverrule), the clash check (SolidContactIndex),
  * generic modelling (CivilModelingCommands.Generic, in GeneralToolCommands.Model.cs) and the
  * door/window opening resync (Model3DOpeningBinder.ResyncAll). Each one only gathers input, calls that code and reports.
  */
@@ -65,6 +65,10 @@ internal static partial class GeneralToolCommands
         }
         ed.WriteMessage($"\n几何引擎验证：{report.Rows.Count} 例，通过 {report.Passed}，失败 {report.Failed}，边界 {report.Boundaries}。");
     }
+
+    /// <summary>几何鲁棒性测试：跑同一套几何引擎自测用例（含精度与失败路径两组）。</summary>
+    [CadCommand("QTOGEOMTEST")]
+    public static void GeometryRobustnessTest() => GeometryEngineCheck();
 
     /// <summary>通用夹点验证：注册夹点重定义，列出所选实体的通用夹点（六个面 + 中心）。</summary>
     [CadCommand("QTOGRIP")]
