@@ -41,7 +41,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
             while (true)
             {
-                var r = ed.GetKeywords("\n选择汇总范围 [全图(A)/选中(S)]", new[] { "A S", "A" });
+                var r = ed.GetKeywords("\n选择汇总范围 [全图(A)/选中(S)]", new[] { "A", "S" });
                 if (r.Status != PromptStatus.OK) return;
 
                 ObjectId[] ids;

@@ -21,6 +21,16 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void SummaryOfTheSelectionListsOnlyTheSelectedEntities()
+        {
+            Job.OpenSample();
+            string[][] rows = null;
+            using var ui = new Ui().On("XData 总览", f => { rows = Ui.Rows(f).ToArray(); f.Close(); });
+            Job.Run("SUMMARY", "S", "201 202", "^C");
+            Assert.Equal(new[] { "202 CADQTO_CIVIL" }, rows.Select(r => r[1] + " " + r[3]));
+        }
+
+        [Fact]
         public void EditorAddsAnApplicationColumnToThePickedEntities()
         {
             var doc = Job.OpenSample();
