@@ -1080,7 +1080,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
             // Both "…Sum" and bare names are accepted. An empty or unknown type falls to counting.
             int dim = qtype switch
             {
-                "LengthSum" or "Length" => 0,
+                "LengthSum" or "Length" => 1,
                 "AreaSum" or "Area" => 2,
                 "VolumeSum" or "Volume" => 3,
                 "CountSum" or "Count" => -1,
