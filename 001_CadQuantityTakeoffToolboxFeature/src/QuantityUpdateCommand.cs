@@ -94,9 +94,9 @@ internal static class QuantityUpdateCommand
                     // again each time another carrier asks for it with the same dimension.
                     return m;
                 });
-            // Units are stored with '^' (for example "m^2") but displayed without it. The stripped
-            // form is used both for matching the old text and for formatting the new one.
-            string displayUnit = (unit ?? "").Replace("^", "");
+            // The unit as the old text spells it is used both for matching the old text and for
+            // formatting the new one.
+            string displayUnit = DisplayUnit(unit, oldText);
             int decimals = DetectDecimals(oldText, displayUnit);
             string freshResult = FormatWithDecimals(newValue, decimals, displayUnit);
             // Only the part after the first '=' is the result. A text with no '=' is treated as a
@@ -234,6 +234,14 @@ internal static class QuantityUpdateCommand
         return Regex.IsMatch(
             XDataManager.StripFormula(typeExpr ?? ""),
             @"LengthSum|AreaSum|VolumeSum|CountSum|NumberSum|Length|Area|Volume|Count|Number");
+    }
+
+    /// <summary>The stored unit as the old text spells it: "m^2" is "m²" in a palette's total
+    /// ("13m²") and "m2" in a formula text; other units are shown without '^'.</summary>
+    internal static string DisplayUnit(string unit, string oldText)
+    {
+        string shown = (unit ?? "").Replace("^2", "²").Replace("^3", "³");
+        return oldText.Contains(shown) ? shown : (unit ?? "").Replace("^", "");
     }
 
     /// <summary>Decimal places of the result shown in the OLD text (after "="),

@@ -432,8 +432,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
                 if (oldText == null || string.IsNullOrEmpty(typeExpr)) return null;
 
-                // The caret is dropped from the unit, so "m^2" is compared and formatted as "m2".
-                string cleanUnit = (unit ?? "").Replace("^", "");
+                // The unit as the old text spells it ("m²" or "m2") is compared and formatted.
+                string cleanUnit = QuantityUpdateCommand.DisplayUnit(unit, oldText);
                 var recompute = QuantityUpdateCommand.RecomputeText(typeExpr, handles, measure);
                 int decimals = QuantityUpdateCommand.DetectDecimals(oldText, cleanUnit);
                 string newText = QuantityUpdateCommand.FormatWithDecimals(recompute.Item3, decimals, cleanUnit);

@@ -53,6 +53,19 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void QuantityUpdateListsOnlyTheChangedAreaTextInItsOwnUnitSpelling()
+        {
+            // area texts as the area palette writes them, linked to the 12 m² room 203: one up to date, one not
+            const string area = " xdata:LinkedHandles=\"1002:{;1005:203;1002:}\" xdata:QuantityType=\"1002:{;1000:AreaSum;1002:}\" xdata:QuantityUnit=1000:m^2\n";
+            Job.OpenSample("TEXT handle=2F0 position=0,-3000,0 height=250 text=12m²" + area + "TEXT handle=2F1 position=0,-4000,0 height=250 text=13m²" + area);
+            using var ui = new Ui().On("更新工程量", f => { Ui.Click(f, "全图扫描"); Ui.Click(f, "确定"); });
+            Job.Run("GCLGX");
+            var panel = Job.Window("更新对比");
+            Assert.Equal("2F1 13 12 m²", string.Join(" | ", Ui.Rows(panel).Select(r => $"{r[0]} {r[1]} {r[2]} {r[4]}")));
+            panel.Hide();
+        }
+
+        [Fact]
         public void QuantitySummaryTellsWhyThereIsNothingToSum()
         {
             Job.OpenSample();
