@@ -11,8 +11,8 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace CadQuantityTakeoffToolbox.Features.General;
 
 /// <summary>
-/// Centres single-line TEXT objects on the middle of the bounding box of the selected lines; MTEXT
-/// passes the filter but is never collected, so it is left untouched.
+/// Centres single-line TEXT objects on the middle of the cell of the selected lines that holds each;
+/// MTEXT passes the filter but is never collected, so it is left untouched.
 /// </summary>
 internal static class TableTextAlignCommand
 {
@@ -49,8 +49,7 @@ internal static class TableTextAlignCommand
             // 处理每个文字
             foreach (DBText text in texts)
             {
-                // Every text gets the same point, the centre of all selected lines taken together,
-                // not the cell nearest to it.
+                // A text in no cell of the selected lines is left where it is.
                 Point3d? cell = FindClosestCell(text.Position, lines);
                 if (cell.HasValue)
                 {
@@ -68,24 +67,31 @@ internal static class TableTextAlignCommand
     }
 
     /// <summary>
-    /// With no lines selected the extents stay at double.MaxValue and double.MinValue, and their
-    /// sum gives a centre of 0 (or NaN) rather than null.
+    /// The centre of the cell that holds the point: bounded by the nearest vertical lines left and
+    /// right of it that span its Y, and the nearest horizontal lines below and above it that span
+    /// its X; null when a side has no such line.
     /// </summary>
     private static Point3d? FindClosestCell(Point3d pt, List<Line> lines)
     {
-        // Example: lines spanning X from 0 to 100 and Y from 0 to 20 give the centre (50, 10, 0).
-        double minX = double.MaxValue, minY = double.MaxValue;
-        double maxX = double.MinValue, maxY = double.MinValue;
+        // Example: a text at (100, 950) between lines at X 0 and 1000, Y 800 and 1200 gives (500, 1000, 0).
+        double minX = double.MinValue, minY = double.MinValue;
+        double maxX = double.MaxValue, maxY = double.MaxValue;
 
         foreach (Line ln in lines)
         {
-            minX = Math.Min(minX, Math.Min(ln.StartPoint.X, ln.EndPoint.X));
-            maxX = Math.Max(maxX, Math.Max(ln.StartPoint.X, ln.EndPoint.X));
-            minY = Math.Min(minY, Math.Min(ln.StartPoint.Y, ln.EndPoint.Y));
-            maxY = Math.Max(maxY, Math.Max(ln.StartPoint.Y, ln.EndPoint.Y));
+            Point3d a = ln.StartPoint, b = ln.EndPoint;
+            if (a.X == b.X && Math.Min(a.Y, b.Y) <= pt.Y && pt.Y <= Math.Max(a.Y, b.Y))
+            {
+                if (a.X <= pt.X) minX = Math.Max(minX, a.X); else maxX = Math.Min(maxX, a.X);
+            }
+            else if (a.Y == b.Y && Math.Min(a.X, b.X) <= pt.X && pt.X <= Math.Max(a.X, b.X))
+            {
+                if (a.Y <= pt.Y) minY = Math.Max(minY, a.Y); else maxY = Math.Min(maxY, a.Y);
+            }
         }
+        if (minX == double.MinValue || maxX == double.MaxValue || minY == double.MinValue || maxY == double.MaxValue) return null;
 
-        // 用网格范围的中心
+        // 用单元格的中心
         double centerX = (minX + maxX) / 2;
         double centerY = (minY + maxY) / 2;
 

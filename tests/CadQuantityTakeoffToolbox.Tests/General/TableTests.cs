@@ -71,13 +71,17 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
-        public void TextCentringPutsTheTextInTheMiddleOfTheSelectedLines()
+        public void TextCentringPutsEachTextInTheMiddleOfItsCell()
         {
-            var doc = Job.OpenSample();
-            Job.Run("BGWZJZ", "201 202 205");
-            var text = (DBText)Job.Get(doc, "205");
-            Assert.Equal(AttachmentPoint.MiddleCenter, text.Justify);
-            Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(2000, 1500, 0), text.AlignmentPoint);
+            // a table of lines with two cells of 1000 × 400, a text in each, and a text outside it
+            var doc = Support.Cad.Open("LINE start=0,0,0 end=2000,0,0\nLINE start=0,400,0 end=2000,400,0\nLINE start=0,0,0 end=0,400,0\n" +
+                "LINE start=1000,0,0 end=1000,400,0\nLINE start=2000,0,0 end=2000,400,0\nTEXT handle=310 position=100,150,0 height=100 text=墙\n" +
+                "TEXT handle=311 position=1100,150,0 height=100 text=2\nTEXT handle=312 position=100,-500,0 height=100 text=注\n");
+            Job.Run("BGWZJZ", "all");
+            var texts = new[] { "310", "311", "312" }.Select(h => (DBText)Job.Get(doc, h)).ToArray();
+            Assert.Equal(new[] { "500,200", "1500,200" }, texts.Take(2).Select(t => $"{t.AlignmentPoint.X},{t.AlignmentPoint.Y}"));
+            Assert.Equal(AttachmentPoint.MiddleCenter, texts[0].Justify);
+            Assert.Equal(AttachmentPoint.BaseLeft, texts[2].Justify);
         }
 
         [Fact]
