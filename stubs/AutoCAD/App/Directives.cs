@@ -220,7 +220,7 @@ namespace CadStandIn
             while (DateTime.Now < until)
             {
                 Application.DoEvents();
-                if (!CadSession.Busy) Autodesk.AutoCAD.ApplicationServices.Application.RaiseIdle(); // idle CAD: plug-ins' queued work runs
+                CadSession.Idle(); // idle CAD: sent text and plug-ins' queued work run
                 System.Threading.Thread.Sleep(10);
             }
         }

@@ -30,6 +30,23 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void LengthTextStandsCentredOnThePointGiven()
+        {
+            var doc = Job.OpenSample();
+            doc.Editor.SetImpliedSelection(new[] { Job.Get(doc, "201").ObjectId });
+            Job.Run("CDTJ");
+            doc.Editor.SetImpliedSelection(new ObjectId[0]);
+            var palette = Job.Window("长度统计");
+            Autodesk.AutoCAD.StandIn.CadSession.Input.PushFront(new[] { "0,4000" });
+            Ui.Click(palette, "生成工程量");
+            palette.Hide();
+            // "4m", 2.5 high: 4 wide as the stand-in measures text; the left baseline half of that left and half the height down
+            var text = ((BlockTableRecord)doc.Database.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<DBText>().Last();
+            Assert.Equal("4m", text.TextString);
+            Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(-2, 3998.75, 0), text.Position);
+        }
+
+        [Fact]
         public void QuantityUpdateComparesAQuantityTextWithItsChangedEntitiesAndAcceptsTheNewValue()
         {
             // a length text as the length palette writes it: linked to lines 201 (4 m) and 202 (3 m)

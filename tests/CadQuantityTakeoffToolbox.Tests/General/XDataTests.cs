@@ -53,11 +53,13 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         [Fact]
         public void ComponentPropertiesShowOnThePropertiesPaletteUntilSwitchedOff()
         {
-            var doc = Job.OpenSample();
+            // a solid with the polyline's component name shows the same rows (the rows are registered per class)
+            var doc = Job.OpenSample("3DSOLID handle=2F1 xdata:ComponentName=\"1000:平整场地\" body=\"P[0,0,0;1,0,0;0,1,0;0,0,100;0,0,0;1,0,0;0,0,0 100,0,0 100,100,0 0,100,0]\"");
             using var ui = new Ui().On("BIM属性开关", f => { Ui.Click(f, "在属性栏显示构件的工程量属性"); Ui.Click(f, "确定"); });
             Job.Run("BMAP");
             var rows = PropertiesPalette.RowsFor(Job.Get(doc, "203"));
             Assert.Contains(rows, r => r.Key == "构件名称" && r.Value == "平整场地");
+            Assert.Equal(rows.Select(r => r.Key), PropertiesPalette.RowsFor(Job.Get(doc, "2F1")).Select(r => r.Key));
             ui.On("BIM属性开关", f => { Ui.Click(f, "在属性栏显示构件的工程量属性"); Ui.Click(f, "确定"); });
             Job.Run("BMAP");
             Assert.Empty(PropertiesPalette.RowsFor(Job.Get(doc, "203")));

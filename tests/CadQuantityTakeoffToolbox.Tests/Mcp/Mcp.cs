@@ -1,15 +1,14 @@
 // Test support for the MCP server: the plug-in loaded into the stand-in session as the CAD
 // application loads it (NETLOAD → Initialize starts the HTTP server on localhost), and calls made
-// over HTTP the way an MCP client makes them. While a request is in flight the test thread plays the
-// CAD application's main loop: it runs queued command lines and raises Idle, where the server's
-// main-thread bridge runs the tool.
+// over HTTP the way an MCP client makes them. While a request is in flight the test thread keeps the
+// CAD application idle as the stand-in's `>wait` does: sent command lines run, else Idle is raised,
+// where the server's main-thread bridge runs the tool.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -25,8 +24,6 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         private static readonly object Gate = new object();
         private static int _port;
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(90) };
-        private static readonly MethodInfo RaiseIdle = typeof(Autodesk.AutoCAD.ApplicationServices.Core.Application)
-            .GetMethod("RaiseIdle", BindingFlags.NonPublic | BindingFlags.Static);
 
         public static string BaseUrl => "http://localhost:" + _port + "/";
 
@@ -61,8 +58,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var sw = Stopwatch.StartNew();
             while (!pending.IsCompleted && sw.ElapsedMilliseconds < 90000)
             {
-                if (!CadSession.Busy && CadSession.Input.TryTake(out var line, 0)) CadSession.RunLine(line);
-                else RaiseIdle.Invoke(null, null);
+                CadSession.Idle();
                 System.Windows.Forms.Application.DoEvents(); // windows opened on this thread answer Invoke
                 Thread.Sleep(10);
             }

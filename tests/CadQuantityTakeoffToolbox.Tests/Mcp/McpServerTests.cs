@@ -123,6 +123,15 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void ZoomWindowIsTheViewReadBack()
+        {
+            Cad.Open(Drawing);
+            var after = Mcp.Call("view_zoom", new { mode = "window", p1 = new[] { 0, 0 }, p2 = new[] { 3000, 4000 } }).GetProperty("after");
+            Assert.Equal(new[] { 1500.0, 2000.0 }, new[] { "x", "y" }.Select(k => after.GetProperty("center").GetProperty(k).GetDouble()));
+            Assert.Equal(4000, after.GetProperty("height").GetDouble(), 6);
+        }
+
+        [Fact]
         public void LayoutIsPlottedToAPdf()
         {
             Cad.Open(Drawing);

@@ -25,7 +25,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class DBText : Entity
     {
         public Point3d Position { get; set; }
-        public Point3d AlignmentPoint { get; set; }
+        private Point3d _alignmentPoint;
+        /// <summary>
+        /// For a justification other than left (and than aligned or fitted between two points),
+        /// Position follows it as the host's AdjustAlignment puts it: the left baseline's insertion.
+        /// </summary>
+        public Point3d AlignmentPoint
+        {
+            get => _alignmentPoint;
+            set
+            {
+                _alignmentPoint = value;
+                int h = (int)HorizontalMode, v = (int)VerticalMode;
+                if (IsDefaultAlignment || HorizontalMode == TextHorizontalMode.TextAlign || HorizontalMode == TextHorizontalMode.TextFit) return;
+                Position = value - Dir * (TextWidth * (h == 2 ? 1 : h == 0 ? 0 : 0.5)) - Up * (Height * (h == 4 || v == 2 ? 0.5 : v == 3 ? 1 : 0));
+            }
+        }
         public string TextString { get; set; } = "";
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
@@ -57,23 +72,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsMirroredInX { get; set; }
         public bool IsMirroredInY { get; set; }
         public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
-        public void AdjustAlignment(Database db) { if (IsDefaultAlignment) AlignmentPoint = Position; }
+        public void AdjustAlignment(Database db) => AlignmentPoint = IsDefaultAlignment ? Position : AlignmentPoint;
         public void CorrectSpelling() { }
         internal double TextWidth => TextString.Length * Height * WidthFactor * 0.8;
+        private Vector3d Dir => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0);
+        private Vector3d Up => new Vector3d(-Math.Sin(Rotation), Math.Cos(Rotation), 0);
         public override Extents3d GeometricExtents
         {
             get
             {
-                var dir = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0); var up = new Vector3d(-Math.Sin(Rotation), Math.Cos(Rotation), 0);
-                var p = Position;
+                Vector3d dir = Dir, up = Up; var p = Position;
                 return ExtentsOf(new[] { p, p + dir * TextWidth, p + up * Height, p + dir * TextWidth + up * Height });
             }
         }
         public override void TransformBy(Matrix3d m)
         {
-            var dir = m.Apply(new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0));
-            Position = m.Apply(Position); AlignmentPoint = m.Apply(AlignmentPoint);
+            var dir = m.Apply(Dir);
             Height *= m.GetScale(); Rotation = Math.Atan2(dir.Y, dir.X);
+            Position = m.Apply(Position); AlignmentPoint = m.Apply(AlignmentPoint);
         }
         public override void Explode(DBObjectCollection set) => set.Add((DBText)Clone());
         protected internal override void SaveFields(DwgFields f)

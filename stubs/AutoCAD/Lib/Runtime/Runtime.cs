@@ -93,7 +93,7 @@ namespace Autodesk.AutoCAD.Runtime
         private static readonly System.Collections.Generic.Dictionary<Type, RXClass> Classes = new System.Collections.Generic.Dictionary<Type, RXClass>();
         private RXClass(Type type) { ManagedType = type; }
         public Type ManagedType { get; }
-        public string Name => ManagedType == typeof(object) ? "AcRxObject" : "AcDb" + ManagedType.Name;
+        public string Name => ManagedType == typeof(object) ? "AcRxObject" : ManagedType == typeof(DatabaseServices.Solid3d) ? "AcDb3dSolid" : "AcDb" + ManagedType.Name;
         public string DxfName => StandIn.DxfNames.Of(ManagedType);
         public RXClass MyParent => ManagedType.BaseType == null ? null : GetClass(ManagedType.BaseType);
         public static RXClass GetClass(Type type)

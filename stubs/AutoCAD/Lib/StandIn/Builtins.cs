@@ -1,10 +1,12 @@
 // Part of the CAD host stand-in: the host's own commands that plug-ins and scripts use.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.StandIn
 {
@@ -56,9 +58,24 @@ namespace Autodesk.AutoCAD.StandIn
             });
             CadSession.AddBuiltin("ZOOM", () =>
             {
-                // the view is not drawn: the option (and a window's corners) are read and dropped
-                var option = (CadSession.ReadAnswer("\n[全部(A)/中心(C)/范围(E)/上一个(P)/窗口(W)/对象(O)] <实时>: ") ?? "").Trim().TrimStart('_');
-                if (option.Equals("W", StringComparison.OrdinalIgnoreCase)) { CadSession.ReadAnswer("\n指定第一个角点: "); CadSession.ReadAnswer("\n指定对角点: "); }
+                // the view is not drawn, but it is drawing data: all, extents, window and centre set the
+                // current view's centre and height (its width keeps the view's proportion)
+                var option = (CadSession.ReadAnswer("\n[全部(A)/中心(C)/范围(E)/上一个(P)/窗口(W)/对象(O)] <实时>: ") ?? "").Trim().TrimStart('_').ToUpperInvariant();
+                var ed = Doc.Editor; var view = ed.GetCurrentView(); var aspect = view.Width / view.Height;
+                Point3d a = Doc.Database.Extmin, b = Doc.Database.Extmax;
+                if (option == "W") { a = ed.GetPoint("\n指定第一个角点: ").Value; b = ed.GetPoint("\n指定对角点: ").Value; }
+                var height = Math.Max(Math.Abs(b.Y - a.Y), Math.Abs(b.X - a.X) / aspect);
+                if (option == "C")
+                {
+                    a = b = ed.GetPoint("\n指定中心点: ").Value;
+                    // a number is the height, nX a magnification of the current view
+                    var h = (CadSession.ReadAnswer("\n输入比例或高度 <" + view.Height.ToString(CultureInfo.InvariantCulture) + ">: ") ?? "").Trim().ToUpperInvariant();
+                    height = h.Length == 0 ? view.Height : h.EndsWith("X") ? view.Height / double.Parse(h.TrimEnd('X'), CultureInfo.InvariantCulture) : double.Parse(h, CultureInfo.InvariantCulture);
+                }
+                else if (option != "A" && option != "E" && option != "W") return;
+                view.CenterPoint = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2);
+                if (height > 0) { view.Height = height; view.Width = height * aspect; }
+                ed.SetCurrentView(view);
             });
             CadSession.AddBuiltin("REGEN", () =>
             {

@@ -65,6 +65,18 @@ namespace Autodesk.AutoCAD.StandIn
             }
         }
 
+        /// <summary>The next line, when the program queued it (SendStringToExecute) rather than typed it.</summary>
+        public bool TryTakeQueued(out string line)
+        {
+            lock (_lines)
+            {
+                line = _lines.First != null && _queued.Contains(_lines.First) ? _lines.First.Value.TrimEnd(SpaceFollows) : null;
+                if (line == null) return false;
+                _queued.Remove(_lines.First); _lines.RemoveFirst();
+                return true;
+            }
+        }
+
         /// <summary>
         /// The next typed window directive (a line starting with '>'), looking past the lines the
         /// program queued in front: a user acts on an open dialog while queued commands wait.
