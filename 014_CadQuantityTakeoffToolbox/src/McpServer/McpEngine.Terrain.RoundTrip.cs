@@ -167,7 +167,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 // ToSurface rebuilds a surface from the stored record on each call. A NaN height
                 // is reported as covered=false.
                 double z = record.ToSurface().ZAt(x, y);
-                dict["z"] = z;
+                if (!double.IsNaN(z)) dict["z"] = z;
                 dict["covered"] = !double.IsNaN(z);
             }
             return dict;

@@ -1358,7 +1358,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // the only place that rule appears. A point outside the TIN hull is reported with
             // covered=false and a NaN z. JSON has no NaN literal, so a client reading z should
             // check covered first rather than parse z blindly.
-            tools.Add(Tool("terrain_get", "READ one ground model's summary. Pass x and y to also get Z at that point (covered=false means the point is outside the TIN hull and z is NaN — it is never extrapolated). Returns {ok, id, name, vertex_count, triangle_count, input_points, min_z, max_z, z?, covered?}.", new Dictionary<string, object>
+            tools.Add(Tool("terrain_get", "READ one ground model's summary. Pass x and y to also get Z at that point (covered=false means the point is outside the TIN hull and z is left out — it is never extrapolated). Returns {ok, id, name, vertex_count, triangle_count, input_points, min_z, max_z, z?, covered?}.", new Dictionary<string, object>
             {
                 ["id"] = P("string", "Terrain id."),
                 ["x"] = P("number", "Optional world X to probe."),

@@ -49,6 +49,13 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         }
 
         [Fact]
+        public void RebarOnAnUnknownHandleSaysItIsNotFound()
+        {
+            Cad.Open("HEADER insunits=4\n");
+            Assert.Contains("柱钢筋 失败：找不到句柄为 FFFF 的图元", Invoke("CADQTO_TJ_G_ZHU", "Handle", "FFFF"));
+        }
+
+        [Fact]
         public void PreviewShowsAndHidesTheBarsOfAPickedMember()
         {
             Cad.Open("HEADER insunits=4\n");

@@ -14,18 +14,37 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
     {
         /// <summary>
         /// Survey points of the plane z = 100 + 0.05x + 0.02y every 10 m over 100 × 100 m (metres),
-        /// plus the extra lines given; the surface is built from all points (no preselection).
+        /// plus the extra lines given; the surface is built from all points (preselected with pickAll).
         /// </summary>
-        private static void Terrain(string extra = "")
+        private static string Terrain(string extra = "", bool pickAll = false)
         {
             var text = new StringBuilder("HEADER insunits=6\n");
             for (var i = 0; i <= 10; i++)
                 for (var j = 0; j <= 10; j++)
                     text.Append(string.Format(CultureInfo.InvariantCulture, "POINT layer=GCD position={0},{1},{2}\n", i * 10, j * 10, 100 + 0.5 * i + 0.2 * j));
-            Cad.Open(text + extra);
+            var doc = Cad.Open(text + extra);
+            if (pickAll) doc.Editor.SetImpliedSelection(((BlockTableRecord)doc.Database.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().ToArray());
             AnswerPanels(Panel("曲面名称", "现状", "剔除畸形三角形", "否", "图面写统计文字", "0"));
             var log = Invoke("CADQTO_QM_JL");
             Assert.Contains("已写 1 个网格对象", log);
+            return log;
+        }
+
+        [Fact]
+        public void PickedBoundaryClipsTheSurfaceWithoutBeingSampled()
+        {
+            // The points inside 5..95 m lie at 100.70..106.30 m; the boundary's corners (z = 0) are no survey points.
+            var log = Terrain("LWPOLYLINE handle=B4 layer=边界 closed=1 vertices=5,5;95,5;95,95;5,95\n", pickAll: true);
+            Assert.Contains("投影 6400.00 m²", log);
+            Assert.Contains("高程 100.70~106.30 m", log);
+        }
+
+        /// <summary>Disposes the open palettes: a palette only hidden would be shown again by the next run instead of a new result.</summary>
+        private static System.Collections.Generic.List<System.Windows.Forms.Form> DropPalettes()
+        {
+            var palettes = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => !f.Modal).ToList();
+            palettes.ForEach(f => f.Dispose());
+            return palettes;
         }
 
         private static int Count<T>() where T : Entity
@@ -100,11 +119,25 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         {
             Terrain("LWPOLYLINE handle=B2 layer=边界 closed=1 vertices=0,0;100,0;100,100;0,100\n");
             var log = Invoke("CADQTO_FGWTF", "B2", "20", "P", "layer=GCD", "P", "103", "N");
-            var palette = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => !f.Modal).ToList();
-            palette.ForEach(f => f.Close());
+            var palette = DropPalettes();
             Assert.Contains("方格网土方计算完成", log);
             Assert.Contains("总挖方", log);
             Assert.NotEmpty(palette);
+        }
+
+        [Fact]
+        public void GridEarthworkOnFewerPointsThanItsNeighboursReturns()
+        {
+            // Nine survey points on z = 10 + 0.1y over 20 × 20 m, design level 11 m (the interpolator asks for 10 neighbours).
+            var text = new StringBuilder("HEADER insunits=6\nLWPOLYLINE handle=B3 layer=边界 closed=1 vertices=0,0;20,0;20,20;0,20\n");
+            for (var i = 0; i <= 20; i += 10)
+                for (var j = 0; j <= 20; j += 10)
+                    text.Append($"POINT layer=GCD position={i},{j},{10 + j / 10}\n");
+            Cad.Open(text.ToString());
+            var log = Invoke("CADQTO_FGWTF", "B3", "10", "P", "layer=GCD", "P", "11", "N");
+            DropPalettes();
+            Assert.Contains("总挖方: 100.00 m³", log);
+            Assert.Contains("总填方: 100.00 m³", log);
         }
     }
 }

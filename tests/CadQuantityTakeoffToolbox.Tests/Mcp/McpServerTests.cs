@@ -393,6 +393,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void TerrainGetOutsideTheModelIsNotCovered()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("terrain_put", new { id = "T2", points = new[] { new[] { 0.0, 0, 8 }, new[] { 10.0, 0, 9 }, new[] { 0.0, 10, 10 } } });
+            var r = Mcp.Call("terrain_get", new { id = "T2", x = 50, y = 50 });
+            Assert.False(r.GetProperty("covered").GetBoolean(), r.ToString());
+            Assert.False(r.TryGetProperty("z", out _));
+        }
+
+        [Fact]
         public void FeatureRouteOpensItsPanel()
         {
             Cad.Open(Drawing);

@@ -29,5 +29,22 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             Assert.DoesNotContain(read.Lines, l => l.ItemCode == "040202002"); // 垫层 0 厚不建
             Assert.Contains("3 个构件", log);
         }
+
+        [Fact]
+        public void PortalHeadwallAndArchCulvertBuildOnTheirDefaults()
+        {
+            MunicipalRig.Open("HEADER insunits=4\n");
+            MunicipalRig.AnswerPanels(MunicipalRig.Panel(), MunicipalRig.Panel(), MunicipalRig.Panel());
+            MunicipalRig.Invoke("CADQTO_SZ_M_TPORTAL");
+            MunicipalRig.Invoke("CADQTO_SZ_M_CHEAD");
+            // Arch 3000 × 3500, wall 400, 10 m: (6 + 1.125π − 4.4 − 0.605π) × 10 = 32.336 m³.
+            Assert.Contains("拱涵 GH1 已创建：32.336 m³", MunicipalRig.Invoke("CADQTO_SZ_M_ACULV", "Line", "0,0", "10000,0"));
+            MunicipalRig.Invoke("CADQTO_SZ_M_SL");
+            var read = TakeoffCsv.Read(Path.Combine(MunicipalRig.Dir, "模型算量.csv"));
+            double Q(string code) => read.Lines.Single(l => l.ItemCode == code).Quantity;
+            Assert.Equal(12 * 9 * 0.8, Q("040402015"), 3);  // 洞门 m3
+            Assert.Equal(2, Q("040302004"), 3);              // 涵洞洞口 座
+            Assert.Equal(10, Q("040302003"), 3);             // 拱涵 m
+        }
     }
 }

@@ -114,7 +114,7 @@ public class PointSpatialIndex
         {
             return result;
         }
-        k = Math.Max(1, k);
+        k = Math.Min(Math.Max(1, k), _pts.Count);
         var ring = 1;
         while (ring < MaxRing)
         {

@@ -875,7 +875,7 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                     throw new InvalidOperationException("句柄格式不对：应为十六进制，如 2DA");
                 }
                 // A handle that resolves to a null id is reported as not found.
-                targetId = doc.Database.GetObjectId(false, new Handle(raw), 0);
+                doc.Database.TryGetObjectId(new Handle(raw), out targetId);
                 if (targetId.IsNull)
                 {
                     throw new InvalidOperationException($"找不到句柄为 {hex} 的图元");

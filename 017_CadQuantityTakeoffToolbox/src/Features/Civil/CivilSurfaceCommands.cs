@@ -87,6 +87,7 @@ public static class CivilSurfaceCommands
                         {
                             ed.WriteMessage("\n[地形] 边界未闭合，已按选择顺序首尾相连");
                         }
+                        sourceIds = sourceIds.Where(s => s != id).ToArray();
                         break;
                     }
                 }

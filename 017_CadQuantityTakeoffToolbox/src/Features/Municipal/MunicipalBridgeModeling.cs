@@ -162,8 +162,8 @@ public static class MunicipalBridgeModeling
                 ParamField.Number("thickness", "墙厚", 800, "mm"),
                 ParamField.Text("specification", "形式", "端墙式洞门"),
                 ParamField.Text("code", "构件编号", "DM1"));
-            // The portal stores its end-wall thickness in Thickness, not Length; defaults are
-            // 12000 mm wide and 9000 mm high.
+            // The end-wall thickness goes in Thickness and, as the section's depth, in Length;
+            // defaults are 12000 mm wide and 9000 mm high.
             var component = new Model3DComponent
             {
                 Kind = "tunnel_portal",
@@ -175,6 +175,7 @@ public static class MunicipalBridgeModeling
                 Width = input.Number("width", 12000),
                 Height = input.Number("height", 9000),
                 Thickness = input.Number("thickness", 800),
+                Length = input.Number("thickness", 800),
             };
             Model3DCommandHelpers.Write(doc, ed, Prefix, "洞门", component,
                 MunicipalModelKinds.Find("tunnel_portal"), "CADQTO_MUNICIPAL");
@@ -258,6 +259,7 @@ public static class MunicipalBridgeModeling
                 Width = input.Number("width", 6000),
                 Height = input.Number("height", 4000),
                 Thickness = input.Number("thickness", 400),
+                Length = input.Number("thickness", 400),
                 Quantity = input.Integer("quantity", 2),
             };
             Model3DCommandHelpers.Write(doc, ed, Prefix, "涵洞洞口", component,

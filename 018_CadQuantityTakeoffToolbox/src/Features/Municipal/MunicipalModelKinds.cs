@@ -186,7 +186,7 @@ public static class MunicipalModelKinds
             Note = "仰拱 + 回填分开建，清单分项不同" },
 
         // ===== 涵洞 =====
-        new Model3DKindSpec { Kind = "arch_culvert", Title = "拱涵", Family = Model3DFamily.Section, AreaBasis = Model3DAreaBasis.Face, Unit = "m", Layer = "市政-涵洞-拱涵", AxisAnchor = Model3DAxisAnchor.Center, SupportsPath = true,
+        new Model3DKindSpec { Kind = "arch_culvert", Title = "拱涵", Family = Model3DFamily.AxisRect, AreaBasis = Model3DAreaBasis.Face, Unit = "m", Layer = "市政-涵洞-拱涵", AxisAnchor = Model3DAxisAnchor.Center, SupportsPath = true,
             Fields = "start_point,end_point,width,height,wall_thickness,specification", VolumeFormula = "截面周长×壁厚×长", AreaFormula = "单面 长×净高",
             Note = "清单按延米；净跨×净高写 specification" },
         new Model3DKindSpec { Kind = "culvert_headwall", Title = "涵洞洞口", Family = Model3DFamily.Count, AreaBasis = Model3DAreaBasis.Outline, Unit = "座", Layer = "市政-涵洞-洞口", AxisAnchor = Model3DAxisAnchor.Bottom, SupportsPath = false,
