@@ -201,7 +201,6 @@ namespace CadQuantityTakeoffToolbox.Features.General
       // 
       // _btnOk
       // 
-      this._btnOk.DialogResult = DialogResult.OK;
       this._btnOk.Location = new Point(dm.Dp(95), dm.Dp(470));
       this._btnOk.Name = "_btnOk";
       this._btnOk.Text = "开始合并";
@@ -335,10 +334,11 @@ namespace CadQuantityTakeoffToolbox.Features.General
       if (SelectedFiles.Count == 0)
       {
         MessageBox.Show("请至少添加一个 DWG 文件。", "提示");
-        // The OK button's DialogResult would close the form; resetting it to None keeps the dialog
-        // open until at least one file is listed.
-        this.DialogResult = DialogResult.None; // 阻止自动关闭对话框
+        return;
       }
+      // The result is set here, not carried by the button: Mono applies a button's DialogResult
+      // before its Click handler runs and closes the dialog even when the handler resets it.
+      this.DialogResult = DialogResult.OK;
     }
 
     /// <summary>按全路径列表重新填充显示的文件名。</summary>

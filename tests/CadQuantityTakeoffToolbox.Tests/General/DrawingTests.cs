@@ -72,6 +72,19 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void DwgMergeWithNoFilesSaysSoAndKeepsItsDialogOpen()
+        {
+            Cad.Open("HEADER insunits=4\n");
+            var stayed = false;
+            using var ui = new Ui()
+                .On("批量合并 DWG 设置", f => Ui.Click(f, "开始合并"))
+                .OnModal("提示", f => f.Close())
+                .On("批量合并 DWG 设置", f => { stayed = true; Ui.Click(f, "取消"); });
+            Job.Run("PLHBDWG");
+            Assert.True(stayed);
+        }
+
+        [Fact]
         public void GuidOfTheDrawingAndOfABatchOfFiles()
         {
             Job.OpenSample();
