@@ -1,7 +1,7 @@
 // 复合计算面板（Windows Forms，FHJS 在 WPF 面板 CompositeCalcPanel 加载失败时的降级面板）：
 // 用所选图元的长度/面积/体积/数量与数字、+ - * / ( ) 拼出算式，按四则运算求值，
-// 再把「算式 = 结果」写成工程量文字（LinkedHandles 按操作数顺序、QuantityType 为算式），
-// 工程量更新（GCLGX）按同一算式重算它。
+// 再把「算式 = 结果」写成工程量文字（LinkedHandles 按操作数顺序、QuantityType 为算式的 .Formula 写法），
+// 工程量更新（GCLGX）按同一算式重算它并保留「算式 =」。
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -254,7 +254,7 @@ public class CompositeCalculationPanel : UserControl
         txn.AddNewlyCreatedDBObject(mtext, true);
         XDataManager.EnsureRegApps(txn, "LinkedHandles", "QuantityType", "QuantityUnit");
         XDataManager.WriteLinkedHandles(mtext, txn, _handles.ToList());
-        XDataManager.SetQuantityType(mtext, txn, TypeExpression);
+        XDataManager.SetQuantityType(mtext, txn, XDataManager.FormatFormula(TypeExpression));
         XDataManager.SetQuantityUnit(mtext, txn, unit);
         txn.Commit();
         return mtext.ObjectId;
