@@ -42,6 +42,13 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void CompositeWpfPanelHostsTheCalculatorTheWpfWay()
+        {
+            var host = Assert.IsType<System.Windows.Forms.Integration.WindowsFormsHost>(new CompositeCalcPanel().Content);
+            Assert.IsType<CompositeCalculationPanel>(host.Child);
+        }
+
+        [Fact]
         public void CompositeTextKeepsItsExpressionWhenTheQuantityUpdateRecomputesIt()
         {
             var doc = Job.OpenSample();
