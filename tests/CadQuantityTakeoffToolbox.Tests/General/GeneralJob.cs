@@ -62,6 +62,21 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         public static DBObject Get(Document doc, string handle) =>
             doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0).GetObject(OpenMode.ForRead);
 
+        /// <summary>Shortens the sample's wall 201 from 4 m to 2 m.</summary>
+        public static void Shorten201(Document doc)
+        {
+            using var tr = doc.Database.TransactionManager.StartTransaction();
+            ((Line)tr.GetObject(Get(doc, "201").ObjectId, OpenMode.ForWrite)).EndPoint = new Autodesk.AutoCAD.Geometry.Point3d(2000, 0, 0);
+            tr.Commit();
+        }
+
+        /// <summary>Runs 工程量更新 (GCLGX) over the whole drawing; returns its compare palette.</summary>
+        public static Form UpdateAll()
+        {
+            using (new Ui().On("更新工程量", f => { Ui.Click(f, "全图扫描"); Ui.Click(f, "确定"); })) Run("GCLGX");
+            return Window("更新对比");
+        }
+
         /// <summary>Keeps the windows running for <paramref name="ms"/> milliseconds.</summary>
         public static void Pump(int ms = 300)
         {

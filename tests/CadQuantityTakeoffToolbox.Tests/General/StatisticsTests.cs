@@ -35,17 +35,11 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             // a length text as the length palette writes it: linked to lines 201 (4 m) and 202 (3 m)
             var doc = Job.OpenSample("TEXT handle=2F0 layer=0 position=0,-3000,0 height=250 text=7m " +
                 "xdata:LinkedHandles=\"1002:{;1005:201;1005:202;1002:}\" xdata:QuantityType=\"1002:{;1000:LengthSum;1002:}\" xdata:QuantityUnit=1000:m");
-            using (var tr = doc.Database.TransactionManager.StartTransaction())
-            {
-                ((Line)tr.GetObject(Job.Get(doc, "201").ObjectId, OpenMode.ForWrite)).EndPoint = new Autodesk.AutoCAD.Geometry.Point3d(2000, 0, 0);
-                tr.Commit();
-            }
-            using var ui = new Ui().On("更新工程量", f => { Ui.Click(f, "全图扫描"); Ui.Click(f, "确定"); });
-            Job.Run("GCLGX");
-            var panel = Job.Window("更新对比");
+            Job.Shorten201(doc);
+            var panel = Job.UpdateAll();
             var row = Ui.Rows(panel).Single();
             Assert.Equal(new[] { "7", "5" }, new[] { row[1], row[2] }.Select(v => v.Split(' ')[0].Replace(".00", "").Replace("m", "")).ToArray());
-            ui.OnModal("更新对比", f => f.Close());
+            using var ui = new Ui().OnModal("更新对比", f => f.Close());
             Ui.Click(panel, "全部接受");
             for (int i = 0; i < 50 && !ui.Done; i++) Job.Pump(100);
             Assert.Equal("5m", ((DBText)Job.Get(doc, "2F0")).TextString);
@@ -58,9 +52,7 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             // area texts as the area palette writes them, linked to the 12 m² room 203: one up to date, one not
             const string area = " xdata:LinkedHandles=\"1002:{;1005:203;1002:}\" xdata:QuantityType=\"1002:{;1000:AreaSum;1002:}\" xdata:QuantityUnit=1000:m^2\n";
             Job.OpenSample("TEXT handle=2F0 position=0,-3000,0 height=250 text=12m²" + area + "TEXT handle=2F1 position=0,-4000,0 height=250 text=13m²" + area);
-            using var ui = new Ui().On("更新工程量", f => { Ui.Click(f, "全图扫描"); Ui.Click(f, "确定"); });
-            Job.Run("GCLGX");
-            var panel = Job.Window("更新对比");
+            var panel = Job.UpdateAll();
             Assert.Equal("2F1 13 12 m²", string.Join(" | ", Ui.Rows(panel).Select(r => $"{r[0]} {r[1]} {r[2]} {r[4]}")));
             panel.Hide();
         }

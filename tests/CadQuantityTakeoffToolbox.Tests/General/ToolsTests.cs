@@ -58,14 +58,8 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Autodesk.AutoCAD.StandIn.CadSession.Input.PushFront(new[] { "201", "202", "0,-3000" });
             Ui.All(form).OfType<TextBox>().Single(t => !t.ReadOnly).Text = "2";
             foreach (var button in new[] { "长度", "*", "加入数字", "+", "长度", "生成工程量" }) Ui.Click(form, button);   // "4m*2+3m = 11m"
-            using (var tr = doc.Database.TransactionManager.StartTransaction())
-            {
-                ((Line)tr.GetObject(Job.Get(doc, "201").ObjectId, OpenMode.ForWrite)).EndPoint = new Autodesk.AutoCAD.Geometry.Point3d(2000, 0, 0);
-                tr.Commit();
-            }
-            using var ui = new Ui().On("更新工程量", f => { Ui.Click(f, "全图扫描"); Ui.Click(f, "确定"); });
-            Job.Run("GCLGX");
-            var panel = Job.Window("更新对比");
+            Job.Shorten201(doc);
+            var panel = Job.UpdateAll();
             Assert.Equal("2m*2+3m = 7", Ui.Rows(panel).Single()[2]);
             panel.Hide();
         }
