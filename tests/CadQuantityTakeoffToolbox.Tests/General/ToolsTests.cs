@@ -42,6 +42,29 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void CompositeWpfPanelHostsTheCalculatorTheWpfWay()
+        {
+            var host = Assert.IsType<System.Windows.Forms.Integration.WindowsFormsHost>(new CompositeCalcPanel().Content);
+            Assert.IsType<CompositeCalculationPanel>(host.Child);
+        }
+
+        [Fact]
+        public void CompositeTextKeepsItsExpressionWhenTheQuantityUpdateRecomputesIt()
+        {
+            var doc = Job.OpenSample();
+            using var form = new Form();
+            form.Controls.Add(new CompositeCalculationPanel());
+            form.Show();
+            Autodesk.AutoCAD.StandIn.CadSession.Input.PushFront(new[] { "201", "202", "0,-3000" });
+            Ui.All(form).OfType<TextBox>().Single(t => !t.ReadOnly).Text = "2";
+            foreach (var button in new[] { "长度", "*", "加入数字", "+", "长度", "生成工程量" }) Ui.Click(form, button);   // "4m*2+3m = 11m"
+            Job.Shorten201(doc);
+            var panel = Job.UpdateAll();
+            Assert.Equal("2m*2+3m = 7", Ui.Rows(panel).Single()[2]);
+            panel.Hide();
+        }
+
+        [Fact]
         public void IndustryLibraryQueryAsksForSignInAndBehindItBrowsesThePlainLibrary()
         {
             Job.OpenSample();
