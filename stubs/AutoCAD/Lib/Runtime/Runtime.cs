@@ -87,13 +87,14 @@ namespace Autodesk.AutoCAD.Runtime
         public virtual RXClass GetRXClass() => RXClass.GetClass(GetType());
     }
 
-    /// <summary>Run-time class of a managed wrapper type; names follow the host's "AcDb" prefix.</summary>
+    /// <summary>Run-time class of a managed wrapper type; names follow the host's: "AcDb", the type's name
+    /// without its "DB" prefix, and a 2d/3d suffix put in front (DBText → AcDbText, Solid3d → AcDb3dSolid).</summary>
     public partial class RXClass : RXObject
     {
         private static readonly System.Collections.Generic.Dictionary<Type, RXClass> Classes = new System.Collections.Generic.Dictionary<Type, RXClass>();
         private RXClass(Type type) { ManagedType = type; }
         public Type ManagedType { get; }
-        public string Name => ManagedType == typeof(object) ? "AcRxObject" : ManagedType == typeof(DatabaseServices.Solid3d) ? "AcDb3dSolid" : "AcDb" + ManagedType.Name;
+        public string Name => ManagedType == typeof(object) ? "AcRxObject" : "AcDb" + System.Text.RegularExpressions.Regex.Replace(ManagedType.Name, "^DB(?=[A-Z])|^(.+)([23]d)$", "$2$1");
         public string DxfName => StandIn.DxfNames.Of(ManagedType);
         public RXClass MyParent => ManagedType.BaseType == null ? null : GetClass(ManagedType.BaseType);
         public static RXClass GetClass(Type type)
