@@ -52,7 +52,10 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         public void RebarOnAnUnknownHandleSaysItIsNotFound()
         {
             Cad.Open("HEADER insunits=4\n");
-            Assert.Contains("柱钢筋 失败：找不到句柄为 FFFF 的图元", Invoke("CADQTO_TJ_G_ZHU", "Handle", "FFFF"));
+            var log = Invoke("CADQTO_TJ_G_ZHU", "Handle", "FFFF");
+            Assert.Contains("柱钢筋 失败：找不到句柄为 FFFF 的图元", log);
+            // The command line, ahead of the module log's own copy, shows no stack trace.
+            Assert.DoesNotContain(" at ", log.Substring(0, log.LastIndexOf("[土建] 建模命令 柱钢筋 开始", System.StringComparison.Ordinal)));
         }
 
         [Fact]

@@ -33,10 +33,11 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         [Fact]
         public void PickedBoundaryClipsTheSurfaceWithoutBeingSampled()
         {
-            // The points inside 5..95 m lie at 100.70..106.30 m; the boundary's corners (z = 0) are no survey points.
+            // The boundary's corners (z = 0 in the drawing) take the survey's height: 100.35 at 5,5 and 106.65 at 95,95.
             var log = Terrain("LWPOLYLINE handle=B4 layer=边界 closed=1 vertices=5,5;95,5;95,95;5,95\n", pickAll: true);
-            Assert.Contains("投影 6400.00 m²", log);
-            Assert.Contains("高程 100.70~106.30 m", log);
+            Assert.Contains("边界 4 点", log);
+            Assert.Contains("投影 8100.00 m²", log);
+            Assert.Contains("高程 100.35~106.65 m", log);
         }
 
         /// <summary>Disposes the open palettes: a palette only hidden would be shown again by the next run instead of a new result.</summary>

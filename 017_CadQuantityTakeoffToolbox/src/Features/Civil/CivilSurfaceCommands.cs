@@ -109,11 +109,29 @@ public static class CivilSurfaceCommands
             }
 
             var source = CivilSurfaceIO.Collect(doc, sourceIds, unitScale);
+            // The description names the boundary this command clips by.
+            if (boundary.Count >= 3)
+            {
+                source.Boundary.Clear();
+                source.Boundary.AddRange(boundary);
+            }
             foreach (var note in source.Notes)
             {
                 ed.WriteMessage("\n  · " + note);
             }
             ed.WriteMessage("\n[地形] " + source.Describe());
+            // The boundary is not sampled: its vertices take the height the whole survey gives
+            // there (the boundary elevation points the clip note asks for), and a vertex the survey
+            // does not cover is left out.
+            if (boundary.Count >= 3)
+            {
+                var whole = TinDelaunay.Build(_lastName, source.Points).Surface;
+                foreach (var corner in boundary)
+                {
+                    var z = whole?.ZAt(corner.X, corner.Y) ?? double.NaN;
+                    if (!double.IsNaN(z)) source.Points.Add(new SurveyPoint(corner.X, corner.Y, z));
+                }
+            }
             // With fewer than 3 points the command ends after the description line, and nothing is
             // written to the drawing.
             if (source.Points.Count < 3)

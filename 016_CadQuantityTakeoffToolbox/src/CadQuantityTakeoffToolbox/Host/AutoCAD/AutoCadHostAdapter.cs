@@ -428,13 +428,14 @@ namespace CadQuantityTakeoffToolbox.Host.AutoCAD
         }
 
         /// <summary>
-        /// The log is kept in memory (LogText) for the lifetime of the adapter and shown on the
-        /// active drawing's command line, where the features report their results.
+        /// The log is kept in memory (LogText) for the lifetime of the adapter; its first line is
+        /// shown on the active drawing's command line, where the features report their results, so
+        /// a logged exception's stack trace stays in the log.
         /// </summary>
         public void Log(string message)
         {
             logBuffer.AppendLine(message);
-            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + message); }
+            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + message.Split('\n')[0].TrimEnd('\r')); }
             catch { }
         }
     }
