@@ -165,7 +165,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             {
                 double x = GetD(point, "x", 0.0), y = GetD(point, "y", 0.0);
                 // ToSurface rebuilds a surface from the stored record on each call. A NaN height
-                // is reported as covered=false.
+                // is reported as covered=false, without z.
                 double z = record.ToSurface().ZAt(x, y);
                 if (!double.IsNaN(z)) dict["z"] = z;
                 dict["covered"] = !double.IsNaN(z);

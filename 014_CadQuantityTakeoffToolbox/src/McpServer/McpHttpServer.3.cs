@@ -1356,8 +1356,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // Only id is required. x and y are each optional, and the description ties the probe
             // to passing both. The schema cannot state that x and y go together, so the text is
             // the only place that rule appears. A point outside the TIN hull is reported with
-            // covered=false and a NaN z. JSON has no NaN literal, so a client reading z should
-            // check covered first rather than parse z blindly.
+            // covered=false and no z.
             tools.Add(Tool("terrain_get", "READ one ground model's summary. Pass x and y to also get Z at that point (covered=false means the point is outside the TIN hull and z is left out — it is never extrapolated). Returns {ok, id, name, vertex_count, triangle_count, input_points, min_z, max_z, z?, covered?}.", new Dictionary<string, object>
             {
                 ["id"] = P("string", "Terrain id."),
