@@ -191,10 +191,11 @@ public static class Model3DMath {
                 result.Formwork = Formwork(spec.FormworkBasis, new FormworkInput {
                     Perimeter = perimeter, Height = extrude, Area = sectionArea,
                 }) * copies;
-                // The scaled Width is passed as the width, and the extrude height serves as both
-                // the height and the unit length of the area basis.
+                // The scaled Width is passed as the width and the extrude height as the height;
+                // the unit length is the extrude height, except that the Face basis (one
+                // elevation) runs along the width, giving width × height.
                 result.Area = AreaByBasis(spec.AreaBasis, c.Width * scale, extrude,
-                    extrude, perimeter, sectionArea) * copies;
+                    spec.AreaBasis == Model3DAreaBasis.Face ? c.Width * scale : extrude, perimeter, sectionArea) * copies;
                 break;
             }
             case Model3DFamily.AxisRect: {

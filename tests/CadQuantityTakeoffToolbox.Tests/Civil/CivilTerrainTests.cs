@@ -140,5 +140,18 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Contains("总挖方: 100.00 m³", log);
             Assert.Contains("总填方: 100.00 m³", log);
         }
+
+        [Fact]
+        public void GridEarthworkSplitsAPartCellAtItsZeroLine()
+        {
+            // Four points on z = 10 + 0.1y, design level 10.5 m (zero line y = 5); the triangle x + y ≤ 20 leaves one
+            // 20 m part cell: fill = ∫(20 − y)(0.5 − 0.1y)dy over 0..5 = 22.92, cut = 33.33 + 22.92 = 56.25.
+            Cad.Open("HEADER insunits=6\nLWPOLYLINE handle=B4 layer=边界 closed=1 vertices=0,0;20,0;0,20\n" +
+                "POINT layer=GCD position=0,0,10\nPOINT layer=GCD position=20,0,10\nPOINT layer=GCD position=0,20,12\nPOINT layer=GCD position=20,20,12\n");
+            var log = Invoke("CADQTO_FGWTF", "B4", "20", "P", "layer=GCD", "P", "10.5", "N");
+            DropPalettes();
+            Assert.Contains("总挖方: 56.25 m³", log);
+            Assert.Contains("总填方: 22.92 m³", log);
+        }
     }
 }

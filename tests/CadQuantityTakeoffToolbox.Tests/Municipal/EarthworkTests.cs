@@ -33,6 +33,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             Assert.InRange(Read("总挖方"), 2800, 2825);   // 解析 2812.5
             Assert.InRange(Read("总填方"), 300, 325);     // 解析 312.5
             Assert.Contains("Y/X 顺序正常", log);        // 东(Y) 列落在图上 X
+            Assert.Contains("整格: 50   部分格: 0", log);  // 边界上的角点算在内
         }
 
         [Fact]

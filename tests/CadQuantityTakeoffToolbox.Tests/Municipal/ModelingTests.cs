@@ -35,7 +35,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         {
             MunicipalRig.Open("HEADER insunits=4\n");
             MunicipalRig.AnswerPanels(MunicipalRig.Panel(), MunicipalRig.Panel(), MunicipalRig.Panel());
-            MunicipalRig.Invoke("CADQTO_SZ_M_TPORTAL");
+            Assert.Contains("面积 108.000 m²", MunicipalRig.Invoke("CADQTO_SZ_M_TPORTAL"));  // 单面 宽×高 = 12 × 9
             MunicipalRig.Invoke("CADQTO_SZ_M_CHEAD");
             // Arch 3000 × 3500, wall 400, 10 m: (6 + 1.125π − 4.4 − 0.605π) × 10 = 32.336 m³.
             Assert.Contains("拱涵 GH1 已创建：32.336 m³", MunicipalRig.Invoke("CADQTO_SZ_M_ACULV", "Line", "0,0", "10000,0"));

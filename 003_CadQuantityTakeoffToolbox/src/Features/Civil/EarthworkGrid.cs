@@ -78,9 +78,9 @@ public class EarthworkGrid
                 for (int k = 0; k < 4; k++)
                     heights[k] = z1s[k] - z2s[k];
 
-                // A cell counts as full only when all four corners test inside the boundary; every
-                // other cell goes through clipping.
-                bool allInside = corners.All(control => PointInPolygon(control, _boundary));
+                // A cell counts as full only when all four corners test inside the boundary (a corner
+                // on it counts as inside); every other cell goes through clipping.
+                bool allInside = corners.All(control => TinSurface.PointInPolygon(control.X, control.Y, _boundary, 1e-6));
 
                 EarthworkCell cell = new EarthworkCell
                 {
@@ -366,11 +366,11 @@ public class EarthworkGrid
         double t2 = hL / (hL - hT);
 
         // The lone corner's sub-triangle is similar to the whole, so its area scales by t1·t2. For
-        // hL = 1, hR = −1, hT = −3: t1 = 0.5, t2 = 0.25, giving area/8.
+        // hL = 1, hR = −1, hT = −3: t1 = 0.5, t2 = 0.25, giving area/8. The other part is the
+        // whole triangle's signed volume less the lone corner's.
         double lonelyArea = area * t1 * t2;
-        double otherArea = area - lonelyArea;
         double loneVol = lonelyArea / 3.0 * Math.Abs(hL);
-        double othVol = otherArea / 3.0 * (Math.Abs(hR) + Math.Abs(hT));
+        double othVol = Math.Abs(area / 3.0 * (hL + hR + hT) - lonelyArea / 3.0 * hL);
         int signL = Math.Sign(hL);
         int signOther = Math.Sign(hR);
         if (signL > 0) cell.Cut += loneVol; else cell.Fill += loneVol;
@@ -419,22 +419,6 @@ public class EarthworkGrid
     private static bool BBoxIntersect(double cx0, double cy0, double cx1, double cy1, double bx0, double by0, double bx1, double by1)
     {
         return !(cx1 < bx0 || cx0 > bx1 || cy1 < by0 || cy0 > by1);
-    }
-
-    private static bool PointInPolygon(Point2D point, List<Point2D> poly)
-    {
-        bool inside = false;
-        int j = poly.Count - 1;
-        for (int i = 0; i < poly.Count; i++)
-        {
-            // The first test ensures the two Y values differ, so the division never divides by
-            // zero.
-            if (((poly[i].Y > point.Y) != (poly[j].Y > point.Y)) &&
-                (point.X < (poly[j].X - poly[i].X) * (point.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X))
-                inside = !inside;
-            j = i;
-        }
-        return inside;
     }
 
     private static double PolygonArea(List<Point2D> poly)
