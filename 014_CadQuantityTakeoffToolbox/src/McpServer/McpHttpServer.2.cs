@@ -361,7 +361,7 @@ public sealed partial class McpHttpServer
                         ["content"] = new List<object?> { new Dictionary<string, object?> { ["type"] = "text", ["text"] = text } }
                     };
                 }
-                else if (name != null && (name.StartsWith("ui_", StringComparison.Ordinal) || name is ("route_and_wait" or "command_script" or "entity_array" or "entity_break" or "entity_chamfer" or "entity_extend" or "entity_fillet" or "entity_join" or "entity_trim" or "quality_overkill" or "plot_layout" or "plot_publish" or "change_begin" or "change_commit" or "change_rollback")))
+                else if (name != null && (name.StartsWith("ui_", StringComparison.Ordinal) || name is ("route_and_wait" or "command_script" or "entity_chamfer" or "entity_fillet" or "entity_join" or "quality_overkill" or "plot_layout" or "plot_publish" or "change_begin" or "change_commit" or "change_rollback")))
                 {
                     // 界面自动化/长任务/change_*：不进主线程队列，直接在请求线程执行。
                     var raw = _engine.ExecuteTool(name, args);

@@ -677,18 +677,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
             {
                 ["name"] = P("string", "View name."),
             }, new List<string> { "name" }),
-            Tool("view_zoom", "ZOOM without the ZOOM command (pure geometry + SetCurrentView). Args: {mode?:'extents'|'window'|'object'|'scale'|'previous'|'center' (default extents), minx?,miny?,maxx?,maxy?, handles?, factor?, centerX?,centerY?, height?, margin?=0.05}. 'extents' unions GeometricExtents of visible entities; 'scale' multiplies the current view height (>1 zooms OUT). 'previous' uses an in-process stack (depth 10) — it does not survive a CAD restart. Returns {ok, mode, center, height, width}.", new Dictionary<string, object>
+            Tool("view_zoom", "ZOOM the current view with the ZOOM command. Args: {mode?:'extents'|'all'|'previous'|'center'|'window' (default extents), p1?:[x,y], p2?:[x,y], center?:[x,y], factor?=2, margin?=0.05}. 'window' zooms to the corners p1/p2; 'center' centres the view on center and magnifies it by factor (2 halves the view height). 'previous' pops an in-process stack filled by view_named_restore and view_set_direction — it does not survive a CAD restart. Returns {ok, mode, before, after} with the view's center, height and width.", new Dictionary<string, object>
             {
-                ["mode"] = P("string", "extents | window | object | scale | previous | center"),
-                ["minx"] = P("number", "Window min X."),
-                ["miny"] = P("number", "Window min Y."),
-                ["maxx"] = P("number", "Window max X."),
-                ["maxy"] = P("number", "Window max Y."),
-                ["handles"] = P("array", "Handles for mode=object."),
-                ["factor"] = P("number", "Scale factor for mode=scale."),
-                ["centerX"] = P("number", "Center X."),
-                ["centerY"] = P("number", "Center Y."),
-                ["height"] = P("number", "View height."),
+                ["mode"] = P("string", "extents | all | previous | center | window"),
+                ["p1"] = P("array", "Window first corner [x,y]."),
+                ["p2"] = P("array", "Window opposite corner [x,y]."),
+                ["center"] = P("array", "Center point [x,y] for mode=center."),
+                ["factor"] = P("number", "Magnification for mode=center (default 2)."),
                 ["margin"] = P("number", "Extents margin ratio (default 0.05)."),
             }, new List<string>()),
             Tool("view_set_direction", "SET the view direction — headless VPOINT. Args: {kind:'top'|'front'|'right'|'left'|'back'|'bottom'|'swiso'|'seiso'|'neiso'|'nwiso'|'custom', dx?,dy?,dz?}. Returns the direction read back.", new Dictionary<string, object>

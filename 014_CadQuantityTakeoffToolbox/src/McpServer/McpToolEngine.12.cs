@@ -459,7 +459,7 @@ public sealed partial class McpToolEngine
                 // the side away from the pick.
                 double[][] keep = s0 > 1e-9 && s1 < 1 - 1e-9
                     ? new[] { new[] { 0.0, s0 }, new[] { s1, 1.0 } } // 拾取点在中间：切成两条
-                    : new[] { s0 > 1e-9 ? new[] { s0, 1.0 } : new[] { 0.0, s1 } }; // 拾取点在首/尾段：就地改端点
+                    : new[] { s0 > 1e-9 ? new[] { 0.0, s0 } : new[] { s1, 1.0 } }; // 拾取点在首/尾段：就地改端点
                 string? warn = null;
                 if (keep.Length == 1 && !c.Closed && c.Kind != GeKind.Polyline && (s1 - s0) / (sPick >= s1 ? s1 : 1 - s0) < AdjWarnRatio)
                     warn = $"修剪后只剩 {(s1 - s0):P0} 长的短线，确认拾取点和边界没选反（图面没有被改动）";
@@ -471,7 +471,7 @@ public sealed partial class McpToolEngine
                 if (keep.Length == 1 && !c.Closed && c.Kind != GeKind.Polyline)
                 {
                     inPlaceErr = GeApplyInPlace(tr, c, keep[0][0], keep[0][1]);
-                    if (inPlaceErr != null) outEnt = GeCreateRange(tr, space, c, keep[0][0], keep[0][1]);
+                    outEnt = inPlaceErr != null ? GeCreateRange(tr, space, c, keep[0][0], keep[0][1]) : (Entity)tr.GetObject(c.Id, OpenMode.ForRead);
                 }
                 else
                 {

@@ -489,8 +489,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
                             if (factor <= 0) factor = 2.0;
                             // By this point factor is positive, because a non-positive value was
                             // reset to 2.0 just above. ZOOM Center receives the point and that
-                            // factor.
-                            ed.Command("_.ZOOM", "_C", target.Value, factor);
+                            // factor as a magnification ("2X").
+                            ed.Command("_.ZOOM", "_C", target.Value, factor.ToString(System.Globalization.CultureInfo.InvariantCulture) + "X");
                         }
                         break;
                     default:

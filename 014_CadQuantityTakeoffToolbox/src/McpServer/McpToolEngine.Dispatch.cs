@@ -65,13 +65,13 @@ public sealed partial class McpToolEngine
             case "entity_replace": return EntityReplace(p);
             case "entity_render": return EntityRender(p);
             case "find_replace_text": return FindReplaceText(p);
-            case "entity_array": return EntityArray(p);
-            case "entity_trim": return EntityTrim(p);
-            case "entity_extend": return EntityExtend(p);
+            case "entity_array": return ArrayEntities(JsonSerializer.Deserialize<EntityArrayRequest>(p.GetRawText())!);
+            case "entity_trim": return EntityTrimCalc(p);
+            case "entity_extend": return EntityExtendCalc(p);
             case "entity_fillet": return EntityFillet(p);
             case "entity_chamfer": return EntityChamfer(p);
             case "entity_join": return EntityJoin(p);
-            case "entity_break": return EntityBreak(p);
+            case "entity_break": return BreakCurve(GetS(p, "handle", ""), new GeP2(GetD(p, "p1x", double.NaN), GetD(p, "p1y", double.NaN)), new GeP2(GetD(p, "p2x", double.NaN), GetD(p, "p2y", double.NaN)));
             case "entity_hyperlink_get": return EntityHyperlinkGet(p);
             case "entity_hyperlink_set": return EntityHyperlinkSet(p);
             case "entity_field_get": return EntityFieldGet(p);

@@ -33,11 +33,11 @@ public sealed partial class McpToolEngine
         public int rows { get; set; }
         public double centerX { get; set; }
         public double centerY { get; set; }
-        public double baseX { get; set; }
-        public double baseY { get; set; }
-        public double fillAngle { get; set; }
+        public double baseX { get; set; } = double.NaN;
+        public double baseY { get; set; } = double.NaN;
+        public double fillAngle { get; set; } = 360;
         public int count { get; set; }
-        public bool rotateItems { get; set; }
+        public bool rotateItems { get; set; } = true;
     }
 
     private static object ArrayEntities(EntityArrayRequest request)

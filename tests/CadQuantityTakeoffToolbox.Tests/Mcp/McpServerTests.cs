@@ -132,6 +132,72 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void ViewZoomListsTheArgumentsItsHandlerReads()
+        {
+            Mcp.Start();
+            var tools = JsonDocument.Parse(Mcp.Send(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, Mcp.BaseUrl + "rpc/tools") { Headers = { { "Authorization", "Bearer " + Mcp.Token } } })
+                .Content.ReadAsStringAsync().Result).RootElement.GetProperty("tools");
+            var zoom = tools.EnumerateArray().Single(t => t.GetProperty("name").GetString() == "view_zoom");
+            Assert.Equal(new[] { "mode", "p1", "p2", "center", "factor", "margin" }, zoom.GetProperty("inputSchema").GetProperty("properties").EnumerateObject().Select(p => p.Name));
+        }
+
+        [Fact]
+        public void ZoomCenterMagnifiesTheViewByTheFactor()
+        {
+            Cad.Open(Drawing);
+            Mcp.Call("view_zoom", new { mode = "window", p1 = new[] { 0, 0 }, p2 = new[] { 3000, 4000 } });
+            var after = Mcp.Call("view_zoom", new { mode = "center", center = new[] { 1000, 1000 }, factor = 2 }).GetProperty("after");
+            Assert.Equal(new[] { 1000.0, 1000.0 }, new[] { "x", "y" }.Select(k => after.GetProperty("center").GetProperty(k).GetDouble()));
+            Assert.Equal(2000, after.GetProperty("height").GetDouble(), 6);
+        }
+
+        private const string Cross = "LINE handle=3A start=0,0,0 end=10,0,0\nLINE handle=3B start=5,-5,0 end=5,5,0\n";
+
+        private static double[] Ends(string handle)
+        {
+            var e = Mcp.Call("entity_get", new { handle });
+            return new[] { "start", "end" }.SelectMany(k => e.GetProperty(k).EnumerateArray().Take(2).Select(v => Math.Round(v.GetDouble(), 6))).ToArray();
+        }
+
+        [Fact]
+        public void TrimCutsOffThePickedSide()
+        {
+            Cad.Open(Cross);
+            var r = Mcp.Call("entity_trim", new { handles = new[] { "3B" }, pointX = 8, pointY = 0 });
+            Assert.True(r.GetProperty("results")[0].GetProperty("success").GetBoolean(), r.ToString());
+            Assert.Equal(new[] { 0.0, 0, 5, 0 }, Ends("3A"));
+        }
+
+        [Fact]
+        public void ExtendReachesTheBoundary()
+        {
+            Cad.Open("LINE handle=3A start=0,0,0 end=3,0,0\nLINE handle=3B start=5,-5,0 end=5,5,0\n");
+            Mcp.Call("entity_extend", new { handles = new[] { "3B" }, pointX = 3, pointY = 0 });
+            Assert.Equal(new[] { 0.0, 0, 5, 0 }, Ends("3A"));
+        }
+
+        [Fact]
+        public void BreakLeavesTheGapBetweenThePoints()
+        {
+            Cad.Open(Cross);
+            var created = Mcp.Call("entity_break", new { handle = "3A", p1x = 3, p1y = 0, p2x = 4, p2y = 0 }).GetProperty("created")[0].GetProperty("handle").GetString();
+            Assert.Equal(new[] { 0.0, 0, 3, 0 }, Ends("3A"));
+            Assert.Equal(new[] { 4.0, 0, 10, 0 }, Ends(created));
+        }
+
+        [Fact]
+        public void ArrayCopiesAlongTheGridAndAroundTheCentre()
+        {
+            Cad.Open(Cross);
+            var rect = Mcp.Call("entity_array", new { kind = "rect", handles = new[] { "3B" }, rows = 2, cols = 3, rowSpacing = 20, colSpacing = 30 }).GetProperty("created");
+            Assert.Equal(5, rect.GetArrayLength());
+            Assert.Equal(new[] { 65.0, 15, 65, 25 }, Ends(rect[4].GetString()));
+            var polar = Mcp.Call("entity_array", new { kind = "polar", handles = new[] { "3A" }, count = 4, centerX = 0, centerY = 0 }).GetProperty("created");
+            Assert.Equal(new[] { 0.0, 0, 0, 10 }, Ends(polar[0].GetString()));
+            Assert.Equal(3, polar.GetArrayLength());
+        }
+
+        [Fact]
         public void LayoutIsPlottedToAPdf()
         {
             Cad.Open(Drawing);
