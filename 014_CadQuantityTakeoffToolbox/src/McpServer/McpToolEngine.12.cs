@@ -482,6 +482,8 @@ public sealed partial class McpToolEngine
                         // fewer results than kept spans.
                         if (e != null) results.Add(new { originalHandle = c.Handle, success = true, mode = "rebuilt", code = "rebuilt", producedHandle = e.Handle.ToString(), kind = GeKindText(c.Kind), curveParamRange = new[] { Rnd(pr[0]), Rnd(pr[1]) }, pickInsideKept = pr[0] < sPick && sPick < pr[1], curveLength = Rnd(c.Length), outsideBoundaries = hits.Count, nearestOutParam = Rnd(hits[0].SA) });
                     }
+                    // Two kept spans replace the original, so the span with the pick goes with it.
+                    if (keep.Length == 2) tr.GetObject(c.Id, OpenMode.ForWrite).Erase();
                     continue;
                 }
                 if (outEnt == null)
@@ -491,13 +493,13 @@ public sealed partial class McpToolEngine
                 }
                 // notes collects in-place messages, which explain why a new entity was produced.
                 if (inPlaceErr != null) notes.Add(inPlaceErr); // 提示：原地改不动就部分重建，别被误读成整体失败
-                results.Add(new { handle = c.Handle, success = true, mode = inPlaceErr == null ? "in_place" : "split_producing", code = inPlaceErr == null ? "in_place" : "split_producing", producedHandle = outEnt.Handle.ToString(), kind = GeKindText(c.Kind), curveParamRange = new[] { Rnd(keep[0][0]), Rnd(keep[0][1]) }, pickInsideKept = Rnd(sPick) > s0 && Rnd(sPick) < s1, curveLength = Rnd(c.Length), outsideBoundaries = hits.Count, nearestOutParam = Rnd(hits[0].SA), warning = warn, inPlaceNote = inPlaceErr });
+                results.Add(new { handle = c.Handle, success = true, mode = inPlaceErr == null ? "in_place" : "split_producing", code = inPlaceErr == null ? "in_place" : "split_producing", producedHandle = outEnt.Handle.ToString(), kind = GeKindText(c.Kind), curveParamRange = new[] { Rnd(keep[0][0]), Rnd(keep[0][1]) }, pickInsideKept = keep[0][0] < sPick && sPick < keep[0][1], curveLength = Rnd(c.Length), outsideBoundaries = hits.Count, nearestOutParam = Rnd(hits[0].SA), warning = warn, inPlaceNote = inPlaceErr });
             }
             // One Commit covers every target; any early return before it leaves the transaction
             // uncommitted, so nothing in the drawing changes.
             tr.Commit();
             // produced counts every results entry, failures included.
-            return new { commit = true, intersectionFormula = "有限线/圆弧×有限线/圆弧：直线类用叉积求交（与最小算的 line_x 同一风格）；任一是圆弧：真两圆解析求交、直线×圆弧按 |d×(e−c)| = r 化成一元二次求交；Polyline 顶点线性内插（bulge 弧段不在内）", outputRule = "两个交点切两段并返回两个 handle；一个交点则保留拾取点一侧；圆（闭合）不被拾取点切开则无解、改用 break；纯直线段且拾取点落在中间时原地改端点并保留「首→拾取点」的非连续线，产出补集一条、不偷偷合并；Line/Arc 可原地改端点，Polyline 不支持原地改", pointMeaning = "和 boundary_calc 同一规则：点定位被切掉的那一段，交点用边界延长线（延伸后即落在其上）求出，永不靠顶点插值", produced = results.Count, results };
+            return new { commit = true, intersectionFormula = "有限线/圆弧×有限线/圆弧：直线类用叉积求交（与最小算的 line_x 同一风格）；任一是圆弧：真两圆解析求交、直线×圆弧按 |d×(e−c)| = r 化成一元二次求交；Polyline 顶点线性内插（bulge 弧段不在内）", outputRule = "两个交点切两段并返回两个 handle；一个交点则删去拾取点一侧；圆（闭合）不被拾取点切开则无解、改用 break；纯直线段且拾取点落在中间时原地改端点并保留「首→拾取点」的非连续线，产出补集一条、不偷偷合并；Line/Arc 可原地改端点，Polyline 不支持原地改", pointMeaning = "和 boundary_calc 同一规则：点定位被切掉的那一段，交点用边界延长线（延伸后即落在其上）求出，永不靠顶点插值", produced = results.Count, results };
         });
     }
 

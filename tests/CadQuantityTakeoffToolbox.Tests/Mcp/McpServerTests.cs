@@ -166,6 +166,11 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var r = Mcp.Call("entity_trim", new { handles = new[] { "3B" }, pointX = 8, pointY = 0 });
             Assert.True(r.GetProperty("results")[0].GetProperty("success").GetBoolean(), r.ToString());
             Assert.Equal(new[] { 0.0, 0, 5, 0 }, Ends("3A"));
+            // picked between two edges: the two outer spans replace the line
+            Cad.Open(Cross + "LINE handle=3C start=8,-5,0 end=8,5,0\n");
+            var kept = Mcp.Call("entity_trim", new { handles = new[] { "3B", "3C" }, targets = new[] { "3A" }, pointX = 6, pointY = 0 }).GetProperty("results");
+            Assert.Equal(new[] { 0.0, 0, 5, 0, 8, 0, 10, 0 }, kept.EnumerateArray().SelectMany(k => Ends(k.GetProperty("producedHandle").GetString())));
+            Assert.Equal(4, Mcp.Call("select_count", new { type = "Line" }).GetProperty("count").GetInt32());
         }
 
         [Fact]
