@@ -368,6 +368,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
             {
                 return AlignmentError("curves 至少要有两个交点（最后一个用于定向）");
             }
+            // Without start_azimuth_deg the line starts toward its first PI, as 平曲线 takes the
+            // direction of its first two vertices.
+            if (!point.TryGetProperty("start_azimuth_deg", out _))
+                record.StartAzimuth = AlignmentMath.AzimuthBetween(new Pt2(record.StartX, record.StartY), new Pt2(record.Curves[0].X, record.Curves[0].Y));
             // Breaks are checked in input order and are never sorted. With start station 0, old
             // stations 500 then 1200 pass. 500 then 500 fails as not increasing, and 0 fails as
             // not beyond the start.

@@ -394,7 +394,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         {
             Cad.Open(Drawing);
             Mcp.Call("alignment_put", new { id = "K1", start_station = 1000, start_azimuth_deg = 90, curves = new[] { new { x = 200, y = 0 }, new { x = 500, y = 0 } } });
-            Assert.Equal(1300, Mcp.Call("alignment_inverse", new { id = "K1", x = 300, y = 20 }).GetProperty("station").GetDouble(), 6);
+            Assert.Equal(1150, Mcp.Call("alignment_inverse", new { id = "K1", x = 150, y = 20 }).GetProperty("station").GetDouble(), 6);
         }
 
         [Fact]

@@ -21,6 +21,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         {
             Id = "A1", Name = "测试线",
             Curves = new List<AlignmentPiRecord> { new() { X = 0, Y = 100 }, new() { X = 0, Y = 200 } },
+            TailLength = 100,
             ProfileStartElevation = 100,
         });
 
@@ -71,7 +72,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             var log = MunicipalRig.Invoke("CADQTO_HPQX", "B1", "500", "80", "1", "20", "0", "N");
             Assert.Contains("T=174.109  L=341.799", log);
             Assert.Contains("ZH K0+125.891", log);
-            Assert.Contains("终点 K0+593.582", log);           // on to the last vertex: 300 + 300 − J 6.418
+            Assert.Contains("终点 K0+467.690", log);           // the last vertex only orients: the line ends at HZ
             Assert.Single(Entities("CADQTO-线路-平曲线"));
         }
 
@@ -83,6 +84,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             var log = MunicipalRig.Invoke("CADQTO_HPQX", "B1", "50", "0", "1", "20", "0", "N");
             Assert.Contains("JD2  K0+194.625", log);
             Assert.Contains(Entities("CADQTO-线路-主点").OfType<DBText>(), t => t.TextString == "HZ K0+218.117" && System.Math.Abs(t.Position.Y - 86.603) < 1);
+        }
+
+        [Fact]
+        public void McpAlignmentPutWithoutAzimuthStartsTowardTheFirstPi()
+        {
+            MunicipalRig.Open("HEADER insunits=6\n");
+            Assert.True(Mcp.Mcp.Call("alignment_put", new { id = "E1", curves = new[] { new { x = 200, y = 0 }, new { x = 500, y = 0 } } }).GetProperty("ok").GetBoolean());
+            var at = Mcp.Mcp.Call("alignment_inverse", new { id = "E1", x = 100, y = 0 });
+            Assert.Equal(100, at.GetProperty("station").GetDouble(), 6);
+            Assert.Equal(0, at.GetProperty("offset").GetDouble(), 6);
         }
 
         [Fact]
@@ -139,10 +150,12 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         [Fact]
         public void RoadEarthworkOfAStraightFill()
         {
-            // Flat 5 m + 1 m formation, fill slope 1:1.5, 5 m fill: 12 × 5 + 1.5 × 25 = 97.5 m² over 200 m.
+            // Flat 5 m + 1 m formation, fill slope 1:1.5, 5.2 m fill: 12 × 5.2 + 1.5 × 5.2² = 102.96 m² over
+            // 200 m; the toe lies where the slope meets the ground, 6 + 1.5 × 5.2 = 13.8 m out.
             OpenWithStraightAlignment();
-            var log = MunicipalRig.Invoke("CADQTO_LDTF", "5", "0", "1", "0", "1.5", "1", "H", "95", "20");
-            Assert.Contains("填方 19500 m³　挖方 0 m³", log);
+            var log = MunicipalRig.Invoke("CADQTO_LDTF", "5", "0", "1", "0", "1.5", "1", "H", "94.8", "20");
+            Assert.Contains("填方 20592 m³　挖方 0 m³", log);
+            Assert.Contains("左 填 13.8 m", log);
             Assert.Contains("地面缺失断面 0 / 11 个", log);
         }
 
@@ -150,7 +163,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         public void CurvedAlignmentIsRebuiltExportedAndCheckedAgainstTheSpeedTable()
         {
             // ZD(0,0) → JD1(0,300) R = 500, Ls = 80, turning 30° right toward (150,559.8), as in the HPQX test:
-            // T = 174.109, L = 341.799, ZH K0+125.891; the line runs on to the last PI (300 + 300 − J 6.418).
+            // T = 174.109, L = 341.799, ZH K0+125.891; the last PI only sets the direction, so the line ends at HZ.
             OpenWith(new AlignmentRecord
             {
                 Id = "A2", Name = "弯道",
@@ -158,7 +171,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             });
             Assert.Contains("已重建「弯道」", MunicipalRig.Invoke("CADQTO_XLREB", "", "A2"));
             var line = Entities("CADQTO-线路-平曲线").OfType<Polyline>().Single();
-            Assert.Equal(593.582, line.Length, 2);
+            Assert.Equal(125.891 + 341.799, line.Length, 2);
             Assert.Equal(line.Handle.ToString(), AlignmentStore.ReadAll(AcadApp.DocumentManager.MdiActiveDocument.Database).Single().DisplayHandle);
             Assert.Contains(Entities("CADQTO-线路-主点").OfType<DBText>(), t => t.TextString == "ZH K0+125.891");
 

@@ -198,17 +198,19 @@ public sealed class HorizontalAlignment
         for (int i = 0; i < curves.Count; i++)
         {
             var curve = curves[i];
+            bool last = i == curves.Count - 1;
 
             if (!curve.HasCurve)
             {
-                // The last point gets the straight to it (末段直线), and step 4 continues from it
-                // in the same direction (可选末尾段).
+                // The last point ends the loop, and step 4 continues from the current point and
+                // direction.
+                if (last) break; // 后续结束 → 末段直线+可选末尾段
                 double span = cur.DistanceTo(curve.Pi);
                 if (span > 1e-9)
                 {
                     aln._elements.Add(AlignmentElement.Line(sLine, cur, tan0, span));
                     sLine += span;
-                    cur = AlignmentMath.Offset(cur, tan0, span);
+                    cur = curve.Pi;
                 }
                 // For a point without a curve, the direction turns straight onto the next leg.
                 if (i + 1 < curves.Count) tan0 = AlignmentMath.AzimuthBetween(curve.Pi, curves[i + 1].Pi);
@@ -278,7 +280,7 @@ public sealed class HorizontalAlignment
             curve.Qz = aln.At(curve.StationQz).Point;
         }
 
-        // 4) 沿最后一个交点方向的可选末尾段（任意终点/末桩设计）
+        // 4) 沿最后一个交点方向的末段直线（任意终点/末桩设计）
         double end = aln._elements.Count > 0 ? aln._elements[^1].EndStation : startStation;
         // The tail runs from the current point along the last direction. Without a tail, an
         // alignment must already have some elements.

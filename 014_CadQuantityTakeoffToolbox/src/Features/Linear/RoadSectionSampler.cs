@@ -190,7 +190,7 @@ public static class RoadSectionSampler
         // counts as fill.
         side.IsFill = edgeDesign >= edgeGround;
         double slope = side.IsFill ? template.FillSlope : template.CutSlope;
-        double run = 0;
+        double run = 0, lastDifference = edgeDesign - edgeGround;
         bool foundGround = false;
         // The check comes before the increment, so the final run can pass MaxSlopeRun by up to one
         // SlopeStep.
@@ -211,15 +211,20 @@ public static class RoadSectionSampler
                 break; // 无地面数据 → 停止
             }
             double difference = design - ground;
-            result.Points.Add(new RoadSectionPoint(offset, design, ground, onSlope: true, outside: false));
             // This reads as (fill and design at or below ground) or (cut and design at or above
-            // ground); the crossing point itself is kept, so the slope ends up to one step past
-            // the true intersection.
+            // ground); the toe is then put where the slope crosses the ground, interpolated within
+            // this step, with design = ground there.
             if (side.IsFill && difference <= 0 || !side.IsFill && difference >= 0)
             {
+                if (difference != 0) run -= template.SlopeStep * difference / (difference - lastDifference);
+                offset = sign * (edge + run);
+                design = side.IsFill ? edgeDesign - run / Math.Max(slope, 1e-6) : edgeDesign + run / Math.Max(slope, 1e-6);
+                result.Points.Add(new RoadSectionPoint(offset, design, design, onSlope: true, outside: false));
                 foundGround = true;
                 break;
             }
+            result.Points.Add(new RoadSectionPoint(offset, design, ground, onSlope: true, outside: false));
+            lastDifference = difference;
         }
         // Truncated is set both when MaxSlopeRun is reached and when ground data runs out.
         side.Truncated = !foundGround;

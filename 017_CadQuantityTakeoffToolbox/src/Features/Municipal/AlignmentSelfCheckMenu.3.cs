@@ -111,8 +111,9 @@ internal static partial class AlignmentSelfCheckMenu
         {
             new AlignmentPi(new Pt2(0, 100), 0, 0),
             new AlignmentPi(new Pt2(0, 200), 0, 0),
+            new AlignmentPi(new Pt2(0, 300), 0, 0),
         };
-        // Two points along +Y give a straight line 200 m long with no curves.
+        // Three collinear points along +Y give a straight line with no curves.
         HorizontalAlignment? hz = HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0.0, out string? hzr);
         if (hz == null) { Fail("s.alignment", hzr); return; }
 

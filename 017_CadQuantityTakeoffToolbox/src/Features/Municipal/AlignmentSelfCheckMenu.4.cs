@@ -240,11 +240,12 @@ internal static partial class AlignmentSelfCheckMenu
         };
 
     /// <summary>
-    /// The horizontal alignment is a straight line up the y axis through PIs at 100 and 200,
+    /// The horizontal alignment is a straight line up the y axis through PIs at 100, 200 and 300,
     /// each with zero radius.
     /// </summary>
     private static HorizontalAlignment? StraightAlignment() => HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0,
-        [new AlignmentPi(new Pt2(0, 100), 0, 0), new AlignmentPi(new Pt2(0, 200), 0, 0)], 0, out _);
+        [new AlignmentPi(new Pt2(0, 100), 0, 0), new AlignmentPi(new Pt2(0, 200), 0, 0),
+         new AlignmentPi(new Pt2(0, 300), 0, 0)], 0, out _);
 
     /// <summary>
     /// The profile starts at station 0 and elevation 100 and has one PI at 300 with the same

@@ -469,12 +469,13 @@ internal static partial class AlignmentSelfCheckMenu
     /// <summary>沿 +Y 方向、起点在原点的直线线路。</summary>
     private static HorizontalAlignment? BuildStraightAlignment()
     {
-        // Starts at the origin with PIs on x = 0 at y = 100 and 200. The error text is
+        // Starts at the origin with PIs on x = 0 at y = 100, 200 and 300. The error text is
         // discarded; the caller sees only null on failure.
         return HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, new List<AlignmentPi>
         {
             new(new Pt2(0, 100), 0, 0),
             new(new Pt2(0, 200), 0, 0),
+            new(new Pt2(0, 300), 0, 0),
         }, 0, out string? _);
     }
 }

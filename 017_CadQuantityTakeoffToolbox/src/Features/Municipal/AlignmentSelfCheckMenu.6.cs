@@ -303,14 +303,15 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
         }
 
         /// <summary>
-        /// Starts at the origin with one PI on x = 0 and zero radius, so the line runs straight
-        /// along +Y with no curve; length places the PI, where the line ends.
+        /// Starts at the origin with both PIs on x = 0 and zero radius, so the line runs straight
+        /// along +Y with no curve; length places the first PI.
         /// </summary>
         private static HorizontalAlignment BuildStraightAlignment(double length)
         {
             var pis = new List<AlignmentPi>
             {
-                new AlignmentPi(new Pt2(0, length), 0, 0)
+                new AlignmentPi(new Pt2(0, length), 0, 0),
+                new AlignmentPi(new Pt2(0, length + 100), 0, 0)
             };
             return HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0, out _);
         }

@@ -138,7 +138,7 @@ internal static class HorizontalAlignmentMenu
         var pis = new List<AlignmentPi>();
         // Every vertex after the first becomes a PI. The last one gets zero radius and zero spiral
         // length, so the alignment ends on a tangent toward it. With 4 vertices, vertices 1 and 2
-        // carry curves and the line runs on straight to vertex 3.
+        // carry curves and vertex 3 only fixes the direction.
         for (var i = 1; i < vertices.Count; i++)
         {
             var lastPi = i == vertices.Count - 1;
