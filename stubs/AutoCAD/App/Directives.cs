@@ -220,7 +220,7 @@ namespace CadStandIn
             while (DateTime.Now < until)
             {
                 Application.DoEvents();
-                CadSession.Idle(); // idle CAD: sent text and plug-ins' queued work run
+                CadSession.Idle(until); // idle CAD: sent text and plug-ins' queued work run
                 System.Threading.Thread.Sleep(10);
             }
         }

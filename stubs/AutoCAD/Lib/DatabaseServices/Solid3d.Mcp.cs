@@ -1,9 +1,10 @@
 // Stand-in for the CAD host's 3D solid (Autodesk.AutoCAD.DatabaseServices.Solid3d), the primitives
 // and the slice the MCP tools call: a frustum (cylinder) and a wedge are extruded profiles
-// centred on the origin as the host makes them; a slice cuts the body with the half-space on the
-// plane's negative side. Revolved bodies, tori and cones (a frustum with a zero top radius) are not
-// among the bodies the stand-in computes and are refused.
+// centred on the origin as the host makes them; a cone (a frustum with a zero top radius), a torus
+// and a revolved body are profiles turned about an axis; a slice cuts the body with the half-space
+// on the plane's negative side.
 using System;
+using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.StandIn;
@@ -24,7 +25,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void CreateFrustum(double height, double xRadius, double yRadius, double topXRadius)
         {
             if (height <= 0 || xRadius <= 0 || yRadius <= 0 || topXRadius < 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: frustum size");
-            if (topXRadius == 0) throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "eNotImplementedYet: the stand-in does not compute cones");
+            // a cone: the triangle of its half section turned about Z (the y radius by the frame)
+            if (topXRadius == 0) { Set(SolidBody.Of(new RevolvedShape(new Frame3(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis * (yRadius / xRadius), Vector3d.ZAxis),
+                new Profile2(new[] { new PLoop(new[] { new V2(0, -height / 2), new V2(xRadius, -height / 2), new V2(0, height / 2) }, new double[3]) }), 2 * Math.PI))); return; }
             Curve baseCurve = xRadius == yRadius
                 ? (Curve)new Circle(new Point3d(0, 0, -height / 2), Vector3d.ZAxis, xRadius)
                 : new Ellipse(new Point3d(0, 0, -height / 2), Vector3d.ZAxis, new Vector3d(Math.Max(xRadius, yRadius), 0, 0).RotateBy(xRadius >= yRadius ? 0 : Math.PI / 2, Vector3d.ZAxis), Math.Min(xRadius, yRadius) / Math.Max(xRadius, yRadius), 0, 2 * Math.PI);
@@ -43,11 +46,30 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TransformBy(Matrix3d.Displacement(new Vector3d(0, yLen / 2, 0)));
         }
 
-        public void CreateTorus(double majorRadius, double minorRadius) =>
-            throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "eNotImplementedYet: the stand-in does not compute tori");
+        /// <summary>A torus about Z centred on the origin: the circle of the minor radius at the major radius turned a full turn.</summary>
+        public void CreateTorus(double majorRadius, double minorRadius)
+        {
+            if (minorRadius <= 0 || majorRadius <= minorRadius) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: torus size");
+            Set(SolidBody.Of(new RevolvedShape(new Frame3(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis), new Profile2(new[] { PLoop.Circle(new V2(majorRadius, 0), minorRadius) }), 2 * Math.PI)));
+        }
 
-        public void CreateRevolvedSolid(Entity revEnt, Point3d axisPoint, Vector3d axisDir, double revAngle, double startAngle, RevolveOptions revolveOptions) =>
-            throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "eNotImplementedYet: the stand-in does not compute revolved bodies");
+        /// <summary>The profile turned about the axis (in its plane, not crossing it) by the angle, from the start angle on.</summary>
+        public void CreateRevolvedSolid(Entity revEnt, Point3d axisPoint, Vector3d axisDir, double revAngle, double startAngle, RevolveOptions revolveOptions)
+        {
+            var region = revEnt as Region ?? RegionOf(revEnt);
+            Vector3d z = axisDir.GetNormal(), n = region.Normal, x = z.CrossProduct(n);
+            var m = region.Prof.Moments();
+            if (region.IsEmpty || revAngle == 0 || Math.Abs(n.DotProduct(z)) > 1e-9 || Math.Abs((axisPoint - region.O).DotProduct(n)) > 1e-9 * Math.Max(1, (axisPoint - region.O).Length))
+                throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: no angle, or the axis is not in the profile's plane");
+            // r is measured towards the profile; a mirrored (u, v) → (r, z) turns the arcs the other way
+            if ((region.World(new V2(m[1] / m[0], m[2] / m[0])) - axisPoint).DotProduct(x) < 0) x = -x;
+            bool flip = region.X.DotProduct(x) * region.Y.DotProduct(z) - region.Y.DotProduct(x) * region.X.DotProduct(z) < 0;
+            var prof = new Profile2(region.Prof.Loops.Select(l => new PLoop(l.P.Select(q => { var d = region.World(q) - axisPoint; return new V2(d.DotProduct(x), d.DotProduct(z)); }).ToArray(),
+                l.B.Select(b => flip ? -b : b).ToArray()))).Orient();
+            if (prof.Polygons.SelectMany(p => p).Any(q => q.X < -1e-9 * Math.Max(1, q.Length))) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: the profile crosses the axis");
+            var frame = new Frame3(axisPoint, x, z.CrossProduct(x) * Math.Sign(revAngle), z);
+            Set(SolidBody.Of(new RevolvedShape(frame, prof, Math.Abs(revAngle))).Transformed(Matrix3d.Rotation(startAngle, z, axisPoint)));
+        }
 
         /// <summary>
         /// Cuts the solid with the plane: this solid keeps the part on the side the normal points to;

@@ -63,11 +63,11 @@ namespace Autodesk.AutoCAD.StandIn
                 var option = (CadSession.ReadAnswer("\n[全部(A)/中心(C)/范围(E)/上一个(P)/窗口(W)/对象(O)] <实时>: ") ?? "").Trim().TrimStart('_').ToUpperInvariant();
                 var ed = Doc.Editor; var view = ed.GetCurrentView(); var aspect = view.Width / view.Height;
                 Point3d a = Doc.Database.Extmin, b = Doc.Database.Extmax;
-                if (option == "W") { a = ed.GetPoint("\n指定第一个角点: ").Value; b = ed.GetPoint("\n指定对角点: ").Value; }
+                if (option == "W") { a = ed.GetPoint("\n指定第一个角点").Value; b = ed.GetPoint("\n指定对角点").Value; }
                 var height = Math.Max(Math.Abs(b.Y - a.Y), Math.Abs(b.X - a.X) / aspect);
                 if (option == "C")
                 {
-                    a = b = ed.GetPoint("\n指定中心点: ").Value;
+                    a = b = ed.GetPoint("\n指定中心点").Value;
                     // a number is the height, nX a magnification of the current view
                     var h = (CadSession.ReadAnswer("\n输入比例或高度 <" + view.Height.ToString(CultureInfo.InvariantCulture) + ">: ") ?? "").Trim().ToUpperInvariant();
                     height = h.Length == 0 ? view.Height : h.EndsWith("X") ? view.Height / double.Parse(h.TrimEnd('X'), CultureInfo.InvariantCulture) : double.Parse(h, CultureInfo.InvariantCulture);
@@ -84,6 +84,9 @@ namespace Autodesk.AutoCAD.StandIn
                 CadSession.SystemVariables["EXTMIN"] = Doc.Database.Extmin;
                 CadSession.SystemVariables["EXTMAX"] = Doc.Database.Extmax;
             });
+            CadSession.AddBuiltin("FILLET", () => Corner(true));
+            CadSession.AddBuiltin("CHAMFER", () => Corner(false));
+            CadSession.AddBuiltin("JOIN", Join);
             CadSession.AddBuiltin("LIST", List);
             CadSession.AddBuiltin("PURGE", Purge);
             RegisterPdf();

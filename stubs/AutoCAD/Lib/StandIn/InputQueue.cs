@@ -1,4 +1,5 @@
 // Part of the CAD host stand-in: the typed input (commands and prompt answers).
+using System;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -11,6 +12,9 @@ namespace Autodesk.AutoCAD.StandIn
         /// <summary>Lines the program queued in front (SendStringToExecute), not typed.</summary>
         private readonly HashSet<LinkedListNode<string>> _queued = new HashSet<LinkedListNode<string>>();
         private bool _closed;
+        /// <summary>Until then only queued lines are taken: a command started from sent text during a wait reads the text sent after it, typed lines come after the wait.</summary>
+        public DateTime SentOnlyUntil { get; set; }
+        private bool Empty => _lines.Count == 0 || DateTime.Now < SentOnlyUntil && !_queued.Contains(_lines.First);
 
         public void Add(string line) { lock (_lines) { _lines.AddLast(line); Monitor.PulseAll(_lines); } }
         public void PushFront(IList<string> lines)
@@ -38,8 +42,8 @@ namespace Autodesk.AutoCAD.StandIn
         {
             lock (_lines)
             {
-                if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
-                if (_lines.Count == 0) { line = null; return false; }
+                if (Empty && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
+                if (Empty) { line = null; return false; }
                 var sb = new System.Text.StringBuilder();
                 while (_lines.Count > 0)
                 {
@@ -58,8 +62,8 @@ namespace Autodesk.AutoCAD.StandIn
         {
             lock (_lines)
             {
-                if (_lines.Count == 0 && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
-                if (_lines.Count == 0) { line = null; return false; }
+                if (Empty && !_closed && millisecondsTimeout > 0) Monitor.Wait(_lines, millisecondsTimeout);
+                if (Empty) { line = null; return false; }
                 line = _lines.First.Value.TrimEnd(SpaceFollows); _queued.Remove(_lines.First); _lines.RemoveFirst();
                 return true;
             }

@@ -553,7 +553,7 @@ namespace Autodesk.AutoCAD.StandIn
         private static SolidBody Parse(string s, ref int pos)
         {
             char c = s[pos];
-            if (c == 'P' || c == 'L' || c == 'S')
+            if (c == 'P' || c == 'L' || c == 'S' || c == 'R')
             {
                 int end = s.IndexOf(']', pos);
                 var leaf = Shape.Decode(s.Substring(pos, end - pos + 1));

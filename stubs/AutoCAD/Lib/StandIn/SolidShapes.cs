@@ -1,7 +1,8 @@
 // Stand-in for the CAD host's solid modeller (primitive bodies): a prism (a profile extruded along
 // an affine frame, cut by two planes: plain extrusions and the mitred pieces of a sweep), a ruled
-// loft between two profiles of the same structure (tapered extrusions and lofts), and an
-// ellipsoid (a sphere after any affine transform). Each knows its exact volume and first moments,
+// loft between two profiles of the same structure (tapered extrusions and lofts), an ellipsoid (a
+// sphere after any affine transform) and a profile turned about an axis (cones, tori and revolved
+// bodies). Each knows its exact volume and first moments,
 // point membership, the intervals a line spends inside it, its exact extents and its faces.
 using System;
 using System.Collections.Generic;
@@ -108,6 +109,8 @@ namespace Autodesk.AutoCAD.StandIn
                     return new LoftShape(Frame3.Decode(parts, 0), Profile2.Decode(parts[4]), Profile2.Decode(parts[5]));
                 case 'S':
                     return new EllipsoidShape(Frame3.Decode(parts, 0));
+                case 'R':
+                    return new RevolvedShape(Frame3.Decode(parts, 0), Profile2.Decode(parts[5]), Nums(parts[4])[0]);
             }
             throw new FormatException("unknown body " + kind);
         }
@@ -715,5 +718,109 @@ namespace Autodesk.AutoCAD.StandIn
             return new List<FaceDef> { f };
         }
         public override string Encode() => "S[" + F.Encode() + "]";
+    }
+
+    /// <summary>A profile in (r, z) turned about E3 from E1 towards E2 by the angle: world = O + E1·r cos φ + E2·r sin φ + E3·z.</summary>
+    internal sealed class RevolvedShape : Shape
+    {
+        public readonly Frame3 F; public readonly Profile2 Prof; public readonly double Angle;
+        public RevolvedShape(Frame3 f, Profile2 prof, double angle) { F = f; Prof = prof; Angle = Math.Min(angle, 2 * Math.PI); }
+
+        private Point3d At(V2 q, double phi) => F.World(q.X * Math.Cos(phi), q.X * Math.Sin(phi), q.Y);
+
+        public override Shape Transformed(Matrix3d m) => new RevolvedShape(F.Transformed(m), Prof, Angle);
+
+        public override bool Contains(Point3d p)
+        {
+            F.Local(p, out var a, out var b, out var z);
+            var phi = Math.Atan2(b, a);
+            return (phi < 0 ? phi + 2 * Math.PI : phi) <= Angle && Prof.Contains(Math.Sqrt(a * a + b * b), z);
+        }
+
+        public override Mass ExactMass()
+        {
+            // Pappus: dV = r dr dz dφ, so V = φ∫r, ∫x = sin φ ∫r², ∫y = (1 - cos φ) ∫r², ∫z = φ∫rz in the frame
+            var m = Prof.Moments(); var det = Math.Abs(F.Det);
+            double vol = Angle * m[1];
+            var first = F.O.GetAsVector() * vol + F.E1 * (Math.Sin(Angle) * m[3]) + F.E2 * ((1 - Math.Cos(Angle)) * m[3]) + F.E3 * (Angle * m[4]);
+            return new Mass(vol * det, first.X * det, first.Y * det, first.Z * det);
+        }
+
+        public override Extents3d Bounds()
+        {
+            // along each world axis a profile point's circle is K + A cos φ + B sin φ: its ends and its extremes within the turn
+            var phis = new[] { Math.Atan2(F.E2.X, F.E1.X), Math.Atan2(F.E2.Y, F.E1.Y), Math.Atan2(F.E2.Z, F.E1.Z) }
+                .SelectMany(t => new[] { t, t + Math.PI }).Concat(new[] { 0, Angle }).Where(t => PrismShape.InSweep(t, 0, Angle)).ToList();
+            var e = new Extents3d();
+            foreach (var poly in Prof.Polygons) foreach (var q in poly) foreach (var phi in phis) e.AddPoint(At(q, phi));
+            return e;
+        }
+
+        public override List<(double, double)> Intervals(Point3d p, Vector3d d, double sMin, double sMax)
+        {
+            // the line meets the cone an edge of the profile sweeps where its ρ(s)² equals the edge's r(s)² (quadratic
+            // in s), and the ends of a part turn; between those points it is inside or out as a probe finds
+            F.Local(p, out var a0, out var b0, out var z0);
+            F.LocalDir(d, out var da, out var db, out var dz);
+            double A = da * da + db * db, B = 2 * (a0 * da + b0 * db), C = a0 * a0 + b0 * b0;
+            var xs = new List<double> { sMin, sMax, -b0 / db, (a0 * Math.Sin(Angle) - b0 * Math.Cos(Angle)) / (db * Math.Cos(Angle) - da * Math.Sin(Angle)) };
+            foreach (var poly in Prof.Polygons)
+                for (int i = 0; i < poly.Count; i++)
+                {
+                    V2 q = poly[i], e = poly[(i + 1) % poly.Count] - q;
+                    if (e.Y == 0) { xs.Add((q.Y - z0) / dz); continue; }
+                    double t0 = (z0 - q.Y) / e.Y, t1 = dz / e.Y, al = q.X + e.X * t0, be = e.X * t1;
+                    double qa = A - be * be, qb = B - 2 * al * be, qc = C - al * al, disc = qb * qb - 4 * qa * qc;
+                    var roots = Math.Abs(qa) <= 1e-12 * (A + be * be) ? new[] { -qc / qb } : disc < 0 ? new double[0] : new[] { (-qb - Math.Sqrt(disc)) / (2 * qa), (-qb + Math.Sqrt(disc)) / (2 * qa) };
+                    xs.AddRange(roots.Where(s => t0 + t1 * s >= -1e-9 && t0 + t1 * s <= 1 + 1e-9));
+                }
+            xs = xs.Where(s => s >= sMin && s <= sMax).Distinct().OrderBy(s => s).ToList();
+            var r = new List<(double, double)>();
+            for (int i = 0; i + 1 < xs.Count; i++)
+            {
+                if (!Contains(p + d * ((xs[i] + xs[i + 1]) / 2))) continue;
+                if (r.Count > 0 && r[r.Count - 1].Item2 == xs[i]) r[r.Count - 1] = (r[r.Count - 1].Item1, xs[i + 1]); else r.Add((xs[i], xs[i + 1]));
+            }
+            return r;
+        }
+
+        public override List<FaceDef> Faces()
+        {
+            var faces = new List<FaceDef>();
+            // the ends of a part turn: the profile at φ = 0 facing back and at φ = Angle facing on
+            if (Angle < 2 * Math.PI)
+                foreach (var (phi, outward) in new[] { (0.0, -F.E2), (Angle, F.E2 * Math.Cos(Angle) - F.E1 * Math.Sin(Angle)) })
+                    foreach (var g in PrismShape.GroupLoops(Prof.Polygons.Select(pl => pl.Select(q => At(q, phi)).ToList()).ToList(), Prof.Polygons))
+                        faces.Add(PlanarFace(g, outward));
+            // a curved face per loop: quads between neighbouring profile points and neighbouring angles
+            int n = Math.Max(2, (int)Math.Ceiling(Angle / (2 * Math.PI) * 64));
+            foreach (var poly in Prof.Polygons)
+            {
+                var f = new FaceDef { Planar = false };
+                for (int i = 0; i < poly.Count; i++)
+                {
+                    var a = poly[i]; var e = poly[(i + 1) % poly.Count] - a;
+                    for (int j = 0; j < n; j++)
+                    {
+                        double p0 = Angle * j / n, p1 = Angle * (j + 1) / n, pm = (p0 + p1) / 2;
+                        var q = new List<Point3d> { At(a, p0), At(a + e, p0), At(a + e, p1), At(a, p1) }.Distinct().ToList();
+                        // outward is to the right of the profile's edge (material on its left)
+                        var outward = (F.E1 * Math.Cos(pm) + F.E2 * Math.Sin(pm)) * e.Y - F.E3 * e.X;
+                        var av = AreaVector(q);
+                        if (q.Count < 3 || av.Length <= 0) continue;
+                        if (av.DotProduct(outward) < 0) q.Reverse();
+                        f.Facets.Add((q, av.GetNormal() * Math.Sign(av.DotProduct(outward))));
+                        f.Area += av.Length;
+                    }
+                }
+                if (f.Facets.Count == 0) continue;
+                f.Loops.Add(poly.Select(q => At(q, 0)).ToList());
+                f.Center = Centroid(f.Loops[0]);
+                faces.Add(f);
+            }
+            return faces;
+        }
+
+        public override string Encode() => "R[" + F.Encode() + ";" + D(Angle) + ";" + Prof.Encode() + "]";
     }
 }
