@@ -1,0 +1,99 @@
+// The MCP tools that drive the CAD application's command line and its solid modeller, each through
+// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines, cones, tori and revolved bodies, and a
+// script's answers taken ahead of the lines typed after it.
+using System;
+using System.Linq;
+using System.Text.Json;
+using Autodesk.AutoCAD.StandIn;
+using CadQuantityTakeoffToolbox.Tests.Support;
+using Xunit;
+
+namespace CadQuantityTakeoffToolbox.Tests.Mcp
+{
+    public class McpCommandLineTests
+    {
+        private const string Drawing = "HEADER insunits=4\nLINE handle=2A start=0,0,0 end=10,0,0\nLINE handle=2B start=10,0,0 end=10,10,0\n"
+            + "LINE handle=2C start=0,100,0 end=5,100,0\nLINE handle=2D start=5,100,0 end=10,100,0\nLWPOLYLINE handle=30 closed=1 vertices=3,0;4,0;4,2;3,2\n";
+
+        private static double[] Point(JsonElement e, string key) => e.GetProperty(key).EnumerateArray().Select(v => Math.Round(v.GetDouble(), 9)).ToArray();
+
+        private static JsonElement Only(string type)
+        {
+            var found = Mcp.Call("entity_query", new { type }).GetProperty("entities");
+            Assert.Equal(1, found.GetArrayLength());
+            return Mcp.Call("entity_get", new { handle = found[0].GetProperty("handle").GetString() });
+        }
+
+        [Fact]
+        public void FilletCutsBothLinesBackToTheArc()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("command_script", new { lines = new[] { "_.FILLET", "_R", "1", "5,0", "10,5" } }).GetProperty("ok").GetBoolean());
+            Assert.Equal(new[] { 9.0, 0, 0 }, Point(Mcp.Call("entity_get", new { handle = "2A" }), "end"));
+            Assert.Equal(new[] { 10.0, 1, 0 }, Point(Mcp.Call("entity_get", new { handle = "2B" }), "start"));
+            var arc = Only("Arc");
+            Assert.Equal(new[] { 9.0, 1, 0 }, Point(arc, "center"));
+            Assert.Equal(1, arc.GetProperty("radius").GetDouble(), 9);
+        }
+
+        [Fact]
+        public void ChamferJoinsTheLinesAtTheirDistances()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("command_script", new { lines = new[] { "_.CHAMFER", "_D", "2", "3", "5,0", "10,5" } }).GetProperty("ok").GetBoolean());
+            Assert.Equal(new[] { 8.0, 0, 0 }, Point(Mcp.Call("entity_get", new { handle = "2A" }), "end"));
+            Assert.Equal(new[] { 10.0, 3, 0 }, Point(Mcp.Call("entity_get", new { handle = "2B" }), "start"));
+            Assert.Equal(5, Mcp.Call("entity_query", new { type = "Line" }).GetProperty("count").GetInt32());
+        }
+
+        [Fact]
+        public void JoinMakesOneLineOfTwoThatTouch()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("entity_join", new { handles = new[] { "2C", "2D" } }).GetProperty("ok").GetBoolean());
+            var line = Mcp.Call("entity_get", new { handle = "2C" });
+            Assert.Equal(new[] { 0.0, 100, 0 }, Point(line, "start"));
+            Assert.Equal(new[] { 10.0, 100, 0 }, Point(line, "end"));
+            Assert.Equal(3, Mcp.Call("entity_query", new { type = "Line" }).GetProperty("count").GetInt32());
+        }
+
+        [Fact]
+        public void ConeHasAThirdOfItsCylinder()
+        {
+            Cad.Open(Drawing);
+            var h = Mcp.Call("entity_create", new { type = "Cone", @params = new { radius = 1, height = 3 } }).GetProperty("created")[0].GetProperty("handle").GetString();
+            var solid = Mcp.Call("mass_properties", new { handles = new[] { h } }).GetProperty("solids")[0];
+            Assert.Equal(Math.PI, solid.GetProperty("volume").GetDouble(), 9);
+            Assert.Equal(new[] { 0.0, 0, -0.75 }, Point(solid, "centroid"));
+        }
+
+        [Fact]
+        public void TorusVolumeIsItsTubeAroundTheCircle()
+        {
+            Cad.Open(Drawing);
+            var h = Mcp.Call("entity_create", new { type = "Torus", @params = new { major_radius = 5, minor_radius = 1 } }).GetProperty("created")[0].GetProperty("handle").GetString();
+            Assert.Equal(2 * Math.PI * Math.PI * 5, Mcp.Call("mass_properties", new { handles = new[] { h } }).GetProperty("totalVolume").GetDouble(), 9);
+        }
+
+        [Fact]
+        public void RectangleRevolvedHalfATurn()
+        {
+            Cad.Open(Drawing);
+            var r = Mcp.Call("solid_revolve", new { profile = "30", axis_point = new { x = 0, y = 0, z = 0 }, axis_dir = new { x = 0, y = 1, z = 0 }, angle = 180 });
+            Assert.Equal(Math.PI * (16 - 9) * 2 / 2, r.GetProperty("volume").GetDouble(), 9);
+        }
+
+        [Fact]
+        public void ScriptAnswersAreTakenBeforeTheLinesTypedAfterTheWait()
+        {
+            Cad.Open(Drawing);
+            CadSession.Input.Add("LIST"); // typed after the wait
+            Mcp.Call("command_script", new { lines = new[] { "_.ZOOM", "C", "500,500", "3000" } });
+            Assert.Equal("LIST", CadSession.Input.Peek());
+            while (CadSession.Input.TryTake(out _, 0)) { }
+            var view = Mcp.Call("entity_get_view");
+            Assert.Equal(new[] { 500.0, 500 }, Point(view, "center"));
+            Assert.Equal(3000, view.GetProperty("height").GetDouble(), 9);
+        }
+    }
+}
