@@ -521,10 +521,11 @@ public sealed partial class McpToolEngine
             return Send(command, false);
         }
 
-        public bool Send(string line, bool force = false)
+        public bool Send(string line, bool force = true)
         {
             // Each call passes a one-line list; the reply is a dictionary whose keys are read
-            // defensively below.
+            // defensively below. An answer goes to the command that Start began, which keeps the
+            // command line busy, so it is forced; Start itself is not.
             Dictionary<string, object> reply = _engine.SendLines(new List<string> { line }, force, _gapMs, _pollMs, false);
             // A missing or non-string lastPrompt becomes an empty string rather than null.
             LastPrompt = reply.TryGetValue("lastPrompt", out object lp) ? lp as string ?? "" : "";

@@ -28,7 +28,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         public void FilletCutsBothLinesBackToTheArc()
         {
             Cad.Open(Drawing);
-            Assert.True(Mcp.Call("command_script", new { lines = new[] { "_.FILLET", "_R", "1", "5,0", "10,5" } }).GetProperty("ok").GetBoolean());
+            Assert.True(Mcp.Call("entity_fillet", new { radius = 1, p1x = 5, p1y = 0, p2x = 10, p2y = 5 }).GetProperty("ok").GetBoolean());
             Assert.Equal(new[] { 9.0, 0, 0 }, Point(Mcp.Call("entity_get", new { handle = "2A" }), "end"));
             Assert.Equal(new[] { 10.0, 1, 0 }, Point(Mcp.Call("entity_get", new { handle = "2B" }), "start"));
             var arc = Only("Arc");
@@ -40,7 +40,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         public void ChamferJoinsTheLinesAtTheirDistances()
         {
             Cad.Open(Drawing);
-            Assert.True(Mcp.Call("command_script", new { lines = new[] { "_.CHAMFER", "_D", "2", "3", "5,0", "10,5" } }).GetProperty("ok").GetBoolean());
+            Assert.True(Mcp.Call("entity_chamfer", new { d1 = 2, d2 = 3, p1x = 5, p1y = 0, p2x = 10, p2y = 5 }).GetProperty("ok").GetBoolean());
             Assert.Equal(new[] { 8.0, 0, 0 }, Point(Mcp.Call("entity_get", new { handle = "2A" }), "end"));
             Assert.Equal(new[] { 10.0, 3, 0 }, Point(Mcp.Call("entity_get", new { handle = "2B" }), "start"));
             Assert.Equal(5, Mcp.Call("entity_query", new { type = "Line" }).GetProperty("count").GetInt32());
