@@ -194,7 +194,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             if (w < 0.000001 && h < 0.000001) continue;
 
             // 创建块引用并炸开至当前空间
-            var bref = new BlockReference(cur, blkId);
+            var bref = new BlockReference(cur + (blkDef.Origin - ext.MinPoint), blkId);
             spc.AppendEntity(bref);
             trans.AddNewlyCreatedDBObject(bref, true);
             // The reference is exploded into the current space and then erased, leaving loose

@@ -93,7 +93,7 @@ internal static class QuantityUpdateCommand
                     // Only successful measurements are cached, so a handle that fails is measured
                     // again each time another carrier asks for it with the same dimension.
                     return m;
-                });
+                }, oldText);
             // The unit as the old text spells it is used both for matching the old text and for
             // formatting the new one.
             string displayUnit = DisplayUnit(unit, oldText);
@@ -299,10 +299,11 @@ internal static class QuantityUpdateCommand
     /// <summary>
     /// Recompute a carrier's display text and result. Operands are substituted
     /// in TypeExpr order; any geometry that cannot be measured makes the
-    /// result incomplete.
+    /// result incomplete. A Sum operand shows its single values joined by "+",
+    /// spelled " + " where the old text is.
     /// </summary>
     internal static (bool Complete, string Text, double Result, int Missing) RecomputeText(
-        string typeExpr, List<string> handles, Func<string, int, double?> measure)
+        string typeExpr, List<string> handles, Func<string, int, double?> measure, string oldText = "")
     {
         List<string> exprTokens = XDataManager.TokenizeQuantityType(typeExpr);
         int idx = 0;
@@ -329,6 +330,7 @@ internal static class QuantityUpdateCommand
             {
                 double sum = 0;
                 int ok = 0;
+                List<string> terms = new List<string>();
                 while (idx < handles.Count)
                 {
                     double? m = measure(handles[idx++], dim);
@@ -339,6 +341,7 @@ internal static class QuantityUpdateCommand
                     }
                     sum += m.Value;
                     ok++;
+                    terms.Add(QuantityPanelBase.TrimZero(m.Value) + unit);
                 }
                 // If no handle measured, the operand is "?", which also marks the whole text
                 // incomplete.
@@ -347,7 +350,7 @@ internal static class QuantityUpdateCommand
                     // The compute string gets full precision while the display string gets trimmed
                     // digits, so rounding in the shown text never feeds the result.
                     computeParts.Add(FullPrecision(sum) + unit);
-                    displayParts.Add(QuantityPanelBase.TrimZero(sum) + unit);
+                    displayParts.Add(string.Join(oldText.Contains(" + ") ? " + " : "+", terms));
                 }
                 else
                 {

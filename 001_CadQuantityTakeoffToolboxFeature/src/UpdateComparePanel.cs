@@ -434,7 +434,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
                 // The unit as the old text spells it ("m²" or "m2") is compared and formatted.
                 string cleanUnit = QuantityUpdateCommand.DisplayUnit(unit, oldText);
-                var recompute = QuantityUpdateCommand.RecomputeText(typeExpr, handles, measure);
+                var recompute = QuantityUpdateCommand.RecomputeText(typeExpr, handles, measure, oldText);
                 int decimals = QuantityUpdateCommand.DetectDecimals(oldText, cleanUnit);
                 string newText = QuantityUpdateCommand.FormatWithDecimals(recompute.Item3, decimals, cleanUnit);
 

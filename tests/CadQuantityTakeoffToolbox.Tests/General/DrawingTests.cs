@@ -66,7 +66,8 @@ namespace CadQuantityTakeoffToolbox.Tests.General
                 .On("批量合并 DWG 设置", f => Ui.Click(f, "开始合并"))
                 .When("正在合并 DWG 文件", f => Ui.Shows(f, "合并完成"), f => Ui.Click(f, "确定"));
             Assert.Contains("合并完成。成功 2 张。", Job.Run("PLHBDWG"));
-            Assert.Equal(new[] { "LINE 0,0 1000,0", "CIRCLE 2000,0 500" }, Entities(doc));
+            // b's extents (-500..500) start at the running point: 1000 past a's end, at y 0
+            Assert.Equal(new[] { "LINE 0,0 1000,0", "CIRCLE 2500,500 500" }, Entities(doc));
             var blocks = ((BlockTable)doc.Database.BlockTableId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => ((BlockTableRecord)id.GetObject(OpenMode.ForRead)).Name);
             Assert.DoesNotContain(blocks, n => n.StartsWith("__Merge_"));
         }

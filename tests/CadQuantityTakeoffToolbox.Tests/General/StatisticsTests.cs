@@ -75,6 +75,18 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void QuantityUpdateKeepsEachTermOfAFormulaTextOfOneKind()
+        {
+            // an area formula as 生成计算式 writes it, over room 203 (12 m²) and room 2F1, grown since from 1 m² to 2 m²
+            Job.OpenSample("LWPOLYLINE handle=2F1 layer=ROOM closed=1 vertices=5000,0;7000,0;7000,1000;5000,1000\n" +
+                "MTEXT handle=2F0 location=0,-3000,0 height=250 contents=\"12m2 + 1m2 = 13m2\" xdata:LinkedHandles=\"1002:{;1005:203;1005:2F1;1002:}\" " +
+                "xdata:QuantityType=\"1002:{;1000:AreaSum.Formula;1002:}\" xdata:QuantityUnit=1000:m^2\n");
+            var panel = Job.UpdateAll();
+            Assert.Equal("12m2 + 2m2 = 14", Ui.Rows(panel).Single()[2]);
+            panel.Hide();
+        }
+
+        [Fact]
         public void QuantitySummaryTellsWhyThereIsNothingToSum()
         {
             Job.OpenSample();

@@ -70,6 +70,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Host
         }
 
         [Fact]
+        public void ALoggedMessageShowsAllItsLinesOnTheCommandLine()
+        {
+            Cad.Open("HEADER insunits=4\n");
+            var log = Civil.CivilRig.Invoke("CADQTO_TJ_LH", "WALL");
+            File.Delete(CadQuantityTakeoffToolbox.Takeoff.TakeoffExcludeStore.PathFor(Civil.CivilRig.Dir));
+            // the exclusion's second line, on the command line and in the module log
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(log, "重新算量即生效").Count);
+        }
+
+        [Fact]
         public void UiTabSwitchesToTheRequestedTabThenCycles()
         {
             Cad.Start();

@@ -428,14 +428,14 @@ namespace CadQuantityTakeoffToolbox.Host.AutoCAD
         }
 
         /// <summary>
-        /// The log is kept in memory (LogText) for the lifetime of the adapter; its first line is
-        /// shown on the active drawing's command line, where the features report their results, so
-        /// a logged exception's stack trace stays in the log.
+        /// The log is kept in memory (LogText) for the lifetime of the adapter; its lines but a
+        /// logged exception's stack trace ("   at ..." lines) are shown on the active drawing's
+        /// command line, where the features report their results.
         /// </summary>
         public void Log(string message)
         {
             logBuffer.AppendLine(message);
-            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + message.Split('\n')[0].TrimEnd('\r')); }
+            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + string.Join("\n", message.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => !System.Text.RegularExpressions.Regex.IsMatch(l, @"^\s+at |^\s*--- End of ")))); }
             catch { }
         }
     }
