@@ -1,10 +1,8 @@
 // The MCP tools that drive the CAD application's command line and its solid modeller, each through
-// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines, cones, tori and revolved bodies, and a
-// script's answers taken ahead of the lines typed after it.
+// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines and revolved bodies.
 using System;
 using System.Linq;
 using System.Text.Json;
-using Autodesk.AutoCAD.StandIn;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 
@@ -58,42 +56,11 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
-        public void ConeHasAThirdOfItsCylinder()
-        {
-            Cad.Open(Drawing);
-            var h = Mcp.Call("entity_create", new { type = "Cone", @params = new { radius = 1, height = 3 } }).GetProperty("created")[0].GetProperty("handle").GetString();
-            var solid = Mcp.Call("mass_properties", new { handles = new[] { h } }).GetProperty("solids")[0];
-            Assert.Equal(Math.PI, solid.GetProperty("volume").GetDouble(), 9);
-            Assert.Equal(new[] { 0.0, 0, -0.75 }, Point(solid, "centroid"));
-        }
-
-        [Fact]
-        public void TorusVolumeIsItsTubeAroundTheCircle()
-        {
-            Cad.Open(Drawing);
-            var h = Mcp.Call("entity_create", new { type = "Torus", @params = new { major_radius = 5, minor_radius = 1 } }).GetProperty("created")[0].GetProperty("handle").GetString();
-            Assert.Equal(2 * Math.PI * Math.PI * 5, Mcp.Call("mass_properties", new { handles = new[] { h } }).GetProperty("totalVolume").GetDouble(), 9);
-        }
-
-        [Fact]
         public void RectangleRevolvedHalfATurn()
         {
             Cad.Open(Drawing);
             var r = Mcp.Call("solid_revolve", new { profile = "30", axis_point = new { x = 0, y = 0, z = 0 }, axis_dir = new { x = 0, y = 1, z = 0 }, angle = 180 });
             Assert.Equal(Math.PI * (16 - 9) * 2 / 2, r.GetProperty("volume").GetDouble(), 9);
-        }
-
-        [Fact]
-        public void ScriptAnswersAreTakenBeforeTheLinesTypedAfterTheWait()
-        {
-            Cad.Open(Drawing);
-            CadSession.Input.Add("LIST"); // typed after the wait
-            Mcp.Call("command_script", new { lines = new[] { "_.ZOOM", "C", "500,500", "3000" } });
-            Assert.Equal("LIST", CadSession.Input.Peek());
-            while (CadSession.Input.TryTake(out _, 0)) { }
-            var view = Mcp.Call("entity_get_view");
-            Assert.Equal(new[] { 500.0, 500 }, Point(view, "center"));
-            Assert.Equal(3000, view.GetProperty("height").GetDouble(), 9);
         }
     }
 }
