@@ -153,5 +153,35 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Contains("总挖方: 56.25 m³", log);
             Assert.Contains("总填方: 22.92 m³", log);
         }
+
+        /// <summary>
+        /// Grid earthwork (10 m, design level 10.95 m) over the boundary given, on 25 survey points of z = 10 + 0.1y + 0.02x:
+        /// net = the boundary's area × (ground − 10.95) at its centroid.
+        /// </summary>
+        private static string GridEarthworkOver(string vertices)
+        {
+            var text = new StringBuilder($"HEADER insunits=6\nLWPOLYLINE handle=B5 layer=边界 closed=1 vertices={vertices}\n");
+            for (var i = 0; i <= 20; i += 5)
+                for (var j = 0; j <= 20; j += 5)
+                    text.Append(string.Format(CultureInfo.InvariantCulture, "POINT layer=GCD position={0},{1},{2}\n", i, j, 10 + 0.1 * j + 0.02 * i));
+            Cad.Open(text.ToString());
+            var log = Invoke("CADQTO_FGWTF", "B5", "10", "P", "layer=GCD", "P", "10.95", "N");
+            DropPalettes();
+            return log;
+        }
+
+        [Fact]
+        public void GridEarthworkPartCellReadsItsLeftEdgeFromTheTop() =>
+            // (0,17) and (10,8.5) lie on cells' left edges: 170 m² × (10.70 − 10.95)
+            Assert.Contains("净方量(挖-填): -42.50 m³", GridEarthworkOver("0,0;20,0;0,17"));
+
+        [Fact]
+        public void GridEarthworkBoundaryThroughACellCornerGivesThePartCellsVolume() =>
+            // The hypotenuse passes (10,10): 200 m² × (10.80 − 10.95)
+            Assert.Contains("净方量(挖-填): -30.00 m³", GridEarthworkOver("0,0;20,0;0,20"));
+
+        [Fact]
+        public void GridEarthworkBoundaryDrawnClockwiseGivesTheSameVolume() =>
+            Assert.Contains("净方量(挖-填): -42.50 m³", GridEarthworkOver("0,0;0,17;20,0"));
     }
 }

@@ -305,7 +305,7 @@ public class EarthworkGrid
         if (Math.Abs(point.Y - y1) < 1e-6 && point.X >= x0 - 1e-6 && point.X <= x1 + 1e-6)
             return Lerp(heights[2], heights[3], (x1 - point.X) / (_a > 0.0 ? _a : 1.0));
         if (Math.Abs(point.X - x0) < 1e-6 && point.Y >= y0 - 1e-6 && point.Y <= y1 + 1e-6)
-            return Lerp(heights[3], heights[0], (point.Y - y0) / (_a > 0.0 ? _a : 1.0));
+            return Lerp(heights[3], heights[0], (y1 - point.Y) / (_a > 0.0 ? _a : 1.0));
         // Any vertex not on the cell outline gets the mean of the four corner heights.
         return heights.Average();
     }
@@ -464,7 +464,8 @@ public class EarthworkGrid
         clipped = ClipHalfPlane(clipped, p => p.X <= x1 + Eps, (a, b) => { double t = (x1 - a.X) / (b.X - a.X); return new Point2D(x1, a.Y + t * (b.Y - a.Y)); });
         clipped = ClipHalfPlane(clipped, p => p.Y >= y0 - Eps, (a, b) => { double t = (y0 - a.Y) / (b.Y - a.Y); return new Point2D(a.X + t * (b.X - a.X), y0); });
         clipped = ClipHalfPlane(clipped, p => p.Y <= y1 + Eps, (a, b) => { double t = (y1 - a.Y) / (b.Y - a.Y); return new Point2D(a.X + t * (b.X - a.X), y1); });
-        return clipped;
+        // A boundary through a cell corner or along an edge gives that point twice in a row; it counts once.
+        return clipped.Where((p, k) => Math.Abs(p.X - clipped[(k + 1) % clipped.Count].X) > Eps || Math.Abs(p.Y - clipped[(k + 1) % clipped.Count].Y) > Eps).ToList();
     }
 
     private static List<Point2D> ClipHalfPlane(
@@ -504,6 +505,8 @@ public class EarthworkGrid
         var triangles = new List<(int, int, int)>();
         var indices = Enumerable.Range(0, poly.Count).ToList();
         if (indices.Count < 3) return triangles;
+        // A clockwise polygon is walked backwards, so its convex vertices turn left as IsConvex expects.
+        if (poly.Select((p, k) => (poly[(k + 1) % poly.Count].X - p.X) * (poly[(k + 1) % poly.Count].Y + p.Y)).Sum() > 0.0) indices.Reverse();
 
         int guard = 0;
         // The guard bounds the loop at n² + 10 passes. If no ear is found, triangulation stops
@@ -518,8 +521,7 @@ public class EarthworkGrid
                 int ib = indices[i];
                 int ic = indices[(i + 1) % indices.Count];
 
-                // Only vertices with a positive cross product qualify as ears, so the polygon's
-                // vertex order decides which vertices can be cut.
+                // Only vertices with a positive cross product (left turns in the walking order) qualify as ears.
                 if (!IsConvex(poly[ia], poly[ib], poly[ic])) continue;
 
                 bool containsOther = false;
