@@ -2,6 +2,7 @@
 // plane; the TIN method (SZTIN) on elevation points, and the pipe trench (GWTWF) dug into that TIN.
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -34,6 +35,27 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
             Assert.InRange(Read("总填方"), 300, 325);     // 解析 312.5
             Assert.Contains("Y/X 顺序正常", log);        // 东(Y) 列落在图上 X
             Assert.Contains("整格: 50   部分格: 0", log);  // 边界上的角点算在内
+        }
+
+        [Theory]
+        [InlineData("CADQTO_SZFGW")]   // 通用/方格网土方 (Municipal EarthworkGridCommand)
+        [InlineData("CADQTO_FGWTF")]   // 场地/方格网土方 (Civil EarthworkGridCommand)
+        public void GridEarthworkRunsAgainAfterItsPaletteIsClosed(string route)
+        {
+            // Ground z = 10 + 0.1·y surveyed every 10 m; a 20 × 20 m boundary of whole cells nets 400 × (11 − design).
+            var dat = new StringBuilder();
+            for (int i = 0; i < 25; i++) dat.AppendLine($"{i + 1},,{i % 5 * 10},{i / 5 * 10},{10 + i / 5}");
+            var file = Path.Combine(Path.GetTempPath(), "cadqto-fgw-again.dat");
+            File.WriteAllText(file, dat.ToString());
+            MunicipalRig.Open("HEADER insunits=6\nLWPOLYLINE handle=A2 layer=边界 closed=1 vertices=0,0;20,0;20,20;0,20\n");
+            var forms = System.Windows.Forms.Application.OpenForms;
+            void Drop() => forms.Cast<System.Windows.Forms.Form>().Where(f => !f.Modal).ToList().ForEach(f => f.Dispose());
+            string Run(string level) { MunicipalRig.AnswerFileDialog(file); return MunicipalRig.Invoke(route, "A2", "10", "D", "P", level, "N"); }
+            Drop();
+            Assert.Contains("净方量(挖-填): 200.00 m³", Run("10.5"));
+            forms.Cast<System.Windows.Forms.Form>().Single(f => !f.Modal && f.Visible).Close();   // its close button hides it
+            Assert.Contains("净方量(挖-填): -200.00 m³", Run("11.5"));
+            Drop();
         }
 
         [Fact]

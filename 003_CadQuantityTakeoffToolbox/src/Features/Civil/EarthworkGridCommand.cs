@@ -10,8 +10,8 @@ using CadQuantityTakeoffToolbox.Features.Sdk;
 namespace CadQuantityTakeoffToolbox.Features.Civil;
 
 /// <summary>
-/// Entry point for the earthwork grid command. It keeps at most one results palette alive; while
-/// that palette exists, running the command again only reshows it and starts no new calculation.
+/// Entry point for the earthwork grid command. While its results palette is open, running the
+/// command again only reshows it and starts no new calculation; once closed, it computes again.
 /// </summary>
 internal static class EarthworkGridCommand
 {
@@ -21,9 +21,9 @@ internal static class EarthworkGridCommand
 
     public static void Run()
     {
-        // A palette that is still open blocks a fresh run. The reference is cleared only when the
-        // panel's handle is destroyed (see ShowEarthworkPanel).
-        if (_earthworkPalette != null)
+        // A palette that is still open blocks a fresh run; a closed one (the host only hides it)
+        // does not.
+        if (_earthworkPalette?.Visible == true)
         {
             // Errors from a palette that is partly torn down are swallowed, and the command still
             // returns without computing.
@@ -488,8 +488,6 @@ internal static class EarthworkGridCommand
         palette.Visible = true;
         palette.Dock = Autodesk.AutoCAD.Windows.DockSides.Left;
         _earthworkPalette = palette;
-        // Clearing both fields here is the only thing that lets a later Run compute again after
-        // the palette is closed.
         panel.HandleDestroyed += (_, _) =>
         {
             _earthworkPalette = null;

@@ -5,7 +5,7 @@
  * the grid, zero-point crosses and optional labels into model space, and docks a results palette.
  * The boundary's bounding box, found once, feeds both the data check and the drawing. Any
  * cancelled prompt or failed step returns before the drawing is changed, and the two static fields
- * stop a second run while a palette is alive.
+ * stop a second run while a palette is shown.
  */
 using System;
 using System.Collections.Generic;
@@ -30,8 +30,8 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
     internal static class EarthworkGridCommand
     {
         /// <summary>
-        /// Non-null while a results palette exists; the destroyed-handle handler in
-        /// ShowEarthworkPanel resets it to null, which lets Run compute again.
+        /// The latest results palette; Run computes again once it is closed (the host hides it on
+        /// its close button and keeps the handle).
         /// </summary>
         internal static PaletteSet _earthworkPalette;
         /// <summary>
@@ -42,10 +42,10 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
 
         public static void Run()
         {
-            // While an earlier palette is still alive, the command only brings it forward and
+            // While an earlier palette is still open, the command only brings it forward and
             // returns without prompting, so a new calculation needs that panel closed first;
             // errors while reshowing are swallowed.
-            if (_earthworkPalette != null)
+            if (_earthworkPalette?.Visible == true)
             {
                 try { _earthworkPalette.Visible = true; _earthworkPalette.Activate(0); } catch { }
                 return;
@@ -605,8 +605,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             pps.Visible = true;
             pps.Dock = DockSides.Left;
             _earthworkPalette = pps;
-            // Destroying the panel's window handle clears both static fields, which re-enables a
-            // full run of the command.
+            // Destroying the panel's window handle clears both static fields.
             panel.HandleDestroyed += (s, e) => { _earthworkPalette = null; _earthworkPanel = null; };
         }
 
