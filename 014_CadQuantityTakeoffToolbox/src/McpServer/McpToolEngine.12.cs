@@ -447,7 +447,7 @@ public sealed partial class McpToolEngine
                 double sPick = c.Param(pick), s0 = 0, s1 = 1;
                 foreach (GeHit h in hits)
                 {
-                    double s = c.IsCircular ? sPick : GeMapS(c, h.SA);
+                    double s = c.Kind == GeKind.Circle ? sPick : GeMapS(c, h.SA);
                     if (s < sPick && s > s0) s0 = s;
                     else if (s > sPick && s < s1) s1 = s;
                 }

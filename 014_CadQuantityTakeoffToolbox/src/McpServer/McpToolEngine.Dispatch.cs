@@ -71,7 +71,7 @@ public sealed partial class McpToolEngine
             case "entity_fillet": return EntityFillet(p);
             case "entity_chamfer": return EntityChamfer(p);
             case "entity_join": return EntityJoin(p);
-            case "entity_break": return BreakCurve(GetS(p, "handle", ""), new GeP2(GetD(p, "p1x", double.NaN), GetD(p, "p1y", double.NaN)), new GeP2(GetD(p, "p2x", double.NaN), GetD(p, "p2y", double.NaN)));
+            case "entity_break": return (object?)RequirePoints("entity_break", GetD(p, "p1x", double.NaN), GetD(p, "p1y", double.NaN), GetD(p, "p2x", double.NaN), GetD(p, "p2y", double.NaN)) ?? BreakCurve(GetS(p, "handle", ""), new GeP2(GetD(p, "p1x", double.NaN), GetD(p, "p1y", double.NaN)), new GeP2(GetD(p, "p2x", double.NaN), GetD(p, "p2y", double.NaN)));
             case "entity_hyperlink_get": return EntityHyperlinkGet(p);
             case "entity_hyperlink_set": return EntityHyperlinkSet(p);
             case "entity_field_get": return EntityFieldGet(p);

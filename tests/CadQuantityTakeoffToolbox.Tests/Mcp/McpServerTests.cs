@@ -174,6 +174,15 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void TrimCutsAnArcAtTheEdge()
+        {
+            Cad.Open("ARC handle=4A center=30,0,0 radius=5 start=0 end=3.141592653589793\nLINE handle=4B start=30,-10,0 end=30,10,0\n");
+            var r = Mcp.Call("entity_trim", new { handles = new[] { "4B" }, pointX = 26.4645, pointY = 3.5355 });
+            Assert.True(r.GetProperty("results")[0].GetProperty("success").GetBoolean(), r.ToString());
+            Assert.Equal(90, Mcp.Call("entity_get", new { handle = "4A" }).GetProperty("end_angle_deg").GetDouble(), 6);
+        }
+
+        [Fact]
         public void ExtendReachesTheBoundary()
         {
             Cad.Open("LINE handle=3A start=0,0,0 end=3,0,0\nLINE handle=3B start=5,-5,0 end=5,5,0\n");
@@ -188,6 +197,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var created = Mcp.Call("entity_break", new { handle = "3A", p1x = 3, p1y = 0, p2x = 4, p2y = 0 }).GetProperty("created")[0].GetProperty("handle").GetString();
             Assert.Equal(new[] { 0.0, 0, 3, 0 }, Ends("3A"));
             Assert.Equal(new[] { 4.0, 0, 10, 0 }, Ends(created));
+        }
+
+        [Fact]
+        public void BreakWithoutItsSecondPointLeavesTheLine()
+        {
+            Cad.Open(Cross);
+            Assert.Equal("needs_point", Mcp.Call("entity_break", new { handle = "3A", p1x = 3, p1y = 0 }).GetProperty("kind").GetString());
+            Assert.Equal(new[] { 0.0, 0, 10, 0 }, Ends("3A"));
         }
 
         [Fact]
