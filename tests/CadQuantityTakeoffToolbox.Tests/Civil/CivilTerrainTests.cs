@@ -40,7 +40,7 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Contains("高程 100.35~106.65 m", log);
         }
 
-        /// <summary>Disposes the open palettes: a palette only hidden would be shown again by the next run instead of a new result.</summary>
+        /// <summary>Disposes the open palettes: a palette left open would be brought forward by the next run instead of a new result.</summary>
         private static System.Collections.Generic.List<System.Windows.Forms.Form> DropPalettes()
         {
             var palettes = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => !f.Modal).ToList();
