@@ -1,8 +1,11 @@
 // The MCP tools that drive the CAD application's command line and its solid modeller, each through
-// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines and revolved bodies.
+// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines, revolved bodies, and the cancel of a
+// command that waits at a prompt.
 using System;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 
@@ -61,6 +64,18 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Cad.Open(Drawing);
             var r = Mcp.Call("solid_revolve", new { profile = "30", axis_point = new { x = 0, y = 0, z = 0 }, axis_dir = new { x = 0, y = 1, z = 0 }, angle = 180 });
             Assert.Equal(Math.PI * (16 - 9) * 2 / 2, r.GetProperty("volume").GetDouble(), 9);
+        }
+
+        [Fact]
+        public void CancelEndsTheCommandThatWaitsAtAPrompt()
+        {
+            Cad.Open(Drawing);
+            // the CAD (played by a worker here) holds ZOOM at its centre prompt, where command_script leaves it
+            var zoom = Task.Run(() => Mcp.Call("command_script", new { lines = new[] { "_.ZOOM", "C" }, timeoutMs = 3000 }));
+            Thread.Sleep(4000);
+            Assert.True(Mcp.Call("entity_cancel_command").GetProperty("cancelled").GetBoolean());
+            Assert.False(zoom.Result.GetProperty("ok").GetBoolean());
+            Assert.False(Mcp.Call("entity_get_active_command").GetProperty("has_active_command").GetBoolean());
         }
     }
 }

@@ -69,6 +69,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public void Command(params object[] parameters)
         {
             if (parameters == null || parameters.Length == 0) return;
+            if (CadSession.PromptIdle) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidInput: a command waits for input");
             var texts = parameters.Select(ToInput).ToList();
             CadSession.Input.PushFront(texts.Skip(1).ToList());
             CadSession.RunCommand(texts[0]);

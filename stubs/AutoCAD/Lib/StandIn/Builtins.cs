@@ -67,7 +67,9 @@ namespace Autodesk.AutoCAD.StandIn
                 var height = Math.Max(Math.Abs(b.Y - a.Y), Math.Abs(b.X - a.X) / aspect);
                 if (option == "C")
                 {
-                    a = b = ed.GetPoint("\n指定中心点").Value;
+                    var centre = ed.GetPoint("\n指定中心点");
+                    if (centre.Status != EditorInput.PromptStatus.OK) return;
+                    a = b = centre.Value;
                     // a number is the height, nX a magnification of the current view
                     var h = (CadSession.ReadAnswer("\n输入比例或高度 <" + view.Height.ToString(CultureInfo.InvariantCulture) + ">: ") ?? "").Trim().ToUpperInvariant();
                     height = h.Length == 0 ? view.Height : h.EndsWith("X") ? view.Height / double.Parse(h.TrimEnd('X'), CultureInfo.InvariantCulture) : double.Parse(h, CultureInfo.InvariantCulture);
