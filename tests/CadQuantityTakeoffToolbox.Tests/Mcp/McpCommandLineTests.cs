@@ -3,9 +3,10 @@
 // command that waits at a prompt.
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
+using Autodesk.AutoCAD.StandIn;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 
@@ -70,11 +71,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         public void CancelEndsTheCommandThatWaitsAtAPrompt()
         {
             Cad.Open(Drawing);
-            // the CAD (played by a worker here) holds ZOOM at its centre prompt, where command_script leaves it
-            var zoom = Task.Run(() => Mcp.Call("command_script", new { lines = new[] { "_.ZOOM", "C" }, timeoutMs = 3000 }));
-            Thread.Sleep(4000);
-            Assert.True(Mcp.Call("entity_cancel_command").GetProperty("cancelled").GetBoolean());
-            Assert.False(zoom.Result.GetProperty("ok").GetBoolean());
+            // command_script leaves ZOOM at its centre prompt on this (the CAD's) thread; the cancel comes from another client meanwhile
+            var cancel = Mcp.Post("rpc", "{\"tool\":\"entity_cancel_command\",\"args\":{}}");
+            var cancelled = Task.Run(async () =>
+            {
+                await Task.Delay(4000);
+                var reply = JsonDocument.Parse(await (await new HttpClient().SendAsync(cancel)).Content.ReadAsStringAsync()).RootElement.GetProperty("content")[0].GetProperty("text").GetString();
+                if (!reply.Contains("\"cancelled\":true")) CadSession.Input.PushFront(new[] { "^C", "^C" }); // a failed cancel leaves ZOOM's two prompts to sent ones
+                return reply;
+            });
+            Assert.False(Mcp.Call("command_script", new { lines = new[] { "_.ZOOM", "C" }, timeoutMs = 3000 }).GetProperty("ok").GetBoolean());
+            Assert.Contains("\"cancelled\":true", cancelled.Result);
             Assert.False(Mcp.Call("entity_get_active_command").GetProperty("has_active_command").GetBoolean());
         }
     }
