@@ -1,8 +1,12 @@
 // The MCP tools that drive the CAD application's command line and its solid modeller, each through
-// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines and revolved bodies.
+// HTTP as a client uses it: FILLET, CHAMFER and JOIN of lines, revolved bodies, and the cancel of a
+// command that waits at a prompt.
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json;
+using System.Threading.Tasks;
+using Autodesk.AutoCAD.StandIn;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 
@@ -61,6 +65,24 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Cad.Open(Drawing);
             var r = Mcp.Call("solid_revolve", new { profile = "30", axis_point = new { x = 0, y = 0, z = 0 }, axis_dir = new { x = 0, y = 1, z = 0 }, angle = 180 });
             Assert.Equal(Math.PI * (16 - 9) * 2 / 2, r.GetProperty("volume").GetDouble(), 9);
+        }
+
+        [Fact]
+        public void CancelEndsTheCommandThatWaitsAtAPrompt()
+        {
+            Cad.Open(Drawing);
+            // command_script leaves ZOOM at its centre prompt on this (the CAD's) thread; the cancel comes from another client meanwhile
+            var cancel = Mcp.Post("rpc", "{\"tool\":\"entity_cancel_command\",\"args\":{}}");
+            var cancelled = Task.Run(async () =>
+            {
+                await Task.Delay(4000);
+                var reply = JsonDocument.Parse(await (await new HttpClient().SendAsync(cancel)).Content.ReadAsStringAsync()).RootElement.GetProperty("content")[0].GetProperty("text").GetString();
+                if (!reply.Contains("\"cancelled\":true")) CadSession.Input.PushFront(new[] { "^C", "^C" }); // a failed cancel leaves ZOOM's two prompts to sent ones
+                return reply;
+            });
+            Assert.False(Mcp.Call("command_script", new { lines = new[] { "_.ZOOM", "C" }, timeoutMs = 3000 }).GetProperty("ok").GetBoolean());
+            Assert.Contains("\"cancelled\":true", cancelled.Result);
+            Assert.False(Mcp.Call("entity_get_active_command").GetProperty("has_active_command").GetBoolean());
         }
     }
 }
