@@ -47,9 +47,11 @@ internal static class PropertyPaletteCommands
 
         const string UserParamsApp = "UserParams";
 
-        /// <summary>属性值求值缓存：选中变化时按对象复用（Handle→属性集）。
+        /// <summary>属性值求值缓存：选中变化时按对象复用（数据库+Handle→属性集）。
         /// <para>写入属性时清除该对象的条目。</para></summary>
         static readonly Dictionary<string, Dictionary<string, string>> _cache = new();
+        /// <summary>缓存键：所属数据库 + 对象 Handle，避免不同图纸的相同 Handle 冲突。</summary>
+        static string CacheKey(ObjectId id) => id.Database.UnmanagedObject.ToString() + ":" + id.Handle.ToString();
         /// <summary>最大缓存条目数；超出后全清一次防止会话内持续累积。</summary>
         const int CacheMax = 200;
         /// <summary>XData 判定缓存的最大条目数；超出后全清一次。</summary>
@@ -258,7 +260,7 @@ internal static class PropertyPaletteCommands
         internal static bool HasAnyXData(ObjectId id)
         {
             if (id.IsNull || id.IsErased) return false;
-            var key = id.Handle.ToString();
+            var key = CacheKey(id);
             if (_hasAnyXDataCache.TryGetValue(key, out var hasAny)) return hasAny;
 
             var has = false;
@@ -292,7 +294,7 @@ internal static class PropertyPaletteCommands
             // four-read check below.
             if (!HasAnyXData(id)) return false;
             if (id.IsNull || id.IsErased) return false;
-            var key = id.Handle.ToString();
+            var key = CacheKey(id);
             if (_hasXDataCache.TryGetValue(key, out var has)) return has;
             bool result = false;
             try
@@ -359,12 +361,12 @@ internal static class PropertyPaletteCommands
             return props != null && props.TryGetValue(key, out var v) ? v : "";
         }
 
-        /// <summary>缓存属性求值集：按对象 Handle 复用，非空结果才写入缓存；
+        /// <summary>缓存属性求值集：按数据库与对象 Handle 复用，非空结果才写入缓存；
         /// 超过 <see cref="CacheMax"/> 条时先全清。</summary>
         static Dictionary<string, string>? GetProps(ObjectId id)
         {
             if (id.IsNull || id.IsErased) return null;
-            var key = id.Handle.ToString();
+            var key = CacheKey(id);
             if (_cache.TryGetValue(key, out var cached)) return cached;
             // The cache is cleared only when it already holds more than CacheMax entries, so it
             // peaks at 201 before being emptied. Null or empty results are never stored, so
@@ -433,10 +435,9 @@ internal static class PropertyPaletteCommands
                 {
                     foreach (var kv in def.Values)
                     {
-                        // System keys are skipped so that only user-defined component columns are
-                        // shown. A key with no registered "comp:" row is written into props but
-                        // never shown.
-                        if (kv.Key == "Feature" || kv.Key == "Unit" || kv.Key == "Price" || kv.Key == "Conv" || kv.Key == "Params")
+                        // The Conv and Params keys are skipped. A key with no registered "comp:" row
+                        // is written into props but never shown.
+                        if (kv.Key == "Conv" || kv.Key == "Params")
                             continue;
                         props[$"comp:{kv.Key}"] = kv.Value;
                     }
@@ -461,7 +462,7 @@ internal static class PropertyPaletteCommands
         static void WriteValue(ObjectId id, string key, string value)
         {
             if (id.IsNull || id.IsErased) return;
-            var k = id.Handle.ToString();
+            var k = CacheKey(id);
             // All three caches for this handle are cleared before the key is filtered. So even a
             // rejected write on a read-only key forces the next read to rebuild from the drawing.
             _cache.Remove(k); _hasXDataCache.Remove(k); _hasAnyXDataCache.Remove(k);
@@ -469,8 +470,8 @@ internal static class PropertyPaletteCommands
             if (!key.StartsWith("ref:") && !key.StartsWith("inst:")) return;
             var database = id.Database;
             // The write is deferred to command context because the palette callback cannot open
-            // the entity for write directly. Any exception is swallowed, so a failed write leaves
-            // the old XData and nothing is reported.
+            // the entity for write directly. A failed write leaves the old XData and the error is
+            // shown to the user.
             Application.DocumentManager.ExecuteInCommandContextAsync(async _ =>
             {
                 try
@@ -495,8 +496,13 @@ internal static class PropertyPaletteCommands
                         XDataManager.WritePairs(e, tr, UserParamsApp, pairs);
                     }
                     tr.Commit();
+                    _cache.Remove(k); _hasXDataCache.Remove(k); _hasAnyXDataCache.Remove(k);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"属性写入失败: {ex.Message}", "BIM属性开关",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }, null);
         }
 
@@ -605,7 +611,7 @@ internal static class PropertyPaletteCommands
                 var id = new ObjectId(objectID);
                 // The full-dump row is enabled for any object that has an XData app name. Every
                 // other row also needs quantity XData. Both checks go through caches keyed by
-                // handle, so this runs cheaply on each palette refresh.
+                // drawing and handle, so this runs cheaply on each palette refresh.
                 bool want = Key == "xdump:all" ? PropertyPaletteHost.HasAnyXData(id) : PropertyPaletteHost.HasQuantityXData(id);
                 bEnabled = want ? 1 : 0;
             }
