@@ -197,6 +197,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             };
 
             // 删除
+            var deletedNames = new List<string>();
             btnDel.Click += (_, _) =>
             {
                 if (grid.CurrentRow is null) { MessageBox.Show("请先选中一行。", "构件库", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
@@ -207,8 +208,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 if (idx < 0 || idx >= comps.Count) { return; }
                 var nm = comps[idx].Name;
                 if (MessageBox.Show($"删除构件「{nm}」？\n（已赋值图元仍保留其 XData 快照, 仅构件库定义删除）", "构件库", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { return; }
-                // 删除构件：仅从当前列表移除, 不改动 Excel
+                // 删除构件：从当前列表移除, 保存时同步删除图纸构件库条目, 不改动 Excel
                 comps.RemoveAt(idx);
+                deletedNames.Add(nm);
                 grid.Rows.RemoveAt(idx);
                 DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, forceRecompute: true);
             };
@@ -432,6 +434,20 @@ namespace CadQuantityTakeoffToolbox.Features.General
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInCommandContextAsync(
                 async _ =>
                 {
+                    if (deletedNames.Count > 0)
+                    {
+                        using (var tr = database.TransactionManager.StartTransaction())
+                        {
+                            var dict = DictionaryManager.GetOrCreateForWrite(tr, database, "CadQuantityTakeoffToolbox.ComponentLibrary");
+                            foreach (var dn in deletedNames)
+                            {
+                                if (seenNames.Contains(dn) || !dict.Contains(dn)) { continue; }
+                                var id = dict.Remove(dn);
+                                tr.GetObject(id, OpenMode.ForWrite).Erase();
+                            }
+                            tr.Commit();
+                        }
+                    }
                     foreach (var d in toSave)
                     {
                         ProjectParameterManager.SaveComponent(database, d);
