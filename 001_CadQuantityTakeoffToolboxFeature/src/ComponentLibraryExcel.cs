@@ -173,7 +173,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     foreach (var d in rows)
                     {
                         string name = NormalizeName(d.Name);
-                        if (existing.Contains(name)) continue;
+                        if (name.Length == 0 || existing.Contains(name)) continue;
                         // Adding each new name keeps duplicates within the input from being
                         // written twice.
                         existing.Add(name);
