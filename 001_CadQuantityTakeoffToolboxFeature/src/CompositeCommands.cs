@@ -36,9 +36,9 @@ internal static class CompositeCommands
     {
         if (!GeneralLicense.RequireLogin("")) return;
 
-        // Reuse happens only while the palette is visible. A hidden palette falls through and a
-        // new PaletteSet is built.
-        if (_compositePalette != null && _compositePalette.Visible)
+        // An existing palette is reused whether it is visible or hidden, and a hidden one is
+        // shown again.
+        if (_compositePalette != null)
         {
             // Size is reset to the default on every run, and a failed resize is ignored so the
             // import is still consumed.
