@@ -111,13 +111,20 @@ namespace CadQuantityTakeoffToolbox.Features.General
             {
                 foreach (ObjectId id in ids)
                 {
-                    RefreshLabel(id);
+                    // Each label is refreshed on its own; a failing label is logged and the rest of
+                    // the batch still runs.
+                    try
+                    {
+                        RefreshLabel(id);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        GeneralLog.Debug("[坐标标注] 随动更新失败 " + ex.GetType().Name + ": " + ex.Message);
+                    }
                 }
             }
             catch (System.Exception ex)
             {
-                // One failing label aborts the rest of this batch; those ids were already dequeued
-                // and are not retried.
                 GeneralLog.Debug("[坐标标注] 随动更新失败 " + ex.GetType().Name + ": " + ex.Message);
             }
             finally
@@ -134,6 +141,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 return;
             }
 
+            Document document = Application.DocumentManager.GetDocument(database);
+            using (document?.LockDocument())
             using (Transaction transaction = database.TransactionManager.StartTransaction())
             {
                 // Erased objects are opened as null here and skipped.
