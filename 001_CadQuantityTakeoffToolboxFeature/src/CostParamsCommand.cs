@@ -179,20 +179,15 @@ internal static class CostParamsCommand
                 {
                     try
                     {
-                        // Splitting is plain text on ',' and ':'. A pair whose text gives more or
-                        // fewer than two parts is skipped. For example, "名称":"A" gives the key 名称
-                        // and the value A.
-                        var pairs = raw.Trim(new[] { '{', '}' }).Split(',');
-                        foreach (var pair in pairs)
+                        // Quoted strings are read in order and taken as key, value pairs. For
+                        // example, "名称":"A" gives the key 名称 and the value A.
+                        var parts = ReadQuotedStrings(raw);
+                        for (int i = 0; i + 1 < parts.Count; i += 2)
                         {
-                            var kv = pair.Split(':');
-                            if (kv.Length == 2)
-                            {
-                                string key = kv[0].Trim().Trim('"');
-                                string val = kv[1].Trim().Trim('"');
-                                if (!result.ContainsKey(key))
-                                    result[key] = val;
-                            }
+                            string key = parts[i];
+                            string val = parts[i + 1];
+                            if (!result.ContainsKey(key))
+                                result[key] = val;
                         }
                     }
                     catch { }
@@ -238,6 +233,22 @@ internal static class CostParamsCommand
 
             tr.Commit();
         }
+    }
+
+    private static List<string> ReadQuotedStrings(string s)
+    {
+        var list = new List<string>();
+        var sb = new System.Text.StringBuilder();
+        bool inStr = false;
+        for (int i = 0; i < s.Length; i++)
+        {
+            char c = s[i];
+            if (!inStr) { if (c == '"') { inStr = true; sb.Clear(); } }
+            else if (c == '\\' && i + 1 < s.Length) sb.Append(s[++i]);
+            else if (c == '"') { inStr = false; list.Add(sb.ToString()); }
+            else sb.Append(c);
+        }
+        return list;
     }
 
     private static string EscapeJson(string s)
@@ -321,7 +332,18 @@ internal static class CostParamsCommand
             btnManage.Click += (_, _) => OnManageAttrs?.Invoke();
 
             var btnRefresh = new Button { Text = "刷新数据", Location = new Point(120, 405), Size = new Size(100, 30) };
-            btnRefresh.Click += (_, _) => OnRefreshData?.Invoke();
+            btnRefresh.Click += (_, _) =>
+            {
+                OnRefreshData?.Invoke();
+                // The rows are rebuilt from the reloaded values, so the grid shows them.
+                _dgv.Rows.Clear();
+                foreach (var item in _entities)
+                {
+                    int ri = _dgv.Rows.Add(new object[] { item.Handle, item.EntityType });
+                    for (int i = 0; i < _attrNames.Count; i++)
+                        _dgv.Rows[ri].Cells[i + 2].Value = item.Values.GetValueOrDefault(_attrNames[i], "");
+                }
+            };
 
             var btnWrite = new Button { Text = "写入 XData", Location = new Point(230, 405), Size = new Size(100, 30) };
             btnWrite.Click += (_, _) =>
