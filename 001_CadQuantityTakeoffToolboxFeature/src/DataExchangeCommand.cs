@@ -307,10 +307,10 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 }
                 else if (ent is Polyline pl)
                 {
-                    for (int i = 0; i < pl.NumberOfVertices; i++)
+                    for (int i = 0; i < (pl.Closed ? pl.NumberOfVertices : pl.NumberOfVertices - 1); i++)
                     {
                         var v1 = pl.GetPoint3dAt(i);
-                        // The modulo pairs the last vertex with the first whether or not the
+                        // The modulo pairs the last vertex with the first only when the
                         // polyline is closed. Bulges are ignored, so an arc segment is judged by
                         // its chord.
                         var v2 = pl.GetPoint3dAt((i + 1) % pl.NumberOfVertices);
@@ -862,7 +862,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     // Full-width commas become an ASCII comma plus a space.
                     if (val.Contains("，")) val = val.Replace("，", ", ");
                     var mt = new MText();
-                    mt.Contents = val;
+                    mt.Contents = val.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
                     mt.TextHeight = textH;
                     // Middle-center attachment at the cell center keeps the text centered however
                     // the wrap comes out.
@@ -891,7 +891,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             if (ppr.Status != PromptStatus.OK) return;
 
             // 弹出选项对话框
-            var dlg = new Form { Text = "行列文字 — 合并选项", Width = 380, Height = 230,
+            using var dlg = new Form { Text = "行列文字 — 合并选项", Width = 380, Height = 230,
                 FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false };
             DialogStyle.Prepare(dlg);
             var cbRow = new CheckBox { Text = "按行合并（行内各列加英文逗号）", Location = new Point(20, 20), Width = 330, AutoSize = true };
@@ -938,7 +938,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             void AddMText(string text, double mx, double my, double? width = null, bool center = false)
             {
                 var mt = new MText();
-                mt.Contents = text;
+                mt.Contents = text.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
                 mt.TextHeight = textH;
                 mt.Location = new Point3d(mx, my, 0);
                 if (width.HasValue) mt.Width = width.Value;
