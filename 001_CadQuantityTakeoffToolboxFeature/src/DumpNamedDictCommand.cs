@@ -79,7 +79,7 @@ internal static class DumpNamedDictCommand
         // 排序并创建对话框
         var sorted = entries.OrderBy(e => e.Name).ToList();
 
-        var form = new Form
+        using var form = new Form
         {
             Text = $"命名对象字典（{sorted.Count} 项）",
             StartPosition = FormStartPosition.CenterParent,
@@ -165,7 +165,7 @@ internal static class DumpNamedDictCommand
             if (obj is DBDictionary subDict)
             {
                 lines.Add($"{dictName}");
-                CollectDictTree(subDict, tr, lines, "");
+                CollectDictTree(subDict, tr, lines, "    ");
             }
             else if (obj is Xrecord xrec)
             {
@@ -238,7 +238,8 @@ internal static class DumpNamedDictCommand
     {
         // Xrecord data may be null; it is treated as an empty list, so an Xrecord without data
         // adds no lines.
-        var values = (xrec.Data as System.Collections.IEnumerable)?.Cast<TypedValue>().ToList();
+        using var data = xrec.Data;
+        var values = (data as System.Collections.IEnumerable)?.Cast<TypedValue>().ToList();
         values ??= new List<TypedValue>();
 
         if (values.Count == 0) return;
@@ -265,7 +266,8 @@ internal static class DumpNamedDictCommand
     /// </summary>
     private static string FormatXrecordInline(Xrecord xrec)
     {
-        var values = (xrec.Data as System.Collections.IEnumerable)?.Cast<TypedValue>().ToList();
+        using var data = xrec.Data;
+        var values = (data as System.Collections.IEnumerable)?.Cast<TypedValue>().ToList();
         values ??= new List<TypedValue>();
         if (values.Count == 0) return "";
         return string.Join(" ", values.Select(t => $"{t.TypeCode} {t.Value}"));
