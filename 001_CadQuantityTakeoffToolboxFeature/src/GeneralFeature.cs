@@ -298,7 +298,7 @@ public sealed class GeneralFeature : IFeature, IFeatureApi, IFeatureSelfTest
 
         var all = new List<ProjectParameterManager.ComponentData>();
         var errors = new List<string>();
-        if (exists)
+        if (exists && scope is ("project" or "industry" or "both"))
         {
             try
             {
@@ -486,7 +486,7 @@ public sealed class GeneralFeature : IFeature, IFeatureApi, IFeatureSelfTest
         try
         {
             using var tr = db.TransactionManager.StartTransaction();
-            var btr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
+            var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
 
             IEnumerable<ObjectId> ids;
             if (handles.Count > 0)
