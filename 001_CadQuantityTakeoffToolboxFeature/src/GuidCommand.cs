@@ -92,18 +92,23 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // folder, No means pick files, and anything else, such as closing the window,
                 // cancels.
                 DialogResult sourceResult = Application.ShowModalDialog(sourceDlg);
+                bool subFolderChecked = includeSubFolderCheck.Checked;
+                sourceDlg.Dispose();
                 if (sourceResult == DialogResult.Yes)
                 {
-                    // The subfolder box is read only on the folder path; it has no effect when
+                    // The subfolder box is used only on the folder path; it has no effect when
                     // files are picked directly.
-                    includeSubFolders = includeSubFolderCheck.Checked;
+                    includeSubFolders = subFolderChecked;
                     FolderBrowserDialog fbd = new FolderBrowserDialog();
                     fbd.Description = "选择包含 DWG 图纸的文件夹";
                     fbd.ShowNewFolderButton = false;
                     fbd.SelectedPath = currentDir;
 
-                    if (fbd.ShowDialog() != DialogResult.OK) return;
-                    folder = fbd.SelectedPath;
+                    using (fbd)
+                    {
+                        if (fbd.ShowDialog() != DialogResult.OK) return;
+                        folder = fbd.SelectedPath;
+                    }
                 }
                 else if (sourceResult == DialogResult.No)  // No = 选择文件
                 {
@@ -114,8 +119,11 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     ofd.Multiselect = true;
                     ofd.RestoreDirectory = true;
 
-                    if (ofd.ShowDialog() != DialogResult.OK) return;
-                    selectedFiles.AddRange(ofd.FileNames);
+                    using (ofd)
+                    {
+                        if (ofd.ShowDialog() != DialogResult.OK) return;
+                        selectedFiles.AddRange(ofd.FileNames);
+                    }
                 }
                 else
                 {
@@ -217,6 +225,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                                 listBox.Items.Add(f);
                         }
                     }
+                    addOfd.Dispose();
                     // The title and label are recomputed from the list after every add or delete,
                     // because the counts shown when the dialog opened go stale.
                     listDlg.Text = $"文件清单审核  —  {listBox.Items.Count} 个 DWG 文件已载入";
@@ -238,11 +247,14 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 };
 
                 DialogResult listResult = Application.ShowModalDialog(listDlg);
+                object[] listItems = new object[listBox.Items.Count];
+                listBox.Items.CopyTo(listItems, 0);
+                listDlg.Dispose();
                 if (listResult != DialogResult.OK) return;  // 用户取消
 
                 // 用最终列表重建文件数组
                 List<string> finalFiles = new List<string>();
-                foreach (object item in listBox.Items)
+                foreach (object item in listItems)
                     finalFiles.Add(item.ToString());
 
                 // The user can delete every entry and still press start, so the empty case is
@@ -261,7 +273,14 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // active drawing's folder or the desktop.
                 sfd.InitialDirectory = folder ?? currentDir;
 
-                if (sfd.ShowDialog() != DialogResult.OK) return;
+                StreamWriter csvWriter;
+                using (sfd)
+                {
+                    if (sfd.ShowDialog() != DialogResult.OK) return;
+                    // The output file is opened before the progress window is shown, so a locked
+                    // or unwritable CSV stops the whole batch and reaches the outer catch.
+                    csvWriter = new StreamWriter(sfd.FileName);
+                }
 
                 int ok = 0, fail = 0;
                 DateTime start = DateTime.Now;
@@ -329,9 +348,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // painting.
                 progressDlg.Shown += (s, e) =>
                 {
-                    // Opening the output file is outside the per-file try, so a locked or
-                    // unwritable CSV stops the whole batch and reaches the outer catch.
-                    using (StreamWriter sw = new StreamWriter(sfd.FileName))
+                    using (StreamWriter sw = csvWriter)
                     {
                         sw.WriteLine("文件名,GUID,文件路径");
                         for (int i = 0; i < finalFiles.Count; i++)
@@ -348,9 +365,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
                                     db.ReadDwgFile(f, FileOpenMode.OpenForReadAndAllShare, false, null);
                                     db.CloseInput(true);
                                     string guid = db.FingerprintGuid.ToString();
-                                    // Fields are not quoted, so a comma in a file name or path
-                                    // shifts the columns of that row.
-                                    sw.WriteLine($"{fileName},{guid},{f}");
+                                    // Fields holding a comma or quote are quoted, so a comma in a
+                                    // file name or path stays in its column.
+                                    sw.WriteLine($"{CsvField(fileName)},{guid},{CsvField(f)}");
                                     ok++;
                                 }
                             }
@@ -362,12 +379,12 @@ namespace CadQuantityTakeoffToolbox.Features.General
                                 try
                                 {
                                     string guid = GuidService.ReadGuidFromDxfText(f);
-                                    sw.WriteLine($"{fileName},{guid},{f}");
+                                    sw.WriteLine($"{CsvField(fileName)},{guid},{CsvField(f)}");
                                     ok++;
                                 }
                                 catch
                                 {
-                                    sw.WriteLine($"{fileName},读取失败,{f}");
+                                    sw.WriteLine($"{CsvField(fileName)},读取失败,{CsvField(f)}");
                                     fail++;
                                 }
                             }
@@ -402,6 +419,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 };
 
                 Application.ShowModalDialog(progressDlg);
+                progressDlg.Dispose();
 
                 // The elapsed time includes the progress dialog's setup and is rounded down to
                 // whole seconds.
@@ -451,6 +469,12 @@ namespace CadQuantityTakeoffToolbox.Features.General
         private static void WriteMsg(string message)
         {
             Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(message);
+        }
+
+        private static string CsvField(string value)
+        {
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
     }
 }
