@@ -33,11 +33,13 @@ public static class GuidService
     public static string ReadGuidFromDxfText(string path)
     {
         string tempDxf = null;
+        string tempBase = null;
         try
         {
-            // GetTempFileName creates an empty file, and the ".dxf" name is a second path, so only
-            // the second path is cleaned up below.
-            tempDxf = Path.GetTempFileName() + ".dxf";
+            // GetTempFileName creates an empty file, and the ".dxf" name is a second path, so both
+            // paths are cleaned up below.
+            tempBase = Path.GetTempFileName();
+            tempDxf = tempBase + ".dxf";
             using (Database db = new Database(false, true))
             {
                 db.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, false, null);
@@ -61,6 +63,7 @@ public static class GuidService
             // Cleanup runs even when the export or the search fails, and a delete error is
             // swallowed so it cannot hide the real exception.
             if (tempDxf != null && File.Exists(tempDxf)) try { File.Delete(tempDxf); } catch { }
+            if (tempBase != null && File.Exists(tempBase)) try { File.Delete(tempBase); } catch { }
         }
     }
 }
