@@ -487,7 +487,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
                         || lib.BookName.ToLowerInvariant().Contains(kwLower));
 
                 // 未下载的库：库名命中时计数，有结果时由 UI 提示
-                if (!lib.IsDownloaded || !File.Exists(LocalFilePath(lib.File)))
+                string libPath = string.IsNullOrEmpty(lib.File) ? DbPath : LocalFilePath(lib.File);
+                if (!lib.IsDownloaded || !File.Exists(libPath))
                 {
                     // Only undownloaded libraries whose name or book name matches are counted;
                     // keyword-only hits inside undownloaded libraries cannot be known and are not
@@ -498,9 +499,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
                 try
                 {
-                    // Search opens only the downloaded library file and never falls back to the
-                    // combined database, unlike OpenForLibrary.
-                    using (SqliteConnection conn = Open(LocalFilePath(lib.File)))
+                    // Search opens the downloaded library file, or the combined database for a
+                    // library that was loaded from it without a file of its own.
+                    using (SqliteConnection conn = Open(libPath))
                     using (SqliteCommand cmd = conn.CreateCommand())
                     {
                         var conditions = new List<string> { "library_id = $lid" };
