@@ -102,7 +102,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 state.cmbLib.SelectedIndexChanged += state.OnLibraryChanged;
                 state.cmbInd.Items.Clear();
                 state.FillProvinces();
-                state.cmbInd.Enabled = false;
+                state.cmbInd.Enabled = state.SelectedProvince().Length > 0;
                 state.treeCache = null;
                 state.rootNodes = null;
                 state.currentLibId = "";
@@ -559,6 +559,10 @@ namespace CadQuantityTakeoffToolbox.Features.General
             internal void ShowItems(List<BillItem> items, string note)
             {
                 grid.Rows.Clear();
+                if (!string.IsNullOrEmpty(note))
+                {
+                    dialog.Text = $"行业清单检索 — {note}（{items.Count} 条）";
+                }
                 foreach (BillItem item in items)
                 {
                     int row = grid.Rows.Add(item.SectionNumber, item.ProjectCode, item.ProjectName, item.ProjectFeature, item.Unit, item.CalculationRule, item.WorkDesc);
@@ -670,8 +674,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show("插入清单失败: " + ex.Message, "行业清单库", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
 
