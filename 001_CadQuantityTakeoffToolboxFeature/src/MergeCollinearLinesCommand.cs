@@ -97,6 +97,7 @@ internal static class MergeCollinearLinesCommand
 
         int createdCount = 0;
         int erasedCount = 0;
+        int failedEraseCount = 0;
 
         using (Transaction cadTransaction = database.TransactionManager.StartTransaction())
         {
@@ -143,7 +144,15 @@ internal static class MergeCollinearLinesCommand
                 }
                 catch
                 {
+                    failedEraseCount++;
                 }
+            }
+            if (failedEraseCount > 0)
+            {
+                cadTransaction.Abort();
+                editor.WriteMessage(
+                    $"\n⚠️ 有 {failedEraseCount} 个源对象无法删除（可能位于锁定图层），已取消共线拼接。");
+                return;
             }
             cadTransaction.Commit();
         }
