@@ -32,6 +32,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
     private bool _cancel = false;
     private bool _done = false;
 
+    /// <summary>Files that could not be merged.</summary>
+    public int Failed { get; private set; }
+
     public MergeProgressDialog(List<string> files, double spacing, bool isHorizontal)
     {
       _files = files;
@@ -207,10 +210,10 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 ? new Point3d(cur.X + w + _spacing, cur.Y, 0)
                 : new Point3d(cur.X, cur.Y + h + _spacing, 0);
           }
-          catch (Exception) { }
+          catch (Exception) { Failed++; }
         }
         // Files processed before a cancel or a failing file are still committed, since every
-        // per-file error is swallowed.
+        // per-file error is counted and the file skipped.
         trans.Commit();
       }
 
@@ -247,7 +250,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
         }
       }
 
-      _lTitle.Text = _cancel ? "已取消。" : "✅ 合并完成！";
+      _lTitle.Text = _cancel ? "已取消。" : (Failed > 0 ? $"合并完成，{Failed} 个文件未能合并。" : "✅ 合并完成！");
       _pb.Value = _pb.Maximum;
       _btn.Text = "确定";
       _btn.Enabled = true;
