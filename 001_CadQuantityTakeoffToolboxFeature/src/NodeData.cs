@@ -133,6 +133,7 @@ public class NodeData
             "Feature" => nd.Feature,
             "Unit"  => nd.Unit,
             "Conv"  => nd.Conv,
+            "Params" => nd.Params,
             "Qty"    => "",
             "Price" => nd.Price,
             "Amount" => "",
