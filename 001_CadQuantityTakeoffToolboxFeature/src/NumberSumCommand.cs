@@ -88,7 +88,7 @@ public class NumberSumPanel : QuantityPanelBase
         foreach (var u in NumberSumUnit.Entries) _cbUnit.Items.Add(u);
         _cbUnit.SelectedIndexChanged += OnUnitChanged;
         // GetDefaultUnit returns an element of Entries itself, so IndexOf matches by reference.
-        var defaultIdx = Array.IndexOf(NumberSumUnit.Entries, NumberSumCommand.GetDefaultUnit());
+        var defaultIdx = Array.IndexOf(NumberSumUnit.Entries, NumberSumCommand._numberSumUnit ?? NumberSumCommand.GetDefaultUnit());
         // Setting SelectedIndex after the handler is attached raises OnUnitChanged straight away.
         // That writes the static unit and the config before the panel is shown.
         _cbUnit.SelectedIndex = defaultIdx >= 0 ? defaultIdx : 0;
@@ -130,6 +130,7 @@ public class NumberSumPanel : QuantityPanelBase
         // next id.
         for (int i = _ids.Count - 1; i >= 0; i--)
         {
+            if (_ids[i].IsNull || _ids[i].IsErased || _ids[i].IsEffectivelyErased) continue;
             if (tr.GetObject(_ids[i], OpenMode.ForRead) is not Entity ent) continue;
             var qt = _cfg.GetQuantity?.Invoke(ent) ?? 0.0;
             var handle = _ids[i].Handle.ToString();
