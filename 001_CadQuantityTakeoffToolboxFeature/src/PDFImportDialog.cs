@@ -46,20 +46,20 @@ public class PDFImportDialog : ToolboxDialog
     public double Spacing => (double)_nudSpacing.Value;
 
     /// <summary>图层处理模式。</summary>
-    public int LayerMode => _cbLayers.SelectedIndex;
+    public int LayerMode => new[] { 2, 0, 1 }[_cbLayers.SelectedIndex];
 
     /// <summary>导入后处理选项。</summary>
     public int ImportModeMask
     {
         // These bit values 1, 2, 4, 8 and 16 are passed unchanged as PDFIMPORTMODE; for example,
-        // Join plus Hatch gives 4 | 8 = 12.
+        // Join plus Hatch gives 2 | 4 = 6.
         get
         {
             int mask = 0;
             if (_chkAsBlock.Checked) mask |= 1;
-            if (_chkLineweight.Checked) mask |= 2;
-            if (_chkJoin.Checked) mask |= 4;
-            if (_chkHatch.Checked) mask |= 8;
+            if (_chkLineweight.Checked) mask |= 8;
+            if (_chkJoin.Checked) mask |= 2;
+            if (_chkHatch.Checked) mask |= 4;
             if (_chkLinetype.Checked) mask |= 16;
             return mask;
         }
@@ -117,8 +117,8 @@ public class PDFImportDialog : ToolboxDialog
         var lSection = new Label { Text = "PDF 导入选项", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(160)), Size = new Size(dialogMetrics.Dp(200), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
         var lLayers = new Label { Text = "图层处理：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(202)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(26)), AutoSize = false, TextAlign = ContentAlignment.MiddleLeft }.Let(this);
         _cbLayers = new ComboBox { Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(202)), Size = new Size(dialogMetrics.Dp(300), dialogMetrics.Dp(26)), DropDownStyle = ComboBoxStyle.DropDownList }.WithItems(new[] { "使用当前图层", "使用 PDF 图层", "按对象类型创建图层" }).Let(this);
-        // The index 0 to 2 is passed directly as PDFIMPORTLAYERS, so the order of the items must
-        // match the values of that variable.
+        // LayerMode maps the index 0 to 2 to the matching PDFIMPORTLAYERS value, so that mapping
+        // must follow the order of the items.
         _cbLayers.SelectedIndex = 0;
 
         // 后处理选项
@@ -204,15 +204,15 @@ public static class PageRangeParser
             var m = System.Text.RegularExpressions.Regex.Match(p, @"^(\d+)(?:\s*-\s*(\d+))?$");
             if (m.Success)
             {
-                // int.Parse can throw an OverflowException on a digit run longer than Int32
-                // allows.
-                int start = int.Parse(m.Groups[1].Value);
+                // A digit run longer than Int32 allows is read as int.MaxValue, which lies beyond
+                // any page.
+                int start = int.TryParse(m.Groups[1].Value, out int s) ? s : int.MaxValue;
                 if (m.Groups[2].Success)
                 {
-                    int end = int.Parse(m.Groups[2].Value);
+                    int end = int.TryParse(m.Groups[2].Value, out int en) ? en : int.MaxValue;
                     // A reversed range such as "7-3" yields nothing, and out-of-range pages are
                     // clipped; for example "0-3,2" with maxPage 9999 gives 1, 2, 3.
-                    for (int i = start; i <= end; i++)
+                    for (int i = Math.Max(start, 1); i <= Math.Min(end, maxPage); i++)
                     {
                         // The seen set drops duplicates, so overlapping ranges add each page once.
                         if (i >= 1 && i <= maxPage && seen.Add(i)) result.Add(i);
