@@ -82,6 +82,7 @@ public class PDFImportProgressDialog : ToolboxDialog
         int total = Math.Min(_pages.Count, pageCount);
         Point3d curPt = new Point3d(0, 0, 0);
         double cellW = 0; // 图纸宽度（首页导入后测量）
+        bool failed = false;
 
         for (int i = 0; i < total; i++)
         {
@@ -97,8 +98,10 @@ public class PDFImportProgressDialog : ToolboxDialog
                 if (i > 0)
                 {
                     // Each page is placed after the previous one at one fixed cell size plus the
-                    // gap. The Y value never changes, so vertical mode also advances along X.
-                    curPt = new Point3d(curPt.X + cellW + _spacing, curPt.Y, 0);
+                    // gap, along X in horizontal mode and downwards along Y in vertical mode.
+                    curPt = _horiz
+                        ? new Point3d(curPt.X + cellW + _spacing, curPt.Y, 0)
+                        : new Point3d(curPt.X, curPt.Y - cellW - _spacing, 0);
                 }
 
                 if (i == 0)
@@ -124,7 +127,9 @@ public class PDFImportProgressDialog : ToolboxDialog
                     ed.Command("_-PDFIMPORT", "_File", _path, pg, curPt, 1, 0);
                 }
             }
-            catch { break; }
+            // A failed page is noted and the rest are still imported; a failed first page leaves
+            // the 10-unit fallback as the step.
+            catch { failed = true; if (cellW < 1) cellW = 10; }
         }
 
         // 导入后处理
@@ -151,7 +156,7 @@ public class PDFImportProgressDialog : ToolboxDialog
         }
         
         _done = true;
-        _lTitle.Text = _cancel ? "已取消。" : "✅ 导入完成！";
+        _lTitle.Text = _cancel ? "已取消。" : failed ? "⚠ 部分页面导入失败。" : "✅ 导入完成！";
         _pb.Value = _pb.Maximum;
         _btn.Text = "确定"; _btn.Enabled = true;
     }
@@ -159,8 +164,8 @@ public class PDFImportProgressDialog : ToolboxDialog
     private void UpdProg(int cur, int tot, string message)
     {
         if (InvokeRequired) { Invoke(new Action(() => UpdProg(cur, tot, message))); return; }
-        // The maximum is only ever raised, never lowered, so Value is kept valid.
-        if (tot > _pb.Maximum) _pb.Maximum = tot;
+        // The maximum follows the total; lowering it below Value clamps Value to it.
+        if (tot > 0 && tot != _pb.Maximum) _pb.Maximum = tot;
         _pb.Value = Math.Min(cur, tot);
         _lTitle.Text = message;
         _lTitle.Refresh(); _pb.Refresh(); System.Windows.Forms.Application.DoEvents();
