@@ -101,9 +101,9 @@ public class PdfToDwgExportDialog : ToolboxDialog
     private void UpdProg(int cur, int tot, string message)
     {
         if (InvokeRequired) { Invoke(new Action(() => UpdProg(cur, tot, message))); return; }
-        // Maximum only ever grows, and Value is capped at tot, so a larger count from the caller
-        // never throws.
-        _pb!.Maximum = Math.Max(tot, _pb!.Maximum); _pb!.Value = Math.Min(cur, tot);
+        // Maximum follows the caller's total, and Value is capped at tot, so a larger count from
+        // the caller never throws.
+        _pb!.Maximum = Math.Max(tot, 1); _pb!.Value = Math.Min(cur, tot);
         // DoEvents keeps the Cancel button responsive while the export runs on the UI thread.
         _lTitle!.Text = message; _lTitle.Refresh(); _pb!.Refresh(); System.Windows.Forms.Application.DoEvents();
     }
@@ -132,7 +132,7 @@ public class PdfToDwgExportDialog : ToolboxDialog
         }
         try { ed.Command("_.UNDO", "_C", "_A"); } catch { }
         _done = true;
-        _lTitle!.Text = $"✅ 导出完成。成功：{success}，失败：{failed}";
+        _lTitle!.Text = _cancel ? $"导出已取消。成功：{success}，失败：{failed}" : $"✅ 导出完成。成功：{success}，失败：{failed}";
         _pb!.Value = _pb.Maximum;
         _btn!.Text = "确定";
         _btn!.Enabled = true;
@@ -147,6 +147,7 @@ public class PdfToDwgExportDialog : ToolboxDialog
             if (pageCount <= 0) return false;
             var currentInsert = new Point3d(0, 0, 0);
             double pageW = 0;
+            bool ok = true;
             for (int pg = 1; pg <= pageCount; pg++)
             {
                 try
@@ -166,25 +167,27 @@ public class PdfToDwgExportDialog : ToolboxDialog
                     }
                     else
                     {
-                        // Each later page shifts along X by page size plus the gap; with pageW 210
-                        // and spacing 20, page 2 lands at X 230 and page 3 at X 460. Y stays fixed
-                        // even when the vertical setting is chosen.
-                        currentInsert = new Point3d(currentInsert.X + pageW + _spacing, currentInsert.Y, 0);
+                        // Each later page shifts by page size plus the gap: along X when horizontal
+                        // (pageW 210, spacing 20 puts page 2 at X 230), downward along Y when vertical.
+                        currentInsert = _horiz
+                            ? new Point3d(currentInsert.X + pageW + _spacing, currentInsert.Y, 0)
+                            : new Point3d(currentInsert.X, currentInsert.Y - pageW - _spacing, 0);
                         ed.Command("_-PDFIMPORT", "_File", pdf, pg, currentInsert, 1, 0);
                     }
                 }
-                catch { break; }
+                catch { ok = false; break; }
             }
             try { ed.Command("_.PURGE", "_A", "*", "_N"); } catch { }
             // The drawing is saved under the PDF's base name, so two PDFs with the same name
             // overwrite each other's output.
-            ed.Command("_.SAVEAS", "", dwg);
+            var before = File.Exists(dwg) ? File.GetLastWriteTimeUtc(dwg) : DateTime.MinValue;
+            if (ok) ed.Command("_.SAVEAS", "", dwg);
             // Everything is erased after saving so the next PDF starts from an empty drawing.
             ed.Command("_.ERASE", "_ALL", "");
             try { ed.Command("_.PURGE", "_A", "*", "_N"); } catch { }
-            // Success is judged only by the file existing afterwards, so a file left over from an
-            // earlier run also counts.
-            return File.Exists(dwg);
+            // Success is judged by the file having been written by this save, so a file left over
+            // from an earlier run does not count.
+            return ok && File.Exists(dwg) && File.GetLastWriteTimeUtc(dwg) > before;
         }
         catch { return false; }
     }
@@ -214,9 +217,10 @@ internal static class MergeDwgsCommand
         using var dlg = new MergeSettingsDialog();
         if (dlg.ShowDialog() != DialogResult.OK) return;
         if (dlg.SelectedFiles.Count == 0) return;
+        int failed;
         using (var prog = new MergeProgressDialog(dlg.SelectedFiles, dlg.Spacing, dlg.IsHorizontal))
-            prog.ShowDialog();
-        // The count reports every selected file, whether or not it merged.
-        ed.WriteMessage($"\n合并完成。成功 {dlg.SelectedFiles.Count} 张。");
+        { prog.ShowDialog(); failed = prog.Failed; }
+        // The count leaves out the files that could not be merged.
+        ed.WriteMessage($"\n合并完成。成功 {dlg.SelectedFiles.Count - failed} 张。");
     }
 }
