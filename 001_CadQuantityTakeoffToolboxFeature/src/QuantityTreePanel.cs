@@ -250,8 +250,8 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
             var nodeList = new List<NodeData>();
             foreach (DBDictionaryEntry entry in treeDict)
             {
-                // Entries with a null object id are skipped instead of being parsed.
-                if (entry.Value.IsNull) continue;
+                // Entries with a null object id and settings entries are skipped instead of being parsed.
+                if (entry.Value.IsNull || !IsNodeKey(entry.Key)) continue;
                 var xrec = (Xrecord)tr.GetObject(entry.Value, OpenMode.ForRead);
                 nodeList.Add(ParseXrecord(xrec, entry.Key));
             }
@@ -284,7 +284,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
     {
         var nd = CurrentNode();
         if (nd == null) { MessageBox.Show("请先选中一个节点，再新增同级。", "清单树", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-        var parentWbs = nd.Wbs;
+        var parentWbs = "";
         // A top-level node has no dot, so its sibling is created at the top level as well.
         var lastDot = nd.Wbs.LastIndexOf('.');
         if (lastDot >= 0) parentWbs = nd.Wbs.Substring(0, lastDot);
@@ -428,7 +428,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
             if (treeDict != null)
                 foreach (DBDictionaryEntry entry in treeDict)
                 {
-                    if (entry.Value.IsNull) continue;
+                    if (entry.Value.IsNull || !IsNodeKey(entry.Key)) continue;
                     var x = (Xrecord)tr.GetObject(entry.Value, OpenMode.ForRead);
                     var node = ParseXrecord(x, entry.Key);
                     string p = ""; int d = node.Wbs.LastIndexOf('.');
@@ -768,6 +768,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
                 // reload.
                 if (ff == "Name") { nd2.Name = vv; nd2.Code = cc2; }
                 else if (ff == "Code") nd2.Code = vv;
+                else if (ff == "Conv") nd2.Conv = vv;
                 else if (ff == "Feature") nd2.Feature = vv;
                 else if (ff == "Unit") nd2.Unit = vv;
                 else if (ff == "Price") nd2.Price = vv;
@@ -808,9 +809,8 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
-        // A closed or hidden palette is rebuilt with a fresh panel, which replaces _panel. Static
-        // calls then reach only the new panel.
-        if (_palette == null || !_palette.Visible)
+        // The palette and its panel are created once and reused; a closed palette is shown again.
+        if (_palette == null)
         {
             _panel = new QuantityTreePanel();
             _palette = new PaletteSet("工程量清单管理")
@@ -825,6 +825,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
             _palette.Visible = true;
             _palette.Dock = DockSides.Left;
         }
+        if (!_palette.Visible) _palette.Visible = true;
         // Every call reloads from the currently active document, even when the palette is already
         // open.
         _panel.LoadTree(doc);
@@ -932,6 +933,7 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
         attach = Value(dialog, "attach").Trim();
 
         int n = 0;
+        using (_doc.LockDocument())
         using (var tr = _db.TransactionManager.StartTransaction())
         {
             foreach (var id in ids)
@@ -943,6 +945,9 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
                 {
                     XDataManager.WriteStringXData(entity, tr, "ProjectCode", nd.Code);
                     XDataManager.WriteStringXData(entity, tr, "ComponentName", nd.Name);
+                    XDataManager.WriteStringXData(entity, tr, "QuantityType", qType);
+                    if (!string.IsNullOrEmpty(conv))
+                        XDataManager.WriteStringXData(entity, tr, "ConversionFactor", conv);
                     // An empty extra quantity is not written, so a value already on the entity is
                     // not cleared by this path.
                     if (!string.IsNullOrEmpty(attach))
@@ -1182,13 +1187,18 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
         if (imported.Count == 0) return;
 
         int childNum = 1;
-        // Numbering always starts at 1. Under parent 2.3 the rows become 2.3.1, 2.3.2 and so on,
-        // whatever children already exist there.
+        foreach (var ex in _nodes)
+            if (ex.Wbs.StartsWith(parentWbs + ".", StringComparison.Ordinal)
+                && int.TryParse(ex.Wbs.Substring(parentWbs.Length + 1), out var k) && k >= childNum)
+                childNum = k + 1;
+        // Numbering continues after the highest existing direct child. Under parent 2.3 with no
+        // children the rows become 2.3.1, 2.3.2 and so on.
         foreach (var node in imported) { node.Wbs = $"{parentWbs}.{childNum++}"; }
 
         // SetAt stores each row under its WBS key, so an existing node with the same key gets a
         // new Xrecord in its place.
-        SaveNodes(imported);
+        using (_doc?.LockDocument())
+            SaveNodes(imported);
         Reload();
 
         MessageBox.Show($"已导入 {imported.Count} 行（继承编号 {imported[0].Wbs} ~ {imported[imported.Count-1].Wbs}）。",
