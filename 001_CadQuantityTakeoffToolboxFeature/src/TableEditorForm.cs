@@ -165,6 +165,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             // Reset clears the sheet before loading, so data and styles from an earlier load do
             // not remain.
             sheet.Reset();
+            currentFilePath = null;
             for (int c = 0; c < data.Columns.Count; c++)
             {
                 sheet[0, c] = data.Columns[c].ColumnName;
@@ -193,7 +194,13 @@ namespace CadQuantityTakeoffToolbox.Features.General
             var maxCol = used.Col + used.Cols - 1;
             var dt = new DataTable();
             for (int c = used.Col; c <= maxCol; c++)
-                dt.Columns.Add(sheet.GetCellData<string>(used.Row, c));
+            {
+                var name = sheet.GetCellData<string>(used.Row, c);
+                var unique = name;
+                for (int n = 1; !string.IsNullOrEmpty(unique) && dt.Columns.Contains(unique); n++)
+                    unique = name + "_" + n;
+                dt.Columns.Add(unique);
+            }
             for (int r = used.Row + 1; r <= maxRow; r++)
             {
                 var row = dt.NewRow();
