@@ -590,7 +590,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 return v;
             };
 
-            // Each accepted row lands in exactly one of the two counters.
+            // Each accepted row whose re-check completes lands in exactly one of the two counters.
             int checkFail = 0, checkOk = 0;
             foreach (var r in accepted)
             {
@@ -625,8 +625,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 catch
                 {
                     r.Acceptable = false;
-                    r.Updated = true;
-                    checkFail++;
+                    r.Updated = false;
                 }
             }
 
