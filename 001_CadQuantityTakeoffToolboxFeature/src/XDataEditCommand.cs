@@ -70,7 +70,7 @@ internal static class XDataEditCommand
             };
             dialog.OnExportCsv += () =>
             {
-                var sfd = new SaveFileDialog
+                using var sfd = new SaveFileDialog
                 {
                     Filter = "CSV 文件|*.csv",
                     FileName = $"XData导出_{DateTime.Now:yyyyMMdd_HHmmss}.csv",
@@ -340,14 +340,21 @@ internal class HandleViewDialog : CadQuantityTakeoffToolbox.FormDialog
                     var id = doc.Database.GetObjectId(false, h, 0);
                     if (id.IsNull || !id.IsValid) return;
                     var parentForm = list.FindForm();
-                    // The form is hidden while locating so the drawing can be seen. It is shown
-                    // again only if it still exists.
-                    parentForm?.Hide();
-                    EntityLocator.Locate(new List<string> { handle }, false);
-                    if (parentForm != null && !parentForm.IsDisposed)
+                    // The form is made fully transparent while locating so the drawing can be
+                    // seen. It is shown again only if it still exists.
+                    var prevOpacity = parentForm?.Opacity ?? 1d;
+                    if (parentForm != null) parentForm.Opacity = 0;
+                    try
                     {
-                        parentForm.Show();
-                        parentForm.BringToFront();
+                        EntityLocator.Locate(new List<string> { handle }, false);
+                    }
+                    finally
+                    {
+                        if (parentForm != null && !parentForm.IsDisposed)
+                        {
+                            parentForm.Opacity = prevOpacity;
+                            parentForm.BringToFront();
+                        }
                     }
                 }
                 catch { }
