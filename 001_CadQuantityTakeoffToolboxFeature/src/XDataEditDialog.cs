@@ -160,6 +160,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 if (entity == null) return;
                 string appName = _allAppNames[appIndex];
                 string newValue = _dgv.Rows[e.RowIndex].Cells[e.ColumnIndex].Value?.ToString() ?? "";
+                if (newValue == "null" && string.IsNullOrEmpty(entity.AppValues.GetValueOrDefault(appName, ""))) newValue = "";
                 entity.AppValues[appName] = newValue;
                 entity.IsList[appName] = false;
                 entity.ListValues[appName] = new List<string>();
@@ -270,6 +271,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             Controls.Add(_dgv);
             Controls.Add(btnBar);
             Controls.Add(actionBar);
+            Disposed += (_, _) => _linkFont?.Dispose();
         }
 
 
@@ -333,13 +335,13 @@ namespace CadQuantityTakeoffToolbox.Features.General
         #region
         void AddAppColumn()
         {
-            var first = _entities[0];
+            var first = _entities.FirstOrDefault();
             using var inputForm = new AppInputDialog("", "");
             if (inputForm.ShowDialog() == DialogResult.OK)
             {
                 string newName = inputForm.AppName.Trim();
-                // An empty or all-blank name closes the dialog without changes.
-                if (string.IsNullOrEmpty(newName)) return;
+                // An empty or all-blank name, or one already in use, closes the dialog without changes.
+                if (string.IsNullOrEmpty(newName) || _allAppNames.Contains(newName)) return;
                 foreach (var e in _entities)
                 {
                     // Every entity gets the new tag group with the same trimmed starting value, as
@@ -403,7 +405,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 string newName = inputForm.AppName.Trim();
                 // Cancelling, giving an empty name, or giving the same name changes nothing. Each
                 // of the three maps is moved only where it holds the old key.
-                if (string.IsNullOrEmpty(newName) || newName == oldName) return;
+                if (string.IsNullOrEmpty(newName) || newName == oldName || _allAppNames.Contains(newName)) return;
                 foreach (var e in _entities)
                 {
                     if (e.AppValues.TryGetValue(oldName, out var val))
@@ -470,15 +472,14 @@ namespace CadQuantityTakeoffToolbox.Features.General
 
         void DeleteDataRow()
         {
-            // Rows are removed from the highest index down so that each RemoveAt leaves the lower
-            // indices still to be removed unchanged. This relies on grid row i being _entities[i],
-            // which holds because FillTable adds one row per entity in list order.
+            // Each selected row's entity is found by the handle in the row's first cell, so the
+            // grid's current sort order does not matter.
             var rows = _dgv.SelectedCells.Cast<DataGridViewCell>().Select(control => control.RowIndex).Distinct().OrderByDescending(i => i).ToList();
             if (rows.Count == 0) return;
             foreach (int row in rows)
             {
-                if (row >= 0 && row < _entities.Count)
-                    _entities.RemoveAt(row);
+                if (row >= 0 && row < _dgv.Rows.Count)
+                    _entities.RemoveAll(en => en.Handle == (_dgv.Rows[row].Cells[0].Value?.ToString() ?? ""));
             }
             // Removing entities can drop the last holder of a key, so the column list is
             // recomputed from the remaining entities rather than kept.
