@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace CadQuantityTakeoffToolbox;
@@ -13,6 +14,18 @@ public static class DialogStyle
 {
     private static Font _uiFont;
     private static Font _uiFontBold;
+    private static readonly ConditionalWeakTable<Control, ToolTip> _toolTips = new ConditionalWeakTable<Control, ToolTip>();
+
+    private static void SetFullTextToolTip(Control control, string text)
+    {
+        if (!_toolTips.TryGetValue(control, out var tip))
+        {
+            tip = new ToolTip();
+            _toolTips.Add(control, tip);
+            control.Disposed += (s, e) => tip.Dispose();
+        }
+        tip.SetToolTip(control, text);
+    }
 
     /// <summary>基准按钮宽度（96 DPI 设计像素），实际宽度采用本值与文字宽度+内边距。</summary>
     public const int BtnWidth = 126;
@@ -412,7 +425,7 @@ public static class DialogStyle
 
         if (wrap)
         {
-            new ToolTip().SetToolTip(label, text);
+            SetFullTextToolTip(label, text);
         }
 
         return label;
@@ -459,9 +472,9 @@ public static class DialogStyle
                 if (MeasureTextWidth(label.Text, label.Font) + label.Padding.Horizontal > label.Width + 2)
                 {
                     label.AutoEllipsis = true;
-                    // Each detected clip creates a new ToolTip. Running this twice, as
-                    // ToolboxDialog does, can attach a second one to the same label.
-                    new ToolTip().SetToolTip(label, label.Text);
+                    // Each label keeps a single ToolTip. Running this twice, as
+                    // ToolboxDialog does, reuses the one already attached to the label.
+                    SetFullTextToolTip(label, label.Text);
                 }
             }
 
