@@ -137,10 +137,10 @@ public static class CivilModelingCommands
         var width = input.Number("width", 2000);
         var length = input.Number("length", 2000);
         var height = input.Number("height", 500);
-        // The top elevation is worked out as the point Z minus the height plus the offset. For
-        // example, with Z=0, height 500 and offset 0 the stored value is −500. PileCap and Pile
-        // instead use Z plus the offset.
-        var topE = center.Z - height + input.Number("top_elevation", 0);
+        // The top elevation is worked out as the point Z plus the offset. For
+        // example, with Z=0, height 500 and offset 0 the stored value is 0. PileCap and Pile
+        // also use Z plus the offset.
+        var topE = center.Z + input.Number("top_elevation", 0);
         var code = input.Text("code", "JC1");
         Write(doc, ed, "独立基础", new CivilComponent
         {
@@ -183,7 +183,7 @@ public static class CivilModelingCommands
         var length = input.Number("length", 2400);
         var height = input.Number("height", 800);
         // The top elevation is the picked Z plus the offset. The footing height is not subtracted
-        // here, unlike in Foundation.
+        // here, as in Foundation.
         var topE = center.Z + input.Number("top_elevation", 0);
         var code = input.Text("code", "CT1");
         Write(doc, ed, "桩承台", new CivilComponent
