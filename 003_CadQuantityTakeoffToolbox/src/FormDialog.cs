@@ -18,6 +18,7 @@ public partial class FormDialog : ToolboxDialog
     private readonly List<Tuple<ParamField, Control>> _editors = new();
     private float _usedScale;
     private Panel _rowHost;   // 参数行容器
+    private ToolTip _tips;    // 当前布局共用的提示组件
 
     /// <summary>布局的基本参数（以字号高度 em 为单位）。</summary>
     private const float PadX = 0.85f;       // 内容区域左右边距
@@ -64,6 +65,7 @@ public partial class FormDialog : ToolboxDialog
             ? DialogStyle.UiFontScaled(_options.LayoutScaleOverride)
             : DialogStyle.UiFont;
         BuildLayout(GuessScale());                   // 显示之前的最佳估算，OnShown 中按实际缩放重建
+        Disposed += (_, _) => _tips?.Dispose();
         Trace($"FormDialog ctor '{Text}' scale={_usedScale:0.##} em={Font.Height} client={ClientSize.Width}x{ClientSize.Height}");
     }
 
@@ -137,6 +139,8 @@ public partial class FormDialog : ToolboxDialog
             // starts the editor list empty. This keeps EditorOf from returning a disposed control.
             foreach (var stale in Controls.Cast<Control>().ToList()) { Controls.Remove(stale); stale.Dispose(); }   // 清除旧布局
             _editors.Clear();
+            _tips?.Dispose();
+            _tips = new ToolTip();
             _usedScale = scale;
 
             // em is floored at 12 px so very small fonts still give usable sizes. For example, em
@@ -215,10 +219,10 @@ public partial class FormDialog : ToolboxDialog
                 if (string.IsNullOrEmpty(init)) init = f.Default;
 
                 var lbl = DialogStyle.CreateLabel(labelTexts[i], labelW - gap, Font);
-                if (!string.IsNullOrEmpty(f.Hint)) new ToolTip().SetToolTip(lbl, f.Hint);     // ⓘ 提示挂在标签上
+                if (!string.IsNullOrEmpty(f.Hint)) _tips.SetToolTip(lbl, f.Hint);     // ⓘ 提示挂在标签上
 
                 Control ctrl = CreateEditor(f, init, editorW, controlH, U, out int ch);
-                if (!string.IsNullOrEmpty(f.Hint) && ctrl is not CheckBox) new ToolTip().SetToolTip(ctrl, f.Hint);   // 输入控件同样挂载提示（复选框除外）
+                if (!string.IsNullOrEmpty(f.Hint) && ctrl is not CheckBox) _tips.SetToolTip(ctrl, f.Hint);   // 输入控件同样挂载提示（复选框除外）
 
                 bool isMulti = f.Kind == ParamFieldKind.Multiline;
                 int rowH = Math.Max(rowMin, Math.Max(Math.Max(lbl.Height, U(CheckSize)), ch));
@@ -323,7 +327,7 @@ public partial class FormDialog : ToolboxDialog
             if (natural > maxH)
             {
                 natural = maxH;
-                int targetMidH = maxH - bottomH - extraGap - Math.Max(1, U(6f));
+                int targetMidH = maxH - bottomH - extraGap;
                 // mid.Height is set directly; only the row host inside scrolls, while the bottom
                 // bar stays visible.
                 mid.Height = Math.Max(U(4f), targetMidH - Math.Max(extraH, U(6f)));
