@@ -144,6 +144,10 @@ public static class Model3DCommandHelpers
         if (items.Count == 0)
         {
             ed.WriteMessage($"\n{prefix}图上没有{title}三维构件（先用建模面板建模）");
+            foreach (var error in errors)
+            {
+                ed.WriteMessage("\n  · " + error);
+            }
             return null;
         }
 
@@ -157,6 +161,7 @@ public static class Model3DCommandHelpers
             // cannot clash with the CSV commas; item names are written unquoted.
             sb.AppendLine($"{line.ItemCode},{line.ItemName},{line.Unit},{line.Quantity.ToString($"F{line.Decimals}", CultureInfo.InvariantCulture)},{line.Count}");
         }
+        bool csvWritten = false;
         try
         {
             using var file = new System.IO.FileStream(csvPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read);
@@ -164,6 +169,8 @@ public static class Model3DCommandHelpers
             // is opened in a spreadsheet.
             using var writer = new System.IO.StreamWriter(file, new System.Text.UTF8Encoding(true));
             writer.Write(sb.ToString());
+            writer.Flush();
+            csvWritten = true;
         }
         catch (Exception ex)
         {
@@ -185,7 +192,10 @@ public static class Model3DCommandHelpers
         {
             ed.WriteMessage("\n  · " + error);
         }
-        ed.WriteMessage("\n" + prefix + "明细已写入 " + csvPath);
+        if (csvWritten)
+        {
+            ed.WriteMessage("\n" + prefix + "明细已写入 " + csvPath);
+        }
         // Components were found but none matched a bill item; the reasons are the unmatched
         // entries printed above.
         if (result.Lines.Count == 0)
