@@ -100,10 +100,12 @@ public static class Model3DSolidFactory
                     }
                     result.Warnings.Add("H 截面参数不成立（翼缘厚/腹板宽超出范围），3D 退化为外包盒；重量仍按解析式算");
                 }
-                // The rectangle runs along local X for the axis length and is centred on the axis
-                // across its width. Extruding it by Height gives the body, which AxisMatrix then
-                // lays along the axis.
-                var rect = RectRegion(0, -c.Width / 2.0, c.AxisLength, c.Width);
+                // For a straight member the rectangle runs along local X for the axis length and is
+                // centred on the axis across its width. Extruding it by Height gives the body, which
+                // AxisMatrix then lays along the axis. For a path the Width × Height section is swept.
+                var rect = c.HasPath
+                    ? RectRegion(-c.Height, -c.Width / 2.0, c.Height, c.Width)
+                    : RectRegion(0, -c.Width / 2.0, c.AxisLength, c.Width);
                 Solid3d solid;
                 if (c.HasPath)
                 {
@@ -140,9 +142,10 @@ public static class Model3DSolidFactory
                         var inner = ExtrudeOrWarn(result, innerBase, inH);
                         if (inner is not null)
                         {
-                            // Only a vertical move is applied to the cavity, so it stays in the
-                            // frame the cavity was built in.
-                            inner.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, extrudeBase + w)));
+                            // The cavity is lifted and then laid along the axis like the body.
+                            inner.TransformBy(
+                                Matrix3d.Displacement(new Vector3d(0, 0, extrudeBase + w))
+                                * AxisMatrix(c));
                             try { solid.BooleanOperation(BooleanOperationType.BoolSubtract, inner); }
                             catch (Exception ex) { result.Warnings.Add("箱涵内腔挖空失败（量仍按壁厚算）：" + ex.Message); }
                             finally { TryDispose(inner); }
@@ -188,10 +191,10 @@ public static class Model3DSolidFactory
                         {
                             innerSolid.TransformBy(alignT);
                             solidT.BooleanOperation(BooleanOperationType.BoolSubtract, innerSolid);
-                            // The inner cylinder is disposed only after a successful subtraction.
-                            TryDispose(innerSolid);
                         }
                         catch (Exception ex) { result.Warnings.Add("管壁挖空失败（按实心管显示，算量仍按壁厚算）：" + ex.Message); }
+                        // The inner cylinder is disposed whether or not the subtraction succeeds.
+                        finally { TryDispose(innerSolid); }
                     }
                 }
                 result.Entity = solidT;
@@ -247,10 +250,10 @@ public static class Model3DSolidFactory
                     try
                     {
                         trunk.BooleanOperation(BooleanOperationType.BoolUnite, crown);
-                        // The crown is disposed only after a successful union.
-                        TryDispose(crown);
                     }
                     catch (Exception ex) { result.Warnings.Add("树冠合并失败（只显示树干，算量仍按株）：" + ex.Message); }
+                    // The crown is disposed whether or not the union succeeds.
+                    finally { TryDispose(crown); }
                 }
                 result.Entity = trunk;
                 break;
@@ -355,7 +358,8 @@ public static class Model3DSolidFactory
         try
         {
             var solid = new Solid3d();
-            solid.Extrude(region, height, taper);
+            try { solid.Extrude(region, height, taper); }
+            catch { solid.Dispose(); throw; }
             return solid;
         }
         finally
@@ -559,10 +563,10 @@ public static class Model3DSolidFactory
                 try
                 {
                     whole.BooleanOperation(BooleanOperationType.BoolUnite, piece);
-                    // A piece is disposed only when the union succeeds.
-                    TryDispose(piece);
                 }
                 catch (Exception ex) { result.Warnings.Add("折线段合并失败（各段独立显示，量仍按总长算）：" + ex.Message); }
+                // A piece is disposed whether or not the union succeeds.
+                finally { TryDispose(piece); }
             }
         }
         return whole;
@@ -603,6 +607,7 @@ public static class Model3DSolidFactory
         {
             new[] { -r, 0.0 },
             new[] { r, 0.0 },
+            new[] { r, rise },
         };
         for (int i = 1; i < steps; i++)
         {
@@ -622,8 +627,8 @@ public static class Model3DSolidFactory
         var profile = ArchProfile(c.Width, c.Height);
         var solid = ExtrudeOrWarn(result, profile, len);
         if (solid is null) return null;
-        // The displacement is the right-hand factor, so it is applied before ProfileToAxis.
-        solid.TransformBy(ProfileToAxis(c) * Matrix3d.Displacement(AxisStart(c) - Point3d.Origin));
+        // The displacement is the left-hand factor, so it is applied after ProfileToAxis.
+        solid.TransformBy(Matrix3d.Displacement(AxisStart(c) - Point3d.Origin) * ProfileToAxis(c));
         return solid;
     }
 
@@ -651,9 +656,9 @@ public static class Model3DSolidFactory
                 try
                 {
                     whole.BooleanOperation(BooleanOperationType.BoolUnite, piece);
-                    TryDispose(piece);
                 }
                 catch (Exception ex) { result.Warnings.Add("拱形分段合并失败（各段独立显示）：" + ex.Message); }
+                finally { TryDispose(piece); }
             }
         }
         return whole;
@@ -670,12 +675,12 @@ public static class Model3DSolidFactory
         if (y.Length < 1e-9) y = Vector3d.XAxis;
         y = y.GetNormal();
         var x = y.CrossProduct(axis).GetNormal();
-        // The rows are the local x, y and axis directions.
+        // The columns are the local x, y and axis directions.
         return new Matrix3d(new double[]
         {
-            x.X, x.Y, x.Z, 0,
-            y.X, y.Y, y.Z, 0,
-            axis.X, axis.Y, axis.Z, 0,
+            x.X, y.X, axis.X, 0,
+            x.Y, y.Y, axis.Y, 0,
+            x.Z, y.Z, axis.Z, 0,
             0, 0, 0, 1,
         });
     }
@@ -705,7 +710,9 @@ public static class Model3DSolidFactory
                 var region = RectRegion(x, -c.Width / 2.0 - 1.0, o.Width, c.Width + 2.0);
                 var cut = ExtrudeOrWarn(result, region, o.Height);
                 if (cut is null) continue;
-                cut.TransformBy(Matrix3d.Displacement(new Vector3d(0, 0, o.SillElevation + verticalOffset)));
+                cut.TransformBy(
+                    Matrix3d.Displacement(new Vector3d(0, 0, o.SillElevation + verticalOffset))
+                    * AxisMatrix(c));
                 try { solid.BooleanOperation(BooleanOperationType.BoolSubtract, cut); }
                 catch (Exception ex) { result.Warnings.Add("洞口开洞失败（量已按解析式扣减）：" + ex.Message); }
                 finally { TryDispose(cut); }
@@ -850,12 +857,12 @@ public static class Model3DSolidFactory
                 try
                 {
                     union.BooleanOperation(BooleanOperationType.BoolUnite, block);
-                    TryDispose(block);
                 }
                 catch (Exception ex)
                 {
                     result.Warnings.Add("假山块体合并失败（各块独立显示）：" + ex.Message);
                 }
+                finally { TryDispose(block); }
             }
         }
         return union;
