@@ -154,11 +154,12 @@ public static class Model3DXData
         }
         var builder = new System.Text.StringBuilder();
         var byteCount = 0;
-        // A surrogate pair counts as 3+3 bytes here, while UTF-8 stores it in 4 bytes, so the
-        // count runs high and a pair may fall across two chunks.
+        // A surrogate pair counts as 4 bytes, as UTF-8 stores it, all charged to its high half, so
+        // a pair never falls across two chunks.
         foreach (var ch in text)
         {
-            var size = Utf8Size(ch);
+            var pairTail = char.IsLowSurrogate(ch) && builder.Length > 0 && char.IsHighSurrogate(builder[builder.Length - 1]);
+            var size = pairTail ? 0 : Utf8Size(ch);
             // The builder.Length check means a chunk always holds at least one char. Example: 67
             // Chinese chars make 201 bytes, so they split 66 (198 bytes) + 1.
             if (byteCount + size > ChunkBytes && builder.Length > 0)
@@ -180,6 +181,7 @@ public static class Model3DXData
     {
         if (ch < 0x80) return 1;
         if (ch < 0x800) return 2;
+        if (char.IsHighSurrogate(ch)) return 4;
         return 3;
     }
 }
