@@ -110,6 +110,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             {
                 using (var doc = System.Text.Json.JsonDocument.Parse(presetJson))
                 {
+                    if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
                     foreach (var prop in doc.RootElement.EnumerateObject())
                     {
                         // A string value is taken unquoted; a number like 1200 becomes "1200",
