@@ -204,6 +204,8 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
                     // Rejects pairs whose directions differ by 15 degrees or more, ignoring which
                     // way each points.
                     if (AngleBetween(ends[i].Tangent, ends[j].Tangent) >= 15.0) continue;
+                    var gapDir = (ends[j].Point - ends[i].Point).GetNormal();
+                    if (AngleBetween(ends[i].Tangent, gapDir) >= 15.0 || AngleBetween(ends[j].Tangent, gapDir) >= 15.0) continue;
                     if (!FacesEachOther(ends[i], ends[j])) continue;
                     best = j;
                     bestGap = d;
