@@ -246,6 +246,7 @@ internal static class TextMaskCommand
         // 1) 收集：管线折线 + 文字框
         var polylines = new List<Curve>();
         var texts = new List<(ObjectId Id, Extents3d Box, string Value)>();
+        var bridgedEnds = new List<Point3d>();
         foreach (var id in ids)
         {
             if (id.IsNull || id.IsErased) continue;
@@ -276,6 +277,12 @@ internal static class TextMaskCommand
 
             if (entity is Curve curve && curve is not null)
             {
+                // Ends already joined by an earlier bridge are remembered so they are not paired again.
+                if (entity is Line bridgeLine && ReadTag(entity, TagAppName) == TagBridge)
+                {
+                    bridgedEnds.Add(bridgeLine.StartPoint);
+                    bridgedEnds.Add(bridgeLine.EndPoint);
+                }
                 try
                 {
                     // Closed curves have no open ends to pair, so they are excluded here.
@@ -358,6 +365,10 @@ internal static class TextMaskCommand
         }
 
         var consumed = new bool[eps.Count];
+        for (var k = 0; k < eps.Count; k++)
+        {
+            consumed[k] = bridgedEnds.Any(point => point.DistanceTo(eps[k].Pos) <= 1e-6);
+        }
         for (var i = 0; i < eps.Count; i++)
         {
             if (consumed[i]) continue;
