@@ -538,10 +538,10 @@ public static class Model3DMath
 				q.Perimeter   = perN;
 				q.Volume      = arN2 * vertical * qty;
 				q.Length      = vertical * qty;
-				// For a vertical section, Face uses vertical as the height and Developed uses
-				// vertical as the unit length, so the basis gives perimeter × height style
+				// For a vertical section, width and length are the section sides and vertical is
+				// the unit length, so the basis gives perimeter × height style
 				// figures.
-				q.Area        = AreaByBasis(spec.AreaBasis, c.Width * k, vertical, vertical, perN, arN2) * qty;
+				q.Area        = AreaByBasis(spec.AreaBasis, c.Width * k, c.Length * k, vertical, perN, arN2) * qty;
 				break;
 			}
 			case Model3DFamily.AxisRect:
