@@ -110,6 +110,9 @@ namespace CadQuantityTakeoffToolbox.PluginKit
             // deactivated and unloaded.
             foreach (var scan in Store.Scan())
                 if (scan.State != null && scan.State.Enabled) enabled.Add(scan.State.Id);
+            if (Scripts != null && Integrity.Ok)
+                foreach (var s in Scripts.Scan())
+                    if (s.Error == null && s.Trusted && s.Enabled) enabled.Add(s.Id);
             // The ids are copied with ToArray() because Unload changes LoadedIds while the loop
             // runs.
             foreach (var loaded in Features.LoadedIds.ToArray())
@@ -391,14 +394,13 @@ namespace CadQuantityTakeoffToolbox.PluginKit
                     {
                         // 装载失败 → 按是否升级分别回滚
                         var detail = enableEx != null ? $"{enableEx.GetType().Name}: {enableEx.Message}" : "装载失败（缺依赖 / 宿主不兼容 / 包内清单异常）";
-                        // The upgrade path only applies when a previous version was recorded and
-                        // differs from the new one. Only the new version's directory is removed,
-                        // and the old version is registered again with its earlier enabled state,
-                        // so it keeps loading.
-                        if (versionChanged && !string.IsNullOrEmpty(previousVersion))
+                        // This path applies whenever a previous version was recorded. For an
+                        // upgrade only the new version's directory is removed, and the old version
+                        // is registered again with its earlier enabled state, so it keeps loading.
+                        if (!string.IsNullOrEmpty(previousVersion))
                         {
                             // 升级失败：保留原版本登记，让宿主还能加载旧版本
-                            try { Installer.Uninstall(manifest.Id, manifest.Version); } catch { }
+                            if (versionChanged) { try { Installer.Uninstall(manifest.Id, manifest.Version); } catch { } }
                             Store.MarkInstalled(manifest.Id, previousVersion!, enabled: wasEnabled);
                             Host.Services.Log($"[FeatureHost] 升级失败，已保留原版本 {manifest.Id} {previousVersion}: {detail}");
                             return InstallResult.Fail($"升级到 v{manifest.Version} 失败：{detail}（已保留原版本 v{previousVersion}，可继续使用）");
