@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
         }
 
         // The notice is parked in a static property for the SignInPage instance created by the
-        // Navigate call below, which is expected to read it.
+        // navigation below, which is expected to read it.
         SignInPage.PendingNotice = string.IsNullOrWhiteSpace(reason)
             ? "登录已失效，请重新登录。"
             : $"登录已失效：{reason}。请重新登录。";
@@ -255,7 +255,10 @@ public sealed partial class MainWindow : Window
                 break;
             }
         }
-        ContentFrame.Navigate(typeof(SignInPage));
+        if (ContentFrame.CurrentSourcePageType != typeof(SignInPage))
+        {
+            ContentFrame.Navigate(typeof(SignInPage));
+        }
     }
 
     private void Nav_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
