@@ -108,17 +108,18 @@ public sealed partial class PackagesPage : Page
                 Trace($"安装结果 ok={outcome.Ok} msg={outcome.Message}");
             }
 
+            // The list is reloaded only on success, before the result is written, because
+            // LoadAsync closes the InfoBar before it fetches. The result is written afterwards and
+            // the bar is forced open again, so the message stays visible.
+            if (outcome.Ok)
+                await LoadAsync();
+
             StatusBar.Severity = outcome.Ok ? InfoBarSeverity.Success : InfoBarSeverity.Error;
             StatusBar.Title = outcome.Ok ? "完成" : "失败";
             StatusBar.Message = outcome.Ok
                 ? outcome.Message + (outcome.NeedRestart ? " —— 重启 CAD 后生效" : "")
                 : outcome.Message;
-
-            // The list is reloaded only on success, so the result message written above stays
-            // visible. LoadAsync closes the InfoBar before it fetches, and it reopens it only when
-            // the catalog reports an error or filtered items.
-            if (outcome.Ok)
-                await LoadAsync();
+            StatusBar.IsOpen = true;
         }
         catch (System.Exception ex)
         {
