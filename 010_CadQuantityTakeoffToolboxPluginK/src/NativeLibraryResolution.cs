@@ -68,7 +68,12 @@ public static class NativeLibraryResolution
             {
                 // A fresh snapshot is taken on each resolve, so directories added later are still
                 // seen.
-                _handler = (_, name) => Probe(_probeDirs.ToArray(), name);
+                _handler = (_, name) =>
+                {
+                    string[] snapshot;
+                    lock (_gate) snapshot = _probeDirs.ToArray();
+                    return Probe(snapshot, name);
+                };
                 AssemblyLoadContext.Default.ResolvingUnmanagedDll += _handler;
             }
             _refs++;
