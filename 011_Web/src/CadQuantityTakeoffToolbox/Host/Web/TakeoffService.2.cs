@@ -106,10 +106,10 @@ public sealed class TakeoffService
             // Dialogs are turned off so the load command reads the plugin path from the next line;
             // quitting ends the engine so the wait below returns.
             var script = "_.FILEDIA\r\n0\r\n" +
-                         "_.NETLOAD\r\n" + dll + "\r\n" +
+                         "_.NETLOAD\r\n\"" + dll + "\"\r\n" +
                          "CADQTO_HEADLESS_TAKEOFF\r\n" +
                          "_.QUIT\r\n";
-            File.WriteAllText(scr, script, Encoding.ASCII);
+            File.WriteAllText(scr, script, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
 
             var psi = new ProcessStartInfo(AccorePath)
             {
