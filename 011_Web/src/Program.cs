@@ -22,6 +22,13 @@ if (string.IsNullOrWhiteSpace(token))
 
 app.Use(async (ctx, next) =>
 {
+    // Without a token, a browser page is served only from this machine's own (loopback) origin.
+    var origin = ctx.Request.Headers.Origin.ToString();
+    if (string.IsNullOrWhiteSpace(token) && origin.Length > 0 && !IsLoopbackOrigin(origin))
+    {
+        ctx.Response.StatusCode = 403;
+        return;
+    }
     if (string.IsNullOrWhiteSpace(token)
         || ctx.Request.Path.StartsWithSegments("/api/ping")
         || ctx.Request.Path == "/")
@@ -141,6 +148,9 @@ app.MapGet("/api/tasks/{id}", (string id, TakeoffService svc) =>
         summary = task.Summary()
     });
 });
+
+static bool IsLoopbackOrigin(string origin) =>
+    Uri.TryCreate(origin, UriKind.Absolute, out var u) && u.IsLoopback;
 
 string LogPath()
 {
