@@ -339,6 +339,7 @@ namespace CadQuantityTakeoffToolbox
     {
         private static Font _uiFont;
         private static Font _uiFontBold;
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Label, ToolTip> _clipTips = new System.Runtime.CompilerServices.ConditionalWeakTable<Label, ToolTip>();
 
         public const int BtnWidth = 126;
         public const int BtnHeight = 32;
@@ -509,7 +510,7 @@ namespace CadQuantityTakeoffToolbox
             var f = font ?? SystemFonts.MessageBoxFont ?? Control.DefaultFont;
             var measure = MeasureText(text, f, 0);
             // Wraps only when the text is wider than a positive maxWidth. Otherwise it stays on
-            // one line with ellipsis. The ToolTip is never disposed.
+            // one line with ellipsis. The ToolTip is disposed together with the label.
             bool needsWrap = measure.Width > maxWidth && maxWidth > 0;
             var lbl = new Label
             {
@@ -523,7 +524,11 @@ namespace CadQuantityTakeoffToolbox
             if (needsWrap)
                 lbl.Height = MeasureText(text, f, maxWidth).Height + 2;
             if (needsWrap)
-                new ToolTip().SetToolTip(lbl, text);
+            {
+                var tip = new ToolTip();
+                tip.SetToolTip(lbl, text);
+                lbl.Disposed += (s, e) => tip.Dispose();
+            }
             return lbl;
         }
 
@@ -554,7 +559,14 @@ namespace CadQuantityTakeoffToolbox
                     if (needed > lbl.Width + 2)
                     {
                         lbl.AutoEllipsis = true;
-                        new ToolTip().SetToolTip(lbl, lbl.Text);
+                        // One ToolTip per label, reused on repeated calls and disposed with the label.
+                        var tip = _clipTips.GetValue(lbl, l =>
+                        {
+                            var t = new ToolTip();
+                            l.Disposed += (s, e) => t.Dispose();
+                            return t;
+                        });
+                        tip.SetToolTip(lbl, lbl.Text);
                     }
                 }
                 if (c.HasChildren) EnsureNoClippedText(c);
