@@ -19,9 +19,9 @@ public static class QuantityDimensionCalculator
         if (u.Contains("m2") || u.Contains("m²") || u.Contains("平方")) return DimKind.Area;
         // Any unit starting with "m" counts as length, including "mm".
         if (u.StartsWith("m") || u.Contains("米") || u.Contains("延米")) return DimKind.Length;
-        // Contains("t") matches any unit with a t in it; Mass is reached only after the length and
+        // Only the bare unit "t" is taken as tonnes; Mass is reached only after the length and
         // area tests fail.
-        if (u.Contains("kg") || u.Contains("千克") || u.Contains("t") || u.Contains("吨")) return DimKind.Mass;
+        if (u.Contains("kg") || u.Contains("千克") || u == "t" || u.Contains("吨")) return DimKind.Mass;
         return DimKind.Count;
     }
 
