@@ -208,7 +208,7 @@ public partial class QuantityPanelBase : UserControl
                 {
                     try
                     {
-                        GetWindowThreadProcessId(hWnd, out uint windowThreadId);
+                        uint windowThreadId = GetWindowThreadProcessId(hWnd, out _);
                         if (windowThreadId != tid)
                         {
                             return true;
@@ -1089,10 +1089,10 @@ public partial class QuantityPanelBase : UserControl
 
         var scaleFormula = UnitScale();
         scaleFormula = double.IsNaN(scaleFormula) ? double.NaN : Math.Pow(scaleFormula, _cfg.UnitDimension);
-        // The formula scales values to metre-based units but never applies SiToDisplay and uses
-        // the stored QuantityUnit, unlike the total path.
-        var dispQuantities = double.IsNaN(scaleFormula) ? quantities : quantities.Select(value => value * scaleFormula).ToList();
-        var unit = FormatDisplayUnit(_cfg.QuantityUnit ?? "");
+        // The formula scales values to metre-based units, then applies SiToDisplay and the display
+        // unit label, like the total path.
+        var dispQuantities = double.IsNaN(scaleFormula) ? quantities : quantities.Select(value => UnitSettings.Current.SiToDisplay(value * scaleFormula, _cfg.UnitDimension)).ToList();
+        var unit = _cfg.UnitDimension > 0 ? UnitSettings.Current.DisplayLabel(_cfg.UnitDimension) : FormatDisplayUnit(_cfg.QuantityUnit ?? "");
         var summands = string.Join(" + ", dispQuantities.Select(value => TrimZero(value) + unit));
         var totalValue = TrimZero(dispQuantities.Sum());
         var result = summands + " = " + totalValue + unit;
@@ -1204,10 +1204,9 @@ public partial class QuantityPanelBase : UserControl
             return;
         }
 
-        // The unit label is rebuilt from the current INSUNITS on refresh so the header follows a
-        // units change made since the panel opened; the constructor used the unit settings label
-        // instead.
-        _cfg.UnitLabel = _cfg.UnitDimension > 0 ? InsunitsLabel() + _cfg.UnitSuffix : _cfg.UnitLabel;
+        // The unit label is rebuilt from the current unit settings on refresh so the header follows
+        // a settings change made since the panel opened, as the constructor does.
+        _cfg.UnitLabel = _cfg.UnitDimension > 0 ? UnitSettings.Current.DisplayLabel(_cfg.UnitDimension) : _cfg.UnitLabel;
         _grid.Columns[4].HeaderText = string.IsNullOrEmpty(_cfg.UnitLabel)
             ? _cfg.QuantityLabel
             : _cfg.QuantityLabel + "(" + _cfg.UnitLabel + ")";
@@ -1222,6 +1221,7 @@ public partial class QuantityPanelBase : UserControl
                 if (id.IsNull || id.IsErased || id.IsEffectivelyErased)
                 {
                     _ids.RemoveAt(i);
+                    _seen.Remove(id.Handle.ToString());
                     try
                     {
                         RemoveRowByHandle(id.Handle.ToString());
