@@ -189,7 +189,7 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
             if (ColFromX(hit.Item!, e.X) != LevelColumn) return;
 
             int depth = GetDepth(node);
-            var rect = hit.Item!.GetBounds(ItemBoundsPortion.Entire);
+            var rect = CellBounds(hit.Item!, LevelColumn);
             int toggleX = rect.Left + Dp(4) + depth * Dp(14);
             // Only clicks inside the toggle box's horizontal span toggle the row. Vertical
             // position isn't checked, so any Y within the row counts.
