@@ -147,9 +147,9 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
         /// <summary>当前某维度的显示单位原文（未知单位码原样返回）。</summary>
         public string DisplayLabel(int dim)
         {
-            // Any dim other than 1 to 4 is labeled "kg", while SiToDisplay returns such values
+            // Any dim other than 1 to 4 gets an empty label, since SiToDisplay returns such values
             // unconverted.
-            string code = dim == 1 ? LengthUnit : dim == 2 ? AreaUnit : dim == 3 ? VolumeUnit : dim == 4 ? MassUnit : "kg";
+            string code = dim == 1 ? LengthUnit : dim == 2 ? AreaUnit : dim == 3 ? VolumeUnit : dim == 4 ? MassUnit : "";
             return DisplayLabelMap.TryGetValue(code, out var lbl) ? lbl : code;
         }
 
