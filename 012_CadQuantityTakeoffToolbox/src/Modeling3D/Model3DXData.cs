@@ -81,9 +81,9 @@ public static class Model3DXData
                 if (tv.Value is string text) values.Add(text);
             }
 
-            // At least marker, kind, code and one payload string are required; an empty payload
-            // yields no chunk, so such a record is rejected.
-            if (values.Count < 4 || !string.Equals(values[0], "Q1", StringComparison.Ordinal)) return false;
+            // At least marker, kind and code are required; an empty payload yields no chunk and
+            // reads back as an empty string.
+            if (values.Count < 3 || !string.Equals(values[0], "Q1", StringComparison.Ordinal)) return false;
             record = new Model3DXDataRecord
             {
                 Kind = values[1],
@@ -126,7 +126,8 @@ public static class Model3DXData
         int bytes = 0;
         foreach (char ch in text)
         {
-            int size = Utf8Size(ch);
+            bool pairTail = char.IsLowSurrogate(ch) && builder.Length > 0 && char.IsHighSurrogate(builder[builder.Length - 1]);
+            int size = pairTail ? 0 : char.IsHighSurrogate(ch) ? 2 * Utf8Size(ch) : Utf8Size(ch);
             if (bytes + size > ChunkBytes && builder.Length > 0)
             {
                 yield return builder.ToString();
