@@ -107,7 +107,7 @@ namespace CadQuantityTakeoffToolbox
                 var sb = new StringBuilder();
                 // Rich-text strings are split across several t runs, which are joined back into
                 // one string.
-                foreach (var t in si.Descendants(Main + "t")) sb.Append(t.Value);
+                foreach (var t in si.Descendants(Main + "t").Where(t => t.Parent == null || t.Parent.Name != Main + "rPh")) sb.Append(t.Value);
                 list.Add(sb.ToString());
             }
             return list;
