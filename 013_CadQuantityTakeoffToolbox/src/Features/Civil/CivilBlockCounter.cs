@@ -48,7 +48,7 @@ public static class CivilBlockCounter
         // 未匹配计数：块名×图层 → 个数。
         var unmatched = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // 匹配结果也留痕（块名×图层 → 落到哪个清单项及个数）。
-        var matched = new Dictionary<string, (string Item, int Count)>(StringComparer.Ordinal);
+        var matched = new Dictionary<(string Name, string Layer, string ItemName), (string Item, int Count)>();
 
         foreach (var blk in blocks ?? Enumerable.Empty<BlockRef>())
         {
@@ -68,19 +68,17 @@ public static class CivilBlockCounter
             acc.Add(rule.ItemCode, rule.ItemName, rule.Unit, 1, decimals: 0,
                 new TakeoffDetail { Source = blk.Name, Layer = blk.Layer, Kind = "块计数", Note = "按块计数" });
 
-            // The trace key joins name, layer and item with "@" and "→"; the report loop below
-            // splits on those same characters, so a block name containing "@" would break that
-            // split.
-            var key = blk.Name + "@" + (blk.Layer ?? "?") + "→" + rule.ItemName;
+            // The trace key keeps name, layer and item as separate fields, so the report loop below
+            // reads them back directly.
+            var key = (Name: blk.Name, Layer: blk.Layer ?? "?", ItemName: rule.ItemName);
             matched[key] = matched.TryGetValue(key, out var m) ? (m.Item1, m.Count + 1) : (rule.ItemName, 1);
         }
 
         // 逐块留痕：块名@图层 ×个数 → 清单项，按个数从多到少
         foreach (var kv in matched.OrderByDescending(kv => kv.Value.Count))
         {
-            var parts = kv.Key.Split('@');
-            // parts[1] holds the layer and item; splitting on "→" keeps only the layer part.
-            result.Detail.Add($"块「{parts[0]}」@{parts[1].Split('→')[0]} ×{kv.Value.Count} → {kv.Value.Item}");
+            // The key holds the block name and layer as separate fields.
+            result.Detail.Add($"块「{kv.Key.Name}」@{kv.Key.Layer} ×{kv.Value.Count} → {kv.Value.Item}");
         }
 
         // A single unmatched kind gets its own message; several are merged into one error listing
