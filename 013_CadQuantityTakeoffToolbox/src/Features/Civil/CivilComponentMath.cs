@@ -459,10 +459,9 @@ public static class CivilComponentMath
         // Below about 0.01 degrees the slope is treated as vertical walls, which also avoids
         // dividing by a near-zero tangent.
         double deltaL = c.SlopeAngle > 0.01 ? dep / Math.Tan(a) : 0;   // 坑口内缩量
-        // The bottom is clamped to 1 drawing unit so a steep inset cannot give a zero or negative
-        // base.
-        double dLen = Math.Max(1, c.Width - 2 * deltaL);               // 坑底宽
-        double dWid = Math.Max(1, c.Length - 2 * deltaL);              // 坑底长
+        // The bottom is clamped at zero so a large inset cannot give a negative base.
+        double dLen = Math.Max(0, c.Width - 2 * deltaL);               // 坑底宽
+        double dWid = Math.Max(0, c.Length - 2 * deltaL);              // 坑底长
         double s1 = c.Width * c.Length;
         double s2 = dLen * dWid;
         double s3 = (c.Width + dLen) / 2.0 * ((c.Length + dWid) / 2.0);
