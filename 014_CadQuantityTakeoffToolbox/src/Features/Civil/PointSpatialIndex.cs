@@ -91,6 +91,20 @@ public class PointSpatialIndex
     {
         var cx = (long)Math.Floor((x - _minX) / _cell);
         var cy = (long)Math.Floor((y - _minY) / _cell);
+        var side = 2L * ringMax + 1;
+        if (side * side > _pts.Count)
+        {
+            for (var i = 0; i < _pts.Count; i++)
+            {
+                var px = (long)Math.Floor((_pts[i].X - _minX) / _cell);
+                var py = (long)Math.Floor((_pts[i].Y - _minY) / _cell);
+                if (Math.Abs(px - cx) <= ringMax && Math.Abs(py - cy) <= ringMax)
+                {
+                    yield return i;
+                }
+            }
+            yield break;
+        }
         for (long dx = -ringMax; dx <= ringMax; dx++)
         {
             for (long dy = -ringMax; dy <= ringMax; dy++)
@@ -106,7 +120,7 @@ public class PointSpatialIndex
         }
     }
 
-    /// <summary>Up to k nearest points, sorted by distance; the search square doubles until enough candidates are found.</summary>
+    /// <summary>Up to k nearest points, sorted by distance; the search square doubles until the k nearest are covered.</summary>
     public List<NeighborHit> FindKNearest(double x, double y, int k)
     {
         var result = new List<NeighborHit>();
@@ -126,10 +140,10 @@ public class PointSpatialIndex
                 hits.Add(new NeighborHit { Index = idx, Point = p, Distance = dist });
             }
             hits.Sort((a, b) => a.Distance.CompareTo(b.Distance));
-            // Starting at ring 1 (a 3 x 3 block), the half-width doubles to 2, 4, 8 cells until at
-            // least k candidates are found. The full candidate list is then sorted and cut down to
-            // k.
-            if (hits.Count >= k || ring * _cell * 2.0 >= double.MaxValue)
+            // Starting at ring 1 (a 3 x 3 block), the half-width doubles to 2, 4, 8 cells until the
+            // k-th candidate lies within the square's guaranteed reach or every point is found. The
+            // full candidate list is then sorted and cut down to k.
+            if (hits.Count == _pts.Count || (hits.Count >= k && hits[k - 1].Distance <= ring * _cell) || ring * _cell * 2.0 >= double.MaxValue)
             {
                 result = hits;
                 break;
