@@ -387,11 +387,12 @@ public static class SurfaceGrading
             var oa = (outer[i].X, outer[i].Y, outerZ[i]);
 
             // Each quad inner i, inner j, outer j, outer i is split along the diagonal from inner
-            // i to outer j.
-            triangles.Add(new[] { ia, ib, ob });
-            // When outer j equals inner i in all three coordinates, the second triangle would be
-            // degenerate and is skipped.
-            if (ob != ia) triangles.Add(new[] { ia, ob, oa });
+            // i to outer j. When outer j equals inner j in all three coordinates, the first
+            // triangle would be degenerate and is skipped.
+            if (ob != ib) triangles.Add(new[] { ia, ib, ob });
+            // When outer j or outer i equals inner i in all three coordinates, the second triangle
+            // would be degenerate and is skipped.
+            if (ob != ia && oa != ia) triangles.Add(new[] { ia, ob, oa });
         }
     }
 
