@@ -42,16 +42,22 @@ public static class SurfaceMeshVolume
 
         double signed = 0, signedNeg = 0;
         double surface = 0;
+        double ox = list.Average(t => (t[0].X + t[1].X + t[2].X) / 3.0);
+        double oy = list.Average(t => (t[0].Y + t[1].Y + t[2].Y) / 3.0);
+        double oz = list.Average(t => (t[0].Z + t[1].Z + t[2].Z) / 3.0);
         double zMin = double.MaxValue, zMax = double.MinValue;
 
         foreach (var t in list)
         {
             var a = t[0]; var b = t[1]; var c = t[2];
             // The scalar triple product a·(b×c) over six is the signed volume of the tetrahedron
-            // from the origin; a=(1,0,0), b=(0,1,0), c=(0,0,1) gives 1/6.
-            double v = (a.X * (b.Y * c.Z - b.Z * c.Y)
-                      - a.Y * (b.X * c.Z - b.Z * c.X)
-                      + a.Z * (b.X * c.Y - b.Y * c.X)) / 6.0;
+            // from the mean of the triangle centroids; a=(1,0,0), b=(0,1,0), c=(0,0,1) gives 1/6.
+            var sa = (X: a.X - ox, Y: a.Y - oy, Z: a.Z - oz);
+            var sb = (X: b.X - ox, Y: b.Y - oy, Z: b.Z - oz);
+            var sc = (X: c.X - ox, Y: c.Y - oy, Z: c.Z - oz);
+            double v = (sa.X * (sb.Y * sc.Z - sb.Z * sc.Y)
+                      - sa.Y * (sb.X * sc.Z - sb.Z * sc.X)
+                      + sa.Z * (sb.X * sc.Y - sb.Y * sc.X)) / 6.0;
             // Positive and negative parts are summed separately, and each negative one is counted
             // as a mixed-orientation triangle.
             if (v >= 0) signed += v; else { signedNeg += -v; result.MixedOrientationTriangles++; }
@@ -119,7 +125,7 @@ public static class SurfaceMeshVolume
 
         // 复用格网积分
         var vol = SurfaceVolume.ToPlane(surface, baseZ, options);
-        result.Volume = Math.Round(vol.Fill - vol.Cut, 6);
+        result.Volume = Math.Round(Math.Max(0, vol.Fill - vol.Cut), 6);
         result.SurfaceArea = surface.Stats.SurfaceArea;
         result.TriangleCount = surface.Triangles.Count;
         // The base elevation is included so the reported Z range reaches down to the plane.
