@@ -210,6 +210,11 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             }
 
             double arcAngle = 2d * Math.Asin(half);
+            // An obtuse turn at mid means mid lies on the arc longer than half a circle.
+            if (a1 * b1 + a2 * b2 < 0)
+            {
+                arcAngle = TwoPi - arcAngle;
+            }
             double bulge = Math.Tan(arcAngle / 4d);
             // Sign follows the turn: counterclockwise gives a positive bulge, clockwise a negative
             // one.
@@ -226,7 +231,12 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             string sign = station < 0 ? "-" : string.Empty;
             double s = Math.Abs(station);
             int km = (int)Math.Floor(s / 1000d);
-            double rest = s - km * 1000d;
+            double rest = Math.Round(s - km * 1000d, 3);
+            if (rest >= 1000d)
+            {
+                km++;
+                rest -= 1000d;
+            }
             return string.Format(CultureInfo.InvariantCulture, "{0}K{1}+{2:000.000}", sign, km, rest);
         }
 
