@@ -653,7 +653,9 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             // rows.
             if (vertical is null || options.TableRows <= 0)
             {
-                sheet.Warnings.Add("没有纵曲线，竖曲线要素表为空");
+                sheet.Warnings.Add(vertical is null
+                    ? "没有纵曲线，竖曲线要素表为空"
+                    : "要素表行数设为 0，竖曲线要素表为空");
                 return;
             }
 
