@@ -49,10 +49,14 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                 // that need a clean list must sort and dedupe it themselves.
                 foreach (Runoff runoff in _runoffs)
                 {
-                    yield return runoff.StartStation;
-                    yield return runoff.FullStart;
-                    yield return runoff.FullEnd;
-                    yield return runoff.EndStation;
+                    if (runoff.HasSuperElevation)
+                    {
+                        yield return runoff.StartStation;
+                        yield return runoff.FullStart;
+                        yield return runoff.FullEnd;
+                        yield return runoff.EndStation;
+                    }
+
                     if (runoff.WidenWidth > 1e-9)
                     {
                         yield return runoff.WidenStart;
