@@ -239,8 +239,8 @@ public sealed class StationConverter
         // total is zero.
         lines.Add(string.Format(
             CultureInfo.InvariantCulture,
-            "累计断链量 {0:+0.###;-0.###;0} m（总里程 = 末桩 − 起桩 {0:+0.###;-0.###;0}）",
-            TotalDelta));
+            "累计断链量 {0:+0.###;-0.###;0} m（总里程 = 末桩 − 起桩 {1:+0.###;-0.###;0}）",
+            TotalDelta, 0.0 - TotalDelta));
         return lines;
     }
 
