@@ -204,7 +204,8 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             {
                 dictionary.UpgradeOpen();
             }
-            dictionary.Remove(id);
+            ObjectId removedId = dictionary.Remove(id);
+            transaction.GetObject(removedId, OpenMode.ForWrite).Erase();
             return true;
         }
 
