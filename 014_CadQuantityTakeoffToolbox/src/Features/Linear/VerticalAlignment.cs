@@ -322,15 +322,20 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             }
 
             // Curves are in station order, so checking neighbours is enough to reject overlaps;
-            // curves that touch within 1e-6 are allowed.
+            // curves that touch within 1e-6 are allowed. A point without a curve occupies just
+            // its own station, and only where the grade changes there (the last point never does).
             for (int index = 1; index < vertical._curves.Count; index++)
             {
                 VerticalCurve prev = vertical._curves[index - 1];
                 VerticalCurve curve = vertical._curves[index];
-                if (prev.HasCurve && curve.HasCurve && prev.StationEnd > curve.StationStart + 1e-6)
+                double prevEnd = prev.HasCurve ? prev.StationEnd : prev.Station;
+                double curveStart = curve.HasCurve ? curve.StationStart : curve.Station;
+                bool prevBreaks = prev.HasCurve || Math.Abs(prev.GradeChange) > 1e-12;
+                bool curveBreaks = curve.HasCurve || Math.Abs(curve.GradeChange) > 1e-12;
+                if (prevBreaks && curveBreaks && prevEnd > curveStart + 1e-6)
                 {
                     error = $"竖曲线 {prev.Index} 与 {curve.Index} 重叠：" +
-                        $"{AlignmentMath.FormatStation(prev.StationEnd)} > {AlignmentMath.FormatStation(curve.StationStart)}";
+                        $"{AlignmentMath.FormatStation(prevEnd)} > {AlignmentMath.FormatStation(curveStart)}";
                     return null!;
                 }
             }
