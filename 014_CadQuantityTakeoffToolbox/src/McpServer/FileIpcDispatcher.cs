@@ -17,14 +17,14 @@ namespace CadQuantityTakeoffToolbox.McpServer
             Directory.CreateDirectory(inDir);
             Directory.CreateDirectory(outDir);
 
-            // Names sort ordinally, so only the last one is handled per call; the rest wait for
+            // Names sort ordinally, so only the first one is handled per call; the rest wait for
             // later calls.
             var files = Directory.GetFiles(inDir, "cadqto_cmd_*.json")
                 .OrderBy(f => f)
                 .ToArray();
             if (files.Length == 0) return;
 
-            var file = files[files.Length - 1];
+            var file = files[0];
             // Fallback id from the file name, used if the body is unreadable or carries no usable
             // request_id.
             var requestId = Path.GetFileNameWithoutExtension(file).Replace("cadqto_cmd_", "");
