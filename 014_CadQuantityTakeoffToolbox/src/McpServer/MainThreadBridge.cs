@@ -43,6 +43,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // On timeout the job stays queued and may still run later, with its result discarded.
             if (!job.Done.WaitOne(timeoutMs))
                 throw new TimeoutException("Main-thread dispatch timed out (AutoCAD not idle?)");
+            job.Done.Dispose();
             // Rethrowing here loses the original stack trace of the worker's exception.
             if (job.Error != null) throw job.Error;
             return (T)job.Result!;
