@@ -27,7 +27,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         ///   terrain_get    读回一张地形;可带 x,y 查该点高程。
         ///   terrain_delete 按编号删除。
         ///
-        /// 编号默认 "T" + (当图已有地形数 + 1);也可以显式传 id。
+        /// 编号默认 "T" + (当图已有地形数 + 1),已占用则顺延;也可以显式传 id。
         /// </summary>
         private bool TryExecuteTerrain(string name, JsonElement? paramsEl, out object result)
         {
@@ -78,11 +78,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
             if (options.ContourStep < 0)
                 return TerrainError("contour_step 不能为负（0 = 只取折线顶点）");
 
-            // 编号:默认 "T" + 已有数量 + 1
+            // 编号:默认 "T" + 已有数量 + 1,已占用则顺延
             List<TerrainRecord> existing = TerrainStore.ReadAll(db);
-            // The guess comes from the number of stored records. With two terrains already stored
-            // it is "T3". The invariant culture keeps the digits plain.
-            string nextIdGuess = "T" + (existing.Count + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            // The guess starts from the number of stored records. With two terrains already stored
+            // it is "T3", moving on while that id is already in use. The invariant culture keeps the digits plain.
+            int nextNo = existing.Count + 1;
+            while (existing.Any(r => string.Equals(r.Id, "T" + nextNo.ToString(System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))) nextNo++;
+            string nextIdGuess = "T" + nextNo.ToString(System.Globalization.CultureInfo.InvariantCulture);
             string id = GetS(point, "id", nextIdGuess);
             // An id that is present but blank falls back to the guess, and the name then defaults
             // to that id.
