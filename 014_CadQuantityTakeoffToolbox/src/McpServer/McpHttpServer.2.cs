@@ -260,7 +260,9 @@ public sealed partial class McpHttpServer
                     // ordinary JsonElement message. The gate's opId moves into params._meta, so
                     // the inner call goes through the same journal path. The fixed id 1 makes the
                     // inner pass return a reply rather than null.
-                    var innerEl = JsonDocument.Parse(JsonSerializer.Serialize(wrapped)).RootElement;
+                    JsonElement innerEl;
+                    using (var innerDoc = JsonDocument.Parse(JsonSerializer.Serialize(wrapped)))
+                        innerEl = innerDoc.RootElement.Clone();
                     // The recursion handles the inner name exactly like a direct tools/call,
                     // including the journal and the choice of thread.
                     var inner2 = Process(innerEl, fullTools);
