@@ -64,12 +64,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 else if (hitDesc) score += 4;
                 else score += 2;
             }
-            // The bonus compares the tokens as given with the lowercased name, first joined by
+            // The bonus compares the lowercased tokens with the lowercased name, first joined by
             // underscores, then joined by spaces against the name with its underscores turned into
             // spaces.
-            var joined = string.Join("_", queryTokens);
+            var joined = string.Join("_", queryTokens).ToLowerInvariant();
             if (n == joined) score += 20;
-            else if (n.Replace("_", " ") == string.Join(" ", queryTokens)) score += 15;
+            else if (n.Replace("_", " ") == string.Join(" ", queryTokens).ToLowerInvariant()) score += 15;
             return true;
         }
 
