@@ -153,8 +153,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
             await writer.FlushAsync();
             // A comment line is sent every 15 s to keep the connection alive. The loop ends only
             // when a write fails after the client disconnects, and then the session is dropped.
-            try { while (true) { await Task.Delay(15000); await writer.WriteAsync(": keep-alive\n\n"); await writer.FlushAsync(); } }
-            catch { lock (_gate) _sse.Remove(session); }
+            try { while (true) { await Task.Delay(15000); lock (writer) { writer.Write(": keep-alive\n\n"); writer.Flush(); } } }
+            catch { lock (_gate) _sse.Remove(session); try { writer.Dispose(); } catch { } try { rsp.Close(); } catch { } }
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 // still returns 202.
                 if (w != null)
                 {
-                    try { await w.WriteAsync("event: message\ndata: " + JsonSerializer.Serialize(reply) + "\n\n"); await w.FlushAsync(); }
+                    try { lock (w) { w.Write("event: message\ndata: " + JsonSerializer.Serialize(reply) + "\n\n"); w.Flush(); } }
                     catch (Exception ex) { AppendErr("push: " + ex.Message); }
                 }
             }
@@ -225,7 +225,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             }
             else if (method != "ping")
             {
-                if (string.IsNullOrEmpty(sessionId) || !_sessions.ContainsKey(sessionId))
+                if (string.IsNullOrEmpty(sessionId) || !HasSession(sessionId))
                 {
                     // A missing or unknown session is answered with JSON-RPC code -32001 and HTTP
                     // 400, with a null id because the request id is not echoed back.
@@ -283,7 +283,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             AddCors(ctx);
             var sessionId = ctx.Request.Headers["Mcp-Session-Id"];
             // An unknown or missing session gets 400 here, not the JSON-RPC -32001 used by POST.
-            if (string.IsNullOrEmpty(sessionId) || !_sessions.ContainsKey(sessionId))
+            if (string.IsNullOrEmpty(sessionId) || !HasSession(sessionId))
             { ctx.Response.StatusCode = 400; ctx.Response.Close(); return; }
 
             ctx.Response.ContentType = "text/event-stream";
@@ -298,6 +298,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 { await Task.Delay(15000, _cts.Token); await writer.WriteAsync(": keep-alive\n\n"); await writer.FlushAsync(); }
             }
             catch { }
+            finally
+            {
+                try { writer.Dispose(); } catch { }
+                try { ctx.Response.Close(); } catch { }
+            }
         }
 
         private async Task DeleteMcp(HttpListenerContext ctx)
@@ -308,6 +313,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
             if (!string.IsNullOrEmpty(sessionId)) lock (_gate) _sessions.Remove(sessionId);
             ctx.Response.StatusCode = 200;
             ctx.Response.Close();
+        }
+
+        private bool HasSession(string sessionId)
+        {
+            lock (_gate) return _sessions.ContainsKey(sessionId);
         }
 
         private void OptionsMcp(HttpListenerContext ctx)
@@ -413,7 +423,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     }
                     // entity_get_active_command only reads command-line state, so it also stays
                     // off the main thread, where it would queue behind the command it inspects.
-                    if (name == "entity_get_active_command" && args.HasValue)
+                    if (name == "entity_get_active_command")
                     {
                         var body = _engine.ExecuteTool(name, args);
                         // String results are passed through verbatim as the text content. Any
