@@ -280,8 +280,11 @@ public sealed partial class McpHttpServer
 
         // The first event announces the POST URL for this session, as the legacy transport
         // expects.
-        await writer.WriteAsync("event: endpoint\ndata: /messages?sessionId=" + session + "\n\n");
-        await writer.FlushAsync();
+        lock (writer)
+        {
+            writer.Write("event: endpoint\ndata: /messages?sessionId=" + session + "\n\n");
+            writer.Flush();
+        }
 
         try
         {
@@ -290,8 +293,11 @@ public sealed partial class McpHttpServer
                 // The stream stays open, sending a comment line every 15 seconds; the first failed
                 // write means the client has left, and the writer is then removed.
                 await Task.Delay(15000);
-                await writer.WriteAsync(": keep-alive\n\n");
-                await writer.FlushAsync();
+                lock (writer)
+                {
+                    writer.Write(": keep-alive\n\n");
+                    writer.Flush();
+                }
             }
         }
         catch
@@ -299,6 +305,23 @@ public sealed partial class McpHttpServer
             lock (_gate)
             {
                 _sse.Remove(session);
+            }
+            lock (writer)
+            {
+                try
+                {
+                    writer.Dispose();
+                }
+                catch
+                {
+                }
+            }
+            try
+            {
+                response.Close();
+            }
+            catch
+            {
             }
         }
     }
@@ -343,8 +366,11 @@ public sealed partial class McpHttpServer
             {
                 try
                 {
-                    await writer.WriteAsync("event: message\ndata: " + JsonSerializer.Serialize(response) + "\n\n");
-                    await writer.FlushAsync();
+                    lock (writer)
+                    {
+                        writer.Write("event: message\ndata: " + JsonSerializer.Serialize(response) + "\n\n");
+                        writer.Flush();
+                    }
                 }
                 catch (Exception exception)
                 {
@@ -411,7 +437,12 @@ public sealed partial class McpHttpServer
         }
         else if (method != "ping")
         {
-            if (string.IsNullOrEmpty(session) || !_sessions.ContainsKey(session))
+            bool known;
+            lock (_gate)
+            {
+                known = !string.IsNullOrEmpty(session) && _sessions.ContainsKey(session);
+            }
+            if (!known)
             {
                 // Unknown or missing sessions get -32001 with HTTP 400, and the request is not
                 // processed.
@@ -480,7 +511,12 @@ public sealed partial class McpHttpServer
         AddCors(ctx);
         string session = ctx.Request.Headers["Mcp-Session-Id"];
         // A GET without a session that initialize issued gets 400.
-        if (string.IsNullOrEmpty(session) || !_sessions.ContainsKey(session))
+        bool known;
+        lock (_gate)
+        {
+            known = !string.IsNullOrEmpty(session) && _sessions.ContainsKey(session);
+        }
+        if (!known)
         {
             ctx.Response.StatusCode = 400;
             ctx.Response.Close();
@@ -506,6 +542,23 @@ public sealed partial class McpHttpServer
         }
         catch
         {
+        }
+        finally
+        {
+            try
+            {
+                writer.Dispose();
+            }
+            catch
+            {
+            }
+            try
+            {
+                ctx.Response.Close();
+            }
+            catch
+            {
+            }
         }
     }
 
