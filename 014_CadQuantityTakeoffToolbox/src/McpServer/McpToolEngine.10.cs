@@ -76,7 +76,7 @@ public sealed partial class McpToolEngine
             }
             sb.Append(";elev=").Append(pl.Elevation.ToString("F6", inv));
         }
-        else if (ent is DBText txt)
+        else if (ent is DBText txt && ent is not AttributeReference)
         {
             // Text is compared after CmpNorm, so edits that only change line breaks or runs of
             // spaces give equal fingerprints, while a height change still differs.
@@ -510,12 +510,18 @@ public sealed partial class McpToolEngine
             }
         };
         Application.Idle += handler;
-        // On timeout the handler is unsubscribed and a timeout text is returned instead of a
-        // result.
+        // On timeout before the work has started, the handler is unsubscribed and a timeout text
+        // is returned instead of a result; work already started is waited for.
         if (!done.Wait(timeoutMs))
         {
-            try { Application.Idle -= handler!; } catch { }
-            return "等待 AutoCAD 空闲超时（" + timeoutMs + "ms），主线程没拿到执行机会";
+            bool started;
+            lock (gate) { started = handled; handled = true; }
+            if (!started)
+            {
+                try { Application.Idle -= handler!; } catch { }
+                return "等待 AutoCAD 空闲超时（" + timeoutMs + "ms），主线程没拿到执行机会";
+            }
+            done.Wait();
         }
         // An exception from work becomes a message string rather than propagating. A null result
         // passes through unchanged, which callers read as success.
