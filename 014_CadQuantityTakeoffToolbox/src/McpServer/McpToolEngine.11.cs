@@ -74,7 +74,10 @@ public sealed partial class McpToolEngine
                     // This check runs before anything is erased, so returning here discards the
                     // uncommitted transaction and the block keeps its old content.
                     if (ent is BlockReference blockRef && blockRef.BlockTableRecord == btrId)
+                    {
+                        foreach (Entity made in clones) made.Dispose();
                         return EditFail("invalid_input", "来源里有引用本块自身的块参照，重定义会形成自引用（CAD 会直接拒）", null);
+                    }
                     // Only the copies go into the block; the source entities stay where they are
                     // in the drawing.
                     var clone = (Entity)ent.Clone();
