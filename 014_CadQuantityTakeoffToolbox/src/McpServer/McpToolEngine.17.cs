@@ -396,7 +396,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     {
                         ok = true, block = block, tag = tag,
                         handle = newId.IsNull ? null : newId.Handle.ToString(),
-                        prompt = ad2.Prompt, defaultValue = defVal ?? "",
+                        prompt = string.IsNullOrEmpty(prompt) ? tag : prompt, defaultValue = defVal ?? "",
                         position = new double[] { x, y }, height = h,
                         constant = constant, invisible = invisible, verify = verify, preset = preset,
                         attdefCount = totalDefs,
