@@ -235,7 +235,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
                                 var expPos = ad.Position.TransformBy(br.BlockTransform);
                                 // SopPtEq compares each axis separately within GeomTolAng, so
                                 // drift smaller than that does not count as a change.
-                                if (!SopPtEq(att.Position, expPos, GeomTolAng)) { att.Position = expPos; changed = true; }
+                                if (!att.IsDefaultAlignment)
+                                {
+                                    // Non-left justification: placement follows the alignment point.
+                                    var expAlign = ad.AlignmentPoint.TransformBy(br.BlockTransform);
+                                    if (!SopPtEq(att.AlignmentPoint, expAlign, GeomTolAng)) { att.AlignmentPoint = expAlign; att.AdjustAlignment(db); changed = true; }
+                                }
+                                else if (!SopPtEq(att.Position, expPos, GeomTolAng)) { att.Position = expPos; changed = true; }
                                 // Expected height is the definition height times sy, so height 2.5
                                 // on a reference scaled 3 in Y gives 7.5. A non-positive result
                                 // leaves the height alone, and differences within GeomTolAng are
