@@ -85,7 +85,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             var fname = db.Filename ?? "";
             bool hasOriginal = !string.IsNullOrEmpty(db.OriginalFileName);
             bool looksTemplate = string.IsNullOrEmpty(db.OriginalFileName)
-                            || fname.IndexOf("acad", StringComparison.OrdinalIgnoreCase) >= 0
+                            || System.IO.Path.GetFileName(fname).StartsWith("acad", StringComparison.OrdinalIgnoreCase)
                             || (fname.IndexOf("Drawing", StringComparison.OrdinalIgnoreCase) >= 0
                                 && !fname.Contains(":"));
             if (!(hasOriginal && !looksTemplate)) {
@@ -108,7 +108,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             if (!System.IO.File.Exists(pathP))
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="file not found" });
             return RunInDoc<string>(() => {
-                var d=Autodesk.AutoCAD.ApplicationServices.DocumentCollectionExtension.Open(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, pathP, true);
+                var d=Autodesk.AutoCAD.ApplicationServices.DocumentCollectionExtension.Open(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, pathP, false);
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument=d;
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=true, handle=d.Database.CurrentSpaceId.Handle.ToString() });
             });
@@ -180,7 +180,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     }
                     catch (Exception ex2) { return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error=nm2 + ": " + ex2.Message }); }
                 }
-                return System.Text.Json.JsonSerializer.Serialize(new { ok=true, scope=(all?"all":"active"), closed=n, saved=false });
+                return System.Text.Json.JsonSerializer.Serialize(new { ok=true, scope=(all?"all":"active"), closed=n, saved=save });
             } catch (Exception ex) { return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error=ex.Message }); }
         }
         public string DrawingExport(System.Text.Json.JsonElement point) {
