@@ -146,7 +146,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         def.SetUnderlayItem(path, path, item);
                         def.Load("");
                     }
-                    catch (Exception ex) { return new { ok = false, kind = "engine", message = "底图定义初始化失败：" + ex.Message, hint = "GetFile 能读但 Load 失败，通常是权限或字体/编解码缺失" }; }
+                    catch (Exception ex) { def.Dispose(); return new { ok = false, kind = "engine", message = "底图定义初始化失败：" + ex.Message, hint = "GetFile 能读但 Load 失败，通常是权限或字体/编解码缺失" }; }
                     // SetAt adds the definition to the database and gives it its ObjectId.
                     // AddNewlyCreatedDBObject registers it with the transaction. Both are needed
                     // before the reference below can point at it.
