@@ -469,6 +469,8 @@ public sealed partial class McpToolEngine
             List<Entity> list3 = new();
             Dictionary<string, int> dictionary = new(StringComparer.Ordinal);
             int num2 = 0;
+            HashSet<Entity> boundaryEntities = new();
+            HashSet<Entity> fillEntities = new();
             foreach (var (_, solid4) in list)
             {
                 Array segbars = null;
@@ -511,6 +513,14 @@ public sealed partial class McpToolEngine
                         if (!(entity == null))
                         {
                             list3.Add(entity);
+                            if (array2 == segbars)
+                            {
+                                boundaryEntities.Add(entity);
+                            }
+                            else if (array2 == vertex)
+                            {
+                                fillEntities.Add(entity);
+                            }
                             string fullName = entity.GetType().Name;
                             // Tallies by type; for example, two Regions and a Line give {Region:
                             // 2, Line: 1}.
@@ -546,8 +556,10 @@ public sealed partial class McpToolEngine
             bool flag4 = false;
             Point3d point3d3 = new(double.MaxValue, double.MaxValue, double.MaxValue);
             Point3d point3d4 = new(double.MinValue, double.MinValue, double.MinValue);
-            // Only Region, Hatch and closed Polyline entities add area, but every entity widens
+            // Only Region, Hatch and closed Polyline entities from the intersection fill (or the
+            // intersection boundary when there is no fill) add area, but every entity widens
             // the extents.
+            HashSet<Entity> areaEntities = fillEntities.Count > 0 ? fillEntities : boundaryEntities;
             foreach (Entity item3 in list3)
             {
                 double num5 = 0.0;
@@ -587,7 +599,7 @@ public sealed partial class McpToolEngine
                 }
                 // For example, a Region of 12.5 and a closed polyline of 3.5 give area 16 with
                 // areaParts 2. An area read that throws contributes nothing.
-                if (flag5)
+                if (flag5 && areaEntities.Contains(item3))
                 {
                     num3 += num5;
                     num4++;
