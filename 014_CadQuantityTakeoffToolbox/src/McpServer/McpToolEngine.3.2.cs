@@ -361,20 +361,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // The command is queued from a background task after a short delay so this method can
             // return to its polling loop; the route text ends in a newline so the command line
             // runs it as if Enter were pressed.
+            string sendError = null;
             System.Threading.Tasks.Task.Run(async () =>
             {
                 await System.Threading.Tasks.Task.Delay(50);
 
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(() =>
+                sendError = RunOnUiThread(() =>
                 {
-                    try
-                    {
-                        documentManager.MdiActiveDocument.SendStringToExecute(route + "\n", true, false, false);
-                    }
-                    catch
-                    {
-                    }
-                });
+                    documentManager.MdiActiveDocument.SendStringToExecute(route + "\n", true, false, false);
+                    return null;
+                }, timeoutMs);
             });
 
             // The deadline is fixed once, so the whole wait is bounded by timeoutMs however long
@@ -387,6 +383,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
             {
                 System.Threading.Thread.Sleep(250);
                 attempts++;
+                if (sendError != null)
+                {
+                    return FailDict(sendError);
+                }
 
                 var windows = Ui.ListWindows(pid)
                     .Where(window => window.Visible && !string.IsNullOrEmpty(window.Title))
