@@ -16,6 +16,7 @@ using System.Text;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Acad = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace CadQuantityTakeoffToolbox.McpServer
@@ -261,10 +262,14 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 try
                 {
                     double d;
-                    // Text that parses as an invariant number is sent as a double, so "4" goes as
-                    // 4.0 and "1e3" as 1000.0. Anything else, such as "abc", is sent as the
-                    // string.
-                    if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
+                    int i;
+                    var cur = Acad.GetSystemVariable(name);
+                    // Integer text for an integer variable is sent in that variable's own type.
+                    // Other text that parses as an invariant number is sent as a double, so "1e3"
+                    // goes as 1000.0. Anything else, such as "abc", is sent as the string.
+                    if ((cur is short || cur is int) && int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
+                        Acad.SetSystemVariable(name, Convert.ChangeType(i, cur.GetType(), CultureInfo.InvariantCulture));
+                    else if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                         Acad.SetSystemVariable(name, d);
                     else
                         Acad.SetSystemVariable(name, raw);
@@ -487,6 +492,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                             // Each value is reported as its type code name and its ToString text.
                             list.Add(new { type = vv.TypeCode.ToString(), value = vv.Value == null ? null : vv.Value.ToString() });
                         }
+                        rb.Dispose();
                     }
                     t.Commit();
                     return new { ok = true, handle, count = list.Count, values = list };
@@ -538,15 +544,15 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         // type is lower-cased and defaults to string when it is absent.
                         string tp = el.TryGetProperty("type", out var tel) ? (tel.GetString() ?? "string").ToLowerInvariant() : "string";
                         JsonElement vel; el.TryGetProperty("value", out vel);
-                        // int maps to 1071, real to 1040, and point to three entries, 1011, 1021
-                        // and 1031, taken from a three-element array. Anything else, including an
+                        // int maps to 1071, real to 1040, and point to one 1011 entry holding a 3D
+                        // point taken from a three-element array. Anything else, including an
                         // unknown type, becomes a 1000 string. A non-string value is stored as its
                         // JSON text, so {"type":"string","value":12} stores "12".
                         switch (tp)
                         {
                             case "int": items.Add(new TypedValue(1071, vel.GetInt32())); break;
                             case "real": items.Add(new TypedValue(1040, vel.GetDouble())); break;
-                            case "point": items.Add(new TypedValue(1011, vel[0].GetDouble())); items.Add(new TypedValue(1021, vel[1].GetDouble())); items.Add(new TypedValue(1031, vel[2].GetDouble())); break;
+                            case "point": items.Add(new TypedValue(1011, new Point3d(vel[0].GetDouble(), vel[1].GetDouble(), vel[2].GetDouble()))); break;
                             default: items.Add(new TypedValue(1000, vel.ValueKind == JsonValueKind.String ? vel.GetString() : vel.ToString())); break;
                         }
                     }
@@ -555,14 +561,14 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     Entity ent;
                     try { ent = (Entity)t2.GetObject(id, OpenMode.ForWrite); }
                     catch (Exception oe) { return new { ok = false, step = "open", message = oe.Message }; }
-                    var rb = new ResultBuffer(items.ToArray());
+                    using (var rb = new ResultBuffer(items.ToArray()))
                     // Assigning XData with a leading app entry replaces that app's data on the
                     // entity, and data under other app names stays.
                     try { ent.XData = rb; }
                     catch (Exception ax) { return new { ok = false, step = "assign", message = ax.Message, codes = items.Select(x => x.TypeCode).ToArray() }; }
                     t2.Commit();
                     // count includes the leading app entry, so two plain values give 3 and one
-                    // point gives 4.
+                    // point gives 2.
                     return new { ok = true, handle, app, count = items.Count };
                 }
                 finally { if (t2 != null) t2.Dispose(); }
