@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using System.Globalization;
 
 namespace CadQuantityTakeoffToolbox.McpServer
 {
@@ -58,10 +59,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
                             {
                                 try
                                 {
-                                    Autodesk.AutoCAD.Geometry.Point3d[] pts = new Autodesk.AutoCAD.Geometry.Point3d[] { msd.GetPointAt(0), msd.GetPointAt(1), msd.GetPointAt(2), msd.GetPointAt(3) };
+                                    Autodesk.AutoCAD.Geometry.Point3d[] pts = new Autodesk.AutoCAD.Geometry.Point3d[] { msd.GetPointAt(0), msd.GetPointAt(1), msd.GetPointAt(3), msd.GetPointAt(2) };
                                     double ssum = 0;
                                     // This is the shoelace sum over the four corners taken in
-                                    // index order; the square (0,0),(2,0),(2,2),(0,2) sums to 8
+                                    // outline order (0,1,3,2); the square (0,0),(2,0),(2,2),(0,2) sums to 8
                                     // and gives area 4.
                                     for (int si = 0; si < 4; si++) { Autodesk.AutoCAD.Geometry.Point3d a = pts[si]; Autodesk.AutoCAD.Geometry.Point3d b = pts[(si + 1) % 4]; ssum += (a.X * b.Y) - (b.X * a.Y); }
                                     // Abs makes the area independent of whether the corners wind
@@ -149,9 +150,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         // case-sensitive.
                         if (t != null) { if (find.Length > 0 && t.TextString.Contains(find)) { { Autodesk.AutoCAD.DatabaseServices.DBObject tW = t; tW.UpgradeOpen(); } t.TextString = t.TextString.Replace(find, repl); changed.Add(id.Handle.ToString()); } o.Dispose(); continue; }
                         Autodesk.AutoCAD.DatabaseServices.MText mtx = o as Autodesk.AutoCAD.DatabaseServices.MText;
-                        // The search runs on the plain Text, and Contents is overwritten with the
-                        // replaced plain text.
-                        if (mtx != null && find.Length > 0 && mtx.Text.Contains(find)) { { Autodesk.AutoCAD.DatabaseServices.DBObject mW = mtx; mW.UpgradeOpen(); } mtx.Contents = mtx.Text.Replace(find, repl); changed.Add(id.Handle.ToString()); }
+                        // The search runs on the plain Text; the replacement is made inside Contents
+                        // when the string appears there literally, keeping its formatting.
+                        if (mtx != null && find.Length > 0 && mtx.Text.Contains(find)) { { Autodesk.AutoCAD.DatabaseServices.DBObject mW = mtx; mW.UpgradeOpen(); } mtx.Contents = mtx.Contents.Contains(find) ? mtx.Contents.Replace(find, repl) : mtx.Text.Replace(find, repl); changed.Add(id.Handle.ToString()); }
                         o.Dispose();
                     }
                     tr.Commit();
@@ -341,19 +342,19 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         Autodesk.AutoCAD.DatabaseServices.Line ln = e as Autodesk.AutoCAD.DatabaseServices.Line;
                         // Y is negated because SVG's y axis points down while the drawing's points
                         // up; (3,4) is drawn at (3,-4).
-                        if (ln != null) shapes.Add("<line x1=\"" + ln.StartPoint.X + "\" y1=\"" + (-ln.StartPoint.Y) + "\" x2=\"" + ln.EndPoint.X + "\" y2=\"" + (-ln.EndPoint.Y) + "\" stroke=\"black\"/>");
+                        if (ln != null) shapes.Add("<line x1=\"" + SvgNum(ln.StartPoint.X) + "\" y1=\"" + SvgNum(-ln.StartPoint.Y) + "\" x2=\"" + SvgNum(ln.EndPoint.X) + "\" y2=\"" + SvgNum(-ln.EndPoint.Y) + "\" stroke=\"black\"/>");
                         Autodesk.AutoCAD.DatabaseServices.Circle c = e as Autodesk.AutoCAD.DatabaseServices.Circle;
-                        if (c != null) shapes.Add("<circle cx=\"" + c.Center.X + "\" cy=\"" + (-c.Center.Y) + "\" r=\"" + c.Radius + "\" stroke=\"black\" fill=\"none\"/>");
+                        if (c != null) shapes.Add("<circle cx=\"" + SvgNum(c.Center.X) + "\" cy=\"" + SvgNum(-c.Center.Y) + "\" r=\"" + SvgNum(c.Radius) + "\" stroke=\"black\" fill=\"none\"/>");
                         Autodesk.AutoCAD.DatabaseServices.Ellipse el = e as Autodesk.AutoCAD.DatabaseServices.Ellipse;
                         // Ellipses are emitted as circles whose radius is RadiusRatio times
                         // MajorRadius.
-                        if (el != null) shapes.Add("<circle cx=\"" + el.Center.X + "\" cy=\"" + (-el.Center.Y) + "\" r=\"" + (el.RadiusRatio * el.MajorRadius) + "\" stroke=\"black\" fill=\"none\"/>");
+                        if (el != null) shapes.Add("<circle cx=\"" + SvgNum(el.Center.X) + "\" cy=\"" + SvgNum(-el.Center.Y) + "\" r=\"" + SvgNum(el.RadiusRatio * el.MajorRadius) + "\" stroke=\"black\" fill=\"none\"/>");
                         Autodesk.AutoCAD.DatabaseServices.Hatch h = e as Autodesk.AutoCAD.DatabaseServices.Hatch;
                         if (h != null) shapes.Add("<!-- hatch -->");
                         Autodesk.AutoCAD.DatabaseServices.Polyline pl = e as Autodesk.AutoCAD.DatabaseServices.Polyline;
                         // Polyline vertices are emitted as straight segments, and the shape is not
                         // closed.
-                        if (pl != null) { var pts = new System.Collections.Generic.List<string>(); for (int i = 0; i < pl.NumberOfVertices; i++) { var pt = pl.GetPoint2dAt(i); pts.Add(pt.X + "," + (-pt.Y)); } shapes.Add("<polyline points=\"" + string.Join(" ", pts) + "\" stroke=\"black\" fill=\"none\"/>"); }
+                        if (pl != null) { var pts = new System.Collections.Generic.List<string>(); for (int i = 0; i < pl.NumberOfVertices; i++) { var pt = pl.GetPoint2dAt(i); pts.Add(SvgNum(pt.X) + "," + SvgNum(-pt.Y)); } shapes.Add("<polyline points=\"" + string.Join(" ", pts) + "\" stroke=\"black\" fill=\"none\"/>"); }
                     }
                     // The viewBox is fixed at -10..10 on both axes, so only geometry inside that
                     // square is visible at 800x800.
@@ -406,6 +407,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         private static double DegToRad(double d) { return d * Math.PI / 180.0; }
+
+        private static string SvgNum(double v) { return v.ToString(CultureInfo.InvariantCulture); }
 
         /// <summary>
         /// Precedence: a nested object under key, then the dotted key, then the flat key, and 0
