@@ -490,9 +490,9 @@ public sealed partial class McpToolEngine
         var pendings = _pendingCommands.ToArray();
         if (pendings.Length > 0) pendingHandle = pendings[0].Key;
 
-        // Bit 16 is read into isLisp, reported as has_modal_dialog and counted as blocking, e.g. a
-        // raw value of 16 alone gives has_active_command true.
-        bool isLisp = (cmdActiveRaw & 16) != 0;
+        // Bit 8 (dialog box) is read into isLisp, reported as has_modal_dialog and counted as
+        // blocking, e.g. a raw value of 8 alone gives has_active_command true.
+        bool isLisp = (cmdActiveRaw & 8) != 0;
         bool transparentActive = (cmdActiveRaw & 2) != 0;
 
         int cmdActiveBits = 0;
@@ -540,7 +540,7 @@ public sealed partial class McpToolEngine
         // file_dialog_enabled is true unless FILEDIA and ATTDIA are both "0", e.g. FILEDIA 0 with
         // ATTDIA 1 still gives true.
         bool clipboardPending = (fileDia != "0" || attDia != "0");
-        // Any one of the command bit, a non-quiescent editor or bit 16 marks the command line as
+        // Any one of the command bit, a non-quiescent editor or bit 8 marks the command line as
         // busy.
         bool blocked = cmdActive || !isQuiescent || isLisp;
         // is_interactive_waiting needs both the command bit and at least one pending job.
