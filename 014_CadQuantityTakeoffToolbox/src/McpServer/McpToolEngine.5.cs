@@ -443,17 +443,17 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>Pick a save target. Prefer Database.Filename when it looks like a real saved drawing; otherwise fall back on what
-        /// this session last saved for this document. For a template-based new document (Filename contains acad, e.g. acad.dwt / acadiso.dwt) and
+        /// this session last saved for this document. For a template-based new document (file name starts with acad, e.g. acad.dwt / acadiso.dwt) and
         /// nothing remembered yet, return null — never call db.Save() on a template.</summary>
         private static string ResolveSaveTarget(Document doc, Database db)
         {
             // A null Filename is treated as an empty string, so the name checks below never throw.
             string fn = db.Filename ?? "";
-            // A name counts as a real drawing path only when OriginalFileName is set, Filename has
-            // no "acad" in any case, and it is not a colon-less name containing "Drawing". So
+            // A name counts as a real drawing path only when OriginalFileName is set, Filename's
+            // file name does not start with "acad" in any case, and it is not a colon-less name containing "Drawing". So
             // "C:\jobs\plan.dwg" passes, while "Drawing1.dwg" and "...\acadiso.dwt" do not.
             bool dbHasPath = !string.IsNullOrEmpty(db.OriginalFileName)
-                && (fn.IndexOf("acad", StringComparison.OrdinalIgnoreCase) < 0)
+                && !Path.GetFileName(fn).StartsWith("acad", StringComparison.OrdinalIgnoreCase)
                 && !(fn.IndexOf("Drawing", StringComparison.OrdinalIgnoreCase) >= 0 && !fn.Contains(":"));
             if (dbHasPath) { return fn; }
             string remembered;
@@ -613,6 +613,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 foreach (Document doc in snapshot)
                 {
                     if (!all && !doc.IsActive) { continue; } // without `all`, only the active drawing is closed
+                    if (closedCount >= snapshot.Count - 1) { break; } // the last open document stays open
                     string nm = doc.Name ?? "?";
                     try
                     {
