@@ -125,7 +125,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                                                 && (string.IsNullOrEmpty(codePrefix) || (it.Code ?? "").StartsWith(codePrefix, StringComparison.OrdinalIgnoreCase))).ToList();
                 // With no count, zero matches is reported as missing with expected 1. With a
                 // count, any other number of matches becomes count_mismatch.
-                if (matched.Count == 0) failures.Add(new { kind, code, codePrefix, reason = "missing", expected = count < 0 ? 1 : count, found = 0 });
+                if (matched.Count == 0 && count != 0) failures.Add(new { kind, code, codePrefix, reason = "missing", expected = count < 0 ? 1 : count, found = 0 });
                 else if (count >= 0 && matched.Count != count) failures.Add(new { kind, code, reason = "count_mismatch", expected = count, found = matched.Count });
 
                 // Volume bounds apply to every matched item separately, and each violation names
