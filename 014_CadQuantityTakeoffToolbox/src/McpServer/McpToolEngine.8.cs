@@ -403,6 +403,16 @@ public sealed partial class McpToolEngine
     // 写扩展数据：注册名 CADQTO。已有 CADQTO 时先把旧值清掉再写，避免叠加
     private static void XlWriteXData(DBObject obj, string value)
     {
+        Database db = obj.Database;
+        Transaction tr = db.TransactionManager.TopTransaction;
+        var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
+        if (!rat.Has(XlAppName))
+        {
+            rat.UpgradeOpen();
+            var ratr = new RegAppTableRecord { Name = XlAppName };
+            rat.Add(ratr);
+            tr.AddNewlyCreatedDBObject(ratr, true);
+        }
         ResultBuffer? old = obj.XData;
         // Scans existing XData for an entry naming XlAppName before anything is written.
         if (old != null && old.AsArray().Length > 0)
