@@ -39,21 +39,23 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // The first pass only scans the string, so when every character is allowed the
             // original string is returned and no builder is allocated.
             bool dirty = false;
-            foreach (char ch in s)
+            for (int i = 0; i < s.Length; i++)
             {
-                if (!IsXmlChar(ch)) { dirty = true; break; }
+                if (char.IsSurrogatePair(s, i)) { i++; continue; }
+                if (!IsXmlChar(s[i])) { dirty = true; break; }
             }
             if (!dirty) return s;
             var sb = new StringBuilder(s.Length);
-            foreach (char ch in s)
+            for (int i = 0; i < s.Length; i++)
             {
-                if (IsXmlChar(ch)) sb.Append(ch);
+                if (char.IsSurrogatePair(s, i)) { sb.Append(s, i, 2); i++; continue; }
+                if (IsXmlChar(s[i])) sb.Append(s[i]);
             }
             return sb.ToString();
 
             // The allowed set is tab, line feed, carriage return, U+0020 to U+D7FF and U+E000 to
-            // U+FFFD. Each UTF-16 half of a surrogate pair falls between those ranges, so a
-            // character written as a pair is removed whole.
+            // U+FFFD, plus characters above U+FFFF. A well-formed surrogate pair is kept whole,
+            // while a lone UTF-16 half falls between those ranges and is removed.
             static bool IsXmlChar(char ch) =>
                 ch == '\t' || ch == '\n' || ch == '\r' || (ch >= ' ' && ch <= '\uD7FF') || (ch >= '\uE000' && ch <= '\uFFFD');
         }
