@@ -107,7 +107,7 @@ public sealed partial class McpToolEngine
                 // Degrees per item converted to radians; copies run from i = 1 to count - 1
                 // because item 0 is the original. fillAngle = 360 and count = 4 give copies at
                 // 90°, 180° and 270°.
-                var step = request.fillAngle / request.count * Math.PI / 180;
+                var step = request.fillAngle / (Math.Abs(request.fillAngle) >= 360 ? request.count : request.count - 1) * Math.PI / 180;
                 for (var i = 1; i < request.count; i++)
                 {
                     var a = step * i;
@@ -150,7 +150,7 @@ public sealed partial class McpToolEngine
             total = ids.Count + created.Count,
             associative = false,
             note = "副本是普通实体（非 AssociativeArray）；改原件不会带着副本动",
-            polarNote = request.kind == "polar" ? "极轴：步进角 = fillAngle / count（填充 180°/3 项 → 0°/60°/120°），与 -ARRAY 一致" : null,
+            polarNote = request.kind == "polar" ? "极轴：步进角 = fillAngle / (count - 1)，整圆时为 fillAngle / count（填充 180°/3 项 → 0°/90°/180°），与 -ARRAY 一致" : null,
             skipped = failed,
         };
     }
