@@ -195,7 +195,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
       if (sel == null) return CmdOutcome(drv, false, "unexpected_prompt", "TRIM 没有进入选择提示");
       // A cutting-edge or select-all prompt means TRIM ignored the implied selection, because an
       // accepted preselection goes straight to choosing objects to trim.
-      if (sel.IndexOf("剪切边", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("cutting edge", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("全部选择", StringComparison.OrdinalIgnoreCase) >= 0)
+      if ((sel.IndexOf("剪切边", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("cutting edge", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("全部选择", StringComparison.OrdinalIgnoreCase) >= 0)
+          && sel.IndexOf("要修剪", StringComparison.OrdinalIgnoreCase) < 0 && sel.IndexOf("to trim", StringComparison.OrdinalIgnoreCase) < 0)
         return CmdOutcome(drv, false, "preselection_ignored", "TRIM 仍在要求选切割边 —— 隐含选择没被接受（句柄失效 / PICKFIRST=0 / 实体在锁定图层）", "先 entity_select 确认句柄能选中；或改用 '_all' 之外的方式指定切割边");
 
       // The single point picks the object to trim; if TRIM asks again within 2500 ms, an empty
@@ -239,8 +240,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
       // The test matches the broad word for boundary in both languages and also the cutting-edge
       // and select-all prompts, so any edge-selection prompt counts as a preselection that was
       // ignored.
-      if (sel.IndexOf("边界", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("boundary", StringComparison.OrdinalIgnoreCase) >= 0
+      if ((sel.IndexOf("边界", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("boundary", StringComparison.OrdinalIgnoreCase) >= 0
           || sel.IndexOf("剪切边", StringComparison.OrdinalIgnoreCase) >= 0 || sel.IndexOf("全部选择", StringComparison.OrdinalIgnoreCase) >= 0)
+          && sel.IndexOf("要延伸", StringComparison.OrdinalIgnoreCase) < 0 && sel.IndexOf("to extend", StringComparison.OrdinalIgnoreCase) < 0)
         return CmdOutcome(drv, false, "preselection_ignored", "EXTEND 仍在要求选边界边 —— 隐含选择没被接受", "先 entity_select 确认句柄能选中；PICKFIRST 必须为 1");
 
       drv.Send(Pt(px, py));
