@@ -663,9 +663,17 @@ public sealed partial class McpToolEngine
                 {
                     return PlotFail("invalid_input", "handle 需要十六进制，例如 2A1", null);
                 }
-                // With createIfNotFound false, an unknown handle comes back as a null id, which is
-                // caught below.
-                ObjectId id = doc.Database.GetObjectId(false, new Handle(hv2), 0);
+                // With createIfNotFound false, an unknown handle throws; it is turned into a null
+                // id, which is caught below.
+                ObjectId id;
+                try
+                {
+                    id = doc.Database.GetObjectId(false, new Handle(hv2), 0);
+                }
+                catch (Autodesk.AutoCAD.Runtime.Exception)
+                {
+                    id = ObjectId.Null;
+                }
                 if (id.IsNull || id.IsErased)
                 {
                     return PlotFail("not_found", "没有这个句柄：" + handleRaw, null);
