@@ -158,13 +158,22 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
                         scanned++;
 
-                        string key = ent.Layer + "►" + ent.GetRXClass().Name.ToLowerInvariant() + "►" +
-                            Math.Round(((ext.MinPoint.X + ext.MaxPoint.X) / 2) / q).ToString(CultureInfo.InvariantCulture) + "|" +
-                            Math.Round(((ext.MinPoint.Y + ext.MaxPoint.Y) / 2) / q).ToString(CultureInfo.InvariantCulture);
+                        // 中心 ± 容差覆盖到的格都入桶，跨格边的重复也能落进同一桶
+                        double cx = (ext.MinPoint.X + ext.MaxPoint.X) / 2, cy = (ext.MinPoint.Y + ext.MaxPoint.Y) / 2;
+                        var hit = new _DupHit(oid, ent, ext, sp.Name);
+                        var keys = new HashSet<string>(StringComparer.Ordinal);
+                        foreach (var dx in new[] { -tol, tol })
+                        foreach (var dy in new[] { -tol, tol })
+                            keys.Add(ent.Layer + "►" + ent.GetRXClass().Name.ToLowerInvariant() + "►" +
+                                Math.Round((cx + dx) / q).ToString(CultureInfo.InvariantCulture) + "|" +
+                                Math.Round((cy + dy) / q).ToString(CultureInfo.InvariantCulture));
 
-                        if (!buckets.TryGetValue(key, out var lst))
-                            buckets[key] = lst = new List<_DupHit>();
-                        lst.Add(new _DupHit(oid, ent, ext, sp.Name));
+                        foreach (var key in keys)
+                        {
+                            if (!buckets.TryGetValue(key, out var lst))
+                                buckets[key] = lst = new List<_DupHit>();
+                            lst.Add(hit);
+                        }
                     }
 
                     // 桶内两两精查
@@ -580,7 +589,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                                 totalBlockRefs++;
 
                                 string n;
-                                try { n = br.Name; } catch { n = null; }
+                                try { n = br.IsDynamicBlock ? ((BlockTableRecord)tr.GetObject(br.DynamicBlockTableRecord, OpenMode.ForRead)).Name : br.Name; } catch { n = null; }
                                 if (string.IsNullOrEmpty(n))
                                 {
                                     try { n = ((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Name; } catch { n = "?"; }
