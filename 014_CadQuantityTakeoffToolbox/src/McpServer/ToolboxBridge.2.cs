@@ -613,7 +613,7 @@ public static class ToolboxBridge
             return Fail("ops 不是合法 JSON：" + ex.Message);
         }
 
-        if (parsed?["ops"] is not JsonArray ops || ops.Count == 0)
+        if ((parsed as JsonObject)?["ops"] is not JsonArray ops || ops.Count == 0)
         {
             return Fail("ops 必须是非空数组", "每个元素形如 {\"api\":\"<路由>\",\"args\":{...},\"as\":\"<变量名，可选>\"}");
         }
@@ -756,7 +756,7 @@ public static class ToolboxBridge
             {
                 if (node is not JsonNode n)
                 {
-                    return JsonValue.Create(node?.ToString() ?? "");
+                    return node is null ? null : JsonValue.Create(node.ToString() ?? "");
                 }
 
                 return n.DeepClone();
