@@ -1070,7 +1070,7 @@ public static class ToolboxBridge
 
         // The plan must be an "ops" array on the root object, and an empty array is rejected like
         // a missing one.
-        if (parsed?["ops"] is not JsonArray plan || plan.Count == 0)
+        if ((parsed as JsonObject)?["ops"] is not JsonArray plan || plan.Count == 0)
         {
             return Fail("ops 必须是非空数组", "每个元素形如 {\"api\":\"<路由>\",\"args\":{...},\"as\":\"<变量名，可选>\"}");
         }
@@ -1374,9 +1374,9 @@ public static class ToolboxBridge
             case JsonNode jn:
                 return jn.DeepClone();
             default:
-                // Any other input becomes a string value of its ToString text; null becomes an
-                // empty string value.
-                return JsonValue.Create(node?.ToString() ?? "");
+                // Any other input becomes a string value of its ToString text; null stays a JSON
+                // null.
+                return node == null ? null : JsonValue.Create(node.ToString() ?? "");
         }
     }
 
