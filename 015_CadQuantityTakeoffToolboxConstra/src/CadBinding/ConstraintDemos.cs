@@ -213,8 +213,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("L1"),
                 Rel(ConstraintType.Parallel, "L2", "L1"));
 
-            var a = GetLine(db, l1);
-            var b = GetLine(db, l2);
+            using var a = GetLine(db, l1);
+            using var b = GetLine(db, l2);
             var d1 = (a.EndPoint - a.StartPoint);
             var d2 = (b.EndPoint - b.StartPoint);
             // The cross product is zero whether the lines point the same way or opposite ways. Its
@@ -242,8 +242,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("L1"),
                 Rel(ConstraintType.Perpendicular, "L2", "L1"));
 
-            var a = GetLine(db, l1);
-            var b = GetLine(db, l2);
+            using var a = GetLine(db, l1);
+            using var b = GetLine(db, l2);
             var d1 = (a.EndPoint - a.StartPoint);
             var d2 = (b.EndPoint - b.StartPoint);
             // The same scaling applies here: Tol bounds |d1||d2|·cosθ, not the angle itself.
@@ -269,8 +269,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("C1"),
                 Rel(ConstraintType.Concentric, "C2", "C1"));
 
-            var a = GetCircle(db, c1);
-            var b = GetCircle(db, c2);
+            using var a = GetCircle(db, c1);
+            using var b = GetCircle(db, c2);
             double dist = (b.Center - a.Center).Length;
             r.Measured = $"centerDist={dist:R}";
             r.Target = "0";
@@ -293,8 +293,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("L1"),
                 Rel(ConstraintType.Collinear, "L2", "L1"));
 
-            var a = GetLine(db, l1);
-            var b = GetLine(db, l2);
+            using var a = GetLine(db, l1);
+            using var b = GetLine(db, l2);
             double dStart = DistPointToInfiniteLine(b.StartPoint, a.StartPoint, a.EndPoint);
             double dEnd = DistPointToInfiniteLine(b.EndPoint, a.StartPoint, a.EndPoint);
             r.Measured = $"dStart={dStart:R};dEnd={dEnd:R}";
@@ -322,8 +322,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("L1"),
                 Rel(ConstraintType.EqualLength, "L1", "L2"));
 
-            var a = GetLine(db, l1);
-            var b = GetLine(db, l2);
+            using var a = GetLine(db, l1);
+            using var b = GetLine(db, l2);
             double len1 = (a.EndPoint - a.StartPoint).Length;
             double len2 = (b.EndPoint - b.StartPoint).Length;
             r.Measured = $"len1={len1:R};len2={len2:R}";
@@ -349,7 +349,7 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("C1"),
                 Rel(ConstraintType.EqualRadius, "C2", "C1"));
 
-            var b = GetCircle(db, c2);
+            using var b = GetCircle(db, c2);
             double rad = b.Radius;
             r.Measured = $"r2={rad:R}";
             r.Target = "80";
@@ -370,7 +370,7 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
             var report = ApplyPlan(db, map,
                 Rel(ConstraintType.Horizontal, "L"));
 
-            var a = GetLine(db, l1);
+            using var a = GetLine(db, l1);
             double dy = Math.Abs(a.EndPoint.Y - a.StartPoint.Y);
             r.Measured = $"|dy|={dy:R}";
             r.Target = "0";
@@ -390,7 +390,7 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
             var report = ApplyPlan(db, map,
                 Rel(ConstraintType.Vertical, "L"));
 
-            var a = GetLine(db, l1);
+            using var a = GetLine(db, l1);
             double dx = Math.Abs(a.EndPoint.X - a.StartPoint.X);
             r.Measured = $"|dx|={dx:R}";
             r.Target = "0";
@@ -414,7 +414,7 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                 Fix("L"),
                 Rel(ConstraintType.Collinear, "L", "REF"));
 
-            var a = GetLine(db, l1);
+            using var a = GetLine(db, l1);
             // The fixed line must keep its drawn endpoints exactly, even with a Collinear against
             // REF that could otherwise pull it toward y = 500. Only L is measured.
             double dStartX = Math.Abs(a.StartPoint.X - 10);
@@ -451,8 +451,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                     }
                 });
 
-            var a = GetLine(db, l1);
-            var b = GetLine(db, l2);
+            using var a = GetLine(db, l1);
+            using var b = GetLine(db, l2);
             double endMatch = (b.StartPoint - a.EndPoint).Length;
             // This requires an Applied entry that starts with the type name, since the entry may
             // carry a suffix. It also requires that no error contains the native error-status text
@@ -493,8 +493,8 @@ namespace CadQuantityTakeoffToolbox.ConstraintEngine.CadBinding
                     }
                 });
 
-            var a = GetLine(db, l1);
-            var b = GetLine(db, l2);
+            using var a = GetLine(db, l1);
+            using var b = GetLine(db, l2);
             // The mirror is taken across the line x = 0, which is where SYM was drawn. The check
             // therefore assumes the solver leaves SYM on that line; SYM is not fixed in this plan.
             var mirrorPt = new Point3d(-a.StartPoint.X, a.StartPoint.Y, 0);
