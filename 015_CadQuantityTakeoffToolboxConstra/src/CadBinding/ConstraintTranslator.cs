@@ -247,6 +247,12 @@ public static class ConstraintTranslator
             }
         }
 
+        if (entity is Curve curve)
+        {
+            if (role == SubentityRole.StartPoint) return curve.StartPoint;
+            if (role == SubentityRole.EndPoint) return curve.EndPoint;
+        }
+
         // 其他几何体：用包围盒中心作为约束参考点
         var ext = entity.GeometricExtents;
         return new Point3d(
