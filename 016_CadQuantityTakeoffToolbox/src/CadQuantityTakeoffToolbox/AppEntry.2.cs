@@ -625,7 +625,11 @@ namespace CadQuantityTakeoffToolbox
                     }
                     groups.Load(_mnuPath);
                 }
-                catch { }
+                catch (Exception exLoad)
+                {
+                    WriteDebugLog("LoadMenuAndMoveToMenuBar: Load ✗ " + exLoad.Message);
+                    throw;
+                }
             }
 
             MoveMenuToMenuBar(acadApp);
