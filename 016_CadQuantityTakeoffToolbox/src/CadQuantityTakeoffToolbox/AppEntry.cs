@@ -292,14 +292,10 @@ namespace CadQuantityTakeoffToolbox
             // 先卸载已有的（防止重复）
             if (System.IO.File.Exists(_mnuPath))
             {
-                try
-                {
-                    // Unloading an existing CADQTO group first keeps the same menu from being
-                    // loaded twice on retries or workspace changes; load errors are swallowed.
-                    if (groupAlreadyExists) { try { groups.Item(_gMenu).Unload(); } catch { } }
-                    groups.Load(_mnuPath);
-                }
-                catch { }
+                // Unloading an existing CADQTO group first keeps the same menu from being
+                // loaded twice on retries or workspace changes; load errors reach the caller.
+                if (groupAlreadyExists) { try { groups.Item(_gMenu).Unload(); } catch { } }
+                groups.Load(_mnuPath);
             }
 
             // 挂工具箱到 AutoCAD 菜单栏
