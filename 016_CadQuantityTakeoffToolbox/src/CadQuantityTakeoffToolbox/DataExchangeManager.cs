@@ -232,17 +232,18 @@ namespace CadQuantityTakeoffToolbox
             // are not stored.
             for (int col = 0; col < 256; col++) preliminary.Columns.Add(ColumnLabel(col));
             List<(int, int, int, int)> rawMerges = new List<(int, int, int, int)>();
+            HashSet<(int, int)> covered = new HashSet<(int, int)>();
+            for (int rowIndex = 0; rowIndex < rowGroups; rowIndex++) preliminary.Rows.Add(preliminary.NewRow());
 
             for (int rowIndex = 0; rowIndex < rowGroups; rowIndex++)
             {
-                DataRow row = preliminary.NewRow();
-                preliminary.Rows.Add(row);
+                DataRow row = preliminary.Rows[rowIndex];
                 int colIndex = 0;
-                // colIndex restarts at zero per row and does not skip cells already filled by a
-                // rowspan from above, so a spanned-into cell can be overwritten by the next cell
-                // of the lower row.
+                // colIndex restarts at zero per row and skips cells already covered by a
+                // rowspan from above.
                 for (int cellIndex = groupStarts[rowIndex]; cellIndex < groupStarts[rowIndex + 1]; cellIndex++)
                 {
+                    while (covered.Contains((rowIndex, colIndex))) colIndex++;
                     Match cell = cellMatches[cellIndex];
                     string attrs = cell.Groups[1].Value;
                     string value = Regex.Replace(cell.Groups[2].Value, "<[^>]*>", "").Trim();
@@ -266,12 +267,14 @@ namespace CadQuantityTakeoffToolbox
                             if (colIndex + c < 256) row[colIndex + c] = value;
                         for (int r = 1; r < rowspan; r++)
                         {
-                            // Rows below are filled only if they already exist, which is true only
-                            // for earlier rows; the rowspan copy therefore never reaches later
-                            // rows.
+                            // All row groups are created up front; copies that would fall below the
+                            // last row group are skipped.
                             if (rowIndex + r >= preliminary.Rows.Count) continue;
                             for (int c = 0; c < colspan; c++)
+                            {
+                                covered.Add((rowIndex + r, colIndex + c));
                                 if (colIndex + c < 256) preliminary.Rows[rowIndex + r][colIndex + c] = value;
+                            }
                         }
                     }
                     colIndex += colspan;
