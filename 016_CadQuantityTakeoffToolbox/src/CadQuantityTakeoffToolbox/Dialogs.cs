@@ -20,6 +20,17 @@ namespace CadQuantityTakeoffToolbox
         /// </summary>
         private static Font _uiFont;
         private static Font _uiFontBold;
+        private static readonly ConditionalWeakTable<Control, ToolTip> _tips = new ConditionalWeakTable<Control, ToolTip>();
+
+        private static ToolTip TipFor(Control control)
+        {
+            return _tips.GetValue(control, c =>
+            {
+                ToolTip t = new ToolTip();
+                c.Disposed += (s, e) => t.Dispose();
+                return t;
+            });
+        }
 
         /// <summary>
         /// Button and column sizes are in 96-DPI design pixels and are not scaled by these helpers.
@@ -328,11 +339,11 @@ namespace CadQuantityTakeoffToolbox
                 Size multi = MeasureText(text, f, maxWidth);
                 label.Height = multi.Height + 2;
             }
-            // A wrapped label also gets a tooltip with its full text; each call creates a new
-            // ToolTip that is not disposed.
+            // A wrapped label also gets a tooltip with its full text; the ToolTip is disposed
+            // with the label.
             if (needsWrap)
             {
-                ToolTip tip = new ToolTip();
+                ToolTip tip = TipFor(label);
                 tip.SetToolTip(label, text);
             }
             return label;
@@ -372,9 +383,9 @@ namespace CadQuantityTakeoffToolbox
                     if (measured > lbl.Width + 2)
                     {
                         lbl.AutoEllipsis = true;
-                        // Each hit creates a new ToolTip, so repeated calls stack more ToolTip
-                        // instances on the same label.
-                        ToolTip tip = new ToolTip();
+                        // Each label keeps one ToolTip, so repeated calls reuse it; it is
+                        // disposed with the label.
+                        ToolTip tip = TipFor(lbl);
                         tip.SetToolTip(lbl, lbl.Text);
                     }
                 }
