@@ -8,16 +8,21 @@ namespace CadQuantityTakeoffToolbox.Features.General
     /// </summary>
     public class HyperlinkRichTextBox : RichTextBox
     {
+        private Font _hyperlinkFont;
+
         #region 样式管理方法
         /// <summary>
         /// 为选中文本应用超链接样式
         /// </summary>
         public void ApplyHyperlinkStyle()
         {
-            // Blue and underlined, applied only to the current selection. Each call creates a new
-            // Font object.
+            // Blue and underlined, applied only to the current selection. The underlined font is
+            // made once per control font and kept until the control is disposed, because the
+            // selection may go on using it.
             SelectionColor = Color.Blue;
-            SelectionFont = new Font(Font, FontStyle.Underline);
+            if (_hyperlinkFont == null || !_hyperlinkFont.FontFamily.Equals(Font.FontFamily) || _hyperlinkFont.Size != Font.Size)
+                _hyperlinkFont = new Font(Font, FontStyle.Underline);
+            SelectionFont = _hyperlinkFont;
         }
 
         /// <summary>
@@ -30,5 +35,11 @@ namespace CadQuantityTakeoffToolbox.Features.General
             SelectionFont = Font;
         }
         #endregion
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _hyperlinkFont?.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
