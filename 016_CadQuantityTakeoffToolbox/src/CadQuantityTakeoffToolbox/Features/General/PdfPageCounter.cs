@@ -96,14 +96,15 @@ namespace CadQuantityTakeoffToolbox.Features.General
             }
 
             /// <summary>
-            /// Only generation 0 objects are found, and the first textual match wins, so "12 0 obj"
-            /// also matches inside "112 0 obj". Streams with any filter other than FlateDecode give
+            /// Only generation 0 objects are found, and the first match not preceded by a digit wins.
+            /// Streams with any filter other than FlateDecode give
             /// null.
             /// </summary>
             private string ReadObjectContent(int objNum)
             {
                 byte[] prefix = Encoding.ASCII.GetBytes(objNum + " 0 obj");
                 int start = FindBytes(prefix);
+                while (start > 0 && pdfData[start - 1] >= '0' && pdfData[start - 1] <= '9') start = FindBytes(prefix, start + 1);
                 if (start < 0) return null;
 
                 start += prefix.Length;
@@ -254,9 +255,10 @@ namespace CadQuantityTakeoffToolbox.Features.General
                         int objNum = pending.Pop();
                         if (!visited.Add(objNum)) continue;
 
-                        // A missing kid object gives null here, and Regex.Match then throws;
-                        // GetPageCount turns that into -1.
+                        // A missing or unreadable kid object gives null here, and -1 is returned
+                        // so the whole-file /Count search is tried.
                         string kidContent = ReadObjectContent(objNum);
+                        if (kidContent == null) return -1;
                         var kidCountMatch = Regex.Match(kidContent, @"/Count\s+(\d+)");
                         if (kidCountMatch.Success)
                         {
