@@ -125,8 +125,8 @@ public static class EntityLocator
 
         // 计算整体包络
         double minX = double.MaxValue, minY = double.MaxValue;
-        // If no entity yields extents, these sentinels stay in place and the zoom window is
-        // computed from them unchanged.
+        // If no entity yields extents, these sentinels stay in place and the zoom is
+        // skipped.
         double maxX = double.MinValue, maxY = double.MinValue;
         using (var tr = db.TransactionManager.StartTransaction())
         {
@@ -148,6 +148,7 @@ public static class EntityLocator
             tr.Commit();
         }
 
+        if (minX > maxX || minY > maxY) return;
         double cX = (minX + maxX) / 2, cY = (minY + maxY) / 2;
         // Each side is at least 10 units and padded by 1.5×. For a 40×4 box the window is 60×15
         // around the centre.
