@@ -90,14 +90,13 @@ public static class FeatureMenuBinder
             {
                 continue;
             }
-            // Menu shortcuts are looked up untrimmed, while handler keys are trimmed, so padded
-            // menu shortcuts miss.
-            if (!handlers.TryGetValue(entry.Shortcut, out var handler))
+            // Menu shortcuts are trimmed before lookup, matching the trimmed handler keys.
+            if (!handlers.TryGetValue(entry.Shortcut.Trim(), out var handler))
             {
                 result.MissingHandlers.Add(entry.Shortcut);
                 continue;                                  // 没 handler 就不显示菜单，绝不占位
             }
-            used.Add(entry.Shortcut);
+            used.Add(entry.Shortcut.Trim());
             // The command is registered before the button, so the button's route always has a
             // command behind it.
             context.Command(entry.Route, entry.Shortcut, handler);
