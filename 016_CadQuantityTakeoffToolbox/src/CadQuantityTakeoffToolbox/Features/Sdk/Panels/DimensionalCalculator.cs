@@ -111,14 +111,25 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
 
             // 移除单位 token，只保留数值让 DataTable.Compute 计算
             String numericExpr = "";
+            bool pendingPow = false, negPow = false, unitBase = false;
             // Rebuilds the expression with each operand reduced to its leading number. For
             // example, "2m*3m" becomes "2*3", which evaluates to 6 with the unit "m2".
             foreach (String token in tokens)
             {
+                if (pendingPow)
+                {
+                    if (token == "-") { negPow = true; continue; }
+                    // After a unit, as in "2m^2", the power raises the unit only, like "2m2".
+                    if (!unitBase) numericExpr = RaisePower(numericExpr, negPow ? -Int32.Parse(token) : Int32.Parse(token));
+                    pendingPow = negPow = false;
+                    continue;
+                }
+                if (token == "^") { pendingPow = true; continue; }
                 if (token == "+" || token == "-" || token == "*" || token == "/" || token == "(" || token == ")" || token == "^")
-                { numericExpr += token; continue; }
+                { numericExpr += token; unitBase = false; continue; }
                 int i = 0;
                 while (i < token.Length && (Char.IsDigit(token[i]) || token[i] == '.')) i++;
+                unitBase = i < token.Length;
                 // An operand with no leading digits, such as "m" or "Length", stands in as 1, so
                 // it leaves a product unchanged.
                 numericExpr += i > 0 ? token[..i] : "1";
@@ -136,6 +147,20 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
                 lastError = "数值计算失败: " + ex.Message;
                 return null;
             }
+        }
+
+        private static String RaisePower(String expr, int power)
+        {
+            int start = expr.Length;
+            if (expr.EndsWith(")"))
+            {
+                int depth = 0;
+                do { start--; depth += expr[start] == ')' ? 1 : expr[start] == '(' ? -1 : 0; } while (depth > 0);
+            }
+            else
+                while (start > 0 && (Char.IsDigit(expr[start - 1]) || expr[start - 1] == '.')) start--;
+            String product = power == 0 ? "1" : String.Join("*", Enumerable.Repeat("(" + expr[start..] + ")", Math.Abs(power)));
+            return expr[..start] + (power < 0 ? "(1.0/(" + product + "))" : "(" + product + ")");
         }
 
         /// <summary>
@@ -286,6 +311,9 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
 
             string token = tokens[pos];
 
+            if (token == "-")
+                return ParseExponent(tokens, pos + 1);
+
             // A bracketed sub-expression may be raised to an integer power. For example,
             // "(m*kg)^2" gives (2,2,0).
             if (token == "(")
@@ -295,9 +323,10 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
                 if (afterParen >= tokens.Count || tokens[afterParen] != ")") return (null, afterParen);
                 if (afterParen + 1 < tokens.Count && tokens[afterParen + 1] == "^")
                 {
-                    if (afterParen + 2 >= tokens.Count || !Int32.TryParse(tokens[afterParen + 2], out int exp))
+                    var (expOk, exp, afterExp) = ReadExponent(tokens, afterParen + 2);
+                    if (!expOk)
                         return (null, afterParen + 1);
-                    return (new DimVector(val.Value.Mass * exp, val.Value.Length * exp, val.Value.Time * exp), afterParen + 3);
+                    return (new DimVector(val.Value.Mass * exp, val.Value.Length * exp, val.Value.Time * exp), afterExp);
                 }
                 return (val, afterParen + 1);
             }
@@ -308,10 +337,11 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
                 // The base is parsed on its own as a one-token list, so it goes through the same
                 // number, type and unit rules as a plain operand.
                 var (baseDim, _) = ParseExponent(new List<String> { token }, 0);
-                if (pos + 2 >= tokens.Count || !Int32.TryParse(tokens[pos + 2], out int exp))
+                var (expOk, exp, afterExp) = ReadExponent(tokens, pos + 2);
+                if (!expOk)
                     return (null, pos + 1);
                 if (!baseDim.HasValue) return (null, pos);
-                return (new DimVector(baseDim.Value.Mass * exp, baseDim.Value.Length * exp, baseDim.Value.Time * exp), pos + 3);
+                return (new DimVector(baseDim.Value.Mass * exp, baseDim.Value.Length * exp, baseDim.Value.Time * exp), afterExp);
             }
 
             // A leading number is stripped, so "2.5m2" is looked up as "m2".
@@ -346,6 +376,15 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
 
             lastError = "= 未知单位或非法字符: " + token;
             return (null, pos);
+        }
+
+        private static (bool ok, int exp, int next) ReadExponent(List<String> tokens, int pos)
+        {
+            bool neg = pos < tokens.Count && tokens[pos] == "-";
+            if (neg) pos++;
+            if (pos >= tokens.Count || !Int32.TryParse(tokens[pos], out int exp))
+                return (false, 0, pos);
+            return (true, neg ? -exp : exp, pos + 1);
         }
 
         /// <summary>
