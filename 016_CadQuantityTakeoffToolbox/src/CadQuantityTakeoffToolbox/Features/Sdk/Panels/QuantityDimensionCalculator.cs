@@ -30,9 +30,9 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
             if (u.Contains("m2") || u.Contains("m²") || u.Contains("平方")) return DimKind.Area;
             // Any unit starting with "m" counts as length here, including "mm".
             if (u.StartsWith("m") || u.Contains("米")) return DimKind.Length;
-            // The mass check comes after the length checks, and it matches any unit containing the
-            // letter "t".
-            if (u.Contains("kg") || u.Contains("千克") || u.Contains("t") || u.Contains("吨")) return DimKind.Mass;
+            // The mass check comes after the length checks, and it matches the letter "t" only as
+            // the whole unit.
+            if (u.Contains("kg") || u.Contains("千克") || u == "t" || u.Contains("吨")) return DimKind.Mass;
             return DimKind.Count;
         }
 
