@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -71,7 +72,7 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
                 // Only the first number in the text is taken. "Beam 12.5 x 3" yields 12.5, and a
                 // trailing dot as in "7." still parses.
                 var m = Regex.Match(text, @"-?\d+\.?\d*");
-                if (m.Success && double.TryParse(m.Value, out double val))
+                if (m.Success && double.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                     return val;
                 return null;
             }
@@ -110,10 +111,11 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
                 using (var tr = database.TransactionManager.StartTransaction())
                 {
                     var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
-                    // The entity is only read, so committing before measuring has no effect on the
+                    // The entity is only read, so committing after measuring has no effect on the
                     // drawing.
+                    var result = Measure(ent, dim);
                     tr.Commit();
-                    return Measure(ent, dim);
+                    return result;
                 }
             }
             catch { return null; }
