@@ -23,6 +23,7 @@ namespace CadQuantityTakeoffToolbox
         // 当前布局所用的缩放系数
         private float _scaleFactor;
         private Panel _fieldsPanel;   // 字段面板：放在宿主面板中，内容过高时由宿主面板滚动
+        private ToolTip _toolTip;     // 字段提示：每次重建布局时替换，窗口释放时一并释放
 
         // 布局尺寸（以字高 em 为单位）
         private const float EdgeMargin = 0.85f, TopMargin = 0.72f, RowH = 1.75f, LabelGap = 1.05f,
@@ -56,6 +57,7 @@ namespace CadQuantityTakeoffToolbox
             Font = _options.LayoutScaleOverride > 0f
                 ? DialogStyle.UiFontScaled(_options.LayoutScaleOverride)
                 : DialogStyle.UiFont;
+            Disposed += (s, e) => _toolTip?.Dispose();
             BuildForm(EstimatedMetricScale());
             UiTrace($"FormDialog ctor '{Text}' scale={_scaleFactor:0.##} em={Font.Height} client={ClientSize.Width}x{ClientSize.Height}");
         }
@@ -142,6 +144,8 @@ namespace CadQuantityTakeoffToolbox
                 // The field map is rebuilt with the controls; keeping old entries would let
                 // Collect and EditorOf read disposed editors.
                 _fieldControls.Clear();
+                _toolTip?.Dispose();
+                _toolTip = new ToolTip();
                 _scaleFactor = sc;
 
                 // The em height has a floor of 12 px so very small fonts still give usable rows;
@@ -225,12 +229,12 @@ namespace CadQuantityTakeoffToolbox
                     _initial.TryGetValue(f.Key, out var initVal);
                     if (string.IsNullOrEmpty(initVal)) initVal = f.Default;
                     var lbl = DialogStyle.CreateLabel(labelTexts[i], labW - labelGap, Font);
-                    if (!string.IsNullOrEmpty(f.Hint)) new ToolTip().SetToolTip(lbl, f.Hint);
+                    if (!string.IsNullOrEmpty(f.Hint)) _toolTip.SetToolTip(lbl, f.Hint);
 
                     Control editor; int height;
                     editor = BuildInput(f, initVal, inputW, editorH, S, out height);
                     // Check boxes get no tooltip of their own; the hint stays on their label.
-                    if (!string.IsNullOrEmpty(f.Hint) && !(editor is CheckBox)) new ToolTip().SetToolTip(editor, f.Hint);
+                    if (!string.IsNullOrEmpty(f.Hint) && !(editor is CheckBox)) _toolTip.SetToolTip(editor, f.Hint);
                     bool isMultiline = f.Kind == ParamFieldKind.Multiline;
 
                     // 行高 = max(布局行高, label 高度, editor 高度)
@@ -337,7 +341,7 @@ namespace CadQuantityTakeoffToolbox
                 if (formH > screenMaxH)
                 {
                     formH = screenMaxH;
-                    int maxFieldsH = screenMaxH - btnDockH - extraGap - S(6f);
+                    int maxFieldsH = screenMaxH - btnDockH - extraGap;
                     // Room is kept for the extra content, at least 6 em, and the field area keeps
                     // at least 4 em.
                     fieldsHost.Height = Math.Max(S(4f), maxFieldsH - Math.Max(extraH, S(6f)));
