@@ -372,8 +372,16 @@ namespace CadQuantityTakeoffToolbox.Host.AutoCAD
                     // This must produce the same panel title AddRibbonItem used, otherwise the
                     // panel lookup misses and the button stays on screen.
                     string panelTitle = string.IsNullOrEmpty(entry.Panel) ? ResolveTabTitle(entry.Tab) : entry.Panel;
-                    if (panels.TryGetValue(tabId + "|" + panelTitle, out RibbonPanelSource s)) s.Items.Remove(b);
-                    buttons.Remove(key);
+                    RibbonButton next = null;
+                    if (panels.TryGetValue(tabId + "|" + panelTitle, out RibbonPanelSource s))
+                    {
+                        // Entries sharing this key each own a button: remove the one for this
+                        // command and keep the key on a button that is still shown.
+                        var own = s.Items.OfType<RibbonButton>().FirstOrDefault(x => x.Text == entry.Item && Equals(x.CommandParameter, entry.Command)) ?? b;
+                        s.Items.Remove(own);
+                        next = own != b ? b : s.Items.OfType<RibbonButton>().FirstOrDefault(x => x.Text == entry.Item);
+                    }
+                    if (next != null) buttons[key] = next; else buttons.Remove(key);
                 }
 
                 // 用真实子项树判断：只要 Items 中没有 RibbonItem（递归到 RibbonRowPanel），就移除整个面板。
