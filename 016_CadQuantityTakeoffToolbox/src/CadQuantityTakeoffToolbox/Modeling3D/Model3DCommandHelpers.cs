@@ -173,6 +173,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             if (scanned.Count == 0)
             {
                 ed.WriteMessage($"\n{prefix}图上没有{title}三维构件（先用建模面板建模）");
+                foreach (var error in errors)
+                {
+                    ed.WriteMessage("\n  · " + error);
+                }
                 return null;
             }
 
@@ -187,6 +191,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 csv.AppendLine($"{line.ItemCode},{line.ItemName},{line.Unit},{line.Quantity.ToString("F" + line.Decimals, System.Globalization.CultureInfo.InvariantCulture)},{line.Count}");
             }
 
+            var csvWritten = false;
             try
             {
                 // FileMode.Create overwrites an existing file; FileShare.Read lets other programs
@@ -196,6 +201,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 {
                     writer.Write(csv.ToString());
                 }
+                csvWritten = true;
             }
             catch (Exception exception)
             {
@@ -217,7 +223,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             {
                 ed.WriteMessage("\n  · " + error);
             }
-            ed.WriteMessage("\n" + prefix + "明细已写入 " + csvPath);
+            if (csvWritten)
+            {
+                ed.WriteMessage("\n" + prefix + "明细已写入 " + csvPath);
+            }
             // This case means components were found but none matched a bill item; the reasons are
             // the unmatched and error lines printed above.
             if (result.Lines.Count == 0)
