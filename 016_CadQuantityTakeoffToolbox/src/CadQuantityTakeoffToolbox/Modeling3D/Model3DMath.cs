@@ -120,9 +120,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     // 1×2 m opening in a 0.2 m wall takes off 0.4 m³. Clamping at 0 keeps
                     // oversized openings from producing a negative volume.
                     q.Volume = Math.Max(0, q.SectionArea * axisLen - openA * axisWidth) * n;
-                    // The opening face area is taken off once for each piece, whatever the area
-                    // basis is.
-                    q.Area = Math.Max(0, AreaFor(spec.AreaBasis, axisWidth, axisHeight, axisLen, q.Perimeter, q.SectionArea) - openA) * n;
+                    // The opening face area is taken off once for each piece, but not from the
+                    // projected or outline bases, which measure horizontal or sectional areas.
+                    bool flatBasis = spec.AreaBasis == Model3DAreaBasis.Projected || spec.AreaBasis == Model3DAreaBasis.Outline;
+                    q.Area = Math.Max(0, AreaFor(spec.AreaBasis, axisWidth, axisHeight, axisLen, q.Perimeter, q.SectionArea) - (flatBasis ? 0 : openA)) * n;
                     break;
 
                 case Model3DFamily.AxisRing:
@@ -323,10 +324,12 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         /// <summary>按清单单位给该取几位小数：m、m²、m³ 取 3 位，其余（台/座/株等件数）取 0 位。</summary>
         public static int DecimalsFor(string unit)
         {
-            // Only the plain ASCII forms m, m2 and m3 get 3 decimals here; Chinese unit names such
-            // as 延米 or 方 round to 0 decimals.
-            string u = (unit ?? string.Empty).Trim().ToLowerInvariant().Replace("²", "2").Replace("³", "3");
-            return (u == "m" || u == "m2" || u == "m3") ? 3 : 0;
+            // Length, area and volume units, in ASCII form or as the Chinese names that QuantityFor
+            // accepts, get 3 decimals; any other unit rounds to 0 decimals.
+            string u = (unit ?? string.Empty).Trim().ToLowerInvariant().Replace("²", "2").Replace("³", "3")
+                .Replace("平方米", "m2").Replace("立方米", "m3");
+            return (u == "m" || u == "m2" || u == "m3" || u == "延长米" || u == "延米" || u == "米"
+                || u == "平米" || u == "方") ? 3 : 0;
         }
     }
 }
