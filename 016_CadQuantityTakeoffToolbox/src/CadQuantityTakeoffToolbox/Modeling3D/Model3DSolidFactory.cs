@@ -85,7 +85,9 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                         // through to the rectangular box below.
                         result.Warnings.Add("H 截面参数不成立（翼缘厚/腹板宽超出范围），3D 退化为外包盒；重量仍按解析式算");
                     }
-                    var profile = RectRegion(0, -c.Width / 2.0, c.AxisLength, c.Width);
+                    var profile = c.HasPath
+                        ? RectRegion(-c.Height, -c.Width / 2.0, c.Height, c.Width)
+                        : RectRegion(0, -c.Width / 2.0, c.AxisLength, c.Width);
                     Solid3d box = c.HasPath ? Extrude(result, profile, c, verticalOffset) : Extrude(result, profile, c.Height);
                     // The vertical offset is applied in local axis coordinates before AxisMatrix.
                     // On a pitched axis it therefore tilts along with the section instead of
@@ -159,9 +161,9 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                             {
                                 holeCyl.TransformBy(axisFrame);
                                 cylinder.BooleanOperation(BooleanOperationType.BoolSubtract, holeCyl);
-                                try { holeCyl.Dispose(); } catch { }
                             }
                             catch (Exception hex) { result.Warnings.Add("管壁挖空失败（按实心管显示，算量仍按壁厚算）：" + hex.Message); }
+                            finally { try { holeCyl.Dispose(); } catch { } }
                         }
                     }
                     result.Entity = cylinder;
@@ -215,11 +217,11 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                         try
                         {
                             trunk.BooleanOperation(BooleanOperationType.BoolUnite, crown);
-                            // The crown is disposed only after a successful union. On failure only
+                            // The crown is disposed whether or not the union succeeds. On failure only
                             // the trunk is returned.
-                            try { crown.Dispose(); } catch { }
                         }
                         catch (Exception tex) { result.Warnings.Add("树冠合并失败（只显示树干，算量仍按株）：" + tex.Message); }
+                        finally { try { crown.Dispose(); } catch { } }
                     }
                     result.Entity = trunk;
                     break;
@@ -345,7 +347,8 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             using (region)
             {
                 var solid = new Solid3d();
-                solid.Extrude(region, height, taper);
+                try { solid.Extrude(region, height, taper); }
+                catch { solid.Dispose(); throw; }
                 return solid;
             }
         }
@@ -487,9 +490,9 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 try
                 {
                     merged.BooleanOperation(BooleanOperationType.BoolUnite, piece);
-                    try { piece.Dispose(); } catch { }
                 }
                 catch (Exception ex) { result.Warnings.Add("折线段合并失败（各段独立显示，量仍按总长算）：" + ex.Message); }
+                finally { try { piece.Dispose(); } catch { } }
             }
             return merged;
         }
@@ -522,7 +525,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             // Width 2 and Height 3 give a radius of 1 and sides 2 high. When Height is less than
             // half the Width, the sides are 0 and the profile is a plain semicircle.
             double straight = Math.Max(0, height - half);
-            var pts = new List<double[]> { new[] { -half, 0.0 }, new[] { half, 0.0 } };
+            var pts = new List<double[]> { new[] { -half, 0.0 }, new[] { half, 0.0 }, new[] { half, straight } };
             const int segments = 12;
             for (int i = 1; i < segments; i++)
             {
@@ -552,16 +555,16 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             var pts = c.PathPoints;
             for (int i = 1; i < pts.Count; i++)
             {
-                var seg = new Model3DComponent { StartPoint = pts[i - 1], EndPoint = pts[i], Width = c.Width, Height = c.Height, SectionShape = "arch" };
+                var seg = new Model3DComponent { StartPoint = pts[i - 1], EndPoint = pts[i], Width = c.Width, Height = c.Height, SectionShape = "arch", BaseElevation = c.BaseElevation };
                 Solid3d piece = BuildArch(result, seg);
                 if (piece == null) continue;
                 if (merged == null) { merged = piece; continue; }
                 try
                 {
                     merged.BooleanOperation(BooleanOperationType.BoolUnite, piece);
-                    try { piece.Dispose(); } catch { }
                 }
                 catch (Exception ex) { result.Warnings.Add("拱形分段合并失败（各段独立显示）：" + ex.Message); }
+                finally { try { piece.Dispose(); } catch { } }
             }
             return merged;
         }
@@ -690,9 +693,9 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 try
                 {
                     merged.BooleanOperation(BooleanOperationType.BoolUnite, block);
-                    try { block.Dispose(); } catch { }
                 }
                 catch (Exception ex) { result.Warnings.Add("假山块体合并失败（各块独立显示）：" + ex.Message); }
+                finally { try { block.Dispose(); } catch { } }
             }
             return merged;
         }
