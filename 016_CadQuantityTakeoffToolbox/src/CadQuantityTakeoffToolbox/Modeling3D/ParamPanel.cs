@@ -210,7 +210,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     }
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException || ex is InvalidOperationException)
             {
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor?
                     .WriteMessage("\n[参数面板] CADQTO_MODEL_PRESET 不是合法 JSON，已忽略");
