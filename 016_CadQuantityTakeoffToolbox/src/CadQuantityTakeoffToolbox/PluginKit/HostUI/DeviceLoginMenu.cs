@@ -91,6 +91,13 @@ namespace CadQuantityTakeoffToolbox.PluginKit.HostUI
 
             // 关键节点：本地回调端口已起来、系统浏览器已发出
             TraceLoginStep("LISTENER_READY", $"port={session.Port}");
+            lock (PendingLock)
+            {
+                // Lines left from an earlier attempt are dropped before the new attempt can add its
+                // own.
+                _pendingLines.Clear();
+            }
+
             // Launch problems are queued with EmitLine, so they appear at the next idle flush
             // rather than immediately.
             TryLaunchBrowser(session.LaunchUrl);
@@ -98,9 +105,6 @@ namespace CadQuantityTakeoffToolbox.PluginKit.HostUI
 
             lock (PendingLock)
             {
-                // Lines left from an earlier attempt are dropped before the new task can add its
-                // own.
-                _pendingLines.Clear();
                 // Task.Run moves the wait off the UI thread, so AutoCAD keeps responding while the
                 // browser is open.
                 _pendingAuth = Task.Run(() => RunPollAsync(session));
