@@ -19,12 +19,12 @@ namespace CadQuantityTakeoffToolbox
         {
             // The transaction is dynamic, so GetObject is bound at run time. The table comes from
             // the active document's database, not necessarily the entity's.
-            RegAppTable regAppTable = transaction.GetObject(CurrentDatabase.RegAppTableId, OpenMode.ForWrite);
+            RegAppTable regAppTable = transaction.GetObject(CurrentDatabase.RegAppTableId, OpenMode.ForRead);
             foreach (string name in names)
             {
                 if (!((SymbolTable)regAppTable).Has(name))
                 {
-                    regAppTable.UpgradeOpen();
+                    if (!regAppTable.IsWriteEnabled) regAppTable.UpgradeOpen();
                     var record = new RegAppTableRecord();
                     record.Name = name;
                     ((SymbolTable)regAppTable).Add(record);
@@ -293,8 +293,8 @@ namespace CadQuantityTakeoffToolbox
                 return expr;
             string core = expr.Substring(0, expr.Length - ".Formula".Length);
             // The outer pair is removed only when the running depth never drops below zero and
-            // ends at zero. For "(A)/(B)" the depth goes 1,0,1,0 and never goes negative, so that
-            // check alone does not tell one wrapping pair from two groups.
+            // first returns to zero at the last character. For "(A)/(B)" the depth returns to zero
+            // after "(A)", so both groups keep their parentheses.
             if (core.Length >= 2 && core[0] == '(' && core[core.Length - 1] == ')')
             {
                 int depth = 0;
@@ -302,7 +302,7 @@ namespace CadQuantityTakeoffToolbox
                 for (int i = 0; i < core.Length; i++)
                 {
                     if (core[i] == '(') depth++;
-                    else if (core[i] == ')') { depth--; if (depth < 0) { wrapped = false; break; } }
+                    else if (core[i] == ')') { depth--; if (depth < 0 || (depth == 0 && i < core.Length - 1)) { wrapped = false; break; } }
                 }
                 if (wrapped && depth == 0)
                     core = core.Substring(1, core.Length - 2);
@@ -376,7 +376,7 @@ namespace CadQuantityTakeoffToolbox
         {
             string core = StripFormula(typeExpr ?? "");
             return System.Text.RegularExpressions.Regex.IsMatch(core,
-                @"^(LengthSum|AreaSum|VolumeSum|CountSum|NumberCountSum|NumberLengthSum|NumberAreaSum|NumberVolumeSum|NumberMassSum)$");
+                @"^(LengthSum|AreaSum|VolumeSum|CountSum|NumberSum|NumberCountSum|NumberLengthSum|NumberAreaSum|NumberVolumeSum|NumberMassSum)$");
         }
 
         /// <summary>
@@ -419,8 +419,14 @@ namespace CadQuantityTakeoffToolbox
             var newBuf = new ResultBuffer();
             if (buf != null)
             {
+                bool skip = false;
                 foreach (TypedValue tv in buf)
-                    newBuf.Add(tv);
+                {
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == "QuantityType";
+                    if (!skip)
+                        newBuf.Add(tv);
+                }
             }
 
             newBuf.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "QuantityType"));
@@ -471,8 +477,14 @@ namespace CadQuantityTakeoffToolbox
             var newBuf = new ResultBuffer();
             if (buf != null)
             {
+                bool skip = false;
                 foreach (TypedValue tv in buf)
-                    newBuf.Add(tv);
+                {
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == "QuantityUnit";
+                    if (!skip)
+                        newBuf.Add(tv);
+                }
             }
 
             newBuf.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "QuantityUnit"));
@@ -521,9 +533,16 @@ namespace CadQuantityTakeoffToolbox
             var buf = new ResultBuffer();
             var old = entity.XData;
             if (old != null)
+            {
+                bool skip = false;
                 foreach (TypedValue tv in old)
-                    if (tv.TypeCode != (int)DxfCode.ExtendedDataRegAppName || tv.Value?.ToString() != appName)
+                {
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == appName;
+                    if (!skip)
                         buf.Add(tv);
+                }
+            }
             buf.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, appName));
             buf.Add(new TypedValue((int)DxfCode.ExtendedDataControlString, "{"));
             // Chunks of 240 bytes stay under the per-string byte limit.
@@ -580,9 +599,16 @@ namespace CadQuantityTakeoffToolbox
             var buf = new ResultBuffer();
             var old = entity.XData;
             if (old != null)
+            {
+                bool skip = false;
                 foreach (TypedValue tv in old)
-                    if (tv.TypeCode != (int)DxfCode.ExtendedDataRegAppName || tv.Value?.ToString() != appName)
+                {
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == appName;
+                    if (!skip)
                         buf.Add(tv);
+                }
+            }
             buf.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, appName));
             buf.Add(new TypedValue((int)DxfCode.ExtendedDataControlString, "{"));
             foreach (var kv in pairs)
