@@ -94,9 +94,8 @@ namespace CadQuantityTakeoffToolbox
                 ? target.TrimStart('/')
                 : "xl/" + target.TrimStart('/');
             // The second lookup covers a Target that already starts with "xl/", which would
-            // otherwise become "xl/xl/..."; it only matches when the doubled segment follows a
-            // leading slash.
-            return zip.GetEntry(entryName) ?? zip.GetEntry(entryName.Replace("/xl/xl/", "/xl/"));
+            // otherwise become "xl/xl/..."; it drops the doubled leading segment.
+            return zip.GetEntry(entryName) ?? zip.GetEntry(entryName.StartsWith("xl/xl/", StringComparison.Ordinal) ? entryName.Substring(3) : entryName);
         }
 
         private static List<string> LoadSharedStrings(ZipArchive zip)
@@ -109,7 +108,7 @@ namespace CadQuantityTakeoffToolbox
                 var sb = new StringBuilder();
                 // Rich text splits a string into several runs; joining every t in the si keeps
                 // them in order.
-                foreach (var t in si.Descendants(NsSheet + "t")) sb.Append(t.Value);
+                foreach (var t in si.Descendants(NsSheet + "t").Where(t => t.Parent?.Name != NsSheet + "rPh")) sb.Append(t.Value);
                 result.Add(sb.ToString());
             }
             return result;
