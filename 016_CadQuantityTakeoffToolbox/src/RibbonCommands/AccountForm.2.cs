@@ -98,6 +98,7 @@ internal sealed partial class AccountForm : Form
 		checkButton.Enabled = false;
 		statusLabel.ForeColor = System.Drawing.Color.DimGray;
 		string installerPath = null;
+		bool downloaded = false;
 		try
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "CadQtoUpdate");
@@ -146,6 +147,7 @@ internal sealed partial class AccountForm : Form
 				statusLabel.ForeColor = System.Drawing.Color.Firebrick;
 				return;
 			}
+			downloaded = true;
 			statusLabel.Text = "下载完成，正在启动安装程序…";
 			statusLabel.ForeColor = System.Drawing.Color.ForestGreen;
 			try
@@ -170,9 +172,13 @@ internal sealed partial class AccountForm : Form
 		{
 			statusLabel.Text = "更新失败：" + ex.Message;
 			statusLabel.ForeColor = System.Drawing.Color.Firebrick;
-			if (!string.IsNullOrEmpty(installerPath) && File.Exists(installerPath))
+			if (downloaded && !string.IsNullOrEmpty(installerPath) && File.Exists(installerPath))
 			{
 				MessageBox.Show(this, "安装包已下载完成，但自动安装没有启动成功。" + Environment.NewLine + Environment.NewLine + "请手动运行：" + Environment.NewLine + installerPath + Environment.NewLine + Environment.NewLine + "（安装前请先保存图纸并关闭 AutoCAD）", "用户中心", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+			}
+			else if (!downloaded && !string.IsNullOrEmpty(installerPath))
+			{
+				TryDeleteFile(installerPath);
 			}
 			installButton.Enabled = true;
 		}
