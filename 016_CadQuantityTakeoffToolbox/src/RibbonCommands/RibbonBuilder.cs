@@ -91,6 +91,7 @@ namespace RibbonCommands
                 var existingTab = ribbon.FindTab(RibbonTabId);
                 if (existingTab != null)
                     ribbon.Tabs.Remove(existingTab);
+                RefreshModuleRibbonTabs(ribbon);
 
                 var hostYear = GetHostMajor();
                 // Keeps a feature when it has no Order, when the host year is unknown, or when the
@@ -230,8 +231,9 @@ namespace RibbonCommands
                 AppendModuleTabs(ribbon);
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                TryAppendDebugLog("BuildRibbon 失败: " + ex.GetType().Name + ": " + ex.Message);
                 return false;
             }
         }
@@ -421,7 +423,7 @@ namespace RibbonCommands
         {
             // A COLORTHEME value of 1 counts as light, and any other value as dark. If the
             // variable cannot be read, light is assumed.
-            try { return (int)AcadApp.GetSystemVariable("COLORTHEME") == 1 ? 1.0 : 0.25; }
+            try { return Convert.ToInt32(AcadApp.GetSystemVariable("COLORTHEME")) == 1 ? 1.0 : 0.25; }
             catch { return 1.0; }
         }
 
@@ -623,15 +625,12 @@ namespace RibbonCommands
         /// <summary>移除所有专业页签，防止重复。</summary>
         private static void RefreshModuleRibbonTabs(RibbonControl ribbon)
         {
-            // Only module tabs whose names appear in RibbonMainTabOrder are found here, because
-            // the Id is rebuilt from each listed name.
-            foreach (var key in RibbonMainTabOrder)
-            {
-                var id = GetModuleMainRibbonTabId(key);
-                var existing = ribbon.FindTab(id);
-                if (existing != null)
-                    ribbon.Tabs.Remove(existing);
-            }
+            // Every tab whose Id carries the module tab prefix is removed, whatever its name.
+            var moduleTabs = ribbon.Tabs
+                .Where(t => t != null && t.Id != null && t.Id.StartsWith("CADQTO_MODULE_", StringComparison.Ordinal))
+                .ToList();
+            foreach (var existing in moduleTabs)
+                ribbon.Tabs.Remove(existing);
         }
 
         #endregion
