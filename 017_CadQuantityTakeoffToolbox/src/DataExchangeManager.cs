@@ -225,13 +225,18 @@ namespace CadQuantityTakeoffToolbox
             var allMergedRanges = new List<(int r1, int c1, int r2, int c2)>();
 
             for (var r = 0; r < rows; r++)
+                data.Rows.Add(data.NewRow());
+
+            for (var r = 0; r < rows; r++)
             {
-                var dRow = data.NewRow();
-                data.Rows.Add(dRow);
+                var dRow = data.Rows[r];
                 var col = 0;
                 for (var tdIdx = cellIndicesPerRow[r]; tdIdx < cellIndicesPerRow[r + 1]; tdIdx++)
                 {
                     var td = tdMatches[tdIdx];
+                    // Skip columns already taken by a rowspan from an earlier row.
+                    while (col < maxDataCols && !dRow.IsNull(col))
+                        col++;
                     var attrs = td.Groups[1].Value;
                     // Inner tags are stripped and whitespace trimmed, so <b>Wall</b> becomes Wall.
                     var content = Regex.Replace(td.Groups[2].Value, @"<[^>]*>", "").Trim();
