@@ -712,14 +712,14 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
             return kind switch
             {
                 "column" => CombineRebarFields(
-                    Modeling3D.ParamField.Number("vertical_count", "柱纵筋根数", 4, "mm"),
+                    Modeling3D.ParamField.Number("vertical_count", "柱纵筋根数", 4, "根"),
                     Modeling3D.ParamField.Number("vertical_diameter", "纵筋直径(mm)", 25, "mm"),
                     Modeling3D.ParamField.Number("stirrup_diameter", "箍筋直径(mm)", 8, "mm"),
                     Modeling3D.ParamField.Number("stirrup_spacing", "箍筋间距(mm)", 200, "mm")),
                 "beam" => CombineRebarFields(
-                    Modeling3D.ParamField.Number("top_count", "上部通长筋根数", 2, "mm"),
+                    Modeling3D.ParamField.Number("top_count", "上部通长筋根数", 2, "根"),
                     Modeling3D.ParamField.Number("top_diameter", "上部筋直径(mm)", 20, "mm"),
-                    Modeling3D.ParamField.Number("bottom_count", "下部纵筋根数", 3, "mm"),
+                    Modeling3D.ParamField.Number("bottom_count", "下部纵筋根数", 3, "根"),
                     Modeling3D.ParamField.Number("bottom_diameter", "下部筋直径(mm)", 22, "mm"),
                     Modeling3D.ParamField.Number("stirrup_diameter", "箍筋直径(mm)", 8, "mm"),
                     Modeling3D.ParamField.Number("stirrup_spacing", "箍筋间距(mm)", 200, "mm")),
