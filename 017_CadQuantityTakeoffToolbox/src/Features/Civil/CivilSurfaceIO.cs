@@ -262,7 +262,7 @@ internal static class CivilSurfaceIO
         if (string.IsNullOrWhiteSpace(text)) return null;
         var trimmed = text!.Trim().Replace("m", "").Replace("M", "");
         if (double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out double direct)) return direct;
-        var separators = new[] { ' ', ',', '，', '(', '）', ')', ':', '=' };
+        var separators = new[] { ' ', ',', '，', '(', '（', '）', ')', ':', '=' };
         var parts = trimmed.Split(separators, StringSplitOptions.RemoveEmptyEntries);
         for (int i = parts.Length - 1; i >= 0; i--)
         {
