@@ -3,8 +3,8 @@
  * component names and conversion factors backed by a parallel list loaded from the drawing. New
  * components, and components picked from the industry or project sheets of the external workbook,
  * are written to the drawing dictionary right away through a queued command-context call and are
- * also appended to the list and grid. Deleting removes an entry from the list and grid. On Save,
- * every grid row is normalized and checked for duplicate names, then each one is saved through the
+ * also appended to the list and grid. Deleting removes an entry from the list and grid, and from
+ * the drawing dictionary through a queued command-context call. On Save, every grid row is normalized and checked for duplicate names, then each one is saved through the
  * parameter manager. Cancel skips that final pass but keeps any writes already made.
  */
 using System;
@@ -253,6 +253,7 @@ internal static class ComponentLibraryCommands
             // remaining rows aligned.
             comps.RemoveAt(r);
             grid.Rows.RemoveAt(r);
+            RemoveComponentFromDrawing(name);
             DialogStyle.DistributeColumnWidths(grid, grid.ClientSize.Width, cascade: true);
         };
 
@@ -263,7 +264,7 @@ internal static class ComponentLibraryCommands
             // Returns only the rows that are checked and not already in the drawing, rebuilding
             // each ComponentData from the grid cells. A cancelled picker returns an empty list,
             // which the callers treat the same as picking nothing.
-            var pick = new Form
+            using var pick = new Form
             {
                 Text = title, StartPosition = FormStartPosition.CenterParent,
                 FormBorderStyle = FormBorderStyle.Sizable, MaximizeBox = false, MinimizeBox = false
@@ -432,6 +433,31 @@ internal static class ComponentLibraryCommands
                 }
                 // The lambda does its work synchronously and returns a completed task to fit the
                 // callback signature.
+                return Task.CompletedTask;
+            }, null);
+        }
+
+        // 从当前图纸的构件库字典中删除指定构件
+        void RemoveComponentFromDrawing(string name)
+        {
+            AcadApp.DocumentManager.ExecuteInCommandContextAsync(_ =>
+            {
+                try
+                {
+                    using (var tr = database.TransactionManager.StartTransaction())
+                    {
+                        var dict = DictionaryManager.GetOrCreateForWrite(tr, database, "CadQuantityTakeoffToolbox.ComponentLibrary");
+                        if (dict.Contains(name))
+                        {
+                            var id = dict.Remove(name);
+                            tr.GetObject(id, OpenMode.ForWrite).Erase();
+                        }
+                        tr.Commit();
+                    }
+                }
+                catch
+                {
+                }
                 return Task.CompletedTask;
             }, null);
         }
