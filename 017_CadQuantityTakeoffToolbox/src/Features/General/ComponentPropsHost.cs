@@ -32,6 +32,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             if (_palette != null)
             {
                 _palette.Visible = true;
+                HookIdle();
                 _view?.RefreshFromSelection(true);
                 return;
             }
