@@ -1,5 +1,5 @@
 /*
- * Opens the composite-calculation panel after a login check. A visible palette is resized and
+ * Opens the composite-calculation panel after a login check. An existing palette is resized and
  * reused; otherwise a new left-docked palette hosting the WPF panel is built. If building it
  * throws, the fields are cleared and a Windows Forms panel is shown in a palette instead.
  */
@@ -47,9 +47,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
             if (!GeneralLicense.RequireLogin(""))
                 return;
 
-            // Only a visible palette is reused; an existing but hidden one falls through and a new
+            // An existing palette, visible or hidden, is reused and shown; otherwise a new
             // palette is built.
-            if (_compositePalette != null && _compositePalette.Visible)
+            if (_compositePalette != null)
             {
                 try { _compositePalette.Size = new Size(550, 520); } catch { }
                 _compositePalette.Visible = true;
