@@ -406,7 +406,7 @@ internal static class DataExchangeCommand
         /// 2.0, 100.0 and 101.5 are equal but 100.0 and 102.0 are not.
         /// </summary>
         public bool Equals(double x, double y) => Math.Abs(x - y) < tol;
-        public int GetHashCode(double value) => value.GetHashCode();
+        public int GetHashCode(double value) => 0;
     }
 
     /// <summary>
@@ -471,9 +471,9 @@ internal static class DataExchangeCommand
                 else if (entity is Polyline pLine)
                 {
                     // Each edge of a lightweight polyline is tested the same way, and must also be
-                    // longer than 5 along its main axis. The modulo pairs the last vertex with the
-                    // first, so the closing edge of a rectangular border is included.
-                    for (int i = 0; i < pLine.NumberOfVertices; i++)
+                    // longer than 5 along its main axis. For a closed polyline the modulo pairs the
+                    // last vertex with the first, so the closing edge of a closed border is included.
+                    for (int i = 0; i < (pLine.Closed ? pLine.NumberOfVertices : pLine.NumberOfVertices - 1); i++)
                     {
                         Point3d p1 = pLine.GetPoint3dAt(i);
                         Point3d p2 = pLine.GetPoint3dAt((i + 1) % pLine.NumberOfVertices);
@@ -748,14 +748,14 @@ internal static class DataExchangeCommand
             }
 
             // Grow the range while its bounding grid lines are missing
-            while (c1 > 0 && !SegmentContainsRightLeft(vMap, c1 - 1, r1, r2, sortedCols, sortedRows))
+            while (c1 > 0 && !SegmentContainsRightLeft(vMap, c1, r1, r2, sortedCols, sortedRows))
             {
                 // Before a range is accepted it grows left while no vertical segment at
-                // sortedCols[c1 − 1] spans rows r1…r2. It then grows right, testing
-                // sortedCols[c2]. Every loop stops at the table edge.
+                // sortedCols[c1] spans rows r1…r2. It then grows right, testing
+                // sortedCols[c2 + 1]. Every loop stops at the table edge.
                 c1--;
             }
-            while (c2 + 1 < totalCols && !SegmentContainsRightLeft(vMap, c2, r1, r2, sortedCols, sortedRows))
+            while (c2 + 1 < totalCols && !SegmentContainsRightLeft(vMap, c2 + 1, r1, r2, sortedCols, sortedRows))
             {
                 c2++;
             }
@@ -1338,7 +1338,7 @@ internal static class DataExchangeCommand
                 // width. The middle-centre attachment puts the text's centre on the cell centre.
                 MText mtxt = new()
                 {
-                    Contents = text,
+                    Contents = text.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}"),
                     TextHeight = textH,
                     Location = new Point3d(currX + (colWidth * 0.5), currY - (rH * 0.5), 0),
                     Width = colWidth,
@@ -1378,7 +1378,7 @@ internal static class DataExchangeCommand
 
         // The option form is built in code, and its result is read before any entity is created,
         // so cancelling it leaves the drawing unchanged.
-        Form modeForm = new() { Text = "行列文字 — 合并选项", Width = 380, Height = 230, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false };
+        using Form modeForm = new() { Text = "行列文字 — 合并选项", Width = 380, Height = 230, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false };
         DialogStyle.Prepare(modeForm);
         CheckBox chkRow = new() { Text = "按行合并（行内各列加英文逗号）", Location = new Point(20, 20), Width = 330, AutoSize = true };
         CheckBox chkCol = new() { Text = "按列合并（列内各行加英文逗号）", Location = new Point(20, 52), Width = 330, AutoSize = true };
@@ -1432,7 +1432,7 @@ internal static class DataExchangeCommand
         // is centred on the given point.
         void AddMText(string text, double x, double y, double? width, bool center)
         {
-            MText mt = new() { Contents = text, TextHeight = textH, Location = new Point3d(x, y, 0) };
+            MText mt = new() { Contents = text.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}"), TextHeight = textH, Location = new Point3d(x, y, 0) };
             if (width.HasValue)
             {
                 mt.Width = width.Value;
