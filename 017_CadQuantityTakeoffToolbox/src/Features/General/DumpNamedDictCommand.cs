@@ -158,7 +158,10 @@ namespace CadQuantityTakeoffToolbox.Features.General
             form.Controls.Add(grid);
             form.Controls.Add(btnPanel);
 
-            Application.ShowModalDialog(form);
+            using (form)
+            {
+                Application.ShowModalDialog(form);
+            }
         }
 
         /// <summary>
@@ -187,9 +190,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 if (targetObj is DBDictionary subDict)
                 {
                     lines.Add(dictName);
-                    // Indentation starts empty and grows by four spaces for each nesting level in
-                    // CollectDictTree.
-                    CollectDictTree(subDict, tr, lines, indent: "");
+                    // Children start four spaces in, and each further nesting level adds four more
+                    // spaces in CollectDictTree.
+                    CollectDictTree(subDict, tr, lines, indent: "    ");
                 }
                 else if (targetObj is Xrecord xrec)
                 {
@@ -270,7 +273,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
         /// </summary>
         private static void AppendXrecordFields(Xrecord xrec, List<string> lines, string indent)
         {
-            ResultBuffer buffer = xrec.Data;
+            using ResultBuffer buffer = xrec.Data;
             List<TypedValue> values = buffer?.Cast<TypedValue>().ToList() ?? new List<TypedValue>();
 
             if (values.Count == 0) { return; }
@@ -301,7 +304,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
         /// </summary>
         private static string FormatXrecordInline(Xrecord xrec)
         {
-            ResultBuffer buffer = xrec.Data;
+            using ResultBuffer buffer = xrec.Data;
             List<TypedValue> values = buffer?.Cast<TypedValue>().ToList() ?? new List<TypedValue>();
             if (values.Count == 0) { return ""; }
 
