@@ -64,7 +64,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             // lines up with sorted[i].
             var sortedHandles = names.Zip(handles).OrderBy(x => x.First).Select(x => x.Second).ToList();
 
-            var form = new Form
+            using var form = new Form
             {
                 Text = $"注册应用列表（{sorted.Count} 项）",
                 StartPosition = FormStartPosition.CenterScreen,
