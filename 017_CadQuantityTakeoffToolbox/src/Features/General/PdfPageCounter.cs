@@ -125,6 +125,9 @@ public static class PdfPageCounter
                 while (pending.Count > 0)
                 {
                     var kidText = GetObjectText(pending.Pop());
+                    // A missing or unreadable kid gives -1, so the whole-file /Count scan is tried.
+                    if (kidText == null)
+                        return -1;
                     // A kid with its own /Count contributes it and is not descended into;
                     // otherwise its /Kids are queued.
                     var km = Regex.Match(kidText!, @"/Count\s+(\d+)");
@@ -158,10 +161,12 @@ public static class PdfPageCounter
 
         private string? GetObjectText(int objNum)
         {
-            // Only generation 0 is looked up, and the first occurrence of "N 0 obj" in the file is
-            // taken.
+            // Only generation 0 is looked up, and the first "N 0 obj" in the file that is not the
+            // tail of a longer object number is taken.
             byte[] objTag = Encoding.ASCII.GetBytes(objNum + " 0 obj");
             int pos = IndexOfBytes(objTag);
+            while (pos > 0 && _data[pos - 1] >= (byte)'0' && _data[pos - 1] <= (byte)'9')
+                pos = IndexOfBytes(objTag, pos + 1);
             if (pos < 0)
                 return null;
 
