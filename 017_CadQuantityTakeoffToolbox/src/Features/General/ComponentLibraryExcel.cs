@@ -160,7 +160,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     foreach (var c in rows)
                     {
                         string nm = NormalizeName(c.Name);
-                        if (existing.Contains(nm)) continue;
+                        if (nm.Length == 0 || existing.Contains(nm)) continue;
                         // Adding to the set also drops duplicates within the incoming batch.
                         existing.Add(nm);
                         sheet["A" + (next + 1)] = nm;
