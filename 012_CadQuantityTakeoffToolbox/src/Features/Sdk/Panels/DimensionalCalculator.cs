@@ -122,17 +122,30 @@ public static class DimensionalCalculator
 
         // 构建纯数值表达式：量纲名 → 1，纯数字 → 保持不变
         string numExpr = "";
+        bool pendingPow = false, negPow = false, unitBase = false;
         foreach (var token in tokens)
         {
+            // A power raises the number or bracket before it; after a unit, as in "2m^2", it
+            // raises the unit only, like "2m2".
+            if (pendingPow)
+            {
+                if (token == "-") { negPow = true; continue; }
+                if (!unitBase) numExpr = RaisePower(numExpr, negPow ? -int.Parse(token) : int.Parse(token));
+                pendingPow = negPow = false;
+                continue;
+            }
+            if (token == "^") { pendingPow = true; continue; }
             // Operators and brackets are copied unchanged, so DataTable.Compute evaluates the same
             // structure that the dimension parser accepted.
             if (token == "+" || token == "-" || token == "*" || token == "/" || token == "(" || token == ")" || token == "^")
             {
                 numExpr += token;
+                unitBase = false;
                 continue;
             }
             int j = 0;
             while (j < token.Length && (char.IsDigit(token[j]) || token[j] == '.')) j++;
+            unitBase = j < token.Length;
             // Keeps only the leading number and drops any unit after it: "5m" becomes 5, and "m"
             // or "Area" becomes 1. "2mm2*3" therefore evaluates to 6, and no unit scaling is
             // applied.
@@ -152,6 +165,21 @@ public static class DimensionalCalculator
             _lastError = "数值计算失败: " + ex.Message;
             return null;
         }
+    }
+
+    /// <summary>Raises the number or bracketed group at the end of expr to an integer power.</summary>
+    private static string RaisePower(string expr, int power)
+    {
+        int start = expr.Length;
+        if (expr.EndsWith(")"))
+        {
+            int depth = 0;
+            do { start--; depth += expr[start] == ')' ? 1 : expr[start] == '(' ? -1 : 0; } while (depth > 0);
+        }
+        else
+            while (start > 0 && (char.IsDigit(expr[start - 1]) || expr[start - 1] == '.')) start--;
+        string product = power == 0 ? "1" : string.Join("*", Enumerable.Repeat("(" + expr.Substring(start) + ")", Math.Abs(power)));
+        return expr.Substring(0, start) + (power < 0 ? "(1.0/(" + product + "))" : "(" + product + ")");
     }
 
     /// <summary>从工程量 Type 名称提取量纲向量。</summary>
@@ -299,12 +327,15 @@ public static class DimensionalCalculator
         return (left, pos);
     }
 
-    // factor := NUMBER | UNIT ('^' number)? | '(' expr ')' ('^' number)?
+    // factor := '-' factor | NUMBER | UNIT ('^' number)? | '(' expr ')' ('^' number)?
     private static (DimVector? dim, int pos) ParseFactor(List<string> tokens, int position)
     {
         if (position >= tokens.Count) return (null, position);
 
         string token = tokens[position];
+
+        // A minus sign before a factor is its sign and leaves the dimension unchanged.
+        if (token == "-") return ParseFactor(tokens, position + 1);
 
         // 圆括号子表达式
         if (token == "(")
@@ -314,10 +345,11 @@ public static class DimensionalCalculator
             if (endPos >= tokens.Count || tokens[endPos] != ")") return (null, endPos);
             if (endPos + 1 < tokens.Count && tokens[endPos + 1] == "^")
             {
-                // The exponent must be a separate integer token, and a negative or fractional
+                // The exponent must be a separate integer token, possibly negative; a fractional
                 // exponent is rejected.
-                if (endPos + 2 >= tokens.Count || !int.TryParse(tokens[endPos + 2], out int p)) return (null, endPos + 1);
-                return (new DimVector(inner.Value.Mass * p, inner.Value.Length * p, inner.Value.Time * p), endPos + 3);
+                var (expOk, p, afterExp) = ReadExponent(tokens, endPos + 2);
+                if (!expOk) return (null, endPos + 1);
+                return (new DimVector(inner.Value.Mass * p, inner.Value.Length * p, inner.Value.Time * p), afterExp);
             }
             return (inner, endPos + 1);
         }
@@ -329,8 +361,9 @@ public static class DimensionalCalculator
             // rejected.
             var (uDim, _) = ParseFactor(tokens.GetRange(position, 1), 0);
             if (uDim == null) return (null, position);
-            if (position + 2 >= tokens.Count || !int.TryParse(tokens[position + 2], out int p)) return (null, position + 1);
-            return (new DimVector(uDim.Value.Mass * p, uDim.Value.Length * p, uDim.Value.Time * p), position + 3);
+            var (expOk, p, afterExp) = ReadExponent(tokens, position + 2);
+            if (!expOk) return (null, position + 1);
+            return (new DimVector(uDim.Value.Mass * p, uDim.Value.Length * p, uDim.Value.Time * p), afterExp);
         }
 
         // 数字前缀 + 单位：如 5m, 2mm2 等
@@ -373,6 +406,15 @@ public static class DimensionalCalculator
 
         _lastError = "= 未知单位或非法字符: " + token;
         return (null, position);
+    }
+
+    private static (bool ok, int exp, int next) ReadExponent(List<string> tokens, int pos)
+    {
+        bool neg = pos < tokens.Count && tokens[pos] == "-";
+        if (neg) pos++;
+        if (pos >= tokens.Count || !int.TryParse(tokens[pos], out int exp))
+            return (false, 0, pos);
+        return (true, neg ? -exp : exp, pos + 1);
     }
 
     // 解析复合单位中的数字指数（如 m2, m3, mm2, mm3）
