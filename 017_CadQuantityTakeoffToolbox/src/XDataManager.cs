@@ -53,14 +53,14 @@ namespace CadQuantityTakeoffToolbox
             // passed; WriteLinkedHandles and the other writers pass their Transaction straight
             // through.
             var regTable = (RegAppTable)transaction.GetObject(
-                Database.RegAppTableId, OpenMode.ForWrite);
+                Database.RegAppTableId, OpenMode.ForRead);
             foreach (string name in names)
             {
                 // Names already in the table are left untouched, so repeated calls with the same
                 // name add nothing.
                 if (!regTable.Has(name))
                 {
-                    regTable.UpgradeOpen();
+                    if (!regTable.IsWriteEnabled) regTable.UpgradeOpen();
                     var rec = new RegAppTableRecord { Name = name };
                     regTable.Add(rec);
                     // The new record must be handed to the transaction, otherwise it would not be
@@ -414,7 +414,7 @@ namespace CadQuantityTakeoffToolbox
                     else if (body[i] == ')')
                     {
                         depth--;
-                        if (depth < 0)
+                        if (depth < 0 || (depth == 0 && i < body.Length - 1))
                         {
                             match = false;
                             break;
@@ -422,7 +422,8 @@ namespace CadQuantityTakeoffToolbox
                     }
                 }
                 // The pair is removed only when no ")" ever closes more than was opened and the
-                // count ends at zero, so "(Length*2)" becomes "Length*2".
+                // count first returns to zero at the end, so "(Length*2)" becomes "Length*2" while
+                // "(A)/(B)" keeps both pairs.
                 if (match && depth == 0)
                     return body.Substring(1, body.Length - 2);
             }
@@ -518,7 +519,7 @@ namespace CadQuantityTakeoffToolbox
             // outer parentheses are removed; "LengthSum.Formula" passes while "LengthSum*2" does
             // not.
             return System.Text.RegularExpressions.Regex.IsMatch(StripFormula(typeExpr ?? ""),
-                @"^(LengthSum|AreaSum|VolumeSum|CountSum|NumberCountSum|NumberLengthSum|NumberAreaSum|NumberVolumeSum|NumberMassSum)$");
+                @"^(LengthSum|AreaSum|VolumeSum|CountSum|NumberSum|NumberCountSum|NumberLengthSum|NumberAreaSum|NumberVolumeSum|NumberMassSum)$");
         }
 
         public static void ClearPendingImport()
@@ -558,7 +559,7 @@ namespace CadQuantityTakeoffToolbox
 
         /// <summary>
         /// Normalizes the value, then appends a QuantityType block after a copy of the entity's
-        /// existing XData entries.
+        /// other XData entries.
         /// </summary>
         public static void SetQuantityType(Entity entity,
             Transaction transaction, string typeValue)
@@ -571,8 +572,14 @@ namespace CadQuantityTakeoffToolbox
 
             if (existing != null)
             {
+                bool skip = false;
                 foreach (var tv in existing)
-                    rb.Add(tv);
+                {
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == "QuantityType";
+                    if (!skip)
+                        rb.Add(tv);
+                }
             }
 
             // Chunk the value so a single "{...}" block can exceed the 255-byte per-string
@@ -620,7 +627,7 @@ namespace CadQuantityTakeoffToolbox
         }
 
         /// <summary>
-        /// Appends a QuantityUnit block after a copy of the entity's existing XData entries.
+        /// Appends a QuantityUnit block after a copy of the entity's other XData entries.
         /// </summary>
         public static void SetQuantityUnit(Entity entity,
             Transaction transaction, string unitValue)
@@ -633,8 +640,14 @@ namespace CadQuantityTakeoffToolbox
 
             if (existing != null)
             {
+                bool skip = false;
                 foreach (var tv in existing)
-                    rb.Add(tv);
+                {
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == "QuantityUnit";
+                    if (!skip)
+                        rb.Add(tv);
+                }
             }
 
             rb.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "QuantityUnit"));
@@ -691,14 +704,15 @@ namespace CadQuantityTakeoffToolbox
 
             if (existing != null)
             {
+                bool skip = false;
                 foreach (var tv in existing)
                 {
-                    // Skip the old RegApp entry for this app
-                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName
-                        && tv.Value?.ToString() == appName) continue;
-                    // Only the RegApp name entry of this application is left out; all other
-                    // entries are copied in their original order.
-                    rb.Add(tv);
+                    // Skip the old RegApp entry for this app and its data, up to the next
+                    // application name; all other entries are copied in their original order.
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == appName;
+                    if (!skip)
+                        rb.Add(tv);
                 }
             }
 
@@ -768,13 +782,15 @@ namespace CadQuantityTakeoffToolbox
 
             if (existing != null)
             {
-                // Only the old RegApp name entry is left out; other entries are copied as they
-                // are.
+                // The old RegApp name entry and its data are left out; other entries are copied
+                // as they are.
+                bool skip = false;
                 foreach (var tv in existing)
                 {
-                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName
-                        && tv.Value?.ToString() == appName) continue;
-                    rb.Add(tv);
+                    if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName)
+                        skip = tv.Value?.ToString() == appName;
+                    if (!skip)
+                        rb.Add(tv);
                 }
             }
 
