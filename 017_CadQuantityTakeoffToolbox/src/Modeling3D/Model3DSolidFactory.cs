@@ -173,13 +173,16 @@ public static class Model3DSolidFactory
 
                 var axisLength = component.AxisLength;
                 var sectionWidth = Model3DMath.SectionWidthOf(component, spec);
-                // The box lies along local x from 0 to the axis length and is centred across local
-                // y; it is later extruded upward along local z, so AxisMatrix (local x = axis) is
-                // the matching placement.
-                var box = RectRegion(0, -sectionWidth / 2, axisLength, sectionWidth);
 
                 // 截面高取拉伸高度兜底链；竖向锚点决定截面底相对轴线的偏移
                 var sectionHeight = Model3DMath.ResolveExtrudeHeight(component, spec);
+                // For a straight member the box lies along local x from 0 to the axis length and is
+                // centred across local y; it is later extruded upward along local z, so AxisMatrix
+                // (local x = axis) is the matching placement. For a path the section height × width
+                // is swept; AxisMatrixAlongZ turns local −x up.
+                var box = component.HasPath
+                    ? RectRegion(-sectionHeight, -sectionWidth / 2, sectionHeight, sectionWidth)
+                    : RectRegion(0, -sectionWidth / 2, axisLength, sectionWidth);
                 // Offset of the section bottom from the axis: BaseLevel sits the section on the
                 // axis, Inverted hangs it fully below, and any other anchor centres it. With a
                 // height of 2 these give 0, −2 and −1.
@@ -296,11 +299,14 @@ public static class Model3DSolidFactory
                             // is reported with the same warning as a failing subtraction.
                             innerPipe.TransformBy(alongZ);
                             pipe.BooleanOperation(BooleanOperationType.BoolSubtract, innerPipe);
-                            try { innerPipe.Dispose(); } catch { }
                         }
                         catch (Exception ex)
                         {
                             result.Warnings.Add($"管壁挖空失败（按实心管显示，算量仍按壁厚算）：{ex.Message}");
+                        }
+                        finally
+                        {
+                            try { innerPipe.Dispose(); } catch { }
                         }
                     }
                 }
@@ -381,11 +387,14 @@ public static class Model3DSolidFactory
                     try
                     {
                         trunk.BooleanOperation(BooleanOperationType.BoolUnite, top);
-                        try { top.Dispose(); } catch { }
                     }
                     catch (Exception ex)
                     {
                         result.Warnings.Add($"树冠合并失败（只显示树干，算量仍按株）：{ex.Message}");
+                    }
+                    finally
+                    {
+                        try { top.Dispose(); } catch { }
                     }
                 }
                 result.Entity = trunk;
@@ -622,7 +631,8 @@ public static class Model3DSolidFactory
             var solid = new Solid3d();
             // The region is extruded by height along its normal; a taper of 0 gives a straight
             // prism.
-            solid.Extrude(region, height, taper);
+            try { solid.Extrude(region, height, taper); }
+            catch { solid.Dispose(); throw; }
             return solid;
         }
         finally
@@ -852,11 +862,14 @@ public static class Model3DSolidFactory
             try
             {
                 merged.BooleanOperation(BooleanOperationType.BoolUnite, solid);
-                try { solid.Dispose(); } catch { }
             }
             catch (Exception ex)
             {
                 result.Warnings.Add($"折线段合并失败（各段独立显示，量仍按总长算）：{ex.Message}");
+            }
+            finally
+            {
+                try { solid.Dispose(); } catch { }
             }
         }
 
@@ -888,7 +901,7 @@ public static class Model3DSolidFactory
     }
 
     /// <summary>拱涵截面轮廓（局部 xy 平面，底宽 width × 总高 height）：
-    /// 拱底两点 + 15° 分点的半圆拱 + 左侧拱脚——半圆半径 = width/2，
+    /// 拱底两点 + 右侧拱脚 + 15° 分点的半圆拱 + 左侧拱脚——半圆半径 = width/2，
     /// 直墙段高 = height − width/2。</summary>
     public static Region ArchProfile(double width, double height)
     {
@@ -900,7 +913,8 @@ public static class Model3DSolidFactory
         var points = new List<double[]>
         {
             new[] { -radius, 0.0 },
-            new[] { radius, 0.0 }
+            new[] { radius, 0.0 },
+            new[] { radius, legHeight }
         };
         // i from 1 to 11 gives the crown points at 15° to 165° in 15° steps, measured from the
         // right side.
@@ -928,8 +942,8 @@ public static class Model3DSolidFactory
         var profile = ArchProfile(c.Width, c.Height);
         var outer = ExtrudeOrWarn(result, profile, length);
         if (outer == null) return null;
-        // The move to the axis start is applied first, then the rotation from ProfileToAxis.
-        outer.TransformBy(ProfileToAxis(c) * Matrix3d.Displacement(AxisStart(c) - Point3d.Origin));
+        // The rotation from ProfileToAxis is applied first, then the move to the axis start.
+        outer.TransformBy(Matrix3d.Displacement(AxisStart(c) - Point3d.Origin) * ProfileToAxis(c));
 
         if (c.WallThickness > 0)
         {
@@ -943,7 +957,7 @@ public static class Model3DSolidFactory
                 var inner = ExtrudeOrWarn(result, innerProfile, length);
                 if (inner != null)
                 {
-                    inner.TransformBy(ProfileToAxis(c) * Matrix3d.Displacement(AxisStart(c) - Point3d.Origin));
+                    inner.TransformBy(Matrix3d.Displacement(AxisStart(c) - Point3d.Origin) * ProfileToAxis(c));
                     try
                     {
                         outer.BooleanOperation(BooleanOperationType.BoolSubtract, inner);
@@ -969,16 +983,17 @@ public static class Model3DSolidFactory
         Solid3d? merged = null;
         for (var i = 1; i < c.PathPoints!.Count; i++)
         {
-            // Each segment copies only the two points, Width, Height and the shape. WallThickness
-            // is not copied, so every segment is built solid, which matches the warning Build
-            // writes for walled arches on a path.
+            // Each segment copies only the two points, Width, Height, the shape and BaseElevation.
+            // WallThickness is not copied, so every segment is built solid, which matches the
+            // warning Build writes for walled arches on a path.
             var segment = new Model3DComponent
             {
                 StartPoint = c.PathPoints[i - 1],
                 EndPoint = c.PathPoints[i],
                 Width = c.Width,
                 Height = c.Height,
-                SectionShape = "arch"
+                SectionShape = "arch",
+                BaseElevation = c.BaseElevation
             };
             var part = ArchStraightOrWarn(result, segment);
             if (part == null) continue;
@@ -986,11 +1001,14 @@ public static class Model3DSolidFactory
             try
             {
                 merged.BooleanOperation(BooleanOperationType.BoolUnite, part);
-                try { part.Dispose(); } catch { }
             }
             catch (Exception ex)
             {
                 result.Warnings.Add($"拱形分段合并失败（各段独立显示）：{ex.Message}");
+            }
+            finally
+            {
+                try { part.Dispose(); } catch { }
             }
         }
         return merged;
@@ -1009,13 +1027,13 @@ public static class Model3DSolidFactory
         if (candidate.Length < 1e-9) candidate = Vector3d.XAxis;
         candidate = candidate.GetNormal();
         var normal = candidate.CrossProduct(axis).GetNormal();
-        // The rows hold normal, candidate and axis with no translation, so the matrix is a pure
-        // rotation.
+        // The columns hold normal, candidate and axis with no translation, so the matrix is a pure
+        // rotation taking local x, y and z onto them.
         return new Matrix3d(new double[]
         {
-            normal.X,     normal.Y,     normal.Z,     0,
-            candidate.X,  candidate.Y,  candidate.Z,  0,
-            axis.X,       axis.Y,       axis.Z,       0,
+            normal.X,     candidate.X,  axis.X,       0,
+            normal.Y,     candidate.Y,  axis.Y,       0,
+            normal.Z,     candidate.Z,  axis.Z,       0,
             0,            0,            0,            1
         });
     }
@@ -1243,11 +1261,14 @@ public static class Model3DSolidFactory
             try
             {
                 merged.BooleanOperation(BooleanOperationType.BoolUnite, block);
-                try { block.Dispose(); } catch { }
             }
             catch (Exception ex)
             {
                 result.Warnings.Add($"假山块体合并失败（各块独立显示）：{ex.Message}");
+            }
+            finally
+            {
+                try { block.Dispose(); } catch { }
             }
         }
 
