@@ -129,10 +129,12 @@ public static class Model3DCommandHelpers
         // Parse failures are kept apart and printed after the unmatched reasons.
         var scanErrors = new List<string>();
         var items = Scan(doc, appId, scanErrors);
-        // With no parsable tagged component the method returns null and writes no CSV.
+        // With no parsable tagged component the method prints the parse failures, returns null
+        // and writes no CSV.
         if (items.Count == 0)
         {
             ed.WriteMessage($"\n{prefix}图上没有{title}三维构件（先用建模面板建模）");
+            foreach (var e in scanErrors) ed.WriteMessage("\n  · " + e);
             return null;
         }
 
@@ -148,6 +150,7 @@ public static class Model3DCommandHelpers
             csv.AppendLine($"{c.ItemCode},{c.ItemName},{c.Unit},{c.Quantity.ToString("F" + c.Decimals, System.Globalization.CultureInfo.InvariantCulture)},{c.Count}");
         }
         // A write failure is reported but does not stop the report or the write-back below.
+        var csvWritten = false;
         try
         {
             // FileMode.Create replaces any existing file, FileShare.Read lets others read it while
@@ -155,6 +158,8 @@ public static class Model3DCommandHelpers
             using var fs = new System.IO.FileStream(csvPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read);
             using var sw = new System.IO.StreamWriter(fs, new System.Text.UTF8Encoding(true));
             sw.Write(csv.ToString());
+            sw.Flush();
+            csvWritten = true;
         }
         catch (System.Exception ex) { ed.WriteMessage($"\n{prefix}明细写入失败：{ex.Message}"); }
 
@@ -168,7 +173,7 @@ public static class Model3DCommandHelpers
         }
         foreach (var u in result.Unmatched) ed.WriteMessage("\n  · " + u);
         foreach (var e in scanErrors) ed.WriteMessage("\n  · " + e);
-        ed.WriteMessage($"\n{prefix}明细已写入 {csvPath}");
+        if (csvWritten) ed.WriteMessage($"\n{prefix}明细已写入 {csvPath}");
         // Write-back runs only when at least one item line exists. When every component is
         // unmatched, the drawing is left untouched.
         if (result.Lines.Count == 0)
