@@ -257,7 +257,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             int size = 0;
             foreach (char ch in text)
             {
-                int cost = Utf8Size(ch);
+                // A surrogate pair is charged in full to its high half, so the pair never falls
+                // across two chunks.
+                bool pairTail = char.IsLowSurrogate(ch) && builder.Length > 0 && char.IsHighSurrogate(builder[builder.Length - 1]);
+                int cost = pairTail ? 0 : Utf8Size(ch);
                 if (size + cost > ChunkBytes && builder.Length > 0) { yield return builder.ToString(); builder.Clear(); size = 0; }
                 builder.Append(ch);
                 size += cost;
@@ -266,12 +269,14 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         }
 
         /// <summary>
-        /// Counts each UTF-16 char alone: 1 byte below 0x80, 2 below 0x800, and 3 otherwise.
+        /// Counts each UTF-16 char alone: 1 byte below 0x80, 2 below 0x800, 4 for the high half of
+        /// a surrogate pair (the whole pair), and 3 otherwise.
         /// </summary>
         private static int Utf8Size(char ch)
         {
             if (ch < 0x80) return 1;
             if (ch < 0x800) return 2;
+            if (char.IsHighSurrogate(ch)) return 4;
             return 3;
         }
     }
