@@ -213,9 +213,11 @@ public static class Model3DMath {
                 // 6 − 1.0 × 0.2 = 0.4.
                 result.Volume = Math.Max(0, result.SectionArea * length - openingArea * sectionWidth) * copies;
                 // The opening area is subtracted once from the area-basis result, which is also
-                // clamped at zero.
+                // clamped at zero; the projected and outline bases measure horizontal or sectional
+                // areas, which a wall opening does not cut.
+                var flatBasis = spec.AreaBasis == Model3DAreaBasis.Projected || spec.AreaBasis == Model3DAreaBasis.Outline;
                 result.Area = Math.Max(0, AreaByBasis(spec.AreaBasis, sectionWidth, height, length,
-                    result.Perimeter, result.SectionArea) - openingArea) * copies;
+                    result.Perimeter, result.SectionArea) - (flatBasis ? 0 : openingArea)) * copies;
                 result.Formwork = Formwork(spec.FormworkBasis, new FormworkInput {
                     Length = length, Width = sectionWidth, Height = height, OpeningArea = openingArea,
                 }) * copies;
@@ -526,8 +528,10 @@ public static class Model3DMath {
 
     /// <summary>清单项量的显示小数位：按单位定分辨率（m³/m²/m 三位，其余取整）。</summary>
     public static int DecimalsFor(string unit) =>
-        (unit ?? string.Empty).Trim().ToLowerInvariant().Replace("²", "2").Replace("³", "3") switch {
-            "m" or "m2" or "m3" => 3,
+        // The Chinese length, area and volume names that QuantityFor accepts get 3 decimals too.
+        (unit ?? string.Empty).Trim().ToLowerInvariant().Replace("²", "2").Replace("³", "3")
+            .Replace("平方米", "m2").Replace("立方米", "m3") switch {
+            "m" or "m2" or "m3" or "延长米" or "延米" or "米" or "平米" or "方" => 3,
             _ => 0,
         };
 
