@@ -351,8 +351,8 @@ public static class CivilModelRecipes
                     N("top_elevation", "基础顶标高（相对中心点）", 0),
                     T("code", "构件编号", "JC1"),
                 },
-                // top = point.z - height + top_elevation.
-                Compose = c => BoxAt("foundation", c, -c.Input.Number("height")),
+                // top = point.z + top_elevation, as for the pile cap.
+                Compose = c => BoxAt("foundation", c, 0),
             },
             new()
             {
