@@ -205,6 +205,8 @@ internal static class GapExtendCommand
                 // For example, tangents whose dot product is -0.99 give about 171.9°, which
                 // AngleBetween folds to 8.1°, so the pair passes.
                 if (ang >= 15) continue;
+                var gapDir = (childs[j].P - childs[i].P).GetNormal();
+                if (AngleBetween(childs[i].Tangent, gapDir) >= 15 || AngleBetween(childs[j].Tangent, gapDir) >= 15) continue;
                 // (c) 端点方向必须相对
                 if (!FacesEachOther(childs[i], childs[j])) continue;
                 best = j; bestD = d;
