@@ -64,7 +64,12 @@ namespace CadQuantityTakeoffToolbox.PluginKit
                 {
                     // The handler copies the directory list on each call, so directories added by
                     // later hooks are searched as well.
-                    _handler = (assembly, name) => Probe(_probeDirs.ToArray(), name);
+                    _handler = (assembly, name) =>
+                    {
+                        string[] snapshot;
+                        lock (_gate) { snapshot = _probeDirs.ToArray(); }
+                        return Probe(snapshot, name);
+                    };
                     AssemblyLoadContext.Default.ResolvingUnmanagedDll += _handler;
                 }
                 _refs++;
