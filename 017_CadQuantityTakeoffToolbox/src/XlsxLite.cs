@@ -123,7 +123,7 @@ namespace CadQuantityTakeoffToolbox
             // leading slash instead. Backslashes were turned into slashes first because zip entry
             // names use forward slashes.
             string full = target2.StartsWith("/", StringComparison.Ordinal) ? target2.TrimStart('/') : "xl/" + target2.TrimStart('/');
-            return zip.GetEntry(full) ?? zip.GetEntry(full.Replace("/xl/xl/", "/xl/"));
+            return zip.GetEntry(full) ?? zip.GetEntry(full.StartsWith("xl/xl/", StringComparison.Ordinal) ? full.Substring(3) : full);
         }
 
         private static List<string> ReadSharedStrings(ZipArchive zip)
@@ -137,7 +137,7 @@ namespace CadQuantityTakeoffToolbox
             foreach (var si in sst.Root.Elements(Main + "si"))
             {
                 var sb = new StringBuilder();
-                foreach (var t in si.Descendants(Main + "t")) sb.Append(t.Value);
+                foreach (var t in si.Descendants(Main + "t").Where(t => t.Parent?.Name != Main + "rPh")) sb.Append(t.Value);
                 list.Add(sb.ToString());
             }
             return list;
