@@ -94,7 +94,7 @@ namespace CadQuantityTakeoffToolbox
             // An absolute target is rooted at the package, and a relative one at "xl/". For
             // example, "worksheets/sheet1.xml" becomes "xl/worksheets/sheet1.xml".
             var entryName = target.StartsWith("/", StringComparison.Ordinal) ? target.TrimStart('/') : "xl/" + target.TrimStart('/');
-            return zip.GetEntry(entryName) ?? zip.GetEntry(entryName.Replace("/xl/xl/", "/xl/"));
+            return zip.GetEntry(entryName) ?? zip.GetEntry(entryName.StartsWith("xl/xl/", StringComparison.Ordinal) ? entryName.Substring(3) : entryName);
         }
 
         private static List<string> ReadSharedStrings(ZipArchive zip)
