@@ -375,9 +375,9 @@ public static class CivilComponentMath
         // Slopes at or below 0.01 degrees count as vertical walls, which avoids dividing by a
         // tangent near zero.
         var inset = c.SlopeAngle > 0.01 ? depth / Math.Tan(angle) : 0;
-        // The bottom width and length never fall below 1 raw unit, even when the slope inset would
+        // The bottom width and length never fall below zero, even when the slope inset would
         // close the pit off.
-        double bw = Math.Max(1, c.Width - 2 * inset), bl = Math.Max(1, c.Length - 2 * inset);
+        double bw = Math.Max(0, c.Width - 2 * inset), bl = Math.Max(0, c.Length - 2 * inset);
         var ta = c.Width * c.Length; var ba = bw * bl;
         var mid = (c.Width + bw) / 2.0 * ((c.Length + bl) / 2.0);
         // The prismoidal formula is exact for a frustum. Example with a 4 × 4 top, depth 1 and
