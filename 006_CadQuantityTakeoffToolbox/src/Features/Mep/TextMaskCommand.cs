@@ -402,6 +402,8 @@ internal static class TextMaskCommand
                         // to bridge.
                         if (gap <= 1e-6 || gap > bestDistance) continue;
                         if (AngleBetween(eps[i].Dir, eps[j].Dir) >= MaxAngle) continue; // 不共线（如直角拐角）
+                        var gapDir = (eps[j].Pos - eps[i].Pos).GetNormal();
+                        if (AngleBetween(eps[i].Dir, gapDir) >= MaxAngle || AngleBetween(eps[j].Dir, gapDir) >= MaxAngle) continue; // 并排平行管，缺口是斜的
                         if (!FacesEachOther(eps[i], eps[j])) continue;                  // 共线但朝外 = 两根背靠背的管
 
                         best = j;
