@@ -52,12 +52,12 @@ public static class FeatureMenuBinder
                 continue;
             }
             // Handler lookup ignores case, so the shortcut "ab" matches [CadCommand("AB")].
-            if (!handlers.TryGetValue(entry.Shortcut, out var action))
+            if (!handlers.TryGetValue(entry.Shortcut.Trim(), out var action))
             {
                 result.MissingHandlers.Add(entry.Shortcut);
                 continue;
             }
-            used.Add(entry.Shortcut);
+            used.Add(entry.Shortcut.Trim());
             // The command has to be registered under Route before the menu item that points to
             // that route is added.
             context.Command(entry.Route, entry.Shortcut, action);
