@@ -182,7 +182,8 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             {
                 dictionary.UpgradeOpen();
             }
-            dictionary.Remove(id);
+            ObjectId removedId = dictionary.Remove(id);
+            tr.GetObject(removedId, OpenMode.ForWrite).Erase();
             return true;
         }
 
