@@ -99,8 +99,10 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
 
             var existing = TerrainStore.ReadAll(database);
             // The default id comes from the count of stored terrains, e.g. two existing records
-            // give "T3".
-            string defaultId = "T" + (existing.Count + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            // give "T3", moving on while that id is already in use.
+            int nextNo = existing.Count + 1;
+            while (existing.Any(r => string.Equals(r.Id, "T" + nextNo.ToString(System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))) nextNo++;
+            string defaultId = "T" + nextNo.ToString(System.Globalization.CultureInfo.InvariantCulture);
             string? id = AskString(editor, "\n地形标识", defaultId);
             // AskString returns null on cancel, and a blank reply is treated the same way.
             if (string.IsNullOrWhiteSpace(id))
