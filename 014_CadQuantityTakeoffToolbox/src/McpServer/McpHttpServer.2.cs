@@ -350,7 +350,7 @@ public sealed partial class McpHttpServer
                         ["content"] = new List<object?> { new Dictionary<string, object?> { ["type"] = "text", ["text"] = payload } }
                     };
                 }
-                else if (name == "entity_get_active_command" && args != null)
+                else if (name == "entity_get_active_command")
                 {
                     // This tool runs on the request thread through _engine directly, not through
                     // _bridge.
