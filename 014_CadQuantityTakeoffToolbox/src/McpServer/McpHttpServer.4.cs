@@ -313,7 +313,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
             {
                 // Malformed JSON throws here, and the catch answers it as invalid_input with the
                 // parser message, without the 400 status used for a missing tool.
-                var reqDoc = JsonDocument.Parse(body).RootElement;
+                JsonElement reqDoc;
+                using (var reqDocument = JsonDocument.Parse(body))
+                    reqDoc = reqDocument.RootElement.Clone();
                 var toolName = reqDoc.TryGetProperty("tool", out var tn) && tn.ValueKind == JsonValueKind.String ? tn.GetString() : null;
                 // A missing, non-string or blank tool answers 400 with its own error body and
                 // returns early, skipping the shared write at the end so the response is written
@@ -328,7 +330,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 var rpcReq = new Dictionary<string, object> { ["jsonrpc"]="2.0", ["id"]=1, ["method"]="tools/call", ["params"]=new Dictionary<string, object> { ["name"]=toolName, ["arguments"]=callArgs, ["_meta"]=!string.IsNullOrWhiteSpace(opId) ? new Dictionary<string, object> { ["opId"]=opId } : new Dictionary<string, object>() } };
                 // Round-trip the request through JSON to obtain a JsonElement
                 var rpcJson = JsonSerializer.Serialize(rpcReq);
-                var rpcElem = JsonDocument.Parse(rpcJson).RootElement;
+                JsonElement rpcElem;
+                using (var rpcDoc = JsonDocument.Parse(rpcJson))
+                    rpcElem = rpcDoc.RootElement.Clone();
                 var rpcResp = Process(rpcElem, false);
                 // "ok" mirrors result.isError so failed calls surface as ok=false to the client
                 if (rpcResp != null && rpcResp.TryGetValue("result", out var rr) && rr is Dictionary<string, object> rd0) result = rd0;
