@@ -254,7 +254,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // sent, so only windows that appear afterwards count as results.
             var before = new HashSet<string>(Ui.ListWindows(pid).Where(w => w.Visible && !string.IsNullOrEmpty(w.Title)).Select(w => w.Handle), StringComparer.OrdinalIgnoreCase);
             // 直接触发路由。
-            _ = Task.Run(async () => { try { documentManager.MdiActiveDocument.SendStringToExecute("\x03\x03" + route + "\n", true, false, false); } catch { } });
+            string sendError = null;
+            _ = Task.Run(async () => { sendError = RunOnUiThread(() => { documentManager.MdiActiveDocument.SendStringToExecute("\x03\x03" + route + "\n", true, false, false); return null; }, timeoutMs); });
 
             var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
             List<string> appearedTitles = null;
@@ -265,6 +266,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             {
                 Thread.Sleep(250);
                 checks++;
+                if (sendError != null) return FailDict(sendError);
                 var appearedWindow = Ui.ListWindows(pid).Where(w => w.Visible && !string.IsNullOrEmpty(w.Title) && !before.Contains(w.Handle)).ToList();
                 // When expect is given, a new window must also contain it in its title, ignoring
                 // case. Without expect, any new titled window is a success.
