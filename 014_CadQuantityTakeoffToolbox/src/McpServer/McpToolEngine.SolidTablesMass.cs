@@ -110,9 +110,9 @@ public sealed partial class McpToolEngine
                         // parse goes into bad, and the loop continues with the next one.
                         if (!long.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out val))
                         { bad.Add(new { handle = h, type = (string)null, reason = "句柄不是十六进制" }); continue; }
-                        // With createIfNotFound false, an unknown handle yields a null id, which
-                        // is reported as not existing.
-                        ObjectId id = db.GetObjectId(false, new Handle(val), 0);
+                        // TryGetObjectId leaves an unknown handle as a null id, which is
+                        // reported as not existing.
+                        db.TryGetObjectId(new Handle(val), out ObjectId id);
                         if (id.IsNull || id.IsErased) { bad.Add(new { handle = h, type = (string)null, reason = "句柄不存在" }); continue; }
                         Entity en = tr.GetObject(id, OpenMode.ForRead, false) as Entity;
                         Solid3d s = en as Solid3d;
@@ -234,7 +234,7 @@ public sealed partial class McpToolEngine
             // an empty handle fails TryParse and is reported as invalid_input.
             if (!long.TryParse(handle, System.Globalization.NumberStyles.HexNumber, null, out val))
             { return (object)StyFail("invalid_input", "handle 需要十六进制，例如 32A"); }
-            ObjectId id = db.GetObjectId(false, new Handle(val), 0);
+            db.TryGetObjectId(new Handle(val), out ObjectId id);
             if (id.IsNull || id.IsErased) { return (object)StyFail("not_found", "没有这个句柄：" + handle); }
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
