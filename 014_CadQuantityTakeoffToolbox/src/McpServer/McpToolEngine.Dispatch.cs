@@ -31,7 +31,7 @@ public sealed partial class McpToolEngine
             case "cadqto_api_search": return ToolboxBridge.ApiSearch(GetS(p, "query", ""), GetI(p, "limit", 8));
             case "cadqto_api_schema": return ToolboxBridge.ApiSchema(GetS(p, "api", ""));
             case "cadqto_api_call": return ToolboxBridge.ApiCall(GetS(p, "api", ""), p.TryGetProperty("args", out var callArgs) ? callArgs.GetRawText() : "{}");
-            case "cadqto_api_batch": return ToolboxBridge.ApiBatch(p.TryGetProperty("ops", out var ops) ? ops.GetRawText() : null, GetS(p, "opIdBase", null), GetI(p, "retryFailed", 0) != 0);
+            case "cadqto_api_batch": return ToolboxBridge.ApiBatch(p.TryGetProperty("ops", out _) ? p.GetRawText() : null, GetS(p, "opIdBase", null), GetI(p, "retryFailed", 0) != 0);
             case "cadqto_api_batch_items": return ToolboxBridge.ApiBatchItems(GetS(p, "api", ""), p.TryGetProperty("items", out var items) ? items.GetRawText() : null, GetS(p, "opIdBase", null), GetI(p, "retryFailed", 0) != 0);
             case "cadqto_op_status": return Core.Orchestration.OpJournal.Status(GetS(p, "opId", ""));
             case "cadqto_op_list": return Core.Orchestration.OpJournal.List(Core.Orchestration.OpJournal.ParseSince(GetS(p, "since", null)), GetS(p, "state", null), GetI(p, "limit", 50));
