@@ -33,6 +33,27 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Equal((0, 1, 0, 2), (merged.TopRow, merged.LeftColumn, merged.BottomRow, merged.RightColumn));
         }
 
+        [Fact]
+        public void DataExchangeReadsATableOfLinesWhoseRowLineIsDrawnInTwoPiecesAsOneRowLine()
+        {
+            // two rows, three columns; the middle row line is drawn per cell, its right piece 0.3 higher
+            Support.Cad.Open("LINE start=0,1000,0 end=3000,1000,0\nLINE start=0,500,0 end=2000,500,0\nLINE start=2000,500.3,0 end=3000,500.3,0\n" +
+                "LINE start=0,0,0 end=3000,0,0\nLINE start=0,0,0 end=0,1000,0\nLINE start=1000,0,0 end=1000,1000,0\nLINE start=2000,0,0 end=2000,1000,0\n" +
+                "LINE start=3000,0,0 end=3000,1000,0\nTEXT position=100,700,0 height=100 text=构件\nTEXT position=1100,700,0 height=100 text=数量\n" +
+                "TEXT position=2100,700,0 height=100 text=单位\nTEXT position=100,200,0 height=100 text=墙\nTEXT position=1100,200,0 height=100 text=2\n" +
+                "TEXT position=2100,200,0 height=100 text=段\n");
+            using var ui = new Ui().On("数据导入导出", f => Choose(f, "文字直线型表格", "CAD原生表格"));
+            Assert.Contains("从假表格读取 2行 × 3列，0 个合并区域", Job.Run("SJDRYDC", "all", "20000,0"));
+        }
+
+        [Fact]
+        public void ClipboardHtmlTableKeepsTheCellsBesideARowSpanInTheirColumns()
+        {
+            var table = DataExchangeManager.ParseHtmlTable("<table><tr><td rowspan=\"2\">墙</td><td>长</td><td>4</td></tr><tr><td>高</td><td>3</td></tr></table>");
+            Assert.Equal("墙 长 4 | 墙 高 3", string.Join(" | ", table.Data.Rows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray))));
+            Assert.Equal((0, 0, 1, 0), table.MergedRanges.Single());
+        }
+
         // the two radio groups repeat their labels: the source is the first group, the format the second
         private static void Choose(System.Windows.Forms.Form f, string source, string target)
         {

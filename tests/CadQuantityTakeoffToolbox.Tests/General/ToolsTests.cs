@@ -131,6 +131,29 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void ComponentLibraryDeletedComponentLeavesTheDrawingOnSave()
+        {
+            var doc = Job.OpenSample("XRECORD dict=CadQuantityTakeoffToolbox.ComponentLibrary key=HRB400Φ12 data=\"1000:Conv;1000:0.888kg/m\"\n" +
+                "XRECORD dict=CadQuantityTakeoffToolbox.ComponentLibrary key=HRB400Φ14 data=\"1000:Conv;1000:1.21kg/m\"");
+            using var ui = new Ui()
+                .On("构件库", f =>
+                {
+                    var grid = Ui.All(f).OfType<DataGridView>().Single();
+                    grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == "HRB400Φ12").Cells[0];
+                    Ui.Click(f, "删除构件");
+                })
+                .When("构件库", f => f.Modal && Ui.Find(f, "删除构件") == null, f => f.DialogResult = DialogResult.Yes)
+                .When("构件库", f => Ui.Find(f, "保存") != null, f => Ui.Click(f, "保存"))
+                .When("构件库", f => f.Modal && Ui.Find(f, "保存") == null, f => f.Close());
+            Job.Run("GJK");
+            Job.Pump();
+            using var tr = doc.Database.TransactionManager.StartTransaction();
+            var dict = (DBDictionary)tr.GetObject(((DBDictionary)tr.GetObject(doc.Database.NamedObjectsDictionaryId, OpenMode.ForRead)).GetAt("CadQuantityTakeoffToolbox.ComponentLibrary"), OpenMode.ForRead);
+            Assert.False(dict.Contains("HRB400Φ12"));
+            Assert.True(dict.Contains("HRB400Φ14"));
+        }
+
+        [Fact]
         public void ModelTreeSaysWhenTheDrawingHasNoModelledComponents()
         {
             Job.OpenSample();

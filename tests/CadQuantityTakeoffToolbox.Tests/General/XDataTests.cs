@@ -78,6 +78,61 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void CostParametersReadBackAValueWithAColonAndRefreshFromTheDrawing()
+        {
+            var doc = Job.OpenSample();
+            string Cell(System.Windows.Forms.Form f, string header)
+            {
+                var grid = f.Controls.OfType<System.Windows.Forms.DataGridView>().Single();
+                return grid.Rows[0].Cells[grid.Columns.Cast<System.Windows.Forms.DataGridViewColumn>().First(c => c.HeaderText == header).Index].Value?.ToString();
+            }
+            using (new Ui().On("造价参数管理", f =>
+            {
+                var grid = f.Controls.OfType<System.Windows.Forms.DataGridView>().Single();
+                grid.Rows[0].Cells[grid.Columns.Cast<System.Windows.Forms.DataGridViewColumn>().First(c => c.HeaderText == "名称").Index].Value = "1:2 水泥砂浆";
+                Ui.Click(f, "写入 XData");
+                f.Close();
+            })) Job.Run("FZZJCS", "203");
+            string shown = null, refreshed = null;
+            using (new Ui().On("造价参数管理", f =>
+            {
+                shown = Cell(f, "名称");
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    ((Entity)tr.GetObject(Job.Get(doc, "203").ObjectId, OpenMode.ForWrite)).XData =
+                        new ResultBuffer(new TypedValue(1001, "FZZJCS"), new TypedValue(1000, "{\"名称\":\"M5 砂浆\"}"));
+                    tr.Commit();
+                }
+                Ui.Click(f, "刷新数据");
+                refreshed = Cell(f, "名称");
+                f.Close();
+            })) Job.Run("FZZJCS", "203");
+            Assert.Equal("1:2 水泥砂浆", shown);
+            Assert.Equal("M5 砂浆", refreshed);
+        }
+
+        [Fact]
+        public void ComponentPropertiesShowTheLibraryValuesOfTheObjectInItsOwnDrawing()
+        {
+            var doc = Job.OpenSample("XRECORD dict=CadQuantityTakeoffToolbox.ComponentLibrary key=平整场地 data=\"1000:Feature;1000:三类土;1000:Unit;1000:m2;1000:Price;1000:4.5\"");
+            using var ui = new Ui().On("BIM属性开关", f => { Ui.Click(f, "在属性栏显示构件的工程量属性"); Ui.Click(f, "确定"); });
+            Job.Run("BMAP");
+            try
+            {
+                var rows = PropertiesPalette.RowsFor(Job.Get(doc, "203"));
+                Assert.Equal(new[] { "三类土", "m2", "4.5" }, new[] { "特征", "单位", "单价" }.Select(k => rows.Single(r => r.Key == k).Value));
+                // another drawing whose object 203 has another component name
+                var other = Cad.Open(System.IO.File.ReadAllText(Job.SamplePath).Replace("xdata:ComponentName=\"1000:平整场地\"", "xdata:ComponentName=\"1000:挖一般土方\""));
+                Assert.Contains(PropertiesPalette.RowsFor(Job.Get(other, "203")), r => r.Key == "构件名称" && r.Value == "挖一般土方");
+            }
+            finally
+            {
+                ui.On("BIM属性开关", f => { Ui.Click(f, "在属性栏显示构件的工程量属性"); Ui.Click(f, "确定"); });
+                Job.Run("BMAP");
+            }
+        }
+
+        [Fact]
         public void DictionaryDumpAndRegisteredApplicationsListWhatTheDrawingHolds()
         {
             Job.OpenSample();
