@@ -54,6 +54,42 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void PdfImportStacksThePagesDownwardWhenVerticalWithTheOptionsTheDialogShows()
+        {
+            var doc = Cad.Open("HEADER insunits=4\n");
+            var pdf = Pdf(Job.TempDir());
+            using var ui = new Ui()
+                .On("批量导入 PDF 设置", f => Ui.Click(f, "浏览..."))
+                .On("选择 PDF 文件", f => Ui.File(f, pdf))
+                .On("批量导入 PDF 设置", f => { Ui.Click(f, "垂直排列"); Ui.Set(f, "页码范围：", "1-99999999999"); Ui.Click(f, "开始导入"); })
+                .When("正在导入 PDF", f => Ui.Shows(f, "导入完成"), f => Ui.Click(f, "确定"));
+            Job.Run("PLPDF");
+            // page 2 below page 1: page 1's height (2) and the 10-unit gap down; the long range stops at the last page
+            Assert.Equal(new[] { "PLINE 1,1 3,1 3,2 1,2", "LINE 1,1 3,2", "PLINE 1,-11 3,-11 3,-10" }, Entities(doc));
+            // the defaults shown: the current layer (PDFIMPORTLAYERS 2), join line and arc segments (PDFIMPORTMODE 2)
+            Assert.Equal(2, Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("PDFIMPORTLAYERS")));
+            Assert.Equal(2, Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("PDFIMPORTMODE")));
+            Assert.Empty(ui.Unexpected);
+        }
+
+        [Fact]
+        public void PdfImportOffersThePagesOfThePageTreeWhenAnOutlineNumberEndsInItsNumber()
+        {
+            Cad.Open("HEADER insunits=4\n");
+            var pdf = Pdf(Job.TempDir());
+            // bookmarks (object 12, three open) written before the page tree (object 2)
+            File.WriteAllText(pdf, File.ReadAllText(pdf).Replace("%PDF-1.4\n", "%PDF-1.4\n12 0 obj\n<< /Type /Outlines /Count 3 >>\nendobj\n")
+                .Replace("/Pages 2 0 R >>", "/Pages 2 0 R /Outlines 12 0 R >>"));
+            string pages = null;
+            using var ui = new Ui()
+                .On("批量导入 PDF 设置", f => Ui.Click(f, "浏览..."))
+                .On("选择 PDF 文件", f => Ui.File(f, pdf))
+                .On("批量导入 PDF 设置", f => { pages = Ui.All(f).OfType<System.Windows.Forms.TextBox>().ElementAt(1).Text; Ui.Click(f, "取消"); });
+            Job.Run("PLPDF");
+            Assert.Equal("1-2", pages);
+        }
+
+        [Fact]
         public void DwgMergePlacesEachDrawingBesideThePreviousAndPurgesTheBlocks()
         {
             var dir = Job.TempDir();
@@ -70,6 +106,23 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Equal(new[] { "LINE 0,0 1000,0", "CIRCLE 2500,500 500" }, Entities(doc));
             var blocks = ((BlockTable)doc.Database.BlockTableId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => ((BlockTableRecord)id.GetObject(OpenMode.ForRead)).Name);
             Assert.DoesNotContain(blocks, n => n.StartsWith("__Merge_"));
+        }
+
+        [Fact]
+        public void DwgMergeTellsOfADrawingItCouldNotRead()
+        {
+            var dir = Job.TempDir();
+            File.WriteAllText(Path.Combine(dir, "a.dwg"), "HEADER insunits=4\nLINE start=0,0,0 end=1000,0,0\n");
+            File.WriteAllText(Path.Combine(dir, "b.dwg"), "AC1032 binary drawing\n");   // a drawing the stand-in cannot read
+            Cad.Open("HEADER insunits=4\n");
+            var told = false;
+            using var ui = new Ui()
+                .On("批量合并 DWG 设置", f => Ui.Click(f, "添加文件..."))
+                .On("选择需要合并的 DWG 文件", f => Ui.File(f, $"\"{Path.Combine(dir, "a.dwg")}\" \"{Path.Combine(dir, "b.dwg")}\""))
+                .On("批量合并 DWG 设置", f => Ui.Click(f, "开始合并"))
+                .When("正在合并 DWG 文件", f => Ui.Shows(f, "合并完成"), f => { told = Ui.Shows(f, "1 个文件未能合并"); Ui.Click(f, "确定"); });
+            Assert.Contains("合并完成。成功 1 张。", Job.Run("PLHBDWG"));
+            Assert.True(told);
         }
 
         [Fact]
@@ -101,6 +154,23 @@ namespace CadQuantityTakeoffToolbox.Tests.General
                 .On("选择 CSV 导出位置", f => Ui.File(f, csv));
             Job.Run("BATCHGUID");
             Assert.Equal("a.dwg,{11111111-2222-3333-4444-555555555555}," + a, File.ReadAllLines(csv)[1]);
+        }
+
+        [Fact]
+        public void BatchGuidKeepsAFileNameWithACommaInItsColumn()
+        {
+            Job.OpenSample();
+            var dir = Job.TempDir();
+            var a = Path.Combine(dir, "1,2层.dwg");
+            File.WriteAllText(a, "HEADER insunits=4 fingerprintguid={11111111-2222-3333-4444-555555555555}\nLINE start=0,0,0 end=1,0,0\n");
+            var csv = Path.Combine(dir, "guid.csv");
+            using var ui = new Ui()
+                .On("选择来源", f => Ui.Click(f, "📄 选择多个文件"))
+                .On("选择一个或多个 DWG 文件", f => Ui.File(f, a))
+                .On("文件清单审核", f => Ui.Click(f, "✅ 开始提取"))
+                .On("选择 CSV 导出位置", f => Ui.File(f, csv));
+            Assert.Contains("成功 1 / 失败 0", Job.Run("BATCHGUID"));
+            Assert.Equal("\"1,2层.dwg\",{11111111-2222-3333-4444-555555555555},\"" + a + "\"", File.ReadAllLines(csv)[1]);
         }
 
         [Fact]

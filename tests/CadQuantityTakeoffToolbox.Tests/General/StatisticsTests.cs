@@ -30,6 +30,32 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void NumberSumSkipsAnErasedTextOnAUnitChangeAndKeepsTheUnitWhenReopened()
+        {
+            var doc = Job.OpenSample();
+            var erased = Job.Get(doc, "205").ObjectId;
+            doc.Editor.SetImpliedSelection(new[] { erased, Job.Get(doc, "206").ObjectId });
+            Job.Run("SZQH");
+            doc.Editor.SetImpliedSelection(new ObjectId[0]);
+            var palette = Job.Window("数字求和");
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                tr.GetObject(erased, OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+            System.Windows.Forms.ComboBox Unit(System.Windows.Forms.Form f) =>
+                Ui.All(f).OfType<System.Windows.Forms.ComboBox>().First(c => c.Items.Cast<object>().Any(o => o.ToString() == "吨 (t)"));
+            Unit(palette).SelectedItem = Unit(palette).Items.Cast<object>().First(o => o.ToString() == "吨 (t)");
+            Assert.Contains(Ui.Rows(palette), r => r[0] == "206" && r[4] == "7.50");
+            palette.Hide();
+            Job.Run("SZQH");
+            palette = Job.Window("数字求和");
+            Assert.Equal("吨 (t)", Unit(palette).Text);
+            Unit(palette).SelectedIndex = 1;   // back to the drawing's millimetres
+            palette.Hide();
+        }
+
+        [Fact]
         public void LengthTextStandsCentredOnThePointGiven()
         {
             var doc = Job.OpenSample();
