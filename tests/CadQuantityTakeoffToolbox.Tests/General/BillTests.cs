@@ -66,6 +66,53 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void BillTreeImportUnderANodeWithChildrenAddsAfterThem()
+        {
+            Job.OpenSample();
+            var dir = Job.TempDir();
+            var first = Path.Combine(dir, "a.csv");
+            File.WriteAllText(first, "名称,编码\n混凝土,01050200101\n");
+            var second = Path.Combine(dir, "b.csv");
+            File.WriteAllText(second, "名称,编码\n模板,01050200102\n");
+            var export = Path.Combine(dir, "out.csv");
+            Job.Run("GCLQDGL");
+            var palette = Job.Window("工程量清单管理");
+            var list = Ui.All(palette).OfType<ListView>().Single();
+            using var ui = new Ui()
+                .On("导入清单", f => Ui.File(f, first)).OnModal("导入完成", f => f.Close())
+                .On("导入清单", f => Ui.File(f, second)).OnModal("导入完成", f => f.Close())
+                .On("导出工程量清单", f => Ui.File(f, export)).OnModal("导出完成", f => f.Close());
+            foreach (var _ in new[] { first, second })
+            {
+                list.Items.Cast<ListViewItem>().Single(i => i.Text == "1.1").Selected = true;
+                Ui.Click(palette, "导入Excel");
+            }
+            Ui.Click(palette, "导出Excel");
+            var rows = File.ReadAllLines(export).Skip(1).Select(l => string.Join(",", l.Split(',').Take(3))).ToArray();
+            Assert.Equal(new[] { "1,01,土建工程", "1.1,010502001,矩形柱", "1.1.1,01050200101,混凝土", "1.1.2,01050200102,模板" }, rows);
+            palette.Hide();
+        }
+
+        [Fact]
+        public void BillTreeAssignmentWritesTheChosenTypeAndFactorThatTheExportMeasures()
+        {
+            Job.OpenSample();
+            var export = Path.Combine(Job.TempDir(), "out.csv");
+            Job.Run("GCLQDGL");
+            var palette = Job.Window("工程量清单管理");
+            Ui.All(palette).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(i => i.Text == "1.1").Selected = true;
+            using var ui = new Ui()
+                .On("构件赋值确认", f => { Ui.Set(f, "工程量类型", "CountSum"); Ui.Set(f, "转换系数", "2"); Ui.Click(f, "确定"); })
+                .When("构件赋值", f => f.Text == "构件赋值", f => f.Close())
+                .On("导出工程量清单", f => Ui.File(f, export)).OnModal("导出完成", f => f.Close());
+            Autodesk.AutoCAD.StandIn.CadSession.Input.PushFront(new[] { "20B" });
+            Ui.Click(palette, "构件赋值");
+            Ui.Click(palette, "导出Excel");
+            Assert.Contains(File.ReadAllLines(export), l => l.StartsWith("1.1,010502001,矩形柱,") && l.Contains(",2,520,1040,"));
+            palette.Hide();
+        }
+
+        [Fact]
         public void BillTreeExportMeasuresTheLengthOfALengthItem()
         {
             const string wall = " xdata:ProjectCode=\"1002:{;1000:010401001;1002:}\" xdata:ComponentName=\"1002:{;1000:砖墙;1002:}\"\n";

@@ -201,6 +201,24 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void WritingAnApplicationAgainReplacesOnlyItsOwnData()
+        {
+            var doc = Job.OpenSample();
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var room = (Entity)tr.GetObject(Job.Get(doc, "203").ObjectId, OpenMode.ForWrite);
+                XDataManager.WriteStringXData(room, tr, "ProjectCode", "010101002");
+                XDataManager.WritePairs(room, tr, "UserParams", new System.Collections.Generic.Dictionary<string, string> { ["IsMeasured"] = "是" });
+                XDataManager.WritePairs(room, tr, "UserParams", new System.Collections.Generic.Dictionary<string, string> { ["IsMeasured"] = "否" });
+                tr.Commit();
+            }
+            var entity = (Entity)Job.Get(doc, "203");
+            Assert.Equal("010101002", XDataManager.ReadStringXData(entity, "ProjectCode"));
+            Assert.Equal(new[] { "平整场地" }, entity.GetXDataForApplication("ComponentName").AsArray().Skip(1).Select(v => v.Value));
+            Assert.Equal(new[] { "{", "IsMeasured", "{", "否", "}", "}" }, entity.GetXDataForApplication("UserParams").AsArray().Skip(1).Select(v => v.Value));
+        }
+
+        [Fact]
         public void HighlightSelectsTheObjectsThatCarryXData()
         {
             var doc = Job.OpenSample();
