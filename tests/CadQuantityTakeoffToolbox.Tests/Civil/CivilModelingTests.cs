@@ -83,6 +83,20 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Equal(volume, solid.MassProperties.Volume * 1e-9 * component.Quantity, 3);
         }
 
+        /// <summary>With the default top elevation 0 the footing's or cap's top sits at the picked point.</summary>
+        [Theory]
+        [InlineData("CADQTO_TJ_M_DJJC", "基础高")]
+        [InlineData("CADQTO_TJ_M_CT", "承台高")]
+        public void FootingTopSitsAtThePickedPoint(string route, string heightLabel)
+        {
+            Cad.Open("HEADER insunits=4\n");
+            AnswerPanels(Panel(heightLabel, "500"));
+            Invoke(route, "0,0,-1000");
+            var e = Newest().Entity.GeometricExtents;
+            Assert.Equal(-1000, e.MaxPoint.Z, 6);
+            Assert.Equal(-1500, e.MinPoint.Z, 6);
+        }
+
         [Fact]
         public void GenericMemberAsksForTheKindThenRunsItsCommand()
         {

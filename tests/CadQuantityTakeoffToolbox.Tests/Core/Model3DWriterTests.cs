@@ -57,5 +57,64 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
                 tr.Commit();
             }
         }
+
+        /// <summary>Writes the component in a millimetre drawing; returns the result and the solid's extents.</summary>
+        private static (Model3DWriteResult Result, Autodesk.AutoCAD.DatabaseServices.Extents3d Extents) Write(Model3DComponent component, Model3DKindSpec spec)
+        {
+            var db = Cad.Open("HEADER insunits=4\n").Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var result = Model3DWriter.Append(tr, db, Model3DWriter.CurrentSpace(tr, db), component, spec, "CADQTO_CIVIL");
+                var solid = (Solid3d)tr.GetObject(db.GetObjectId(false, new Handle(System.Convert.ToInt64(result.Handle, 16)), 0), OpenMode.ForRead);
+                var extents = solid.GeometricExtents;
+                tr.Commit();
+                return (result, extents);
+            }
+        }
+
+        /// <summary>A 0.2 m × 3 m wall along a 6 m + 4 m path: the section, not the plan, is swept, 10 × 0.2 × 3 = 6 m³.</summary>
+        [Fact]
+        public void WallAlongAPathSweepsItsSection()
+        {
+            var wall = new Model3DComponent
+            {
+                Kind = "wall", Code = "Q2", Thickness = 200, Height = 3000,
+                PathPoints = new List<double[]> { new[] { 0.0, 0, 0 }, new[] { 6000.0, 0, 0 }, new[] { 6000.0, 4000, 0 } },
+            };
+            var (result, e) = Write(wall, CoreSpecs.Wall());
+            Assert.Equal(6.0, result.Quantities.Volume, 9);
+            Assert.Equal(6.0, result.SolidVolume, 6);
+            Assert.Equal(0, e.MinPoint.Z, 6);
+            Assert.Equal(3000, e.MaxPoint.Z, 6);
+        }
+
+        /// <summary>
+        /// A 2 m wide, 3 m high arch from (1, 2) along +x for 10 m: it stands on its axis, runs along
+        /// x, and its section is the two 2 m walls under a 12-step half circle:
+        /// (2 × 2 + 6 sin 15°) × 10 m³.
+        /// </summary>
+        [Fact]
+        public void ArchRunsAlongItsAxisFromItsStartWithTwoUprightWalls()
+        {
+            var arch = new Model3DComponent
+            {
+                Kind = "arch_culvert", Code = "GH1", SectionShape = "arch", Width = 2000, Height = 3000,
+                StartPoint = new[] { 1000.0, 2000, 0 }, EndPoint = new[] { 11000.0, 2000, 0 },
+            };
+            var spec = new Model3DKindSpec
+            {
+                Kind = "arch_culvert", Title = "拱涵", Family = Model3DFamily.AxisRect, AreaBasis = Model3DAreaBasis.Face,
+                Layer = "市政-涵洞-拱涵", AxisAnchor = Model3DAxisAnchor.Center, ExtrudeHeight = Model3DExtrudeHeight.Height,
+                SectionWidth = Model3DSectionWidth.Width, Unit = "m",
+            };
+            var (result, e) = Write(arch, spec);
+            Assert.Equal(1000, e.MinPoint.X, 6);
+            Assert.Equal(11000, e.MaxPoint.X, 6);
+            Assert.Equal(1000, e.MinPoint.Y, 6);
+            Assert.Equal(3000, e.MaxPoint.Y, 6);
+            Assert.Equal(0, e.MinPoint.Z, 6);
+            Assert.Equal(3000, e.MaxPoint.Z, 6);
+            Assert.Equal((4 + 6 * System.Math.Sin(System.Math.PI / 12)) * 10, result.SolidVolume, 6);
+        }
     }
 }

@@ -41,6 +41,20 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
             Assert.Equal("010504001 直形墙 0.001 m3（2 项）", concrete.ToString());
         }
 
+        /// <summary>A volume unit written in Chinese keeps 3 decimals like m3: 0.2 m³ is not rounded to 0.</summary>
+        [Theory]
+        [InlineData("方")]
+        [InlineData("立方米")]
+        public void ModelTakeoffKeepsThreeDecimalsForChineseUnits(string unit)
+        {
+            var result = Model3DTakeoff.Build(new[] { WallItem("Q3", 1000, 200, 1000) }, new[] { CoreSpecs.Wall() },
+                c => new Model3DItemRule { Kind = "wall", ItemCode = "010401003", ItemName = "实心砖墙", Unit = unit });
+
+            var line = Assert.Single(result.Lines);
+            Assert.Equal(3, line.Decimals);
+            Assert.Equal(0.2, line.Quantity, 12);
+        }
+
         [Fact]
         public void ResultCsvReadsBackWhatWasWrittenAndNamesTheRowsItCannotRead()
         {
