@@ -25,14 +25,14 @@ public class GatewayTests
     }
 
     /// <summary>The gateway in-process, with the settings the README gives it (and a token if asked).</summary>
-    private static HttpClient Gateway(string? token = null)
+    private static HttpClient Gateway(string? token = null, string? headlessDir = null)
     {
         Environment.SetEnvironmentVariable("CADQTO_GATEWAY_TOKEN", token);
         try
         {
             var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
                 .UseSetting("CADQTO_ACCORE", Path.Combine(Repo, "stubs", "AutoCAD", "accoreconsole"))
-                .UseSetting("CADQTO_HEADLESS_DIR", Path.Combine(Repo, "out", "plugin")));
+                .UseSetting("CADQTO_HEADLESS_DIR", headlessDir ?? Path.Combine(Repo, "out", "plugin")));
             return factory.CreateClient();
         }
         finally { Environment.SetEnvironmentVariable("CADQTO_GATEWAY_TOKEN", null); }
@@ -130,5 +130,27 @@ public class GatewayTests
         Assert.Equal(1.2, qty["010502001"], 3);   // 2 根柱 0.4×0.5×3
         Assert.Equal(1.44, qty["010505001"], 3);  // 板 4×3×0.12
         Assert.False((await Json(await client.GetAsync("/api/tasks/none"))).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public async Task PluginFolderWithASpaceAndChineseNameLoads()
+    {
+        var dir = TempDir();
+        var plugin = Path.Combine(dir, "插件 目录");
+        Directory.CreateSymbolicLink(plugin, Path.Combine(Repo, "out", "plugin"));
+        var drawing = Path.Combine(dir, "a.dwg");
+        File.WriteAllText(drawing, "HEADER insunits=4\nLWPOLYLINE layer=板 closed=1 vertices=0,0;4000,0;4000,3000;0,3000\n");
+        var client = Gateway(headlessDir: plugin);
+
+        var id = (await Json(await client.PostAsJsonAsync("/api/tasks", new { files = new[] { drawing } }))).GetProperty("taskId").GetString();
+        JsonElement task;
+        var until = DateTime.Now.AddMinutes(2);
+        do
+        {
+            await Task.Delay(500);
+            task = await Json(await client.GetAsync("/api/tasks/" + id));
+        } while (task.GetProperty("status").GetString() == "running" && DateTime.Now < until);
+
+        Assert.Equal("done", task.GetProperty("drawings")[0].GetProperty("status").GetString());
     }
 }

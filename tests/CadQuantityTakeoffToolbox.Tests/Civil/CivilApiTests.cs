@@ -59,6 +59,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         }
 
         [Fact]
+        public void SumpPitInMetresKeepsABottomNarrowerThanOneMetre()
+        {
+            Cad.Open("HEADER insunits=6\n");
+            Assert.True(CivilModule.ApiInvoke("civil.model.create", "{\"kind\":\"sump_pit\",\"code\":\"JSK9\",\"unit\":\"m\"," +
+                "\"width\":1.2,\"length\":1.2,\"height\":0.3,\"slope_angle\":45,\"top_elevation\":0}").Ok);
+            var item = (IDictionary<string, object>)FeatureApiArgs.ListOf(CivilModule.ApiInvoke("civil.model.list", "{\"kind\":\"sump_pit\"}").Data, "items").Single();
+            // 坑口 1.2×1.2，深 0.3，45°：坑底 0.6×0.6，四棱台 0.3/6 × (1.44 + 4×0.81 + 0.36)
+            Assert.Equal(0.252, (double)item["volume"], 6);
+        }
+
+        [Fact]
         public void SelfTestsPassOnActivatedModules()
         {
             Assert.StartsWith("通过", CivilModule.SelfTest());

@@ -99,5 +99,15 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
             Assert.Equal(2, Call("mep.gap.fill").GetProperty("created").GetInt32());
             Assert.Equal(0, Call("mep.gap.detect").GetProperty("count").GetInt32());
         }
+
+        [Fact]
+        public void ParallelPipesSideBySideAreNoGap()
+        {
+            // One run ends 300 before the other starts, 200 to the side, with a label between.
+            MepSession.Open("HEADER insunits=4\nLINE layer=排水-DN100 start=0,0,0 end=4000,0,0\n" +
+                "LINE layer=排水-DN100 start=4300,200,0 end=8000,200,0\nTEXT layer=标注 position=4120,60,0 height=80 text=W\n");
+            Assert.Equal(0, Call("mep.gap.detect").GetProperty("count").GetInt32());
+            Assert.Contains("未发现「文字造成的断口」", MepSession.Click("CADQTO_AZ_SMZDK", "550"));
+        }
     }
 }

@@ -65,6 +65,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         }
 
         [Fact]
+        public void WholeDrawingTextMaskRunTwiceBridgesTheGapOnce()
+        {
+            MepSession.Open();
+            MepSession.Click("CADQTO_AZ_WZZZ_ALL");
+            MepSession.Click("CADQTO_AZ_WZZZ_ALL");
+            MepSession.Click("CADQTO_AZ_QT");
+            Assert.Equal("13.000", MepSession.Quantity("031001006"));   // the 0.45 bridge counted once
+        }
+
+        [Fact]
         public void TextMaskSelfCheckPasses()
         {
             MepSession.Open();
