@@ -106,6 +106,38 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         }
 
         [Fact]
+        public void ClosedMeshAwayFromTheOriginIsMeasuredAsClosed()
+        {
+            // A 10 m cube of 3D faces, each seen counter-clockwise from outside, at (1000, 2000, 100).
+            var faces = new[]
+            {
+                "0,0,0;0,1,0;1,1,0;1,0,0", "0,0,1;1,0,1;1,1,1;0,1,1", "0,0,0;1,0,0;1,0,1;0,0,1",
+                "0,1,0;0,1,1;1,1,1;1,1,0", "0,0,0;0,0,1;0,1,1;0,1,0", "1,0,0;1,1,0;1,1,1;1,0,1",
+            };
+            var text = new StringBuilder("HEADER insunits=6\n");
+            foreach (var face in faces)
+                text.Append("3DFACE vertices=").Append(string.Join(";", face.Split(';').Select(p => p.Split(',').Select(double.Parse).ToArray())
+                    .Select(p => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", 1000 + 10 * p[0], 2000 + 10 * p[1], 100 + 10 * p[2])))).Append('\n');
+            Cad.Open(text.ToString());
+            AnswerPanels(Panel("计算方式", "Closed"));
+            Assert.Contains("体积 1000.000 m³（表面积 600.00 m²，12 面，方法 closed-divergence，闭合）", Invoke("CADQTO_QM_JS", "all"));
+        }
+
+        [Fact]
+        public void NearestSurveyPointsOfAGridNodeFarFromTheSurveyAreFound()
+        {
+            // A .dat with Y and X the other way round puts nine survey points some 3500 km from the grid's nodes.
+            var survey = new System.Collections.Generic.List<CadQuantityTakeoffToolbox.Features.Civil.SurveyPoint>();
+            for (var i = 0; i <= 20; i += 10)
+                for (var j = 0; j <= 20; j += 10)
+                    survey.Add(new CadQuantityTakeoffToolbox.Features.Civil.SurveyPoint(3000000 + i, 500000 + j, 10));
+            var index = new CadQuantityTakeoffToolbox.Features.Civil.PointSpatialIndex(survey);
+            var search = System.Threading.Tasks.Task.Run(() => index.FindKNearest(500000, 3000000, 10));
+            Assert.True(search.Wait(20000), "the search for the nearest points doesn't end");
+            Assert.Equal(9, search.Result.Count);
+        }
+
+        [Fact]
         public void GradedPitReachesTheGroundAndIsMeasured()
         {
             Terrain("LWPOLYLINE handle=B1 layer=坑底 closed=1 vertices=40,40;60,40;60,60;40,60\n");

@@ -508,6 +508,19 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void TerrainPutWithoutIdAfterADeletionKeepsTheStoredTerrains()
+        {
+            Cad.Open(Drawing);
+            var points = new[] { new[] { 0.0, 0, 8 }, new[] { 10.0, 0, 9 }, new[] { 0.0, 10, 10 } };
+            Mcp.Call("terrain_put", new { points });
+            Mcp.Call("terrain_put", new { points });
+            Mcp.Call("terrain_delete", new { id = "T1" });
+            // One terrain stored, T2: the next default id is T3, not T2 again.
+            Assert.Equal("T3", Mcp.Call("terrain_put", new { points }).GetProperty("id").GetString());
+            Assert.Equal(2, Mcp.Call("terrain_list").GetProperty("count").GetInt32());
+        }
+
+        [Fact]
         public void FeatureRouteOpensItsPanel()
         {
             Cad.Open(Drawing);

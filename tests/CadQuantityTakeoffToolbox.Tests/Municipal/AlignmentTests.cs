@@ -106,6 +106,15 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         }
 
         [Fact]
+        public void VerticalCurveOverAGradePointWithoutACurveIsRefused()
+        {
+            // i1 = +2%, i2 = +10%, R = 1000: L = 80 runs 160–240, over the grade change at 230 (no curve there).
+            MunicipalRig.Open("HEADER insunits=6\n");
+            var log = MunicipalRig.Invoke("CADQTO_ZQX", "0", "100", "200,104,1000;230,107,0;500,98,0", "0", "20", "0.1", "5", "0,0");
+            Assert.Contains("生成失败：竖曲线 1 与 2 重叠", log);
+        }
+
+        [Fact]
         public void StationAndOffsetOfAPickedPoint()
         {
             OpenWithStraightAlignment();
