@@ -76,6 +76,22 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void FourCornerSolidMeasuresItsOutlineArea()
+        {
+            Cad.Open(Drawing + "SOLID handle=2E corners=0,0,0;2,0,0;0,2,0;2,2,0\n");
+            Assert.Equal(4, Mcp.Call("entity_measure", new { handle = "2E" }).GetProperty("area").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void XdataPointIsStoredAsOnePoint()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("entity_xdata_set", new { handle = "2A", values = new[] { new { type = "point", value = new[] { 1.0, 2, 3 } } } }).GetProperty("ok").GetBoolean());
+            var values = Mcp.Call("entity_xdata_get", new { handle = "2A" }).GetProperty("values");
+            Assert.Equal(new[] { "1001", "1011" }, values.EnumerateArray().Select(v => v.GetProperty("type").GetString()));
+        }
+
+        [Fact]
         public void LayerCreatedIsListed()
         {
             Cad.Open(Drawing);
@@ -99,6 +115,20 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var path = Path.Combine(Path.GetTempPath(), "mcp-saveas-" + Guid.NewGuid().ToString("N") + ".dwg");
             Assert.True(Mcp.Call("drawing_saveas", new { path }).GetProperty("ok").GetBoolean());
             Assert.Contains("LINE handle=2A", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void OpenedDrawingIsSavedInPlaceWhateverItsFolderIsCalled()
+        {
+            Cad.Open(Drawing);
+            var dir = Path.Combine(Path.GetTempPath(), "mcp-facade-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, "plan.dwg");
+            File.WriteAllText(path, Drawing);
+            Assert.True(Mcp.Call("drawing_open", new { path }).GetProperty("ok").GetBoolean());
+            var handle = Mcp.Call("entity_create", new { type = "Circle", @params = new { center = new { x = 1, y = 1 }, radius = 5 } }).GetProperty("created")[0].GetProperty("handle").GetString();
+            Assert.True(Mcp.Call("drawing_save").GetProperty("ok").GetBoolean());
+            Assert.Contains("CIRCLE handle=" + handle, File.ReadAllText(path));
         }
 
         [Fact]
@@ -328,6 +358,18 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Cad.Open(Drawing + "TEXT handle=2D position=0,0,0 height=250 text=一层平面\n");
             Assert.Equal(1, Mcp.Call("find_replace_text", new { find = "一层", replace = "二层" }).GetProperty("count").GetInt32());
             Assert.Equal("二层平面", Mcp.Call("entity_query", new { type = "DBText" }).GetProperty("entities")[0].GetProperty("text").GetString());
+        }
+
+        [Fact]
+        public void FormattedMultilineTextKeepsItsFormattingWhenReplaced()
+        {
+            var doc = Cad.Open(Drawing + "MTEXT handle=2D location=0,0,0 height=250 contents=\"{\\\\fArial|b1;一层}平面\"\n");
+            Assert.Equal(1, Mcp.Call("find_replace_text", new { find = "一层", replace = "二层" }).GetProperty("count").GetInt32());
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var id = doc.Database.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(0x2D), 0);
+                Assert.Equal("{\\fArial|b1;二层}平面", ((Autodesk.AutoCAD.DatabaseServices.MText)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Contents);
+            }
         }
 
         [Fact]
