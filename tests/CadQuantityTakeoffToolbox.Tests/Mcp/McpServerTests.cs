@@ -250,6 +250,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void PolarArrayBelowAFullTurnEndsAtTheFillAngle()
+        {
+            Cad.Open(Cross);
+            var polar = Mcp.Call("entity_array", new { kind = "polar", handles = new[] { "3A" }, count = 3, fillAngle = 180, centerX = 0, centerY = 0 }).GetProperty("created");
+            Assert.Equal(new[] { 0.0, 0, 0, 10, 0, 0, -10, 0 }, polar.EnumerateArray().SelectMany(h => Ends(h.GetString())));
+        }
+
+        [Fact]
         public void LayoutIsPlottedToAPdf()
         {
             Cad.Open(Drawing);
@@ -310,6 +318,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Cad.Open(Drawing);
             var r = Mcp.Call("quality_zero_length", new { space = "model" });
             Assert.Equal("2B", r.GetProperty("items")[0].GetProperty("handle").GetString());
+        }
+
+        [Fact]
+        public void DuplicatesAcrossACellEdgeAreFound()
+        {
+            Cad.Open("CIRCLE handle=4A center=1.9,0,0 radius=1\nCIRCLE handle=4B center=2.1,0,0 radius=1\n");
+            var group = Mcp.Call("quality_duplicate", new { tolerance = 1 }).GetProperty("groups").EnumerateArray().Single();
+            Assert.Equal(new[] { "4A", "4B" }, group.GetProperty("probes").EnumerateArray().Select(p => p.GetProperty("handle").GetString()).OrderBy(h => h));
         }
 
         [Fact]
@@ -388,6 +404,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Assert.Equal(3, Mcp.Call("data_excel_roundtrip", new { action = "export", path }).GetProperty("rows").GetInt32());
             var read = Mcp.Call("data_excel_roundtrip", new { action = "read", path });
             Assert.Equal("2A", read.GetProperty("preview")[0][0].GetString());
+        }
+
+        [Fact]
+        public void ExcelKeepsTextOutsideTheBasicPlaneAndImportsItAsXData()
+        {
+            Cad.Open(Drawing + "TEXT handle=2D position=0,0,0 height=250 text=柱😀\n");
+            var path = Path.Combine(Path.GetTempPath(), "mcp-xdata-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            Mcp.Call("data_excel_roundtrip", new { action = "export", path });
+            Assert.Equal("柱😀", Mcp.Call("data_excel_roundtrip", new { action = "read", path }).GetProperty("preview")[3][3].GetString());
+            Assert.Equal(4, Mcp.Call("data_excel_roundtrip", new { action = "import", path, valueColumn = "text", target = "xdata" }).GetProperty("written").GetInt32());
+            Assert.Equal("柱😀", Mcp.Call("entity_xdata_get", new { handle = "2D" }).GetProperty("values")[1].GetProperty("value").GetString());
         }
 
         [Fact]
@@ -580,6 +607,23 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var r = Mcp.Call("model_check_spec", new { expect = new[] { new { kind = "column", count = 1 } } });
             Assert.Equal("fail", r.GetProperty("status").GetString());
             Assert.Equal("missing", r.GetProperty("failures")[0].GetProperty("reason").GetString());
+        }
+
+        [Fact]
+        public void ModelCheckPassesAKindExpectedToBeAbsent()
+        {
+            Cad.Open(Drawing);
+            var r = Mcp.Call("model_check_spec", new { expect = new[] { new { kind = "column", count = 0 } } });
+            Assert.Equal("pass", r.GetProperty("status").GetString());
+        }
+
+        [Fact]
+        public void BatchStepGetsItsNullArgumentAsNull()
+        {
+            Mcp.Start();
+            var r = Mcp.Call("cadqto_api_batch", new { ops = new[] { new { api = "general.units.convert", args = new { value = 3, dim = (string)null } } } });
+            Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+            Assert.Equal("length", r.GetProperty("data").GetProperty("result").GetProperty("data").GetProperty("dim").GetString());
         }
 
         [Fact]
