@@ -463,9 +463,9 @@ public sealed partial class McpToolEngine
                 missing.Add(raw);
                 continue;
             }
-            // false asks for an existing id without creating one. A handle that resolves to a null
-            // or erased id goes to missing.
-            ObjectId id = db.GetObjectId(false, new Handle(hv), 0);
+            // TryGetObjectId leaves an unknown handle as a null id; a null or erased id goes to
+            // missing.
+            db.TryGetObjectId(new Handle(hv), out ObjectId id);
             if (id.IsNull || id.IsErased) missing.Add(raw);
             else ids.Add(id);
         }

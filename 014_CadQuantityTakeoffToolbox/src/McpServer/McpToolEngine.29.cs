@@ -255,7 +255,7 @@ public sealed partial class McpToolEngine
                         });
                         continue;
                     }
-                    ObjectId objectId = database.GetObjectId(false, new Handle(result), 0);
+                    database.TryGetObjectId(new Handle(result), out ObjectId objectId);
                     // Null or erased ids are reported as missing rather than opened.
                     if (objectId.IsNull || objectId.IsErased)
                     {

@@ -389,7 +389,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     {
                         long v;
                         if (!long.TryParse(h, NumberStyles.HexNumber, null, out v)) { missing.Add(h); continue; }
-                        var id = db.GetObjectId(false, new Handle(v), 0);
+                        db.TryGetObjectId(new Handle(v), out ObjectId id);
                         if (id.IsNull || id.IsErased) { missing.Add(h); continue; }
                         ids.Add(id);
                     }
@@ -473,7 +473,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 // handle must be hexadecimal text, so "32A" parses to 810, and a blank handle
                 // fails here.
                 if (!long.TryParse(handle, NumberStyles.HexNumber, null, out v)) return new { ok = false, kind = "invalid_input", message = "handle 需要十六进制，例如 32A" };
-                var id = db.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(v), 0);
+                db.TryGetObjectId(new Autodesk.AutoCAD.DatabaseServices.Handle(v), out ObjectId id);
                 if (id.IsNull) return new { ok = false, kind = "not_found", message = "没有这个句柄：" + handle };
                 using (var t = db.TransactionManager.StartTransaction())
                 {
@@ -519,7 +519,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 var db = doc.Database;
                 long v;
                 if (!long.TryParse(handle, NumberStyles.HexNumber, null, out v)) return new { ok = false, kind = "invalid_input", message = "handle 需要十六进制" };
-                var id = db.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(v), 0);
+                db.TryGetObjectId(new Autodesk.AutoCAD.DatabaseServices.Handle(v), out ObjectId id);
                 if (id.IsNull) return new { ok = false, kind = "not_found", message = "没有这个句柄：" + handle };
                 using (var t = db.TransactionManager.StartTransaction())
                 {
