@@ -210,7 +210,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             foreach (XElement si in doc.Root.Elements(XlMain + "si"))
             {
                 var sb = new StringBuilder();
-                foreach (XElement t in si.Descendants(XlMain + "t")) sb.Append(t.Value);
+                foreach (XElement t in si.Descendants(XlMain + "t").Where(t => t.Parent?.Name != XlMain + "rPh")) sb.Append(t.Value);
                 // One entry is added for every si, even an empty one, so list positions stay equal
                 // to the indexes that cells refer to.
                 list.Add(sb.ToString());
