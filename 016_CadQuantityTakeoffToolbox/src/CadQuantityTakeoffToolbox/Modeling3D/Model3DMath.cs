@@ -104,7 +104,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     // Section components are vertical, so their length is the height times the
                     // count.
                     q.Length = tall * n;
-                    q.Area = AreaFor(spec.AreaBasis, c.Width * s, tall, tall, sectionPerimeter, sectionArea) * n;
+                    q.Area = AreaFor(spec.AreaBasis, c.Width * s, c.Length * s, tall, sectionPerimeter, sectionArea) * n;
                     break;
 
                 case Model3DFamily.AxisRect:
