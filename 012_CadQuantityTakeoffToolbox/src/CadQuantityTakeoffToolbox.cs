@@ -163,10 +163,10 @@ namespace CadQuantityTakeoffToolbox
             // while a plain cell past column 255 throws.
             for (int c = 0; c < 256; c++) dt.Columns.Add(ColumnLabel(c));
 
+            for (int r = 0; r < totalRows; r++) dt.Rows.Add(dt.NewRow());
             for (int r = 0; r < totalRows; r++)
             {
-                var dr = dt.NewRow();
-                dt.Rows.Add(dr);
+                var dr = dt.Rows[r];
                 int curCol = 0;
                 for (int ci = rowStartIdx[r]; ci < rowStartIdx[r + 1]; ci++)
                 {
@@ -178,8 +178,8 @@ namespace CadQuantityTakeoffToolbox
                     if (cs.Success) colspan = int.Parse(cs.Groups[1].Value);
                     var rs = Regex.Match(attrs, @"rowspan\s*=\s*""?(\d+)""?", RegexOptions.IgnoreCase);
                     if (rs.Success) rowspan = int.Parse(rs.Groups[1].Value);
-                    // curCol only moves by the colspans in this row, so cells pushed right by a
-                    // rowspan from above are not shifted. Such a cell can overwrite spread text.
+                    // Columns already taken by a rowspan from an earlier row are skipped.
+                    while (curCol < 256 && !dr.IsNull(curCol)) curCol++;
                     dr[curCol] = text;
                     if (colspan > 1 || rowspan > 1)
                     {
@@ -187,9 +187,7 @@ namespace CadQuantityTakeoffToolbox
                         // 2 and rowspan 3 gives (2,3,4,4).
                         merged.Add((r, curCol, r + rowspan - 1, curCol + colspan - 1));
                         for (int dc = 1; dc < colspan; dc++) if (curCol + dc < 256) dr[curCol + dc] = text;
-                        // Rowspan copies only reach rows already added, which is just the current
-                        // row. Later rows are added fresh by NewRow, so in practice only colspan
-                        // text is spread.
+                        // All rows are added first, so rowspan text reaches the rows below.
                         for (int dr2 = 1; dr2 < rowspan; dr2++) if (r + dr2 < dt.Rows.Count) for (int dc = 0; dc < colspan; dc++) if (curCol + dc < 256) dt.Rows[r + dr2][curCol + dc] = text;
                     }
                     curCol += colspan;
