@@ -137,11 +137,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static string StripFormatting(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
+            // Escaped backslashes and braces stay as text.
+            s = s.Replace("\\\\", "\u0001").Replace("\\{", "\u0002").Replace("\\}", "\u0003");
             s = s.Replace("\\P", "\n").Replace("\\~", " ");
             s = Regex.Replace(s, @"\\[ACcFfHhQqTtWw][^;]*;", "");
             s = Regex.Replace(s, @"\\[LlOoKk]", "");
             s = s.Replace("{", "").Replace("}", "");
-            return s;
+            return s.Replace("\u0001", "\\").Replace("\u0002", "{").Replace("\u0003", "}");
         }
         public override Extents3d GeometricExtents
         {
