@@ -94,7 +94,7 @@ namespace CadQuantityTakeoffToolbox
             // An absolute target is rooted at the package, and a relative one at "xl/". For
             // example, "worksheets/sheet1.xml" becomes "xl/worksheets/sheet1.xml".
             var entryName = target.StartsWith("/", StringComparison.Ordinal) ? target.TrimStart('/') : "xl/" + target.TrimStart('/');
-            return zip.GetEntry(entryName) ?? zip.GetEntry(entryName.Replace("/xl/xl/", "/xl/"));
+            return zip.GetEntry(entryName) ?? zip.GetEntry(entryName.StartsWith("xl/xl/", StringComparison.Ordinal) ? entryName.Substring(3) : entryName);
         }
 
         private static List<string> ReadSharedStrings(ZipArchive zip)
@@ -107,7 +107,7 @@ namespace CadQuantityTakeoffToolbox
                 var sb = new StringBuilder();
                 // Rich-text strings are split across several t runs, which are joined back into
                 // one string.
-                foreach (var t in si.Descendants(Main + "t")) sb.Append(t.Value);
+                foreach (var t in si.Descendants(Main + "t").Where(t => t.Parent == null || t.Parent.Name != Main + "rPh")) sb.Append(t.Value);
                 list.Add(sb.ToString());
             }
             return list;

@@ -76,6 +76,22 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void FourCornerSolidMeasuresItsOutlineArea()
+        {
+            Cad.Open(Drawing + "SOLID handle=2E corners=0,0,0;2,0,0;0,2,0;2,2,0\n");
+            Assert.Equal(4, Mcp.Call("entity_measure", new { handle = "2E" }).GetProperty("area").GetDouble(), 6);
+        }
+
+        [Fact]
+        public void XdataPointIsStoredAsOnePoint()
+        {
+            Cad.Open(Drawing);
+            Assert.True(Mcp.Call("entity_xdata_set", new { handle = "2A", values = new[] { new { type = "point", value = new[] { 1.0, 2, 3 } } } }).GetProperty("ok").GetBoolean());
+            var values = Mcp.Call("entity_xdata_get", new { handle = "2A" }).GetProperty("values");
+            Assert.Equal(new[] { "1001", "1011" }, values.EnumerateArray().Select(v => v.GetProperty("type").GetString()));
+        }
+
+        [Fact]
         public void LayerCreatedIsListed()
         {
             Cad.Open(Drawing);
@@ -99,6 +115,20 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var path = Path.Combine(Path.GetTempPath(), "mcp-saveas-" + Guid.NewGuid().ToString("N") + ".dwg");
             Assert.True(Mcp.Call("drawing_saveas", new { path }).GetProperty("ok").GetBoolean());
             Assert.Contains("LINE handle=2A", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void OpenedDrawingIsSavedInPlaceWhateverItsFolderIsCalled()
+        {
+            Cad.Open(Drawing);
+            var dir = Path.Combine(Path.GetTempPath(), "mcp-facade-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, "plan.dwg");
+            File.WriteAllText(path, Drawing);
+            Assert.True(Mcp.Call("drawing_open", new { path }).GetProperty("ok").GetBoolean());
+            var handle = Mcp.Call("entity_create", new { type = "Circle", @params = new { center = new { x = 1, y = 1 }, radius = 5 } }).GetProperty("created")[0].GetProperty("handle").GetString();
+            Assert.True(Mcp.Call("drawing_save").GetProperty("ok").GetBoolean());
+            Assert.Contains("CIRCLE handle=" + handle, File.ReadAllText(path));
         }
 
         [Fact]
@@ -220,6 +250,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void PolarArrayBelowAFullTurnEndsAtTheFillAngle()
+        {
+            Cad.Open(Cross);
+            var polar = Mcp.Call("entity_array", new { kind = "polar", handles = new[] { "3A" }, count = 3, fillAngle = 180, centerX = 0, centerY = 0 }).GetProperty("created");
+            Assert.Equal(new[] { 0.0, 0, 0, 10, 0, 0, -10, 0 }, polar.EnumerateArray().SelectMany(h => Ends(h.GetString())));
+        }
+
+        [Fact]
         public void LayoutIsPlottedToAPdf()
         {
             Cad.Open(Drawing);
@@ -283,6 +321,14 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void DuplicatesAcrossACellEdgeAreFound()
+        {
+            Cad.Open("CIRCLE handle=4A center=1.9,0,0 radius=1\nCIRCLE handle=4B center=2.1,0,0 radius=1\n");
+            var group = Mcp.Call("quality_duplicate", new { tolerance = 1 }).GetProperty("groups").EnumerateArray().Single();
+            Assert.Equal(new[] { "4A", "4B" }, group.GetProperty("probes").EnumerateArray().Select(p => p.GetProperty("handle").GetString()).OrderBy(h => h));
+        }
+
+        [Fact]
         public void DimensionStyleIsMadeCurrent()
         {
             Cad.Open(Drawing);
@@ -331,6 +377,18 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void FormattedMultilineTextKeepsItsFormattingWhenReplaced()
+        {
+            var doc = Cad.Open(Drawing + "MTEXT handle=2D location=0,0,0 height=250 contents=\"{\\\\fArial|b1;一层}平面\"\n");
+            Assert.Equal(1, Mcp.Call("find_replace_text", new { find = "一层", replace = "二层" }).GetProperty("count").GetInt32());
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var id = doc.Database.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(0x2D), 0);
+                Assert.Equal("{\\fArial|b1;二层}平面", ((Autodesk.AutoCAD.DatabaseServices.MText)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Contents);
+            }
+        }
+
+        [Fact]
         public void CommandScriptAnswersThePrompts()
         {
             Cad.Open(Drawing);
@@ -346,6 +404,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Assert.Equal(3, Mcp.Call("data_excel_roundtrip", new { action = "export", path }).GetProperty("rows").GetInt32());
             var read = Mcp.Call("data_excel_roundtrip", new { action = "read", path });
             Assert.Equal("2A", read.GetProperty("preview")[0][0].GetString());
+        }
+
+        [Fact]
+        public void ExcelKeepsTextOutsideTheBasicPlaneAndImportsItAsXData()
+        {
+            Cad.Open(Drawing + "TEXT handle=2D position=0,0,0 height=250 text=柱😀\n");
+            var path = Path.Combine(Path.GetTempPath(), "mcp-xdata-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            Mcp.Call("data_excel_roundtrip", new { action = "export", path });
+            Assert.Equal("柱😀", Mcp.Call("data_excel_roundtrip", new { action = "read", path }).GetProperty("preview")[3][3].GetString());
+            Assert.Equal(4, Mcp.Call("data_excel_roundtrip", new { action = "import", path, valueColumn = "text", target = "xdata" }).GetProperty("written").GetInt32());
+            Assert.Equal("柱😀", Mcp.Call("entity_xdata_get", new { handle = "2D" }).GetProperty("values")[1].GetProperty("value").GetString());
         }
 
         [Fact]
@@ -508,6 +577,19 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void TerrainPutWithoutIdAfterADeletionKeepsTheStoredTerrains()
+        {
+            Cad.Open(Drawing);
+            var points = new[] { new[] { 0.0, 0, 8 }, new[] { 10.0, 0, 9 }, new[] { 0.0, 10, 10 } };
+            Mcp.Call("terrain_put", new { points });
+            Mcp.Call("terrain_put", new { points });
+            Mcp.Call("terrain_delete", new { id = "T1" });
+            // One terrain stored, T2: the next default id is T3, not T2 again.
+            Assert.Equal("T3", Mcp.Call("terrain_put", new { points }).GetProperty("id").GetString());
+            Assert.Equal(2, Mcp.Call("terrain_list").GetProperty("count").GetInt32());
+        }
+
+        [Fact]
         public void FeatureRouteOpensItsPanel()
         {
             Cad.Open(Drawing);
@@ -525,6 +607,23 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             var r = Mcp.Call("model_check_spec", new { expect = new[] { new { kind = "column", count = 1 } } });
             Assert.Equal("fail", r.GetProperty("status").GetString());
             Assert.Equal("missing", r.GetProperty("failures")[0].GetProperty("reason").GetString());
+        }
+
+        [Fact]
+        public void ModelCheckPassesAKindExpectedToBeAbsent()
+        {
+            Cad.Open(Drawing);
+            var r = Mcp.Call("model_check_spec", new { expect = new[] { new { kind = "column", count = 0 } } });
+            Assert.Equal("pass", r.GetProperty("status").GetString());
+        }
+
+        [Fact]
+        public void BatchStepGetsItsNullArgumentAsNull()
+        {
+            Mcp.Start();
+            var r = Mcp.Call("cadqto_api_batch", new { ops = new[] { new { api = "general.units.convert", args = new { value = 3, dim = (string)null } } } });
+            Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+            Assert.Equal("length", r.GetProperty("data").GetProperty("result").GetProperty("data").GetProperty("dim").GetString());
         }
 
         [Fact]
