@@ -386,7 +386,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             int y = HeaderHeight;
             if (_typeCombo.Visible)
             {
-                _typeCombo.Bounds = new Rectangle(PadX, ComboTop, Math.Max(80, ClientSize.Width - Indent * 1), ComboHeight);
+                _typeCombo.Bounds = new Rectangle(PadX, ComboTop + AutoScrollPosition.Y, Math.Max(80, ClientSize.Width - Indent * 1), ComboHeight);
             }
 
             // Sections always appear in this fixed order, whatever order the snapshot holds them
@@ -556,7 +556,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     b = warn;
                 }
                 // Long values are cut to one line with an ellipsis.
-                var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+                using var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
                 // Only the warning brush is created here, so only it is disposed; b may be the
                 // shared brush from the using block.
                 try { g.DrawString(text, Font, b, value, format); }
@@ -608,6 +608,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // Toggles folding: Remove fails when the section was open, and then it is added to
                 // the set instead.
                 if (!_collapsed.Remove(line.Kind)) _collapsed.Add(line.Kind);
+                CancelEdit();
+                _selected = -1;
+                _hover = -1;
                 Layout();
                 Invalidate();
                 return;
@@ -616,7 +619,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             Invalidate();
             // A click in the left half only selects the row; a click in the right half also opens
             // the editor.
-            if (line.Row != null && e.X >= ClientSize.Width / 2) BeginEdit(hit);   // 右半列是值列
+            if (line.Row != null && e.Button == MouseButtons.Left && e.X >= ClientSize.Width / 2) BeginEdit(hit);   // 右半列是值列
         }
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
@@ -788,9 +791,11 @@ namespace CadQuantityTakeoffToolbox.Features.General
             int max = Math.Max(0, AutoScrollMinSize.Height - Height);
             // AutoScrollPosition is set with a positive offset but reads back negative, hence the
             // sign flip.
-            AutoScrollPosition = new Point(0, Math.Max(0, Math.Min(max, -AutoScrollPosition.Y + delta)));
-            Invalidate();
+            Point target = new Point(0, Math.Max(0, Math.Min(max, -AutoScrollPosition.Y + delta)));
+            // The base call scrolls by its own amount, so the position is set after it.
             base.OnMouseWheel(e);
+            AutoScrollPosition = target;
+            Invalidate();
         }
 
         /// <summary>窗口尺寸一变，编辑器就放错位置（它挂在纵向滚动偏移的那一行上）→ 取消编辑，让人重新点一下。</summary>
@@ -800,6 +805,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
             // Resizing moves the value column, so an open editor would no longer sit over its
             // cell.
             if (_editIndex >= 0) CancelEdit();
+            Layout();
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
