@@ -137,7 +137,8 @@ internal static class QtoMaintenanceCommands
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
-        string? path = AskPath(doc.Editor, "\n从 <文件> 导入类型库：", DefaultTypesPath(doc.Database));
+        string? path = AskPath(doc.Editor, "\n从 <文件> 导入类型库：", DefaultTypesPath(doc.Database), nullOnCancel: true);
+        if (path is null) return;
         // The rejected count is added to the message only when it is above zero. The message text
         // gives the reason as records failing typeId/kind validation.
         int n = QtoMaintenance.ImportTypes(doc.Database, path!, out int rejected, out string? err);
@@ -232,7 +233,8 @@ internal static class QtoMaintenanceCommands
         }
 
         // ② 码：空格/逗号分隔；空=清空。
-        string? raw = AskPath(ed, $"\n{typeId} 的清单编码（逗号/空格分隔，回车=清空）：", string.Empty);
+        string? raw = AskPath(ed, $"\n{typeId} 的清单编码（逗号/空格分隔，回车=清空）：", string.Empty, nullOnCancel: true);
+        if (raw is null) return;
         // Pressing Enter returns the empty fallback, and ParseCodes receives that as raw.
         var codes = QtoMaintenance.ParseCodes(raw);
 
@@ -409,8 +411,8 @@ internal static class QtoMaintenanceCommands
         return "types.json";
     }
 
-    /// <summary>命令行要路径（允许空格、带引号也行）；取消/空输入返回默认值。</summary>
-    private static string AskPath(Editor ed, string prompt, string fallback)
+    /// <summary>命令行要路径（允许空格、带引号也行）；取消/空输入返回默认值（nullOnCancel 时取消返回 null）。</summary>
+    private static string? AskPath(Editor ed, string prompt, string fallback, bool nullOnCancel = false)
     {
         try
         {
@@ -423,6 +425,7 @@ internal static class QtoMaintenanceCommands
                 UseDefaultValue = true,
             };
             var r = ed.GetString(opt);
+            if (nullOnCancel && r.Status == PromptStatus.Cancel) return null;
             // Whitespace is trimmed first and then surrounding quotes, so "\"my types.json\""
             // becomes my types.json.
             if (r.Status == PromptStatus.OK && !string.IsNullOrWhiteSpace(r.StringResult))
