@@ -385,14 +385,14 @@ namespace CadQuantityTakeoffToolbox.Features.General
         {
             // The outline lives only in memory and is never added to the database; it serves
             // solely as input to CreateFromCurves.
-            var polyline = new Polyline();
+            using var polyline = new Polyline();
             polyline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
             polyline.AddVertexAt(1, new Point2d(width, 0), 0, 0, 0);
             polyline.AddVertexAt(2, new Point2d(width, height), 0, 0, 0);
             polyline.AddVertexAt(3, new Point2d(0, height), 0, 0, 0);
             polyline.Closed = true;
 
-            var curves = new DBObjectCollection { polyline };
+            using var curves = new DBObjectCollection { polyline };
             Region? region = null;
             try
             {
