@@ -97,7 +97,7 @@ internal static class XDataEditCommand
 
                 dialog.OnExportCsv += () =>
                 {
-                    var saveDialog = new SaveFileDialog
+                    using var saveDialog = new SaveFileDialog
                     {
                         Filter    = "CSV 文件|*.csv",
                         FileName  = "XData导出.csv",
@@ -420,11 +420,11 @@ namespace CadQuantityTakeoffToolbox.Features.General
                             var frm = list.FindForm();
                             // The viewer is hidden while the entity is located and shown again
                             // afterwards, provided it was not disposed in the meantime.
-                            frm?.Hide();
+                            if (frm != null) frm.Opacity = 0;
                             EntityLocator.Locate(new List<string> { handle });
                             if (frm != null && !frm.IsDisposed)
                             {
-                                frm.Show();
+                                frm.Opacity = 1;
                                 frm.BringToFront();
                             }
                         }
