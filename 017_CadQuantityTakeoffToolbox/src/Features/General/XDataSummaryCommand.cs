@@ -43,7 +43,7 @@ internal static class XDataSummaryCommand
         while (true)
         {
             PromptResult pr = ed.GetKeywords("\n选择汇总范围 [全图(A)/选中(S)]",
-                new[] { "A S", "A" });
+                new[] { "A", "S" });
             // Cancelling the keyword prompt ends the whole command, including when the prompt
             // comes back after a rescan.
             if (pr.Status != PromptStatus.OK) return;
