@@ -50,18 +50,24 @@ public sealed class TerrainRecord
     {
         var vertices = new List<TinVertex>();
         // Entries shorter than three values are skipped, and values beyond the third are ignored.
-        foreach (var v in Vertices ?? new List<double[]>())
-            if (v is { Length: >= 3 }) vertices.Add(new TinVertex(v[0], v[1], v[2]));
+        var source = Vertices ?? new List<double[]>();
+        var map = new int[source.Count];
+        for (int i = 0; i < source.Count; i++)
+        {
+            var v = source[i];
+            map[i] = -1;
+            if (v is { Length: >= 3 }) { map[i] = vertices.Count; vertices.Add(new TinVertex(v[0], v[1], v[2])); }
+        }
         var triangles = new List<TinTriangle>();
         foreach (var tri in Triangles ?? new List<int[]>())
         {
             if (tri is not { Length: >= 3 }) continue;
             // A triangle with any index outside the kept vertices is dropped rather than raising
             // an error.
-            if (tri[0] < 0 || tri[0] >= vertices.Count) continue;
-            if (tri[1] < 0 || tri[1] >= vertices.Count) continue;
-            if (tri[2] < 0 || tri[2] >= vertices.Count) continue;
-            triangles.Add(new TinTriangle(tri[0], tri[1], tri[2]));
+            if (tri[0] < 0 || tri[0] >= map.Length || map[tri[0]] < 0) continue;
+            if (tri[1] < 0 || tri[1] >= map.Length || map[tri[1]] < 0) continue;
+            if (tri[2] < 0 || tri[2] >= map.Length || map[tri[2]] < 0) continue;
+            triangles.Add(new TinTriangle(map[tri[0]], map[tri[1]], map[tri[2]]));
         }
         // The hull is recomputed from the vertices' plan positions rather than being stored.
         var hull = TinSurface.ConvexHull(vertices.Select(vertex => vertex.ToPoint2D()).ToList());
