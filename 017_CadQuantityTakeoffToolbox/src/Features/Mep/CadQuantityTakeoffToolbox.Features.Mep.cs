@@ -72,10 +72,12 @@ public sealed class MepModelRecipeProvider : IModelRecipeProvider
     };
 
     /// <summary>
-    /// Runs once, on first use of the type, so the extra directory follows whichever drawing is
-    /// active at that moment.
+    /// Runs on first use of the type and again whenever Recipes is read, so the extra directory
+    /// follows whichever drawing is active at that moment.
     /// </summary>
-    static MepModelRecipeProvider()
+    static MepModelRecipeProvider() => BindProjectDirectory();
+
+    private static void BindProjectDirectory()
     {
         // 项目级配方目录：图纸所在目录\CadQto\recipes。
         try
@@ -96,10 +98,16 @@ public sealed class MepModelRecipeProvider : IModelRecipeProvider
     }
 
     /// <summary>内置配方 + 配方目录中的安装配方 + 批量立管。</summary>
-    public IEnumerable<ModelRecipeDescriptor> Recipes =>
-        MepModelRecipes.All.Select(Describe)
-            .Concat(Model3DRecipeStore.RecipesFor("安装").Select(DescribeExternal))
-            .Concat(new[] { StandpipeRoute });
+    public IEnumerable<ModelRecipeDescriptor> Recipes
+    {
+        get
+        {
+            BindProjectDirectory();
+            return MepModelRecipes.All.Select(Describe)
+                .Concat(Model3DRecipeStore.RecipesFor("安装").Select(DescribeExternal))
+                .Concat(new[] { StandpipeRoute });
+        }
+    }
 
     /// <summary>
     /// Assigns the built-in spec table to the recipe instance itself, replacing any specs it
