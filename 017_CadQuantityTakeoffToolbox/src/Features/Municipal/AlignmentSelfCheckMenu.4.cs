@@ -192,7 +192,7 @@ internal static partial class AlignmentSelfCheckMenu
         var withPave = RoadEarthwork.Run(withPavement, alignment, profile, (_, _) => 95, 20);
         // 1400 is the pavement width of 10 m × 0.7 m depth × 200 m.
         Ok("pv.volume.report",
-            Near(withPave.PavementVolume, 1400, 1e-6) && Near(withPave.PavementVolume, 1400, 1e-6),
+            Near(withPave.PavementVolume, 1400, 1e-6) && withoutExtras.PavementVolume == 0,
             $"结构层体积 {withPave.PavementVolume:0.###} m³（期望 1400 = 10 m 宽 × 0.7 m × 200 m）");
 
         // ── ④ 填方场景对比：16 m 填方下有结构层的填方约为无结构层的 0.93 ──
