@@ -216,7 +216,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
                 && profile.CountOf("frame") == 1 && profile.CountOf("pi-line") == 3
                 && profile.CountOf("vertical-curve") == 1,
                 $"设计线 {design.Count} 条 / 地面线 {grounds.Count} 条，" +
-                $"起点 Y 设计 {design[0].Points[0].Y:0.##} vs 地面 {grounds[0].Points[0].Y:0.##} mm");
+                $"起点 Y 设计 {(design.Count > 0 ? design[0].Points[0].Y : double.NaN):0.##} vs 地面 {(grounds.Count > 0 ? grounds[0].Points[0].Y : double.NaN):0.##} mm");
 
             // ------------------------------------ 超高示意带 / 变坡点表格
             var align = BuildDemoAlignment();
