@@ -99,9 +99,9 @@ internal static partial class AlignmentSelfCheckMenu
             var codeWithZero = PluginKit.DeviceAuthClient.IsValidUserCode("K0M2-P9QX");
             var codeWithLetterO = PluginKit.DeviceAuthClient.IsValidUserCode("KOM2-P9QX");
             var codeWithLetterI = PluginKit.DeviceAuthClient.IsValidUserCode("K7M2-P9IX");
-            // Besides containing the digit 1, this code has groups of five and three characters,
-            // so it also fails the four-and-four grouping.
-            var codeWithDigitOne = PluginKit.DeviceAuthClient.IsValidUserCode("K7M21-P9Q");
+            // This code keeps the four-and-four grouping and differs from the valid one only by
+            // the digit 1.
+            var codeWithDigitOne = PluginKit.DeviceAuthClient.IsValidUserCode("K7M2-P91X");
             var codeLower = PluginKit.DeviceAuthClient.IsValidUserCode("k7m2-p9qx");
             var codeBlank = PluginKit.DeviceAuthClient.IsValidUserCode("");
             // The null-forgiving operator only silences the nullable warning; null is really
