@@ -968,6 +968,7 @@ internal sealed class AlignmentView : UserControl
         };
 
         // Committed before ReloadAll so the reload finds the new line and selects it.
+        using (Application.DocumentManager.GetDocument(db).LockDocument())
         using (var tr = db.TransactionManager.StartTransaction())
         {
             AlignmentStore.Write(tr, db, record);
@@ -987,6 +988,7 @@ internal sealed class AlignmentView : UserControl
         if (MessageBox.Show(this, $"确定删除线路「{item.Name}」的参数？图上的线不会被删除。", "删除线路",
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
 
+        using (Application.DocumentManager.GetDocument(db).LockDocument())
         using (var tr = db.TransactionManager.StartTransaction())
         {
             AlignmentStore.Remove(tr, db, item.Id);
@@ -1367,6 +1369,7 @@ internal sealed class AlignmentView : UserControl
         try
         {
             _superGrid.Rows.Clear();
+            if (alignment is null) return;
             // One row per PI of the built geometry, in its order. Stored values whose CurveIndex
             // matches no PI are not shown.
             foreach (var curve in alignment!.Curves)
