@@ -235,10 +235,10 @@ internal static class HorizontalAlignmentMenu
             editor.WriteMessage($"\n{line}");
         }
 
-        // The interval passed here is the maximum segment length in metres, not in model units.
+        // The interval passed here is the maximum segment length in model units, matching the stations.
         // The returned string is either the file path or a failure note, and both are printed the
         // same way.
-        var tableFile = WriteStationTable(alignment, maxSegment);
+        var tableFile = WriteStationTable(alignment, maxSegmentModelUnits);
         editor.WriteMessage($"\n逐桩坐标表：{tableFile}");
 
         // TightestSegment works in model units, so multiplying by metersPerUnit reports the
