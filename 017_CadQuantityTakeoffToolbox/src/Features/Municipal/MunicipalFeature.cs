@@ -236,9 +236,9 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             new FeatureApiOperation
             {
                 // Only coordinates, diameter, sand and foundation sizes, bottom width, manhole
-                // sizes and terrain points are scaled by unit in ApiTrenchRun. Rule values such as
-                // workingSpace, slopeRatio, slopeStartDepth and sampleStep are used exactly as
-                // given, in metres.
+                // sizes, backfill layer thicknesses and terrain points are scaled by unit in
+                // ApiTrenchRun. Rule values such as workingSpace, slopeRatio, slopeStartDepth and
+                // sampleStep are used exactly as given, in metres.
                 Route = "sz.trench.run",
                 Title = "管道沟槽土方（断面法，纯函数）",
                 Description =
@@ -1077,7 +1077,7 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
                 pipe.Layers.Add(new TrenchLayer
                 {
                     Name = name,
-                    Thickness = Math.Max(0, FeatureApiArgs.Double(layer, "thickness")),
+                    Thickness = Math.Max(0, FeatureApiArgs.Double(layer, "thickness") * unitScale),
                     ItemCode = FeatureApiArgs.String(layer, "itemCode"),
                     SurroundsPipe = surrounds,
                     Basis = "从管顶往上按层厚叠加",
