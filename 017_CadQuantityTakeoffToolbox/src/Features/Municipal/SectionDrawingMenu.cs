@@ -247,9 +247,9 @@ internal static class SectionDrawingMenu
         }
 
         // writeResult is null when an exception occurred during the write, and the report below is
-        // then skipped.
+        // skipped then and when the write reported a failure.
         WriteSheet(document, editor, sheet, insert.Value, out DrawingWriteResult? writeResult);
-        if (writeResult is null)
+        if (writeResult is null || !writeResult.Ok)
         {
             return;
         }
