@@ -226,15 +226,17 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         {
             try
             {
-                var buffer = entity.XData;
-                if (buffer == null) return false;
-                foreach (TypedValue value in buffer)
+                using (var buffer = entity.XData)
                 {
-                    if (value.TypeCode != (int)DxfCode.ExtendedDataRegAppName) continue;
-                    var appId = value.Value?.ToString() ?? "";
-                    foreach (var known in AppIds)
+                    if (buffer == null) return false;
+                    foreach (TypedValue value in buffer)
                     {
-                        if (string.Equals(appId, known, StringComparison.OrdinalIgnoreCase)) return true;
+                        if (value.TypeCode != (int)DxfCode.ExtendedDataRegAppName) continue;
+                        var appId = value.Value?.ToString() ?? "";
+                        foreach (var known in AppIds)
+                        {
+                            if (string.Equals(appId, known, StringComparison.OrdinalIgnoreCase)) return true;
+                        }
                     }
                 }
             }
@@ -557,7 +559,11 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 }
 
                 var replacement = Rebuild(old, plan);
-                if (replacement == null) return ObjectId.Null;
+                if (replacement == null)
+                {
+                    LastError = "重建失败";
+                    return ObjectId.Null;
+                }
 
                 // 图层颜色这些被过滤掉的原样拷过去，XData 随着对象原样带过去，后面重写进去覆盖掉就是新的尺寸
                 replacement.Layer = old.Layer;
