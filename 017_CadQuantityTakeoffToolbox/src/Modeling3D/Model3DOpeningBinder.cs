@@ -347,7 +347,7 @@ public static class Model3DOpeningBinder
             // The stored handle is used only if it resolves to an entity that ReadHost accepts and
             // whose axis contains the door; otherwise the search falls through to the scan.
             var id = Resolve(space.Database, door.HostHandle);
-            if (!id.IsNull && transaction.GetObject(id, OpenMode.ForRead, false) is Entity e)
+            if (!id.IsNull && !id.IsErased && transaction.GetObject(id, OpenMode.ForRead, false) is Entity e)
             {
                 var direct = ReadHost(e);
                 if (direct != null)
