@@ -41,6 +41,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         /// </summary>
         private static readonly HashSet<string> Pending = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
+        /// Work queued for a drawing that is no longer active, kept until that drawing is bound again.
+        /// </summary>
+        private static readonly Dictionary<Document, (string[] Handles, bool Purge)> Parked = new();
+        /// <summary>
         /// Erased components are not queued by handle; instead this flag asks Drain for one
         /// drawing-wide orphan purge.
         /// </summary>
@@ -127,9 +131,33 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 return;
             }
 
+            // Work queued for the previous drawing is set aside until it becomes active again.
+            if (_bound != null)
+            {
+                lock (Pending)
+                {
+                    if (Pending.Count > 0 || _purgeAll)
+                    {
+                        Parked[_bound] = (Pending.ToArray(), _purgeAll);
+                    }
+                    Pending.Clear();
+                }
+                _purgeAll = false;
+            }
+
             // The previous drawing is unhooked first, so at most one database feeds the queue.
             Unbind();
             _bound = doc;
+            if (Parked.TryGetValue(doc, out var parked))
+            {
+                Parked.Remove(doc);
+                lock (Pending)
+                {
+                    Pending.UnionWith(parked.Handles);
+                }
+                _purgeAll = _purgeAll || parked.Purge;
+                Kick();
+            }
             try
             {
                 doc.Database.ObjectModified += OnObjectModified;
@@ -241,6 +269,13 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             var doc = AcMgApp.DocumentManager.MdiActiveDocument;
             if (doc == null)
             {
+                return;
+            }
+
+            // The queue belongs to the bound drawing; wait until activation has rebound it.
+            if (!ReferenceEquals(doc, _bound))
+            {
+                Kick();
                 return;
             }
 
