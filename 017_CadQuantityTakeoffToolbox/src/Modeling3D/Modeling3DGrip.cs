@@ -213,7 +213,7 @@ public static class Model3DGripEdit
             if (shape.Root["top_elevation"] != null) SetNumber(shape.Root, "top_elevation", shape.BaseZ + next);
             if (shape.Root["length_mm"] != null) SetNumber(shape.Root, "length_mm", next * shape.MmPerUnit);
             plan.Changed = true;
-            plan.Anchor = new[] { shape.OriginX, shape.OriginY, 0.0 };
+            plan.Anchor = new[] { shape.OriginX, shape.OriginY, shape.BaseZ };
             plan.Axis = new[] { 0.0, 0.0, 1.0 };
             plan.Factor = next / size;
             plan.NewLength = next;
