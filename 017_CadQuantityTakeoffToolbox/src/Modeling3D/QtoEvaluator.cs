@@ -532,10 +532,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             if (derive == "unitweight")
             {
                 var fromPayload = PayloadNumber(entity, spec.DeriveParam);
-                // d is the payload value when one is found, otherwise DeriveValue. A blank key or
+                // d is the payload value when one is found, otherwise 0. A blank key or
                 // a non-positive d returns DeriveValue as it is; otherwise d=12 gives 0.00617·144
                 // ≈ 0.8885 per metre.
-                var d = fromPayload ?? spec.DeriveValue;
+                var d = fromPayload ?? 0;
                 if (string.IsNullOrWhiteSpace(spec.DeriveParam) || d <= 0)
                     return spec.DeriveValue;
                 // 钢筋每米重量 = 0.00617·d²，由调用点 × 长度得总重。
