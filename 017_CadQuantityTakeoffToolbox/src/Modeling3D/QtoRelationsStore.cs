@@ -270,7 +270,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 using var tr = db.TransactionManager.StartTransaction();
                 // The whole table is replaced by this run's result, including relations saved or
                 // edited earlier.
-                Save(tr, db, generated);
+                if (!Save(tr, db, generated)) { result.Note = "关系写入失败"; return result; }
                 tr.Commit();
             }
             catch { result.Note = "关系写入失败"; }
