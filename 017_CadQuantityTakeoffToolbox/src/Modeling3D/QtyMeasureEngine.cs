@@ -150,7 +150,7 @@ public static class QtyMeasureEngine
                 if (area <= 0) { result.Why = string.IsNullOrEmpty(measureWhy) ? "取不到面积（Solid 的表面积读不出 / 曲线未闭合）" : measureWhy; return result; }
                 result.Value = area * number;
                 result.Unit = "m2";
-                result.Basis = entity is Region ? "面积 = Region 面积" : "面积 = 实体表面积（Solid3d.Area）";
+                result.Basis = entity is Region ? "面积 = Region 面积" : entity is Curve ? "面积 = 闭合曲线围合面积" : "面积 = 实体表面积（Solid3d.Area）";
                 break;
 
             case QtyMeasure.Length:
