@@ -87,9 +87,8 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     }
 
                     bool counted = false;
-                    // Counts every entity that passes the filter, whether or not it carries any
-                    // quantity data.
-                    result.Tagged++;
+                    // Tagged counts only entities that pass the filter and carry quantity data;
+                    // it is added on the typed path or the legacy path below.
 
                     // —— Q2：图元挂构件（typeId + globalId），走类型库 → 公式编辑器 ——
                     var component = ReadComponent(entity);
@@ -119,6 +118,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                                 // legacy records of this entity out of the totals.
                                 counted = true;
                                 result.TaggedV2++;
+                                result.Tagged++;
                                 foreach (var q in quantities)
                                 {
                                     // An unmeasured quantity never reaches a line. It is counted
@@ -191,6 +191,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                         }
 
                         result.TaggedLegacy++;
+                        result.Tagged++;
                         var nonZero = false;
                         foreach (var record in records)
                         {
