@@ -5,6 +5,7 @@
  * lines are kept apart, and Csv writes both.
  */
 using System.Text;
+using CadQuantityTakeoffToolbox.Takeoff;
 
 namespace CadQuantityTakeoffToolbox.Modeling3D;
 
@@ -96,5 +97,5 @@ public sealed class QuantitySummaryResult
     /// 2. Legacy prints its marker or leaves the field empty.
     /// </summary>
     private static void Append(StringBuilder csv, QuantitySummaryLine line)
-        => csv.AppendLine($"{line.ItemCode},{line.ItemName},{line.Unit},{line.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{line.Gross.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{line.Deducted.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{line.Count},{line.MeasureText},{line.SourceText},{(line.Legacy ? "遗留" : "")},{line.NoteText}");
+        => csv.AppendLine($"{TakeoffCsv.Esc(line.ItemCode)},{TakeoffCsv.Esc(line.ItemName)},{TakeoffCsv.Esc(line.Unit)},{line.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{line.Gross.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{line.Deducted.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{line.Count},{TakeoffCsv.Esc(line.MeasureText)},{TakeoffCsv.Esc(line.SourceText)},{(line.Legacy ? "遗留" : "")},{TakeoffCsv.Esc(line.NoteText)}");
 }
