@@ -270,6 +270,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             SetAppText(transaction, entity, "QuantityType", primary.Type);
             SetAppText(transaction, entity, "QuantityUnit", primary.Unit);
             WriteBasis(transaction, entity, primary.Basis);
+            SetAppText(transaction, entity, RecordAppId, JsonSerializer.Serialize(new QuantityEnvelope { Items = list }, JsonOptions));
         }
 
         /// <summary>
@@ -290,12 +291,23 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             {
                 try
                 {
-                    // The envelope form is tried first; a JsonException falls back to reading the
-                    // payload as one bare record.
+                    // The envelope form is tried first; a JsonException, or an object without an
+                    // "items" key, falls back to reading the payload as one bare record.
                     var wrapper = JsonSerializer.Deserialize<QuantityEnvelope>(payload, JsonOptions);
                     if (wrapper?.Items != null && wrapper.Items.Count > 0)
                     {
                         items.AddRange(wrapper.Items.Where(item => item != null));
+                    }
+                    else if (wrapper != null)
+                    {
+                        using (var document = JsonDocument.Parse(payload))
+                        {
+                            if (document.RootElement.ValueKind == JsonValueKind.Object
+                                && !document.RootElement.EnumerateObject().Any(p => string.Equals(p.Name, "items", StringComparison.OrdinalIgnoreCase)))
+                            {
+                                throw new JsonException();
+                            }
+                        }
                     }
                 }
                 catch (JsonException)
