@@ -199,8 +199,8 @@ public static class SolidContact
         // Cosine of 2 degrees, about 0.99939. Taking the absolute dot product lets opposite
         // normals match, which is the usual case for two touching solids.
         double cosLimit = Math.Cos(0.03490658503988659); // 2 度
-        // Holds each counted pair's second-face normal, center and area, so AlreadyCounted can
-        // spot the same interface when it is reached again.
+        // Holds each counted pair's two face centers and second-face normal and area, so
+        // AlreadyCounted can spot the same interface when it is reached again.
         var accepted = new List<AcceptedFacePair>();
         foreach (ContactFacePoly polyA in faceA)
         {
@@ -240,19 +240,19 @@ public static class SolidContact
                 }
 
                 // 薄片类实体（厚度 ≤ tolerance）的两个平面会把同一块界面各算一次，只算一次。
-                if (AlreadyCounted(accepted, polyB.Normal, polyB.Center, o, cosLimit, tolerance))
+                if (AlreadyCounted(accepted, polyA.Center, polyB.Normal, polyB.Center, o, cosLimit, tolerance))
                 {
-                    // A face B that matches an accepted one in normal, plane and area counts as
-                    // the same interface. Example: a plate no thicker than the tolerance, where
-                    // top and bottom both lie within tolerance of face A and clip to the same
-                    // area.
+                    // A face pair that matches an accepted one in normal, plane, place and area
+                    // counts as the same interface. Example: a plate no thicker than the
+                    // tolerance, where top and bottom both lie within tolerance of face A and clip
+                    // to the same area.
                     result.ThinDoubleCounted++;
                     continue;
                 }
 
                 accepted.Add(new AcceptedFacePair
                 {
-                    OtherNormal = polyB.Normal, OtherCenter = polyB.Center, Area = o,
+                    Center = polyA.Center, OtherNormal = polyB.Normal, OtherCenter = polyB.Center, Area = o,
                 });
 
                 if (singlePatch != null)
@@ -282,11 +282,11 @@ public static class SolidContact
     }
 
     /// <summary>同一块界面（法向平行、共面、面积相同）是否已经计过一次。</summary>
-    internal static bool AlreadyCounted(List<AcceptedFacePair> accepted,
+    internal static bool AlreadyCounted(List<AcceptedFacePair> accepted, Point3d center,
         Vector3d otherNormal, Point3d otherCenter, double area,
         double cosLimit, double tolerance)
     {
-        // All three tests must pass against one accepted entry. They repeat Between's parallel and
+        // All tests must pass against one accepted entry. They repeat Between's parallel and
         // coplanar tests, but compare two B faces with each other.
         foreach (AcceptedFacePair p in accepted)
         {
@@ -296,6 +296,14 @@ public static class SolidContact
             // Distance is measured along the new face's normal, so parallel faces more than
             // tolerance apart stay distinct interfaces.
             if (Math.Abs((otherCenter - p.OtherCenter).DotProduct(otherNormal)) > tolerance)
+                continue;
+            // Faces at different places within the plane, on either solid, are distinct
+            // interfaces.
+            Vector3d offset = otherCenter - p.OtherCenter;
+            if ((offset - offset.DotProduct(otherNormal) * otherNormal).Length > tolerance)
+                continue;
+            offset = center - p.Center;
+            if ((offset - offset.DotProduct(otherNormal) * otherNormal).Length > tolerance)
                 continue;
             // The area tolerance is relative with a floor: for area 500 the two areas must agree
             // within 0.0005; for tiny areas they must agree within 1e-9.
@@ -640,6 +648,21 @@ public static class SolidContact
             }
         }
 
+        // Where a hole of a and a hole of b coincide, that region was subtracted once for each
+        // face above, so it is added back once.
+        foreach (Point3d[] ha in a.Holes)
+        {
+            foreach (Point3d[] hb in b.Holes)
+            {
+                double both = HoleOverlap(ha, a.AxisU, a.AxisV, new ContactFacePoly { Loop = hb }, tolerance);
+                if (double.IsNaN(both))
+                {
+                    return double.NaN;
+                }
+                holesArea -= both;
+            }
+        }
+
         // Clamped at zero; for example, gross 10 with hole overlaps 4 and 3 gives 3.
         double net = gross - holesArea;
         if (net < 0)
@@ -703,6 +726,7 @@ public static class SolidContact
         // later pairs, and a later call finds the arrays already counter-clockwise.
         EnsureCounterClockwise(a);
         EnsureCounterClockwise(b);
+        EnsureCounterClockwise(bu, bv);
 
         // The tolerance also serves as the convexity threshold, so near-straight corners are
         // ignored.
@@ -933,9 +957,10 @@ public static class SolidContact
     internal struct AcceptedFacePair
     {
         /// <summary>
-        /// Normal, center and net area of the second face in an accepted pair; these three are all
-        /// that deduplication compares.
+        /// Center of the first face, and normal, center and net area of the second face in an
+        /// accepted pair; these four are all that deduplication compares.
         /// </summary>
+        public Point3d Center;
         public Vector3d OtherNormal;
         public Point3d OtherCenter;
         public double Area;

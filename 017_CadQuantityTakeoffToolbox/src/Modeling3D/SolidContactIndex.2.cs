@@ -568,16 +568,16 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     if (cross <= 1e-9) continue;
 
                     // ---------- 同一张贴面，只量一次 ----------
-                    if (SolidContact.AlreadyCounted(counted, fb.Normal, fb.Center, cross, parallel, tol))
+                    if (SolidContact.AlreadyCounted(counted, fa.Center, fb.Normal, fb.Center, cross, parallel, tol))
                     {
                         detail.ThinDoubleCounted++;
                         continue;
                     }
 
-                    // The other face's normal, centre and area are remembered, so a later face
-                    // that hits the same patch is counted as a thin double instead of adding area
-                    // again.
-                    counted.Add(new SolidContact.AcceptedFacePair { OtherNormal = fb.Normal, OtherCenter = fb.Center, Area = cross });
+                    // Both faces' centres and the other face's normal and area are remembered, so
+                    // a later face that hits the same patch is counted as a thin double instead of
+                    // adding area again.
+                    counted.Add(new SolidContact.AcceptedFacePair { Center = fa.Center, OtherNormal = fb.Normal, OtherCenter = fb.Center, Area = cross });
                     if (patch != null)
                     {
                         detail.Patches.Add(patch);
