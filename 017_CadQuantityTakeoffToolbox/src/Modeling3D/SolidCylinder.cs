@@ -46,8 +46,8 @@ internal static class SolidCylinder
                     if (cyl == null) continue;
                     // A new largest radius demotes the previous largest to minR: radii 50 then 30
                     // give maxR=50 and minR=30, and any nonzero minR later marks the body hollow.
-                    if (cyl.Radius > maxR) { minR = maxR; maxR = cyl.Radius; axis = cyl.AxisOfSymmetry; origin = cyl.Origin; capHeight = cyl.Height; }
-                    else if (cyl.Radius > minR) { minR = cyl.Radius; }
+                    if (cyl.Radius > maxR + 1e-9) { minR = maxR; maxR = cyl.Radius; axis = cyl.AxisOfSymmetry; origin = cyl.Origin; capHeight = cyl.Height; }
+                    else if (cyl.Radius > minR && maxR - cyl.Radius > 1e-9) { minR = cyl.Radius; }
                 }
             }
         }
