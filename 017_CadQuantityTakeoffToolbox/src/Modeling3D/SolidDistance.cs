@@ -113,7 +113,7 @@ internal static class SolidDistance
         {
             // Foot of the perpendicular from the origin to the triangle's plane; it counts only
             // when it lies inside the triangle.
-            var onPlane = a - normal * (a.DotProduct(normal) / den);
+            var onPlane = normal * (a.DotProduct(normal) / den);
             if (ContainsPoint(a, b, c, normal, onPlane))
             {
                 double len = onPlane.Length;
