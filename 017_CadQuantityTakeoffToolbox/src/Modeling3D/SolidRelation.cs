@@ -535,6 +535,7 @@ public static class SolidRelation
         // measure and not a true Euclidean distance. Subtracting R models the pipe as a capsule,
         // rounded at both ends.
         var surfGap = axisDist - cylinder.Radius;          // <0：表面已侵入；=0：切；>0：分离
+        closest -= NearestFaceNormal(body, closest);       // 沿最近面外法向往体内移一单位 → 轴点指向凸体的方向
 
         if (surfGap < -tolerance)
         {
@@ -753,12 +754,24 @@ public static class SolidRelation
     static Point3d Lerp(Point3d a, Point3d b, double t) =>
         new Point3d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
 
+    static Vector3d NearestFaceNormal(ConvexBody body, Point3d q)
+    {
+        double best = double.MinValue;
+        var n = new Vector3d();
+        for (int i = 0; i < body.FaceNormals.Length; i++)
+        {
+            var s = (q - body.FaceCenters[i]).DotProduct(body.FaceNormals[i]);
+            if (s > best) { best = s; n = body.FaceNormals[i]; }
+        }
+        return n;
+    }
+
     static Vector3d ClosestAxis(CylinderBody cylinder, Point3d closest, double t)
     {
         var onAxis = Lerp(cylinder.Start, cylinder.End, t);
         var v = closest - onAxis;
-        // When the closest point lies on the axis itself, for example an endpoint inside the body
-        // with t 0 or 1, the offset is zero and the cylinder's own axis is returned instead.
+        // When the closest point lies on the axis itself, the offset is zero and the cylinder's
+        // own axis is returned instead.
         return !(v.Length < 1e-9) ? v.GetNormal() : cylinder.Axis;
     }
 
