@@ -170,7 +170,7 @@ public static class CivilComponentMath
             case CivilKind.StripFoundation:
             {
                 var len = c.AxisLength * scale; var width = c.Width * scale; var h = c.Height * scale;
-                m.Length = len; m.Volume = width * h * len * q;
+                m.Length = len; m.SectionArea = width * h; m.Volume = width * h * len * q;
                 m.Formwork = Model3DMath.Formwork(BasisOf(kind), new Model3DMath.FormworkInput { Length = len, Width = width, Height = h }) * q;
                 break;
             }
