@@ -128,14 +128,15 @@ public static class CivilModelTakeoff
             var component = m.Component;
             var net = m.Net;
 
-            // A quantity of zero or less counts as one. Example: a pit with net 2.5 m³ and
-            // quantity 2 adds 5 m³ to sump.
+            // A quantity of zero or less counts as one. Net volume and formwork already include
+            // the quantity; area is per unit. Example: a pit with net 5 m³ and quantity 2 adds 5
+            // m³ to sump.
             var count = Math.Max(1, component.Quantity);
             var key = CivilComponentJson.KindName(kind);
-            r.CountByKind[key] = r.CountByKind.TryGetValue(key, out var c) ? c + 1 : 1;
+            r.CountByKind[key] = r.CountByKind.TryGetValue(key, out var c) ? c + count : count;
             r.VolumeByKind[key] = (r.VolumeByKind.TryGetValue(key, out var v) ? v : 0) + net.Volume;
             r.FormworkByKind[key] = (r.FormworkByKind.TryGetValue(key, out var f) ? f : 0) + net.Formwork;
-            r.AreaByKind[key] = (r.AreaByKind.TryGetValue(key, out var a) ? a : 0) + net.Area;
+            r.AreaByKind[key] = (r.AreaByKind.TryGetValue(key, out var a) ? a : 0) + net.Area * count;
 
             // An item for which ToMember returns null still counts in the per-kind totals but is
             // neither priced nor deducted from.
@@ -145,13 +146,13 @@ public static class CivilModelTakeoff
             // 集水坑/板洞不单独计价，只累加扣减量。
             if (kind == CivilKind.SumpPit)
             {
-                sump += net.Volume * count;
+                sump += net.Volume;
                 r.Notes.Add($"集水坑 {component.Code}：扣减混凝土 {CivilComponentJson.N(net.Volume)} m³，坑壁模板 {CivilComponentJson.N(net.Formwork)} m²");
                 continue;
             }
             if (kind == CivilKind.SlabOpening)
             {
-                opening += net.Volume * count;
+                opening += net.Volume;
                 r.Notes.Add($"板洞 {component.Code}：扣减混凝土 {CivilComponentJson.N(net.Volume)} m³（先扣板，再扣筏板）");
                 continue;
             }
@@ -185,6 +186,7 @@ public static class CivilModelTakeoff
             // short the pits get priority.
             if (rafts.Count > 0)
             {
+                var floors = rafts.Select(m => CivilCalculator.ConcreteVolume(m) * 0.1).ToList();
                 var remainingSump = sump;
                 Deduct(rafts, ref remainingSump);
                 r.SumpDeduction = Math.Round(sump - remainingSump, 3);
@@ -193,7 +195,14 @@ public static class CivilModelTakeoff
                 if (remainingOpening > 0)
                 {
                     var before = remainingOpening;
-                    Deduct(rafts, ref remainingOpening);
+                    for (var i = 0; i < rafts.Count && remainingOpening > 0; i++)
+                    {
+                        var netRaft = CivilCalculator.ConcreteVolume(rafts[i]);
+                        var cut = Math.Min(netRaft - floors[i], remainingOpening);
+                        if (cut <= 0) continue;
+                        rafts[i].Volume = netRaft - cut;
+                        remainingOpening -= cut;
+                    }
                     var more = Math.Round(before - remainingOpening, 3);
                     if (more > 0)
                     {
@@ -230,8 +239,7 @@ public static class CivilModelTakeoff
             // 3 m³ for the next member.
             var cut = Math.Min(net * 0.9, remaining);
             if (cut <= 0) continue;
-            // Volume is overwritten. A second Deduct over the same list can take a further 90% of
-            // the reduced value.
+            // Volume is overwritten.
             m.Volume = net - cut;
             remaining -= cut;
         }
