@@ -132,9 +132,9 @@ public sealed class CivilRebarBar
         if (OuterWidth <= 0) OuterWidth = ReadNumber("a", OuterWidth);
         if (OuterHeight <= 0) OuterHeight = ReadNumber("b", OuterHeight);
         if (StraightLength <= 0) StraightLength = ReadNumber("length", StraightLength);
-        // Because ConcreteCover defaults to 25, cover applies only when concrete_cover was
-        // explicitly zero or less. count replaces any bar_count of 1 or below.
-        if (ConcreteCover <= 0 && LegacyFields.ContainsKey("cover")) ConcreteCover = ReadNumber("cover", ConcreteCover);
+        // Because ConcreteCover defaults to 25, cover applies when concrete_cover is still at
+        // that default or is zero or less. count replaces any bar_count of 1 or below.
+        if ((ConcreteCover <= 0 || ConcreteCover == 25.0) && LegacyFields.ContainsKey("cover")) ConcreteCover = ReadNumber("cover", ConcreteCover);
         if (BarCount <= 1 && LegacyFields.ContainsKey("count")) BarCount = (int)ReadNumber("count", BarCount);
         if (BarSpacing <= 0) BarSpacing = ReadNumber("spacing", BarSpacing);
         // Zero also means unset for coordinates, so a real 0 survives only when the alias is
