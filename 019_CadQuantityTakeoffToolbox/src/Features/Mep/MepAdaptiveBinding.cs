@@ -125,6 +125,7 @@ public static class MepBlockBinding
 
             var device = component;
             string spec = ResolveSpec(device, host, out var source);
+            string merged = string.IsNullOrWhiteSpace(spec) ? spec : MergeSpec(device.Specification, spec);
             bool hasManualSpec = device.Props != null
                 && device.Props.TryGetValue("spec_override", out var manual)
                 && !string.IsNullOrWhiteSpace(manual);
@@ -139,10 +140,10 @@ public static class MepBlockBinding
                 }
             }
             else if (!string.IsNullOrWhiteSpace(spec) &&
-                     !string.Equals(device.Specification, spec, System.StringComparison.OrdinalIgnoreCase))
+                     !string.Equals(device.Specification, merged, System.StringComparison.OrdinalIgnoreCase))
             {
-                changes.Add($"{device.Code}({device.Kind})：规格按宿主 {host.Code} 解析为 {spec}（原 {device.Specification}）");
-                device.Specification = spec;
+                changes.Add($"{device.Code}({device.Kind})：规格按宿主 {host.Code} 解析为 {merged}（原 {device.Specification}）");
+                device.Specification = merged;
             }
         }
 
@@ -173,6 +174,12 @@ public static class MepBlockBinding
         if (string.IsNullOrWhiteSpace(text)) return null;
         Match match = DnPattern.Match(text);
         return match.Success ? "DN" + match.Groups[1].Value : null;
+    }
+
+    private static string MergeSpec(string current, string dn)
+    {
+        if (string.IsNullOrWhiteSpace(current)) return dn;
+        return DnPattern.IsMatch(current) ? DnPattern.Replace(current, dn, 1) : current.Trim() + " " + dn;
     }
 
     private static double Element(double[] array, int index)
