@@ -71,6 +71,7 @@ public static class MepCalculator
         }
 
         var unmatchedBlocks = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var unmatchedBlockRefs = new Dictionary<string, MepBlockRef>(StringComparer.OrdinalIgnoreCase);
         foreach (var block in blocks ?? Enumerable.Empty<MepBlockRef>())
         {
             if (string.IsNullOrWhiteSpace(block.Name)) continue;
@@ -79,6 +80,7 @@ public static class MepCalculator
             {
                 var key = string.IsNullOrEmpty(block.Layer) ? block.Name : block.Name + "@" + block.Layer;
                 unmatchedBlocks[key] = unmatchedBlocks.TryGetValue(key, out var count) ? count + 1 : 1;
+                if (!unmatchedBlockRefs.ContainsKey(key)) unmatchedBlockRefs[key] = block;
             }
             else
             {
@@ -88,8 +90,8 @@ public static class MepCalculator
         foreach (var block in unmatchedBlocks)
         {
             result.Errors.Add($"块「{block.Key}」×{block.Value} 没有计数规则" + "（在 rules.json 的 blocks 里加一条 blockContains）");
-            int at = block.Key.IndexOf('@');
-            result.UnmatchedBlocks.Add(new UnmatchedBlock { Name = at > 0 ? block.Key.Substring(0, at) : block.Key, Layer = at > 0 ? block.Key.Substring(at + 1) : null, Count = block.Value });
+            var blockRef = unmatchedBlockRefs[block.Key];
+            result.UnmatchedBlocks.Add(new UnmatchedBlock { Name = blockRef.Name, Layer = string.IsNullOrEmpty(blockRef.Layer) ? null : blockRef.Layer, Count = block.Value });
         }
 
         result.Lines.AddRange(accumulator.Build());
