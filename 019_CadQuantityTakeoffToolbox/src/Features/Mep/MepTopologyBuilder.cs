@@ -577,7 +577,7 @@ public static class MepTopologyBuilder
     private sealed class NodeIndex
     {
         private readonly double _tolerance;
-        private readonly Dictionary<string, int> _cells = new();
+        private readonly Dictionary<string, List<int>> _cells = new();
 
         public NodeIndex(double toleranceMm)
         {
@@ -608,13 +608,16 @@ public static class MepTopologyBuilder
                             continue;
                         }
 
-                        var node = Nodes[existing];
-                        var nx = node.X - x;
-                        var ny = node.Y - y;
-                        var nz = node.Z - z;
-                        if (Math.Sqrt(nx * nx + ny * ny + nz * nz) <= _tolerance)
+                        foreach (var candidate in existing)
                         {
-                            return existing;
+                            var node = Nodes[candidate];
+                            var nx = node.X - x;
+                            var ny = node.Y - y;
+                            var nz = node.Z - z;
+                            if (Math.Sqrt(nx * nx + ny * ny + nz * nz) <= _tolerance)
+                            {
+                                return candidate;
+                            }
                         }
                     }
                 }
@@ -622,7 +625,14 @@ public static class MepTopologyBuilder
 
             var index = Nodes.Count;
             Nodes.Add(new MepTopologyNode { Index = index, X = x, Y = y, Z = z });
-            _cells[cx + "," + cy + "," + cz] = index;
+            var cellKey = cx + "," + cy + "," + cz;
+            if (!_cells.TryGetValue(cellKey, out var bucket))
+            {
+                bucket = new List<int>();
+                _cells[cellKey] = bucket;
+            }
+
+            bucket.Add(index);
             return index;
         }
 
