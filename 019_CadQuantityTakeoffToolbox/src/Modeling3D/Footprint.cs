@@ -171,7 +171,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
 
         /// <summary>
         /// Two boxes get the exact separating-axis test. Any pairing that involves a polygon uses
-        /// the vertex-containment test.
+        /// the vertex-containment and edge-crossing test.
         /// </summary>
         public bool Overlaps(Footprint other)
         {
@@ -324,7 +324,8 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         }
 
         /// <summary>
-        /// Reports overlap as soon as any vertex of either shape lies inside the other.
+        /// Reports overlap as soon as any vertex of either shape lies inside the other, or any
+        /// edge of one shape crosses an edge of the other.
         /// </summary>
         private bool PolygonsOverlap(Footprint other)
         {
@@ -336,7 +337,26 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             {
                 if (Contains(p[0], p[1])) { return true; }
             }
+            var mine = Corners().ToList();
+            var theirs = other.Corners().ToList();
+            for (int i = 0, j = mine.Count - 1; i < mine.Count; j = i++)
+            {
+                for (int k = 0, m = theirs.Count - 1; k < theirs.Count; m = k++)
+                {
+                    if (SegmentsCross(mine[j], mine[i], theirs[m], theirs[k])) { return true; }
+                }
+            }
             return false;
+        }
+
+        private static bool SegmentsCross(double[] a, double[] b, double[] c, double[] d)
+        {
+            return Side(c, d, a) * Side(c, d, b) < 0 && Side(a, b, c) * Side(a, b, d) < 0;
+        }
+
+        private static double Side(double[] a, double[] b, double[] p)
+        {
+            return (b[0] - a[0]) * (p[1] - a[1]) - (b[1] - a[1]) * (p[0] - a[0]);
         }
 
         /// <summary>
