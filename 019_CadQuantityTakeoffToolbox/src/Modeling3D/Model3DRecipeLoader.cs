@@ -288,7 +288,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             // 二元算术（左到右，无优先级）。用 + - * / 前后都有空格来判定，避免误切负号与数字内的符号。
             foreach (var op in new[] { '+', '-', '*', '/' })
             {
-                var opIndex = text.IndexOf(" " + op + " ", StringComparison.Ordinal);
+                var opIndex = text.LastIndexOf(" " + op + " ", StringComparison.Ordinal);
                 if (opIndex < 0) continue;
                 var leftText = text.Substring(0, opIndex);
                 var rightText = text.Substring(opIndex + 3);
