@@ -132,7 +132,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             }
         }
 
-        public static IEnumerable<string> Industries => All.Select(i => i.Industry).Distinct().OrderBy(x => x, StringComparer.OrdinalIgnoreCase);
+        public static IEnumerable<string> Industries => All.Select(i => i.Industry).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase);
         public static IEnumerable<ModelRecipeDescriptor> Of(string industry) => All.Where(i => string.Equals(i.Industry, industry, StringComparison.OrdinalIgnoreCase));
         /// <summary>
         /// Searches only the given industry, comparing the trimmed key with title, kind or command
