@@ -45,8 +45,19 @@ public static class VersionUtil
 
         if (!hasPreA) return 0;
 
-        // 预发布后缀之间：直接按字符串比较，足够处理常见场景。
-        return string.Compare(preA, preB, StringComparison.OrdinalIgnoreCase);
+        // 预发布后缀之间：按 '.' 逐段比较，数字段按数值比较，其余按字符串比较。
+        var preSegmentsA = preA.Split('.');
+        var preSegmentsB = preB.Split('.');
+        var preLength = Math.Min(preSegmentsA.Length, preSegmentsB.Length);
+        for (var i = 0; i < preLength; i++)
+        {
+            var cmp = long.TryParse(preSegmentsA[i], out var px) && long.TryParse(preSegmentsB[i], out var py)
+                ? px.CompareTo(py)
+                : string.Compare(preSegmentsA[i], preSegmentsB[i], StringComparison.OrdinalIgnoreCase);
+            if (cmp != 0) return cmp;
+        }
+
+        return preSegmentsA.Length.CompareTo(preSegmentsB.Length);
     }
 
     private static void Split(string versionText, out string core, out string pre)
