@@ -119,10 +119,11 @@ internal static class QtoMaintenanceCommands
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
-        // AskPath returns either the trimmed input or this non-null fallback, and so path! below
-        // is never null.
+        // AskPath returns the trimmed input, this non-null fallback, or null on cancel, which ends
+        // the command; so path! below is never null.
         var defaultPath = DefaultTypesPath(doc.Database);
-        string? path = AskPath(doc.Editor, "\n导出类型库到 <文件>：", defaultPath);
+        string? path = AskPath(doc.Editor, "\n导出类型库到 <文件>：", defaultPath, nullOnCancel: true);
+        if (path is null) return;
         // The count is only reported when err is null; a non-null err means failure and n is
         // ignored.
         int n = QtoMaintenance.ExportTypes(doc.Database, path!, out string? err);
@@ -269,7 +270,8 @@ internal static class QtoMaintenanceCommands
                 defaultPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fn) ?? ".", "CadQto", ruleSet + ".json");
         }
         catch { }
-        string? path = AskPath(ed, "\n导出清单库到 <文件>：", defaultPath);
+        string? path = AskPath(ed, "\n导出清单库到 <文件>：", defaultPath, nullOnCancel: true);
+        if (path is null) return;
         // exportedRuleSet is what the export reports it wrote. The message prints that value
         // rather than the ruleSet used for the default path.
         int n = QtoMaintenance.ExportCatalog(db, path!, out string? exportedRuleSet, out string? err);
