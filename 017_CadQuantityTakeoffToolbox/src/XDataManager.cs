@@ -861,13 +861,13 @@ namespace CadQuantityTakeoffToolbox
                         {
                             string val = tv.Value?.ToString();
                             // Each "{" inside the block raises the level; a value is collected
-                            // only once the level reaches 3.
+                            // only once the level reaches 2.
                             if (val == "{")
                             {
                                 appBraceLevel++;
-                                // Reaching level 3 starts a fresh value buffer for the key read
+                                // Reaching level 2 starts a fresh value buffer for the key read
                                 // last.
-                                if (appBraceLevel == 3)
+                                if (appBraceLevel == 2)
                                 {
                                     readingValue = true;
                                     sb.Clear();
@@ -877,7 +877,7 @@ namespace CadQuantityTakeoffToolbox
                             {
                                 // The collected value is stored only when a key has been read; a
                                 // later pair with the same key overwrites the earlier one.
-                                if (appBraceLevel == 3 && readingValue)
+                                if (appBraceLevel == 2 && readingValue)
                                 {
                                     if (currentKey != null) result[currentKey] = sb.ToString();
                                     readingValue = false;
@@ -891,13 +891,13 @@ namespace CadQuantityTakeoffToolbox
                         }
                         else if (tv.TypeCode == (int)DxfCode.ExtendedDataAsciiString)
                         {
-                            if (appBraceLevel == 3 && readingValue)
+                            if (appBraceLevel == 2 && readingValue)
                             {
                                 sb.Append(tv.Value?.ToString());
                             }
-                            else if (appBraceLevel <= 2)
+                            else if (appBraceLevel <= 1)
                             {
-                                // Any ASCII string at level 2 or lower is taken as the key for the
+                                // Any ASCII string at level 1 or lower is taken as the key for the
                                 // next value block, replacing an earlier key that never got a
                                 // value.
                                 currentKey = tv.Value?.ToString();
