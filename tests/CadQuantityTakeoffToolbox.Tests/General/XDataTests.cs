@@ -133,6 +133,20 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void ComponentPropertiesShowTheStoredInstanceParameter()
+        {
+            var doc = Job.OpenSample("APPID name=UserParams\nLINE handle=2E3 start=0,0,0 end=1000,0,0 xdata:ComponentName=\"1000:平整场地\" xdata:UserParams=\"1002:{;1000:IsMeasured;1002:{;1000:否;1002:};1002:}\"");
+            using var ui = new Ui().On("BIM属性开关", f => { Ui.Click(f, "在属性栏显示构件的工程量属性"); Ui.Click(f, "确定"); });
+            Job.Run("BMAP");
+            try { Assert.Contains(PropertiesPalette.RowsFor(Job.Get(doc, "2E3")), r => r.Key == "是否计量" && r.Value == "否"); }
+            finally
+            {
+                ui.On("BIM属性开关", f => { Ui.Click(f, "在属性栏显示构件的工程量属性"); Ui.Click(f, "确定"); });
+                Job.Run("BMAP");
+            }
+        }
+
+        [Fact]
         public void DictionaryDumpAndRegisteredApplicationsListWhatTheDrawingHolds()
         {
             Job.OpenSample();
