@@ -181,6 +181,15 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void TypeCodesKeepTheirCodesWhenTheCodesPromptIsCancelled()
+        {
+            var doc = Job.OpenSample();
+            Assert.True(CadQuantityTakeoffToolbox.Modeling3D.QtoMaintenance.SetCodes(doc.Database, "civil.wall", "wall", new[] { "010401001" }).Ok);
+            Job.Run("QTOFIX", "Codes", "civil.wall", "^C");
+            Assert.Equal(new[] { "010401001" }, CadQuantityTakeoffToolbox.Modeling3D.Model3DTypeLibrary.Get(doc.Database, "civil.wall").Codes);
+        }
+
+        [Fact]
         public void SolidChecksReadGripsDragAFaceAndReportClashes()
         {
             var doc = Job.OpenSample("3DSOLID handle=2F1 layer=COL body=\"P[8600,0,0;600,0,0;0,400,0;0,0,3000;0,0,0;1,0,0;0,0,0 1,0,0 1,1,0 0,1,0]\"");
