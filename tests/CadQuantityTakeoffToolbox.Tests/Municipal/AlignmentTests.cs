@@ -77,6 +77,16 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         }
 
         [Fact]
+        public void StationTableOfAMillimetreDrawingKeepsTheIntervalInMetres()
+        {
+            // A straight 100 m traverse drawn in mm: the 20 m rows lie 20000 units apart.
+            MunicipalRig.Open("HEADER insunits=4\nLWPOLYLINE handle=B1 layer=导线 vertices=0,0;0,100000;0,200000\n");
+            var log = MunicipalRig.Invoke("CADQTO_HPQX", "B1", "500", "0", "1", "20", "0", "N");
+            var table = File.ReadAllLines(Regex.Match(log, @"逐桩坐标表：(.+\.csv)").Groups[1].Value);
+            Assert.Equal(7, table.Length);                       // header + 0, 20, …, 100 m
+        }
+
+        [Fact]
         public void SecondCurveIsStationedLessTheFirstCurvesShortfall()
         {
             // (0,0)-(100,0)-(150,86.603)-(250,86.603), R 50: each curve T 28.868, L 52.36, J 5.375.
