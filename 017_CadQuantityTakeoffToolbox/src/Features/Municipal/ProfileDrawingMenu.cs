@@ -167,9 +167,10 @@ internal static class ProfileDrawingMenu
         // writing fails.
         foreach (string w2 in cross.Warnings) { ed.WriteMessage($"⚠ {w2}\n"); }
 
-        // A null written result ends the command before the sheet report is printed.
+        // A null written result, or one that reports a failure, ends the command before the sheet
+        // report is printed.
         SectionDrawingMenu.WriteSheet(doc, ed, sheet, origin.Value, out DrawingWriteResult? written);
-        if (written is null) { return; }
+        if (written is null || !written.Ok) { return; }
 
         ed.WriteMessage($"图面：{sheet.Describe()}\n");
         ed.WriteMessage($"已出图元 {written.EntityCount} 个，范围 {written.DescribeBounds()}（图纸毫米）\n");
