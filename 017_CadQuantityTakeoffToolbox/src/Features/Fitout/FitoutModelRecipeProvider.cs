@@ -16,11 +16,13 @@ public sealed class FitoutModelRecipeProvider : IModelRecipeProvider
     public string Industry => "装饰";
 
     /// <summary>
-    /// Runs once per process, before any member is first used, so the external directory follows
-    /// whichever drawing is active at that moment. A blank path or any exception leaves
-    /// AdditionalDirectory as it was.
+    /// Runs before any member is first used and again whenever Recipes is read, so the external
+    /// directory follows whichever drawing is active at that moment. A blank path or any exception
+    /// leaves AdditionalDirectory as it was.
     /// </summary>
-    static FitoutModelRecipeProvider()
+    static FitoutModelRecipeProvider() => BindProjectDirectory();
+
+    private static void BindProjectDirectory()
     {
         // 外部 .json 配方目录（随图纸所在位置定位）。
         try
@@ -34,10 +36,16 @@ public sealed class FitoutModelRecipeProvider : IModelRecipeProvider
         catch { /* 拿不到图纸路径就不设外部目录 */ }
     }
 
-    public IEnumerable<ModelRecipeDescriptor> Recipes =>
-        FitoutModelRecipes.All.Select(Describe)
-            // 外部 .json 配方自动并入（与代码配方合一进导航/向导）。
-            .Concat(Model3DRecipeStore.RecipesFor(Industry).Select(DescribeExternal));
+    public IEnumerable<ModelRecipeDescriptor> Recipes
+    {
+        get
+        {
+            BindProjectDirectory();
+            return FitoutModelRecipes.All.Select(Describe)
+                // 外部 .json 配方自动并入（与代码配方合一进导航/向导）。
+                .Concat(Model3DRecipeStore.RecipesFor(Industry).Select(DescribeExternal));
+        }
+    }
 
     /// <summary>
     /// Overwrites Specs on the store's recipe object in place, before describing it.
