@@ -48,6 +48,19 @@ namespace CadQuantityTakeoffToolbox.Tests.Municipal
         }
 
         [Fact]
+        public void TrenchRouteInMillimetresGivesTheSameBackfillLayers()
+        {
+            // The same trench, once in metres and once in millimetres: 0.5 m of sand over the pipe, soil up to the ground.
+            MunicipalRig.Open("HEADER insunits=4\n");
+            List<object> Layers(string json) => (List<object>)((Dictionary<string, object>)MunicipalRig.Feature.ApiInvoke("sz.trench.run", json).Data)["layers"];
+            var m = Layers("{\"path\":[[0,0,-2],[50,0,-2]],\"diameter\":0.6,\"groundZ\":0,\"layers\":[{\"name\":\"砂\",\"thickness\":0.5},{\"name\":\"素土\",\"thickness\":0}]}");
+            var mm = Layers("{\"path\":[[0,0,-2000],[50000,0,-2000]],\"diameter\":600,\"groundZ\":0,\"unit\":\"mm\",\"layers\":[{\"name\":\"砂\",\"thickness\":500},{\"name\":\"素土\",\"thickness\":0}]}");
+
+            Assert.True(Number(m[1], "volume") > 0);
+            for (var i = 0; i < 2; i++) Assert.Equal(Number(m[i], "volume"), Number(mm[i], "volume"), 3);
+        }
+
+        [Fact]
         public void SelfCheckPassesWithTheDefaultRules()
         {
             var log = MunicipalRig.Invoke("CADQTO_SZ_ZJ");
