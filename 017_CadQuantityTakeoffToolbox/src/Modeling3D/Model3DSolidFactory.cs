@@ -92,7 +92,8 @@ public static class Model3DSolidFactory
                 // 2 and slope 45° give tan 1 and an inset of 2, so a 10 × 8 footprint shrinks to 6
                 // × 4, while a footprint 3 wide would reach −1 and is held at 1. The section
                 // region is dropped and replaced by that shrunk rectangle centred on the local
-                // origin, and the negated slope angle in radians becomes the extrusion taper.
+                // origin, and the negated complement of the slope angle in radians becomes the
+                // extrusion taper, so the sides widen back to the footprint at the top.
                 if (spec.TaperFromSlope && component.SlopeAngle > 0.01 && height > 0)
                 {
                     var inset = height / Math.Tan(component.SlopeAngle * Math.PI / 180.0);
@@ -100,7 +101,7 @@ public static class Model3DSolidFactory
                     var innerLength = Math.Max(1.0, component.Length - 2 * inset);
                     region?.Dispose();
                     region = RectRegion(-innerWidth / 2, -innerLength / 2, innerWidth, innerLength);
-                    extrudeAngle = -component.SlopeAngle * Math.PI / 180.0;
+                    extrudeAngle = -(90.0 - component.SlopeAngle) * Math.PI / 180.0;
                 }
 
                 var solid = ExtrudeOrWarn(result, region, height, extrudeAngle);
@@ -670,9 +671,10 @@ public static class Model3DSolidFactory
 
     private static Solid3d? SphereOrWarn(BuildResult result, double radius)
     {
+        Solid3d? sphere = null;
         try
         {
-            var sphere = new Solid3d();
+            sphere = new Solid3d();
             // The sphere is centred at the origin and callers translate it; the 1e-6 floor keeps a
             // zero crown diameter from giving a zero radius.
             sphere.CreateSphere(Math.Max(1e-6, radius));
@@ -680,6 +682,7 @@ public static class Model3DSolidFactory
         }
         catch (Exception ex)
         {
+            try { sphere?.Dispose(); } catch { }
             result.Warnings.Add($"球体生成失败：{ex.Message}");
             return null;
         }
