@@ -392,15 +392,17 @@ public static class Model3DSolidFactory
 
     private static Solid3d SphereOrWarn(BuildResult result, double radius)
     {
+        Solid3d sphere = null;
         try
         {
-            var sphere = new Solid3d();
+            sphere = new Solid3d();
             // A radius of 0 is clamped to 1e-6 so CreateSphere gets a valid value.
             sphere.CreateSphere(Math.Max(1e-6, radius));
             return sphere;
         }
         catch (Exception ex)
         {
+            TryDispose(sphere);
             result.Warnings.Add("球体生成失败：" + ex.Message);
             return null;
         }
