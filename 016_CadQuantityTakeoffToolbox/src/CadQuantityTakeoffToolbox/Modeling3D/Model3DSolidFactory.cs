@@ -372,8 +372,9 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
         private static Solid3d Sphere(BuildResult result, double radius)
         {
             // The radius is clamped to at least 1e-6 for the same reason.
-            try { var s = new Solid3d(); s.CreateSphere(Math.Max(1e-6, radius)); return s; }
-            catch (Exception ex) { result.Warnings.Add("球体生成失败：" + ex.Message); return null; }
+            Solid3d s = null;
+            try { s = new Solid3d(); s.CreateSphere(Math.Max(1e-6, radius)); return s; }
+            catch (Exception ex) { try { s?.Dispose(); } catch { } result.Warnings.Add("球体生成失败：" + ex.Message); return null; }
         }
 
         #endregion
