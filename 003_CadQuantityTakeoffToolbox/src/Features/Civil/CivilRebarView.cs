@@ -352,8 +352,9 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
                         CivilComponentMath.Pit pit = CivilComponentMath.PitGeometry(c);
                         Region bottom = RectRegion(-pit.BottomWidth / 2.0, -pit.BottomLength / 2.0, pit.BottomWidth, pit.BottomLength);
                         // A negative taper widens the solid as it rises, so the bottom rectangle
-                        // is the small face. Angles of 0.01° or less are treated as no slope.
-                        double taper = c.SlopeAngle > 0.01 ? -c.SlopeAngle * Math.PI / 180.0 : 0; // 向下扩：底小顶大
+                        // is the small face; the taper is the slope angle's complement, so the top
+                        // face is the pit mouth. Angles of 0.01° or less are treated as no slope.
+                        double taper = c.SlopeAngle > 0.01 ? -(90.0 - c.SlopeAngle) * Math.PI / 180.0 : 0; // 向下扩：底小顶大
                         var solid = ExtrudeOrWarn(result, bottom, h, taper);
                         if (solid == null) return result;
                         double top = c.TopElevation ?? 0;
