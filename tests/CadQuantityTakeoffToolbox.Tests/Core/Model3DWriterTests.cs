@@ -88,6 +88,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
             Assert.Equal(3000, e.MaxPoint.Z, 6);
         }
 
+        /// <summary>A 3 m × 3 m sump pit 1 m deep with 60° sides: its mouth is the 3 m footprint at the top.</summary>
+        [Fact]
+        public void SlopedSumpPitOpensToItsFootprintAtTheTop()
+        {
+            var pit = new Model3DComponent { Kind = "sump_pit", Code = "JSK1", Width = 3000, Length = 3000, Height = 1000, SlopeAngle = 60, TopElevation = 0 };
+            var (result, e) = Write(pit, CadQuantityTakeoffToolbox.Features.Civil.CivilModelKinds.Find("sump_pit")!);
+            Assert.Equal(3000, e.MaxPoint.X - e.MinPoint.X, 6);
+            Assert.Equal(-1000, e.MinPoint.Z, 6);
+            Assert.Equal((9 + 4 * System.Math.Pow(3 - 1 / System.Math.Sqrt(3), 2) + System.Math.Pow(3 - 2 / System.Math.Sqrt(3), 2)) / 6, result.SolidVolume, 6);
+        }
+
         /// <summary>
         /// A 2 m wide, 3 m high arch from (1, 2) along +x for 10 m: it stands on its axis, runs along
         /// x, and its section is the two 2 m walls under a 12-step half circle:
