@@ -3,7 +3,9 @@
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using CadQuantityTakeoffToolbox.Features.Civil;
+using CadQuantityTakeoffToolbox.Modeling3D;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 using static CadQuantityTakeoffToolbox.Tests.Civil.CivilRig;
@@ -59,6 +61,9 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             { "CADQTO_TJ_M_DK", new[] { "板厚", "120" }, new[] { "Rect", "0,0", "1000,1000" }, 0.12 },
             // 坑口 3×3，深 1，45°：坑底 1×1，四棱台 1/6 × (9 + 4×4 + 1)
             { "CADQTO_TJ_M_JSK", new[] { "坑口宽", "3000", "坑口长", "3000", "坑深", "1000", "放坡角度", "45" }, new[] { "0,0,0" }, 26.0 / 6 },
+            // 60°：收分 1/√3，坑底边 3 − 2/√3，中截面边 3 − 1/√3
+            { "CADQTO_TJ_M_JSK", new[] { "坑口宽", "3000", "坑口长", "3000", "坑深", "1000", "放坡角度", "60" }, new[] { "0,0,0" },
+              (9 + 4 * System.Math.Pow(3 - 1 / System.Math.Sqrt(3), 2) + System.Math.Pow(3 - 2 / System.Math.Sqrt(3), 2)) / 6 },
             { "CADQTO_TJ_M_HJD", new[] { "带宽", "800", "带厚", "120" }, new[] { "0,0,3000", "6000,0,3000" }, 0.576 },
             { "CADQTO_TJ_M_DJJC", new[] { "基础宽", "2000", "基础长", "2000", "基础高", "500" }, new[] { "0,0,0" }, 2.0 },
             { "CADQTO_TJ_M_TXJC", new[] { "条基宽", "600", "条基高", "300" }, new[] { "0,0,-1000", "6000,0,-1000" }, 1.08 },
@@ -95,6 +100,24 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             var e = Newest().Entity.GeometricExtents;
             Assert.Equal(-1000, e.MaxPoint.Z, 6);
             Assert.Equal(-1500, e.MinPoint.Z, 6);
+        }
+
+        /// <summary>Dragging an upper-floor column's top grip up 1 m keeps its base: 3–6 m becomes 3–7 m.</summary>
+        [Fact]
+        public void TopGripDragOfAnUpperFloorColumnKeepsItsBase()
+        {
+            var doc = Cad.Open("HEADER insunits=4\n");
+            AnswerPanels(Panel("柱高", "3000", "柱底标高", "3000"));
+            Invoke("CADQTO_TJ_M_ZHU", "0,0,0");
+            var id = Newest().Entity.ObjectId;
+            var grips = new GripDataCollection();
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+                Model3DGripOverrule.Instance.GetGripPoints((Entity)tr.GetObject(id, OpenMode.ForRead), grips, 1, 5, Vector3d.ZAxis, default);
+            var top = grips.OfType<Model3DGrip>().Single(g => g.Kind == Model3DGripKind.Top);
+            Assert.Equal("竖向尺寸 3000 → 4000 mm", Model3DGripOverrule.SimulateDrag(doc, id, top, new Vector3d(0, 0, 1000)));
+            var e = Newest().Entity.GeometricExtents;
+            Assert.Equal(3000, e.MinPoint.Z, 6);
+            Assert.Equal(7000, e.MaxPoint.Z, 6);
         }
 
         [Fact]
