@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using CadQuantityTakeoffToolbox.Modeling3D;
 using CadQuantityTakeoffToolbox.Takeoff;
+using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
+using static CadQuantityTakeoffToolbox.Tests.Civil.CivilRig;
 
 namespace CadQuantityTakeoffToolbox.Tests.Core
 {
@@ -53,6 +55,19 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
             var line = Assert.Single(result.Lines);
             Assert.Equal(3, line.Decimals);
             Assert.Equal(0.2, line.Quantity, 12);
+        }
+
+        /// <summary>The model takeoff writes its item code back onto the member, and the summary reads it from there.</summary>
+        [Fact]
+        public void ModelTakeoffWritesBackTheItemCodeThatTheSummaryReads()
+        {
+            var doc = Cad.Open("HEADER insunits=4\n");
+            AnswerPanels(Panel("做法", "地砖", "做法厚度", "50", "完成面标高", "0", "构件编号", "DM1"));
+            Invoke("CADQTO_ZS_M_FLOOR", "Rect", "0,0", "5000,4000");
+            Invoke("CADQTO_ZS_M_SL");
+            var line = Assert.Single(QuantitySummary.Scan(doc).Lines);
+            Assert.Equal("011102003", line.ItemCode);
+            Assert.Equal(20, line.Value, 6);
         }
 
         [Fact]
