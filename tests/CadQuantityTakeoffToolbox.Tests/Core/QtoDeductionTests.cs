@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using CadQuantityTakeoffToolbox.Modeling3D;
@@ -54,6 +55,36 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
             Assert.Equal(3.2, concrete.Value, 9);
             Assert.Equal(2.0, formwork.Gross - formwork.Value, 9);
             Assert.Equal("直形墙模板", formwork.ItemName);
+        }
+
+        /// <summary>
+        /// A bound catalogue weighs rebar at 0.888 kg/m unless the member records a diameter "d"; a 6 m
+        /// wall that records none weighs 6 × 0.888 kg.
+        /// </summary>
+        [Fact]
+        public void UnitWeightWithoutARecordedDiameterTakesTheCatalogueWeightPerMetre()
+        {
+            var ruleSet = "T" + System.Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CadQto"));
+            File.WriteAllText(Path.Combine(Path.GetTempPath(), "CadQto", ruleSet + ".json"), "{\"items\":[{\"code\":\"R1\",\"name\":\"钢筋\",\"unit\":\"kg\"," +
+                "\"measure\":\"length\",\"derive\":\"unitWeight\",\"deriveParam\":\"d\",\"deriveValue\":0.888}]}");
+            var doc = Cad.Open("HEADER insunits=4\n");
+            var db = doc.Database;
+            string typeId;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                Model3DTypeLibrary.SetRuleSetId(tr, db, ruleSet);
+                var wall = Model3DWriter.Append(tr, db, Model3DWriter.CurrentSpace(tr, db), new Model3DComponent
+                {
+                    Kind = "wall", Code = "Q1", StartPoint = new[] { 0.0, 0, 0 }, EndPoint = new[] { 6000.0, 0, 0 }, Thickness = 200, Height = 3000,
+                }, CoreSpecs.Wall(), "CADQTO_CIVIL");
+                Assert.True(Model3DXData.TryRead((Entity)tr.GetObject(db.GetObjectId(false, new Handle(System.Convert.ToInt64(wall.Handle, 16)), 0), OpenMode.ForRead), "CADQTO_CIVIL", out var tag));
+                typeId = tag.TypeId;
+                tr.Commit();
+            }
+            Assert.True(QtoMaintenance.SetCodes(db, typeId, "wall", new[] { "R1" }).Ok);
+
+            Assert.Equal(6 * 0.888, QuantitySummary.Scan(doc).Lines.Single(l => l.ItemCode == "R1").Value, 9);
         }
     }
 }
