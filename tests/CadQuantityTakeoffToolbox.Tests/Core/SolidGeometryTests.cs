@@ -1,6 +1,9 @@
 // The solid geometry behind the 3D jobs, run as the program joins it: the clash check's contact
-// area through the MCP clash_check tool.
+// area through the MCP clash_check tool, and the civil model takeoff's deductions between plans.
+using System.Collections.Generic;
 using System.Linq;
+using CadQuantityTakeoffToolbox.PluginKit;
+using CadQuantityTakeoffToolbox.Tests.Civil;
 using Xunit;
 using McpRig = CadQuantityTakeoffToolbox.Tests.Mcp.Mcp;
 
@@ -21,6 +24,23 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
             var pair = McpRig.Call("clash_check", new { tolerance = 1 }).GetProperty("pairs").EnumerateArray().Single();
             Assert.Equal("Touching", pair.GetProperty("kind").GetString());
             Assert.Equal(400000, pair.GetProperty("area").GetDouble(), 3);
+        }
+
+        /// <summary>
+        /// A 6 m × 0.5 m slab strip, 120 thick, runs through a 1 m × 1 m column: neither plan has a
+        /// corner inside the other, yet the 0.5 m² they share is taken out of the slab (0.06 m³).
+        /// </summary>
+        [Fact]
+        public void ModelTakeoffTakesTheColumnOutOfASlabStripRunningThroughIt()
+        {
+            Support.Cad.Open("HEADER insunits=4\n");
+            var created = CivilRig.CivilModule.ApiInvoke("civil.model.create",
+                "{\"items\":[{\"kind\":\"column\",\"code\":\"KZ1\",\"width\":1000,\"length\":1000,\"height\":3000,\"base_elevation\":0,\"origin_x\":3000,\"origin_y\":250}," +
+                "{\"kind\":\"slab\",\"code\":\"B1\",\"outline_points\":[[0,0],[6000,0],[6000,500],[0,500]],\"thickness\":120,\"top_elevation\":3000}]}");
+            Assert.True(created.Ok, created.Error);
+            var takeoff = CivilRig.CivilModule.ApiInvoke("civil.model.takeoff", "{}");
+            Assert.True(takeoff.Ok, takeoff.Error);
+            Assert.Equal(0.30, ((IDictionary<string, double>)((IDictionary<string, object>)takeoff.Data)["volumeByKind"])["slab"], 6);
         }
     }
 }
