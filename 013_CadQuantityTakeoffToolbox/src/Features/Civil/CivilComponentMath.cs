@@ -183,6 +183,7 @@ public static class CivilComponentMath
                 double width = c.Width * s;
                 double height = c.Height * s;
                 r.Length = length;
+                r.SectionArea = width * height;
                 r.Volume = width * height * length * n;
                 r.Formwork = AxisFormwork(kind, width, height, length) * n;
                 break;
