@@ -104,6 +104,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
             // 同一个「风机盘管」块在管线图层（卖清单不算）和设备图层（要算）上各摆一份，
             // 按块名算就会把两份都过掉；带上图层才能只算设备图层上的那份。
             var unmatchedBlocks = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var unmatchedBlockRefs = new Dictionary<string, MepBlockRef>(StringComparer.OrdinalIgnoreCase);
             foreach (var block in blocks ?? Enumerable.Empty<MepBlockRef>())
             {
                 if (string.IsNullOrWhiteSpace(block.Name)) continue;
@@ -114,6 +115,7 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
                     // MepBlockRef.ToString.
                     var key = string.IsNullOrEmpty(block.Layer) ? block.Name : block.Name + "@" + block.Layer;
                     unmatchedBlocks[key] = unmatchedBlocks.TryGetValue(key, out var c) ? c + 1 : 1;
+                    if (!unmatchedBlockRefs.ContainsKey(key)) unmatchedBlockRefs[key] = block;
                     continue;
                 }
                 // Every block ref counts exactly 1, with 0 decimals.
@@ -127,10 +129,8 @@ namespace CadQuantityTakeoffToolbox.Features.Mep
             {
                 result.Errors.Add($"块「{kv.Key}」×{kv.Value} 没有计数规则"
                     + "（在 rules.json 的 blocks 里加一条 blockContains）");
-                // Split back at the first '@'. With at > 0, a key that starts with '@' stays whole
-                // as the name.
-                var at = kv.Key.IndexOf('@');
-                result.UnmatchedBlocks.Add(new UnmatchedBlock { Name = at > 0 ? kv.Key.Substring(0, at) : kv.Key, Layer = at > 0 ? kv.Key.Substring(at + 1) : null, Count = kv.Value });
+                var blockRef = unmatchedBlockRefs[kv.Key];
+                result.UnmatchedBlocks.Add(new UnmatchedBlock { Name = blockRef.Name, Layer = string.IsNullOrEmpty(blockRef.Layer) ? null : blockRef.Layer, Count = kv.Value });
             }
 
             result.Lines.AddRange(acc.Build());
