@@ -69,6 +69,32 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Equal(0.252, (double)item["volume"], 6);
         }
 
+        private const string Raft = "{\"kind\":\"raft\",\"code\":\"FB9\",\"unit\":\"m\",\"outline_points\":[[0,0],[10,0],[10,10],[0,10]],\"thickness\":0.1,\"top_elevation\":0}";
+
+        [Fact]
+        public void PitsWithAQuantityAreCountedAndDeductedOnce()
+        {
+            Cad.Open("HEADER insunits=6\n");
+            Assert.True(CivilModule.ApiInvoke("civil.model.create", "{\"items\":[" + Raft + ",{\"kind\":\"sump_pit\",\"code\":\"JSK9\",\"unit\":\"m\"," +
+                "\"width\":2,\"length\":2,\"height\":1,\"quantity\":2,\"top_elevation\":0}]}").Ok);
+            var takeoff = CivilModule.ApiInvoke("civil.model.takeoff", "{}");
+            Assert.Equal(2, Line(takeoff, "010501004"), 6);   // 筏板 10 m³ − 两个 2×2×1 的坑 8 m³
+            var json = FeatureApiArgs.ToJson(takeoff.Data);
+            Assert.Contains("\"countByKind\":{\"raft\":1,\"sump_pit\":2}", json);
+            Assert.Contains("\"volumeByKind\":{\"raft\":10,\"sump_pit\":8}", json);
+        }
+
+        [Fact]
+        public void OpeningsLeftOverKeepTheRaftsTenPercentFloor()
+        {
+            Cad.Open("HEADER insunits=6\n");
+            Assert.True(CivilModule.ApiInvoke("civil.model.create", "{\"items\":[" + Raft + ",{\"kind\":\"sump_pit\",\"code\":\"JSK9\",\"unit\":\"m\"," +
+                "\"width\":3,\"length\":3,\"height\":1,\"top_elevation\":0},{\"kind\":\"slab_opening\",\"code\":\"DK9\",\"unit\":\"m\"," +
+                "\"outline_points\":[[0,0],[3,0],[3,3],[0,3]],\"thickness\":0.1,\"top_elevation\":0}]}").Ok);
+            // 坑 9 m³ 扣到筏板只剩 10%（1 m³），板洞 0.9 m³ 不再往下扣
+            Assert.Equal(1, Line(CivilModule.ApiInvoke("civil.model.takeoff", "{}"), "010501004"), 6);
+        }
+
         [Fact]
         public void SelfTestsPassOnActivatedModules()
         {
