@@ -83,6 +83,25 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         }
 
         [Fact]
+        public void TopologyJoinsAnEndToTheNodeItSitsOnThoughAnotherNodeSharesItsCell()
+        {
+            // The ends at 1,1 and 49,49 lie 68 mm apart in one 50 mm cell; the third pipe starts at 0,0.
+            MepSession.Open();
+            Call("mep.model.create", @"{""items"":[
+                {""kind"":""pipe"",""code"":""G1"",""system"":""给水"",""specification"":""DN50"",""diameter"":60,""start_point"":[1,1,3000],""end_point"":[-3999,1,3000]},
+                {""kind"":""pipe"",""code"":""G2"",""system"":""给水"",""specification"":""DN50"",""diameter"":60,""start_point"":[49,49,3000],""end_point"":[49,4049,3000]},
+                {""kind"":""pipe"",""code"":""G3"",""system"":""给水"",""specification"":""DN50"",""diameter"":60,""start_point"":[0,0,3000],""end_point"":[0,-4000,3000]}]}");
+            Assert.Equal(5, Call("mep.system.topology").GetProperty("nodes").GetInt32());
+        }
+
+        [Fact]
+        public void UnmatchedBlockKeepsAnAtSignInItsName()
+        {
+            var data = Call("mep.calculate", @"{""rules"":{""pipes"":[],""blocks"":[]},""blocks"":[{""name"":""阀门@DN50""}]}");
+            Assert.Equal("阀门@DN50", data.GetProperty("unmatchedBlocks")[0].GetProperty("name").GetString());
+        }
+
+        [Fact]
         public void SelfTestPassesOnTheActivatedModule()
         {
             MepSession.Open();
