@@ -671,7 +671,7 @@ public static class Model3DTakeoff {
             var qty = Model3DMath.QuantityFor(q, unit);
 
             // # J2：寄宿配件的长度扣宿主项
-            if (unit.Trim().ToLowerInvariant() == "m" && !string.IsNullOrWhiteSpace(c.Code) &&
+            if (unit.Trim().ToLowerInvariant() is "m" or "米" or "延长米" or "延米" && !string.IsNullOrWhiteSpace(c.Code) &&
                 hostLengthDeduction.TryGetValue(c.Code!, out var deducted)) {
                 var original = qty;
                 qty = Math.Max(0, qty - deducted);
