@@ -73,5 +73,37 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
                 tr.Commit();
             }
         }
+
+        [Fact]
+        public void JsonRecipeSubtractsTwoTermsInARowFromLeftToRight()
+        {
+            // A recipe file with height = 3000 − 100 − 100: 2800, not 3000 − (100 − 100)
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cadqto-recipes-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "fitout.json"), @"{ ""industry"": ""装饰"", ""recipes"": [ {
+                ""kind"": ""wall"", ""title"": ""测试墙"", ""command"": ""ZS_M_JSONWALL"", ""input"": ""TwoPoints"",
+                ""fields"": [ { ""name"": ""height"", ""label"": ""墙高"", ""number"": 3000 }, { ""name"": ""slab"", ""label"": ""板厚"", ""number"": 100 },
+                              { ""name"": ""beam"", ""label"": ""梁高"", ""number"": 100 } ],
+                ""component"": { ""code"": ""Q9"", ""startPoint"": ""$start"", ""endPoint"": ""$end"", ""thickness"": 200,
+                                 ""height"": ""$field.height - $field.slab - $field.beam"" } } ] }");
+            var doc = Cad.Open("HEADER insunits=4\n");
+            Model3DRecipeStore.AdditionalDirectory = dir;
+            var recipe = Model3DRecipeStore.RecipesFor("装饰").Single();
+            Model3DRecipeStore.AdditionalDirectory = null;
+            recipe.Specs = new[] { CoreSpecs.Wall() };
+            System.Environment.SetEnvironmentVariable(ParamPanel.ModeVariable, null);
+            Civil.CivilRig.AnswerPanels(Civil.CivilRig.Panel("墙高", "3000", "板厚", "100", "梁高", "100"));
+            CadSession.Input.PushFront(new[] { "0,0,0", "5000,0,0" });
+
+            Model3DRecipeEngine.Run(null, recipe);
+
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var space = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForRead);
+                var solid = space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Solid3d>().Single();
+                Assert.Equal(2800, solid.GeometricExtents.MaxPoint.Z - solid.GeometricExtents.MinPoint.Z, 6);
+                tr.Commit();
+            }
+        }
     }
 }
