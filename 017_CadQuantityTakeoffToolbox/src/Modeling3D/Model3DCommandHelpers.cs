@@ -146,8 +146,8 @@ public static class Model3DCommandHelpers
         foreach (var c in result.Lines)
         {
             // Quantities use invariant culture and each line's own decimal count, e.g. Quantity
-            // 12.3456 with Decimals 2 becomes 12.35. Fields are written unquoted.
-            csv.AppendLine($"{c.ItemCode},{c.ItemName},{c.Unit},{c.Quantity.ToString("F" + c.Decimals, System.Globalization.CultureInfo.InvariantCulture)},{c.Count}");
+            // 12.3456 with Decimals 2 becomes 12.35. Text fields are quoted as TakeoffCsv does.
+            csv.AppendLine($"{TakeoffCsv.Esc(c.ItemCode)},{TakeoffCsv.Esc(c.ItemName)},{TakeoffCsv.Esc(c.Unit)},{c.Quantity.ToString("F" + c.Decimals, System.Globalization.CultureInfo.InvariantCulture)},{c.Count}");
         }
         // A write failure is reported but does not stop the report or the write-back below.
         var csvWritten = false;
