@@ -155,10 +155,11 @@ internal static class QtoMaintenanceCommands
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
         // The Generated and NoDirectionRule counters on the result decide which of the two hints
-        // below are printed. Both can appear together.
+        // below are printed. Both can appear together; a note (nothing stored) replaces the first.
         var r = QtoRelationsStore.Generate(doc.Database, 1.0);
         doc.Editor.WriteMessage($"\n  QTODEDUCT → {r}");
-        if (r.Generated > 0)
+        if (r.Note != null) doc.Editor.WriteMessage("\n  " + r.Note);
+        else if (r.Generated > 0)
             doc.Editor.WriteMessage("\n  关系已存入图纸（CADQTO_RELATIONS）；一键汇总会按 netness=net 自动扣。");
         if (r.NoDirectionRule > 0)
             doc.Editor.WriteMessage("\n  有贴面对没有方向规则（不知道该谁扣谁）—— 方向必须显式，不猜。");
