@@ -107,6 +107,7 @@ namespace Autodesk.AutoCAD.StandIn
                 loaded.Add(new KeyValuePair<DBObject, DwgFields>(o, f));
                 if (o is Entity && !f.Has("owner")) defaultOwner[o] = currentBlock;
             }
+            header.Resolve = resolve;
             if (complete) db.SetRoots(header.Id("nod"));
 
             // 2. fields: table records first, so that names resolve for the rest
