@@ -119,10 +119,11 @@ internal static class QtoMaintenanceCommands
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
-        // AskPath returns either the trimmed input or this non-null fallback, and so path! below
-        // is never null.
+        // AskPath returns the trimmed input, this non-null fallback, or null on cancel, which ends
+        // the command; so path! below is never null.
         var defaultPath = DefaultTypesPath(doc.Database);
-        string? path = AskPath(doc.Editor, "\n导出类型库到 <文件>：", defaultPath);
+        string? path = AskPath(doc.Editor, "\n导出类型库到 <文件>：", defaultPath, nullOnCancel: true);
+        if (path is null) return;
         // The count is only reported when err is null; a non-null err means failure and n is
         // ignored.
         int n = QtoMaintenance.ExportTypes(doc.Database, path!, out string? err);
@@ -137,7 +138,8 @@ internal static class QtoMaintenanceCommands
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
-        string? path = AskPath(doc.Editor, "\n从 <文件> 导入类型库：", DefaultTypesPath(doc.Database));
+        string? path = AskPath(doc.Editor, "\n从 <文件> 导入类型库：", DefaultTypesPath(doc.Database), nullOnCancel: true);
+        if (path is null) return;
         // The rejected count is added to the message only when it is above zero. The message text
         // gives the reason as records failing typeId/kind validation.
         int n = QtoMaintenance.ImportTypes(doc.Database, path!, out int rejected, out string? err);
@@ -153,10 +155,11 @@ internal static class QtoMaintenanceCommands
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
         // The Generated and NoDirectionRule counters on the result decide which of the two hints
-        // below are printed. Both can appear together.
+        // below are printed. Both can appear together; a note (nothing stored) replaces the first.
         var r = QtoRelationsStore.Generate(doc.Database, 1.0);
         doc.Editor.WriteMessage($"\n  QTODEDUCT → {r}");
-        if (r.Generated > 0)
+        if (r.Note != null) doc.Editor.WriteMessage("\n  " + r.Note);
+        else if (r.Generated > 0)
             doc.Editor.WriteMessage("\n  关系已存入图纸（CADQTO_RELATIONS）；一键汇总会按 netness=net 自动扣。");
         if (r.NoDirectionRule > 0)
             doc.Editor.WriteMessage("\n  有贴面对没有方向规则（不知道该谁扣谁）—— 方向必须显式，不猜。");
@@ -232,7 +235,8 @@ internal static class QtoMaintenanceCommands
         }
 
         // ② 码：空格/逗号分隔；空=清空。
-        string? raw = AskPath(ed, $"\n{typeId} 的清单编码（逗号/空格分隔，回车=清空）：", string.Empty);
+        string? raw = AskPath(ed, $"\n{typeId} 的清单编码（逗号/空格分隔，回车=清空）：", string.Empty, nullOnCancel: true);
+        if (raw is null) return;
         // Pressing Enter returns the empty fallback, and ParseCodes receives that as raw.
         var codes = QtoMaintenance.ParseCodes(raw);
 
@@ -267,7 +271,8 @@ internal static class QtoMaintenanceCommands
                 defaultPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fn) ?? ".", "CadQto", ruleSet + ".json");
         }
         catch { }
-        string? path = AskPath(ed, "\n导出清单库到 <文件>：", defaultPath);
+        string? path = AskPath(ed, "\n导出清单库到 <文件>：", defaultPath, nullOnCancel: true);
+        if (path is null) return;
         // exportedRuleSet is what the export reports it wrote. The message prints that value
         // rather than the ruleSet used for the default path.
         int n = QtoMaintenance.ExportCatalog(db, path!, out string? exportedRuleSet, out string? err);
@@ -409,8 +414,8 @@ internal static class QtoMaintenanceCommands
         return "types.json";
     }
 
-    /// <summary>命令行要路径（允许空格、带引号也行）；取消/空输入返回默认值。</summary>
-    private static string AskPath(Editor ed, string prompt, string fallback)
+    /// <summary>命令行要路径（允许空格、带引号也行）；取消/空输入返回默认值（nullOnCancel 时取消返回 null）。</summary>
+    private static string? AskPath(Editor ed, string prompt, string fallback, bool nullOnCancel = false)
     {
         try
         {
@@ -423,6 +428,7 @@ internal static class QtoMaintenanceCommands
                 UseDefaultValue = true,
             };
             var r = ed.GetString(opt);
+            if (nullOnCancel && r.Status == PromptStatus.Cancel) return null;
             // Whitespace is trimmed first and then surrounding quotes, so "\"my types.json\""
             // becomes my types.json.
             if (r.Status == PromptStatus.OK && !string.IsNullOrWhiteSpace(r.StringResult))
