@@ -185,7 +185,7 @@ public sealed class FileLoggerProvider(string path)
     public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName) => new FileLogger(path, _gate, categoryName);
     public void Dispose() { }
 
-    private sealed class FileLogger(string p, object gate, string cat) : Microsoft.Extensions.Logging.ILogger
+    private sealed class FileLogger(string filePath, object gate, string categoryName) : Microsoft.Extensions.Logging.ILogger
     {
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
         public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) =>
@@ -196,9 +196,9 @@ public sealed class FileLoggerProvider(string path)
                                  Func<TState, Exception?, string> formatter)
         {
             if (!IsEnabled(logLevel)) return;
-            var msg = $"[{DateTime.Now:HH:mm:ss.fff}] {logLevel,-5} {cat} | {formatter(state, exception)}";
+            var msg = $"[{DateTime.Now:HH:mm:ss.fff}] {logLevel,-5} {categoryName} | {formatter(state, exception)}";
             if (exception != null) msg += Environment.NewLine + exception;
-            try { lock (gate) File.AppendAllText(p, msg + Environment.NewLine, new UTF8Encoding(false)); }
+            try { lock (gate) File.AppendAllText(filePath, msg + Environment.NewLine, new UTF8Encoding(false)); }
             catch { }
         }
     }

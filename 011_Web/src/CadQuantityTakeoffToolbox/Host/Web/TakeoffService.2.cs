@@ -144,12 +144,12 @@ public sealed class TakeoffService
             }
 
             var json = await File.ReadAllTextAsync(jsonPath);
-            var json_ = JsonSerializer.Deserialize<HeadlessJson>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+            var output = JsonSerializer.Deserialize<HeadlessJson>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
                         ?? throw new InvalidOperationException("result.json 解析为空");
             // The plugin may report its own failure; its error text becomes the drawing's error.
-            if (!json_.Ok) throw new InvalidOperationException(json_.Error ?? "headless 返回失败");
+            if (!output.Ok) throw new InvalidOperationException(output.Error ?? "headless 返回失败");
 
-            result.Items = json_.Items.Select(i => new TakeoffLineDto
+            result.Items = output.Items.Select(i => new TakeoffLineDto
             {
                 ItemCode = i.ItemCode,
                 ItemName = i.ItemName,
@@ -157,9 +157,9 @@ public sealed class TakeoffService
                 Quantity = i.Quantity,
                 Count = i.Count,
             }).ToList();
-            result.SelectedCount = json_.SelectedCount;
-            result.MemberCount = json_.MemberCount;
-            result.Diagnostics = json_.Diagnostics ?? new();
+            result.SelectedCount = output.SelectedCount;
+            result.MemberCount = output.MemberCount;
+            result.Diagnostics = output.Diagnostics ?? new();
             result.Status = "done";
         }
         catch (Exception ex)
@@ -214,9 +214,8 @@ public sealed class TakeoffService
         // An invalid configured folder is ignored and the per-user default returned without
         // checking it exists.
         if (!string.IsNullOrWhiteSpace(configured) && Directory.Exists(configured)) return configured;
-        var local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                 "CadQto", "headless");
-        return local;
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                            "CadQto", "headless");
     }
 
     // headless 插件输出的 JSON 形状
