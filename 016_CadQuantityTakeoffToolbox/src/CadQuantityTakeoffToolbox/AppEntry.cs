@@ -35,13 +35,13 @@ namespace CadQuantityTakeoffToolbox
         /// The menu group name that AttachMenu compares against each loaded MenuGroups entry to
         /// decide whether to unload it before reloading.
         /// </summary>
-        const string _gMenu = "CADQTO";
+        const string _menuGroupName = "CADQTO";
         /// <summary>
         /// The menu name searched for inside the CADQTO group; it must match the menu's Name in the
         /// .mnu exactly, or the menu bar is never touched.
         /// </summary>
-        const string _langMenuText = "CAD算量工具箱";
-        const string _myMenuFile = "CadQuantityTakeoffToolbox.mnu";
+        const string _menuName = "CAD算量工具箱";
+        const string _menuFileName = "CadQuantityTakeoffToolbox.mnu";
 
         // 终止标志：Terminate 期置位，收尾时不再重置 Ribbon 选项卡
         internal static bool IsTerminating { get; private set; }
@@ -285,7 +285,7 @@ namespace CadQuantityTakeoffToolbox
             // not stop the scan.
             for (int i = 0; i < groups.Count; i++)
             {
-                try { if ((string)groups[i].Name == _gMenu) { groupAlreadyExists = true; break; } }
+                try { if ((string)groups[i].Name == _menuGroupName) { groupAlreadyExists = true; break; } }
                 catch { }
             }
 
@@ -294,7 +294,7 @@ namespace CadQuantityTakeoffToolbox
             {
                 // Unloading an existing CADQTO group first keeps the same menu from being
                 // loaded twice on retries or workspace changes; load errors reach the caller.
-                if (groupAlreadyExists) { try { groups.Item(_gMenu).Unload(); } catch { } }
+                if (groupAlreadyExists) { try { groups.Item(_menuGroupName).Unload(); } catch { } }
                 groups.Load(_mnuPath);
             }
 
@@ -319,13 +319,13 @@ namespace CadQuantityTakeoffToolbox
                 {
                     try
                     {
-                        if ((string)groups[i].Name != _gMenu) continue;
+                        if ((string)groups[i].Name != _menuGroupName) continue;
                         dynamic menus = groups[i].Menus;
                         for (int j = 0; j < menus.Count; j++)
                         {
                             try
                             {
-                                if ((string)menus[j].Name == _langMenuText)
+                                if ((string)menus[j].Name == _menuName)
                                 {
                                     try { menus[j].RemoveFromMenuBar(); } catch { }
                                     // Count + 1 is one past the last position: with 8 menus on the
@@ -567,12 +567,12 @@ namespace CadQuantityTakeoffToolbox
             WriteLog("dllDir: " + dllDir);
             // Looks first beside the DLL; for example, a DLL in ...\Plugins\Qto is checked against
             // ...\Plugins\Qto\CadQuantityTakeoffToolbox.mnu.
-            _mnuPath = System.IO.Path.Combine(dllDir, _myMenuFile);
+            _mnuPath = System.IO.Path.Combine(dllDir, _menuFileName);
             WriteLog($"_mnuPath (first try): {_mnuPath}, Exists={System.IO.File.Exists(_mnuPath)}");
             if (!System.IO.File.Exists(_mnuPath))
             {
                 // 再试一次：插件子目录里可能没有.mnu（只有 DLL），菜单文件在父目录
-                _mnuPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(dllDir), _myMenuFile);
+                _mnuPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(dllDir), _menuFileName);
                 // The fallback checks the parent folder, ...\Plugins\CadQuantityTakeoffToolbox.mnu
                 // in the same example; if both are missing, the menu retry is skipped.
                 WriteLog($"_mnuPath (parent try): {_mnuPath}, Exists={System.IO.File.Exists(_mnuPath)}");
@@ -583,9 +583,9 @@ namespace CadQuantityTakeoffToolbox
             {
                 // The start handler must be set before Start, because AttachHooks is what runs
                 // when the runtime starts.
-                RibbonCommands.PluginRuntime.SetStartHandler(def =>
+                RibbonCommands.PluginRuntime.SetStartHandler(ctx =>
                 {
-                    AttachHooks(def);
+                    AttachHooks(ctx);
                 });
                 RibbonCommands.PluginRuntime.Start();
                 WriteLog("PluginRuntime.Start ✓ effectCount=" +

@@ -30,13 +30,13 @@ internal static class PluginRuntime
     {
         return _startCount;
     }
-    private static void SetStartCount(int s)
+    private static void SetStartCount(int count)
     {
-        _startCount = s;
+        _startCount = count;
     }
-    public static void SetStartHandler(Action<ToolboxContext> s)
+    public static void SetStartHandler(Action<ToolboxContext> handler)
     {
-        _startHandler = s;
+        _startHandler = handler;
     }
     public static void Start()
     {
