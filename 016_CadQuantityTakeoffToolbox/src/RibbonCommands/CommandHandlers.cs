@@ -40,12 +40,12 @@ internal class StringCommand : ICommand
         {
             // Only a RibbonButton carries the command text; any other parameter, including null,
             // does nothing.
-            if (parameter is not RibbonButton capsuleButton)
+            if (parameter is not RibbonButton button)
             {
                 return;
             }
 
-            if (capsuleButton.CommandParameter is not string cmd || string.IsNullOrEmpty(cmd))
+            if (button.CommandParameter is not string cmd || string.IsNullOrEmpty(cmd))
             {
                 return;
             }

@@ -81,16 +81,16 @@ namespace CadQuantityTakeoffToolbox.Host.AutoCAD
                 : nativeLibraryDirectories.Where(x => !string.IsNullOrWhiteSpace(x))
                       .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
-            // This runs after nativeDirectories is set, because PluginKitDllPresent reads that
+            // This runs after nativeDirectories is set, because NativeDllPresent reads that
             // field.
-            var closureNames = closureAssemblies.Where(PluginKitDllPresent).ToArray();
+            var closureNames = closureAssemblies.Where(NativeDllPresent).ToArray();
             sharedNames = AcadSharedAssemblies.Concat(closureNames).ToArray();
         }
 
         /// <summary>
         /// An empty directory list means no closure assembly is ever shared.
         /// </summary>
-        private bool PluginKitDllPresent(string dllBaseName)
+        private bool NativeDllPresent(string dllBaseName)
         {
             // 只有在本地库目录里能找到 DLL 才进共享名单。
             return nativeDirectories.Any(dir => File.Exists(Path.Combine(dir, dllBaseName + ".dll")));
@@ -428,11 +428,11 @@ namespace CadQuantityTakeoffToolbox.Host.AutoCAD
         {
             RibbonPanelSource src;
             if (panels.TryGetValue(key, out src)) return src;
-            var src2 = new RibbonPanelSource { Title = title };
+            var created = new RibbonPanelSource { Title = title };
             // NoResize keeps the panel from collapsing its buttons when the ribbon is narrow.
-            tab.Panels.Add(new RibbonPanel { Source = src2, ResizeStyle = Autodesk.Windows.RibbonResizeStyles.NoResize });
-            panels[key] = src2;
-            return src2;
+            tab.Panels.Add(new RibbonPanel { Source = created, ResizeStyle = Autodesk.Windows.RibbonResizeStyles.NoResize });
+            panels[key] = created;
+            return created;
         }
 
         /// <summary>
