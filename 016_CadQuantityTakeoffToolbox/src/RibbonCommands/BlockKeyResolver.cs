@@ -123,28 +123,28 @@ internal static class BlockKeyResolver
         dictionary.Add("AZ_QCMZ", "IcTextMaskClear");
         Map = dictionary;
     }
-    public static string Resolve(string s)
+    public static string Resolve(string key)
     {
         // A null key becomes empty, which finds no entry, so Guess returns null.
-        string text = s ?? string.Empty;
+        string text = key ?? string.Empty;
         // Only one leading CADQTO_ is removed, in any case: "cadqto_TJ_M_ZHU" becomes "TJ_M_ZHU"
         // and resolves to IcColumn.
-        string s2 = (text.StartsWith("CADQTO_", StringComparison.OrdinalIgnoreCase) ? text.Substring("CADQTO_".Length) : text);
-        if (Map.TryGetValue(s2, out var value))
+        string bareKey = (text.StartsWith("CADQTO_", StringComparison.OrdinalIgnoreCase) ? text.Substring("CADQTO_".Length) : text);
+        if (Map.TryGetValue(bareKey, out var value))
         {
             return value;
         }
         // Guess receives the stripped key, so the prefix never affects which fragment matches.
-        return Guess(s2);
+        return Guess(bareKey);
     }
-    private static string Guess(string s)
+    private static string Guess(string key)
     {
-        if (string.IsNullOrEmpty(s))
+        if (string.IsNullOrEmpty(key))
         {
             return null;
         }
         // Upper-casing lets the fragment checks below match whatever the input's case.
-        string text = s.ToUpperInvariant();
+        string text = key.ToUpperInvariant();
         // Any key containing _G_ is settled inside this branch and never reaches the general
         // checks. For example, "TJ_G_LIANG2" gives IcRebarBeam while "TJ_M_LIANG2" falls through
         // to IcBeam, and an unrecognised rebar key defaults to IcRebarColumn.

@@ -20,9 +20,9 @@ internal static class FeaturePackages
     /// Rows.
     /// </summary>
     private static readonly List<FeatureInfo> Rows = new();
-    private static readonly string[] Cats = Array.Empty<string>();
+    private static readonly string[] Keys = Array.Empty<string>();
 
     public static List<FeatureInfo> Features => Rows;
 
-    public static string[] FeatureKeys => Cats;
+    public static string[] FeatureKeys => Keys;
 }
