@@ -93,7 +93,7 @@ namespace RibbonCommands
                     ribbon.Tabs.Remove(existingTab);
                 RefreshModuleRibbonTabs(ribbon);
 
-                var hostYear = GetHostMajor();
+                var hostYear = GetHostYear();
                 // Keeps a feature when it has no Order, when the host year is unknown, or when the
                 // host year is not above Order. Order acts as the last host year the feature
                 // supports: with Order 2025, a 2027 host hides it and a 2021 host shows it.
@@ -265,7 +265,7 @@ namespace RibbonCommands
         private static string FormatRibbonText(string value)
             => DisplayTextNumericPrefix.Replace(value, "").TrimStart('.');
 
-        private static int GetHostMajor()
+        private static int GetHostYear()
         {
             try
             {
@@ -321,7 +321,7 @@ namespace RibbonCommands
                         tab.Panels.Add(ribbonPanel);
                     }
                 }
-                var iconKey = GetModulePanelId(panelGroup.Key);
+                var iconKey = GetPanelIconKey(panelGroup.Key);
                 var panelItems = panelGroup.ToList();
                 AppEntry.WriteLog($"[Ribbon] 通用面板 {panelGroup.Key}：{panelItems.Count} 项");
                 AddMenuItemsToGrid(panelSource, panelItems, panelGroup.Key, iconKey);
@@ -403,7 +403,7 @@ namespace RibbonCommands
             // A command-specific icon key wins. Otherwise the label text chooses one, and the
             // panel default is the last fallback.
             iconKey = BlockKeyResolver.Resolve(entry.Command) ?? ResolveIconKeyFromLabel(StripMenuShortcutSuffix(entry.Item), iconKey);
-            var button = new RibbonButton
+            return new RibbonButton
             {
                 Text = StripMenuShortcutSuffix(entry.Item),
                 Image = GetRibbonIcon(iconKey),
@@ -415,7 +415,6 @@ namespace RibbonCommands
                 CommandHandler = new FeatureCommand(),
                 CommandParameter = entry.Command
             };
-            return button;
         }
 
         /// <summary>根据 COLORTHEME 判断当前界面为浅色（1.0）还是深色（0.25）。</summary>
@@ -430,9 +429,9 @@ namespace RibbonCommands
         private static ImageSource GetRibbonIcon(FeaturePackages.FeatureInfo entry)
             => GetRibbonIcon(entry.Description);
 
-        private static ImageSource GetRibbonIcon(string command)
+        private static ImageSource GetRibbonIcon(string iconKey)
         {
-            return LoadBitmapImage(command, false);
+            return LoadBitmapImage(iconKey, false);
         }
 
         private static RibbonButton CreateRibbonButton(FeaturePackages.FeatureInfo entry, string displayText, ImageSource icon, double widthOverride = 0d)
@@ -460,8 +459,7 @@ namespace RibbonCommands
         private static double ComputeRibbonButtonWidth(string text)
         {
             var textWidth = MeasureRibbonTextWidth(text);
-            var min = 12.0;
-            return textWidth + min;
+            return textWidth + MainRibbonButtonTextReserveAscii;
         }
 
         private static double MeasureRibbonTextWidth(string text)
@@ -487,8 +485,8 @@ namespace RibbonCommands
         private static int ResolveColumnCount(string title, int itemCount)
         {
             // A per-group override is returned as is. The caller still caps it at the item count.
-            if (GroupColumnCountBoost.TryGetValue(title, out var df))
-                return df;
+            if (GroupColumnCountBoost.TryGetValue(title, out var columns))
+                return columns;
             return Math.Min(itemCount, MaxGroupColumns);
         }
 
@@ -537,7 +535,7 @@ namespace RibbonCommands
                     foreach (var panelGrp in tabGrp.GroupBy(x => !string.IsNullOrEmpty(x.Panel) ? x.Panel : "常用"))
                     {
                         var panelSource = new RibbonPanelSource { Title = NormalizeRibbonPageItemTitle(tabGrp.Key, panelGrp.Key) };
-                        AddMenuItemsToGrid(panelSource, panelGrp.ToList(), tabGrp.Key, GetModulePanelId(panelGrp.Key));
+                        AddMenuItemsToGrid(panelSource, panelGrp.ToList(), tabGrp.Key, GetPanelIconKey(panelGrp.Key));
                         domain.Panels.Add(new RibbonPanel { Source = panelSource });
                     }
                     ribbon.Tabs.Add(domain);
@@ -584,8 +582,8 @@ namespace RibbonCommands
         {
             try
             {
-                var disp = Environment.GetEnvironmentVariable("CADQTO_ACTIVE_TAB");
-                if (string.IsNullOrEmpty(disp))
+                var wanted = Environment.GetEnvironmentVariable("CADQTO_ACTIVE_TAB");
+                if (string.IsNullOrEmpty(wanted))
                     return;
                 var ribbon = ComponentManager.Ribbon;
                 if (ribbon == null)
@@ -594,14 +592,14 @@ namespace RibbonCommands
                 {
                     // The first tab in ribbon order whose title contains the value, compared
                     // ordinally, is activated. The value is a substring, not an exact title.
-                    if (!string.IsNullOrEmpty(tab.Title) && tab.Title.IndexOf(disp, StringComparison.Ordinal) >= 0)
+                    if (!string.IsNullOrEmpty(tab.Title) && tab.Title.IndexOf(wanted, StringComparison.Ordinal) >= 0)
                     {
                         ribbon.ActiveTab = tab;
                         AppEntry.WriteLog($"[UI] ActiveTab -> { tab.Title}");
                         return;
                     }
                 }
-                AppEntry.WriteLog("[UI] 未找到页签: " + disp);
+                AppEntry.WriteLog("[UI] 未找到页签: " + wanted);
             }
             catch (Exception ex)
             {
@@ -610,9 +608,9 @@ namespace RibbonCommands
         }
 
         /// <summary>面板名 → 默认图标键。</summary>
-        private static string GetModulePanelId(string tab)
+        private static string GetPanelIconKey(string panelName)
         {
-            var text = tab ?? string.Empty;
+            var text = panelName ?? string.Empty;
             // Rules are checked in order. A panel name that matches none of them falls back to the
             // calculation icon.
             if (text.Contains("规则"))
