@@ -529,12 +529,12 @@ namespace CadQuantityTakeoffToolbox
         {
             // With no open document the command ends without output, since every message and the
             // keyword prompt need the editor.
-            var ed0 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
-            if (ed0 == null) return;
+            var ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
+            if (ed == null) return;
             // Inspect is called once and its result drives both the status line and the message
             // shown below.
             var gate = CadQuantityTakeoffToolbox.PluginKit.LicenseGate.Inspect();
-            ed0.WriteMessage("\n--- 登录与授权 ---\n");
+            ed.WriteMessage("\n--- 登录与授权 ---\n");
             // Only Valid and Expired are told apart; every other kind is reported as not logged
             // in together with the gate's message.
             switch (gate.Kind)
@@ -548,29 +548,29 @@ namespace CadQuantityTakeoffToolbox
                         string exp = s.ExpiresAt == null ? "永久授权" : $"到期 {s.ExpiresAt.Value.ToLocalTime():yyyy-MM-dd}";
                         // An empty username shows as "—" and an empty edition as "standard", so
                         // the line never has blank fields.
-                        ed0.WriteMessage($"✅ 已授权　账号：{(string.IsNullOrEmpty(s.Username) ? "—" : s.Username)}　" +
+                        ed.WriteMessage($"✅ 已授权　账号：{(string.IsNullOrEmpty(s.Username) ? "—" : s.Username)}　" +
                                          $"版本：{(string.IsNullOrEmpty(s.Edition) ? "standard" : s.Edition)}　{exp}\n");
                         break;
                     }
                 case CadQuantityTakeoffToolbox.PluginKit.GateStatusKind.Expired:
-                    ed0.WriteMessage("⏰ 授权已过期　" + gate.Message + "\n");
+                    ed.WriteMessage("⏰ 授权已过期　" + gate.Message + "\n");
                     break;
                 default:
-                    ed0.WriteMessage("❌ 未登录　" + gate.Message + "\n");
+                    ed.WriteMessage("❌ 未登录　" + gate.Message + "\n");
                     break;
             }
             // When the development bypass is on, the command stops after the warning and never
             // offers the panel or website prompt.
             if (CadQuantityTakeoffToolbox.PluginKit.LicenseGate.DevBypassEnabled)
-            { ed0.WriteMessage("⚠️ 开发模式：已跳过授权检查（环境变量 CADQTO_DEV_UNLICENSED=1），无需登录。发版验证前请取消该环境变量。\n"); return; }
-            ed0.WriteMessage("执行 CADQTO_AUTH 打开用户中心；登录一次即绑定本机，不需要其他程序。\n");
+            { ed.WriteMessage("⚠️ 开发模式：已跳过授权检查（环境变量 CADQTO_DEV_UNLICENSED=1），无需登录。发版验证前请取消该环境变量。\n"); return; }
+            ed.WriteMessage("执行 CADQTO_AUTH 打开用户中心；登录一次即绑定本机，不需要其他程序。\n");
             // AllowNone lets the user press Enter to leave the prompt; P is set as the default
             // keyword.
             var ppo = new PromptKeywordOptions("\n[打开授权面板(P)/官网(W)/关闭(C)]")
             { AllowNone = true };
             ppo.Keywords.Add("P", "P", "打开授权面板"); ppo.Keywords.Add("W", "W", "官网"); ppo.Keywords.Add("C", "C", "关闭");
             ppo.Keywords.Default = "P";
-            var kr = ed0.GetKeywords(ppo);
+            var kr = ed.GetKeywords(ppo);
             // Cancelling or any non-OK status ends the command with nothing opened.
             if (kr.Status != PromptStatus.OK) return;
             // C has no case of its own, so choosing it just ends the command.
