@@ -16,52 +16,52 @@ partial class AccountForm
 		MinimizeBox = false;
 		ClientSize = new System.Drawing.Size(560, 596);
 		Font = new System.Drawing.Font("Microsoft YaHei UI", 9f);
-		int num = 14;
-		GroupBox groupBox = new GroupBox
+		int top = 14;
+		GroupBox accountBox = new GroupBox
 		{
 			Text = "账户",
 			Left = 14,
-			Top = num,
+			Top = top,
 			Width = 532,
 			Height = 204
 		};
-		Controls.Add(groupBox);
-		num += groupBox.Height + 10;
-		int num2 = 26;
-		AddInfoRow(groupBox, ref num2, "账户", string.IsNullOrWhiteSpace(authState.Username) ? "（未登录）" : authState.Username);
-		AddInfoRow(groupBox, ref num2, "套餐", FormatEdition(authState.Edition));
+		Controls.Add(accountBox);
+		top += accountBox.Height + 10;
+		int rowTop = 26;
+		AddInfoRow(accountBox, ref rowTop, "账户", string.IsNullOrWhiteSpace(authState.Username) ? "（未登录）" : authState.Username);
+		AddInfoRow(accountBox, ref rowTop, "套餐", FormatEdition(authState.Edition));
 		if (authState.FreePeriod)
 		{
-			AddInfoRow(groupBox, ref num2, "计费", "内测免费期 · 全功能可用，正式收费前会提前公告");
+			AddInfoRow(accountBox, ref rowTop, "计费", "内测免费期 · 全功能可用，正式收费前会提前公告");
 		}
 		else
 		{
-			AddInfoRow(groupBox, ref num2, "有效期", authState.ExpiresAt.HasValue ? authState.ExpiresAt.Value.ToString("yyyy-MM-dd HH:mm") : "永久");
-			AddInfoRow(groupBox, ref num2, "状态", FormatExpiryStatus());
+			AddInfoRow(accountBox, ref rowTop, "有效期", authState.ExpiresAt.HasValue ? authState.ExpiresAt.Value.ToString("yyyy-MM-dd HH:mm") : "永久");
+			AddInfoRow(accountBox, ref rowTop, "状态", FormatExpiryStatus());
 		}
-		AddInfoRow(groupBox, ref num2, "登录方式", string.IsNullOrWhiteSpace(authState.Token) ? "未登录" : "浏览器授权");
-		AddInfoRow(groupBox, ref num2, "设备 ID", ShortenDeviceId(authState.DeviceId));
+		AddInfoRow(accountBox, ref rowTop, "登录方式", string.IsNullOrWhiteSpace(authState.Token) ? "未登录" : "浏览器授权");
+		AddInfoRow(accountBox, ref rowTop, "设备 ID", ShortenDeviceId(authState.DeviceId));
 		LinkLabel hintLink = new LinkLabel
 		{
 			Text = "换账号：先在官网 toolbox-account.example 退出登录，再执行本命令",
 			Left = 16,
-			Top = groupBox.Height - 28,
+			Top = accountBox.Height - 28,
 			Width = 500,
 			Height = 20,
 			LinkArea = new LinkArea(0, 0),
 			ForeColor = Color.Gray
 		};
-		groupBox.Controls.Add(hintLink);
-		GroupBox groupBox2 = new GroupBox
+		accountBox.Controls.Add(hintLink);
+		GroupBox updateBox = new GroupBox
 		{
 			Text = "软件更新",
 			Left = 14,
-			Top = num,
+			Top = top,
 			Width = 532,
 			Height = 280
 		};
-		Controls.Add(groupBox2);
-		num += groupBox2.Height + 10;
+		Controls.Add(updateBox);
+		top += updateBox.Height + 10;
 		currentVersionLabel = new Label
 		{
 			Text = "当前版本：" + GetCurrentVersion(),
@@ -70,7 +70,7 @@ partial class AccountForm
 			Width = 490,
 			Height = 20
 		};
-		groupBox2.Controls.Add(currentVersionLabel);
+		updateBox.Controls.Add(currentVersionLabel);
 		latestVersionLabel = new Label
 		{
 			Text = "最新版本：未检查",
@@ -79,8 +79,8 @@ partial class AccountForm
 			Width = 490,
 			Height = 20
 		};
-		groupBox2.Controls.Add(latestVersionLabel);
-		groupBox2.Controls.Add(new Label
+		updateBox.Controls.Add(latestVersionLabel);
+		updateBox.Controls.Add(new Label
 		{
 			Text = "更新说明：",
 			Left = 16,
@@ -101,7 +101,7 @@ partial class AccountForm
 		textBox.BackColor = SystemColors.Window;
 		textBox.Text = "（点「检查更新」后显示）";
 		releaseNotesBox = textBox;
-		groupBox2.Controls.Add(releaseNotesBox);
+		updateBox.Controls.Add(releaseNotesBox);
 		statusLabel = new Label
 		{
 			Text = "",
@@ -111,7 +111,7 @@ partial class AccountForm
 			Height = 40,
 			ForeColor = Color.DimGray
 		};
-		groupBox2.Controls.Add(statusLabel);
+		updateBox.Controls.Add(statusLabel);
 		checkButton = new Button
 		{
 			Text = "检查更新",
@@ -121,7 +121,7 @@ partial class AccountForm
 			Height = 30
 		};
 		checkButton.Click += OnCheckClick;
-		groupBox2.Controls.Add(checkButton);
+		updateBox.Controls.Add(checkButton);
 		installButton = new Button
 		{
 			Text = "立即更新",
@@ -132,12 +132,12 @@ partial class AccountForm
 			Enabled = false
 		};
 		installButton.Click += OnInstallClick;
-		groupBox2.Controls.Add(installButton);
+		updateBox.Controls.Add(installButton);
 		Button closeButton = new Button
 		{
 			Text = "关闭",
 			Left = 456,
-			Top = num + 4,
+			Top = top + 4,
 			Width = 90,
 			Height = 30,
 			DialogResult = DialogResult.OK
