@@ -78,7 +78,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// the key and the exception message goes into a.unreadable instead, so one bad field does
         /// not stop the others.
         /// </summary>
-        private static void CaptureField(string key, Func<object> read, ref sl a) { try { a.fields[key] = read(); } catch (Exception ex) { a.unreadable.Add(new { field = key, reason = ex.Message }); } }
+        private static void CaptureField(string key, Func<object> read, ref LayerReadState a) { try { a.fields[key] = read(); } catch (Exception ex) { a.unreadable.Add(new { field = key, reason = ex.Message }); } }
 
         #region underlay_attach / underlay_detach（底图附着，当前空间）
 

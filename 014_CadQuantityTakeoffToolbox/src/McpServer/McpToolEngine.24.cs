@@ -29,7 +29,7 @@ namespace CadQuantityTakeoffToolbox.McpServer;
 public sealed partial class McpToolEngine
 {
     // 图纸质量检查：每条只统计、附句柄，不碰图纸。分数只作排序，不作质量标准。
-    private object civ()
+    private object QaHealthReportCore()
     {
         // Without an active document nothing can be read, so the method returns the failure object
         // at once instead of an empty report.

@@ -22,7 +22,7 @@ namespace CadQuantityTakeoffToolbox.McpServer;
 
 public sealed partial class McpToolEngine
 {
-    private sealed partial class sk
+    private sealed partial class LayerSetRequest
     {
         /// <summary>
         /// Applies the requested layer changes held in this instance's fields. It returns ok=false
@@ -30,11 +30,11 @@ public sealed partial class McpToolEngine
         /// or a failed write. Otherwise it returns ok=true with the changed field names, the
         /// read-back values, regen status, notes and advice.
         /// </summary>
-        internal object dfz()
+        internal object Apply()
         {
             // Filled in two steps: its fields and unreadable collections are created only after
-            // the write commits, then passed by ref to cis once per read-back field.
-            McpToolEngine.sl readState;
+            // the write commits, then passed by ref to CaptureField once per read-back field.
+            McpToolEngine.LayerReadState readState;
             Autodesk.AutoCAD.ApplicationServices.Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (document == null)
             {
@@ -266,18 +266,18 @@ public sealed partial class McpToolEngine
                     readback.rec = (LayerTableRecord) readback.trRead.GetObject(readTable[name], OpenMode.ForRead);
                     // One call per reported field, each given the field name and a delegate bound
                     // to the open record; the calls run in this order.
-                    McpToolEngine.cis("on", new System.Func<object>(readback.ReadOn), ref readState);
-                    McpToolEngine.cis("frozen", new System.Func<object>(readback.ReadFrozen), ref readState);
-                    McpToolEngine.cis("locked", new System.Func<object>(readback.ReadLocked), ref readState);
-                    McpToolEngine.cis("plot", new System.Func<object>(readback.ReadPlot), ref readState);
-                    McpToolEngine.cis("lineType", new System.Func<object>(readback.ReadLineType), ref readState);
-                    McpToolEngine.cis("color", new System.Func<object>(readback.ReadColor), ref readState);
-                    McpToolEngine.cis("lineWeight", new System.Func<object>(readback.ReadLineWeight), ref readState);
-                    McpToolEngine.cis("lineWeightMm", new System.Func<object>(readback.ReadLineWeightMm), ref readState);
-                    McpToolEngine.cis("transparency", new System.Func<object>(readback.ReadTransparency), ref readState);
-                    McpToolEngine.cis("transparencyAlpha", new System.Func<object>(readback.ReadTransparencyAlpha), ref readState);
-                    McpToolEngine.cis("description", new System.Func<object>(readback.ReadDescription), ref readState);
-                    McpToolEngine.cis("isUsedInDrawing", new System.Func<object>(readback.ReadIsUsed), ref readState);
+                    McpToolEngine.CaptureField("on", new System.Func<object>(readback.ReadOn), ref readState);
+                    McpToolEngine.CaptureField("frozen", new System.Func<object>(readback.ReadFrozen), ref readState);
+                    McpToolEngine.CaptureField("locked", new System.Func<object>(readback.ReadLocked), ref readState);
+                    McpToolEngine.CaptureField("plot", new System.Func<object>(readback.ReadPlot), ref readState);
+                    McpToolEngine.CaptureField("lineType", new System.Func<object>(readback.ReadLineType), ref readState);
+                    McpToolEngine.CaptureField("color", new System.Func<object>(readback.ReadColor), ref readState);
+                    McpToolEngine.CaptureField("lineWeight", new System.Func<object>(readback.ReadLineWeight), ref readState);
+                    McpToolEngine.CaptureField("lineWeightMm", new System.Func<object>(readback.ReadLineWeightMm), ref readState);
+                    McpToolEngine.CaptureField("transparency", new System.Func<object>(readback.ReadTransparency), ref readState);
+                    McpToolEngine.CaptureField("transparencyAlpha", new System.Func<object>(readback.ReadTransparencyAlpha), ref readState);
+                    McpToolEngine.CaptureField("description", new System.Func<object>(readback.ReadDescription), ref readState);
+                    McpToolEngine.CaptureField("isUsedInDrawing", new System.Func<object>(readback.ReadIsUsed), ref readState);
                     readback.trRead.Commit();
                 }
                 finally
@@ -443,16 +443,16 @@ public sealed partial class McpToolEngine
     /// <summary>
     /// Reads viewport and space ids from db, which must be set before any of its methods is called.
     /// </summary>
-    private sealed class st
+    private sealed class CurrentViewportIds
     {
         public Database db;
 
-        internal ObjectId dgs()
+        internal ObjectId ReadCurrentViewportTableRecordId()
         {
             return this.db.CurrentViewportTableRecordId;
         }
 
-        internal ObjectId dgt()
+        internal ObjectId ReadCurrentSpaceId()
         {
             return this.db.CurrentSpaceId;
         }
@@ -463,7 +463,7 @@ public sealed partial class McpToolEngine
         /// layout id is null or the block has no viewport, and commits the read transaction before
         /// returning.
         /// </summary>
-        internal ObjectId dgu()
+        internal ObjectId FindCurrentLayoutViewportId()
         {
             LayoutManager manager = LayoutManager.Current;
             string current = manager.CurrentLayout;
@@ -495,11 +495,11 @@ public sealed partial class McpToolEngine
     /// Lists the viewports of the layout named in name and returns one entry per readable,
     /// non-erased viewport.
     /// </summary>
-    private sealed class tg
+    private sealed class ViewportListRequest
     {
         public string name;
 
-        internal object dih()
+        internal object ListViewports()
         {
             McpToolEngine.LayoutProbe layoutProbe = new McpToolEngine.LayoutProbe();
             Autodesk.AutoCAD.ApplicationServices.Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -697,7 +697,7 @@ public sealed partial class McpToolEngine
         }
     }
 
-    private sealed class tk
+    private sealed class ViewportCreateRequest
     {
         public string name;
         public double cx;
@@ -713,7 +713,7 @@ public sealed partial class McpToolEngine
         /// from cx, cy, w and h. It sets a custom scale when scaleRaw is non-empty and commits,
         /// then reports the handle and number.
         /// </summary>
-        internal object dis()
+        internal object CreateViewport()
         {
             McpToolEngine.ViewportCreation creation = new McpToolEngine.ViewportCreation();
             creation.owner = this;
@@ -777,14 +777,14 @@ public sealed partial class McpToolEngine
     }
 
     /// <summary>
-    /// Shares the opened layout, the new viewport and the requesting tk instance. owner supplies
-    /// num and den to ApplyScale.
+    /// Shares the opened layout, the new viewport and the requesting ViewportCreateRequest
+    /// instance. owner supplies num and den to ApplyScale.
     /// </summary>
     private sealed class ViewportCreation
     {
         public Layout layout;
         public Autodesk.AutoCAD.DatabaseServices.Viewport vp;
-        public McpToolEngine.tk owner;
+        public McpToolEngine.ViewportCreateRequest owner;
 
         internal bool IsModelType()
         {
@@ -808,7 +808,7 @@ public sealed partial class McpToolEngine
         }
     }
 
-    private sealed class tq
+    private sealed class LayoutPromptAnswer
     {
         public string layoutName;
 
@@ -816,7 +816,7 @@ public sealed partial class McpToolEngine
         /// Returns "" when no layoutName is set, or when the prompt's default already names the
         /// same layout. Otherwise it returns layoutName.
         /// </summary>
-        internal string djh(string prompt)
+        internal string AnswerFor(string prompt)
         {
             if (string.IsNullOrEmpty(this.layoutName))
             {
@@ -833,22 +833,22 @@ public sealed partial class McpToolEngine
         }
     }
 
-    private sealed class tz
+    private sealed class RouteWindowWatch
     {
         public Autodesk.AutoCAD.ApplicationServices.DocumentCollection documentManager;
         public string route;
         public HashSet<string> before;
         public string expect;
         public System.Func<object, System.Threading.Tasks.Task> routeCallback;
-        public System.Func<CadQuantityTakeoffToolbox.UiAutomation.UiWindow, bool> djt;
-        public System.Func<CadQuantityTakeoffToolbox.UiAutomation.UiWindow, bool> dju;
+        public System.Func<CadQuantityTakeoffToolbox.UiAutomation.UiWindow, bool> newWindowFilter;
+        public System.Func<CadQuantityTakeoffToolbox.UiAutomation.UiWindow, bool> titleFilter;
 
         /// <summary>
         /// Runs ToolboxBridge.RouteRun(route) through ExecuteInCommandContextAsync on
         /// documentManager. The callback is built on the first call and cached in routeCallback, so
         /// later calls reuse it.
         /// </summary>
-        internal async System.Threading.Tasks.Task djv()
+        internal async System.Threading.Tasks.Task RunRouteAsync()
         {
             try
             {
@@ -875,14 +875,14 @@ public sealed partial class McpToolEngine
             }
         }
 
-        internal bool djx(CadQuantityTakeoffToolbox.UiAutomation.UiWindow window)
+        internal bool IsNewWindow(CadQuantityTakeoffToolbox.UiAutomation.UiWindow window)
         {
             // Accepts only visible, titled windows whose handle was not in before, that is,
             // windows that appeared after before was filled.
             return window.Visible && !string.IsNullOrEmpty(window.Title) && !this.before.Contains(window.Handle);
         }
 
-        internal bool djy(CadQuantityTakeoffToolbox.UiAutomation.UiWindow window)
+        internal bool TitleMatchesExpect(CadQuantityTakeoffToolbox.UiAutomation.UiWindow window)
         {
             // A case-insensitive substring match on the title: expect "report" matches "Quantity
             // Report".
@@ -892,23 +892,23 @@ public sealed partial class McpToolEngine
 
     /// <summary>
     /// Runs CommandScript on the JSON payload and keeps either its result or its exception in
-    /// fields, which the caller reads after dkg returns.
+    /// fields, which the caller reads after Run returns.
     /// </summary>
-    private sealed class uh
+    private sealed class CommandScriptRun
     {
         public object scriptResult;
-        public McpToolEngine dkf;
+        public McpToolEngine engine;
         public string payload;
         public System.Exception failure;
 
-        internal void dkg()
+        internal void Run()
         {
             try
             {
                 // The payload is parsed into a JsonElement with default options. A parse error is
                 // stored in failure the same way as a script error, and scriptResult is then left
                 // unset.
-                this.scriptResult = this.dkf.CommandScript(System.Text.Json.JsonSerializer.Deserialize<JsonElement>(this.payload, (System.Text.Json.JsonSerializerOptions) null));
+                this.scriptResult = this.engine.CommandScript(System.Text.Json.JsonSerializer.Deserialize<JsonElement>(this.payload, (System.Text.Json.JsonSerializerOptions) null));
             }
             catch (System.Exception ex)
             {
@@ -917,7 +917,7 @@ public sealed partial class McpToolEngine
         }
     }
 
-    private sealed partial class uj
+    private sealed partial class DuplicateSearch
     {
         public string space;
         public string wantLayer;

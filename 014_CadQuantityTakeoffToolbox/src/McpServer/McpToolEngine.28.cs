@@ -18,7 +18,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace CadQuantityTakeoffToolbox.McpServer;
 public sealed partial class McpToolEngine
 {
-private sealed partial class uj
+private sealed partial class DuplicateSearch
 {
     /// <summary>
     /// Collects entities from the resolved spaces, filtered by layer, buckets them by quantized
@@ -26,7 +26,7 @@ private sealed partial class uj
     /// properties. The result counts scanned entities, entities without extents, pairs that passed
     /// the extent test, and confirmed duplicate pairs, the last capped at limit.
     /// </summary>
-    internal object dki()
+    internal object Find()
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return new
@@ -91,8 +91,8 @@ private sealed partial class uj
                 var e = ents[i];
                 // Only X and Y of the min and max corners go into the key, so Z differences never
                 // separate two entities into different buckets.
-                var bk = BucketKey(e.Type, Q(e.Ext.MinPoint.X), Q(e.Ext.MinPoint.Y), Q(e.Ext.MaxPoint.X),
-                    Q(e.Ext.MaxPoint.Y));
+                var bk = BucketKey(e.Type, Quantize(e.Ext.MinPoint.X), Quantize(e.Ext.MinPoint.Y), Quantize(e.Ext.MaxPoint.X),
+                    Quantize(e.Ext.MaxPoint.Y));
                 if (!buckets.TryGetValue(bk, out var lst)) buckets[bk] = lst = new List<int>();
                 lst.Add(i);
             }
@@ -103,7 +103,7 @@ private sealed partial class uj
             for (var i = 0; i < ents.Count; i++)
             {
                 var a = ents[i];
-                var b = (Q(a.Ext.MinPoint.X), Q(a.Ext.MinPoint.Y), Q(a.Ext.MaxPoint.X), Q(a.Ext.MaxPoint.Y));
+                var b = (Quantize(a.Ext.MinPoint.X), Quantize(a.Ext.MinPoint.Y), Quantize(a.Ext.MaxPoint.X), Quantize(a.Ext.MaxPoint.Y));
                 // Two extents within tol of each other can still round to adjacent grid cells, so
                 // every key offset by -1, 0 or +1 on each of the four quantized coordinates is
                 // probed, which is 81 lookups per entity.
@@ -173,9 +173,9 @@ private sealed partial class uj
     /// Maps a coordinate to an integer grid cell of size tol, rounding halves away from zero; with
     /// tol=1, 2.5 gives 3 and -2.5 gives -3.
     /// </summary>
-    internal long Q(double v) => (long)Math.Round(v / tol, MidpointRounding.AwayFromZero);
+    internal long Quantize(double v) => (long)Math.Round(v / tol, MidpointRounding.AwayFromZero);
 }
-private sealed class ul
+private sealed class SummaryInfoWrite
 {
     /// <summary>
     /// Request object holding title, subject, author, keywords, comments and an optional custom
@@ -187,7 +187,7 @@ private sealed class ul
     /// Stages every supplied field in a builder seeded from the current summary info, writes the
     /// builder back in a single assignment, then reads the summary again for the reply.
     /// </summary>
-    internal object dkl()
+    internal object Apply()
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return new
@@ -333,7 +333,7 @@ private sealed class ul
         changed.Add(key);
     }
 }
-private sealed class ux
+private sealed class HyperlinkAddRequest
 {
     public string handle;
     public bool replace;
@@ -346,7 +346,7 @@ private sealed class ux
     /// Adds the parsed hyperlinks to one entity, optionally clearing its existing ones first,
     /// commits, and then lists every hyperlink the entity holds in a new transaction.
     /// </summary>
-    internal object dlb()
+    internal object Apply()
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return SopNoDoc();
@@ -451,7 +451,7 @@ private sealed class ux
         };
     }
 }
-private sealed class uz
+private sealed class FieldGetRequest
 {
     public string handle;
 
@@ -459,7 +459,7 @@ private sealed class uz
     /// Reports whether one entity carries a field: an object-level field read through GetField, and
     /// field expressions found in DBText or MText content, all inside one read-only transaction.
     /// </summary>
-    internal object dlf()
+    internal object Read()
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return SopNoDoc();
@@ -624,31 +624,31 @@ private sealed class uz
         }
     }
 }
-private sealed class va
+private sealed class FieldGetDbTextReader
 {
     public DBText dt;
 
     /// <summary>
     /// Returns the text of the DBText held in dt.
     /// </summary>
-    internal string dlg()
+    internal string ReadText()
     {
         return dt.TextString;
     }
 }
-private sealed class vb
+private sealed class FieldGetMTextReader
 {
     public MText mt;
 
     /// <summary>
     /// Returns the contents of the MText held in mt.
     /// </summary>
-    internal string dlh()
+    internal string ReadContents()
     {
         return mt.Contents;
     }
 }
-private sealed class vc
+private sealed class FieldSetRequest
 {
     public string handle;
     /// <summary>
@@ -664,7 +664,7 @@ private sealed class vc
     /// Checks that bare parses as a Field, overwrites the whole text of one DBText or MText with
     /// expr, commits, then reads the text back and counts the fields that FindField finds in it.
     /// </summary>
-    internal object dli()
+    internal object Write()
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return SopNoDoc();
@@ -823,31 +823,31 @@ private sealed class vc
         };
     }
 }
-private sealed class vd
+private sealed class FieldSetDbTextReader
 {
     public DBText dt2;
 
     /// <summary>
     /// Returns the text of the DBText held in dt2.
     /// </summary>
-    internal string dlj()
+    internal string ReadText()
     {
         return dt2.TextString;
     }
 }
-private sealed class vf
+private sealed class FieldSetMTextReader
 {
     public MText mt2;
 
     /// <summary>
     /// Returns the contents of the MText held in mt2.
     /// </summary>
-    internal string dlk()
+    internal string ReadContents()
     {
         return mt2.Contents;
     }
 }
-private sealed partial class vh
+private sealed partial class XrecordWriteValues
 {
     public string handle;
     public List<TypedValue> tv;

@@ -81,6 +81,6 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 一图式健康报告：在文档上下文里跑一遍体检编排。
 
         /// <summary>一图式健康报告（在当前文档上下文中执行）</summary>
-        public object QaHealthReport(JsonElement point) => RunInDoc<object>(civ);
+        public object QaHealthReport(JsonElement point) => RunInDoc<object>(QaHealthReportCore);
     }
 }

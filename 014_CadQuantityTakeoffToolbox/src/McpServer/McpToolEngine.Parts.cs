@@ -1,10 +1,11 @@
 /*
  * Pieces of the tool engine that its handlers call and no file declares: the view record shape and
  * copy of the named-view tools, the read-back check of ucs_named_restore, the description of a
- * visual style, the field get/set bodies (uz/vc under the names 16.cs calls), the current layer of
- * layer_merge, the whole-curve range helpers of the trim tool, and the request objects whose
- * fields were not declared: the layer edit (sk), the Xrecord write, the section cut handed over as
- * vs and the table write vw, whose writing body is here.
+ * visual style, the field get/set bodies (FieldGetRequest/FieldSetRequest under the names 16.cs
+ * calls), the current layer of layer_merge, the whole-curve range helpers of the trim tool, and
+ * the request objects whose fields were not declared: the layer edit (LayerSetRequest), the
+ * Xrecord write, the section cut handed over as SolidSectionRequest and the table write
+ * TableWriteRequest, whose writing body is here.
  */
 using System.Text.Json;
 using Autodesk.AutoCAD.Colors;
@@ -85,10 +86,10 @@ public sealed partial class McpToolEngine
 
     // ---------------------------------------------------------------- 字段
 
-    private static object EntityFieldGetInDoc(string handle) => new uz { handle = handle }.dlf();
+    private static object EntityFieldGetInDoc(string handle) => new FieldGetRequest { handle = handle }.Read();
 
     private static object EntityFieldSetInDoc(string handle, string expr, string bare) =>
-        new vc { handle = handle, expr = expr, bare = bare }.dli();
+        new FieldSetRequest { handle = handle, expr = expr, bare = bare }.Write();
 
     // ---------------------------------------------------------------- 图层
 
@@ -113,7 +114,7 @@ public sealed partial class McpToolEngine
     // ---------------------------------------------------------------- 请求对象
 
     /// <summary>layer_set 的请求：只有给出的字段会改（null / has* 为 false 表示不动）。</summary>
-    private sealed partial class sk
+    private sealed partial class LayerSetRequest
     {
         public string name;
         public bool? on;
@@ -140,7 +141,7 @@ public sealed partial class McpToolEngine
     }
 
     /// <summary>solid_section 的请求，交给 SectionCutRequest 去剖。</summary>
-    private sealed class vs
+    private sealed class SolidSectionRequest
     {
         public List<string> handles;
         public double height;
@@ -149,7 +150,7 @@ public sealed partial class McpToolEngine
         public Vector3d wantNormal;
         public Point3d wantOrigin;
 
-        internal object dmm() => new SectionCutRequest
+        internal object Run() => new SectionCutRequest
         {
             handles = handles,
             height = height,
@@ -161,7 +162,7 @@ public sealed partial class McpToolEngine
     }
 
     /// <summary>entity_table_write 的请求与写入：cells（逐格）或 rows（整行）写进原生 TABLE。</summary>
-    private sealed class vw
+    private sealed class TableWriteRequest
     {
         public string handle;
         public bool hasCells;
@@ -173,7 +174,7 @@ public sealed partial class McpToolEngine
         /// 写入：目标超出现有行列时先加行/列，写完 RecomputeTableBlock(true)，提交后再回读最多 12 格。
         /// 负的行列号、不是对象的格子记进 rejected；单格写失败记进 failures。
         /// </summary>
-        internal object dmq()
+        internal object Write()
         {
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return StyFail("no_document", "没有打开的图纸");

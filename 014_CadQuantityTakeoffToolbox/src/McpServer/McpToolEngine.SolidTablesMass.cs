@@ -22,9 +22,9 @@ public sealed partial class McpToolEngine
 
     public object SolidSection(JsonElement point)
     {
-        // All parsed inputs are stored on state, and state.dmm is handed to RunInDoc at the end,
+        // All parsed inputs are stored on state, and state.Run is handed to RunInDoc at the end,
         // so every field must be set before that call.
-        McpToolEngine.vs state = new McpToolEngine.vs();
+        McpToolEngine.SolidSectionRequest state = new McpToolEngine.SolidSectionRequest();
         state.handles = ParseHandles(point);
         state.height = GetD(point, "height", 0.0);
         state.layerName = (GetS(point, "layerName", "") ?? "").Trim();
@@ -61,7 +61,7 @@ public sealed partial class McpToolEngine
             }
         }
 
-        return RunInDoc(state.dmm);
+        return RunInDoc(state.Run);
     }
 
     // ═══════════════════════════════════ ④ 实体质量（mass） ═══════════════════════════════════
@@ -340,16 +340,16 @@ public sealed partial class McpToolEngine
 
     public object EntityTableWrite(JsonElement point)
     {
-        McpToolEngine.vw state = new McpToolEngine.vw();
+        McpToolEngine.TableWriteRequest state = new McpToolEngine.TableWriteRequest();
         state.handle = GetS(point, "handle", "");
         // cells and rows are each accepted only as JSON arrays; one of them, or both, lets the
-        // call continue, and the writing itself is left to state.dmq run through RunInDoc.
+        // call continue, and the writing itself is left to state.Write run through RunInDoc.
         state.hasCells = point.TryGetProperty("cells", out state.cellsEl) && state.cellsEl.ValueKind == JsonValueKind.Array;
         state.hasRows = point.TryGetProperty("rows", out state.rowsEl) && state.rowsEl.ValueKind == JsonValueKind.Array;
         if (!state.hasCells && !state.hasRows)
         {
             return StyFail("invalid_input", "需要 cells 或 rows 之一", "cells:[{\"row\":0,\"col\":0,\"text\":\"名称\"}] 或 rows:[[\"a\",\"b\"],[\"c\",\"d\"]]");
         }
-        return RunInDoc(state.dmq);
+        return RunInDoc(state.Write);
     }
 }

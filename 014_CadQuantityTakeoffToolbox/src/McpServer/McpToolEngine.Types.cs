@@ -1,8 +1,7 @@
 /*
  * Small types of the tool engine that its files use and none declares: the kind of a flat curve
  * (GeCurve.Kind), a coordinate frame of the UCS point conversion, the state of a plot output file
- * before and after a run, and the read-back state of the layer edit (with cis, the name the layer
- * edit calls CaptureField by).
+ * before and after a run, and the read-back state of the layer edit.
  */
 using Autodesk.AutoCAD.Geometry;
 
@@ -30,11 +29,9 @@ public sealed partial class McpToolEngine
     }
 
     /// <summary>图层回读：读到的字段，以及读失败的字段和原因。</summary>
-    private struct sl
+    private struct LayerReadState
     {
         public Dictionary<string, object> fields;
         public List<object> unreadable;
     }
-
-    private static void cis(string key, Func<object> read, ref sl a) => CaptureField(key, read, ref a);
 }
