@@ -53,23 +53,23 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>terrain_put:建网 + 加密等高线 + 图内持久化。</summary>
-        private object TerrainPut(JsonElement point)
+        private object TerrainPut(JsonElement args)
         {
             Database db = AlignmentDatabase();
             if (db == null) return TerrainError("没有打开的文档");
-            List<TinVertex> soundings = ReadTerrainPoints(point);
-            List<GroundContour> contours = ReadTerrainContours(point);
+            List<TinVertex> soundings = ReadTerrainPoints(args);
+            List<GroundContour> contours = ReadTerrainContours(args);
             // The empty-input check runs before options are built or the store is read, so nothing
             // is touched on this path.
             if (soundings.Count == 0 && contours.Count == 0)
                 return TerrainError("没有输入：points（[x,y,z] 数组）与 contours（{z, points:[[x,y]]} 数组）至少给一个");
             var options = new GroundBuildOptions
             {
-                ContourStep = GetD(point, "contour_step", 2.0),
-                AnomalySearchRadius = GetD(point, "anomaly_radius", 20.0),
-                HeightJumpLimit = GetD(point, "height_jump_limit", 50.0)
+                ContourStep = GetD(args, "contour_step", 2.0),
+                AnomalySearchRadius = GetD(args, "anomaly_radius", 20.0),
+                HeightJumpLimit = GetD(args, "height_jump_limit", 50.0)
             };
-            int maxPoints = AlignmentInt(point, "max_points", 20000);
+            int maxPoints = AlignmentInt(args, "max_points", 20000);
             // A max_points of zero or less leaves MaxPoints at whatever GroundBuildOptions sets by
             // default. Only a positive value overrides it.
             if (maxPoints > 0) options.MaxPoints = maxPoints;
@@ -85,11 +85,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
             int nextNo = existing.Count + 1;
             while (existing.Any(r => string.Equals(r.Id, "T" + nextNo.ToString(System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))) nextNo++;
             string nextIdGuess = "T" + nextNo.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            string id = GetS(point, "id", nextIdGuess);
+            string id = GetS(args, "id", nextIdGuess);
             // An id that is present but blank falls back to the guess, and the name then defaults
             // to that id.
             if (string.IsNullOrWhiteSpace(id)) id = nextIdGuess;
-            string name = GetS(point, "name", id);
+            string name = GetS(args, "name", id);
 
             // The build runs before any transaction opens, so a failed build leaves the drawing
             // unchanged.
@@ -144,11 +144,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>terrain_get:读回一张地形;带 x,y 时同时返回该点插值高程。</summary>
-        private object TerrainGet(JsonElement point)
+        private object TerrainGet(JsonElement args)
         {
             Database db = AlignmentDatabase();
             if (db == null) return TerrainError("没有打开的文档");
-            string id = GetS(point, "id", "");
+            string id = GetS(args, "id", "");
             if (string.IsNullOrWhiteSpace(id)) return TerrainError("缺少 id");
             // TryRead supplies the error text that is passed on, such as for an unknown id.
             if (!TerrainStore.TryRead(db, id, out TerrainRecord record, out string error))
@@ -163,9 +163,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
             };
             // Elevation is looked up only when both the x and y keys exist. Their values are then
             // read through GetD with 0 as the default.
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("x", out _) && point.TryGetProperty("y", out _))
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("x", out _) && args.TryGetProperty("y", out _))
             {
-                double x = GetD(point, "x", 0.0), y = GetD(point, "y", 0.0);
+                double x = GetD(args, "x", 0.0), y = GetD(args, "y", 0.0);
                 // ToSurface rebuilds a surface from the stored record on each call. A NaN height
                 // is reported as covered=false, without z.
                 double z = record.ToSurface().ZAt(x, y);
@@ -176,11 +176,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>terrain_delete:按 id 删除。</summary>
-        private object TerrainDelete(JsonElement point)
+        private object TerrainDelete(JsonElement args)
         {
             Database db = AlignmentDatabase();
             if (db == null) return TerrainError("没有打开的文档");
-            string id = GetS(point, "id", "");
+            string id = GetS(args, "id", "");
             if (string.IsNullOrWhiteSpace(id)) return TerrainError("缺少 id");
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
@@ -197,11 +197,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// dropped and the first three numbers are used, so [1,2] is skipped and ["a",1,2,3] gives
         /// (1,2,3). In an object, missing x, y or z become 0, so {"x":5} gives (5,0,0).
         /// </summary>
-        private static List<TinVertex> ReadTerrainPoints(JsonElement point)
+        private static List<TinVertex> ReadTerrainPoints(JsonElement args)
         {
             var list = new List<TinVertex>();
-            if (point.ValueKind != JsonValueKind.Object) return list;
-            if (!point.TryGetProperty("points", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array) return list;
+            if (args.ValueKind != JsonValueKind.Object) return list;
+            if (!args.TryGetProperty("points", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array) return list;
             foreach (JsonElement item in arr.EnumerateArray())
             {
                 if (item.ValueKind == JsonValueKind.Array)
@@ -222,11 +222,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// dropped. closed counts when it is JSON true or a number whose absolute value exceeds
         /// GeomTolAng. So closed:1 closes the contour, while closed:"yes" does not set Closed.
         /// </summary>
-        private static List<GroundContour> ReadTerrainContours(JsonElement point)
+        private static List<GroundContour> ReadTerrainContours(JsonElement args)
         {
             var list = new List<GroundContour>();
-            if (point.ValueKind != JsonValueKind.Object) return list;
-            if (!point.TryGetProperty("contours", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array) return list;
+            if (args.ValueKind != JsonValueKind.Object) return list;
+            if (!args.TryGetProperty("contours", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array) return list;
             foreach (JsonElement item in arr.EnumerateArray())
             {
                 if (item.ValueKind != JsonValueKind.Object) continue;

@@ -423,12 +423,12 @@ public sealed partial class McpToolEngine
     }
 
     // 读取字符串数组：字符串项原样收下，数字项转成文本，其余类型跳过。
-    private static List<string> ParseNameArray(JsonElement point, string key)
+    private static List<string> ParseNameArray(JsonElement args, string key)
     {
         var list = new List<string>();
         // A missing key or a non-array value yields an empty list. Number items keep their raw
         // JSON text, so 12 becomes "12", while booleans, nulls and objects are dropped.
-        if (point.TryGetProperty(key, out JsonElement el) && el.ValueKind == JsonValueKind.Array)
+        if (args.TryGetProperty(key, out JsonElement el) && el.ValueKind == JsonValueKind.Array)
         {
             foreach (var v in el.EnumerateArray())
             {
@@ -440,11 +440,11 @@ public sealed partial class McpToolEngine
     }
 
     // 字符串取值：非字符串值也转 ToString 容错。缺省返回 null。
-    private static string? GetRawString(JsonElement point, string key)
+    private static string? GetRawString(JsonElement args, string key)
     {
         // A missing key returns null, but a present non-string value returns its JSON text, so a
         // number 7 comes back as "7".
-        if (!point.TryGetProperty(key, out JsonElement el)) return null;
+        if (!args.TryGetProperty(key, out JsonElement el)) return null;
         if (el.ValueKind != JsonValueKind.String) return el.ToString();
         return el.GetString();
     }
@@ -617,7 +617,7 @@ public sealed partial class McpToolEngine
     {
         // Serializing an anonymous object gives CommandScript a JsonElement shaped like a tool
         // call, with the booleans turned into 1 or 0.
-        var point = JsonSerializer.SerializeToElement(new
+        var args = JsonSerializer.SerializeToElement(new
         {
             lines,
             timeoutMs,
@@ -626,7 +626,7 @@ public sealed partial class McpToolEngine
             force = force ? 1 : 0,
         });
         object scriptObj;
-        try { scriptObj = CommandScript(point); }
+        try { scriptObj = CommandScript(args); }
         catch (Exception ex) { return EditFail("engine", "命令脚本抛异常：" + ex.Message, "先用 entity_cancel_command 或 ui_send_keys {ESC} 把命令行清场"); }
         // Any result other than a Dictionary<string, object?> is reported as an engine failure.
         var script = scriptObj as Dictionary<string, object?>;
@@ -700,13 +700,13 @@ public sealed partial class McpToolEngine
     }
 
     // 命令行工具前置体检：读取 pointX/pointY；在主线程调用会死锁，直接拦掉；按需要求 handles。
-    private Dictionary<string, object?>? PrecheckCommandTool(string tool, JsonElement point,
+    private Dictionary<string, object?>? PrecheckCommandTool(string tool, JsonElement args,
         List<string>? handles, bool requireHandles, out double x, out double y)
     {
         // Both coordinates are read first, so the out parameters are set on every return path. NaN
         // is the default so RequirePoints can later reject an absent coordinate.
-        x = GetD(point, "pointX", double.NaN);
-        y = GetD(point, "pointY", double.NaN);
+        x = GetD(args, "pointX", double.NaN);
+        y = GetD(args, "pointY", double.NaN);
         // The thread check runs before the handle check, so a call on the main thread reports
         // wrong_thread even when handles are also missing.
         if (OnAutoCadUiThread())

@@ -29,13 +29,13 @@ public sealed partial class McpToolEngine
     // ================= 块定义：重定义 / 写出 / 改名 / 删除 =================
 
     // block_redefine：用给定实体的克隆替换块定义内容（按 base 点平移），并刷新所有引用
-    public object BlockRedefine(JsonElement point)
+    public object BlockRedefine(JsonElement args)
     {
-        string name = GetS(point, "name", "");
-        List<string> handles = ParseNameArray(point, "handles");
-        double baseX = GetD(point, "baseX", 0d);
-        double baseY = GetD(point, "baseY", 0d);
-        double baseZ = GetD(point, "baseZ", 0d);
+        string name = GetS(args, "name", "");
+        List<string> handles = ParseNameArray(args, "handles");
+        double baseX = GetD(args, "baseX", 0d);
+        double baseY = GetD(args, "baseY", 0d);
+        double baseZ = GetD(args, "baseZ", 0d);
         // Argument checks run before RunInDoc, so bad input never opens the document or a
         // transaction.
         if (string.IsNullOrWhiteSpace(name))
@@ -161,12 +161,12 @@ public sealed partial class McpToolEngine
     }
 
     // block_wblock：把块定义写出为独立 DWG
-    public object BlockWblock(JsonElement point)
+    public object BlockWblock(JsonElement args)
     {
-        string name = GetS(point, "name", "");
-        string path = GetS(point, "path", "");
+        string name = GetS(args, "name", "");
+        string path = GetS(args, "path", "");
         // Any nonzero number counts as overwrite.
-        bool overwrite = GetI(point, "overwrite", 0) != 0;
+        bool overwrite = GetI(args, "overwrite", 0) != 0;
         if (string.IsNullOrWhiteSpace(name))
             return EditFail("invalid_input", "缺少 name", null);
         if (string.IsNullOrWhiteSpace(path))
@@ -239,10 +239,10 @@ public sealed partial class McpToolEngine
     }
 
     // block_rename：块定义改名
-    public object BlockRename(JsonElement point)
+    public object BlockRename(JsonElement args)
     {
-        string from = GetS(point, "from", "");
-        string to = GetS(point, "to", "");
+        string from = GetS(args, "from", "");
+        string to = GetS(args, "to", "");
         if (string.IsNullOrWhiteSpace(from) || string.IsNullOrWhiteSpace(to))
             return EditFail("invalid_input", "需要 from 与 to", null);
 
@@ -283,9 +283,9 @@ public sealed partial class McpToolEngine
     }
 
     // block_delete：删除没有引用的块定义
-    public object BlockDelete(JsonElement point)
+    public object BlockDelete(JsonElement args)
     {
-        string name = GetS(point, "name", "");
+        string name = GetS(args, "name", "");
         if (string.IsNullOrWhiteSpace(name))
             return EditFail("invalid_input", "缺少 name", null);
 

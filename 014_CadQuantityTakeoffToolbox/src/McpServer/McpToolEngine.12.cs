@@ -396,11 +396,11 @@ public sealed partial class McpToolEngine
         return true;
     }
 
-    public object EntityTrimCalc(JsonElement point)
+    public object EntityTrimCalc(JsonElement args)
     {
-        var boundaryHandles = ParseNameArray(point, "handles");
-        var targetHandles = ParseNameArray(point, "targets");
-        double px = GetD(point, "pointX", double.NaN), py = GetD(point, "pointY", double.NaN);
+        var boundaryHandles = ParseNameArray(args, "handles");
+        var targetHandles = ParseNameArray(args, "targets");
+        double px = GetD(args, "pointX", double.NaN), py = GetD(args, "pointY", double.NaN);
         // Both inputs are checked before any document or transaction is touched.
         if (boundaryHandles.Count == 0) return EditFail("invalid_input", "entity_trim_calc 需要 handles（至少一条边界）", "边界可以是 Line/Arc/Circle/Polyline（纯直线段）");
         if (!GeHasPoint(px, py)) return GeNeedsPoint("entity_trim_calc", "pointX/pointY 是判定「要剪掉哪一段」的拾取点，必须落在被剪曲线上");
@@ -503,11 +503,11 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public object EntityExtendCalc(JsonElement point)
+    public object EntityExtendCalc(JsonElement args)
     {
-        var boundaryHandles = ParseNameArray(point, "handles");
-        var targetHandles = ParseNameArray(point, "targets");
-        double px = GetD(point, "pointX", double.NaN), py = GetD(point, "pointY", double.NaN);
+        var boundaryHandles = ParseNameArray(args, "handles");
+        var targetHandles = ParseNameArray(args, "targets");
+        double px = GetD(args, "pointX", double.NaN), py = GetD(args, "pointY", double.NaN);
         if (boundaryHandles.Count == 0) return EditFail("invalid_input", "entity_extend_calc 需要 handles（至少一条边界）", "边界可以是 Line/Arc/Circle/Polyline（纯直线段）");
         // The pick only chooses which end to extend; it need not lie on the curve.
         if (!GeHasPoint(px, py)) return GeNeedsPoint("entity_extend_calc", "pointX/pointY 决定延伸哪一端（取离它近的那端）");

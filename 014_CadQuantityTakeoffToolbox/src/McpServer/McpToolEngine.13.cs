@@ -51,12 +51,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// already committed; every result after the moves carries moved and failed so the caller
         /// can see partial work.
         /// </summary>
-        public object LayerMerge(JsonElement point)
+        public object LayerMerge(JsonElement args)
         {
             bool fromProp;
-            var from = (ReadStr(point, "from", out fromProp) ?? "").Trim();
+            var from = (ReadStr(args, "from", out fromProp) ?? "").Trim();
             bool toProp;
-            var to = (ReadStr(point, "to", out toProp) ?? "").Trim();
+            var to = (ReadStr(args, "to", out toProp) ?? "").Trim();
             if (!fromProp || from.Length == 0 || !toProp || to.Length == 0)
                 return new { ok = false, kind = "invalid_input", message = "需要 from 与 to",
                     hint = "{\"from\":\"WALL-OLD\",\"to\":\"WALL\"}" };
@@ -65,10 +65,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
             // deleteSource defaults to true; an explicit value must be accepted by TryReadBool or
             // the whole call fails as invalid_input.
             bool deleteSource = true;
-            if (point.TryGetProperty("deleteSource", out _))
+            if (args.TryGetProperty("deleteSource", out _))
             {
                 bool flag; string flagError;
-                if (!TryReadBool(point, "deleteSource", out flag, out flagError))
+                if (!TryReadBool(args, "deleteSource", out flag, out flagError))
                     return new { ok = false, kind = "invalid_input", message = flagError };
                 deleteSource = flag;
             }
@@ -273,7 +273,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Flattens the active drawing's whole layer filter tree into one list of rows through
         /// WalkLayerFilter starting at depth 0; no input fields are read.
         /// </summary>
-        public object LayerFilterList(JsonElement point)
+        public object LayerFilterList(JsonElement args)
         {
             return RunInDoc<object>(() =>
             {
@@ -351,14 +351,14 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // ---- layer_state_try_manage -------------
         // LayerStateManager.SaveLayerState / RestoreLayerState(string, ObjectId, int, LayerStateMasks)
         // / DeleteLayerState 的工具版。ObjectId 参数按候选依次尝试，第一个成功的即返回。
-        public object LayerStateTryManage(JsonElement point)
+        public object LayerStateTryManage(JsonElement args)
         {
             // action is trimmed and lowercased, so " Save " and "SAVE" both select save; name is
             // only trimmed and keeps its case.
             bool hasAction;
-            string action = (ReadStr(point, "action", out hasAction) ?? "").Trim().ToLowerInvariant();
+            string action = (ReadStr(args, "action", out hasAction) ?? "").Trim().ToLowerInvariant();
             bool hasName;
-            string name = (ReadStr(point, "name", out hasName) ?? "").Trim();
+            string name = (ReadStr(args, "name", out hasName) ?? "").Trim();
             if (!hasAction || action.Length == 0)
                 return new { ok = false, kind = "invalid_input", message = "缺少 action",
                     hint = "save / restore / list / delete" };
@@ -506,11 +506,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// NumberStyles.Any the string "1,500" reads as 1500. Returns false with value 0 when the
         /// key is missing, of another kind, or unparsable.
         /// </summary>
-        private static bool PlotTryD(JsonElement point, string key, out double value)
+        private static bool PlotTryD(JsonElement args, string key, out double value)
         {
             value = 0.0;
             JsonElement node;
-            if (!point.TryGetProperty(key, out node)) return false;
+            if (!args.TryGetProperty(key, out node)) return false;
             if (node.ValueKind == JsonValueKind.Number) { value = node.GetDouble(); return true; }
             if (node.ValueKind == JsonValueKind.String
                 && double.TryParse(node.GetString(), NumberStyles.Any,
@@ -518,11 +518,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return true;
             return false;
         }
-        private static bool PlotTryB(JsonElement point, string key, out bool value)
+        private static bool PlotTryB(JsonElement args, string key, out bool value)
         {
             value = false;
             JsonElement node;
-            if (!point.TryGetProperty(key, out node)) return false;
+            if (!args.TryGetProperty(key, out node)) return false;
             switch (node.ValueKind)
             {
                 case JsonValueKind.True: value = true; return true;

@@ -180,12 +180,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         /// <summary>出图：按提示规则驱动 -PLOT；lines 有内容时改走按行序列（逃生阀）。</summary>
         /// <remarks>没有传 lines 数组时默认不执行。</remarks>
-        public object PlotLayout(JsonElement point) {
+        public object PlotLayout(JsonElement args) {
             JsonElement linesProp;
             // Without a lines array the call returns unsupported and sends nothing. An empty array
             // passes this check and falls through to the prompt-driven rules below; a non-empty
             // one goes to the line script.
-            if (!point.TryGetProperty("lines", out linesProp) || linesProp.ValueKind != JsonValueKind.Array) {
+            if (!args.TryGetProperty("lines", out linesProp) || linesProp.ValueKind != JsonValueKind.Array) {
                 return PlotFail("unsupported",
                     "-PLOT 的提示在本环境不可观测（LASTPROMPT 不更新），默认不执行",
                     "传 lines 走逃生阀；或手工出图。这条已记为已知缺口，不是参数问题");
@@ -193,8 +193,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             // GetS may return null, so both values are coalesced before trimming; an empty layout
             // name means the layout prompt is answered with Enter.
-            var path = (GetS(point, "path", "") ?? "").Trim();
-            var layoutName = (GetS(point, "layout", "") ?? "").Trim();
+            var path = (GetS(args, "path", "") ?? "").Trim();
+            var layoutName = (GetS(args, "layout", "") ?? "").Trim();
             if (string.IsNullOrEmpty(path)) {
                 return PlotFail("invalid_input",
                     "缺少 path（输出文件名，例如 D:\\out\\A3.pdf）",
@@ -219,13 +219,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
             var relative = !Path.IsPathRooted(path);
 
             // lines：每项是一行输入；用 String.Empty 表示对话框上直接回车（保持默认）
-            var timeout = GetI(point, "timeoutMs", 120000);
-            var stallMs = GetI(point, "stallMs", 45000);
-            var gapMs = GetI(point, "gapMs", 600);
+            var timeout = GetI(args, "timeoutMs", 120000);
+            var stallMs = GetI(args, "stallMs", 45000);
+            var gapMs = GetI(args, "gapMs", 600);
             var lines = new List<string>();
             JsonElement arr;
             // Non-string items are added as their JSON text, so the number 1 becomes "1".
-            if (point.TryGetProperty("lines", out arr) && arr.ValueKind == JsonValueKind.Array) {
+            if (args.TryGetProperty("lines", out arr) && arr.ValueKind == JsonValueKind.Array) {
                 foreach (var item in arr.EnumerateArray())
                     lines.Add(item.ValueKind == JsonValueKind.String ? item.GetString() : item.ToString());
             }
@@ -472,10 +472,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         /// <summary>发 -PUBLISH，按 dsd 文件发布。</summary>
         /// <remarks>看到哪句提示按规则作答（<see cref="PlotDriveCommand"/>）；不依赖行序。</remarks>
-        public object PlotPublish(JsonElement point) {
+        public object PlotPublish(JsonElement args) {
             // The DSD path must name an existing file with a .dsd extension, compared
             // case-insensitively; each of these failures returns before any command is sent.
-            var dsd = (GetS(point, "dsd", "") ?? "").Trim();
+            var dsd = (GetS(args, "dsd", "") ?? "").Trim();
             if (string.IsNullOrEmpty(dsd)) {
                 return PlotFail("invalid_input",
                     "缺少 dsd（已存在的 .dsd 文件路径）",
@@ -497,8 +497,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             // Publishing gets longer defaults than plotting: 240000 ms overall and 60000 ms
             // without a prompt change.
-            var timeout = GetI(point, "timeoutMs", 240000);
-            var stallMs = GetI(point, "stallMs", 60000);
+            var timeout = GetI(args, "timeoutMs", 240000);
+            var stallMs = GetI(args, "stallMs", 60000);
 
             var rules = new List<PlotPromptRule> {
                 new PlotPromptRule {
@@ -593,7 +593,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         // ---------------------------------------------------------------- 打印样式表
 
-        public object PlotStyleList(JsonElement point) {
+        public object PlotStyleList(JsonElement args) {
             // Reads names and the current layout's table only; the layout is opened for read and
             // nothing is committed.
             return RunInDoc(() => {
@@ -682,12 +682,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         /// <summary>设置布局当前打印样式表。</summary>
         /// <remarks>先在可用列表里解析名字，经 <c>SetCurrentStyleSheet</c> 写入后读回核对。</remarks>
-        public object PlotStyleSetCurrent(JsonElement point) {
+        public object PlotStyleSetCurrent(JsonElement args) {
             // The name is checked before entering the document context, so a missing styleSheet
             // fails without touching the drawing; layoutParam is passed on as given, possibly
             // empty.
-            var wanted = (GetS(point, "styleSheet", "") ?? "").Trim();
-            var layoutParam = GetS(point, "layout", "");
+            var wanted = (GetS(args, "styleSheet", "") ?? "").Trim();
+            var layoutParam = GetS(args, "layout", "");
             if (string.IsNullOrEmpty(wanted)) {
                 return PlotFail("invalid_input", "缺少 styleSheet", "先 plot_style_list 拿可用列表");
             }

@@ -384,10 +384,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
             ["error"] = error,
         };
 
-        static string SelStr(JsonElement point, string key)
+        static string SelStr(JsonElement args, string key)
         {
-            // A point that is not a JSON object, or a missing key, yields null.
-            if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty(key, out var value)) return null;
+            // An args value that is not a JSON object, or a missing key, yields null.
+            if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty(key, out var value)) return null;
             return value.ValueKind switch
             {
                 JsonValueKind.String => value.GetString(),
@@ -399,23 +399,23 @@ namespace CadQuantityTakeoffToolbox.McpServer
             };
         }
 
-        static string SelStr(JsonElement point, string key, string fallback)
+        static string SelStr(JsonElement args, string key, string fallback)
         {
-            var value = SelStr(point, key);
+            var value = SelStr(args, key);
             // A missing, null or whitespace-only value falls back, so "  " gives the fallback too.
             return string.IsNullOrWhiteSpace(value) ? fallback : value;
         }
 
-        static bool SelBool(JsonElement point, string key)
+        static bool SelBool(JsonElement args, string key)
         {
             // Only a literal JSON true counts. The string "true" or the number 1 yields false.
-            return point.ValueKind == JsonValueKind.Object && point.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
+            return args.ValueKind == JsonValueKind.Object && args.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
         }
 
-        static int SelLimit(JsonElement point, int def)
+        static int SelLimit(JsonElement args, int def)
         {
             var value = def;
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("limit", out var element))
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("limit", out var element))
             {
                 // Accepts either a JSON integer or a numeric string. A value that is neither, or
                 // does not fit an int, leaves the default in place.

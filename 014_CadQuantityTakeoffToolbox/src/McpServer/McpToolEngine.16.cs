@@ -82,21 +82,21 @@ public sealed partial class McpToolEngine
     static object SopNoDoc() => new { ok = false, kind = "no_document", message = "没有打开的图纸" };
 
     // ---- SelectWindow / CrossingWindow ---------------------------------------
-    public object SelectWindow(JsonElement point)
+    public object SelectWindow(JsonElement args)
     {
         // All four corners must be numeric. If even one is missing, the whole call is rejected
         // before the document is touched.
-        if (!SopNum(point, "minx", out var minx) || !SopNum(point, "miny", out var miny) ||
-            !SopNum(point, "maxx", out var maxx) || !SopNum(point, "maxy", out var maxy))
+        if (!SopNum(args, "minx", out var minx) || !SopNum(args, "miny", out var miny) ||
+            !SopNum(args, "maxx", out var maxx) || !SopNum(args, "maxy", out var maxy))
             return new
             {
                 ok = false, kind = "invalid_input", message = "缺少窗口角点：需要 minx / miny / maxx / maxy",
                 hint = "例如 {minx:0,miny:0,maxx:10000,maxy:8000,crossing:false}",
             };
-        var crossing = SopFlag(point, "crossing", false);
+        var crossing = SopFlag(args, "crossing", false);
         // The limit defaults to 200 and is clamped to 1..5000, so 0 becomes 1 and 9999 becomes
         // 5000. Every selection method repeats the same clamp.
-        var limit = Math.Clamp(SopInt(point, "limit", 200), 1, 5000);
+        var limit = Math.Clamp(SopInt(args, "limit", 200), 1, 5000);
         var op = crossing ? "crossingWindow" : "window";
         return RunInDoc(() =>
         {
@@ -156,16 +156,16 @@ public sealed partial class McpToolEngine
     }
 
     // ---- 任意多边形围选 / 栅选 ----
-    public object SelectPolygon(JsonElement point)
+    public object SelectPolygon(JsonElement args)
     {
         // SopPoints supplies both the point list and an error text. err is only read when
         // SopPoints fails.
-        if (!SopPoints(point, "points", out var pts, out var err))
+        if (!SopPoints(args, "points", out var pts, out var err))
             return new { ok = false, kind = "invalid_input", message = err!, hint = "points 是顶点表：[[0,0],[100,0],[100,50]]" };
         // A polygon needs at least three vertices. The fence method below accepts two.
         if (pts.Count < 3) return new { ok = false, kind = "invalid_input", message = $"多边形至少需要 3 个顶点，收到 {pts.Count}", hint = "两点请用 SelectWindow（矩形窗选）" };
-        var crossing = SopFlag(point, "crossing", false);
-        var limit = Math.Clamp(SopInt(point, "limit", 200), 1, 5000);
+        var crossing = SopFlag(args, "crossing", false);
+        var limit = Math.Clamp(SopInt(args, "limit", 200), 1, 5000);
         var op = crossing ? "crossingPolygon" : "windowPolygon";
         return RunInDoc(() =>
         {
@@ -199,12 +199,12 @@ public sealed partial class McpToolEngine
     /// Fence selection takes objects crossed by the open polyline through the given points. There
     /// is no crossing flag and no fallback when the result is Error.
     /// </summary>
-    public object SelectFence(JsonElement point)
+    public object SelectFence(JsonElement args)
     {
-        if (!SopPoints(point, "points", out var pts, out var err))
+        if (!SopPoints(args, "points", out var pts, out var err))
             return new { ok = false, kind = "invalid_input", message = err!, hint = "points 是折线顶点表：[[0,0],[100,100]]" };
         if (pts.Count < 2) return new { ok = false, kind = "invalid_input", message = $"栅选至少需要 2 个顶点，收到 {pts.Count}", hint = "一个点无法构成栅栏" };
-        var limit = Math.Clamp(SopInt(point, "limit", 200), 1, 5000);
+        var limit = Math.Clamp(SopInt(args, "limit", 200), 1, 5000);
         return RunInDoc(() =>
         {
             var doc = apps.DocumentManager.MdiActiveDocument;
@@ -231,9 +231,9 @@ public sealed partial class McpToolEngine
     /// <summary>
     /// Only limit is read from the argument. The result depends entirely on the document state.
     /// </summary>
-    public object SelectLast(JsonElement point)
+    public object SelectLast(JsonElement args)
     {
-        var limit = Math.Clamp(SopInt(point, "limit", 200), 1, 5000);
+        var limit = Math.Clamp(SopInt(args, "limit", 200), 1, 5000);
         return RunInDoc(() =>
         {
             var doc = apps.DocumentManager.MdiActiveDocument;
@@ -251,9 +251,9 @@ public sealed partial class McpToolEngine
     /// Like SelectLast, only limit is read from the argument. The previous selection set belongs to
     /// the editor session.
     /// </summary>
-    public object SelectPrevious(JsonElement point)
+    public object SelectPrevious(JsonElement args)
     {
-        var limit = Math.Clamp(SopInt(point, "limit", 200), 1, 5000);
+        var limit = Math.Clamp(SopInt(args, "limit", 200), 1, 5000);
         return RunInDoc(() =>
         {
             var doc = apps.DocumentManager.MdiActiveDocument;
@@ -268,11 +268,11 @@ public sealed partial class McpToolEngine
     }
 
     // ---- 超链接 ----
-    public object EntityHyperlinkGet(JsonElement point)
+    public object EntityHyperlinkGet(JsonElement args)
     {
         // A missing handle becomes an empty string. Checking it is left to SopTryId, which also
         // supplies the kind and message on failure.
-        var handle = GetS(point, "handle", "");
+        var handle = GetS(args, "handle", "");
         return RunInDoc(() =>
         {
             var doc = apps.DocumentManager.MdiActiveDocument;
@@ -320,15 +320,15 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public object EntityHyperlinkSet(JsonElement point)
+    public object EntityHyperlinkSet(JsonElement args)
     {
-        var handle = GetS(point, "handle", "");
+        var handle = GetS(args, "handle", "");
         // replace defaults to true, which clears the existing links before adding the new ones.
         // False appends to whatever is already there.
-        var replace = SopFlag(point, "replace", true);
+        var replace = SopFlag(args, "replace", true);
         // The whole argument must be an object with a links array. All parsing happens before
         // RunInDoc, so bad input never opens a transaction.
-        if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty("links", out var links) || links.ValueKind != JsonValueKind.Array)
+        if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty("links", out var links) || links.ValueKind != JsonValueKind.Array)
             return new
             {
                 ok = false, kind = "invalid_input", message = "links 必须是数组",
@@ -441,10 +441,10 @@ public sealed partial class McpToolEngine
     }
 
     // ---- 字段 ----
-    public object EntityFieldGet(JsonElement point)
+    public object EntityFieldGet(JsonElement args)
     {
-        var handle = GetS(point, "handle", "");
-        var which = GetS(point, "which", "");
+        var handle = GetS(args, "handle", "");
+        var which = GetS(args, "which", "");
         // A blank which becomes "text". Otherwise the value is trimmed and lower-cased, so " ALL "
         // becomes "all".
         var mode = string.IsNullOrWhiteSpace(which) ? "text" : which.Trim().ToLowerInvariant();
@@ -459,10 +459,10 @@ public sealed partial class McpToolEngine
         return RunInDoc(() => EntityFieldGetInDoc(handle));
     }
 
-    public object EntityFieldSet(JsonElement point)
+    public object EntityFieldSet(JsonElement args)
     {
-        var handle = GetS(point, "handle", "");
-        var fieldCode = GetS(point, "fieldCode", "");
+        var handle = GetS(args, "handle", "");
+        var fieldCode = GetS(args, "fieldCode", "");
         if (string.IsNullOrWhiteSpace(fieldCode))
             return new
             {
@@ -486,11 +486,11 @@ public sealed partial class McpToolEngine
     }
 
     // ---- 扩展字典 / Xrecord ----
-    public object EntityXrecordGet(JsonElement point)
+    public object EntityXrecordGet(JsonElement args)
     {
         // key is optional. A blank key lists every entry; otherwise only that entry is decoded.
-        var handle = GetS(point, "handle", "");
-        var key = GetS(point, "key", "");
+        var handle = GetS(args, "handle", "");
+        var key = GetS(args, "key", "");
         return RunInDoc(() =>
         {
             var doc = apps.DocumentManager.MdiActiveDocument;

@@ -36,11 +36,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 在实体的扩展字典里写入 / 删除 Xrecord。
         // ============================================================
 
-        public object EntityXrecordSet(JsonElement point)
+        public object EntityXrecordSet(JsonElement args)
         {
             // The key is trimmed, so " X " and "X" address the same dictionary entry. The handle
             // is passed as given and only resolved later by SopTryId inside the document call.
-            string handle = GetS(point, "handle", ""), key = (GetS(point, "key", "") ?? "").Trim();
+            string handle = GetS(args, "handle", ""), key = (GetS(args, "key", "") ?? "").Trim();
             if (key.Length == 0) return new { ok = false, kind = "invalid_input", message = "缺少 key", hint = "key 是扩展字典里的条目名，例如 \"CADQTO\" / \"算量信息\"" };
             // Only the listed characters are rejected. Inner spaces and non-ASCII text such as
             // Chinese keys pass this check.
@@ -49,7 +49,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             // The request must be an object with a "values" array. An empty array is accepted and
             // produces an Xrecord with no data.
-            JsonElement valsEl; if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty("values", out valsEl) || valsEl.ValueKind != JsonValueKind.Array)
+            JsonElement valsEl; if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty("values", out valsEl) || valsEl.ValueKind != JsonValueKind.Array)
                 return new { ok = false, kind = "invalid_input", message = "values 必须是数组", hint = "[{\"type\":\"string\",\"value\":\"KZ1\"},{\"type\":\"real\",\"value\":3.5}]" };
             // tv holds the typed values in write order. codes mirrors the group code of each typed
             // value, so a point contributes three codes. It is echoed back in the result and in
@@ -201,11 +201,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public object EntityXrecordDelete(JsonElement point)
+        public object EntityXrecordDelete(JsonElement args)
         {
             // The key is trimmed as in the set tool, but its characters are not checked, because
             // an unknown key simply reports not_found.
-            string handle = GetS(point, "handle", ""), key = (GetS(point, "key", "") ?? "").Trim();
+            string handle = GetS(args, "handle", ""), key = (GetS(args, "key", "") ?? "").Trim();
             if (key.Length == 0) return new { ok = false, kind = "invalid_input", message = "缺少 key" };
             return RunInDoc<object>(delegate
             {
@@ -275,15 +275,15 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // block_attdef_create
         // 属性定义是块定义里的实体；本工具补上"往现成块里加一个属性位"的能力。
         // ============================================================
-        public object BlockAttdefCreate(JsonElement point)
+        public object BlockAttdefCreate(JsonElement args)
         {
             // block, tag and layer are trimmed, but prompt and defaultValue are kept exactly as
             // sent.
-            string block = (GetS(point, "block", "") ?? "").Trim();
-            string tag = (GetS(point, "tag", "") ?? "").Trim();
-            string prompt = GetS(point, "prompt", "");
-            string defVal = GetS(point, "defaultValue", "");
-            string layer = (GetS(point, "layer", "") ?? "").Trim();
+            string block = (GetS(args, "block", "") ?? "").Trim();
+            string tag = (GetS(args, "tag", "") ?? "").Trim();
+            string prompt = GetS(args, "prompt", "");
+            string defVal = GetS(args, "defaultValue", "");
+            string layer = (GetS(args, "layer", "") ?? "").Trim();
 
             if (block.Length == 0) return new { ok = false, kind = "invalid_input", message = "缺少 block（块定义名）", hint = "先 block_list 看有哪些块" };
             if (tag.Length == 0) return new { ok = false, kind = "invalid_input", message = "缺少 tag（属性标记）" };
@@ -295,16 +295,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             double x, y;
             // Both coordinates must be present. The z value is always 0 at the assignment below.
-            if (!SopNum(point, "x", out x) || !SopNum(point, "y", out y))
+            if (!SopNum(args, "x", out x) || !SopNum(args, "y", out y))
                 return new { ok = false, kind = "invalid_input", message = "缺少 x / y（块坐标系里的插入点）", hint = "属性定义必须给定位，否则插入块后所有属性会叠在块原点" };
 
-            bool invisible = SopFlag(point, "invisible", false);
-            bool constant = SopFlag(point, "constant", false);
-            bool verify = SopFlag(point, "verify", false);
-            bool preset = SopFlag(point, "preset", false);
+            bool invisible = SopFlag(args, "invisible", false);
+            bool constant = SopFlag(args, "constant", false);
+            bool verify = SopFlag(args, "verify", false);
+            bool preset = SopFlag(args, "preset", false);
             // SopNum's success flag is ignored here. Whatever height ends up holding is checked
             // later, where any value not above zero, NaN included, falls back.
-            double height; SopNum(point, "height", out height);
+            double height; SopNum(args, "height", out height);
 
             return RunInDoc<object>(delegate
             {

@@ -61,14 +61,14 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //  属性值不动。
         // ==================================================================
 
-        public object AttributeSync(JsonElement point)
+        public object AttributeSync(JsonElement args)
         {
             // The block name is trimmed and a null result becomes empty, so a missing key and a
             // blank name both fail the check below before the drawing is touched.
-            var block = (GetS(point, "block", "") ?? "").Trim();
+            var block = (GetS(args, "block", "") ?? "").Trim();
             // With removeExtra false, attributes whose tag has no definition are only reported in
             // extraTags; with true they are erased.
-            var removeExtra = SopFlag(point, "removeExtra", false);
+            var removeExtra = SopFlag(args, "removeExtra", false);
             if (block.Length == 0)
             {
                 return new { ok = false, kind = "invalid_input", message = "缺少 block（块定义名）" };
@@ -331,12 +331,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
             try { return get(); } catch { return null; }
         }
 
-        private static string SopRawStr(JsonElement point, string key)
+        private static string SopRawStr(JsonElement args, string key)
         {
             JsonElement el;
             // A non-object input and an absent key both give null, the same as an explicit JSON
             // null.
-            if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty(key, out el)) return null;
+            if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty(key, out el)) return null;
             switch (el.ValueKind)
             {
                 case JsonValueKind.String: return el.GetString();
@@ -610,7 +610,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// XScale / ObliquingAngle / IsShapeFile / IsVertical + 当前工作样式（Database.Textstyle）。
         /// obliquing 单位是**弧度**。
         /// </summary>
-        public object TextStyleList(JsonElement point)
+        public object TextStyleList(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -657,7 +657,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// 列标注样式：DIMSCALE / DIMTXT / DIMASZ / DIMLUNIT / DIMDEC / DIMPOST / DIMLFAC +
         /// 文字样式（DIMTXSTY 的名字）+ 当前标注样式。
         /// </summary>
-        public object DimStyleList(JsonElement point)
+        public object DimStyleList(JsonElement args)
         {
             return RunInDoc(delegate()
             {

@@ -15,36 +15,36 @@ namespace CadQuantityTakeoffToolbox.McpServer
     {
         /// <summary>
         /// Only JSON true or false are read as flags, so "true" or 1 yield def. TryGetProperty
-        /// throws when point is not an object.
+        /// throws when args is not an object.
         /// </summary>
-        static bool VwFlag(JsonElement point, string key, bool def)
+        static bool VwFlag(JsonElement args, string key, bool def)
         {
-            if (!point.TryGetProperty(key, out JsonElement v)) return def;
+            if (!args.TryGetProperty(key, out JsonElement v)) return def;
             if (v.ValueKind == JsonValueKind.True) return true;
             if (v.ValueKind == JsonValueKind.False) return false;
             return def;
         }
-        static Point3d? VwPoint3(JsonElement point, string key, double defZ = 0)
+        static Point3d? VwPoint3(JsonElement args, string key, double defZ = 0)
         {
             // A missing key, or an array with fewer than two items, gives null. For [1,2] the
             // result is (1,2,defZ). GetDouble throws on non-numeric items.
-            if (!point.TryGetProperty(key, out JsonElement a) || a.ValueKind != JsonValueKind.Array) return null;
+            if (!args.TryGetProperty(key, out JsonElement a) || a.ValueKind != JsonValueKind.Array) return null;
             JsonElement[] arr = new List<JsonElement>(a.EnumerateArray()).ToArray();
             if (arr.Length < 2) return null;
             return new Point3d(arr[0].GetDouble(), arr[1].GetDouble(), arr.Length >= 3 ? arr[2].GetDouble() : defZ);
         }
-        static Vector3d? VwVector3(JsonElement point, string key)
+        static Vector3d? VwVector3(JsonElement args, string key)
         {
             // Reuses the point parsing, so a two-item array gives a vector with z = 0.
-            Point3d? p = VwPoint3(point, key);
+            Point3d? p = VwPoint3(args, key);
             return p == null ? (Vector3d?)null : new Vector3d(p.Value.X, p.Value.Y, p.Value.Z);
         }
-        static List<string> VwHandles(JsonElement point)
+        static List<string> VwHandles(JsonElement args)
         {
             var list = new List<string>();
             // Entries that are not strings are skipped, and a missing handles key gives an empty
             // list.
-            if (point.TryGetProperty("handles", out JsonElement a) && a.ValueKind == JsonValueKind.Array)
+            if (args.TryGetProperty("handles", out JsonElement a) && a.ValueKind == JsonValueKind.Array)
                 foreach (JsonElement h in a.EnumerateArray()) if (h.ValueKind == JsonValueKind.String) list.Add(h.GetString());
             return list;
         }

@@ -51,9 +51,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
             var pen=new System.Drawing.Pen(col,w); var dash=LinetypeDash(lt); if (dash!=null) pen.DashPattern=dash; return pen;
         }
         // outline-only fallback: draws the extents rectangle, never fills it.
-        private static void DrawFootprint(System.Drawing.Graphics group, System.Drawing.Pen pen, Func<double,double,System.Drawing.PointF> W, Extents3d ext) {
+        private static void DrawFootprint(System.Drawing.Graphics graphics, System.Drawing.Pen pen, Func<double,double,System.Drawing.PointF> W, Extents3d ext) {
             var pts=new[]{ W(ext.MinPoint.X,ext.MinPoint.Y), W(ext.MaxPoint.X,ext.MinPoint.Y), W(ext.MaxPoint.X,ext.MaxPoint.Y), W(ext.MinPoint.X,ext.MaxPoint.Y)};
-            group.DrawPolygon(pen,pts);
+            graphics.DrawPolygon(pen,pts);
         }
         // dimension endpoints; false for a dim type we can't resolve.
         private static bool DimEndpoints(Dimension dim, out Point3d a, out Point3d b) {
@@ -67,13 +67,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
         // draw the contents of a BlockReference through the whole block transform; each sub-entity
         // goes through DrawEntity with the same depth.
-        private static void DrawBlockContent(System.Drawing.Graphics group, Transaction tr, BlockReference br, Matrix3d xform, Func<double,double,System.Drawing.PointF> W, double s, Database db, int depth) {
+        private static void DrawBlockContent(System.Drawing.Graphics graphics, Transaction tr, BlockReference br, Matrix3d xform, Func<double,double,System.Drawing.PointF> W, double s, Database db, int depth) {
             var btr=(BlockTableRecord)tr.GetObject(br.BlockTableRecord,OpenMode.ForRead);
             foreach (ObjectId id in btr) {
                 var ent=(Entity)tr.GetObject(id,OpenMode.ForRead,false,false); if (ent==null) continue;
                 try {
                     Func<double,double,System.Drawing.PointF> blkW=(xx,yy)=>{ var p=(xform*new Point3d(xx,yy,0)).X; var q=(xform*new Point3d(xx,yy,0)).Y; return W(p,q); };
-                    DrawEntity(group,tr,ent,blkW,s,db,depth);
+                    DrawEntity(graphics,tr,ent,blkW,s,db,depth);
                 } catch {} finally { ent.Dispose(); }
             }
         }
@@ -103,8 +103,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // ---------------------------------------------------------------
         // drawing.open / .save / .saveas / .close / .export
         // ---------------------------------------------------------------
-        public string DrawingOpen(System.Text.Json.JsonElement point) {
-            string pathP=GetS(point,"path","");
+        public string DrawingOpen(System.Text.Json.JsonElement args) {
+            string pathP=GetS(args,"path","");
             if (!System.IO.File.Exists(pathP))
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="file not found" });
             return RunInDoc<string>(() => {
@@ -113,7 +113,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=true, handle=d.Database.CurrentSpaceId.Handle.ToString() });
             });
         }
-        public string DrawingSave(System.Text.Json.JsonElement point) {
+        public string DrawingSave(System.Text.Json.JsonElement args) {
             var doc=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             var db=doc.Database;
             var savePath=ResolveSaveTarget(doc,db);
@@ -125,18 +125,18 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=true, path=savePath }); }
             catch (Exception e) { return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error=e.Message, path=savePath }); }
         }
-        public string DrawingSaveAs(System.Text.Json.JsonElement point) {
+        public string DrawingSaveAs(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var doc=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                string pathP=GetS(point,"path","");
+                string pathP=GetS(args,"path","");
                 if (string.IsNullOrEmpty(pathP)) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="path required" });
                 doc.Database.SaveAs(pathP, Autodesk.AutoCAD.DatabaseServices.DwgVersion.Current);
                 _lastSavePath[doc.UnmanagedObject.ToInt64()]=pathP;
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=true, path=pathP });
             });
         }
-        public string SystemQuit(System.Text.Json.JsonElement point) {
-            bool save=GetI(point,"save",1)!=0;
+        public string SystemQuit(System.Text.Json.JsonElement args) {
+            bool save=GetI(args,"save",1)!=0;
             var dm=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
             var saved=new System.Collections.Generic.List<string>(); var skipped=new System.Collections.Generic.List<string>();
             var docs=new System.Collections.Generic.List<Autodesk.AutoCAD.ApplicationServices.Document>();
@@ -159,8 +159,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
             try { Autodesk.AutoCAD.ApplicationServices.Core.Application.Quit(); } catch (Exception e) { skipped.Add("quit: "+e.Message); }
             return System.Text.Json.JsonSerializer.Serialize(new { ok=true, saved_paths=saved, skipped=skipped, closed=true });
         }
-        public string DrawingClose(System.Text.Json.JsonElement point) {
-            bool all=GetI(point,"all",0)!=0; bool save=GetI(point,"save",0)!=0;
+        public string DrawingClose(System.Text.Json.JsonElement args) {
+            bool all=GetI(args,"all",0)!=0; bool save=GetI(args,"save",0)!=0;
             var dm=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
             try {
                 // Collect all docs first, then close the active one (or each when all).
@@ -183,10 +183,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return System.Text.Json.JsonSerializer.Serialize(new { ok=true, scope=(all?"all":"active"), closed=n, saved=save });
             } catch (Exception ex) { return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error=ex.Message }); }
         }
-        public string DrawingExport(System.Text.Json.JsonElement point) {
+        public string DrawingExport(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var doc=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                string pathP=GetS(point,"path",""); string fmt=GetS(point,"format","DXF").ToUpperInvariant();
+                string pathP=GetS(args,"path",""); string fmt=GetS(args,"format","DXF").ToUpperInvariant();
                 if (string.IsNullOrEmpty(pathP)) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="path required" });
                 if (fmt!="DXF") return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="only DXF export supported via API" });
                 try {
@@ -202,11 +202,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // ---------------------------------------------------------------
         // block.create / block.insert / attribute.*
         // ---------------------------------------------------------------
-        public string BlockCreate(System.Text.Json.JsonElement point) {
+        public string BlockCreate(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var db=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-                string name=GetS(point,"name",""); if (string.IsNullOrEmpty(name)) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="name required" });
-                var handles=ParseHandles(point);
+                string name=GetS(args,"name",""); if (string.IsNullOrEmpty(name)) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="name required" });
+                var handles=ParseHandles(args);
                 using (var tr=db.TransactionManager.StartTransaction()) {
                     var bt=(BlockTable)tr.GetObject(db.BlockTableId,OpenMode.ForWrite);
                     if (bt.Has(name)) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="block exists" });
@@ -222,11 +222,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 }
             });
         }
-        public string BlockInsert(System.Text.Json.JsonElement point) {
+        public string BlockInsert(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var db=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-                string name=GetS(point,"name",""); var pos=GetP3(point,"position","px","py");
-                double scale=GetD(point,"scale",1), ang=DegToRad(GetD(point,"angle",0));
+                string name=GetS(args,"name",""); var pos=GetP3(args,"position","px","py");
+                double scale=GetD(args,"scale",1), ang=DegToRad(GetD(args,"angle",0));
                 using (var tr=db.TransactionManager.StartTransaction()) {
                     var bt=(BlockTable)tr.GetObject(db.BlockTableId,OpenMode.ForRead);
                     if (!bt.Has(name)) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="no such block" });
@@ -239,11 +239,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 }
             });
         }
-        public string AttributeGet(System.Text.Json.JsonElement point) {
+        public string AttributeGet(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var db=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
                 using (var tr=db.TransactionManager.StartTransaction()) {
-                    var id=HandleToId(db,GetS(point,"handle","")); if (id.IsNull) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="bad handle" });
+                    var id=HandleToId(db,GetS(args,"handle","")); if (id.IsNull) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="bad handle" });
                     var br=(BlockReference)tr.GetObject(id,OpenMode.ForRead);
                     var list=new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,object>>();
                     foreach (ObjectId aid in br.AttributeCollection) {
@@ -254,16 +254,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 }
             });
         }
-        public string AttributeSet(System.Text.Json.JsonElement point) {
+        public string AttributeSet(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var db=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
                 using (var tr=db.TransactionManager.StartTransaction()) {
-                    var id=HandleToId(db,GetS(point,"handle","")); if (id.IsNull) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="bad handle" });
+                    var id=HandleToId(db,GetS(args,"handle","")); if (id.IsNull) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="bad handle" });
                     var br=(BlockReference)tr.GetObject(id,OpenMode.ForWrite);
                     var vals=new System.Collections.Generic.Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-                    string tag=GetS(point,"tag",""); string text=GetS(point,"text","");
+                    string tag=GetS(args,"tag",""); string text=GetS(args,"text","");
                     if (!string.IsNullOrEmpty(tag)) vals[tag]=text;
-                    else { System.Text.Json.JsonElement vel; if (point.TryGetProperty("values",out vel) && vel.ValueKind==System.Text.Json.JsonValueKind.Object) foreach (var prop in vel.EnumerateObject()) vals[prop.Name]=prop.Value.GetString()??""; }
+                    else { System.Text.Json.JsonElement vel; if (args.TryGetProperty("values",out vel) && vel.ValueKind==System.Text.Json.JsonValueKind.Object) foreach (var prop in vel.EnumerateObject()) vals[prop.Name]=prop.Value.GetString()??""; }
                     int n=0;
                     foreach (ObjectId aid in br.AttributeCollection) {
                         var ar=(AttributeReference)tr.GetObject(aid,OpenMode.ForWrite);
@@ -278,7 +278,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // constraint.list / constraint.delete. delete selects the given
         // handles and runs _DELCONSTRAINT on them.
         // ---------------------------------------------------------------
-        public string ConstraintList(System.Text.Json.JsonElement point) {
+        public string ConstraintList(System.Text.Json.JsonElement args) {
             return RunInDoc<string>(() => {
                 var db=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
 
@@ -286,9 +286,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public string ConstraintDelete(System.Text.Json.JsonElement point) {
-            var handles=ParseHandles(point);
-            if (handles.Count==0) { var single=GetS(point,"handle",""); if (!string.IsNullOrEmpty(single)) handles.Add(single); }
+        public string ConstraintDelete(System.Text.Json.JsonElement args) {
+            var handles=ParseHandles(args);
+            if (handles.Count==0) { var single=GetS(args,"handle",""); if (!string.IsNullOrEmpty(single)) handles.Add(single); }
             if (handles.Count==0) return System.Text.Json.JsonSerializer.Serialize(new { ok=false, error="no handle" });
             SetSelection(handles);
             string r=RunNativeCommand("._DELCONSTRAINT ",true);

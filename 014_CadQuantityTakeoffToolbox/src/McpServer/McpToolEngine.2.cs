@@ -13,18 +13,18 @@ namespace CadQuantityTakeoffToolbox.McpServer
 {
     public sealed partial class McpToolEngine
     {
-        private object AlignmentEarthwork(JsonElement point)
+        private object AlignmentEarthwork(JsonElement args)
         {
             AlignmentRecord record;
             HorizontalAlignment horizontal;
             VerticalAlignment vertical;
             string error;
-            if (ResolveAlignment(point, out record, out horizontal, out vertical, out error) == null)
+            if (ResolveAlignment(args, out record, out horizontal, out vertical, out error) == null)
             {
                 return AlignmentError(error);
             }
 
-            RoadSectionTemplate template = ReadSectionTemplate(point);
+            RoadSectionTemplate template = ReadSectionTemplate(args);
             if (template == null)
             {
                 return AlignmentError("half_width 必须大于 0");
@@ -33,16 +33,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
             string groundMode;
             string terrainId;
             string groundError;
-            Func<double, double, double> groundAt = ReadGroundFunction(point, horizontal, out groundMode, out terrainId, out groundError);
+            Func<double, double, double> groundAt = ReadGroundFunction(args, horizontal, out groundMode, out terrainId, out groundError);
             if (groundAt == null)
             {
                 return AlignmentError(groundError);
             }
 
-            double interval = GetD(point, "interval", 20);
+            double interval = GetD(args, "interval", 20);
 
             CrossSectionProfile crossSections = null;
-            if (AlignmentInt(point, "ignore_superelevation", 0) == 0)
+            if (AlignmentInt(args, "ignore_superelevation", 0) == 0)
             {
                 crossSections = record.BuildCrossSections(horizontal,
                     template.CrownSlope, template.HalfWidth);
@@ -53,7 +53,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 groundAt, interval, record.CreateConverter(),
                 crossSections, extras);
 
-            int limit = AlignmentInt(point, "limit", 200);
+            int limit = AlignmentInt(args, "limit", 200);
             var items = new List<Dictionary<string, object>>();
             foreach (RoadEarthworkRow row in result.Rows.Take(limit))
             {
@@ -108,18 +108,18 @@ namespace CadQuantityTakeoffToolbox.McpServer
             };
         }
 
-        private object AlignmentCheck(JsonElement point)
+        private object AlignmentCheck(JsonElement args)
         {
             AlignmentRecord record;
             HorizontalAlignment horizontal;
             VerticalAlignment vertical;
             string error;
-            if (ResolveAlignment(point, out record, out horizontal, out vertical, out error) == null)
+            if (ResolveAlignment(args, out record, out horizontal, out vertical, out error) == null)
             {
                 return AlignmentError(error);
             }
 
-            double speed = GetD(point, "speed", 80);
+            double speed = GetD(args, "speed", 80);
             if (!DesignCheck.IsSupportedSpeed(speed))
             {
                 return AlignmentError("speed 只支持 40 / 60 / 80 / 100 / 120 km/h，收到 " +
@@ -137,7 +137,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             }
 
             var items = new List<Dictionary<string, object>>();
-            int limit = AlignmentInt(point, "limit", 500);
+            int limit = AlignmentInt(args, "limit", 500);
             foreach (CheckIssue issue in result.Issues.Take(limit))
             {
                 items.Add(new Dictionary<string, object>
@@ -157,7 +157,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             }
 
             // csv_path 可选
-            string csvPath = GetS(point, "csv_path", "");
+            string csvPath = GetS(args, "csv_path", "");
             if (!string.IsNullOrWhiteSpace(csvPath))
             {
                 try
@@ -202,7 +202,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// 解析地面模型：显式 terrain_id 优先；没指定就在图里找唯一一份命名词典。
         /// 有几份的时候不猜——选错地面会把整条线的土方算错，宁可报错让调用方说清。
         /// </summary>
-        private static GroundModel ResolveGroundModel(JsonElement point,
+        private static GroundModel ResolveGroundModel(JsonElement args,
             HorizontalAlignment horizontal, out string terrainId, out string error)
         {
             terrainId = null;
@@ -219,7 +219,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return null;
             }
 
-            string requestedId = GetS(point, "terrain_id", "");
+            string requestedId = GetS(args, "terrain_id", "");
             TerrainRecord record;
             if (string.IsNullOrWhiteSpace(requestedId))
             {
@@ -253,16 +253,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
             return GroundModel.FromTin(tin, horizontal, null, record.Id);
         }
 
-        private static RoadSectionTemplate ReadSectionTemplate(JsonElement point)
+        private static RoadSectionTemplate ReadSectionTemplate(JsonElement args)
         {
             var template = new RoadSectionTemplate
             {
-                HalfWidth = GetD(point, "half_width", 5),
-                CrownSlope = GetD(point, "crown_slope_pct", 2) / 100.0,
-                ShoulderWidth = GetD(point, "shoulder_width", 1),
-                ShoulderSlope = GetD(point, "shoulder_slope_pct", 3) / 100.0,
-                FillSlope = GetD(point, "fill_slope", 1.5),
-                CutSlope = GetD(point, "cut_slope", 1.0)
+                HalfWidth = GetD(args, "half_width", 5),
+                CrownSlope = GetD(args, "crown_slope_pct", 2) / 100.0,
+                ShoulderWidth = GetD(args, "shoulder_width", 1),
+                ShoulderSlope = GetD(args, "shoulder_slope_pct", 3) / 100.0,
+                FillSlope = GetD(args, "fill_slope", 1.5),
+                CutSlope = GetD(args, "cut_slope", 1.0)
             };
 
             return template.HalfWidth > 0 ? template : null;
@@ -406,15 +406,15 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// 只有 tin 模式会通过 terrainId 上报具体地形 ID。
         /// </summary>
         private static Func<double, double, double> ReadGroundFunction(
-            JsonElement point, HorizontalAlignment horizontal, out string mode,
+            JsonElement args, HorizontalAlignment horizontal, out string mode,
             out string terrainId, out string error)
         {
-            mode = GetS(point, "ground_mode", "flat");
+            mode = GetS(args, "ground_mode", "flat");
             terrainId = null;
             error = null;
             if (string.Equals(mode, "tin", StringComparison.OrdinalIgnoreCase))
             {
-                GroundModel model = ResolveGroundModel(point, horizontal, out terrainId, out error);
+                GroundModel model = ResolveGroundModel(args, horizontal, out terrainId, out error);
                 if (model == null)
                 {
                     return null;
@@ -425,22 +425,22 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             if (string.Equals(mode, "cross", StringComparison.OrdinalIgnoreCase))
             {
-                double center = GetD(point, "ground_z", 95.0);
-                double slope = GetD(point, "ground_slope_pct", 0) / 100.0;
+                double center = GetD(args, "ground_z", 95.0);
+                double slope = GetD(args, "ground_slope_pct", 0) / 100.0;
                 return (station, offset) => center + offset * slope;
             }
 
-            double elevation = GetD(point, "ground_z", 95.0);
+            double elevation = GetD(args, "ground_z", 95.0);
             return (station, offset) => elevation;
         }
 
-        private object AlignmentSectionDraw(JsonElement point)
+        private object AlignmentSectionDraw(JsonElement args)
         {
             AlignmentRecord record;
             HorizontalAlignment horizontal;
             VerticalAlignment vertical;
             string error;
-            if (ResolveAlignment(point, out record, out horizontal, out vertical, out error) == null)
+            if (ResolveAlignment(args, out record, out horizontal, out vertical, out error) == null)
             {
                 return AlignmentError(error);
             }
@@ -451,7 +451,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return AlignmentError("没有打开的文档");
             }
 
-            RoadSectionTemplate template = ReadSectionTemplate(point);
+            RoadSectionTemplate template = ReadSectionTemplate(args);
             if (template == null)
             {
                 return AlignmentError("half_width 必须大于 0");
@@ -460,13 +460,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
             string mode;
             string terrainId;
             string cellError;
-            Func<double, double, double> groundAt = ReadGroundFunction(point, horizontal, out mode, out terrainId, out cellError);
+            Func<double, double, double> groundAt = ReadGroundFunction(args, horizontal, out mode, out terrainId, out cellError);
             if (groundAt == null)
             {
                 return AlignmentError(cellError);
             }
 
-            double interval = GetD(point, "interval", 20);
+            double interval = GetD(args, "interval", 20);
             CrossSectionProfile crossSections = record.BuildCrossSections(horizontal,
                 template.CrownSlope, template.HalfWidth);
             RoadExtras extras = record.BuildRoadExtras();
@@ -480,11 +480,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             var options = new SectionDrawingOptions
             {
-                HorizontalScale = GetD(point, "hscale", 200),
-                VerticalScale = GetD(point, "vscale", 200),
-                FrameWidth = GetD(point, "frame_width", 120),
-                FrameHeight = GetD(point, "frame_height", 70),
-                Columns = Math.Max(1, AlignmentInt(point, "columns", 2))
+                HorizontalScale = GetD(args, "hscale", 200),
+                VerticalScale = GetD(args, "vscale", 200),
+                FrameWidth = GetD(args, "frame_width", 120),
+                FrameHeight = GetD(args, "frame_height", 70),
+                Columns = Math.Max(1, AlignmentInt(args, "columns", 2))
             };
             StationConverter converter = record.CreateConverter();
             DrawingSheet sheet;
@@ -498,8 +498,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return AlignmentError("出图参数不合法：" + ex.Message);
             }
 
-            double originX = GetD(point, "origin_x", 0);
-            double originY = GetD(point, "origin_y", 0);
+            double originX = GetD(args, "origin_x", 0);
+            double originY = GetD(args, "origin_y", 0);
             DrawingWriteResult write = WriteDrawingSheet(db, sheet, originX, originY, out error);
             if (write == null)
             {
@@ -537,13 +537,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
             };
         }
 
-        private object AlignmentProfileDraw(JsonElement point)
+        private object AlignmentProfileDraw(JsonElement args)
         {
             AlignmentRecord record;
             HorizontalAlignment horizontal;
             VerticalAlignment vertical;
             string error;
-            if (ResolveAlignment(point, out record, out horizontal, out vertical, out error) == null)
+            if (ResolveAlignment(args, out record, out horizontal, out vertical, out error) == null)
             {
                 return AlignmentError(error);
             }
@@ -557,30 +557,30 @@ namespace CadQuantityTakeoffToolbox.McpServer
             string mode;
             string terrainId;
             string cellError;
-            Func<double, double, double> groundAt = ReadGroundFunction(point, horizontal, out mode, out terrainId, out cellError);
+            Func<double, double, double> groundAt = ReadGroundFunction(args, horizontal, out mode, out terrainId, out cellError);
             if (groundAt == null)
             {
                 return AlignmentError(cellError);
             }
 
             // 地面线：纵断面图画的是中线上的地面高（偏距 0）。
-            double interval = GetD(point, "interval", 20);
+            double interval = GetD(args, "interval", 20);
             var ground = ProfileDrawing.SampleGround(horizontal,
                 station => groundAt(station, 0.0), interval);
 
             // 路拱横坡与半宽：按平曲线生成超高横断面。
-            double crownSlope = GetD(point, "crown_slope_pct", 2) / 100.0;
-            double halfWidth = GetD(point, "half_width", 5);
+            double crownSlope = GetD(args, "crown_slope_pct", 2) / 100.0;
+            double halfWidth = GetD(args, "half_width", 5);
             CrossSectionProfile cross = record.BuildCrossSections(horizontal, crownSlope, halfWidth);
 
             var options = new ProfileDrawingOptions
             {
-                HorizontalScale = GetD(point, "hscale", 2000),
-                VerticalScale = GetD(point, "vscale", 200),
-                Width = GetD(point, "width", 420),
-                Height = GetD(point, "height", 200),
-                StationTick = GetD(point, "station_tick", 20),
-                StationLabel = GetD(point, "station_label", 100)
+                HorizontalScale = GetD(args, "hscale", 2000),
+                VerticalScale = GetD(args, "vscale", 200),
+                Width = GetD(args, "width", 420),
+                Height = GetD(args, "height", 200),
+                StationTick = GetD(args, "station_tick", 20),
+                StationLabel = GetD(args, "station_label", 100)
             };
 
             StationConverter converter = record.CreateConverter();
@@ -595,8 +595,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 return AlignmentError("出图参数不合法：" + ex.Message);
             }
 
-            double originX = GetD(point, "origin_x", 0);
-            double originY = GetD(point, "origin_y", 0);
+            double originX = GetD(args, "origin_x", 0);
+            double originY = GetD(args, "origin_y", 0);
             DrawingWriteResult write = WriteDrawingSheet(db, sheet, originX, originY, out error);
             if (write == null)
             {

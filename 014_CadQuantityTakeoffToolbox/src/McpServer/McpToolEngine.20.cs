@@ -174,7 +174,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 命名视图
         // ============================================================
 
-        public object ViewNamedList(JsonElement point)
+        public object ViewNamedList(JsonElement args)
         {
             // Lists the drawing's named views read-only. Each item reports its geometry, paper or
             // model space, perspective, and the name of its UCS as resolved by VwUcsRecordName.
@@ -220,13 +220,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public object ViewNamedSave(JsonElement point)
+        public object ViewNamedSave(JsonElement args)
         {
             // A null or whitespace-only name is rejected before any document access. Surrounding
             // spaces are trimmed, so " A " is saved as "A".
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             if (string.IsNullOrWhiteSpace(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name", hint = "name=视图名，例如 \"一层平面\"" };
-            bool overwrite = VwFlag(point, "overwrite", false);
+            bool overwrite = VwFlag(args, "overwrite", false);
             return RunInDoc<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -287,11 +287,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// first; otherwise a paper-space view switches to its own layout before the view is
         /// applied.
         /// </summary>
-        public object ViewNamedRestore(JsonElement point)
+        public object ViewNamedRestore(JsonElement args)
         {
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             if (string.IsNullOrWhiteSpace(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name" };
-            string layoutHint = GetS(point, "layout", "");
+            string layoutHint = GetS(args, "layout", "");
             return RunInDoc<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -392,9 +392,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Deletes one named view by exact name. A missing name returns not_found and leaves the
         /// table unchanged.
         /// </summary>
-        public object ViewNamedDelete(JsonElement point)
+        public object ViewNamedDelete(JsonElement args)
         {
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             if (string.IsNullOrWhiteSpace(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name" };
             return RunInDoc<object>(() =>
             {
@@ -420,20 +420,20 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 当前视图：缩放 + 朝向 + 视觉样式
         // ============================================================
 
-        public object ViewZoom(JsonElement point)
+        public object ViewZoom(JsonElement args)
         {
             // An empty mode means "extents". Other values are trimmed and lowercased, so " Window
             // " selects window.
-            string modeRaw = GetS(point, "mode", "");
+            string modeRaw = GetS(args, "mode", "");
             string mode = string.IsNullOrWhiteSpace(modeRaw) ? "extents" : modeRaw.Trim().ToLowerInvariant();
-            double margin = GetD(point, "margin", 0.05);
+            double margin = GetD(args, "margin", 0.05);
             // margin must lie in 0..0.5 (default 0.05). Anything else is rejected before the
             // document is touched.
             if (margin < 0 || margin > 0.5)
                 return new { ok = false, kind = "invalid_input", message = "margin 需要在 0..0.5 之间" };
             // factor is only read by center mode. It defaults to 2.0 and is replaced by 2.0 there
             // if it is not positive.
-            double factor = GetD(point, "factor", 2.0);
+            double factor = GetD(args, "factor", 2.0);
 
             return RunInDoc<object>(() =>
             {
@@ -473,8 +473,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         {
                             // Both corners are required. If either is missing or malformed,
                             // invalid_input is returned before ZOOM is issued.
-                            Point3d? p1 = VwPoint3(point, "p1", 0.0);
-                            Point3d? p2 = VwPoint3(point, "p2", 0.0);
+                            Point3d? p1 = VwPoint3(args, "p1", 0.0);
+                            Point3d? p2 = VwPoint3(args, "p2", 0.0);
                             if (p1 == null || p2 == null)
                                 return new { ok = false, kind = "invalid_input", message = "window 模式需要 p1:[x,y] 和 p2:[x,y]" };
                             ed.Command("_.ZOOM", "_W", p1.Value, p2.Value);
@@ -482,7 +482,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         break;
                     case "center":
                         {
-                            Point3d? target = VwPoint3(point, "center", 0.0);
+                            Point3d? target = VwPoint3(args, "center", 0.0);
                             if (target == null)
                                 return new { ok = false, kind = "invalid_input", message = "center 模式需要 center:[x,y] 或 [x,y,z]" };
                             // factor 的合法性
@@ -509,9 +509,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// to zero and recentres the view. The view before the change is pushed so view_zoom
         /// previous can return to it.
         /// </summary>
-        public object ViewSetDirection(JsonElement point)
+        public object ViewSetDirection(JsonElement args)
         {
-            string kindRaw = GetS(point, "kind", "");
+            string kindRaw = GetS(args, "kind", "");
             string kind = (kindRaw ?? "").Trim().ToLowerInvariant();
             if (string.IsNullOrEmpty(kind))
                 return new { ok = false, kind = "invalid_input", message = "缺少 kind", hint = "top/front/right/left/back/bottom/swiso/seiso/neiso/nwiso/custom" };
@@ -559,12 +559,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         // custom takes dir:[x,y,z] first. Otherwise dx, dy and dz must all be
                         // present; their NaN defaults flag a missing part, and any missing one
                         // gives invalid_input.
-                        Vector3d? v = VwVector3(point, "dir");
+                        Vector3d? v = VwVector3(args, "dir");
                         if (v == null)
                         {
-                            double dx = GetD(point, "dx", double.NaN);
-                            double dy = GetD(point, "dy", double.NaN);
-                            double dz = GetD(point, "dz", double.NaN);
+                            double dx = GetD(args, "dx", double.NaN);
+                            double dy = GetD(args, "dy", double.NaN);
+                            double dz = GetD(args, "dz", double.NaN);
                             if (double.IsNaN(dx) || double.IsNaN(dy) || double.IsNaN(dz))
                                 return new { ok = false, kind = "invalid_input", message = "custom 需要 dx/dy/dz（或 dir:[x,y,z]）" };
                             v = new Vector3d(dx, dy, dz);
@@ -641,10 +641,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Sets the current viewport's visual style, looked up by handle or by name. If neither
         /// matches, it returns substring candidates and the full list of styles.
         /// </summary>
-        public object ViewVisualStyle(JsonElement point)
+        public object ViewVisualStyle(JsonElement args)
         {
-            string wantName = (GetS(point, "name", "") ?? "").Trim();
-            string wantStyleIdRaw = GetS(point, "styleId", "");
+            string wantName = (GetS(args, "name", "") ?? "").Trim();
+            string wantStyleIdRaw = GetS(args, "styleId", "");
             return RunInDoc<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -720,11 +720,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 模型 / 布局
         // ============================================================
 
-        public object ViewTilemode(JsonElement point)
+        public object ViewTilemode(JsonElement args)
         {
             // paper=true (the default) asks for layout space, which is TileMode false; paper=false
             // asks for model space, which is TileMode true.
-            bool paper = VwFlag(point, "paper", true);
+            bool paper = VwFlag(args, "paper", true);
             return RunInDoc<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -790,7 +790,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // UCS
         // ============================================================
 
-        public object UcsNamedList(JsonElement point)
+        public object UcsNamedList(JsonElement args)
         {
             return RunInDoc<object>(() =>
             {
@@ -845,18 +845,18 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Saves an explicitly given origin and axes as a named UCS. The axes are made orthonormal
         /// first; the current UCS is never read or changed.
         /// </summary>
-        public object UcsNamedSave(JsonElement point)
+        public object UcsNamedSave(JsonElement args)
         {
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             if (string.IsNullOrWhiteSpace(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name" };
             // "World" is rejected in any letter case, because it is the reserved name of the world
             // coordinate system.
             if (string.Equals(name, "World", StringComparison.OrdinalIgnoreCase))
                 return new { ok = false, kind = "invalid_input", message = "World 是保留名，不能自定义" };
 
-            Point3d? origin = VwPoint3(point, "origin", 0.0);
-            Vector3d? xAxis = VwVector3(point, "xAxis");
-            Vector3d? yAxis = VwVector3(point, "yAxis");
+            Point3d? origin = VwPoint3(args, "origin", 0.0);
+            Vector3d? xAxis = VwVector3(args, "xAxis");
+            Vector3d? yAxis = VwVector3(args, "yAxis");
             if (origin == null || xAxis == null || yAxis == null)
                 return new { ok = false, kind = "invalid_input", message = "需要 origin / xAxis / yAxis（各 3 个数）", hint = "例如 {name:\"轴网A\",origin:[10,20,0],xAxis:[1,0,0],yAxis:[0,1,0]}" };
             // Axes shorter than GeomTolAng cannot be normalised and are rejected before any
@@ -876,7 +876,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             Vector3d y = (yRaw - x * x.DotProduct(yRaw)).GetNormal();
             // z is only reported. The record stores X and Y, and Z follows from them as x × y.
             Vector3d z = x.CrossProduct(y);
-            bool overwrite = VwFlag(point, "overwrite", false);
+            bool overwrite = VwFlag(args, "overwrite", false);
 
             return RunInDoc<object>(() =>
             {

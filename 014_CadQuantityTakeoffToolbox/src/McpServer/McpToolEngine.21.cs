@@ -150,10 +150,10 @@ public sealed partial class McpToolEngine
 
     // ---------------------------------------------------------------- ucs_named_restore / ucs_named_delete
 
-    public object UcsNamedRestore(JsonElement point)
+    public object UcsNamedRestore(JsonElement args)
     {
         // A missing property or a whitespace-only name is refused before any document is touched.
-        var name = GetS(point, "name", null)?.Trim() ?? "";
+        var name = GetS(args, "name", null)?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name" };
 
         return RunInDoc<object>(() =>
@@ -274,9 +274,9 @@ public sealed partial class McpToolEngine
     /// Erases one named UCS record, refusing a record whose geometry matches the world system and
     /// refusing the current UCS.
     /// </summary>
-    public object UcsNamedDelete(JsonElement point)
+    public object UcsNamedDelete(JsonElement args)
     {
-        var name = GetS(point, "name", null)?.Trim() ?? "";
+        var name = GetS(args, "name", null)?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name" };
 
         return RunInDoc<object>(() =>
@@ -310,14 +310,14 @@ public sealed partial class McpToolEngine
     /// 点变换（pure math）。底层调用 Autodesk.AutoCAD.Geometry.Matrix3d.AlignCoordinateSystem（AutoCAD 托管 API）：
     /// 传入 origin + 2 个轴做右手系，输出变换后的点坐标和 4x4 矩阵。
     /// </summary>
-    public object UcsTransform(JsonElement point)
+    public object UcsTransform(JsonElement args)
     {
         // This tool is pure math: it needs no open document and does not go through RunInDoc.
-        var pIn = VwPoint3(point, "point", 0d);
+        var pIn = VwPoint3(args, "point", 0d);
         if (pIn == null) return new { ok = false, kind = "invalid_input", message = "缺少 point:[x,y,z]" };
 
-        var fromE = VwCoordSys(point, "from");
-        var toE   = VwCoordSys(point, "to");
+        var fromE = VwCoordSys(args, "from");
+        var toE   = VwCoordSys(args, "to");
         if (fromE == null || toE == null) return new { ok = false, kind = "invalid_input", message = "from / to 里的 origin/xAxis/yAxis 必须是 3 个数的数组", hint = "缺省整块表示 WCS；例如 {point:[1,2,0],to:{origin:[10,0,0],xAxis:[1,0,0],yAxis:[0,1,0]}}" };
         var oFr = fromE.Value.Origin; var xFr = fromE.Value.X; var yFr = fromE.Value.Y;
         var oTo = toE.Value.Origin;   var xTo = toE.Value.X;   var yTo = toE.Value.Y;
@@ -350,11 +350,11 @@ public sealed partial class McpToolEngine
         };
     }
 
-    /// <summary>读 point.from / point.to 里 nested 的 {origin,xAxis,yAxis}（各为 3 个 double 的数组）。缺省整块时按 WCS。</summary>
-    private static VwSys? VwCoordSys(JsonElement point, string key)
+    /// <summary>读 args.from / args.to 里 nested 的 {origin,xAxis,yAxis}（各为 3 个 double 的数组）。缺省整块时按 WCS。</summary>
+    private static VwSys? VwCoordSys(JsonElement args, string key)
     {
         // A missing key, or a value that is not an object, means WCS.
-        if (!point.TryGetProperty(key, out var o) || o.ValueKind != JsonValueKind.Object)
+        if (!args.TryGetProperty(key, out var o) || o.ValueKind != JsonValueKind.Object)
             return new VwSys { Origin = Point3d.Origin, X = Vector3d.XAxis, Y = Vector3d.YAxis };
         return new VwSys { Origin = VwPoint3(o, "origin", 0d), X = VwVector3(o, "xAxis"), Y = VwVector3(o, "yAxis") };
     }
@@ -365,10 +365,10 @@ public sealed partial class McpToolEngine
     /// 删除一张图里已附着的外部参照。
     /// DetachXref 接受 xref 块表记录的 ObjectId，拆除引用与定义；失败时给出明确错误而不是静默。
     /// </summary>
-    public object XrefDetach(JsonElement point)
+    public object XrefDetach(JsonElement args)
     {
         // The name is trimmed and must be non-empty.
-        var name = GetS(point, "name", null)?.Trim() ?? "";
+        var name = GetS(args, "name", null)?.Trim() ?? "";
         if (string.IsNullOrEmpty(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name（要删除的外部参照名）", hint = "先调 xref_list 看已附着的外部参照名" };
         return RunInDoc<object>(() =>
         {
@@ -423,10 +423,10 @@ public sealed partial class McpToolEngine
     /// <summary>
     /// 卸载一张图里已附着的外部参照（定义仍留在块表，只把 xref 记录置为 Unloaded 状态）。
     /// </summary>
-    public object XrefUnload(JsonElement point)
+    public object XrefUnload(JsonElement args)
     {
         // The name is trimmed and must be non-empty; exactly one xref is unloaded per call.
-        var name = GetS(point, "name", null)?.Trim() ?? "";
+        var name = GetS(args, "name", null)?.Trim() ?? "";
         if (string.IsNullOrEmpty(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name", hint = "xref_unload 一次只卸一个，避免误伤整张图的参照" };
         return RunInDoc<object>(() =>
         {
@@ -477,13 +477,13 @@ public sealed partial class McpToolEngine
     /// <summary>
     /// 把外部参照绑定进本图：insert=0 走「绑定(Bind)」，非 0 走「插入(Insert)」；原参照定义消失。
     /// </summary>
-    public object XrefBind(JsonElement point)
+    public object XrefBind(JsonElement args)
     {
         // Unlike detach and unload, an empty name is allowed here and selects every xref in the
         // drawing.
-        var name = GetS(point, "name", null)?.Trim() ?? "";
+        var name = GetS(args, "name", null)?.Trim() ?? "";
         // Any non-zero insert value selects insert mode; the flag is passed straight to BindXrefs.
-        bool renameExternal = GetI(point, "insert", 0) != 0;
+        bool renameExternal = GetI(args, "insert", 0) != 0;
 
         return RunInDoc<object>(() =>
         {

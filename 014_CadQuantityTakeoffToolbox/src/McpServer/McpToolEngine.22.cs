@@ -32,14 +32,14 @@ public sealed partial class McpToolEngine
     /// name matches case-insensitively. It applies or clears the clip on every direct insert and
     /// collects each handle into applied or failed.
     /// </summary>
-    public object XrefClip(JsonElement point)
+    public object XrefClip(JsonElement args)
     {
-        var name = (GetS(point, "name", "") ?? "").Trim();
+        var name = (GetS(args, "name", "") ?? "").Trim();
         // on defaults to 1, so omitting it clips; only an explicit 0 switches to clearing the
         // existing boundary.
-        var on = GetI(point, "on", 1) != 0;
-        var x = GetD(point, "x"); var y = GetD(point, "y");
-        var width = GetD(point, "width"); var height = GetD(point, "height");
+        var on = GetI(args, "on", 1) != 0;
+        var x = GetD(args, "x"); var y = GetD(args, "y");
+        var width = GetD(args, "width"); var height = GetD(args, "height");
 
         if (string.IsNullOrEmpty(name))
             return new { ok = false, kind = "invalid_input", message = "缺少 name（外部参照名）", hint = "xref_list 核对名字" };
@@ -207,10 +207,10 @@ public sealed partial class McpToolEngine
     /// path in one transaction, reloads the xref, and reads back whether it resolved in a second
     /// transaction.
     /// </summary>
-    public object XrefPathFix(JsonElement point)
+    public object XrefPathFix(JsonElement args)
     {
-        var name = (GetS(point, "name", "") ?? "").Trim();
-        var newPath = (GetS(point, "newPath", "") ?? "").Trim();
+        var name = (GetS(args, "name", "") ?? "").Trim();
+        var newPath = (GetS(args, "newPath", "") ?? "").Trim();
 
         if (string.IsNullOrEmpty(name))
             return new { ok = false, kind = "invalid_input", message = "缺少 name", hint = "xref_list 核对名字" };
@@ -295,7 +295,7 @@ public sealed partial class McpToolEngine
     /// <summary>
     /// Runs ListImageDefinitions through RunInDoc.
     /// </summary>
-    public object ImageList(JsonElement point)
+    public object ImageList(JsonElement args)
     {
         return RunInDoc<object>(ListRasterImages);
     }
@@ -305,13 +305,13 @@ public sealed partial class McpToolEngine
     /// image entity in the current space in one transaction. The entity is sized from the file's
     /// pixel count and resolution.
     /// </summary>
-    public object ImageAttach(JsonElement point)
+    public object ImageAttach(JsonElement args)
     {
-        var path = (GetS(point, "path", "") ?? "").Trim();
-        var x = GetD(point, "x"); var y = GetD(point, "y");
+        var path = (GetS(args, "path", "") ?? "").Trim();
+        var x = GetD(args, "x"); var y = GetD(args, "y");
         // scale defaults to 1, must be positive, and multiplies both computed width and height.
-        var scale = GetD(point, "scale", 1);
-        var name = (GetS(point, "name", "") ?? "").Trim();
+        var scale = GetD(args, "scale", 1);
+        var name = (GetS(args, "name", "") ?? "").Trim();
 
         if (string.IsNullOrEmpty(path))
             return new { ok = false, kind = "invalid_input", message = "缺少 path（图片绝对路径）", hint = "支持 CAD 认识的光栅格式：jpg/png/tif/bmp 等" };
@@ -452,9 +452,9 @@ public sealed partial class McpToolEngine
     /// Finds the image definition by case-insensitive name and erases every entity that references
     /// it. It then removes the dictionary entry and erases the definition, all in one transaction.
     /// </summary>
-    public object ImageDetach(JsonElement point)
+    public object ImageDetach(JsonElement args)
     {
-        var name = (GetS(point, "name", "") ?? "").Trim();
+        var name = (GetS(args, "name", "") ?? "").Trim();
         if (string.IsNullOrEmpty(name))
             return new { ok = false, kind = "invalid_input", message = "缺少 name（image_list 里的名字）", hint = "name 是定义名（默认取文件名去扩展名），不是文件路径" };
 
@@ -515,7 +515,7 @@ public sealed partial class McpToolEngine
     /// Lists every PDF, DWF and DGN underlay definition with its paths, load state and the number
     /// of underlay references pointing at it. It also returns a per-kind summary.
     /// </summary>
-    public object UnderlayList(JsonElement point)
+    public object UnderlayList(JsonElement args)
     {
         return RunInDoc<object>(() =>
         {

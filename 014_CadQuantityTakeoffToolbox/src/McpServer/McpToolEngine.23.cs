@@ -84,15 +84,15 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         // 只附第 0 页/图纸项。
 
-        public object UnderlayAttach(JsonElement point)
+        public object UnderlayAttach(JsonElement args)
         {
             // A missing or null argument becomes an empty string; kind is trimmed and lower-cased,
             // so " PDF " passes the check below.
-            string kind = (GetS(point, "kind", "") ?? "").Trim().ToLowerInvariant();
-            string path = (GetS(point, "path", "") ?? "").Trim();
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string kind = (GetS(args, "kind", "") ?? "").Trim().ToLowerInvariant();
+            string path = (GetS(args, "path", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             // With no x, y or scale given, the underlay sits at 0,0 at scale 1.
-            double x = GetD(point, "x", 0), y = GetD(point, "y", 0), scale = GetD(point, "scale", 1);
+            double x = GetD(args, "x", 0), y = GetD(args, "y", 0), scale = GetD(args, "scale", 1);
             // All argument checks run before RunInDoc, so bad input never opens a transaction.
             if (kind != "pdf" && kind != "dwf" && kind != "dgn") return new { ok = false, kind = "invalid_input", message = "kind 只支持 pdf / dwf / dgn，收到：" + kind, hint = "{\"kind\":\"pdf\",\"path\":\"D:\\\\图\\\\A1.pdf\"}" };
             if (string.IsNullOrEmpty(path)) return new { ok = false, kind = "invalid_input", message = "缺少 path（底图文件绝对路径）" };
@@ -183,9 +183,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public object UnderlayDetach(JsonElement point)
+        public object UnderlayDetach(JsonElement args)
         {
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             // An empty name stops here, before any document work.
             if (string.IsNullOrEmpty(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name（underlay_list 里的名字）", hint = "name 是定义名（默认取文件名去扩展名），不是文件路径" };
             return RunInDoc<object>(() =>

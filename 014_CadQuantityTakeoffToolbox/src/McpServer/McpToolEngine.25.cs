@@ -230,17 +230,17 @@ public sealed partial class McpToolEngine
     }
 
     // 新建（或确认）图层并回报其属性
-    private static string EnsureLayerJson(JsonElement point)
+    private static string EnsureLayerJson(JsonElement args)
     {
         var db = CoreApp.DocumentManager.MdiActiveDocument.Database;
         // The name is read separately so the layer record can be fetched after CreateLayer runs.
         // The LayerTable indexer throws if no layer of that name exists at that point.
-        string name = GetS(point, "name", "L");
+        string name = GetS(args, "name", "L");
         using (var tr = db.TransactionManager.StartTransaction())
         {
             // created and warning come straight from CreateLayer and are passed into the JSON
             // unchanged.
-            var (created, warning) = CreateLayer(tr, db, point);
+            var (created, warning) = CreateLayer(tr, db, args);
             var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             var ltr = (LayerTableRecord)tr.GetObject(lt[name], OpenMode.ForRead);
             int color = ltr.Color.ColorIndex;

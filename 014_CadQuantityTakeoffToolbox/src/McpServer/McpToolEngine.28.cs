@@ -181,7 +181,7 @@ private sealed class SummaryInfoWrite
     /// Request object holding title, subject, author, keywords, comments and an optional custom
     /// object.
     /// </summary>
-    public JsonElement point;
+    public JsonElement args;
 
     /// <summary>
     /// Stages every supplied field in a builder seeded from the current summary info, writes the
@@ -220,7 +220,7 @@ private sealed class SummaryInfoWrite
         SopApply("keywords", builder, changed);
         SopApply("comments", builder, changed);
         var customKeys = 0;
-        if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("custom", out var custom) &&
+        if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("custom", out var custom) &&
             custom.ValueKind == JsonValueKind.Object)
             foreach (var kv in custom.EnumerateObject())
             {
@@ -304,12 +304,12 @@ private sealed class SummaryInfoWrite
     }
 
     /// <summary>
-    /// Copies one standard key from point into the builder when SelStr returns a value and records
+    /// Copies one standard key from args into the builder when SelStr returns a value and records
     /// the key in changed; a missing key leaves both untouched.
     /// </summary>
     internal void SopApply(string key, DatabaseSummaryInfoBuilder builder, List<string> changed)
     {
-        var s = SelStr(point, key);
+        var s = SelStr(args, key);
         if (s == null) return;
         switch (key)
         {

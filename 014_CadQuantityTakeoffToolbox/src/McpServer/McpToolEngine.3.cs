@@ -25,19 +25,19 @@ namespace CadQuantityTakeoffToolbox.McpServer
     {
 
         // 线路表：导出为 CSV
-        private object AlignmentTablesExport(JsonElement point)
+        private object AlignmentTablesExport(JsonElement args)
         {
             // ResolveAlignment fills these out variables; a null return means error holds the
             // reason.
             Features.Linear.AlignmentRecord record; Features.Linear.HorizontalAlignment horizontal;
             Features.Linear.VerticalAlignment vertical; string error;
-            if (ResolveAlignment(point, out record, out horizontal, out vertical, out error) is null)
+            if (ResolveAlignment(args, out record, out horizontal, out vertical, out error) is null)
                 return AlignmentError(error);
             // interval falls back to the record's MaxSegment when the request leaves it out.
-            double interval = GetD(point, "interval", record.MaxSegment);
+            double interval = GetD(args, "interval", record.MaxSegment);
             // Any nonzero include_content, given as a number or an integer string, also puts the
             // CSV text into each item; 0 or a missing key keeps the reply to paths and sizes.
-            bool includeContent = AlignmentInt(point, "include_content", 0) != 0;
+            bool includeContent = AlignmentInt(args, "include_content", 0) != 0;
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CadQto", "线路表");
             // CreateDirectory does nothing when the folder already exists, so repeated exports
             // reuse the same folder under local application data.
@@ -49,7 +49,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             var items = new List<Dictionary<string, object>>();
             // crown_slope_pct is a percentage and is divided by 100, so the default 2 becomes
             // 0.02; half_width defaults to 5.
-            var sections = record.BuildCrossSections(horizontal, GetD(point, "crown_slope_pct", 2d) / 100.0, GetD(point, "half_width", 5d));
+            var sections = record.BuildCrossSections(horizontal, GetD(args, "crown_slope_pct", 2d) / 100.0, GetD(args, "half_width", 5d));
             // BuildAll yields pairs of a table tag and its CSV text, and each pair becomes one
             // file.
             foreach (var t in Features.Linear.AlignmentTables.BuildAll(horizontal, vertical, interval, record.CreateConverter(), sections))
@@ -85,13 +85,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// <summary>
         /// Reads an integer option leniently. A JSON number is rounded away from zero, so 1.5 gives
         /// 2 and -1.5 gives -2. A string must be a plain invariant integer, so "3" gives 3 while
-        /// "3.0" gives the fallback. Booleans, null, a missing key or a non-object point also give
+        /// "3.0" gives the fallback. Booleans, null, a missing key or a non-object args also give
         /// the fallback.
         /// </summary>
-        private static int AlignmentInt(JsonElement point, string key, int fallback)
+        private static int AlignmentInt(JsonElement args, string key, int fallback)
         {
             JsonElement value;
-            if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty(key, out value)) return fallback;
+            if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty(key, out value)) return fallback;
             if (value.ValueKind == JsonValueKind.Number) return (int)Math.Round(value.GetDouble(), MidpointRounding.AwayFromZero);
             int parsed;
             if (value.ValueKind == JsonValueKind.String && int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) return parsed;
@@ -112,7 +112,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// result is handed back as built.
         /// </summary>
         private static object ResolveAlignment(
-            JsonElement point,
+            JsonElement args,
             out Features.Linear.AlignmentRecord record,
             out Features.Linear.HorizontalAlignment horizontal,
             out Features.Linear.VerticalAlignment vertical,
@@ -122,7 +122,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             record = null; horizontal = null; vertical = null; error = null;
             var db = AlignmentDatabase();
             if (db == null) { error = "没有打开的文档"; return null; }
-            string id = GetS(point, "id", "");
+            string id = GetS(args, "id", "");
             if (string.IsNullOrEmpty(id)) { error = "缺少 id"; return null; }
             // TryRead sets error itself when it fails, and that error is passed through unchanged.
             if (!Features.Linear.AlignmentStore.TryRead(db, id, out record, out error)) return null;
@@ -164,13 +164,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // 图层：删除/重命名/列出图层状态
-        public object LayerEdit(JsonElement point)
+        public object LayerEdit(JsonElement args)
         {
             // action is trimmed and lower-cased, so " Delete " selects the delete branch; name and
             // value are used exactly as given.
-            string action = (GetS(point, "action", "") ?? "").Trim().ToLowerInvariant();
-            string name = GetS(point, "name", "");
-            string value = GetS(point, "value", "");
+            string action = (GetS(args, "action", "") ?? "").Trim().ToLowerInvariant();
+            string name = GetS(args, "name", "");
+            string value = GetS(args, "value", "");
             return RunInDoc(new Func<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -224,9 +224,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         // 系统变量：读取与白名单设置
 
-        public object SysvarGet(JsonElement point)
+        public object SysvarGet(JsonElement args)
         {
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             // A name that is missing or blank after trimming switches to listing mode, and the
             // reply carries the writable whitelist in alphabetical order.
             if (string.IsNullOrEmpty(name))
@@ -249,13 +249,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Checks run before RunInDoc: the name must be present and in WritableSysvars, and the
         /// value must not be blank, so a rejected request never reaches the document.
         /// </summary>
-        public object SysvarSet(JsonElement point)
+        public object SysvarSet(JsonElement args)
         {
-            string name = (GetS(point, "name", "") ?? "").Trim();
+            string name = (GetS(args, "name", "") ?? "").Trim();
             if (string.IsNullOrEmpty(name)) return new { ok = false, kind = "invalid_input", message = "缺少 name" };
             if (!WritableSysvars.Contains(name))
                 return new { ok = false, kind = "invalid_input", message = name + " 不在可写白名单里", hint = "白名单含：INSUNITS/OSMODE/LTSCALE/DIMSCALE/…；要加请改代码并写测试" };
-            string raw = GetS(point, "value", "");
+            string raw = GetS(args, "value", "");
             if (string.IsNullOrWhiteSpace(raw)) return new { ok = false, kind = "invalid_input", message = "缺少 value" };
             return RunInDoc(new Func<object>(() =>
             {
@@ -288,7 +288,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // 文档：只做 AUDIT
-        public object DrawingAudit(JsonElement point)
+        public object DrawingAudit(JsonElement args)
         {
             return RunInDoc(new Func<object>(() =>
             {
@@ -299,7 +299,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 System.Text.Json.JsonElement fixEl;
                 // Only the JSON literal false turns off fixing; the string "false", 0 or null all
                 // leave fix true.
-                if (point.TryGetProperty("fix", out fixEl) && fixEl.ValueKind == System.Text.Json.JsonValueKind.False) fix = false;
+                if (args.TryGetProperty("fix", out fixEl) && fixEl.ValueKind == System.Text.Json.JsonValueKind.False) fix = false;
                 // Any exception thrown by Audit becomes an engine failure.
                 try { doc.Database.Audit(fix, false); }
                 catch (Exception ex) { return new { ok = false, kind = "engine", message = "AUDIT 失败：" + ex.Message }; }
@@ -311,11 +311,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Works through LayoutManager.Current with no transaction, and any exception from an
         /// action is caught below and reported with the action name.
         /// </summary>
-        public object LayoutEdit(JsonElement point)
+        public object LayoutEdit(JsonElement args)
         {
-            string action = (GetS(point, "action", "") ?? "").Trim().ToLowerInvariant();
-            string name = GetS(point, "name", "");
-            string value = GetS(point, "value", "");
+            string action = (GetS(args, "action", "") ?? "").Trim().ToLowerInvariant();
+            string name = GetS(args, "name", "");
+            string value = GetS(args, "value", "");
             return RunInDoc(new Func<object>(() =>
             {
                 var lm = Autodesk.AutoCAD.DatabaseServices.LayoutManager.Current;
@@ -359,12 +359,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Only string entries of handles are collected; numbers and other kinds in the array are
         /// skipped before the empty check.
         /// </summary>
-        public object GroupCreate(JsonElement point)
+        public object GroupCreate(JsonElement args)
         {
-            string name = GetS(point, "name", "");
+            string name = GetS(args, "name", "");
             var handles = new List<string>();
             JsonElement arr;
-            if (point.TryGetProperty("handles", out arr) && arr.ValueKind == JsonValueKind.Array)
+            if (args.TryGetProperty("handles", out arr) && arr.ValueKind == JsonValueKind.Array)
                 foreach (var el in arr.EnumerateArray())
                     if (el.ValueKind == JsonValueKind.String) handles.Add(el.GetString());
             if (string.IsNullOrWhiteSpace(name) || handles.Count == 0)
@@ -412,7 +412,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Each group's count is its full member count, while handles holds at most the first 50 as
         /// hex strings.
         /// </summary>
-        public object GroupList(JsonElement point)
+        public object GroupList(JsonElement args)
         {
             return RunInDoc(new Func<object>(() =>
             {
@@ -438,9 +438,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// Erasing the group object removes only the group; its member entities stay in the
         /// drawing.
         /// </summary>
-        public object GroupDissolve(JsonElement point)
+        public object GroupDissolve(JsonElement args)
         {
-            string name = GetS(point, "name", "");
+            string name = GetS(args, "name", "");
             return RunInDoc(new Func<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -459,11 +459,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // 实体 XDATA：按句柄读写
-        public object EntityXdataGet(JsonElement point)
+        public object EntityXdataGet(JsonElement args)
         {
             // Only XDATA registered under XlAppName is read; data under other application names is
             // not returned.
-            string handle = GetS(point, "handle", "");
+            string handle = GetS(args, "handle", "");
             return RunInDoc(new Func<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -504,13 +504,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// app defaults to XlAppName when it is blank, and values must be a JSON array; both are
         /// checked before any document work.
         /// </summary>
-        public object EntityXdataSet(JsonElement point)
+        public object EntityXdataSet(JsonElement args)
         {
-            string handle = GetS(point, "handle", "");
-            string app = GetS(point, "app", "");
+            string handle = GetS(args, "handle", "");
+            string app = GetS(args, "app", "");
             if (string.IsNullOrWhiteSpace(app)) app = XlAppName;
             JsonElement values;
-            if (!point.TryGetProperty("values", out values) || values.ValueKind != JsonValueKind.Array)
+            if (!args.TryGetProperty("values", out values) || values.ValueKind != JsonValueKind.Array)
                 return new { ok = false, kind = "invalid_input", message = "values 必须是数组", hint = "[{\"type\":\"string\",\"value\":\"KZ1\"},{\"type\":\"int\",\"value\":3}]" };
             return RunInDoc(new Func<object>(() =>
             {

@@ -15,7 +15,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
     public sealed partial class McpToolEngine
     {
         // M7-D01: measure WITHOUT creating anything.
-        public string EntityMeasure(JsonElement point)
+        public string EntityMeasure(JsonElement args)
         {
             // The whole body, including the response serialization, runs inside RunInDoc.
             return RunInDoc(delegate()
@@ -29,10 +29,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         JsonElement cd, cd2;
                         // Both "from" and "to" must be present for point-to-point mode; with only
                         // one of them the call falls through to handle mode.
-                        if (point.TryGetProperty("from", out cd) && point.TryGetProperty("to", out cd2))
+                        if (args.TryGetProperty("from", out cd) && args.TryGetProperty("to", out cd2))
                         {
-                            Autodesk.AutoCAD.Geometry.Point3d p1 = GetP3(point, "from", "x1", "y1");
-                            Autodesk.AutoCAD.Geometry.Point3d p2 = GetP3(point, "to", "x2", "y2");
+                            Autodesk.AutoCAD.Geometry.Point3d p1 = GetP3(args, "from", "x1", "y1");
+                            Autodesk.AutoCAD.Geometry.Point3d p2 = GetP3(args, "to", "x2", "y2");
                             sp["ok"] = true; sp["distance"] = p1.DistanceTo(p2);
                             // The transaction only reads, so commit and abort leave the drawing
                             // the same.
@@ -41,7 +41,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         }
                         // A null id means the handle did not resolve to an object in this
                         // database.
-                        Autodesk.AutoCAD.DatabaseServices.ObjectId mid = HandleToId(db, GetS(point, "handle", ""));
+                        Autodesk.AutoCAD.DatabaseServices.ObjectId mid = HandleToId(db, GetS(args, "handle", ""));
                         if (!mid.IsNull)
                         {
                             Autodesk.AutoCAD.DatabaseServices.Entity me = (Autodesk.AutoCAD.DatabaseServices.Entity)tr.GetObject(mid, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
@@ -77,7 +77,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                             // reported.
                             try { var ext = ms3 != null ? ((Autodesk.AutoCAD.DatabaseServices.Entity)ms3).GeometricExtents : me.GeometricExtents; var e3 = ext; sp["bbox"] = new Dictionary<string, object> { { "min", P3(e3.MinPoint) }, { "max", P3(e3.MaxPoint) }, { "width", e3.MaxPoint.X - e3.MinPoint.X }, { "height", e3.MaxPoint.Y - e3.MinPoint.Y } }; } catch { }
                             // The handle is echoed lowercased, whatever case the caller sent.
-                            sp["handle"] = GetS(point, "handle", "").ToLowerInvariant(); sp["type"] = me.GetType().Name; sp["ok"] = true;
+                            sp["handle"] = GetS(args, "handle", "").ToLowerInvariant(); sp["type"] = me.GetType().Name; sp["ok"] = true;
                         }
                         else { sp["ok"] = false; sp["error"] = "bad handle"; }
                         tr.Commit();
@@ -89,7 +89,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // M7-D02: atomic edit in one transaction (commit-only-if-clean).
-        public string EntityReplace(JsonElement point)
+        public string EntityReplace(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -100,7 +100,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 {
                     try
                     {
-                        Autodesk.AutoCAD.DatabaseServices.ObjectId id = HandleToId(db, GetS(point, "handle", ""));
+                        Autodesk.AutoCAD.DatabaseServices.ObjectId id = HandleToId(db, GetS(args, "handle", ""));
                         // Returning here leaves the transaction uncommitted, and disposing it
                         // aborts it, so nothing is changed.
                         if (id.IsNull) return JsonSerializer.Serialize(new { ok = false, errors = new[] { "bad handle" } });
@@ -109,11 +109,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
                         // extents throw here, so the catch aborts before anything is erased.
                         _ = old.GeometricExtents.MinPoint;
                         { Autodesk.AutoCAD.DatabaseServices.Entity eW = old; eW.UpgradeOpen(); eW.Erase(); }
-                        string t = GetS(point, "type", "Line");
+                        string t = GetS(args, "type", "Line");
                         // M7-CRIT-4: honour the "params"-wrapper form
                         // ({handle, type, params: {...}}) in addition to the FLAT form.
                         JsonElement replacementParams;
-                        JsonElement buildFrom = point.TryGetProperty("params", out replacementParams) ? replacementParams : point;
+                        JsonElement buildFrom = args.TryGetProperty("params", out replacementParams) ? replacementParams : args;
                         // If the build throws, the catch aborts the transaction and the erase
                         // above is rolled back, so the old entity survives; the edit is all or
                         // nothing.
@@ -131,12 +131,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // M7-D03: find/replace across TEXT & MTEXT without touching dimensions.
-        public string FindReplaceText(JsonElement point)
+        public string FindReplaceText(JsonElement args)
         {
             return RunInDoc(delegate()
             {
                 Autodesk.AutoCAD.DatabaseServices.Database db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-                string find = GetS(point, "find", ""); string repl = GetS(point, "replace", "");
+                string find = GetS(args, "find", ""); string repl = GetS(args, "replace", "");
                 var changed = new System.Collections.Generic.List<string>();
                 using (Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -162,7 +162,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // M7-D04: layer management (5 tools).
-        public string LayerList(JsonElement point)
+        public string LayerList(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -178,7 +178,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public string LayerCreate(JsonElement point)
+        public string LayerCreate(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -187,7 +187,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 {
                     // Creation and property notes come from one call, and both are committed
                     // together.
-                    var (created, notes) = CreateLayer(tr, db, point);
+                    var (created, notes) = CreateLayer(tr, db, args);
                     tr.Commit();
                     return notes == null
                         ? JsonSerializer.Serialize(new { ok = true, created })
@@ -196,12 +196,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public string LayerSetCurrent(JsonElement point)
+        public string LayerSetCurrent(JsonElement args)
         {
             return RunInDoc(delegate()
             {
                 Autodesk.AutoCAD.DatabaseServices.Database db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-                string name = GetS(point, "name", "0");
+                string name = GetS(args, "name", "0");
                 bool frozen;
                 using (Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -222,7 +222,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public string LayerFreeze(JsonElement point, bool freeze)
+        public string LayerFreeze(JsonElement args, bool freeze)
         {
             return RunInDoc(delegate()
             {
@@ -230,7 +230,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 using (Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     Autodesk.AutoCAD.DatabaseServices.LayerTable lt = (Autodesk.AutoCAD.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                    string name = GetS(point, "name", "");
+                    string name = GetS(args, "name", "");
                     if (!lt.Has(name)) { tr.Commit(); return JsonSerializer.Serialize(new { ok = false, error = "layer not found: " + name }); }
                     // HONEST: the CURRENT layer cannot be frozen, so CLAYER is switched to "0" first and the switch is reported.
                     string switchedTo = null;
@@ -248,7 +248,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public string LayerLock(JsonElement point, bool lockIt)
+        public string LayerLock(JsonElement args, bool lockIt)
         {
             return RunInDoc(delegate()
             {
@@ -256,7 +256,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 using (Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     Autodesk.AutoCAD.DatabaseServices.LayerTable lt = (Autodesk.AutoCAD.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                    string name = GetS(point, "name", "");
+                    string name = GetS(args, "name", "");
                     if (!lt.Has(name)) { tr.Commit(); return JsonSerializer.Serialize(new { ok = false, error = "layer not found: " + name }); }
                     Autodesk.AutoCAD.DatabaseServices.LayerTableRecord ltr = (Autodesk.AutoCAD.DatabaseServices.LayerTableRecord)tr.GetObject(lt[name], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
                     ltr.IsLocked = lockIt;
@@ -271,7 +271,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // M7-D05: block inventory.
-        public string BlockList(JsonElement point)
+        public string BlockList(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -289,7 +289,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // M7-D06: entity validation (zero-length lines, duplicate geometry).
-        public string EntityValidate(JsonElement point)
+        public string EntityValidate(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -326,7 +326,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // M7-D07: orthographic SVG view render.
-        public string EntityRender(JsonElement point)
+        public string EntityRender(JsonElement args)
         {
             return RunInDoc(delegate()
             {
@@ -361,7 +361,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     string svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"800\" height=\"800\" viewBox=\"-10 -10 20 20\">\r\n" + string.Join("\r\n", shapes) + "\r\n</svg>";
                     tr.Commit();
                     // "view" is echoed back, but the output is always the top view.
-                    return JsonSerializer.Serialize(new { ok = true, view = GetS(point, "view", "top"), svg, shape_count = shapes.Count, note = "orthographic top view; z ignored" });
+                    return JsonSerializer.Serialize(new { ok = true, view = GetS(args, "view", "top"), svg, shape_count = shapes.Count, note = "orthographic top view; z ignored" });
                 }
             });
         }

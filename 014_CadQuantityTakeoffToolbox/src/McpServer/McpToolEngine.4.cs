@@ -259,14 +259,14 @@ public sealed partial class McpToolEngine
     }
 
     // ---- entity_erase: bulk erase of any number of entities in a single committed
-    // transaction. {point: {handle?, handles?:[...]}}. A missing/bad handle is
+    // transaction. {args: {handle?, handles?:[...]}}. A missing/bad handle is
     // reported per-handle, not thrown.
-    public string EntityErase(JsonElement point)
+    public string EntityErase(JsonElement args)
     {
         // The single handle is put first unless the list already holds it. Contains compares
         // exactly, so "2A" next to "2a" stays as two entries.
-        var handles = ParseHandles(point);
-        var single = GetS(point, "handle");
+        var handles = ParseHandles(args);
+        var single = GetS(args, "handle");
         if (!string.IsNullOrWhiteSpace(single) && !handles.Contains(single)) handles.Insert(0, single);
         // Returns before any transaction is opened when no handle was given.
         if (handles.Count == 0) return JsonSerializer.Serialize(new { ok = false, error = "no handle/handles given" });
@@ -303,13 +303,13 @@ public sealed partial class McpToolEngine
     // handles are only reported. filter: "" = all; "type:<TypeName>" = one entity type;
     // "layer:<LayerName>" = one layer; a bare string is taken as a type name.
     // Only model space is touched.
-    public string EntityClear(JsonElement point)
+    public string EntityClear(JsonElement args)
     {
         // Examples: "type:Line" sets the type filter to "Line", "LAYER: Walls" sets the layer
         // filter to "Walls", and a bare "Circle" is a type. Matches ignore case but compare .NET
         // class names, so "polyline" matches Polyline entities.
-        var filter = GetS(point, "filter").Trim();
-        var dryRun = GetI(point, "dry_run") != 0;
+        var filter = GetS(args, "filter").Trim();
+        var dryRun = GetI(args, "dry_run") != 0;
         // Parse the filter spec once. "type:" restricts by entity type
         // name; "layer:" by layer name; empty = all entities.
         string? typeFilter = null, layerFilter = null;

@@ -22,7 +22,7 @@ namespace CadQuantityTakeoffToolbox.McpServer;
 public sealed partial class McpToolEngine
 {
     // ---- Region / Solid 布尔（GB 建模：墙 − 门／窗／洞口） ----
-    private string BooleanOp(JsonElement point, bool solid)
+    private string BooleanOp(JsonElement args, bool solid)
     {
         // Exceptions from any step are caught below and reported as ok false with the exception
         // message. This includes a handle whose object is not the type the branch casts to.
@@ -34,11 +34,11 @@ public sealed partial class McpToolEngine
                 // Any operation value other than subtract or intersect falls back to union after
                 // lowercasing: "Subtract" selects subtraction, while "xor" or a missing value
                 // unites.
-                var opRaw = GetS(point, "operation", "union").ToLowerInvariant();
+                var opRaw = GetS(args, "operation", "union").ToLowerInvariant();
                 var op = opRaw == "subtract" ? BooleanOperationType.BoolSubtract
                        : opRaw == "intersect" ? BooleanOperationType.BoolIntersect
                        : BooleanOperationType.BoolUnite;
-                var handles = ParseHandles(point);
+                var handles = ParseHandles(args);
                 using var t = db.TransactionManager.StartTransaction();
                 // Unresolvable handles are dropped and order is kept, so the first resolvable
                 // handle becomes the target; with handles a, bad, c the target is a and only c is
@@ -150,16 +150,16 @@ public sealed partial class McpToolEngine
         catch (Exception ex) { return JsonSerializer.Serialize(new { ok = false, error = ex.Message }); }
     }
 
-    public string RegionBoolean(JsonElement point) => BooleanOp(point, false);
-    public string SolidBoolean(JsonElement point) => BooleanOp(point, true);
+    public string RegionBoolean(JsonElement args) => BooleanOp(args, false);
+    public string SolidBoolean(JsonElement args) => BooleanOp(args, true);
 
     // ---- 体积碰撞检测（clash_check） ----
     // 转交 general 功能包里的 clash_check 工具执行，不另建通道。
-    public string ClashCheck(JsonElement point)
+    public string ClashCheck(JsonElement args)
     {
         // A null result is treated as the clash tool being unavailable and becomes a not_found
         // envelope.
-        var raw = ToolboxBridge.ApiCallByToolName("cadqto_general_clash_check", point.GetRawText());
+        var raw = ToolboxBridge.ApiCallByToolName("cadqto_general_clash_check", args.GetRawText());
         if (raw is null)
         {
             return JsonSerializer.Serialize(new Dictionary<string, object?>
@@ -184,7 +184,7 @@ public sealed partial class McpToolEngine
     }
 
     // ---- 平面剖切 Solid3d ----
-    public string SolidSlice(JsonElement point)
+    public string SolidSlice(JsonElement args)
     {
         return RunInDoc(() =>
         {
@@ -193,20 +193,20 @@ public sealed partial class McpToolEngine
             using var t = db.TransactionManager.StartTransaction();
             try
             {
-                var id = HandleToId(db, GetS(point, "handle", ""));
+                var id = HandleToId(db, GetS(args, "handle", ""));
                 // Throws instead of returning, so the catch below builds the error envelope and
                 // the uncommitted transaction writes nothing.
                 if (id.IsNull)
                     throw new ArgumentException("handle not found");
-                var pt = GetP3(point, "point", "px", "py");
-                var normal = GetV(point, "normal", new Vector3d(0, 0, 1));
+                var pt = GetP3(args, "point", "px", "py");
+                var normal = GetV(args, "normal", new Vector3d(0, 0, 1));
                 // A zero-length normal is rejected before GetNormal, because a zero vector cannot
                 // be scaled to unit length. The normal defaults to +Z, so a horizontal cut needs
                 // only a point.
                 if (normal.Length < GeomTolAng)
                     throw new ArgumentException("normal cannot be zero");
                 normal = normal.GetNormal();
-                var keep = GetS(point, "keep", "both").ToLowerInvariant();
+                var keep = GetS(args, "keep", "both").ToLowerInvariant();
                 if (keep != "both" && keep != "positive" && keep != "negative")
                     throw new ArgumentException("keep must be both|positive|negative");
 
@@ -296,14 +296,14 @@ public sealed partial class McpToolEngine
     }
 
     // ---- 分解 / 清理 ----
-    public string Explode(JsonElement point)
+    public string Explode(JsonElement args)
     {
         return RunInDoc(() =>
         {
             var doc = AutoCadApplication.DocumentManager.MdiActiveDocument;
             var db = doc.Database;
             using var t = db.TransactionManager.StartTransaction();
-            var id = HandleToId(db, GetS(point, "handle", ""));
+            var id = HandleToId(db, GetS(args, "handle", ""));
             // Returns before any write, so the transaction is disposed without a commit.
             if (id.IsNull) return JsonSerializer.Serialize(new { ok = false, error = "bad handle" });
             var ent = (Entity)t.GetObject(id, OpenMode.ForWrite);
@@ -332,7 +332,7 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public string Purge(JsonElement point)
+    public string Purge(JsonElement args)
     {
         return RunInDoc(() =>
         {
@@ -409,7 +409,7 @@ public sealed partial class McpToolEngine
     /// Nested begins reuse the existing id and send nothing, so _changeDepth is only ever 0 or 1,
     /// and a single commit or rollback closes everything opened since the first begin.
     /// </summary>
-    public object? ChangeBegin(JsonElement point)
+    public object? ChangeBegin(JsonElement args)
     {
         if (AutoCadApplication.DocumentManager.MdiActiveDocument is null)
             return new { ok = false, kind = "no_document", message = "没有打开的图纸" };
@@ -448,7 +448,7 @@ public sealed partial class McpToolEngine
         };
     }
 
-    public object? ChangeCommit(JsonElement point)
+    public object? ChangeCommit(JsonElement args)
     {
         if (AutoCadApplication.DocumentManager.MdiActiveDocument is null)
             return new { ok = false, kind = "no_document", message = "没有打开的图纸" };
@@ -474,7 +474,7 @@ public sealed partial class McpToolEngine
         return new { ok = true, changeId = id, committed = true, script = UndoScriptDiagnostics(result) };
     }
 
-    public object? ChangeRollback(JsonElement point)
+    public object? ChangeRollback(JsonElement args)
     {
         if (AutoCadApplication.DocumentManager.MdiActiveDocument is null)
             return new { ok = false, kind = "no_document", message = "没有打开的图纸" };

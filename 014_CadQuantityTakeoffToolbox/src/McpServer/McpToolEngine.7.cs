@@ -41,17 +41,17 @@ namespace CadQuantityTakeoffToolbox.McpServer
         /// optionally flags unexpected kinds. Everything found is returned in one report rather
         /// than stopping at the first failure.
         /// </summary>
-        public object ModelCheckSpec(JsonElement point)
+        public object ModelCheckSpec(JsonElement args)
         {
             // An absent, non-array or empty expect is rejected before the model is read.
-            if (!point.TryGetProperty("expect", out var expect) || expect.ValueKind != JsonValueKind.Array || expect.GetArrayLength() == 0)
+            if (!args.TryGetProperty("expect", out var expect) || expect.ValueKind != JsonValueKind.Array || expect.GetArrayLength() == 0)
                 return new { ok = false, kind = "invalid_input", message = "expect 必须是非空数组", hint = "每项：{kind, code?, count?, minVolume?, maxVolume?}" };
 
             // The tolerance is relative. With the default 0.02, minVolume 10 accepts volumes down
             // to 9.8 and maxVolume 10 accepts volumes up to 10.2.
-            double volTol = GetD(point, "volumeTolerance", 0.02);
+            double volTol = GetD(args, "volumeTolerance", 0.02);
             // Only a JSON true turns strict on; a string "true" or the number 1 leaves it off.
-            bool strict = point.TryGetProperty("strict", out var sEl) && sEl.ValueKind == JsonValueKind.True;
+            bool strict = args.TryGetProperty("strict", out var sEl) && sEl.ValueKind == JsonValueKind.True;
 
             // 复用 civil.model.list（它已经在加载过 cadqto.civil 的进程里）
             var model = JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(ToolboxBridge.ApiCall("civil.model.list", "{\"limit\":2000}"))).RootElement;
@@ -166,7 +166,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // =====================================================================
         // layout.list —— 列出图纸布局, 含布局名/标签序/是否模型空间/是否当前布局。
         // 村工交付常常不只一个布局(比如模型+图纸), 这是确认"当前交付的是哪份图"的前提。
-        public object LayoutList(System.Text.Json.JsonElement point)
+        public object LayoutList(System.Text.Json.JsonElement args)
         {
             // The document work runs through RunInDoc, and its returned object becomes the tool
             // result.
@@ -217,7 +217,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         // xref.list —— 列出外部参照(外部底图/附件)。图纸交付正确性的一半是"外部参照是否加载、路径是否错"。
-        public object XrefList(System.Text.Json.JsonElement point)
+        public object XrefList(System.Text.Json.JsonElement args)
         {
             // Each external-reference block definition becomes one entry, whether or not its file
             // currently loads.
@@ -275,11 +275,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //   - xref.attach  ：把一张外部 DWG 附着成外部参照(Database.AttachXref)。
         //                    不改原图。附着是编排层的显式意图。
         //   - xref.reload  ：重载已附着外部参照(Database.ReloadXrefs)。纯刷新, 无数据变更。
-        public object XrefAttach(System.Text.Json.JsonElement point)
+        public object XrefAttach(System.Text.Json.JsonElement args)
         {
             // The path is validated before entering the document context, so a missing file is
             // reported without touching the drawing.
-            string path = GetS(point, "path", "");
+            string path = GetS(args, "path", "");
             if (string.IsNullOrWhiteSpace(path)) return new { ok = false, kind = "invalid_input", message = "缺少 path（要附着的 DWG）" };
             if (!File.Exists(path)) return new { ok = false, kind = "not_found", message = "文件不存在：" + path };
             return RunInDoc<object>(() =>
@@ -287,7 +287,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return new { ok = false, kind = "no_document", message = "没有打开的图纸" };
                 var db = doc.Database;
-                string name = GetS(point, "name", "");
+                string name = GetS(args, "name", "");
                 // Without a name, the file name without its extension is used. For example,
                 // E:\base\site.dwg attaches as site.
                 if (string.IsNullOrWhiteSpace(name)) name = Path.GetFileNameWithoutExtension(path);
@@ -318,11 +318,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
             });
         }
 
-        public object XrefReload(System.Text.Json.JsonElement point)
+        public object XrefReload(System.Text.Json.JsonElement args)
         {
             // Matching is by exact definition name, ignoring case. A blank name reloads every
             // external reference in the drawing.
-            string name = GetS(point, "name", ""); // 留空 = 重载全部
+            string name = GetS(args, "name", ""); // 留空 = 重载全部
             return RunInDoc<object>(() =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -377,17 +377,17 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //   limit     最多导出多少行(默认 5000, 防爆)
         //   columns   可选字符串数组, 覆盖默认列集合
 
-        public object DataExcelRoundtrip(JsonElement point)
+        public object DataExcelRoundtrip(JsonElement args)
         {
             // Action is trimmed and lowercased, so " Export " is accepted. A missing key and a
             // blank value give the same error.
-            string action = (ReadStr(point, "action", out var hasAction) ?? "").Trim().ToLowerInvariant();
+            string action = (ReadStr(args, "action", out var hasAction) ?? "").Trim().ToLowerInvariant();
             if (!hasAction || action.Length == 0) return new { ok = false, kind = "invalid_input", message = "缺少 action", hint = "合法值：export / read / import" };
             // The whitelist is checked before any path work, so a wrong action is reported first.
             if (action != "export" && action != "read" && action != "import")
                 return new { ok = false, kind = "invalid_input", message = "action 非法：" + action, hint = "合法值：export / read / import" };
 
-            string path = (ReadStr(point, "path", out var hasPath) ?? "").Trim();
+            string path = (ReadStr(args, "path", out var hasPath) ?? "").Trim();
             if (!hasPath || path.Length == 0) return new { ok = false, kind = "invalid_input", message = "缺少 path（xlsx 路径）", hint = "用绝对路径，例如 E:\\out\\量.xlsx" };
             // Only characters invalid anywhere in a path are rejected here. Existence and
             // writability are left to each action.
@@ -399,7 +399,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             if (ext != ".xlsx") return new { ok = false, kind = "invalid_input", message = "只支持 .xlsx，收到：" + ext, hint = "老式 .xls（二进制）不支持；请先在 Excel 里另存为 .xlsx" };
 
             // A missing or blank sheet name falls back to Sheet1.
-            string sheet = (ReadStr(point, "sheet", out _) ?? "Sheet1").Trim();
+            string sheet = (ReadStr(args, "sheet", out _) ?? "Sheet1").Trim();
             if (sheet.Length == 0) sheet = "Sheet1";
             const string illegalSheet = "[]:*?/\\";
             // Sheet names are checked against Excel's forbidden characters, and the first
@@ -410,17 +410,17 @@ namespace CadQuantityTakeoffToolbox.McpServer
             bool overwrite = false;
             // Overwrite is parsed only when present. A malformed value returns TryReadBool's
             // message instead of silently defaulting to false.
-            if (point.TryGetProperty("overwrite", out _) && !TryReadBool(point, "overwrite", out overwrite, out var oErr))
+            if (args.TryGetProperty("overwrite", out _) && !TryReadBool(args, "overwrite", out overwrite, out var oErr))
                 return new { ok = false, kind = "invalid_input", message = oErr };
 
             // Export runs before the existence check because it creates the file. Read and import
             // require an existing workbook.
-            if (action == "export") return XlExport(point, path, sheet, overwrite);
+            if (action == "export") return XlExport(args, path, sheet, overwrite);
             if (!File.Exists(path)) return new { ok = false, kind = "invalid_input", message = "文件不存在：" + path, hint = "export 会创建它；read/import 需要一个已存在的 xlsx" };
-            return action == "read" ? XlReadAction(point, path, sheet) : XlImport(point, path, sheet);
+            return action == "read" ? XlReadAction(args, path, sheet) : XlImport(args, path, sheet);
         }
 
-        object XlExport(JsonElement point, string path, string sheet, bool overwrite)
+        object XlExport(JsonElement args, string path, string sheet, bool overwrite)
         {
             // Refusing an existing target happens before any drawing work, so a refused export
             // costs nothing.
@@ -429,11 +429,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
             // Source is lowercased, so blockAttributes from the caller matches blockattributes
             // here.
-            string source = (ReadStr(point, "source", out _) ?? "entities").Trim().ToLowerInvariant();
+            string source = (ReadStr(args, "source", out _) ?? "entities").Trim().ToLowerInvariant();
             if (source != "entities" && source != "blockattributes" && source != "table")
                 return new { ok = false, kind = "invalid_input", message = "source 非法：" + source, hint = "合法值：entities / blockattributes / table" };
 
-            string layer = (ReadStr(point, "layer", out var hasLayer) ?? "").Trim();
+            string layer = (ReadStr(args, "layer", out var hasLayer) ?? "").Trim();
             // An absent layer becomes null, meaning no layer filter. A layer that is present but
             // blank stays an empty string.
             if (!hasLayer) layer = null;
@@ -441,7 +441,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             int limit = 5000;
             // Limit must be a positive JSON integer that fits in Int32. Values such as 2.5, 0 or
             // "100" are rejected rather than coerced.
-            if (point.TryGetProperty("limit", out var limitEl))
+            if (args.TryGetProperty("limit", out var limitEl))
             {
                 if (limitEl.ValueKind != JsonValueKind.Number || !limitEl.TryGetInt32(out var limitVal) || limitVal <= 0) return new { ok = false, kind = "invalid_input", message = "limit 需要正整数" };
                 limit = limitVal;
@@ -450,7 +450,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             List<string> columns = null;
             // Columns must all be strings, or the request fails. An empty array falls back to the
             // default column set for the chosen source.
-            if (point.TryGetProperty("columns", out var colEl))
+            if (args.TryGetProperty("columns", out var colEl))
             {
                 if (colEl.ValueKind != JsonValueKind.Array) return new { ok = false, kind = "invalid_input", message = "columns 需要字符串数组" };
                 columns = new List<string>();

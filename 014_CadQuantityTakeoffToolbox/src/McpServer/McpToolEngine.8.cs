@@ -206,7 +206,7 @@ public sealed partial class McpToolEngine
     // ---------------------------------------- 读 .xlsx 预览 / 把 Excel 表回填到 CAD 实体 --------------
     // 回填按键列（默认 handle，即 inspect 产出的那一列）找实体；
     // target=attribute 只改块属性，target=xdata 只改扩展数据（注册名 CADQTO）—— 两种互不污染。
-    private object XlReadAction(JsonElement point, string path, string sheet)
+    private object XlReadAction(JsonElement args, string path, string sheet)
     {
         // Import uses the same XlTryRead parsing, so a file that previews here also reads there.
         if (!XlTryRead(path, sheet, out List<string[]> raw, out string? err))
@@ -214,7 +214,7 @@ public sealed partial class McpToolEngine
         bool hasHeader = true;
         // hasHeader defaults to true when absent. It is validated only when present, so a
         // non-boolean value is rejected rather than ignored.
-        if (point.TryGetProperty("hasHeader", out _) && !TryReadBool(point, "hasHeader", out hasHeader, out string? e1))
+        if (args.TryGetProperty("hasHeader", out _) && !TryReadBool(args, "hasHeader", out hasHeader, out string? e1))
             return new { ok = false, kind = "invalid_input", message = e1 };
         // With hasHeader false the first sheet row counts as data and columns comes back empty. An
         // empty sheet gives rows 0 and an empty preview either way.
@@ -244,21 +244,21 @@ public sealed partial class McpToolEngine
     /// Import validates every argument and reads and checks the sheet before entering RunInDoc, so
     /// bad input returns without touching the document.
     /// </summary>
-    private object XlImport(JsonElement point, string path, string sheet)
+    private object XlImport(JsonElement args, string path, string sheet)
     {
         // A blank or missing keyColumn falls back to handle, the column the entity, attribute and
         // table scans emit.
-        string keyColumn = (ReadStr(point, "keyColumn", out _) ?? "handle").Trim();
+        string keyColumn = (ReadStr(args, "keyColumn", out _) ?? "handle").Trim();
         if (keyColumn.Length == 0) keyColumn = "handle";
-        string valueColumn = (ReadStr(point, "valueColumn", out bool hasVal) ?? "").Trim();
+        string valueColumn = (ReadStr(args, "valueColumn", out bool hasVal) ?? "").Trim();
         if (!hasVal || valueColumn.Length == 0)
             return new { ok = false, kind = "invalid_input", message = "import 缺少 valueColumn（要写入哪一列的值）",
                 hint = "例如 {\"action\":\"import\",\"valueColumn\":\"value\"}" };
         // target is lowercased, so "XData" and "xdata" are both accepted.
-        string target = (ReadStr(point, "target", out _) ?? "attribute").Trim().ToLowerInvariant();
+        string target = (ReadStr(args, "target", out _) ?? "attribute").Trim().ToLowerInvariant();
         if (target != "attribute" && target != "xdata")
             return new { ok = false, kind = "invalid_input", message = "target 非法：" + target, hint = "合法值：attribute（块属性）/ xdata（扩展数据）" };
-        string attributeTag = (ReadStr(point, "attributeTag", out bool hasTag) ?? "").Trim();
+        string attributeTag = (ReadStr(args, "attributeTag", out bool hasTag) ?? "").Trim();
         // attributeTag is required only for attribute; for xdata it is read but never used.
         if (target == "attribute" && (!hasTag || attributeTag.Length == 0))
             return new { ok = false, kind = "invalid_input", message = "target=attribute 时缺少 attributeTag（写哪个 Tag 的属性）",

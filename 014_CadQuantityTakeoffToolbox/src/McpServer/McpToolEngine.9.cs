@@ -265,29 +265,29 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>比对当前图与另一张 DWG/DXF 的实体差异；对比图只读打开。</summary>
-        public object DrawingCompare(JsonElement point)
+        public object DrawingCompare(JsonElement args)
         {
             // The has flag separates a missing path from one that is present but blank after
             // trimming, and both are rejected.
-            string path = (ReadStr(point, "path", out bool has) ?? "").Trim();
+            string path = (ReadStr(args, "path", out bool has) ?? "").Trim();
             if (!has || path.Length == 0)
                 return new { ok = false, kind = "invalid_input", message = "缺少 path（要比对的 DWG 路径）", hint = "传绝对路径；对比图只会被只读打开，不会被修改" };
 
             // Mode and detail are lowercased before checking, so "Geometry" is accepted. Mode is
             // later passed to both entity collection and pairing.
-            string mode = (ReadStr(point, "mode", out _) ?? "all").Trim().ToLowerInvariant();
+            string mode = (ReadStr(args, "mode", out _) ?? "all").Trim().ToLowerInvariant();
             if (mode != "all" && mode != "geometry" && mode != "text" && mode != "property")
                 return new { ok = false, kind = "invalid_input", message = "mode 非法：" + mode, hint = "合法值：all / geometry / text / property" };
-            string detail = (ReadStr(point, "detail", out _) ?? "summary").Trim().ToLowerInvariant();
+            string detail = (ReadStr(args, "detail", out _) ?? "summary").Trim().ToLowerInvariant();
             if (detail != "summary" && detail != "items")
                 return new { ok = false, kind = "invalid_input", message = "detail 非法：" + detail, hint = "合法值：summary（只给计数）/ items（带明细）" };
             bool includeXrefs = false;
             // includeXrefs is parsed only when present. Left false, it drops xref and overlay
             // block references, underlays and raster images from both drawings.
-            if (point.TryGetProperty("includeXrefs", out _) && !TryReadBool(point, "includeXrefs", out includeXrefs, out string err))
+            if (args.TryGetProperty("includeXrefs", out _) && !TryReadBool(args, "includeXrefs", out includeXrefs, out string err))
                 return new { ok = false, kind = "invalid_input", message = err };
             double tolerance = GeomTolLen;
-            if (point.TryGetProperty("tolerance", out JsonElement tolJ))
+            if (args.TryGetProperty("tolerance", out JsonElement tolJ))
             {
                 double tv;
                 // Tolerance accepts a JSON number or a numeric string read with the invariant
@@ -301,7 +301,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 tolerance = tv;
             }
             int limit = 200;
-            if (point.TryGetProperty("limit", out JsonElement limJ))
+            if (args.TryGetProperty("limit", out JsonElement limJ))
             {
                 // Limit must be a JSON number that fits an int and is above zero, so "50" given as
                 // a string, 2.5, or 0 are rejected. It only caps the detail lists.
@@ -309,7 +309,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 limit = lv;
             }
             System.Collections.Generic.List<string> layers = null;
-            if (point.TryGetProperty("layers", out JsonElement layJ))
+            if (args.TryGetProperty("layers", out JsonElement layJ))
             {
                 if (layJ.ValueKind != JsonValueKind.Array) return new { ok = false, kind = "invalid_input", message = "layers 需要字符串数组（支持 * 通配）" };
                 layers = new System.Collections.Generic.List<string>();

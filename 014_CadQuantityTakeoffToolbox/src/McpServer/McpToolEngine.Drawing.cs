@@ -20,13 +20,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 四个角都给时就是"set"模式（四个角都给才写）。
 
         /// <summary>读/写图形界限：不带角点 = 读 Limmin/Limmax；带 minx/miny/maxx/maxy = 写</summary>
-        public object DrawingLimits(JsonElement point)
+        public object DrawingLimits(JsonElement args)
         {
             // The four flags say which corner keys were present. A read-only call passes none of
             // them, and then the coordinates are never used.
             double minx = 0, miny = 0, maxx = 0, maxy = 0;
-            bool has1 = StyNum(point, "minx", out minx), has2 = StyNum(point, "miny", out miny),
-                 has3 = StyNum(point, "maxx", out maxx), has4 = StyNum(point, "maxy", out maxy);
+            bool has1 = StyNum(args, "minx", out minx), has2 = StyNum(args, "miny", out miny),
+                 has3 = StyNum(args, "maxx", out maxx), has4 = StyNum(args, "maxy", out maxy);
             bool anyGiven = has1 || has2 || has3 || has4;
             bool allGiven = has1 && has2 && has3 && has4;
             // A partial set is rejected before the document is touched. For example, sending only
@@ -81,6 +81,6 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // 一图式健康报告：在文档上下文里跑一遍体检编排。
 
         /// <summary>一图式健康报告（在当前文档上下文中执行）</summary>
-        public object QaHealthReport(JsonElement point) => RunInDoc<object>(QaHealthReportCore);
+        public object QaHealthReport(JsonElement args) => RunInDoc<object>(QaHealthReportCore);
     }
 }

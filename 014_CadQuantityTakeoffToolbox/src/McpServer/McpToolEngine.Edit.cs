@@ -31,16 +31,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
   {
     // ───────── entity_array ─────────
 
-    public object EntityArray(JsonElement point)
+    public object EntityArray(JsonElement args)
     {
-      string kind = GetS(point, "kind", "");
+      string kind = GetS(args, "kind", "");
       // A blank or missing kind falls back to rect, and other values are trimmed and lower-cased,
       // so " Polar " becomes "polar" while "circle" is rejected just below.
       string mode = string.IsNullOrWhiteSpace(kind) ? "rect" : kind.Trim().ToLowerInvariant();
-      List<string> handles = ParseNameArray(point, "handles");
+      List<string> handles = ParseNameArray(args, "handles");
       // The out coordinates are discarded because an array needs no pick point; a non-null
       // precheck result is returned unchanged and ends the call.
-      var early = PrecheckCommandTool("entity_array", point, handles, true, out _, out _);
+      var early = PrecheckCommandTool("entity_array", args, handles, true, out _, out _);
       if (early != null) return early;
 
       if (mode != "rect" && mode != "polar")
@@ -48,18 +48,18 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
       // These three timings feed every driver wait below: gapMs and pollMs go to CmdDriver, and
       // timeoutMs bounds the final quiet-wait.
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       int rows = 0, cols = 0, count = 0;
       double rowSpacing = 0, colSpacing = 0, fillAngle = 360, cx = 0, cy = 0;
       if (mode == "rect")
       {
-        rows = GetI(point, "rows", 0);
-        cols = GetI(point, "cols", 0);
-        rowSpacing = GetD(point, "rowSpacing", 0);
-        colSpacing = GetD(point, "colSpacing", 0);
+        rows = GetI(args, "rows", 0);
+        cols = GetI(args, "cols", 0);
+        rowSpacing = GetD(args, "rowSpacing", 0);
+        colSpacing = GetD(args, "colSpacing", 0);
         if (rows < 1 || cols < 1) return EditFail("invalid_input", "rect 需要 rows>=1 且 cols>=1", "例如 {rows:2, cols:3}");
         // Each spacing is tested on its own against GeomTolAng, so rows 2, cols 3, rowSpacing 0 is
         // refused, while rowSpacing -500 is accepted and lays the rows the other way.
@@ -69,12 +69,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
       }
       else
       {
-        count = GetI(point, "count", 0);
-        fillAngle = GetD(point, "fillAngle", 360);
+        count = GetI(args, "count", 0);
+        fillAngle = GetD(args, "fillAngle", 360);
         // The centre defaults to NaN rather than 0, so a missing centre cannot silently become the
         // origin; RequirePoints receives the NaN and decides.
-        cx = GetD(point, "centerX", double.NaN);
-        cy = GetD(point, "centerY", double.NaN);
+        cx = GetD(args, "centerX", double.NaN);
+        cy = GetD(args, "centerY", double.NaN);
         if (count < 2) return EditFail("invalid_input", "polar 需要 count>=2", "例如 {count:8, fillAngle:360}");
         var ptErr = RequirePoints("entity_array(polar)", cx, cy);
         if (ptErr != null) return ptErr;
@@ -165,20 +165,20 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
     // ───────── entity_trim / entity_extend ─────────
 
-    public object EntityTrim(JsonElement point)
+    public object EntityTrim(JsonElement args)
     {
-      List<string> handles = ParseNameArray(point, "handles");
-      List<string> targets = ParseNameArray(point, "targets");
+      List<string> handles = ParseNameArray(args, "handles");
+      List<string> targets = ParseNameArray(args, "targets");
       // Trim takes its pick point from the precheck's out coordinates; RequirePoints then rejects
       // them before any selection or command happens.
-      var early = PrecheckCommandTool("entity_trim", point, handles, true, out double px, out double py);
+      var early = PrecheckCommandTool("entity_trim", args, handles, true, out double px, out double py);
       if (early != null) return early;
       var ptErr = RequirePoints("entity_trim", px, py);
       if (ptErr != null) return ptErr;
 
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       // The cutting edges are what gets preselected; the targets list is read only to count it for
       // the result.
@@ -213,20 +213,20 @@ namespace CadQuantityTakeoffToolbox.McpServer
         MarkGeometryUnverified(new Dictionary<string, object> { ["cuttingEdges"] = handles.Count, ["targets"] = targets.Count }));
     }
 
-    public object EntityExtend(JsonElement point)
+    public object EntityExtend(JsonElement args)
     {
-      List<string> handles = ParseNameArray(point, "handles");
-      List<string> targets = ParseNameArray(point, "targets");
+      List<string> handles = ParseNameArray(args, "handles");
+      List<string> targets = ParseNameArray(args, "targets");
       // This follows the same flow as trim. The preselected handles serve as boundaries, and the
       // precheck point picks the object to extend.
-      var early = PrecheckCommandTool("entity_extend", point, handles, true, out double px, out double py);
+      var early = PrecheckCommandTool("entity_extend", args, handles, true, out double px, out double py);
       if (early != null) return early;
       var ptErr = RequirePoints("entity_extend", px, py);
       if (ptErr != null) return ptErr;
 
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       string pickFail = TryPickFirst(handles, 4000);
       if (pickFail != null) return EditFail("selection_failed", pickFail, "确认边界句柄有效，且 PICKFIRST=1");
@@ -259,31 +259,31 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
     // ───────── entity_fillet / entity_chamfer ─────────
 
-    public object EntityFillet(JsonElement point)
+    public object EntityFillet(JsonElement args)
     {
-      List<string> handles = ParseNameArray(point, "handles");
-      string h1 = GetS(point, "h1", ""), h2 = GetS(point, "h2", "");
+      List<string> handles = ParseNameArray(args, "handles");
+      string h1 = GetS(args, "h1", ""), h2 = GetS(args, "h2", "");
       // h1 and h2 are appended after the handles array when they are not blank, and this merged
       // list only appears in the result; the two points decide what gets filleted.
       if (!string.IsNullOrWhiteSpace(h1)) handles.Add(h1);
       if (!string.IsNullOrWhiteSpace(h2)) handles.Add(h2);
       // A null handle list and false are passed because fillet selects by point, and the
       // precheck's point outputs are discarded.
-      var early = PrecheckCommandTool("entity_fillet", point, null, false, out double _, out double _);
+      var early = PrecheckCommandTool("entity_fillet", args, null, false, out double _, out double _);
       if (early != null) return early;
 
-      double radius = GetD(point, "radius", double.NaN);
-      double p1x = GetD(point, "p1x", double.NaN), p1y = GetD(point, "p1y", double.NaN);
-      double p2x = GetD(point, "p2x", double.NaN), p2y = GetD(point, "p2y", double.NaN);
+      double radius = GetD(args, "radius", double.NaN);
+      double p1x = GetD(args, "p1x", double.NaN), p1y = GetD(args, "p1y", double.NaN);
+      double p2x = GetD(args, "p2x", double.NaN), p2y = GetD(args, "p2y", double.NaN);
       var ptErr = RequirePoints("entity_fillet", radius, p1x, p1y, p2x, p2y);
       if (ptErr != null) return ptErr;
       // The sign check comes after RequirePoints, so a missing radius (NaN) is reported there
       // first; a radius of 0 is allowed.
       if (radius < 0) return EditFail("invalid_input", "radius 不能是负值", "0 = 直角连接（相当于延长相交）");
 
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       // FILLET 的选择由点决定（两个点各落在一条线上），PICKFIRST 清掉以免混淆。
       string pickFail = TryClearPickFirst(3000);
@@ -319,27 +319,27 @@ namespace CadQuantityTakeoffToolbox.McpServer
         MarkGeometryUnverified(new Dictionary<string, object> { ["radius"] = radius, ["handles"] = handles }));
     }
 
-    public object EntityChamfer(JsonElement point)
+    public object EntityChamfer(JsonElement args)
     {
-      string h1 = GetS(point, "h1", ""), h2 = GetS(point, "h2", "");
-      List<string> handles = ParseNameArray(point, "handles");
+      string h1 = GetS(args, "h1", ""), h2 = GetS(args, "h2", "");
+      List<string> handles = ParseNameArray(args, "handles");
       if (!string.IsNullOrWhiteSpace(h1)) handles.Add(h1);
       if (!string.IsNullOrWhiteSpace(h2)) handles.Add(h2);
-      var early = PrecheckCommandTool("entity_chamfer", point, null, false, out double _, out double _);
+      var early = PrecheckCommandTool("entity_chamfer", args, null, false, out double _, out double _);
       if (early != null) return early;
 
       // Both distances default to NaN, so either one missing is caught by RequirePoints together
       // with the four coordinates; zero passes the sign check below.
-      double d1 = GetD(point, "d1", double.NaN), d2 = GetD(point, "d2", double.NaN);
-      double p1x = GetD(point, "p1x", double.NaN), p1y = GetD(point, "p1y", double.NaN);
-      double p2x = GetD(point, "p2x", double.NaN), p2y = GetD(point, "p2y", double.NaN);
+      double d1 = GetD(args, "d1", double.NaN), d2 = GetD(args, "d2", double.NaN);
+      double p1x = GetD(args, "p1x", double.NaN), p1y = GetD(args, "p1y", double.NaN);
+      double p2x = GetD(args, "p2x", double.NaN), p2y = GetD(args, "p2y", double.NaN);
       var ptErr = RequirePoints("entity_chamfer", d1, d2, p1x, p1y, p2x, p2y);
       if (ptErr != null) return ptErr;
       if (d1 < 0 || d2 < 0) return EditFail("invalid_input", "倒角距离不能是负值", "两个距离都为 0 表示只延长相交");
 
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       var pickFail = TryClearPickFirst(3000);
       if (pickFail != null) return EditFail("selection_failed", pickFail);
@@ -379,18 +379,18 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
     // ───────── entity_join / entity_break ─────────
 
-    public object EntityJoin(JsonElement point)
+    public object EntityJoin(JsonElement args)
     {
-      List<string> handles = ParseNameArray(point, "handles");
-      var early = PrecheckCommandTool("entity_join", point, handles, true, out double _, out double _);
+      List<string> handles = ParseNameArray(args, "handles");
+      var early = PrecheckCommandTool("entity_join", args, handles, true, out double _, out double _);
       if (early != null) return early;
       // The count is checked after the precheck, so an empty handle list gets the precheck's
       // answer, while a single handle gets this message.
       if (handles.Count < 2) return EditFail("invalid_input", "JOIN 至少需要 2 个句柄", "把要合并的对象句柄都放进 handles");
 
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       string pickFail = TryPickFirst(handles, 4000);
       if (pickFail != null) return EditFail("selection_failed", pickFail, "确认句柄有效，且 PICKFIRST=1");
@@ -421,16 +421,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
         MarkGeometryUnverified(new Dictionary<string, object> { ["requested"] = handles.Count }));
     }
 
-    public object EntityBreak(JsonElement point)
+    public object EntityBreak(JsonElement args)
     {
-      string handle = GetS(point, "handle", "");
+      string handle = GetS(args, "handle", "");
       // The handle is read but not passed to the precheck, which is called without handles, so the
       // object under p1 is what gets broken.
-      var early = PrecheckCommandTool("entity_break", point, null, false, out double _, out double _);
+      var early = PrecheckCommandTool("entity_break", args, null, false, out double _, out double _);
       if (early != null) return early;
 
-      double p1x = GetD(point, "p1x", double.NaN), p1y = GetD(point, "p1y", double.NaN);
-      double p2x = GetD(point, "p2x", double.NaN), p2y = GetD(point, "p2y", double.NaN);
+      double p1x = GetD(args, "p1x", double.NaN), p1y = GetD(args, "p1y", double.NaN);
+      double p2x = GetD(args, "p2x", double.NaN), p2y = GetD(args, "p2y", double.NaN);
       var ptErr = RequirePoints("entity_break", p1x, p1y, p2x, p2y);
       if (ptErr != null) return ptErr;
       // Both axes must fall within GeomTolAng for the points to count as the same point; (10,0)
@@ -438,9 +438,9 @@ namespace CadQuantityTakeoffToolbox.McpServer
       if (Math.Abs(p1x - p2x) < GeomTolAng && Math.Abs(p1y - p2y) < GeomTolAng)
         return EditFail("invalid_input", "两个打断点重合 —— 那样只会把对象切成两段而看不到缺口", "两点之间要留实际长度");
 
-      int gapMs = GetI(point, "gapMs", 250);
-      int pollMs = GetI(point, "pollMs", 1500);
-      int timeoutMs = GetI(point, "timeoutMs", 20000);
+      int gapMs = GetI(args, "gapMs", 250);
+      int pollMs = GetI(args, "pollMs", 1500);
+      int timeoutMs = GetI(args, "timeoutMs", 20000);
 
       // The selection is cleared so that BREAK takes its object from the p1 pick, not from a
       // leftover implied selection.

@@ -224,9 +224,9 @@ public sealed partial class McpToolEngine
     }
 
     // ------------------------------------------------------------------ layout_pagesetup_get
-    public object? LayoutPageSetupGet(JsonElement point)
+    public object? LayoutPageSetupGet(JsonElement args)
     {
-        string name = GetS(point, "layout", "");
+        string name = GetS(args, "layout", "");
         return RunInDoc(() =>
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -255,18 +255,18 @@ public sealed partial class McpToolEngine
     }
 
     // ------------------------------------------------------------------ layout_pagesetup_set
-    public object? LayoutPageSetupSet(JsonElement point)
+    public object? LayoutPageSetupSet(JsonElement args)
     {
-        string layoutParam = GetS(point, "layout", "");
+        string layoutParam = GetS(args, "layout", "");
         // Every text option is trimmed, and an empty value means "leave this setting unchanged".
-        string device = (GetS(point, "device", "") ?? "").Trim();
-        string media = (GetS(point, "media", "") ?? "").Trim();
-        string scaleRaw = (GetS(point, "scale", "") ?? "").Trim();
-        string styleSheet = (GetS(point, "styleSheet", "") ?? "").Trim();
-        string orientation = (GetS(point, "orientation", "") ?? "").Trim();
+        string device = (GetS(args, "device", "") ?? "").Trim();
+        string media = (GetS(args, "media", "") ?? "").Trim();
+        string scaleRaw = (GetS(args, "scale", "") ?? "").Trim();
+        string styleSheet = (GetS(args, "styleSheet", "") ?? "").Trim();
+        string orientation = (GetS(args, "orientation", "") ?? "").Trim();
         // The Given flags separate an absent boolean from an explicit false.
-        bool fitGiven = PlotTryB(point, "fit", out bool fit);
-        bool centeredGiven = PlotTryB(point, "centered", out bool centered);
+        bool fitGiven = PlotTryB(args, "fit", out bool fit);
+        bool centeredGiven = PlotTryB(args, "centered", out bool centered);
         // Rejected before entering the document when there is nothing to change.
         if (string.IsNullOrEmpty(device) && string.IsNullOrEmpty(media) && string.IsNullOrEmpty(scaleRaw) &&
             string.IsNullOrEmpty(styleSheet) && string.IsNullOrEmpty(orientation) && !fitGiven && !centeredGiven)
@@ -433,9 +433,9 @@ public sealed partial class McpToolEngine
     }
 
     // ------------------------------------------------------------------ layout_viewport_list
-    public object? LayoutViewportList(JsonElement point)
+    public object? LayoutViewportList(JsonElement args)
     {
-        string name = GetS(point, "layout", "");
+        string name = GetS(args, "layout", "");
         return RunInDoc(() =>
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -534,17 +534,17 @@ public sealed partial class McpToolEngine
     }
 
     // ------------------------------------------------------------------ layout_viewport_create
-    public object? LayoutViewportCreate(JsonElement point)
+    public object? LayoutViewportCreate(JsonElement args)
     {
-        string name = GetS(point, "layout", "");
-        string scaleRaw = (GetS(point, "scale", "") ?? "").Trim();
+        string name = GetS(args, "layout", "");
+        string scaleRaw = (GetS(args, "scale", "") ?? "").Trim();
         // Centre and size are checked before the document is touched, and width and height must
         // both be greater than zero.
-        if (!PlotTryD(point, "centerX", out double cx) || !PlotTryD(point, "centerY", out double cy))
+        if (!PlotTryD(args, "centerX", out double cx) || !PlotTryD(args, "centerY", out double cy))
         {
             return PlotFail("invalid_input", "缺少 centerX / centerY（纸空间坐标，单位=图纸单位）", "例如 {centerX:148.5, centerY:105, width:180, height:100, scale:\"1:100\"}");
         }
-        if (!PlotTryD(point, "width", out double w) || !PlotTryD(point, "height", out double h) || w <= 0 || h <= 0)
+        if (!PlotTryD(args, "width", out double w) || !PlotTryD(args, "height", out double h) || w <= 0 || h <= 0)
         {
             return PlotFail("invalid_input", "width / height 必须是正数", null);
         }
@@ -612,19 +612,19 @@ public sealed partial class McpToolEngine
     }
 
     // ------------------------------------------------------------------ layout_viewport_set
-    public object? LayoutViewportSet(JsonElement point)
+    public object? LayoutViewportSet(JsonElement args)
     {
-        string name = GetS(point, "layout", "");
-        string handleRaw = (GetS(point, "handle", "") ?? "").Trim();
-        string scaleRaw = (GetS(point, "scale", "") ?? "").Trim();
+        string name = GetS(args, "layout", "");
+        string handleRaw = (GetS(args, "handle", "") ?? "").Trim();
+        string scaleRaw = (GetS(args, "scale", "") ?? "").Trim();
         // The number is read as a double and rounded to an integer at lookup time.
-        bool numberGiven = PlotTryD(point, "number", out double numberD);
-        bool lockedGiven = PlotTryB(point, "locked", out bool locked);
+        bool numberGiven = PlotTryD(args, "number", out double numberD);
+        bool lockedGiven = PlotTryB(args, "locked", out bool locked);
         // Each geometry option is nullable, so an absent key leaves that property alone.
-        double? cx = PlotTryD(point, "centerX", out double cxv) ? cxv : (double?)null;
-        double? cy = PlotTryD(point, "centerY", out double cyv) ? cyv : (double?)null;
-        double? w = PlotTryD(point, "width", out double wv) ? wv : (double?)null;
-        double? h = PlotTryD(point, "height", out double hv) ? hv : (double?)null;
+        double? cx = PlotTryD(args, "centerX", out double cxv) ? cxv : (double?)null;
+        double? cy = PlotTryD(args, "centerY", out double cyv) ? cyv : (double?)null;
+        double? w = PlotTryD(args, "width", out double wv) ? wv : (double?)null;
+        double? h = PlotTryD(args, "height", out double hv) ? hv : (double?)null;
         if (!numberGiven && string.IsNullOrEmpty(handleRaw))
         {
             return PlotFail("invalid_input", "需要 number（视口号）或 handle", "先 layout_viewport_list 拿到 number/handle");

@@ -35,10 +35,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //
         //  只扫曲线（Curve），块、文字等不在本工具范围内——它们不是"线段本身为零"。
         // ==================================================================
-        public object QaZeroLength(JsonElement point)
+        public object QaZeroLength(JsonElement args)
         {
-            var space = SelStr(point, "space", "current");
-            var limit = SelLimit(point, 200);
+            var space = SelStr(args, "space", "current");
+            var limit = SelLimit(args, 200);
 
             return RunInDoc<object>(() =>
             {
@@ -121,13 +121,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //
         //  实体只和同桶里的其他实体比较，不会自己重自己。
         // ==================================================================
-        public object QaDuplicate(JsonElement point)
+        public object QaDuplicate(JsonElement args)
         {
-            double tol = GetD(point, "tolerance", GeomTolLen);
+            double tol = GetD(args, "tolerance", GeomTolLen);
             if (!(tol > GeomTolAng)) tol = GeomTolAng;
-            string space = SelStr(point, "space", "model");
-            string wantLayer = SelStr(point, "layer");
-            var limit = SelLimit(point, 200);
+            string space = SelStr(args, "space", "model");
+            string wantLayer = SelStr(args, "layer");
+            var limit = SelLimit(args, 200);
 
             return RunInDoc<object>(() =>
             {
@@ -339,7 +339,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //
         //  SummaryInfo 读不出来时返回 engine 错误；自定义属性读失败只返回已读到的部分
         // ==================================================================
-        public object DrawingPropertiesGet(JsonElement point)
+        public object DrawingPropertiesGet(JsonElement args)
         {
             return RunInDoc<object>(() =>
             {
@@ -378,7 +378,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //    · 自定义属性通过 builder.CustomPropertyTable 逐项增删
         //    · 写完不 SaveAs——用户的图纸必须留在用户自己手上保存
         // ==================================================================
-        public object DrawingPropertiesSet(JsonElement point)
+        public object DrawingPropertiesSet(JsonElement args)
         {
             return RunInDoc<object>(() =>
             {
@@ -399,11 +399,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
                 // ---- 组装要改的字段 ----
                 // 没传的字段保持原值
-                title    = SelStr(point, "title", title);
-                subject  = SelStr(point, "subject", subject);
-                author   = SelStr(point, "author", author);
-                keywords = SelStr(point, "keywords", keywords);
-                comments = SelStr(point, "comments", comments);
+                title    = SelStr(args, "title", title);
+                subject  = SelStr(args, "subject", subject);
+                author   = SelStr(args, "author", author);
+                keywords = SelStr(args, "keywords", keywords);
+                comments = SelStr(args, "comments", comments);
 
                 // ---- 以原值为底创建新 Builder ----
                 var sb = new DatabaseSummaryInfoBuilder(cur);
@@ -429,8 +429,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 int custAdded = 0, custRemoved = 0, custFailed = 0;
                 var custAfterKeys = new HashSet<string>(StringComparer.Ordinal);
 
-                if (point.ValueKind == JsonValueKind.Object &&
-                    point.TryGetProperty("custom", out var custMap) &&
+                if (args.ValueKind == JsonValueKind.Object &&
+                    args.TryGetProperty("custom", out var custMap) &&
                     custMap.ValueKind == JsonValueKind.Object)
                 {
                     // 枚举表里现有的 key 组成集合（CustomPropertyTable 是 IDictionary）
@@ -535,11 +535,11 @@ namespace CadQuantityTakeoffToolbox.McpServer
         //    · UTF-8 带 BOM 编码（方便 Excel 识别）。
         //    · 写前先确认目录存在；写后读回文件长度，0 字节视为失败。
         // ==================================================================
-        public object AttributeExportCsv(JsonElement point)
+        public object AttributeExportCsv(JsonElement args)
         {
-            string path      = SelStr(point, "path");
-            string blockName = SelStr(point, "blockName");
-            string scope     = (SelStr(point, "scope", "model") ?? "model").Trim().ToLowerInvariant();
+            string path      = SelStr(args, "path");
+            string blockName = SelStr(args, "blockName");
+            string scope     = (SelStr(args, "scope", "model") ?? "model").Trim().ToLowerInvariant();
 
             if (string.IsNullOrWhiteSpace(path))
                 return new { ok = false, kind = "invalid_input", message = "缺少 path", hint = "绝对路径，例如 D:\\out\\attrs.csv" };
@@ -692,10 +692,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
         // ==================================================================
         //  入参取值 / Handle 解析 / 点解析
 
-        private static bool SopNum(JsonElement point, string key, out double value)
+        private static bool SopNum(JsonElement args, string key, out double value)
         {
             value = 0.0;
-            if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty(key, out var v)) return false;
+            if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty(key, out var v)) return false;
             switch (v.ValueKind)
             {
                 case JsonValueKind.Number: value = v.GetDouble(); return true;
@@ -704,15 +704,15 @@ namespace CadQuantityTakeoffToolbox.McpServer
             }
         }
 
-        private static int SopInt(JsonElement point, string key, int def)
+        private static int SopInt(JsonElement args, string key, int def)
         {
-            if (!SopNum(point, key, out var d) || double.IsNaN(d) || d < int.MinValue || d > int.MaxValue) return def;
+            if (!SopNum(args, key, out var d) || double.IsNaN(d) || d < int.MinValue || d > int.MaxValue) return def;
             return (int)Math.Round(d);
         }
 
-        private static bool SopFlag(JsonElement point, string key, bool def)
+        private static bool SopFlag(JsonElement args, string key, bool def)
         {
-            if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty(key, out var v)) return def;
+            if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty(key, out var v)) return def;
             return v.ValueKind switch
             {
                 JsonValueKind.True => true,
@@ -756,10 +756,10 @@ namespace CadQuantityTakeoffToolbox.McpServer
             return false;
         }
 
-        private static bool SopPoints(JsonElement point, string key, out List<Point3d> pts, out string? error)
+        private static bool SopPoints(JsonElement args, string key, out List<Point3d> pts, out string? error)
         {
             pts = new List<Point3d>(); error = null;
-            if (point.ValueKind != JsonValueKind.Object || !point.TryGetProperty(key, out var arr) || arr.ValueKind != JsonValueKind.Array)
+            if (args.ValueKind != JsonValueKind.Object || !args.TryGetProperty(key, out var arr) || arr.ValueKind != JsonValueKind.Array)
             { error = $"缺少 {key}（点数组）"; return false; }
             int i = 0;
             foreach (var e in arr.EnumerateArray()) { if (!SopPointAt(e, out var p)) { error = $"{key}[{i}] 不是合法点：[x,y] / [x,y,z] / {{x,y,z}}"; return false; } pts.Add(p); i++; }

@@ -20,17 +20,17 @@ public sealed partial class McpToolEngine
 {
     // ═══════════════════════════════════ ③ 实体截面（solid_section） ═══════════════════════════════════
 
-    public object SolidSection(JsonElement point)
+    public object SolidSection(JsonElement args)
     {
         // All parsed inputs are stored on state, and state.Run is handed to RunInDoc at the end,
         // so every field must be set before that call.
         McpToolEngine.SolidSectionRequest state = new McpToolEngine.SolidSectionRequest();
-        state.handles = ParseHandles(point);
-        state.height = GetD(point, "height", 0.0);
-        state.layerName = (GetS(point, "layerName", "") ?? "").Trim();
+        state.handles = ParseHandles(args);
+        state.height = GetD(args, "height", 0.0);
+        state.layerName = (GetS(args, "layerName", "") ?? "").Trim();
         // toBlock：截面线没有"加到当前空间"这个选项——Section 的生成去向只有
         // 新块 / 替换块 / 文件三种。所以这里只接受 true，false 说清楚并指路。
-        bool toBlock = StyFlag(point, "toBlock", true);
+        bool toBlock = StyFlag(args, "toBlock", true);
         if (!toBlock)
         {
             return StyFail("unsupported", "toBlock=false 在当前版本无法实现",
@@ -40,7 +40,7 @@ public sealed partial class McpToolEngine
 
         // 截面平面：{"normal":[nx,ny,nz],"origin":[x,y,z]}。
         // 未给 sectionPlane 时退回 XY 平面（向后兼容）。
-        state.hasPlane = point.TryGetProperty("sectionPlane", out JsonElement sp) && sp.ValueKind == JsonValueKind.Object;
+        state.hasPlane = args.TryGetProperty("sectionPlane", out JsonElement sp) && sp.ValueKind == JsonValueKind.Object;
         // The XY-plane defaults are set first and kept unless sectionPlane is a JSON object, so a
         // sectionPlane given as an array or a string is ignored rather than rejected.
         state.wantNormal = Vector3d.ZAxis;
@@ -67,11 +67,11 @@ public sealed partial class McpToolEngine
     // ═══════════════════════════════════ ④ 实体质量（mass） ═══════════════════════════════════
 
     // handles 空数组 = 退回"当前空间全部 Solid3d"，不是报错。
-    public object MassProperties(JsonElement point)
+    public object MassProperties(JsonElement args)
     {
         // Every property other than handles (compared ignoring case) stops the call before any
         // drawing work, so {"handle":"1A"} fails instead of falling back to all solids.
-        foreach (JsonProperty p in point.EnumerateObject())
+        foreach (JsonProperty p in args.EnumerateObject())
         {
             if (!string.Equals(p.Name, "handles", StringComparison.OrdinalIgnoreCase))
             {
@@ -85,7 +85,7 @@ public sealed partial class McpToolEngine
                 };
             }
         }
-        List<string> handles = ParseHandles(point);
+        List<string> handles = ParseHandles(args);
 
         return RunInDoc(delegate
         {
@@ -216,11 +216,11 @@ public sealed partial class McpToolEngine
     //
     // 原生 TABLE 的读写按图元句柄走。
 
-    public object EntityTableRead(JsonElement point)
+    public object EntityTableRead(JsonElement args)
     {
-        string handle = GetS(point, "handle", "");
+        string handle = GetS(args, "handle", "");
         // A zero or negative maxCells falls back to 400.
-        int maxCells = GetI(point, "maxCells", 400);   // 单次上限，防止炸上下文
+        int maxCells = GetI(args, "maxCells", 400);   // 单次上限，防止炸上下文
         if (maxCells <= 0) { maxCells = 400; }
 
         return RunInDoc(delegate
@@ -338,14 +338,14 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public object EntityTableWrite(JsonElement point)
+    public object EntityTableWrite(JsonElement args)
     {
         McpToolEngine.TableWriteRequest state = new McpToolEngine.TableWriteRequest();
-        state.handle = GetS(point, "handle", "");
+        state.handle = GetS(args, "handle", "");
         // cells and rows are each accepted only as JSON arrays; one of them, or both, lets the
         // call continue, and the writing itself is left to state.Write run through RunInDoc.
-        state.hasCells = point.TryGetProperty("cells", out state.cellsEl) && state.cellsEl.ValueKind == JsonValueKind.Array;
-        state.hasRows = point.TryGetProperty("rows", out state.rowsEl) && state.rowsEl.ValueKind == JsonValueKind.Array;
+        state.hasCells = args.TryGetProperty("cells", out state.cellsEl) && state.cellsEl.ValueKind == JsonValueKind.Array;
+        state.hasRows = args.TryGetProperty("rows", out state.rowsEl) && state.rowsEl.ValueKind == JsonValueKind.Array;
         if (!state.hasCells && !state.hasRows)
         {
             return StyFail("invalid_input", "需要 cells 或 rows 之一", "cells:[{\"row\":0,\"col\":0,\"text\":\"名称\"}] 或 rows:[[\"a\",\"b\"],[\"c\",\"d\"]]");

@@ -22,7 +22,7 @@ namespace CadQuantityTakeoffToolbox.McpServer;
 //   · 当前多重引线样式 → 先写 CMLEADERSTYLE 系统变量，不行再直接写 db.MLeaderstyle（见 MLeaderStyleSetCurrent）。
 public sealed partial class McpToolEngine
 {
-    public object TableStyleList(JsonElement point)
+    public object TableStyleList(JsonElement args)
     {
         return RunInDoc(delegate
         {
@@ -69,13 +69,13 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public object TableStyleCreate(JsonElement point)
+    public object TableStyleCreate(JsonElement args)
     {
         // A missing or whitespace-only name is rejected before any drawing work. Because of the
         // trim, " 算量表 " and "算量表" name the same style.
-        string name = (GetS(point, "name", "") ?? "").Trim();
+        string name = (GetS(args, "name", "") ?? "").Trim();
         if (name.Length == 0) { return StyFail("invalid_input", "缺少 name", "例如 {\"name\":\"算量表\"}"); }
-        bool overwrite = StyFlag(point, "overwrite", false);
+        bool overwrite = StyFlag(args, "overwrite", false);
         return RunInDoc(delegate
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -118,7 +118,7 @@ public sealed partial class McpToolEngine
 
     // ────────────────────────── 多重引线样式 ──────────────────────────
 
-    public object MLeaderStyleList(JsonElement point)
+    public object MLeaderStyleList(JsonElement args)
     {
         return RunInDoc(delegate
         {
@@ -152,14 +152,14 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public object MLeaderStyleCreate(JsonElement point)
+    public object MLeaderStyleCreate(JsonElement args)
     {
-        string name = (GetS(point, "name", "") ?? "").Trim();
+        string name = (GetS(args, "name", "") ?? "").Trim();
         if (name.Length == 0) { return StyFail("invalid_input", "缺少 name", "例如 {\"name\":\"算量引线\",\"textHeight\":2.5,\"arrowSize\":2.5}"); }
-        bool overwrite = StyFlag(point, "overwrite", false);
+        bool overwrite = StyFlag(args, "overwrite", false);
         // 只有显式传了（>0）才覆盖默认值
-        double textHeight = GetD(point, "textHeight", 0.0);
-        double arrowSize = GetD(point, "arrowSize", 0.0);
+        double textHeight = GetD(args, "textHeight", 0.0);
+        double arrowSize = GetD(args, "arrowSize", 0.0);
         return RunInDoc(delegate
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -246,9 +246,9 @@ public sealed partial class McpToolEngine
         });
     }
 
-    public object MLeaderStyleSetCurrent(JsonElement point)
+    public object MLeaderStyleSetCurrent(JsonElement args)
     {
-        string name = (GetS(point, "name", "") ?? "").Trim();
+        string name = (GetS(args, "name", "") ?? "").Trim();
         if (name.Length == 0) { return StyFail("invalid_input", "缺少 name", null); }
         return RunInDoc(delegate
         {

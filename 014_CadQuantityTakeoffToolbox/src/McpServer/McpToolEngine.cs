@@ -138,12 +138,12 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>读取单条设计线（参数明细 + 计算结果）。</summary>
-        private object AlignmentGet(JsonElement point)
+        private object AlignmentGet(JsonElement args)
         {
             Database db = AlignmentDatabase();
             if (db == null) return AlignmentError("没有打开的文档");
             // An empty or missing id is rejected before the store is read.
-            string id = GetS(point, "id", "");
+            string id = GetS(args, "id", "");
             if (string.IsNullOrEmpty(id)) return AlignmentError("缺少 id");
             // The store's own error text is passed through unchanged when the id is not found or
             // cannot be read.
@@ -237,13 +237,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>校验设计线参数并写入 XRecord，返回校验结果。</summary>
-        private object AlignmentPut(JsonElement point)
+        private object AlignmentPut(JsonElement args)
         {
             // Each put replaces the whole record for this id. Nothing from an earlier stored
             // version is merged in.
             Database db = AlignmentDatabase();
             if (db == null) return AlignmentError("没有打开的文档");
-            string id = GetS(point, "id", "");
+            string id = GetS(args, "id", "");
             if (string.IsNullOrEmpty(id)) return AlignmentError("缺少 id");
             // Units are converted on input: azimuth from degrees to radians, and chord tolerance
             // from millimetres to metres (the default 1 mm becomes 0.001). Name falls back to the
@@ -251,20 +251,20 @@ namespace CadQuantityTakeoffToolbox.McpServer
             var record = new AlignmentRecord
             {
                 Id = id,
-                Name = GetS(point, "name", id),
-                StartStation = GetD(point, "start_station", 0),
-                StartX = GetD(point, "start_x", 0),
-                StartY = GetD(point, "start_y", 0),
-                StartAzimuth = AlignmentMath.DegToRad(GetD(point, "start_azimuth_deg", 0)),
-                TailLength = GetD(point, "tail_length", 0),
-                ProfileStartElevation = GetD(point, "profile_start_elevation", 100),
-                ChordTolerance = GetD(point, "chord_tolerance_mm", 1) / 1000.0,
-                MaxSegment = GetD(point, "max_segment", 20),
-                WantSpline = AlignmentInt(point, "want_spline", 0) != 0,
+                Name = GetS(args, "name", id),
+                StartStation = GetD(args, "start_station", 0),
+                StartX = GetD(args, "start_x", 0),
+                StartY = GetD(args, "start_y", 0),
+                StartAzimuth = AlignmentMath.DegToRad(GetD(args, "start_azimuth_deg", 0)),
+                TailLength = GetD(args, "tail_length", 0),
+                ProfileStartElevation = GetD(args, "profile_start_elevation", 100),
+                ChordTolerance = GetD(args, "chord_tolerance_mm", 1) / 1000.0,
+                MaxSegment = GetD(args, "max_segment", 20),
+                WantSpline = AlignmentInt(args, "want_spline", 0) != 0,
             };
             // A curves value that is not an array is ignored silently. The two-point check further
             // down then reports the problem.
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("curves", out JsonElement curves)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("curves", out JsonElement curves)
                 && curves.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement item in curves.EnumerateArray())
@@ -278,7 +278,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     });
                 }
             }
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("profile", out JsonElement profile)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("profile", out JsonElement profile)
                 && profile.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement item in profile.EnumerateArray())
@@ -291,7 +291,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     });
                 }
             }
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("breaks", out JsonElement breaks)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("breaks", out JsonElement breaks)
                 && breaks.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement item in breaks.EnumerateArray())
@@ -305,7 +305,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     });
                 }
             }
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("superelevations", out JsonElement superelevations)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("superelevations", out JsonElement superelevations)
                 && superelevations.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement item in superelevations.EnumerateArray())
@@ -320,7 +320,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                     });
                 }
             }
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("widenings", out JsonElement widenings)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("widenings", out JsonElement widenings)
                 && widenings.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement item in widenings.EnumerateArray())
@@ -336,7 +336,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             }
             // The ditch, walls and pavement are checked as soon as they are read. Their errors are
             // therefore reported before any missing-curve or break error.
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("ditch", out JsonElement ditchEl)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("ditch", out JsonElement ditchEl)
                 && ditchEl.ValueKind == JsonValueKind.Object)
             {
                 RoadDitch ditch = ReadDitch(ditchEl);
@@ -344,7 +344,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 if (problem != null) return AlignmentError($"边沟参数不成立：{problem}");
                 record.SetDitch(ditch);
             }
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("retaining_walls", out JsonElement wallsEl)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("retaining_walls", out JsonElement wallsEl)
                 && wallsEl.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement item in wallsEl.EnumerateArray())
@@ -355,7 +355,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 List<string> wallProblems = RetainingWalls.FindProblems(record.RetainingWalls);
                 if (wallProblems.Count > 0) return AlignmentError($"挡墙参数不成立：{wallProblems[0]}");
             }
-            if (point.ValueKind == JsonValueKind.Object && point.TryGetProperty("pavement", out JsonElement pavementEl)
+            if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("pavement", out JsonElement pavementEl)
                 && pavementEl.ValueKind == JsonValueKind.Object)
             {
                 PavementStructure pavement = ReadPavement(pavementEl);
@@ -370,7 +370,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             }
             // Without start_azimuth_deg the line starts toward its first PI, as 平曲线 takes the
             // direction of its first two vertices.
-            if (!point.TryGetProperty("start_azimuth_deg", out _))
+            if (!args.TryGetProperty("start_azimuth_deg", out _))
                 record.StartAzimuth = AlignmentMath.AzimuthBetween(new Pt2(record.StartX, record.StartY), new Pt2(record.Curves[0].X, record.Curves[0].Y));
             // Breaks are checked in input order and are never sorted. With start station 0, old
             // stations 500 then 1200 pass. 500 then 500 fails as not increasing, and 0 fails as
@@ -484,13 +484,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>删除设计线（仅 XRecord）。</summary>
-        private object AlignmentDelete(JsonElement point)
+        private object AlignmentDelete(JsonElement args)
         {
             // Removes only the stored record. Any display entity named by its handle stays in the
             // drawing.
             Database db = AlignmentDatabase();
             if (db == null) return AlignmentError("没有打开的文档");
-            string id = GetS(point, "id", "");
+            string id = GetS(args, "id", "");
             if (string.IsNullOrEmpty(id)) return AlignmentError("缺少 id");
             using (Transaction tx = db.TransactionManager.StartTransaction())
             {
@@ -503,19 +503,19 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>桩号+偏距 → 坐标/方位角/高程。</summary>
-        private object AlignmentForward(JsonElement point)
+        private object AlignmentForward(JsonElement args)
         {
             // ResolveAlignment returns null on failure and otherwise fills the record, the
             // horizontal line and the vertical line. The vertical line may be null.
-            if (ResolveAlignment(point, out AlignmentRecord record,
+            if (ResolveAlignment(args, out AlignmentRecord record,
                 out HorizontalAlignment h, out VerticalAlignment v, out string rerr) == null)
             {
                 return AlignmentError(rerr);
             }
             // station is a displayed station that includes breaks. The converter passed to Forward
             // maps it to a continuous distance.
-            double s = GetD(point, "station", 0);
-            double offset = GetD(point, "offset", 0);
+            double s = GetD(args, "station", 0);
+            double offset = GetD(args, "offset", 0);
             // offset is a signed distance across the line at that station. Missing values default
             // to 0, which gives the centreline point at station 0.
             StationOffsetPoint r = StationOffset.Forward(h, v, s, offset, record.CreateConverter());
@@ -535,17 +535,17 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>坐标 → 桩号+偏距。</summary>
-        private object AlignmentInverse(JsonElement point)
+        private object AlignmentInverse(JsonElement args)
         {
-            if (ResolveAlignment(point, out AlignmentRecord record,
+            if (ResolveAlignment(args, out AlignmentRecord record,
                 out HorizontalAlignment h, out VerticalAlignment v, out string rerr) == null)
             {
                 return AlignmentError(rerr);
             }
             // NaN is the default because 0 is a valid coordinate. Only NaN can show that a value
             // was left out.
-            double x = GetD(point, "x", double.NaN);
-            double y = GetD(point, "y", double.NaN);
+            double x = GetD(args, "x", double.NaN);
+            double y = GetD(args, "y", double.NaN);
             if (double.IsNaN(x) || double.IsNaN(y))
             {
                 return AlignmentError("缺少 x / y");
@@ -568,16 +568,16 @@ namespace CadQuantityTakeoffToolbox.McpServer
         }
 
         /// <summary>按桩距采样（最多 limit 个点）。</summary>
-        private object AlignmentSample(JsonElement point)
+        private object AlignmentSample(JsonElement args)
         {
-            if (ResolveAlignment(point, out AlignmentRecord record,
+            if (ResolveAlignment(args, out AlignmentRecord record,
                 out HorizontalAlignment h, out VerticalAlignment v, out string rerr) == null)
             {
                 return AlignmentError(rerr);
             }
             // interval defaults to 20 and limit to 500 points.
-            double interval = GetD(point, "interval", 20);
-            int limit = AlignmentInt(point, "limit", 500);
+            double interval = GetD(args, "interval", 20);
+            int limit = AlignmentInt(args, "limit", 500);
             StationConverter converter = record.CreateConverter();
             var items = new List<Dictionary<string, object>>();
             // Sample yields continuous distances. These are converted for display, while elevation
