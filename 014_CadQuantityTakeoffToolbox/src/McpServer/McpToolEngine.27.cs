@@ -284,7 +284,7 @@ public sealed partial class McpToolEngine
                 {
                     if (readback.trRead != null)
                     {
-                        ((System.IDisposable) readback.trRead).Dispose();
+                        readback.trRead.Dispose();
                     }
                 }
             }
