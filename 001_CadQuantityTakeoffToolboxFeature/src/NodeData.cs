@@ -176,12 +176,12 @@ public class NodeData
     }
 
     /// <summary>
-    /// 使用者欄位顯示值：勾選型資料（YesNo）儲存 "1"/"0"，顯示轉為「是」/「否」（#183）。
+    /// 使用者欄位顯示值：勾選型資料（YesNo）儲存 "1"/"0"，顯示轉為「是」/「否」。
     /// </summary>
     public static string UserFieldValue(NodeData nd, string field, List<ColumnDef> cols)
     {
         if (!nd.Xtra.TryGetValue(field, out var v)) return "";
-        // 儲存 "1"/"0"（#188）；顯示轉「是」/「否」
+        // 儲存 "1"/"0"；顯示轉「是」/「否」
         return DataTypeOf(cols, field) == "YesNo" ? (v == "1" ? "是" : "否") : v;
     }
 }
