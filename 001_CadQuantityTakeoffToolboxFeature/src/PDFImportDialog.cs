@@ -81,8 +81,8 @@ public class PDFImportDialog : ToolboxDialog
         MinimizeBox = false;
 
         // PDF 文件选择
-        var lPath = new Label { Text = "PDF 文件：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(16)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
-        _txtPath = new TextBox { Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(14)), Size = new Size(dialogMetrics.Dp(420), dialogMetrics.Dp(28)), ReadOnly = true, Text = "选择 PDF 文件..." }.Let(this);
+        var lPath = new Label { Text = "PDF 文件：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(16)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(28)), AutoSize = false }.AddTo(this);
+        _txtPath = new TextBox { Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(14)), Size = new Size(dialogMetrics.Dp(420), dialogMetrics.Dp(28)), ReadOnly = true, Text = "选择 PDF 文件..." }.AddTo(this);
         var btnBrowse = new Button { Text = "浏览...", Location = new Point(dialogMetrics.Dp(550), dialogMetrics.Dp(12)), Size = new Size(dialogMetrics.Dp(80), dialogMetrics.Dp(30)) }.OnClick((o, e) =>
         {
             var dlg = new OpenFileDialog
@@ -99,38 +99,38 @@ public class PDFImportDialog : ToolboxDialog
                 int pageCount = PdfPageCounter.GetPageCount(dlg.FileName);
                 if (pageCount > 0) _txtPages.Text = $"1-{pageCount}";
             }
-        }).Let(this);
+        }).AddTo(this);
 
         // 页码范围
-        var lPages = new Label { Text = "页码范围：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(56)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
-        _txtPages = new TextBox { Text = "", Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(54)), Size = new Size(dialogMetrics.Dp(200), dialogMetrics.Dp(28)) }.Let(this);
-        var lPagesTip = new Label { Text = "如 1-10 / 1,3,5-7 / all", Location = new Point(dialogMetrics.Dp(340), dialogMetrics.Dp(56)), Size = new Size(dialogMetrics.Dp(220), dialogMetrics.Dp(28)), AutoSize = false, ForeColor = SystemColors.GrayText }.Let(this);
+        var lPages = new Label { Text = "页码范围：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(56)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(28)), AutoSize = false }.AddTo(this);
+        _txtPages = new TextBox { Text = "", Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(54)), Size = new Size(dialogMetrics.Dp(200), dialogMetrics.Dp(28)) }.AddTo(this);
+        var lPagesTip = new Label { Text = "如 1-10 / 1,3,5-7 / all", Location = new Point(dialogMetrics.Dp(340), dialogMetrics.Dp(56)), Size = new Size(dialogMetrics.Dp(220), dialogMetrics.Dp(28)), AutoSize = false, ForeColor = SystemColors.GrayText }.AddTo(this);
 
         // 排列方式
-        var lDir = new Label { Text = "排列方向：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
-        _rbHoriz = new RadioButton { Text = "水平排列", Location = new Point(dialogMetrics.Dp(140), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), Checked = true }.Let(this);
-        _rbVert = new RadioButton { Text = "垂直排列", Location = new Point(dialogMetrics.Dp(260), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)) }.Let(this);
-        var lSpacing = new Label { Text = "图纸净间距：", Location = new Point(dialogMetrics.Dp(400), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
-        _nudSpacing = new NumericUpDown { Location = new Point(dialogMetrics.Dp(520), dialogMetrics.Dp(98)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(26)), Minimum = 0, Maximum = 100000, Value = 10, Increment = 10, ThousandsSeparator = true }.Let(this);
+        var lDir = new Label { Text = "排列方向：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), AutoSize = false }.AddTo(this);
+        _rbHoriz = new RadioButton { Text = "水平排列", Location = new Point(dialogMetrics.Dp(140), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), Checked = true }.AddTo(this);
+        _rbVert = new RadioButton { Text = "垂直排列", Location = new Point(dialogMetrics.Dp(260), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)) }.AddTo(this);
+        var lSpacing = new Label { Text = "图纸净间距：", Location = new Point(dialogMetrics.Dp(400), dialogMetrics.Dp(100)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), AutoSize = false }.AddTo(this);
+        _nudSpacing = new NumericUpDown { Location = new Point(dialogMetrics.Dp(520), dialogMetrics.Dp(98)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(26)), Minimum = 0, Maximum = 100000, Value = 10, Increment = 10, ThousandsSeparator = true }.AddTo(this);
 
         // PDF 选项区
-        var lSection = new Label { Text = "PDF 导入选项", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(160)), Size = new Size(dialogMetrics.Dp(200), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
-        var lLayers = new Label { Text = "图层处理：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(202)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(26)), AutoSize = false, TextAlign = ContentAlignment.MiddleLeft }.Let(this);
-        _cbLayers = new ComboBox { Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(202)), Size = new Size(dialogMetrics.Dp(300), dialogMetrics.Dp(26)), DropDownStyle = ComboBoxStyle.DropDownList }.WithItems(new[] { "使用当前图层", "使用 PDF 图层", "按对象类型创建图层" }).Let(this);
+        var lSection = new Label { Text = "PDF 导入选项", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(160)), Size = new Size(dialogMetrics.Dp(200), dialogMetrics.Dp(28)), AutoSize = false }.AddTo(this);
+        var lLayers = new Label { Text = "图层处理：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(202)), Size = new Size(dialogMetrics.Dp(100), dialogMetrics.Dp(26)), AutoSize = false, TextAlign = ContentAlignment.MiddleLeft }.AddTo(this);
+        _cbLayers = new ComboBox { Location = new Point(dialogMetrics.Dp(120), dialogMetrics.Dp(202)), Size = new Size(dialogMetrics.Dp(300), dialogMetrics.Dp(26)), DropDownStyle = ComboBoxStyle.DropDownList }.WithItems(new[] { "使用当前图层", "使用 PDF 图层", "按对象类型创建图层" }).AddTo(this);
         // LayerMode maps the index 0 to 2 to the matching PDFIMPORTLAYERS value, so that mapping
         // must follow the order of the items.
         _cbLayers.SelectedIndex = 0;
 
         // 后处理选项
-        var lPost = new Label { Text = "导入后处理：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(262)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), AutoSize = false }.Let(this);
-        _chkAsBlock = new CheckBox { Text = "作为块输入 (K)", Location = new Point(dialogMetrics.Dp(28), dialogMetrics.Dp(292)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)) }.Let(this);
-        _chkLineweight = new CheckBox { Text = "应用线宽特性 (W)", Location = new Point(dialogMetrics.Dp(340), dialogMetrics.Dp(292)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)) }.Let(this);
-        _chkJoin = new CheckBox { Text = "连接线段和圆弧段 (J)", Location = new Point(dialogMetrics.Dp(28), dialogMetrics.Dp(322)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)), Checked = true }.Let(this);
-        _chkLinetype = new CheckBox { Text = "根据共线虚线推断线型 (L)", Location = new Point(dialogMetrics.Dp(340), dialogMetrics.Dp(322)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)) }.Let(this);
-        _chkHatch = new CheckBox { Text = "将实体填充转换为图案填充 (H)", Location = new Point(dialogMetrics.Dp(28), dialogMetrics.Dp(352)), Size = new Size(dialogMetrics.Dp(300), dialogMetrics.Dp(28)) }.Let(this);
+        var lPost = new Label { Text = "导入后处理：", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(262)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(28)), AutoSize = false }.AddTo(this);
+        _chkAsBlock = new CheckBox { Text = "作为块输入 (K)", Location = new Point(dialogMetrics.Dp(28), dialogMetrics.Dp(292)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)) }.AddTo(this);
+        _chkLineweight = new CheckBox { Text = "应用线宽特性 (W)", Location = new Point(dialogMetrics.Dp(340), dialogMetrics.Dp(292)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)) }.AddTo(this);
+        _chkJoin = new CheckBox { Text = "连接线段和圆弧段 (J)", Location = new Point(dialogMetrics.Dp(28), dialogMetrics.Dp(322)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)), Checked = true }.AddTo(this);
+        _chkLinetype = new CheckBox { Text = "根据共线虚线推断线型 (L)", Location = new Point(dialogMetrics.Dp(340), dialogMetrics.Dp(322)), Size = new Size(dialogMetrics.Dp(280), dialogMetrics.Dp(28)) }.AddTo(this);
+        _chkHatch = new CheckBox { Text = "将实体填充转换为图案填充 (H)", Location = new Point(dialogMetrics.Dp(28), dialogMetrics.Dp(352)), Size = new Size(dialogMetrics.Dp(300), dialogMetrics.Dp(28)) }.AddTo(this);
 
         // 提示
-        new Label { Text = "提示：所有页面均使用相同导入设置", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(402)), Size = new Size(dialogMetrics.Dp(640), dialogMetrics.Dp(28)), AutoSize = false, ForeColor = SystemColors.GrayText }.Let(this);
+        new Label { Text = "提示：所有页面均使用相同导入设置", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(402)), Size = new Size(dialogMetrics.Dp(640), dialogMetrics.Dp(28)), AutoSize = false, ForeColor = SystemColors.GrayText }.AddTo(this);
 
         _btnOk = new Button { Text = "开始导入", Location = new Point(dialogMetrics.Dp(80), dialogMetrics.Dp(470)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(36)) }.OnClick((o, e) =>
         {
@@ -149,7 +149,7 @@ public class PDFImportDialog : ToolboxDialog
                 return;
             }
             DialogResult = DialogResult.OK;
-        }).Let(this);
+        }).AddTo(this);
 
         _btnPdfToDwg = new Button { Text = "PDF批量导出DWG", Location = new Point(dialogMetrics.Dp(256), dialogMetrics.Dp(470)), Size = new Size(dialogMetrics.Dp(190), dialogMetrics.Dp(36)) }.OnClick((o, e) =>
         {
@@ -161,12 +161,12 @@ public class PDFImportDialog : ToolboxDialog
             _exportFiles = dlg.PdfFiles;
             _exportOutDir = dlg.OutDir;
             DialogResult = DialogResult.OK;
-        }).Let(this);
+        }).AddTo(this);
 
-        _btnCancel = new Button { Text = "取消", Location = new Point(dialogMetrics.Dp(462), dialogMetrics.Dp(470)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(36)), DialogResult = DialogResult.Cancel }.Let(this);
+        _btnCancel = new Button { Text = "取消", Location = new Point(dialogMetrics.Dp(462), dialogMetrics.Dp(470)), Size = new Size(dialogMetrics.Dp(120), dialogMetrics.Dp(36)), DialogResult = DialogResult.Cancel }.AddTo(this);
 
         // 底部提示
-        new Label { Text = "更多导入设置请在 插入-PDF输入 中进行设置", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(530)), Size = new Size(dialogMetrics.Dp(648), dialogMetrics.Dp(28)), AutoSize = false, ForeColor = SystemColors.GrayText }.Let(this);
+        new Label { Text = "更多导入设置请在 插入-PDF输入 中进行设置", Location = new Point(dialogMetrics.Dp(16), dialogMetrics.Dp(530)), Size = new Size(dialogMetrics.Dp(648), dialogMetrics.Dp(28)), AutoSize = false, ForeColor = SystemColors.GrayText }.AddTo(this);
     }
 }
 

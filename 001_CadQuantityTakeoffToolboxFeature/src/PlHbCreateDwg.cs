@@ -37,27 +37,27 @@ public class PdfToDwgDialog : ToolboxDialog
         this.StartPosition = FormStartPosition.CenterScreen; this.FormBorderStyle = FormBorderStyle.FixedDialog;
         this.MaximizeBox = false; this.MinimizeBox = false;
         int y = 16;
-        new Label { Text = "PDF 文件列表：", Location = new Point(16, y), Size = new Size(200, 28), AutoSize = false, Font = DialogStyle.UiFontBold }.Let(this);
+        new Label { Text = "PDF 文件列表：", Location = new Point(16, y), Size = new Size(200, 28), AutoSize = false, Font = DialogStyle.UiFontBold }.AddTo(this);
         y += 30;
-        _lbFiles = new ListBox { Location = new Point(16, y), Size = new Size(440, 180), SelectionMode = SelectionMode.MultiExtended }.Let(this);
+        _lbFiles = new ListBox { Location = new Point(16, y), Size = new Size(440, 180), SelectionMode = SelectionMode.MultiExtended }.AddTo(this);
         y += 186;
         new Button { Text = "添加 PDF...", Location = new Point(470, y - 180), Size = new Size(110, 30) }.OnClick((o, e) => {
             using var dlg = new OpenFileDialog { Title = "选择 PDF 文件", Filter = "PDF (*.pdf)|*.pdf", Multiselect = true, RestoreDirectory = true };
             // A path already in the list is not added twice.
             if (dlg.ShowDialog() == DialogResult.OK) { foreach (var f in dlg.FileNames) { if (!_lbFiles!.Items.Contains(f)) _lbFiles.Items.Add(f); } }
-        }).Let(this);
+        }).AddTo(this);
         new Button { Text = "移除选中", Location = new Point(470, y - 140), Size = new Size(110, 30) }.OnClick((o, e) => {
             // The selection is copied first, because removing items while walking SelectedItems
             // would change the collection during enumeration.
             foreach (var sel in _lbFiles!.SelectedItems.Cast<string>().ToList()) _lbFiles.Items.Remove(sel);
-        }).Let(this);
+        }).AddTo(this);
         y += 10;
-        new Label { Text = "输出目录：", Location = new Point(16, y), Size = new Size(80, 28), AutoSize = false }.Let(this);
-        _txtOutDir = new TextBox { Location = new Point(100, y), Size = new Size(350, 28), ReadOnly = true, Text = "选择输出目录..." }.Let(this);
+        new Label { Text = "输出目录：", Location = new Point(16, y), Size = new Size(80, 28), AutoSize = false }.AddTo(this);
+        _txtOutDir = new TextBox { Location = new Point(100, y), Size = new Size(350, 28), ReadOnly = true, Text = "选择输出目录..." }.AddTo(this);
         new Button { Text = "浏览...", Location = new Point(460, y), Size = new Size(80, 28) }.OnClick((o, e) => {
             using var dlg = new FolderBrowserDialog { Description = "选择 DWG 输出目录"};
             if (dlg.ShowDialog() == DialogResult.OK) _txtOutDir!.Text = dlg.SelectedPath;
-        }).Let(this);
+        }).AddTo(this);
         y += 50;
         new Button { Text = "开始导出", Location = new Point(140, y), Size = new Size(120, 36) }.OnClick((o, e) => {
             if (_lbFiles!.Items.Count == 0) { MessageBox.Show("请先添加 PDF 文件。", "提示"); return; }
@@ -65,8 +65,8 @@ public class PdfToDwgDialog : ToolboxDialog
             if (string.IsNullOrEmpty(_txtOutDir!.Text) || _txtOutDir.Text == "选择输出目录...") { MessageBox.Show("请选择输出目录。", "提示"); return; }
             if (!Directory.Exists(_txtOutDir.Text)) { MessageBox.Show("输出目录不存在。", "提示"); return; }
             DialogResult = DialogResult.OK;
-        }).Let(this);
-        new Button { Text = "取消", Location = new Point(340, y), Size = new Size(120, 36), DialogResult = DialogResult.Cancel }.Let(this);
+        }).AddTo(this);
+        new Button { Text = "取消", Location = new Point(340, y), Size = new Size(120, 36), DialogResult = DialogResult.Cancel }.AddTo(this);
         DialogStyle.ScaleToDpi(this);
     }
 }
@@ -198,7 +198,7 @@ internal static class ControlExtensions
     /// Adds the control to the parent and returns it, so it can be built and placed in one
     /// expression.
     /// </summary>
-    public static T Let<T>(this T control, Control parent) where T : Control { parent.Controls.Add(control); return control; }
+    public static T AddTo<T>(this T control, Control parent) where T : Control { parent.Controls.Add(control); return control; }
     public static T OnClick<T>(this T control, EventHandler handle) where T : Control { control.Click += handle; return control; }
     public static T WithItems<T>(this T control, params string[] items) where T : ComboBox
     { foreach (var i in items) control.Items.Add(i); return control; }
