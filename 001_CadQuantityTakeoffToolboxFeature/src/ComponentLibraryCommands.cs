@@ -165,16 +165,16 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     // The uniqueness check runs against the drawing list first, then the project
                     // library, then the industry library. The library checks only run when the
                     // Excel file exists. Comparison is exact and case-sensitive.
-                    if (comps.Any(cell => cell.Name == nm)) { MessageBox.Show("「" + nm + "」已存在于图纸构件库。\n构件名称全局唯一（对标 Revit 族名）, 请直接使用现有构件。", "构件库", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    if (comps.Any(component => component.Name == nm)) { MessageBox.Show("「" + nm + "」已存在于图纸构件库。\n构件名称全局唯一（对标 Revit 族名）, 请直接使用现有构件。", "构件库", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     // 唯一性硬约束: 与行业/项目构件库去重
                     if (ComponentLibraryExcel.Exists())
                     {
-                        if (ComponentLibraryExcel.ReadProject().Any(cell => cell.Name == nm))
+                        if (ComponentLibraryExcel.ReadProject().Any(component => component.Name == nm))
                         {
                             MessageBox.Show($"「{nm}」已存在于项目构件库（项目构件库）。\n请通过「从项目库挑选」加入当前图纸。", "构件库", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return;
                         }
-                        if (ComponentLibraryExcel.ReadIndustry().Any(cell => cell.Name == nm))
+                        if (ComponentLibraryExcel.ReadIndustry().Any(component => component.Name == nm))
                         {
                             MessageBox.Show($"「{nm}」已存在于行业构件库（行业构件库）。\n请通过「从行业库挑选」加入当前图纸。", "构件库", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return;
