@@ -754,25 +754,25 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
             if (cv != null) cc = cv;
         }
         // Values are copied into locals before the deferred command-context lambda runs.
-        var nw = nd.Wbs; var ff = f; var vv = newValue; var cc2 = cc;
-        var nd2 = nd;
+        var wbs = nd.Wbs; var field = f; var value = newValue; var code = cc;
+        var node = nd;
         Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
             .ExecuteInCommandContextAsync((_) =>
             {
                 // A WBS edit re-keys the subtree instead of writing a field. On error the old
                 // values are re-rendered together with a warning.
-                if (ff == "Wbs") { string err = RenameNodeWbs(nw, vv); if (err != null) { this.Invoke(() => { MessageBox.Show(err, "清单树", MessageBoxButtons.OK, MessageBoxIcon.Warning); RenderTable(); }); } else this.Invoke(() => RenderTable()); return System.Threading.Tasks.Task.CompletedTask; }
-                if (ff == "Name") UpdateNodeNameCode(nw, vv, cc2);
-                else UpdateNodeField(nw, ff, vv);
+                if (field == "Wbs") { string err = RenameNodeWbs(wbs, value); if (err != null) { this.Invoke(() => { MessageBox.Show(err, "清单树", MessageBoxButtons.OK, MessageBoxIcon.Warning); RenderTable(); }); } else this.Invoke(() => RenderTable()); return System.Threading.Tasks.Task.CompletedTask; }
+                if (field == "Name") UpdateNodeNameCode(wbs, value, code);
+                else UpdateNodeField(wbs, field, value);
                 // The cached node is updated in place so RenderTable shows the edit without a full
                 // reload.
-                if (ff == "Name") { nd2.Name = vv; nd2.Code = cc2; }
-                else if (ff == "Code") nd2.Code = vv;
-                else if (ff == "Conv") nd2.Conv = vv;
-                else if (ff == "Feature") nd2.Feature = vv;
-                else if (ff == "Unit") nd2.Unit = vv;
-                else if (ff == "Price") nd2.Price = vv;
-                else nd2.Xtra[ff] = vv;
+                if (field == "Name") { node.Name = value; node.Code = code; }
+                else if (field == "Code") node.Code = value;
+                else if (field == "Conv") node.Conv = value;
+                else if (field == "Feature") node.Feature = value;
+                else if (field == "Unit") node.Unit = value;
+                else if (field == "Price") node.Price = value;
+                else node.Xtra[field] = value;
                 this.Invoke(() => RenderTable());
                 return System.Threading.Tasks.Task.CompletedTask;
             }, null);
@@ -1333,8 +1333,8 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
                             foreach (DBDictionaryEntry entry in treeDict)
                             {
                                 if (entry.Value.IsNull || !IsNodeKey(entry.Key)) continue;
-                                var ex = (Xrecord)tr2.GetObject(entry.Value, OpenMode.ForRead);
-                                var nd2 = ParseXrecord(ex, entry.Key);
+                                var entryRecord = (Xrecord)tr2.GetObject(entry.Value, OpenMode.ForRead);
+                                var nd2 = ParseXrecord(entryRecord, entry.Key);
                                 // The first node with the same code and name receives the values.
                                 if (nd2.Code == code && nd2.Name == name) { targetWbs = entry.Key; break; }
                             }
@@ -1439,8 +1439,8 @@ public class QuantityTreePanel : TreeDataPanelBase<NodeData>
                         foreach (DBDictionaryEntry entry in treeDict)
                         {
                             if (entry.Value.IsNull || !IsNodeKey(entry.Key)) continue;
-                            var ex = (Xrecord)tr2.GetObject(entry.Value, OpenMode.ForRead);
-                            var nd0 = ParseXrecord(ex, entry.Key);
+                            var entryRecord = (Xrecord)tr2.GetObject(entry.Value, OpenMode.ForRead);
+                            var nd0 = ParseXrecord(entryRecord, entry.Key);
                             if (nd0.Code == code && nd0.Name == name)
                             { existingWbs = entry.Key; existingNd = nd0; break; }
                         }
