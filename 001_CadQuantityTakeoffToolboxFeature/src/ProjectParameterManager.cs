@@ -265,9 +265,9 @@ namespace CadQuantityTakeoffToolbox.Features.General
             using (var dlg = new Form { Text="BIM参数管理", StartPosition=FormStartPosition.CenterScreen,
                 FormBorderStyle=FormBorderStyle.FixedDialog, MaximizeBox=false, MinimizeBox=false })
             {
-                var __dm = CadQuantityTakeoffToolbox.DialogStyle.Prepare(dlg);
-                dlg.ClientSize = new System.Drawing.Size(__dm.Dp(760), __dm.Dp(480));
-                dlg.MinimumSize = new System.Drawing.Size(__dm.Dp(760), __dm.Dp(480));
+                var metrics = CadQuantityTakeoffToolbox.DialogStyle.Prepare(dlg);
+                dlg.ClientSize = new System.Drawing.Size(metrics.Dp(760), metrics.Dp(480));
+                dlg.MinimumSize = new System.Drawing.Size(metrics.Dp(760), metrics.Dp(480));
 
                 // 表格
                 grid = CadQuantityTakeoffToolbox.DialogStyle.CreateGrid();
