@@ -1645,22 +1645,22 @@ internal static class DataExchangeCommand
     }
 
     /// <summary>
-    /// Returns true when any segment starts no more than 3 units past l and ends no more than 3
+    /// Returns true when any segment starts no more than 3 units past start and ends no more than 3
     /// units short of the second bound, i.e. it covers that span within a 3-unit allowance.
     /// LoadFromFakeTable passes horizontal segments and a column's two boundaries.
     /// </summary>
-    internal static bool HasTextBetweenVert(List<(double Yb, double Yt)> segs, double l, double rowIndex)
+    internal static bool HasTextBetweenVert(List<(double Yb, double Yt)> segs, double start, double end)
     {
-        return segs.Any(s => s.Yb <= l + 3.0 && s.Yt >= rowIndex - 3.0);
+        return segs.Any(s => s.Yb <= start + 3.0 && s.Yt >= end - 3.0);
     }
 
     /// <summary>
     /// Same test as HasTextBetweenVert, used with vertical segments and a row span given as lower
     /// Y, then upper Y.
     /// </summary>
-    internal static bool HasTextBetweenHorz(List<(double Xl, double Xr)> segs, double l, double rowIndex)
+    internal static bool HasTextBetweenHorz(List<(double Xl, double Xr)> segs, double start, double end)
     {
-        return segs.Any(s => s.Xl <= l + 3.0 && s.Xr >= rowIndex - 3.0);
+        return segs.Any(s => s.Xl <= start + 3.0 && s.Xr >= end - 3.0);
     }
 
     /// <summary>
