@@ -630,10 +630,10 @@ internal static class DataExchangeCommand
             while (c < totalCols)
             {
                 int colEnd = c;
-                // Here HasTextBetweenVert gets horizontal segments and the column's two
+                // Here HorizontalSegmentCovers gets horizontal segments and the column's two
                 // boundaries. It checks that a segment starts no more than 3 units right of the
                 // left boundary and ends no more than 3 units left of the right one.
-                while (colEnd < totalCols && HasTextBetweenVert(segs, sortedCols[colEnd], sortedCols[colEnd + 1]))
+                while (colEnd < totalCols && HorizontalSegmentCovers(segs, sortedCols[colEnd], sortedCols[colEnd + 1]))
                 {
                     colEnd++;
                 }
@@ -646,7 +646,7 @@ internal static class DataExchangeCommand
 
                 // colEnd starts one past c because column c is already known to be uncovered.
                 colEnd = c + 1;
-                while (colEnd < totalCols && !HasTextBetweenVert(segs, sortedCols[colEnd], sortedCols[colEnd + 1]))
+                while (colEnd < totalCols && !HorizontalSegmentCovers(segs, sortedCols[colEnd], sortedCols[colEnd + 1]))
                 {
                     colEnd++;
                 }
@@ -675,7 +675,7 @@ internal static class DataExchangeCommand
             while (r < totalRows)
             {
                 int rowEnd = r;
-                while (rowEnd < totalRows && HasTextBetweenHorz(segs, sortedRows[rowEnd + 1], sortedRows[rowEnd]))
+                while (rowEnd < totalRows && VerticalSegmentCovers(segs, sortedRows[rowEnd + 1], sortedRows[rowEnd]))
                 {
                     rowEnd++;
                 }
@@ -687,7 +687,7 @@ internal static class DataExchangeCommand
                 }
 
                 rowEnd = r + 1;
-                while (rowEnd < totalRows && !HasTextBetweenHorz(segs, sortedRows[rowEnd + 1], sortedRows[rowEnd]))
+                while (rowEnd < totalRows && !VerticalSegmentCovers(segs, sortedRows[rowEnd + 1], sortedRows[rowEnd]))
                 {
                     rowEnd++;
                 }
@@ -1649,18 +1649,18 @@ internal static class DataExchangeCommand
     /// units short of the second bound, i.e. it covers that span within a 3-unit allowance.
     /// LoadFromFakeTable passes horizontal segments and a column's two boundaries.
     /// </summary>
-    internal static bool HasTextBetweenVert(List<(double Yb, double Yt)> segs, double start, double end)
+    internal static bool HorizontalSegmentCovers(List<(double L, double R)> segs, double start, double end)
     {
-        return segs.Any(s => s.Yb <= start + 3.0 && s.Yt >= end - 3.0);
+        return segs.Any(s => s.L <= start + 3.0 && s.R >= end - 3.0);
     }
 
     /// <summary>
-    /// Same test as HasTextBetweenVert, used with vertical segments and a row span given as lower
+    /// Same test as HorizontalSegmentCovers, used with vertical segments and a row span given as lower
     /// Y, then upper Y.
     /// </summary>
-    internal static bool HasTextBetweenHorz(List<(double Xl, double Xr)> segs, double start, double end)
+    internal static bool VerticalSegmentCovers(List<(double B, double T)> segs, double start, double end)
     {
-        return segs.Any(s => s.Xl <= start + 3.0 && s.Xr >= end - 3.0);
+        return segs.Any(s => s.B <= start + 3.0 && s.T >= end - 3.0);
     }
 
     /// <summary>
