@@ -859,14 +859,14 @@ public partial class QuantityPanelBase : UserControl
                 _ids.Add(id);
 
                 var layer = ent.Layer ?? "?";
-                var prop = ent.ColorIndex;
+                var colorIndex = ent.ColorIndex;
                 // ColorIndex 0 is ByBlock and 256 is ByLayer; any other index is shown as its
                 // number.
-                var color = prop switch
+                var color = colorIndex switch
                 {
                     0 => "ByBlock",
                     256 => "ByLayer",
-                    _ => prop.ToString(),
+                    _ => colorIndex.ToString(),
                 };
 
                 // Without a GetQuantity delegate every quantity counts as 0.
@@ -888,8 +888,8 @@ public partial class QuantityPanelBase : UserControl
     protected virtual void OnLocate(object? s, EventArgs e)
     {
         var handles = _grid.SelectedRows.Cast<DataGridViewRow>()
-            .Where(dialogResult => dialogResult.Cells[0].Value != null)
-            .Select(dialogResult => dialogResult.Cells[0].Value.ToString())
+            .Where(row => row.Cells[0].Value != null)
+            .Select(row => row.Cells[0].Value.ToString())
             .ToList();
         if (handles.Count == 0)
         {
@@ -1173,8 +1173,8 @@ public partial class QuantityPanelBase : UserControl
         }
 
         var handlesToRemove = sel
-            .Where(dialogResult => dialogResult.Cells[0].Value != null)
-            .Select(dialogResult => dialogResult.Cells[0].Value.ToString())
+            .Where(row => row.Cells[0].Value != null)
+            .Select(row => row.Cells[0].Value.ToString())
             .ToHashSet();
 
         // _ids, _seen and the table are all keyed by handle string and must be pruned together, or
@@ -1245,12 +1245,12 @@ public partial class QuantityPanelBase : UserControl
                 var handle = id.Handle.ToString();
                 var typeLabel = _cfg.TypeLabel?.Invoke(ent) ?? ent.GetType().Name;
                 var layer = ent.Layer ?? "?";
-                var prop = ent.ColorIndex;
-                var color = prop switch
+                var colorIndex = ent.ColorIndex;
+                var color = colorIndex switch
                 {
                     0 => "ByBlock",
                     256 => "ByLayer",
-                    _ => prop.ToString(),
+                    _ => colorIndex.ToString(),
                 };
 
                 UpdateRowByHandle(handle, typeLabel, layer, color, $"{qty:F2}");
@@ -1277,13 +1277,13 @@ public partial class QuantityPanelBase : UserControl
 
             using (Transaction txn = _db.TransactionManager.StartTransaction())
             {
-                var quantities = new List<string>();
+                var handles = new List<string>();
                 var quantityValues = new List<double>();
                 foreach (var memberId in _ids)
                 {
                     if (txn.GetObject(memberId, OpenMode.ForRead) is Entity ent)
                     {
-                        quantities.Add(memberId.Handle.ToString());
+                        handles.Add(memberId.Handle.ToString());
                         quantityValues.Add(_cfg.GetQuantity?.Invoke(ent) ?? 0);
                     }
                 }
@@ -1301,7 +1301,7 @@ public partial class QuantityPanelBase : UserControl
                 if (txn.GetObject(_sourceTextId, OpenMode.ForWrite) is Entity source)
                 {
                     XDataManager.EnsureRegApps(txn, "LinkedHandles", "QuantityType", "QuantityUnit");
-                    XDataManager.WriteLinkedHandles(source, txn, quantities);
+                    XDataManager.WriteLinkedHandles(source, txn, handles);
                     XDataManager.SetQuantityType(source, txn,
                         isFormula ? XDataManager.FormatFormula(quantityType) : quantityType);
                     XDataManager.SetQuantityUnit(source, txn, _cfg.QuantityUnit ?? "");
@@ -1390,12 +1390,12 @@ public partial class QuantityPanelBase : UserControl
                 if (txn.GetObject(id, OpenMode.ForRead) is Entity ent)
                 {
                     var layer = ent.Layer ?? "?";
-                    var prop = ent.ColorIndex;
-                    var color = prop switch
+                    var colorIndex = ent.ColorIndex;
+                    var color = colorIndex switch
                     {
                         0 => "ByBlock",
                         256 => "ByLayer",
-                        _ => prop.ToString(),
+                        _ => colorIndex.ToString(),
                     };
 
                     var rawQty = _cfg.GetQuantity?.Invoke(ent) ?? 0;
@@ -1429,7 +1429,7 @@ public partial class QuantityPanelBase : UserControl
     }
 
     protected DataRow? FindRow(string handle) =>
-        _dt.Rows.Cast<DataRow>().FirstOrDefault(dialogResult => (string)dialogResult["Handle"] == handle);
+        _dt.Rows.Cast<DataRow>().FirstOrDefault(row => (string)row["Handle"] == handle);
 
     protected void UpdateRowByHandle(string handle, string type, string layer, string color, string qty)
     {
@@ -1561,8 +1561,8 @@ public partial class QuantityPanelBase : UserControl
 
         // An empty or missing QuantityType means plain text: the panel takes it over as the target
         // to overwrite and starts with an empty member list.
-        var existingTokens = ReadQuantityType(promptResult.ObjectId);
-        if (string.IsNullOrEmpty(existingTokens))
+        var existingType = ReadQuantityType(promptResult.ObjectId);
+        if (string.IsNullOrEmpty(existingType))
         {
             ed.SetImpliedSelection([]);
             _ids.Clear();
@@ -1581,7 +1581,7 @@ public partial class QuantityPanelBase : UserControl
         // Texts whose type maps to a different editor command are handed over: this panel closes,
         // the id is parked in PendingImport and the other command picks it up through
         // ConsumePendingImport.
-        var targetCmd = XDataManager.TargetEditorCommand(existingTokens);
+        var targetCmd = XDataManager.TargetEditorCommand(existingType);
         var currentCmd = !string.IsNullOrEmpty(_cfg.QuantityType)
             ? XDataManager.TargetEditorCommand(_cfg.QuantityType) : null;
         if (targetCmd != currentCmd)
