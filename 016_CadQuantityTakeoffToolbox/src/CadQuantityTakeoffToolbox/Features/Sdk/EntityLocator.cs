@@ -35,7 +35,7 @@ public static class EntityLocator
         // The highlight set is built from the raw handle strings, compared case-insensitively, not
         // from the resolved ids, so unresolved handles are passed along too.
         try { HighlightEngine.Apply(new HashSet<string>(handles, StringComparer.OrdinalIgnoreCase)); } catch { }
-        if (!skipWait) { try { ZoomToAndWait(ids.Count); } catch { } try { HighlightEngine.Remove(); } catch { } }
+        if (!skipWait) { try { WaitForClickOrEscape(ids.Count); } catch { } try { HighlightEngine.Remove(); } catch { } }
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ public static class EntityLocator
         timer.Start();
         // Unlike Locate, these calls are not guarded. An exception from the prompt or the
         // highlight removal reaches the caller.
-        if (!skipWait) { ZoomToAndWait(ids.Count); HighlightEngine.Remove(); }
+        if (!skipWait) { WaitForClickOrEscape(ids.Count); HighlightEngine.Remove(); }
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public static class EntityLocator
     /// Blocks until the user clicks or presses ESC. AllowNone lets Enter end the prompt too, and
     /// the result is ignored.
     /// </summary>
-    private static void ZoomToAndWait(int count)
+    private static void WaitForClickOrEscape(int count)
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
