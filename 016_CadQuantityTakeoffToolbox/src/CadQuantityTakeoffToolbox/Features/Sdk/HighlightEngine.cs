@@ -93,42 +93,42 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk
             if (entity3DCount > 0)
             {
                 // Facet resolution divisor and total edge budget across all 3D entities.
-                var bCount = entity3DCount == 1 ? 10 : 20;
-                var bTargetEdges = 1500;
+                var facetDivisor = entity3DCount == 1 ? 10 : 20;
+                var totalEdgeBudget = 1500;
 
                 // Per-entity edge budget proportional to the squared extents diagonal.
-                var bExtentsArea2d = new double[entity3DCount];
-                var bExtentsAreaSum = 0.0;
+                var extentsDiagonals = new double[entity3DCount];
+                var diagonalSquareSum = 0.0;
                 for (var i = 0; i < entity3DCount; i++)
                 {
                     var (_, e, _) = entity3DList[i];
                     var ext = e.GeometricExtents;
-                    // Despite the array name, this is the length of the bounding-box diagonal, not
-                    // an area; it is squared only when summed for the budget weights.
-                    bExtentsArea2d[i] = (ext.MinPoint.GetVectorTo(ext.MaxPoint)).Length;
-                    bExtentsAreaSum += bExtentsArea2d[i] * bExtentsArea2d[i];
+                    // This is the length of the bounding-box diagonal, not an area; it is squared only
+                    // when summed for the budget weights.
+                    extentsDiagonals[i] = (ext.MinPoint.GetVectorTo(ext.MaxPoint)).Length;
+                    diagonalSquareSum += extentsDiagonals[i] * extentsDiagonals[i];
                 }
 
                 for (var i = 0; i < entity3DCount; i++)
                 {
-                    var extAreaSqI = bExtentsArea2d[i] * bExtentsArea2d[i];
+                    var diagonalSquared = extentsDiagonals[i] * extentsDiagonals[i];
                     int perEntityEdges;
-                    if (extAreaSqI > 0 && bExtentsAreaSum > 0)
+                    if (diagonalSquared > 0 && diagonalSquareSum > 0)
                     {
                         // Share of the 1500-edge budget goes by squared diagonal, with a floor of
                         // 50. Diagonals 3 and 4 give weights 9/25 and 16/25, so 540 and 960 edges.
                         perEntityEdges = Math.Max(50,
-                            (int)(bTargetEdges * extAreaSqI / bExtentsAreaSum));
+                            (int)(totalEdgeBudget * diagonalSquared / diagonalSquareSum));
                     }
                     else
                     {
                         // A zero or empty extents diagonal falls back to an even split, still at
                         // least 50 edges each.
-                        perEntityEdges = Math.Max(50, bTargetEdges / entity3DCount);
+                        perEntityEdges = Math.Max(50, totalEdgeBudget / entity3DCount);
                     }
 
                     var (id, entity, transform) = entity3DList[i];
-                    Collect3DEntityEdges(entity, id, transform, wireframePolylines, perEntityEdges, bCount, bExtentsArea2d[i]);
+                    Collect3DEntityEdges(entity, id, transform, wireframePolylines, perEntityEdges, facetDivisor, extentsDiagonals[i]);
                 }
             }
 
@@ -239,14 +239,14 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk
             Matrix3d transform,
             Dictionary<ObjectId, List<HighlightGeometry>> wireframePolylines,
             int targetEdges,
-            int count,
+            int facetDivisor,
             double extents)
         {
             try
             {
                 // The 0.5 floor stops tiny or zero extents from asking the faceter for near-zero
                 // edge lengths.
-                var maxEdgeLen = Math.Max(0.5, extents / count);
+                var maxEdgeLen = Math.Max(0.5, extents / facetDivisor);
 
                 var faceterData = new MeshFaceterData
                 {
@@ -261,69 +261,69 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk
                 if (meshData.VertexArray is null || meshData.FaceArray is null)
                     return;
 
-                var bVertices = meshData.VertexArray;
-                var bFaceArray = meshData.FaceArray;
+                var meshVertices = meshData.VertexArray;
+                var faceArray = meshData.FaceArray;
 
                 // First pass: count fan triangles per face
-                var bTotalEdges = 0;
-                var bPos = 0;
+                var triangleCount = 0;
+                var pos = 0;
                 // FaceArray is a flat list: a vertex count followed by that many vertex indices
                 // per face. A face of n vertices fans into n-2 triangles.
-                while (bPos < bFaceArray.Count)
+                while (pos < faceArray.Count)
                 {
-                    var bVertCount = bFaceArray[bPos++];
-                    if (bVertCount >= 3)
-                        bTotalEdges += bVertCount - 2;
-                    bPos += bVertCount;
+                    var vertCount = faceArray[pos++];
+                    if (vertCount >= 3)
+                        triangleCount += vertCount - 2;
+                    pos += vertCount;
                 }
 
                 // Keeps roughly every k-th triangle so the edge count nears targetEdges; 6000
                 // triangles against a 500 budget gives k = 12.
-                var bSkipInterval = Math.Max(1, bTotalEdges / targetEdges);
-                var bUniqueEdges = new HashSet<(int a, int b)>();
-                bPos = 0;
-                var bLocalSkip = 0;
+                var skipInterval = Math.Max(1, triangleCount / targetEdges);
+                var uniqueEdges = new HashSet<(int a, int b)>();
+                pos = 0;
+                var triangleIndex = 0;
 
                 // Second pass: fan triangulation
-                while (bPos < bFaceArray.Count)
+                while (pos < faceArray.Count)
                 {
-                    var bVertCount = bFaceArray[bPos++];
-                    if (bVertCount >= 3)
+                    var vertCount = faceArray[pos++];
+                    if (vertCount >= 3)
                     {
                         // The bound check keeps a truncated final face from reading past the
                         // array.
-                        for (var j = 2; j < bVertCount && bPos + j < bFaceArray.Count; j++)
+                        for (var j = 2; j < vertCount && pos + j < faceArray.Count; j++)
                         {
-                            if ((bLocalSkip++ % bSkipInterval) == 0)
+                            if ((triangleIndex++ % skipInterval) == 0)
                             {
-                                var i0 = bFaceArray[bPos];
-                                var i1 = bFaceArray[bPos + j - 1];
-                                var i2 = bFaceArray[bPos + j];
+                                var i0 = faceArray[pos];
+                                var i1 = faceArray[pos + j - 1];
+                                var i2 = faceArray[pos + j];
 
                                 // Indices beyond the vertex array are dropped instead of throwing,
                                 // so a malformed mesh loses triangles, not the whole entity.
-                                if (i0 < bVertices.Count && i1 < bVertices.Count && i2 < bVertices.Count)
+                                if (i0 < meshVertices.Count && i1 < meshVertices.Count && i2 < meshVertices.Count)
                                 {
-                                    AddUniqueEdge(bUniqueEdges, i0, i1);
-                                    AddUniqueEdge(bUniqueEdges, i1, i2);
-                                    AddUniqueEdge(bUniqueEdges, i2, i0);
+                                    AddUniqueEdge(uniqueEdges, i0, i1);
+                                    AddUniqueEdge(uniqueEdges, i1, i2);
+                                    AddUniqueEdge(uniqueEdges, i2, i0);
                                 }
                             }
                         }
 
-                        bPos += bVertCount;
+                        pos += vertCount;
                     }
                 }
 
-                if (bUniqueEdges.Count == 0)
+                if (uniqueEdges.Count == 0)
                     return;
 
-                var bEdgeArray = new Point3d[bUniqueEdges.Count * 2];
-                var bIdx = 0;
-                foreach (var (i0, i1) in bUniqueEdges)
+                var edgePoints = new Point3d[uniqueEdges.Count * 2];
+                var pointIndex = 0;
+                foreach (var (i0, i1) in uniqueEdges)
                 {
-                    bEdgeArray[bIdx++] = bVertices[i0];
-                    bEdgeArray[bIdx++] = bVertices[i1];
+                    edgePoints[pointIndex++] = meshVertices[i0];
+                    edgePoints[pointIndex++] = meshVertices[i1];
                 }
 
                 if (!wireframePolylines.TryGetValue(parentId, out var list))
@@ -331,8 +331,8 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk
 
                 list.Add(new HighlightGeometry
                 {
-                    Vertices = bEdgeArray,
-                    EdgeCount = bUniqueEdges.Count,
+                    Vertices = edgePoints,
+                    EdgeCount = uniqueEdges.Count,
                     Transform = transform
                 });
             }
