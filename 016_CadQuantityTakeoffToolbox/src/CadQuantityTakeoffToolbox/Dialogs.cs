@@ -236,12 +236,12 @@ namespace CadQuantityTakeoffToolbox
 
             for (int c = 0; c < grid.Columns.Count; c++)
             {
-                double maxWidth = (double)(MeasureTextWidth(grid.Columns[c].HeaderText, font) + mandatoryPadding);
+                double maxWidth = MeasureTextWidth(grid.Columns[c].HeaderText, font) + mandatoryPadding;
 
                 if (grid.Columns[c] is DataGridViewCheckBoxColumn)
                 {
                     // Checkbox columns have a fixed minimum width
-                    maxWidth = Math.Max(maxWidth, (double)MinColWidth);
+                    maxWidth = Math.Max(maxWidth, MinColWidth);
                 }
                 else
                 {
@@ -255,7 +255,7 @@ namespace CadQuantityTakeoffToolbox
                         if (txt != null)
                         {
                             int width = MeasureTextWidth(txt, font) + mandatoryPadding;
-                            maxWidth = Math.Max(maxWidth, (double)width);
+                            maxWidth = Math.Max(maxWidth, width);
                         }
                     }
                 }
@@ -291,7 +291,7 @@ namespace CadQuantityTakeoffToolbox
             Font f = font ?? btn.Font;
             // Adds the button height as horizontal padding. Example: 150 pixels of text gives 182,
             // which is wider than 126, so the button grows.
-            int width = MeasureTextWidth(text, f) + (int)BtnHeight;
+            int width = MeasureTextWidth(text, f) + BtnHeight;
             // Growth is capped at half the primary screen's working width; longer text is clipped.
             if (width > btn.Width) btn.Width = Math.Min(width, Screen.PrimaryScreen.WorkingArea.Width / 2);
             return btn;
