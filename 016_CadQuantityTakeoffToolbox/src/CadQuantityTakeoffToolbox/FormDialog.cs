@@ -242,9 +242,9 @@ namespace CadQuantityTakeoffToolbox
                     int rowHeight = Math.Max(rowH, Math.Max(labelH, height));
                     // Non-multiline labels are centered vertically in the row; e.g. row 42 and
                     // label 29 gives an offset of 6.
-                    int labelY2 = isMultiline ? 0 : (rowHeight - labelH) / 2; // 多行文本框时标签靠上
+                    int labelY = isMultiline ? 0 : (rowHeight - labelH) / 2; // 多行文本框时标签靠上
                     int editorY = (rowHeight - height) / 2;
-                    lbl.Location = new Point(0, totalFieldsH + labelY2);
+                    lbl.Location = new Point(0, totalFieldsH + labelY);
                     editor.Location = new Point(labW, totalFieldsH + editorY);
                     _fieldsPanel.Controls.Add(lbl);
                     _fieldsPanel.Controls.Add(editor);
@@ -292,11 +292,11 @@ namespace CadQuantityTakeoffToolbox
                 int btnBandW = okCancelButtons.Sum(n => n.Width) + btnGap * (okCancelButtons.Count - 1); // 按钮带总宽
                 // If the buttons are wider than the content the band starts at 0 instead of a
                 // negative X.
-                int btnX1 = Math.Max(0, (clientW - btnBandW) / 2);           // 按钮带左端 X（居中）
-                foreach (var b2 in okCancelButtons)
+                int btnX = Math.Max(0, (clientW - btnBandW) / 2);           // 按钮带左端 X（居中）
+                foreach (var btn in okCancelButtons)
                 {
-                    b2.Location = new Point(btnX1, 0);
-                    btnX1 += b2.Width + btnGap;
+                    btn.Location = new Point(btnX, 0);
+                    btnX += btn.Width + btnGap;
                 }
 
                 int extraH = _options.ExtraContent != null ? S(_options.ExtraHeightEm) : 0;
@@ -309,10 +309,10 @@ namespace CadQuantityTakeoffToolbox
                 // Buttons sit at the panel's bottom less TopMargin; the hint occupies the top of
                 // the same panel.
                 int btnRow1Top = btnDockH - S(TopMargin) - okH;     // 按钮行的 Top
-                foreach (var b2 in okCancelButtons)
+                foreach (var btn in okCancelButtons)
                 {
-                    b2.Top = btnRow1Top;
-                    btnPanel.Controls.Add(b2);
+                    btn.Top = btnRow1Top;
+                    btnPanel.Controls.Add(btn);
                 }
                 if (hintLabel != null)
                 {
@@ -378,7 +378,7 @@ namespace CadQuantityTakeoffToolbox
                     // centering.
                     int w = btnPanel.ClientSize.Width > 0 ? btnPanel.ClientSize.Width : formW;
                     int x = Math.Max(0, (w - btnBandW) / 2);
-                    foreach (var btn3 in okCancelButtons) { btn3.Left = x; x += btn3.Width + btnGap; }
+                    foreach (var btn in okCancelButtons) { btn.Left = x; x += btn.Width + btnGap; }
                     if (hintLabel != null)
                     {
                         hintLabel.Left = S(EdgeMargin);
@@ -428,14 +428,13 @@ namespace CadQuantityTakeoffToolbox
                     // 方框边长 = 标签行高
                     int boxH = S(LabelH);
                     height = boxH;
-                    var chk = new CheckBox
+                    return new CheckBox
                     {
                         Text = string.Empty,
                         Width = boxH, Height = boxH,
                         Checked = (value == "1") || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase),
                         Font = Font,
                     };
-                    return chk;
                 case ParamFieldKind.Multiline:
                     height = S(MultilineH);
                     var ta = new TextBox { Text = value ?? string.Empty, Width = width, Height = height };
