@@ -114,15 +114,15 @@ namespace CadQuantityTakeoffToolbox
             var rel = LoadXml(zip, "xl/_rels/workbook.xml.rels");
             var relEntry = rel?.Root?.Elements(PackageRel + "Relationship")
                 .FirstOrDefault(e => string.Equals((string)e.Attribute("Id"), relId, StringComparison.Ordinal));
-            string target2 = (string)relEntry?.Attribute("Target");
-            if (string.IsNullOrEmpty(target2)) return null;
+            string partPath = (string)relEntry?.Attribute("Target");
+            if (string.IsNullOrEmpty(partPath)) return null;
 
-            target2 = target2.Replace('\\', '/');
+            partPath = partPath.Replace('\\', '/');
             // Targets are normally relative to xl/: "worksheets/sheet1.xml" becomes
             // "xl/worksheets/sheet1.xml". An absolute "/xl/worksheets/sheet1.xml" loses its
             // leading slash instead. Backslashes were turned into slashes first because zip entry
             // names use forward slashes.
-            string full = target2.StartsWith("/", StringComparison.Ordinal) ? target2.TrimStart('/') : "xl/" + target2.TrimStart('/');
+            string full = partPath.StartsWith("/", StringComparison.Ordinal) ? partPath.TrimStart('/') : "xl/" + partPath.TrimStart('/');
             return zip.GetEntry(full) ?? zip.GetEntry(full.StartsWith("xl/xl/", StringComparison.Ordinal) ? full.Substring(3) : full);
         }
 
