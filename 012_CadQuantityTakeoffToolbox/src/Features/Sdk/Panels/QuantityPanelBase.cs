@@ -708,11 +708,11 @@ public partial class QuantityPanelBase : UserControl
         btnImport.Click += OnImport;
         var btnOk = new Button { Text = "生成工程量", Width = 120, Height = 31, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
         btnOk.Click += OnOk;
-        var btnFinish = new Button { Text = "生成计算式", Width = 120, Height = 31, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
-        btnFinish.Click += OnFormula;
+        var btnFormula = new Button { Text = "生成计算式", Width = 120, Height = 31, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
+        btnFormula.Click += OnFormula;
 
         row1.Controls.AddRange(new Control[] { btnAdd, btnDel, btnLocate, btnLocateData });
-        row2.Controls.AddRange(new Control[] { btnRefresh, btnImport, btnOk, btnFinish });
+        row2.Controls.AddRange(new Control[] { btnRefresh, btnImport, btnOk, btnFormula });
 
         btnPanel.Controls.Add(_lblCount);
         btnPanel.Controls.Add(row1);
