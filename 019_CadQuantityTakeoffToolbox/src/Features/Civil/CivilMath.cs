@@ -47,7 +47,7 @@ public static class RebarSchedule
 				// per bar record and is not multiplied by count here.
 				int count = Math.Max(1, bar.BarCount);
 				row.Count += count;
-				row.TotalLengthMeter += CivilRebarMath.CutLengthMm(bar) / 1000.0 * (double)count;
+				row.TotalLengthMeter += CivilRebarMath.CutLengthMm(bar) / 1000.0 * count;
 				row.TotalWeightKg += CivilRebarMath.WeightKg(bar);
 			}
 		}
@@ -321,7 +321,7 @@ public static class CivilRelations
 			CivilComponent net = Apply(item.Component, relations, item.Handle);
 			// Apply returns the very same instance when it has nothing to trim, and this reference
 			// check uses that to skip a second Compute.
-			CivilQuantities quantities = ((object)net == item.Component) ? gross : CivilComponentMath.Compute(net);
+			CivilQuantities quantities = (net == item.Component) ? gross : CivilComponentMath.Compute(net);
 			Model3DRelationAdjustment adjustment = null;
 			if (!string.IsNullOrWhiteSpace(item.Handle) && relations.Adjustments.TryGetValue(item.Handle, out adjustment))
 			{
@@ -329,17 +329,17 @@ public static class CivilRelations
 				// cubed, times Quantity (at least 1). For example, Scale 0.001 with VolumeCut
 				// 200,000,000 gives 0.2 per copy, or 0.6 for three copies; results never drop
 				// below zero.
-				double k2 = item.Component.Scale;
-				double faceU = k2 * k2;
-				double volumeU = faceU * k2;
+				double scale = item.Component.Scale;
+				double areaScale = scale * scale;
+				double volumeScale = areaScale * scale;
 				int quantity = Math.Max(1, item.Component.Quantity);
 				if (adjustment.VolumeCut > 0.0)
 				{
-					quantities.Volume = Math.Max(0.0, quantities.Volume - adjustment.VolumeCut * volumeU * (double)quantity);
+					quantities.Volume = Math.Max(0.0, quantities.Volume - adjustment.VolumeCut * volumeScale * quantity);
 				}
 				if (adjustment.FormworkCut > 0.0)
 				{
-					quantities.Formwork = Math.Max(0.0, quantities.Formwork - adjustment.FormworkCut * faceU * (double)quantity);
+					quantities.Formwork = Math.Max(0.0, quantities.Formwork - adjustment.FormworkCut * areaScale * quantity);
 				}
 			}
 			List<Model3RDeduction> deductions = new List<Model3RDeduction>();
@@ -354,10 +354,10 @@ public static class CivilRelations
 			if (opening != null)
 			{
 				deductions.Add(opening);
-				double k = item.Component.Scale;
-				int quantity2 = Math.Max(1, item.Component.Quantity);
-				gross.Volume += opening.Volume * k * k * k * (double)quantity2;
-				gross.Formwork += opening.Formwork * k * k * (double)quantity2;
+				double scale = item.Component.Scale;
+				int quantity = Math.Max(1, item.Component.Quantity);
+				gross.Volume += opening.Volume * scale * scale * scale * quantity;
+				gross.Formwork += opening.Formwork * scale * scale * quantity;
 			}
 			result.Items.Add(new CivilMeasure
 			{
