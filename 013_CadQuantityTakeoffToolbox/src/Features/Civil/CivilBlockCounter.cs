@@ -71,7 +71,7 @@ public static class CivilBlockCounter
             // The trace key keeps name, layer and item as separate fields, so the report loop below
             // reads them back directly.
             var key = (Name: blk.Name, Layer: blk.Layer ?? "?", ItemName: rule.ItemName);
-            matched[key] = matched.TryGetValue(key, out var m) ? (m.Item1, m.Count + 1) : (rule.ItemName, 1);
+            matched[key] = matched.TryGetValue(key, out var m) ? (m.Item, m.Count + 1) : (rule.ItemName, 1);
         }
 
         // 逐块留痕：块名@图层 ×个数 → 清单项，按个数从多到少

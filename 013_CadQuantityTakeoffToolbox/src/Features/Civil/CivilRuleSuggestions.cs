@@ -44,9 +44,9 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
             {
                 var kv = orderedLayers[i];
                 // Every entry is written with kind column as a placeholder for the user to change.
-                sb.AppendLine("    { \"layer\": " + J(kv.Key) + ", \"kind\": \"column\" }"
+                sb.AppendLine("    { \"layer\": " + JsonString(kv.Key) + ", \"kind\": \"column\" }"
                     + (i < orderedLayers.Count - 1 ? "," : "")
-                    + "   // " + J(kv.Key) + "：" + kv.Value + " 个闭合多段线");
+                    + "   // " + JsonString(kv.Key) + "：" + kv.Value + " 个闭合多段线");
             }
             sb.AppendLine("  ],");
 
@@ -56,7 +56,7 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
             {
                 var kv = orderedUnclosed[i];
                 // The comma is left off the last item so the array stays valid JSON.
-                sb.AppendLine("    { \"layer\": " + J(kv.Key) + ", \"count\": " + kv.Value + " }"
+                sb.AppendLine("    { \"layer\": " + JsonString(kv.Key) + ", \"count\": " + kv.Value + " }"
                     + (i < orderedUnclosed.Count - 1 ? "," : ""));
             }
             sb.AppendLine("  ]");
@@ -95,7 +95,7 @@ namespace CadQuantityTakeoffToolbox.Features.Civil
         /// <summary>
         /// Only backslash and double quote are escaped; a null name becomes an empty string.
         /// </summary>
-        private static string J(string? s) => "\"" + (s ?? "")
+        private static string JsonString(string? s) => "\"" + (s ?? "")
             .Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 }

@@ -103,8 +103,8 @@ public static class SurfaceGrading
             double outerZ0 = ringZ[0] + bench.Height;
 
             // 沿坡脚→坡顶找 daylight：坡脚低于地面、坡顶高于地面时在两者之间二分
-            var innerPts = new List<Point2D>(ring.Count);
-            var innerZs = new List<double>(ring.Count);
+            var daylightPoints = new List<Point2D>(ring.Count);
+            var daylightZs = new List<double>(ring.Count);
             int hitPoints = 0;
             bool hit = false;
 
@@ -132,8 +132,8 @@ public static class SurfaceGrading
                     }
                     // The point is interpolated at t; toe (0,0), crest (1,0) and t 0.25 give
                     // (0.25,0).
-                    innerPts.Add(new Point2D(toe.X + (crest.X - toe.X) * t, toe.Y + (crest.Y - toe.Y) * t));
-                    innerZs.Add(hz);
+                    daylightPoints.Add(new Point2D(toe.X + (crest.X - toe.X) * t, toe.Y + (crest.Y - toe.Y) * t));
+                    daylightZs.Add(hz);
                 }
             }
 
@@ -142,9 +142,9 @@ public static class SurfaceGrading
             if (hit)
             {
                 // 坡段 = 坡脚环 + 交线环
-                AddStrip(allTriangles, ring, ringZ, innerPts, innerZs);
-                result.Rings.Add(new GradingRing { Kind = "Daylight", Z = outerZ0, Offset = distance + run, Points = innerPts });
-                result.DayLight.AddRange(innerPts);
+                AddStrip(allTriangles, ring, ringZ, daylightPoints, daylightZs);
+                result.Rings.Add(new GradingRing { Kind = "Daylight", Z = outerZ0, Offset = distance + run, Points = daylightPoints });
+                result.DayLight.AddRange(daylightPoints);
                 result.ReachedGround = true;
                 // MaxOffset records the full offset of this level, even where daylight points stop
                 // short of the crest.

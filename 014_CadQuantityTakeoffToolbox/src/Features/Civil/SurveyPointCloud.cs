@@ -108,7 +108,7 @@ public class SurveyPointCloud
             // Five or more fields mean number, code, then three numbers from index 2, and any
             // fields after Z are ignored. Exactly four fields mean number, then numbers from index
             // 1, with an empty code.
-            var code = cells.Length >= 5 ? cells[1].Trim() as string : "";
+            var code = cells.Length >= 5 ? cells[1].Trim() : "";
             var offset = cells.Length >= 5 ? 2 : 1;
             if (!double.TryParse(cells[offset], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var a))
             {

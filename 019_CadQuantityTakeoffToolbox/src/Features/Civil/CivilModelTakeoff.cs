@@ -171,11 +171,11 @@ public static class CivilModelTakeoff
             Deduct(slabs, ref remainingOpening);
             // Example: 0.5 m³ of openings and one 3 m³ slab leave remainingOpening at 0 and record
             // 0.5.
-            var dedone = Math.Round(opening - remainingOpening, 3);
-            if (dedone > 0)
+            var deducted = Math.Round(opening - remainingOpening, 3);
+            if (deducted > 0)
             {
-                r.OpeningDeduction = dedone;
-                r.Notes.Add("板洞已从板混凝土中扣减 " + CivilComponentJson.N(dedone) + " m³");
+                r.OpeningDeduction = deducted;
+                r.Notes.Add("板洞已从板混凝土中扣减 " + CivilComponentJson.N(deducted) + " m³");
             }
         }
 
