@@ -7,7 +7,7 @@ namespace CadQuantityTakeoffToolbox.Features.Civil;
 public class EarthworkGrid
 {
     private readonly List<Point2D> _boundary;
-    private readonly double _a;
+    private readonly double _gridWidth;
     private readonly ElevationField _z1;
     private readonly ElevationField _z2;
 
@@ -24,14 +24,14 @@ public class EarthworkGrid
         if (gridWidth <= 0.0)
             throw new ArgumentException("方格宽度必须为正数");
         _boundary = boundary;
-        _a = gridWidth;
+        _gridWidth = gridWidth;
         _z1 = phase1Z ?? throw new ArgumentNullException(nameof(phase1Z));
         _z2 = phase2Z ?? throw new ArgumentNullException(nameof(phase2Z));
     }
 
     public EarthworkResult Compute()
     {
-        EarthworkResult result = new EarthworkResult { GridWidth = _a };
+        EarthworkResult result = new EarthworkResult { GridWidth = _gridWidth };
 
         double minX = double.MaxValue, minY = double.MaxValue;
         double maxX = double.MinValue, maxY = double.MinValue;
@@ -45,8 +45,8 @@ public class EarthworkGrid
 
         // Ceiling makes the grid cover the whole extent. A width of 10.5 with a = 2 gives 6
         // columns spanning 12.
-        int columns = (int)Math.Ceiling((maxX - minX) / _a);
-        int rows = (int)Math.Ceiling((maxY - minY) / _a);
+        int columns = (int)Math.Ceiling((maxX - minX) / _gridWidth);
+        int rows = (int)Math.Ceiling((maxY - minY) / _gridWidth);
         result.Columns = columns;
         result.Rows = rows;
 
@@ -54,10 +54,10 @@ public class EarthworkGrid
         {
             for (int j = 0; j < rows; j++)
             {
-                double x0 = minX + i * _a;
-                double y0 = minY + j * _a;
-                double x1 = x0 + _a;
-                double y1 = y0 + _a;
+                double x0 = minX + i * _gridWidth;
+                double y0 = minY + j * _gridWidth;
+                double x1 = x0 + _gridWidth;
+                double y1 = y0 + _gridWidth;
 
                 Point2D[] corners =
                 {
@@ -67,8 +67,8 @@ public class EarthworkGrid
                     new Point2D(x0, y1)
                 };
 
-                double[] z1s = corners.Select(control => _z1(control.X, control.Y)).ToArray();
-                double[] z2s = corners.Select(control => _z2(control.X, control.Y)).ToArray();
+                double[] z1s = corners.Select(corner => _z1(corner.X, corner.Y)).ToArray();
+                double[] z2s = corners.Select(corner => _z2(corner.X, corner.Y)).ToArray();
                 // A NaN from either elevation field at any corner flags the cell.
                 bool extrapolated = z1s.Any(double.IsNaN) || z2s.Any(double.IsNaN);
 
@@ -80,7 +80,7 @@ public class EarthworkGrid
 
                 // A cell counts as full only when all four corners test inside the boundary (a corner
                 // on it counts as inside); every other cell goes through clipping.
-                bool allInside = corners.All(control => TinSurface.PointInPolygon(control.X, control.Y, _boundary, 1e-6));
+                bool allInside = corners.All(corner => TinSurface.PointInPolygon(corner.X, corner.Y, _boundary, 1e-6));
 
                 EarthworkCell cell = new EarthworkCell
                 {
@@ -96,7 +96,7 @@ public class EarthworkGrid
 
                 if (allInside)
                 {
-                    cell.Area = _a * _a;
+                    cell.Area = _gridWidth * _gridWidth;
                     cell.IsPartial = false;
                     ComputeFullCell(cell, heights);
                     result.FullCellCount++;
@@ -145,7 +145,7 @@ public class EarthworkGrid
 
     private void ComputeFullCell(EarthworkCell cell, double[] heights)
     {
-        double area = _a * _a;
+        double area = _gridWidth * _gridWidth;
         int[] sign = new int[4];
         int posCount = 0, negCount = 0;
         for (int i = 0; i < 4; i++)
@@ -185,17 +185,17 @@ public class EarthworkGrid
             // With all four |h| = 1, v1 = a²/24 and v2 = 4a²/6 + a²/24.
             double v1 = area * Math.Pow(H2[3], 3) / (6.0 * (H2[0] + H2[3]) * (H2[2] + H2[3]));
             double v2 = area / 6.0 * (2.0 * H2[0] + H2[1] + 2.0 * H2[2] - H2[3]) + v1;
-            int sign1 = Math.Sign(rotHeights[0]);
-            int sign3 = Math.Sign(rotHeights[3]);
-            if (sign1 > 0) cell.Cut += v2; else if (sign1 < 0) cell.Fill += v2;
-            if (sign3 > 0) cell.Cut += v1; else if (sign3 < 0) cell.Fill += v1;
+            int majoritySign = Math.Sign(rotHeights[0]);
+            int loneSign = Math.Sign(rotHeights[3]);
+            if (majoritySign > 0) cell.Cut += v2; else if (majoritySign < 0) cell.Fill += v2;
+            if (loneSign > 0) cell.Cut += v1; else if (loneSign < 0) cell.Fill += v1;
             return;
         }
 
         int[] twoTwoOrder = BuildTwoTwoOrder(sign);
         if (twoTwoOrder == null)
         {
-            TriangulateAndAccumulate(cell, new List<Point2D> { cornersFromH(heights) }, heights);
+            TriangulateAndAccumulate(cell, new List<Point2D> { PlaceholderPoint(heights) }, heights);
             return;
         }
 
@@ -227,14 +227,14 @@ public class EarthworkGrid
         bool isAdjacent = Math.Abs(p1 - p2) == 1 || Math.Abs(p1 - p2) == 3;
         if (!isAdjacent) return null;
 
-        int[][] attempt = new[]
+        int[][] rotations = new[]
         {
             new[] { 0, 1, 2, 3 },
             new[] { 1, 2, 3, 0 },
             new[] { 2, 3, 0, 1 },
             new[] { 3, 0, 1, 2 }
         };
-        foreach (int[] order in attempt)
+        foreach (int[] order in rotations)
         {
             // The chosen order must hold one same-sign pair at positions 0 and 1 and the opposite
             // pair at positions 2 and 3. The zero line then crosses edges 1–2 and 3–0.
@@ -261,7 +261,7 @@ public class EarthworkGrid
         return result;
     }
 
-    private Point2D cornersFromH(double[] heights)
+    private Point2D PlaceholderPoint(double[] heights)
     {
         return new Point2D(0.0, 0.0);
     }
@@ -299,13 +299,13 @@ public class EarthworkGrid
         // The edges are traversed 0→1→2→3→0, and each ratio is measured from the edge's first
         // corner. That is why the top edge measures from x1 and the left edge from y1.
         if (Math.Abs(point.Y - y0) < 1e-6 && point.X >= x0 - 1e-6 && point.X <= x1 + 1e-6)
-            return Lerp(heights[0], heights[1], (point.X - x0) / (_a > 0.0 ? _a : 1.0));
+            return Lerp(heights[0], heights[1], (point.X - x0) / (_gridWidth > 0.0 ? _gridWidth : 1.0));
         if (Math.Abs(point.X - x1) < 1e-6 && point.Y >= y0 - 1e-6 && point.Y <= y1 + 1e-6)
-            return Lerp(heights[1], heights[2], (point.Y - y0) / (_a > 0.0 ? _a : 1.0));
+            return Lerp(heights[1], heights[2], (point.Y - y0) / (_gridWidth > 0.0 ? _gridWidth : 1.0));
         if (Math.Abs(point.Y - y1) < 1e-6 && point.X >= x0 - 1e-6 && point.X <= x1 + 1e-6)
-            return Lerp(heights[2], heights[3], (x1 - point.X) / (_a > 0.0 ? _a : 1.0));
+            return Lerp(heights[2], heights[3], (x1 - point.X) / (_gridWidth > 0.0 ? _gridWidth : 1.0));
         if (Math.Abs(point.X - x0) < 1e-6 && point.Y >= y0 - 1e-6 && point.Y <= y1 + 1e-6)
-            return Lerp(heights[3], heights[0], (y1 - point.Y) / (_a > 0.0 ? _a : 1.0));
+            return Lerp(heights[3], heights[0], (y1 - point.Y) / (_gridWidth > 0.0 ? _gridWidth : 1.0));
         // Any vertex not on the cell outline gets the mean of the four corner heights.
         return heights.Average();
     }
@@ -368,13 +368,13 @@ public class EarthworkGrid
         // The lone corner's sub-triangle is similar to the whole, so its area scales by t1·t2. For
         // hL = 1, hR = −1, hT = −3: t1 = 0.5, t2 = 0.25, giving area/8. The other part is the
         // whole triangle's signed volume less the lone corner's.
-        double lonelyArea = area * t1 * t2;
-        double loneVol = lonelyArea / 3.0 * Math.Abs(hL);
-        double othVol = Math.Abs(area / 3.0 * (hL + hR + hT) - lonelyArea / 3.0 * hL);
+        double loneArea = area * t1 * t2;
+        double loneVol = loneArea / 3.0 * Math.Abs(hL);
+        double otherVol = Math.Abs(area / 3.0 * (hL + hR + hT) - loneArea / 3.0 * hL);
         int signL = Math.Sign(hL);
         int signOther = Math.Sign(hR);
         if (signL > 0) cell.Cut += loneVol; else cell.Fill += loneVol;
-        if (signOther > 0) cell.Cut += othVol; else cell.Fill += othVol;
+        if (signOther > 0) cell.Cut += otherVol; else cell.Fill += otherVol;
     }
 
     private void CollectZeroLines(EarthworkResult result, Point2D[] corners, double[] heights)
@@ -435,9 +435,9 @@ public class EarthworkGrid
         return Math.Abs(area) / 2.0;
     }
 
-    private static double TriangleArea(Point2D a, Point2D b, Point2D control)
+    private static double TriangleArea(Point2D a, Point2D b, Point2D c)
     {
-        return Math.Abs((b.X - a.X) * (control.Y - a.Y) - (control.X - a.X) * (b.Y - a.Y)) / 2.0;
+        return Math.Abs((b.X - a.X) * (c.Y - a.Y) - (c.X - a.X) * (b.Y - a.Y)) / 2.0;
     }
 
     private static double Lerp(double a, double b, double ratio)
@@ -550,16 +550,16 @@ public class EarthworkGrid
         return triangles;
     }
 
-    private static bool IsConvex(Point2D a, Point2D b, Point2D control)
+    private static bool IsConvex(Point2D a, Point2D b, Point2D c)
     {
-        return ((b.X - a.X) * (control.Y - a.Y) - (b.Y - a.Y) * (control.X - a.X)) > 0.0;
+        return ((b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X)) > 0.0;
     }
 
-    private static bool PointInTriangle(Point2D point, Point2D a, Point2D b, Point2D control)
+    private static bool PointInTriangle(Point2D point, Point2D a, Point2D b, Point2D c)
     {
         double d1 = Sign(point, a, b);
-        double d2 = Sign(point, b, control);
-        double d3 = Sign(point, control, a);
+        double d2 = Sign(point, b, c);
+        double d3 = Sign(point, c, a);
         bool hasNeg = d1 < 0.0 || d2 < 0.0 || d3 < 0.0;
         bool hasPos = d1 > 0.0 || d2 > 0.0 || d3 > 0.0;
         return !(hasNeg && hasPos);
@@ -573,7 +573,7 @@ public class EarthworkGrid
     private void TriangulateAndAccumulate(EarthworkCell cell, List<Point2D> poly, double[] heights)
     {
         (int, int, int)[] tris = { (0, 1, 2), (0, 2, 3) };
-        double area = _a * _a;
+        double area = _gridWidth * _gridWidth;
         foreach ((int a, int b, int c) in tris)
         {
             double ha = heights[a];
