@@ -9,8 +9,8 @@ using CadQuantityTakeoffToolbox.PluginKit;
 
 namespace CadQuantityTakeoffToolbox.Features.Fitout;
 
-/// <summary>装饰模型配方（B-2 迁移）。来源：旧「装饰模型算量 ZS_M_*」DBObject 体系，
-/// 这里用向导配方替代（2D 模块历史上是命令式 DBObject，B-2 才转配方）。</summary>
+/// <summary>装饰模型配方。来源：旧「装饰模型算量 ZS_M_*」DBObject 体系，
+/// 这里用向导配方替代（2D 模块历史上是命令式 DBObject）。</summary>
 public sealed class FitoutModelRecipeProvider : IModelRecipeProvider
 {
     public string Industry => "装饰";

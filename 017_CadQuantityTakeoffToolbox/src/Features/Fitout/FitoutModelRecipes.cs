@@ -431,7 +431,7 @@ public static class FitoutModelRecipes
         }
     };
 
-    // ── 模型算量（B-2）──
+    // ── 模型算量 ──
     public static readonly Model3DRecipe Takeoff = new()
     {
         Industry = "装饰", Kind = "ZS_M_SL", Title = "模型算量",
