@@ -555,11 +555,11 @@ public sealed class CivilFeature : IFeatureApi, IFeature, IFeatureSelfTest
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return FeatureApiResult.Fail("没有打开的图形");
-        DocumentLock lockDeclaration = null;
-        try { lockDeclaration = doc.LockDocument(); } catch { }
+        DocumentLock documentLock = null;
+        try { documentLock = doc.LockDocument(); } catch { }
         try { return work(doc); }
         catch (Exception ex) { return FeatureApiResult.Fail(ex.GetType().Name + ": " + ex.Message); }
-        finally { lockDeclaration?.Dispose(); }
+        finally { documentLock?.Dispose(); }
     }
 
     /// <summary>items 数组，或带 kind 的单个构件对象。</summary>

@@ -447,11 +447,11 @@ public sealed class FitoutFeature : IFeatureApi, IFeature, IFeatureSelfTest
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return FeatureApiResult.Fail("没有打开的图形");
-        DocumentLock lockDeclaration = null;
-        try { lockDeclaration = doc.LockDocument(); } catch { }
+        DocumentLock documentLock = null;
+        try { documentLock = doc.LockDocument(); } catch { }
         try { return work(doc); }
         catch (Exception ex) { return FeatureApiResult.Fail(ex.GetType().Name + ": " + ex.Message); }
-        finally { lockDeclaration?.Dispose(); }
+        finally { documentLock?.Dispose(); }
     }
 
     private static List<JsonElement> JsonItems(JsonElement args)
