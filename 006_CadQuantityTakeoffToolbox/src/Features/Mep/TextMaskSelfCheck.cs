@@ -49,7 +49,7 @@ public static class TextMaskSelfCheck
                 using (var tr = database.TransactionManager.StartTransaction())
                 {
                     var before = MepSelectionSource.FromSelection(database, tr, ids, rules);
-                    beforeLength = (decimal)before.Pipes.Sum(point => point.Length);
+                    beforeLength = (decimal)before.Pipes.Sum(pipe => pipe.Length);
                     beforeCount = before.Pipes.Count;
                     lines.Add("补线前：管道 " + beforeCount + " 段，合计 " + beforeLength.ToString("F3") + " m");
                     tr.Commit();
@@ -158,7 +158,7 @@ public static class TextMaskSelfCheck
                 {
                     var candidates = TextMaskCommand.AllModelSpaceIds(database);
                     var after = MepSelectionSource.FromSelection(database, tr, candidates, rules);
-                    afterLength = (decimal)after.Pipes.Sum(point => point.Length);
+                    afterLength = (decimal)after.Pipes.Sum(pipe => pipe.Length);
                     afterCount = after.Pipes.Count;
                     lines.Add("补线后：管道 " + afterCount + " 段，合计 "
                               + afterLength.ToString("F3") + " m（排除图层 " + after.ExcludedCount + " 个图元）");

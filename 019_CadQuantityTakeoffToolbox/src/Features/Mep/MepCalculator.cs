@@ -39,7 +39,7 @@ public static class MepCalculator
     /// <summary>按块名计数（无图层）。规则命中则累计 1，否则记入 Errors 需补规则。</summary>
     public static MepResult Calculate(MepRuleSet rules, IEnumerable<MepPipe> pipes, IEnumerable<string> blockNames)
     {
-        return Calculate(rules, pipes, (blockNames ?? Enumerable.Empty<string>()).Select(count => new MepBlockRef(count, null)));
+        return Calculate(rules, pipes, (blockNames ?? Enumerable.Empty<string>()).Select(name => new MepBlockRef(name, null)));
     }
 
     /// <summary>按块名+图层计数。同一块名在不同图层视为两个不同块（如同一管径两种保温做法）。</summary>
