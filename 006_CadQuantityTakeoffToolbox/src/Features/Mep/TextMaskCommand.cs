@@ -94,8 +94,8 @@ internal static class TextMaskCommand
             return;
         }
 
-        var totalGap = gaps.Sum(group => group.Length);
-        var sample = string.Join(" / ", gaps.Take(6).Select(group => $"{group.TextValue}@{group.Length:F0}"));
+        var totalGap = gaps.Sum(gap => gap.Length);
+        var sample = string.Join(" / ", gaps.Take(6).Select(gap => $"{gap.TextValue}@{gap.Length:F0}"));
 
         // Whole-drawing mode skips the confirmation dialog and applies the changes directly.
         if (!scanAll && !Confirm(gaps.Count, totalGap, sample)) return;
@@ -148,7 +148,7 @@ internal static class TextMaskCommand
             context.Services.Log($"[文字遮罩·扫描] 0 处（容差 {tolerance}）");
             return;
         }
-        editor.WriteMessage($"\n[扫描] 发现 {gaps.Count} 处文字断口，总缺口 {gaps.Sum(group => group.Length):F2}（容差 {tolerance}）：");
+        editor.WriteMessage($"\n[扫描] 发现 {gaps.Count} 处文字断口，总缺口 {gaps.Sum(gap => gap.Length):F2}（容差 {tolerance}）：");
         foreach (var gap in gaps.Take(20))
         {
             editor.WriteMessage($"\n  {gap.Layer}  \"{gap.TextValue}\"  缺口 {gap.Length:F1}");
@@ -158,7 +158,7 @@ internal static class TextMaskCommand
             editor.WriteMessage($"\n  …其余 {gaps.Count - 20} 处略");
         }
         editor.WriteMessage("\n（只读，未生成任何图元。确认无误后用 CADQTO_AZ_WZZZ 执行。）");
-        context.Services.Log($"[文字遮罩·扫描] {gaps.Count} 处，总缺口 {gaps.Sum(group => group.Length):F2}（容差 {tolerance}）");
+        context.Services.Log($"[文字遮罩·扫描] {gaps.Count} 处，总缺口 {gaps.Sum(gap => gap.Length):F2}（容差 {tolerance}）");
     }
 
     /// <summary>还原：删掉遮罩图元和补线（按 XData / 图层识别），原图元不动。</summary>
@@ -244,7 +244,7 @@ internal static class TextMaskCommand
         }
 
         // 1) 收集：管线折线 + 文字框
-        var polylines = new List<Curve>();
+        var openCurves = new List<Curve>();
         var texts = new List<(ObjectId Id, Extents3d Box, string Value)>();
         var bridgedEnds = new List<Point3d>();
         foreach (var id in ids)
@@ -288,7 +288,7 @@ internal static class TextMaskCommand
                     // Closed curves have no open ends to pair, so they are excluded here.
                     if (!curve.Closed)
                     {
-                        polylines.Add(curve);
+                        openCurves.Add(curve);
                     }
                 }
                 catch
@@ -299,14 +299,14 @@ internal static class TextMaskCommand
         }
 
         // Without at least two open curves and one text, no gap can be formed.
-        if (polylines.Count < 2 || texts.Count == 0)
+        if (openCurves.Count < 2 || texts.Count == 0)
         {
             return gaps;
         }
 
         // 2) 把每条管线拆成两个端点：位置 + 切线方向
-        var eps = new List<Endpoint>();
-        foreach (var curve in polylines)
+        var endpoints = new List<Endpoint>();
+        foreach (var curve in openCurves)
         {
             try
             {
@@ -319,7 +319,7 @@ internal static class TextMaskCommand
                     continue; // 首尾重合 = 闭合回路，没有"断口"概念
                 }
 
-                eps.Add(new Endpoint
+                endpoints.Add(new Endpoint
                 {
                     Pos = startPoint,
                     Dir = SafeTangent(curve, curve.StartParam),
@@ -327,7 +327,7 @@ internal static class TextMaskCommand
                     CurveId = curve.ObjectId,
                     Layer = curve.Layer,
                 });
-                eps.Add(new Endpoint
+                endpoints.Add(new Endpoint
                 {
                     Pos = endPoint,
                     Dir = SafeTangent(curve, curve.EndParam),
@@ -343,20 +343,20 @@ internal static class TextMaskCommand
         }
         // Fewer than four endpoints means fewer than two usable curves, so no pair on two
         // different curves can exist.
-        if (eps.Count < 4)
+        if (endpoints.Count < 4)
         {
             return gaps;
         }
 
         // 3) 同图层按网格分桶，只在相邻桶里找对端（大图不做全量两两比较）
         var buckets = new Dictionary<string, List<int>>(StringComparer.OrdinalIgnoreCase);
-        for (var index = 0; index < eps.Count; index++)
+        for (var index = 0; index < endpoints.Count; index++)
         {
             // Math.Floor rather than a plain cast keeps negative coordinates in the right cell.
             // With tolerance 550, X = -10 goes to cell -1, not cell 0.
-            var cx = (long)Math.Floor(eps[index].Pos.X / tolerance);
-            var cy = (long)Math.Floor(eps[index].Pos.Y / tolerance);
-            var key = CellKey(eps[index].Layer, cx, cy);
+            var cx = (long)Math.Floor(endpoints[index].Pos.X / tolerance);
+            var cy = (long)Math.Floor(endpoints[index].Pos.Y / tolerance);
+            var key = CellKey(endpoints[index].Layer, cx, cy);
             if (!buckets.TryGetValue(key, out var list))
             {
                 buckets[key] = list = new List<int>();
@@ -364,17 +364,17 @@ internal static class TextMaskCommand
             list.Add(index);
         }
 
-        var consumed = new bool[eps.Count];
-        for (var k = 0; k < eps.Count; k++)
+        var consumed = new bool[endpoints.Count];
+        for (var k = 0; k < endpoints.Count; k++)
         {
-            consumed[k] = bridgedEnds.Any(point => point.DistanceTo(eps[k].Pos) <= 1e-6);
+            consumed[k] = bridgedEnds.Any(point => point.DistanceTo(endpoints[k].Pos) <= 1e-6);
         }
-        for (var i = 0; i < eps.Count; i++)
+        for (var i = 0; i < endpoints.Count; i++)
         {
             if (consumed[i]) continue;
 
-            var cx = (long)Math.Floor(eps[i].Pos.X / tolerance);
-            var cy = (long)Math.Floor(eps[i].Pos.Y / tolerance);
+            var cx = (long)Math.Floor(endpoints[i].Pos.X / tolerance);
+            var cy = (long)Math.Floor(endpoints[i].Pos.Y / tolerance);
             var best = -1;
             // Starting bestDistance at tolerance rejects any pair farther apart than the
             // tolerance. Each later match tightens the bound, so the nearest valid partner wins.
@@ -387,7 +387,7 @@ internal static class TextMaskCommand
             {
                 for (long dy = -1; dy <= 1; dy++)
                 {
-                    if (!buckets.TryGetValue(CellKey(eps[i].Layer, cx + dx, cy + dy), out var list))
+                    if (!buckets.TryGetValue(CellKey(endpoints[i].Layer, cx + dx, cy + dy), out var list))
                     {
                         continue;
                     }
@@ -395,16 +395,16 @@ internal static class TextMaskCommand
                     {
                         // j <= i visits each pair only once. Comparing CurveId stops a curve's
                         // start from pairing with its own end.
-                        if (j <= i || consumed[j] || eps[i].CurveId == eps[j].CurveId) continue;
+                        if (j <= i || consumed[j] || endpoints[i].CurveId == endpoints[j].CurveId) continue;
 
-                        var gap = eps[i].Pos.DistanceTo(eps[j].Pos);
+                        var gap = endpoints[i].Pos.DistanceTo(endpoints[j].Pos);
                         // A gap of 1e-6 or less means the ends already touch, so there is nothing
                         // to bridge.
                         if (gap <= 1e-6 || gap > bestDistance) continue;
-                        if (AngleBetween(eps[i].Dir, eps[j].Dir) >= MaxAngle) continue; // 不共线（如直角拐角）
-                        var gapDir = (eps[j].Pos - eps[i].Pos).GetNormal();
-                        if (AngleBetween(eps[i].Dir, gapDir) >= MaxAngle || AngleBetween(eps[j].Dir, gapDir) >= MaxAngle) continue; // 并排平行管，缺口是斜的
-                        if (!FacesEachOther(eps[i], eps[j])) continue;                  // 共线但朝外 = 两根背靠背的管
+                        if (AngleBetween(endpoints[i].Dir, endpoints[j].Dir) >= MaxAngle) continue; // 不共线（如直角拐角）
+                        var gapDir = (endpoints[j].Pos - endpoints[i].Pos).GetNormal();
+                        if (AngleBetween(endpoints[i].Dir, gapDir) >= MaxAngle || AngleBetween(endpoints[j].Dir, gapDir) >= MaxAngle) continue; // 并排平行管，缺口是斜的
+                        if (!FacesEachOther(endpoints[i], endpoints[j])) continue;                  // 共线但朝外 = 两根背靠背的管
 
                         best = j;
                         bestDistance = gap;
@@ -414,7 +414,7 @@ internal static class TextMaskCommand
             if (best < 0) continue;
 
             // 4) 断口吻合且中间压着文字框 → 文字就是断口的原因
-            var text = texts.FirstOrDefault(item => SegmentHitsBox(eps[i].Pos, eps[best].Pos, item.Box, 1.15));
+            var text = texts.FirstOrDefault(item => SegmentHitsBox(endpoints[i].Pos, endpoints[best].Pos, item.Box, 1.15));
             if (text.Id.IsNull) continue;
 
             // Both endpoints are marked consumed only when a text is found. An endpoint that
@@ -422,9 +422,9 @@ internal static class TextMaskCommand
             consumed[i] = consumed[best] = true;
             gaps.Add(new TextGap
             {
-                P1 = eps[i].Pos,
-                P2 = eps[best].Pos,
-                Layer = eps[i].Layer,
+                P1 = endpoints[i].Pos,
+                P2 = endpoints[best].Pos,
+                Layer = endpoints[i].Layer,
                 TextId = text.Id,
                 TextValue = text.Value,
                 TextBox = text.Box,
@@ -672,11 +672,11 @@ internal static class TextMaskCommand
     private static double Cross(double ax, double ay, double bx, double by, double px, double py) =>
         (bx - ax) * (py - ay) - (by - ay) * (px - ax);
 
-    private static Vector3d SafeTangent(Curve control, double parameter)
+    private static Vector3d SafeTangent(Curve curve, double parameter)
     {
         try
         {
-            var firstDerivative = control.GetFirstDerivative(parameter);
+            var firstDerivative = curve.GetFirstDerivative(parameter);
             // A zero-length derivative falls back to the X axis. Such an endpoint can still pair,
             // but only when the other tangent is close to horizontal.
             return firstDerivative.Length > 1e-12 ? firstDerivative.GetNormal() : Vector3d.XAxis;
