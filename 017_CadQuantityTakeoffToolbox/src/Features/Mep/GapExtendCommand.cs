@@ -37,16 +37,16 @@ internal static class GapExtendCommand
         var selRes = ed.GetSelection(selOpts);
         if (selRes.Status != PromptStatus.OK) return;
 
-        var rDist = new PromptDoubleOptions("\n断口容差(图纸单位, 默认550): ")
+        var tolOpts = new PromptDoubleOptions("\n断口容差(图纸单位, 默认550): ")
         {
             DefaultValue = 550,
             AllowNegative = false,
             AllowZero = false,
         };
-        var rTol = ed.GetDouble(rDist);
+        var tolRes = ed.GetDouble(tolOpts);
         // Any non-OK result, including a cancelled prompt, falls back to 550 and the command
         // continues instead of stopping.
-        double tol = rTol.Status == PromptStatus.OK ? rTol.Value : 550.0;
+        double tol = tolRes.Status == PromptStatus.OK ? tolRes.Value : 550.0;
 
         var gaps = DetectGaps(selRes.Value.GetObjectIds(), db, tol);
         if (gaps.Count == 0)
@@ -148,7 +148,7 @@ internal static class GapExtendCommand
         if (ids is null || ids.Length == 0 || tolerance <= 0) return gaps;
 
         // 1. 收集子端点（带切线方向 + 所属对象索引）
-        var childs = new List<(Point3d P, Vector3d Tangent, bool IsStart, int CurveIdx)>();
+        var childs = new List<(Point3d P, Vector3d Tangent, bool IsEnd, int CurveIdx)>();
         using (var tr = database.TransactionManager.StartTransaction())
         {
             for (int i = 0; i < ids.Length; i++)
@@ -277,20 +277,20 @@ internal static class GapExtendCommand
 
     /// <summary>两子端点是否"相对"：各自的对方都位于本端点沿曲线向外的一侧。</summary>
     private static bool FacesEachOther(
-        (Point3d P, Vector3d Tangent, bool IsStart, int CurveIdx) a,
-        (Point3d P, Vector3d Tangent, bool IsStart, int CurveIdx) b)
+        (Point3d P, Vector3d Tangent, bool IsEnd, int CurveIdx) a,
+        (Point3d P, Vector3d Tangent, bool IsEnd, int CurveIdx) b)
     {
         // Example: an end point at (0,0) with tangent (1,0) and a start point at (100,0) with
         // tangent (1,0) give dotA = 100 and dotB = -100, so both tests pass.
         double dotA = a.Tangent.DotProduct(b.P - a.P);
         double dotB = b.Tangent.DotProduct(a.P - b.P);
-        bool aIsStart = a.IsStart;
-        bool bIsStart = b.IsStart;
+        bool aIsEnd = a.IsEnd;
+        bool bIsEnd = b.IsEnd;
         // The stored flag is false for a start point and true for an end point. A start point
         // therefore needs the other point to lie against its tangent, and an end point needs it to
         // lie along its tangent.
-        bool ok1 = aIsStart ? dotA > 0 : dotA < 0;
-        bool ok2 = bIsStart ? dotB > 0 : dotB < 0;
+        bool ok1 = aIsEnd ? dotA > 0 : dotA < 0;
+        bool ok2 = bIsEnd ? dotB > 0 : dotB < 0;
         return ok1 && ok2;
     }
 
@@ -311,8 +311,8 @@ internal static class GapExtendCommand
     {
         // The dot product is clamped to [-1, 1] so that rounding on unit vectors cannot make Acos
         // return NaN.
-        double cos = Math.Acos(Math.Min(1, Math.Max(-1, a.DotProduct(b)))) * 180.0 / Math.PI;
-        if (cos > 90) cos = 180 - cos;    // dot<0 表示方向相反，绝对角度
-        return cos;
+        double degrees = Math.Acos(Math.Min(1, Math.Max(-1, a.DotProduct(b)))) * 180.0 / Math.PI;
+        if (degrees > 90) degrees = 180 - degrees;    // dot<0 表示方向相反，绝对角度
+        return degrees;
     }
 }
