@@ -53,16 +53,16 @@ public static class MepBlockBinding
             if (t < 0) t = 0;
             if (t > 1) t = 1;
             double cx = sx + dx * t, cy = sy + dy * t, cz = sz + dz * t;
-            double distMm = System.Math.Sqrt(
+            double distance = System.Math.Sqrt(
                 (x - cx) * (x - cx) + (y - cy) * (y - cy) + (z - cz) * (z - cz));
 
             double allowed = (p.Diameter / 2.0) + PointToleranceMillimeter / unitMm;
-            if (distMm > allowed) continue;
-            if (distMm >= best) continue;
+            if (distance > allowed) continue;
+            if (distance >= best) continue;
 
-            best = distMm;
+            best = distance;
             result.Host = p;
-            result.DistanceMillimeter = System.Math.Round(distMm * unitMm, 1);
+            result.DistanceMillimeter = System.Math.Round(distance * unitMm, 1);
             result.AlongRatio = System.Math.Round(t, 4);
             result.ToleranceMillimeter = System.Math.Round(allowed * unitMm, 1);
         }
@@ -77,14 +77,14 @@ public static class MepBlockBinding
         source = "none";
         if (device == null) return string.Empty;
 
-        string baseLine = null;
+        string manualSpec = null;
         if (device.Props != null && device.Props.TryGetValue("spec_override", out var overrideSpec))
-            baseLine = overrideSpec;
+            manualSpec = overrideSpec;
 
-        if (!string.IsNullOrWhiteSpace(baseLine))
+        if (!string.IsNullOrWhiteSpace(manualSpec))
         {
             source = "override";
-            return baseLine.Trim();
+            return manualSpec.Trim();
         }
 
         string hostDn = DnOf(host?.Specification);
