@@ -1247,15 +1247,15 @@ public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
                 // Titles are drawn at 1.6 times the body text height; with the default 250 that is
                 // 400.
                 var height = txt.Kind == "Title" ? textHeight * 1.6 : textHeight;
-                var app = new Autodesk.AutoCAD.DatabaseServices.DBText
+                var text = new Autodesk.AutoCAD.DatabaseServices.DBText
                 {
                     Position = new Autodesk.AutoCAD.Geometry.Point3d(baseX + txt.X, baseY + txt.Y, 0),
                     Height = height,
                     TextString = txt.Text,
                     Layer = EnsureLayer(tr, db, txt.Layer),
                 };
-                ms.AppendEntity(app);
-                tr.AddNewlyCreatedDBObject(app, true);
+                ms.AppendEntity(text);
+                tr.AddNewlyCreatedDBObject(text, true);
                 count++;
             }
             foreach (var sym in plan.Symbols)

@@ -33,7 +33,7 @@ public static class MepRuleSuggestions
         for (var i = 0; i < layers.Count; i++)
         {
             var u = layers[i];
-            sb.AppendLine("    { \"layerContains\": " + J(u.Layer) + ", \"itemCode\": \"\", \"itemName\": \"\", \"unit\": \"m\" }"
+            sb.AppendLine("    { \"layerContains\": " + JsonString(u.Layer) + ", \"itemCode\": \"\", \"itemName\": \"\", \"unit\": \"m\" }"
                 + (i < layers.Count - 1 ? "," : "")
                 + "   // " + u.Segments + " 段，共 " + u.Meters.ToString("F3") + " m");
         }
@@ -44,8 +44,8 @@ public static class MepRuleSuggestions
         for (var i = 0; i < blocks.Count; i++)
         {
             var u = blocks[i];
-            sb.AppendLine("    { \"blockContains\": " + J(u.Name)
-                + (string.IsNullOrEmpty(u.Layer) ? "" : ", \"layerContains\": " + J(u.Layer))
+            sb.AppendLine("    { \"blockContains\": " + JsonString(u.Name)
+                + (string.IsNullOrEmpty(u.Layer) ? "" : ", \"layerContains\": " + JsonString(u.Layer))
                 + ", \"itemCode\": \"\", \"itemName\": \"\", \"unit\": \"台\" }"
                 + (i < blocks.Count - 1 ? "," : "")
                 + "   // ×" + u.Count);
@@ -75,5 +75,5 @@ public static class MepRuleSuggestions
         }
     }
 
-    private static string J(string? s) => "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    private static string JsonString(string? s) => "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 }

@@ -133,8 +133,8 @@ public static class MepSystemChecker
                 System = edge.System,
                 Code = edge.Code,
                 Message = riser
-                    ? $"{edge.Code} 的立管端头（{M(node)}）没有接水平管或设备"
-                    : $"{edge.Code} 的端头（{M(node)}）{options.EndCoverRadiusMm:0} mm 内没有阀门/设备/洁具",
+                    ? $"{edge.Code} 的立管端头（{PositionMm(node)}）没有接水平管或设备"
+                    : $"{edge.Code} 的端头（{PositionMm(node)}）{options.EndCoverRadiusMm:0} mm 内没有阀门/设备/洁具",
                 Suggestion = "确认是预留口还是漏画；预留口可忽略（或把检查改成非严格）",
                 X = node.X * 1000, Y = node.Y * 1000, Z = node.Z * 1000,
             }, edge);
@@ -297,7 +297,7 @@ public static class MepSystemChecker
                     Title = "跨系统相连",
                     Severity = MepCheckSeverity.Warning,
                     System = string.Join("|", systems),
-                    Message = $"{M(node)} 处 {string.Join(" 与 ", systems)} 接在一起",
+                    Message = $"{PositionMm(node)} 处 {string.Join(" 与 ", systems)} 接在一起",
                     Suggestion = "给水/消防同源属正常；给水接排水一定是误连 —— 请确认",
                     X = node.X * 1000, Y = node.Y * 1000, Z = node.Z * 1000,
                 }, topology.Nodes[node.Index].Edges.Select(i => topology.Edges[i]).ToArray());
@@ -330,7 +330,7 @@ public static class MepSystemChecker
                     Severity = MepCheckSeverity.Info,
                     System = largest.System,
                     Code = largest.Code,
-                    Message = $"{M(node)} 处 {MepSpecText.Describe(largest)} 直接接 {MepSpecText.Describe(smallest)}（跨 {levelGap} 档）",
+                    Message = $"{PositionMm(node)} 处 {MepSpecText.Describe(largest)} 直接接 {MepSpecText.Describe(smallest)}（跨 {levelGap} 档）",
                     Suggestion = "确认是否漏了变径管（清单里变径按管件计，不算长度）",
                     X = node.X * 1000, Y = node.Y * 1000, Z = node.Z * 1000,
                 }, largest, smallest);
@@ -576,6 +576,6 @@ public static class MepSystemChecker
     /// Formats a node position in whole millimetres for messages. For example, (1.2, 0.5, 3)
     /// becomes "1200,500,Z3000".
     /// </summary>
-    private static string M(MepTopologyNode node)
+    private static string PositionMm(MepTopologyNode node)
         => $"{node.X * 1000:F0},{node.Y * 1000:F0},Z{node.Z * 1000:F0}";
 }
