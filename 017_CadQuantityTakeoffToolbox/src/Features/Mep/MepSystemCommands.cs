@@ -223,7 +223,7 @@ public static class MepSystemCommands
 
     // ---------------- 合法性检查 ----------------
 
-    /// <summary>6.6 合法性检查：按专业体系全量检查，列出问题（可选高亮）。</summary>
+    /// <summary>合法性检查：按专业体系全量检查，列出问题（可选高亮）。</summary>
     public static void Check(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "合法性检查", (doc, ed) =>
@@ -301,7 +301,7 @@ public static class MepSystemCommands
 
     // ---------------- 检查回路 ----------------
 
-    /// <summary>6.5 检查回路：点选一根管，亮显整条回路（+ 流向箭头 + 回路工程量）。</summary>
+    /// <summary>检查回路：点选一根管，亮显整条回路（+ 流向箭头 + 回路工程量）。</summary>
     public static void Loop(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "检查回路", (doc, ed) =>
@@ -386,7 +386,7 @@ public static class MepSystemCommands
 
     // ---------------- 清除高亮 ----------------
 
-    /// <summary>6.7 清除高亮：把系统高亮的构件、回路箭头恢复为原色并删除。</summary>
+    /// <summary>清除高亮：把系统高亮的构件、回路箭头恢复为原色并删除。</summary>
     public static void ClearHighlight(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "清除高亮", (doc, ed) =>
@@ -401,7 +401,7 @@ public static class MepSystemCommands
 
     // ---------------- 系统定义：系统表 CRUD ----------------
 
-    /// <summary>6.8 系统定义：维护全专业系统表。</summary>
+    /// <summary>系统定义：维护全专业系统表。</summary>
     public static void DefineSystems(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "系统定义", (doc, ed) =>
