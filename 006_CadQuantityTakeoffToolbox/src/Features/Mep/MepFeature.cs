@@ -1111,7 +1111,7 @@ public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
 
     private static FeatureApiResult ApiSystemTopology(System.Text.Json.JsonElement args)
     {
-        var tolerance = FeatureApiArgs.Double(args, "tolerance", 50);
+        var tolerance = FeatureApiArgs.Double(args, "tolerance", MepTopologyBuilder.DefaultToleranceMm);
         var maxEdges = FeatureApiArgs.Int(args, "maxEdges", 500);
 
         return WithDocument(doc =>
@@ -1180,7 +1180,7 @@ public sealed class MepFeature : IFeature, IFeatureApi, IFeatureSelfTest
                 return FeatureApiResult.Fail("图上没有安装三维构件");
             // The schematic always merges nodes at 50, ignoring any tolerance the caller gave to
             // the topology route.
-            var topology = MepTopologyBuilder.Build(components, 50);
+            var topology = MepTopologyBuilder.Build(components, MepTopologyBuilder.DefaultToleranceMm);
             var plan = MepSchematicBuilder.Build(topology, new MepSchematicBuilder.Options
             {
                 TextHeight = textHeight,

@@ -44,7 +44,7 @@ public static class MepSystemCommands
     /// Remembered defaults for the Check form. The tolerance is used both for the topology endpoint
     /// merge and as the checker's ToleranceMm, so one value controls both.
     /// </summary>
-    private static double _checkTolerance = 50.0;
+    private static double _checkTolerance = MepTopologyBuilder.DefaultToleranceMm;
     private static double _checkGap = 500.0;
     private static bool _checkHighlight = true;
     private static bool _checkStrict = false;
@@ -133,7 +133,7 @@ public static class MepSystemCommands
             var catalog = MepFeature.LoadCatalog(out catError);
             // The merge tolerance is fixed at 50 here. Only Check uses the tolerance the user
             // enters.
-            var topo = MepTopologyBuilder.Build(items, 50.0, catalog);
+            var topo = MepTopologyBuilder.Build(items, MepTopologyBuilder.DefaultToleranceMm, catalog);
             ed.WriteMessage("\n" + Prefix + "拓扑：" + topo.Nodes.Count + " 节点 / " + topo.Edges.Count + " 边"
                          + "，分支点 " + topo.BranchCount + "，端头 " + topo.DeadEndCount
                          + "，立管 " + topo.Edges.Count(e => e.IsRiser));
@@ -184,7 +184,7 @@ public static class MepSystemCommands
                 if (items.Count == 0) { ed.WriteMessage("\n[安装] 图上没有安装三维构件（先建模）"); return; }
                 string catError;
                 var catalog = MepFeature.LoadCatalog(out catError);
-                var topo = MepTopologyBuilder.Build(items, 50.0, catalog);
+                var topo = MepTopologyBuilder.Build(items, MepTopologyBuilder.DefaultToleranceMm, catalog);
                 var opt = new MepSchematicBuilder.Options
                 {
                     TextHeight = _textHeight,
@@ -330,7 +330,7 @@ public static class MepSystemCommands
                 if (items.Count == 0) { ed.WriteMessage("\n[安装] 图上没有安装三维构件"); return; }
                 // Uses the fixed tolerance of 50, like Topology. Circuits are built once and
                 // reused for every pick.
-                var topo = MepTopologyBuilder.Build(items, 50.0, catalog);
+                var topo = MepTopologyBuilder.Build(items, MepTopologyBuilder.DefaultToleranceMm, catalog);
                 var circuits = MepCircuitBuilder.Build(topo);
                 if (circuits.Count == 0) { ed.WriteMessage("\n[安装] 没有识别到回路（先建模）"); return; }
 
