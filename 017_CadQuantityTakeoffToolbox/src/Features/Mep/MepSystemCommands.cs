@@ -44,7 +44,7 @@ public static class MepSystemCommands
     /// Remembered defaults for the Check form. The tolerance is used both for the topology endpoint
     /// merge and as the checker's ToleranceMm, so one value controls both.
     /// </summary>
-    private static double _checkTolerance = 50.0;
+    private static double _checkTolerance = MepTopologyBuilder.DefaultToleranceMm;
     private static double _checkGap = 500.0;
     private static bool _checkHighlight = true;
     private static bool _checkStrict = false;
@@ -133,7 +133,7 @@ public static class MepSystemCommands
             var catalog = MepFeature.LoadCatalog(out catError);
             // The merge tolerance is fixed at 50 here. Only Check uses the tolerance the user
             // enters.
-            var topo = MepTopologyBuilder.Build(items, 50.0, catalog);
+            var topo = MepTopologyBuilder.Build(items, MepTopologyBuilder.DefaultToleranceMm, catalog);
             ed.WriteMessage("\n" + Prefix + "拓扑：" + topo.Nodes.Count + " 节点 / " + topo.Edges.Count + " 边"
                          + "，分支点 " + topo.BranchCount + "，端头 " + topo.DeadEndCount
                          + "，立管 " + topo.Edges.Count(e => e.IsRiser));
@@ -184,7 +184,7 @@ public static class MepSystemCommands
                 if (items.Count == 0) { ed.WriteMessage("\n[安装] 图上没有安装三维构件（先建模）"); return; }
                 string catError;
                 var catalog = MepFeature.LoadCatalog(out catError);
-                var topo = MepTopologyBuilder.Build(items, 50.0, catalog);
+                var topo = MepTopologyBuilder.Build(items, MepTopologyBuilder.DefaultToleranceMm, catalog);
                 var opt = new MepSchematicBuilder.Options
                 {
                     TextHeight = _textHeight,
@@ -223,7 +223,7 @@ public static class MepSystemCommands
 
     // ---------------- 合法性检查 ----------------
 
-    /// <summary>6.6 合法性检查：按专业体系全量检查，列出问题（可选高亮）。</summary>
+    /// <summary>合法性检查：按专业体系全量检查，列出问题（可选高亮）。</summary>
     public static void Check(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "合法性检查", (doc, ed) =>
@@ -301,7 +301,7 @@ public static class MepSystemCommands
 
     // ---------------- 检查回路 ----------------
 
-    /// <summary>6.5 检查回路：点选一根管，亮显整条回路（+ 流向箭头 + 回路工程量）。</summary>
+    /// <summary>检查回路：点选一根管，亮显整条回路（+ 流向箭头 + 回路工程量）。</summary>
     public static void Loop(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "检查回路", (doc, ed) =>
@@ -330,7 +330,7 @@ public static class MepSystemCommands
                 if (items.Count == 0) { ed.WriteMessage("\n[安装] 图上没有安装三维构件"); return; }
                 // Uses the fixed tolerance of 50, like Topology. Circuits are built once and
                 // reused for every pick.
-                var topo = MepTopologyBuilder.Build(items, 50.0, catalog);
+                var topo = MepTopologyBuilder.Build(items, MepTopologyBuilder.DefaultToleranceMm, catalog);
                 var circuits = MepCircuitBuilder.Build(topo);
                 if (circuits.Count == 0) { ed.WriteMessage("\n[安装] 没有识别到回路（先建模）"); return; }
 
@@ -386,7 +386,7 @@ public static class MepSystemCommands
 
     // ---------------- 清除高亮 ----------------
 
-    /// <summary>6.7 清除高亮：把系统高亮的构件、回路箭头恢复为原色并删除。</summary>
+    /// <summary>清除高亮：把系统高亮的构件、回路箭头恢复为原色并删除。</summary>
     public static void ClearHighlight(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "清除高亮", (doc, ed) =>
@@ -401,7 +401,7 @@ public static class MepSystemCommands
 
     // ---------------- 系统定义：系统表 CRUD ----------------
 
-    /// <summary>6.8 系统定义：维护全专业系统表。</summary>
+    /// <summary>系统定义：维护全专业系统表。</summary>
     public static void DefineSystems(FeatureContext context)
     {
         Model3DCommandHelpers.Run(context, Prefix, "系统定义", (doc, ed) =>
