@@ -232,7 +232,7 @@ public static class QtoMaintenance
             $"扫描 {Scanned} 个构件：正常 {AlreadyOk}、补齐 {Assigned}、重排重复 {Renamed}、失败 {Failed}";
     }
 
-    /// <summary>Q2.1 图元身份修复：给漏 UUID 的补上，给重复的重排。几何不动。</summary>
+    /// <summary>图元身份修复：给漏 UUID 的补上，给重复的重排。几何不动。</summary>
     public static FixIdResult FixIds(Database db)
     {
         var result = new FixIdResult();

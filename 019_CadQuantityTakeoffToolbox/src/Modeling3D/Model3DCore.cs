@@ -383,7 +383,7 @@ public static class Model3DMath {
         // the wall thickness.
         if (IsCircle(c)) return Math.PI * c.Diameter * c.Diameter / 4;
         if (string.Equals(c.SectionShape, "arch", StringComparison.OrdinalIgnoreCase)) {
-            // arch = 方框 + 半圆顶（issue #10）：width×(height − w/2) + π·(w/2)² / 2。
+            // arch = 方框 + 半圆顶：width×(height − w/2) + π·(w/2)² / 2。
             // 带壁厚时为空心拱：外框面积减内框面积。
             var ArchArea = (double w, double i) => {
                 // Example: width 2 and height 3 give radius 1, a straight part of 2, and an area
@@ -420,7 +420,7 @@ public static class Model3DMath {
         var width = SectionWidthOf(c, spec);
         if (IsCircle(c)) return Math.PI * c.Diameter;
         if (string.Equals(c.SectionShape, "arch", StringComparison.OrdinalIgnoreCase)) {
-            // arch = 方框 + 半圆顶（issue #10）：周长 = 2·rect(墙段) + π·(w/2)。
+            // arch = 方框 + 半圆顶：周长 = 2·rect(墙段) + π·(w/2)。
             var r = width / 2;
             // The perimeter sums the two straight sides and the half circle, ignoring wall
             // thickness. Width 2 and height 3 give 2 × 2 + π ≈ 7.142.
@@ -566,7 +566,7 @@ public sealed class Model3DItemRule {
     public string? Unit { get; set; }
 
     /// <summary>
-    /// 规格包含匹配（可选，# J2 按规格取项）：提供时该条只匹配规格文字含此子串
+    /// 规格包含匹配（可选，按规格取项）：提供时该条只匹配规格文字含此子串
     /// 的构件，因此同一 kind 可拆成一组规则各取各项（如钢筋量=直钢筋项+弯钩钢筋项
     /// +箍筋弯钩项，design/3D_ALGO_OBSERVATIONS.md §4）。缺省（null）=不看规格。
     /// </summary>
@@ -608,7 +608,7 @@ public sealed class Model3DTakeoffResult {
     /// <summary>没配 rules 映射或几何不合法的构件——提示建清单项接管（不阻断成品）。</summary>
     public List<string> Unmatched { get; } = new();
 
-    /// <summary>说明（J1）：配件扣减、保温分层提示等，随报表一起写。</summary>
+    /// <summary>说明：配件扣减、保温分层提示等，随报表一起写。</summary>
     public List<string> Notes { get; } = new();
 
     /// <summary>派生量按规则 key 汇总（J1，无 key 退 kind）。</summary>
@@ -627,7 +627,7 @@ public static class Model3DTakeoff {
         // Items are listed once because they are walked twice: first for host deductions, then for
         // quantities.
         var all = items?.ToList() ?? new List<Model3DItem>();
-        // # J2：寄宿配件的长度扣给宿主（按 kind 的 DeductsHostLength 开关，design/3D_ALGO_OBSERVATIONS.md §1）
+        // 寄宿配件的长度扣给宿主（按 kind 的 DeductsHostLength 开关，design/3D_ALGO_OBSERVATIONS.md §1）
         var hostLengthDeduction = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         // Deductions are summed per host code before any host is processed, so list order does not
         // matter. Accessories count even if their own validation or rule lookup later fails.
@@ -654,7 +654,7 @@ public static class Model3DTakeoff {
             }
             var error = Model3DMath.Validate(c, kind);
             if (error is not null) {
-                // #J4 几何异常阻断后果，不静默偷换
+                // 几何异常阻断后果，不静默偷换
                 result.Unmatched.Add($"{c.Code}：{error}");
                 continue;
             }
@@ -670,7 +670,7 @@ public static class Model3DTakeoff {
             var unit = string.IsNullOrWhiteSpace(itemRule.Unit) ? kind.Unit : itemRule.Unit!;
             var qty = Model3DMath.QuantityFor(q, unit);
 
-            // # J2：寄宿配件的长度扣宿主项
+            // 寄宿配件的长度扣宿主项
             if (unit.Trim().ToLowerInvariant() is "m" or "米" or "延长米" or "延米" && !string.IsNullOrWhiteSpace(c.Code) &&
                 hostLengthDeduction.TryGetValue(c.Code!, out var deducted)) {
                 var original = qty;
@@ -744,7 +744,7 @@ public static class Model3DTakeoff {
         return result;
     }
 
-    /// <summary>找构件的清单项规则（# J2 支持规格取项）：先按 kind 匹配；配了
+    /// <summary>找构件的清单项规则（支持规格取项）：先按 kind 匹配；配了
     /// SpecificationContains 的规则须规格文字含其中某个子串（`a|b` 交替写法）才命中，
     /// 命中子串最长者优先，同长取先出现的规则。无 SpecificationContains 的 kind
     /// 泛型规则作兜底（design/3D_KIND_IMMUNITY.md 开放集合）。</summary>
