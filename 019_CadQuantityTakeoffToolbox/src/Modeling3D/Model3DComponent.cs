@@ -70,7 +70,7 @@ public sealed class Model3DRelationSubject
     public string Handle { get; init; } = string.Empty;
 }
 
-public sealed class Model3RDeduction
+public sealed class Model3DDeduction
 {
     public string Effect { get; init; } = string.Empty;
     public string HostKind { get; init; } = string.Empty;
@@ -103,7 +103,7 @@ public sealed class Model3DRelationAdjustment
     /// Only volume subtraction writes entries, one per host, holding the unscaled volume and
     /// formwork.
     /// </summary>
-    public List<Model3RDeduction> Entries { get; } = [];
+    public List<Model3DDeduction> Entries { get; } = [];
 }
 
 public sealed class Model3DRelationResult
@@ -162,8 +162,8 @@ public static class Model3DRelationEngine
                 var bHostsA = rule is not null && !string.Equals(rule.HostKind, sa.Component.Kind, StringComparison.OrdinalIgnoreCase);
                 var host = bHostsA ? sb : sa;
                 var guest = bHostsA ? sa : sb;
-                var hostBrowPlot = bHostsA ? pb! : pa!;
-                var guestBrowPlot = bHostsA ? pa! : pb!;
+                var hostPlot = bHostsA ? pb! : pa!;
+                var guestPlot = bHostsA ? pa! : pb!;
                 // Pairs of different kinds with no rule are ignored. Only same-kind solids that
                 // truly overlap are reported.
                 if (rule is null)
@@ -180,10 +180,10 @@ public static class Model3DRelationEngine
                 // later pair may still raise.
                 if (rule.Effect == Model3DRelationEffect.SubtractVolume)
                 {
-                    volumeSubs.Add((rule, host, guest, hostBrowPlot, guestBrowPlot));
+                    volumeSubs.Add((rule, host, guest, hostPlot, guestPlot));
                     continue;
                 }
-                Apply(rule, host, guest, hostBrowPlot, guestBrowPlot, result);
+                Apply(rule, host, guest, hostPlot, guestPlot, result);
             }
         }
 
@@ -271,11 +271,11 @@ public static class Model3DRelationEngine
         // within 1e-12 of the threshold counts as too small. Messages scale volume by Scale cubed
         // and formwork by Scale squared.
         var guestScale = guest.Component.Scale;
-        var guestPlanArea = guestScale * guestScale;
-        var guestLength = guestScale * guestScale * guestScale;
+        var guestAreaScale = guestScale * guestScale;
+        var guestVolumeScale = guestScale * guestScale * guestScale;
 
         // 重叠面积门槛：太小的重叠不扣
-        if (rule.MinOverlapAreaSquareMeter > 0 && overlapArea * guestPlanArea <= rule.MinOverlapAreaSquareMeter + 1e-12) return;
+        if (rule.MinOverlapAreaSquareMeter > 0 && overlapArea * guestAreaScale <= rule.MinOverlapAreaSquareMeter + 1e-12) return;
 
         // Z 交叠厚度：两件的 Z 区间求交，被扣件顶面先减去已削掉的高度
         var guestSpan = Span(guest.Component, guest.Spec);
@@ -296,7 +296,7 @@ public static class Model3DRelationEngine
         // Unlike trims, volume and formwork cuts add up over every host that overlaps the guest.
         adj.VolumeCut += volCut;
         adj.FormworkCut += fwCut;
-        adj.Entries.Add(new Model3RDeduction
+        adj.Entries.Add(new Model3DDeduction
         {
             Effect = "SubtractVolume", HostKind = host.Component.Kind, HostCode = CodeOf(host), Citation = rule.Citation,
             Volume = volCut, Formwork = fwCut,
@@ -304,8 +304,8 @@ public static class Model3DRelationEngine
 
         // The formwork part of the note appears only when a cut was computed, and shows the scaled
         // figure.
-        var fwNote = fwCut > 0 ? "，模板 " + N(fwCut * guestPlanArea) + " m²" : string.Empty;
-        result.Applied.Add($"{guest.Component.Kind} {CodeOf(guest)} 扣 {N(volCut * guestLength)} m³{fwNote}（与 {host.Component.Kind} {CodeOf(host)} 重叠，{rule.Citation}）");
+        var fwNote = fwCut > 0 ? "，模板 " + N(fwCut * guestAreaScale) + " m²" : string.Empty;
+        result.Applied.Add($"{guest.Component.Kind} {CodeOf(guest)} 扣 {N(volCut * guestVolumeScale)} m³{fwNote}（与 {host.Component.Kind} {CodeOf(host)} 重叠，{rule.Citation}）");
     }
 
     /// <summary>按重叠段的长、宽、高推算要扣的模板面积。</summary>

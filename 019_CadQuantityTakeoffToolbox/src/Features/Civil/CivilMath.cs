@@ -266,7 +266,7 @@ public sealed class CivilMeasure
 	/// <summary>
 	/// Holds the relation entries for this item plus the wall opening deduction, if one applies.
 	/// </summary>
-	public List<Model3RDeduction> Deductions { get; init; } = new List<Model3RDeduction>();
+	public List<Model3DDeduction> Deductions { get; init; } = new List<Model3DDeduction>();
 
 	public CivilModelItem Item { get; init; }
 
@@ -342,7 +342,7 @@ public static class CivilRelations
 					quantities.Formwork = Math.Max(0.0, quantities.Formwork - adjustment.FormworkCut * faceU * (double)quantity);
 				}
 			}
-			List<Model3RDeduction> deductions = new List<Model3RDeduction>();
+			List<Model3DDeduction> deductions = new List<Model3DDeduction>();
 			if (adjustment != null)
 			{
 				deductions.AddRange(adjustment.Entries);
@@ -350,7 +350,7 @@ public static class CivilRelations
 			// The opening deduction is recorded and its volume and formwork are added to gross,
 			// scaled the same way as the relation cuts, so gross minus net also covers the
 			// openings.
-			Model3RDeduction opening = OpeningDeduction(item.Component, kind);
+			Model3DDeduction opening = OpeningDeduction(item.Component, kind);
 			if (opening != null)
 			{
 				deductions.Add(opening);
@@ -374,7 +374,7 @@ public static class CivilRelations
 	}
 
 	/// <summary>	墙上门窗洞口扣减：体积按洞口面积×厚度，模板按洞口面积的两倍计列。  </summary>
-	private static Model3RDeduction? OpeningDeduction(CivilComponent c, CivilKind kind)
+	private static Model3DDeduction? OpeningDeduction(CivilComponent c, CivilKind kind)
 	{
 		if (c?.Openings == null || c.Openings.Count == 0)
 		{
@@ -407,7 +407,7 @@ public static class CivilRelations
 				names.Add((count > 1) ? $"{name}×{count}" : name);
 			}
 		}
-		return new Model3RDeduction
+		return new Model3DDeduction
 		{
 			Effect = "Opening",
 			HostKind = "door/window",
