@@ -526,8 +526,8 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             List<ContactFacePoly> facesB = GetFaces(eb, result);
 
             var detail = new ContactAreaResult();
-            double area2 = 0;
-            int pairs2 = 0;
+            double faceArea = 0;
+            int facePairs = 0;
 
             // 两个面在法线方向上要贴近，否则是两个各管各的面在交叉。
             // 平行容差 2°。
@@ -553,11 +553,11 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     if (Math.Abs(gap) > tol) continue;
 
                     detail.Candidates++;
-                    double cross = SolidContact.OverlapOf(fa, fb, tol, out ContactPatch patch);
+                    double overlapArea = SolidContact.OverlapOf(fa, fb, tol, out ContactPatch patch);
 
                     // NaN marks an overlap that could not be computed; it is counted as two
                     // skipped non-convex faces, one for each side.
-                    if (double.IsNaN(cross))
+                    if (double.IsNaN(overlapArea))
                     {
                         detail.Skipped += 2;
                         detail.SkippedNonConvex += 2;
@@ -565,10 +565,10 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     }
 
                     // Parallel, nearby faces whose outlines do not overlap add nothing.
-                    if (cross <= 1e-9) continue;
+                    if (overlapArea <= 1e-9) continue;
 
                     // ---------- 同一张贴面，只量一次 ----------
-                    if (SolidContact.AlreadyCounted(counted, fa.Center, fb.Normal, fb.Center, cross, parallel, tol))
+                    if (SolidContact.AlreadyCounted(counted, fa.Center, fb.Normal, fb.Center, overlapArea, parallel, tol))
                     {
                         detail.ThinDoubleCounted++;
                         continue;
@@ -577,14 +577,14 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     // Both faces' centres and the other face's normal and area are remembered, so
                     // a later face that hits the same patch is counted as a thin double instead of
                     // adding area again.
-                    counted.Add(new SolidContact.AcceptedFacePair { Center = fa.Center, OtherNormal = fb.Normal, OtherCenter = fb.Center, Area = cross });
+                    counted.Add(new SolidContact.AcceptedFacePair { Center = fa.Center, OtherNormal = fb.Normal, OtherCenter = fb.Center, Area = overlapArea });
                     if (patch != null)
                     {
                         detail.Patches.Add(patch);
                     }
 
-                    area2 += cross;
-                    pairs2++;
+                    faceArea += overlapArea;
+                    facePairs++;
                 }
             }
 
@@ -594,8 +594,8 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             detail.SkippedNotPlanar += ea.FaceStats.SkippedNotPlanar + eb.FaceStats.SkippedNotPlanar;
             detail.SkippedCurvedOrBroken += ea.FaceStats.SkippedCurvedOrBroken + eb.FaceStats.SkippedCurvedOrBroken;
             detail.SkippedMultiLoop += ea.FaceStats.SkippedMultiLoop + eb.FaceStats.SkippedMultiLoop;
-            detail.Area = area2;
-            detail.Pairs = pairs2;
+            detail.Area = faceArea;
+            detail.Pairs = facePairs;
             detail.Note = detail.Skipped == 0
                 ? (detail.HolesSeen > 0
                     ? $"贴面面积可信（全部平面/直线边；{detail.HolesSeen} 个内环已按洞扣减）"
@@ -606,11 +606,11 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 detail.Note += $"；{detail.ThinDoubleCounted} 个薄片双面已去重";
             }
 
-            hit.Area = area2;
+            hit.Area = faceArea;
             hit.Detail = detail;
 
             // 包围盒贴上但没有面能对上，而且有面算不出来 → 不知道，不是 0。
-            if (pairs2 == 0 && detail.Skipped > 0)
+            if (facePairs == 0 && detail.Skipped > 0)
             {
                 hit.Note = $"面积**未定**（{detail.Skipped} 个面算不了：曲面 {detail.SkippedNotPlanar} / "
                     + $"曲边 {detail.SkippedCurvedOrBroken} / 带洞 {detail.SkippedMultiLoop}）—— "
@@ -623,21 +623,21 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 return;
             }
 
-            if (pairs2 == 0)
+            if (facePairs == 0)
             {
                 hit.Note = "包围盒贴上但面没真的重合（斜角/凹口）";
             }
 
             // A pair with no matched faces has area 0, so any positive MinArea suppresses it here,
             // before the empty-touching check.
-            if (area2 < opt.MinArea)
+            if (faceArea < opt.MinArea)
             {
                 result.Suppressed++;
                 return;
             }
 
             // When MinArea is 0, empty pairs are kept only if IncludeEmptyTouching is set.
-            if (pairs2 == 0 && !opt.IncludeEmptyTouching)
+            if (facePairs == 0 && !opt.IncludeEmptyTouching)
             {
                 return;
             }

@@ -124,7 +124,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
             var sw = Stopwatch.StartNew();
             // Counts only the pairs resolved in this slice. Result.TestedPairs keeps the running
             // total.
-            int before = 0;
+            int slicePairs = 0;
             // Calling Step again after completion does no work and does not finalise a second
             // time.
             if (IsDone) return new ClashStepResult { Done = true, Stopped = _cancelled, Progress = Progress };
@@ -156,7 +156,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     continue;
 
                 Result.TestedPairs++;
-                before++;
+                slicePairs++;
                 SolidContactIndex.ResolvePair(a, b, _opt, Result, ref _kernelCalls);
                 if (MaxPairs > 0 && Result.TestedPairs >= MaxPairs)
                 {
@@ -170,7 +170,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                 IsDone = true;
                 Finalise();
             }
-            return new ClashStepResult { ElapsedMs = sw.ElapsedMilliseconds, PairsTested = before, Done = IsDone, Stopped = _cancelled, Progress = Progress };
+            return new ClashStepResult { ElapsedMs = sw.ElapsedMilliseconds, PairsTested = slicePairs, Done = IsDone, Stopped = _cancelled, Progress = Progress };
         }
 
         /// <summary>跑到做完为止。</summary>
