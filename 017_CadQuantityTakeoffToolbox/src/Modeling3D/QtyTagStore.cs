@@ -13,7 +13,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D;
 /// <summary>图元上的「工程量标签」 —— 把几何变成一笔账。XData 读写只收在这个类里。</summary>
 public static class QtyTagStore
 {
-    public static bool Has(Entity entity) => XDataSegment.Read(entity, "CADQTO_QTY").Count > 0;
+    public static bool Has(Entity entity) => XDataSegment.Read(entity, QtyTag.AppId).Count > 0;
 
     /// <summary>
     /// Returns false only when the segment is absent. A segment that is present but short still
@@ -22,7 +22,7 @@ public static class QtyTagStore
     public static bool TryRead(Entity entity, out QtyTag? tag)
     {
         tag = null;
-        var values = XDataSegment.Read(entity, "CADQTO_QTY");
+        var values = XDataSegment.Read(entity, QtyTag.AppId);
         if (values.Count == 0) return false;
         var result = new QtyTag();
         int strings = 0, ints = 0, doubles = 0;
@@ -76,7 +76,7 @@ public static class QtyTagStore
     public static void Write(Transaction transaction, Entity entity, QtyTag tag)
     {
         if (tag is null) return;
-        XDataSegment.Replace(transaction, entity, "CADQTO_QTY", new[]
+        XDataSegment.Replace(transaction, entity, QtyTag.AppId, new[]
         {
             new TypedValue(1070, tag.Version <= 0 ? 1 : tag.Version),
             new TypedValue(1000, Clip(tag.Code)),
@@ -89,7 +89,7 @@ public static class QtyTagStore
         });
     }
 
-    public static void Remove(Transaction transaction, Entity entity) => XDataSegment.Remove(transaction, entity, "CADQTO_QTY");
+    public static void Remove(Transaction transaction, Entity entity) => XDataSegment.Remove(transaction, entity, QtyTag.AppId);
 
     /// <summary>XData 字符串要求小于 250 字节 UTF-8，这里只用到 200 字节。中文最多约 66 个字；超出就截断。</summary>
     internal static string Clip(string? text)
@@ -103,7 +103,7 @@ public static class QtyTagStore
             int width = ch < 0x80 ? 1 : ch < 0x800 ? 2 : 3;
             // Stops at the first char that would go past 200 bytes. So 66 CJK chars (198 bytes)
             // fit and the 67th (201) is dropped, while 200 ASCII chars fit.
-            if (bytes + width > 200) break;
+            if (bytes + width > QtyTag.MaxNameBytes) break;
             builder.Append(ch);
             bytes += width;
         }
