@@ -312,11 +312,11 @@ public static class Model3DCommandHelpers
             if (target.IsNull) throw new System.InvalidOperationException("选中的对象里没有本行业三维构件（没有对应 APPID 数据）");
         }
 
-        using var tr2 = doc.Database.TransactionManager.StartTransaction();
+        using var targetTransaction = doc.Database.TransactionManager.StartTransaction();
         // The chosen entity is read again for its payload. Any throw below disposes the
         // transaction through using.
-        if (tr2.GetObject(target, OpenMode.ForRead) is not Entity entity2 ||
-            !Model3DXData.TryRead(entity2, appId, out var record))
+        if (targetTransaction.GetObject(target, OpenMode.ForRead) is not Entity targetEntity ||
+            !Model3DXData.TryRead(targetEntity, appId, out var record))
             throw new System.InvalidOperationException("选中的不是本行业三维构件");
         var component = Model3DJson.FromJson(record.Payload);
         if (component is null) throw new System.InvalidOperationException("构件数据解析失败");
@@ -325,7 +325,7 @@ public static class Model3DCommandHelpers
         if (allowedKinds is { Length: > 0 } &&
             !allowedKinds.Any(k => string.Equals(k, component.Kind, System.StringComparison.OrdinalIgnoreCase)))
             throw new System.InvalidOperationException($"该命令不适用于 {component.Kind}");
-        tr2.Abort();
+        targetTransaction.Abort();
         return component;
     }
 

@@ -777,7 +777,7 @@ public static class Model3DSolidFactory
 
         // 剖面先按首段方向摆到路径起点——扫掠从那个摆位出发，路径是
         // 世界坐标的折线
-        var tmp = new Model3DComponent
+        var firstSegment = new Model3DComponent
         {
             StartPoint = c.PathPoints![0],
             EndPoint = c.PathPoints[1],
@@ -786,7 +786,7 @@ public static class Model3DSolidFactory
         // A temporary component holding only the first two path points makes AxisMatrixAlongZ turn
         // local z onto the first segment and move the profile to the path start; the vertical
         // offset then applies in world z.
-        var toAxis = Matrix3d.Displacement(new Vector3d(0, 0, verticalOffset)) * AxisMatrixAlongZ(tmp);
+        var toAxis = Matrix3d.Displacement(new Vector3d(0, 0, verticalOffset)) * AxisMatrixAlongZ(firstSegment);
         try
         {
             // The profile has to sit at the path start, perpendicular to the first segment, before

@@ -348,15 +348,15 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                                 // The opening's largest face is compared in m² against
                                 // rule.MinArea. Below that threshold the whole volume deduction is
                                 // suppressed.
-                                var fraction = SolidIntersect.MaxFaceArea(src) * scale * scale;
-                                if (fraction < rule.MinArea)
+                                var largestFaceArea = SolidIntersect.MaxFaceArea(src) * scale * scale;
+                                if (largestFaceArea < rule.MinArea)
                                 { context.Suppressed++; continue; }
                             }
                             // The intersection comes back in drawing units cubed and is scaled to
                             // m³; a failed intersection is counted as Undetermined and subtracts
                             // nothing.
-                            taken = SolidIntersect.Volume(hostSolid, src, out var ok3);
-                            if (!ok3) { context.Undetermined++; continue; }
+                            taken = SolidIntersect.Volume(hostSolid, src, out var volumeOk);
+                            if (!volumeOk) { context.Undetermined++; continue; }
                             taken *= scale * scale * scale;
                         }
                         else
