@@ -210,7 +210,7 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                 var p = points[i];
                 long cx = (long)Math.Floor(p.X / cell), cy = (long)Math.Floor(p.Y / cell);
                 double best = double.MaxValue;
-                int nbr = -1;
+                int nearest = -1;
                 for (long dx = -1; dx <= 1; dx++)
                     for (long dy = -1; dy <= 1; dy++)
                         if (index.TryGetValue((cx + dx, cy + dy), out var bucket))
@@ -221,18 +221,18 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                                 if (j == i) continue;
                                 double ddx = points[j].X - p.X, ddy = points[j].Y - p.Y;
                                 double d = Math.Sqrt(ddx * ddx + ddy * ddy);
-                                if (d < best) { best = d; nbr = j; }
+                                if (d < best) { best = d; nearest = j; }
                             }
                 // The nearest point found in the 3×3 block can still lie farther away than the
                 // radius, because the block reaches diagonally beyond it; such points are skipped
                 // instead of compared.
-                if (nbr < 0 || best > searchRadius) continue;
-                double jump = Math.Abs(points[nbr].Z - p.Z);
+                if (nearest < 0 || best > searchRadius) continue;
+                double jump = Math.Abs(points[nearest].Z - p.Z);
                 // With a limit of 50, a point at Z 12 whose nearest neighbour 3 m away sits at Z
                 // 1350 jumps 1338 m and is recorded; two points that are each other's nearest
                 // neighbour are recorded twice, once from each side.
                 if (jump <= limit) continue;
-                found.Add(new GroundAnomaly { Index = i, NeighborIndex = nbr, HeightJump = jump, PlanDistance = best, Point = p, Neighbor = points[nbr] });
+                found.Add(new GroundAnomaly { Index = i, NeighborIndex = nearest, HeightJump = jump, PlanDistance = best, Point = p, Neighbor = points[nearest] });
             }
             return found;
         }

@@ -81,10 +81,10 @@ public sealed class HorizontalAlignment
     {
         var stations = new List<double>();
         // A zero, negative or tiny interval falls back to 20 m.
-        double inv = interval <= 1e-6 ? 20.0 : interval;
+        double step = interval <= 1e-6 ? 20.0 : interval;
         // Stops just short of the end so the end station is not duplicated, e.g. 0 to 50 at 20 m
         // gives 0, 20, 40, then 50 is added below.
-        for (double s = StartStation; s < EndStation - 1e-9; s += inv) stations.Add(s);
+        for (double s = StartStation; s < EndStation - 1e-9; s += step) stations.Add(s);
         stations.Add(EndStation);
         if (includeCritical)
         {
@@ -123,7 +123,7 @@ public sealed class HorizontalAlignment
         for (int i = 0; i < list.Count; i++)
             if (list[i].Radius < 0) { error = $"交点 {i + 1} 半径不能为负（{list[i].Radius}）"; return null; }
 
-        var aln = new HorizontalAlignment
+        var alignment = new HorizontalAlignment
         {
             StartStation = startStation,
             StartPoint = startPoint,
@@ -194,7 +194,7 @@ public sealed class HorizontalAlignment
         // 3) 沿交点构建元素（严格桩号序）
         double sLine = startStation;
         Pt2 cur = startPoint;
-        double tan0 = aln.StartAzimuth;
+        double heading = alignment.StartAzimuth;
         for (int i = 0; i < curves.Count; i++)
         {
             var curve = curves[i];
@@ -208,12 +208,12 @@ public sealed class HorizontalAlignment
                 double span = cur.DistanceTo(curve.Pi);
                 if (span > 1e-9)
                 {
-                    aln._elements.Add(AlignmentElement.Line(sLine, cur, tan0, span));
+                    alignment._elements.Add(AlignmentElement.Line(sLine, cur, heading, span));
                     sLine += span;
                     cur = curve.Pi;
                 }
                 // For a point without a curve, the direction turns straight onto the next leg.
-                if (i + 1 < curves.Count) tan0 = AlignmentMath.AzimuthBetween(curve.Pi, curves[i + 1].Pi);
+                if (i + 1 < curves.Count) heading = AlignmentMath.AzimuthBetween(curve.Pi, curves[i + 1].Pi);
                 continue;
             }
 
@@ -227,9 +227,9 @@ public sealed class HorizontalAlignment
             double straight = zhStation - sLine;
             if (straight > 1e-9)
             {
-                aln._elements.Add(AlignmentElement.Line(sLine, cur, tan0, straight));
+                alignment._elements.Add(AlignmentElement.Line(sLine, cur, heading, straight));
                 sLine += straight;
-                cur = AlignmentMath.Offset(cur, tan0, straight);
+                cur = AlignmentMath.Offset(cur, heading, straight);
             }
             curve.StationZh = sLine;
             curve.Zh = cur;
@@ -238,13 +238,13 @@ public sealed class HorizontalAlignment
             {
                 // The entry spiral runs from curvature 0 to j over Ls, and its end point and
                 // azimuth become HY and the start of the arc, so the arc continues tangentially.
-                var ent = AlignmentElement.Spiral(sLine, cur, tan0, 0, j, curve.SpiralLength);
-                aln._elements.Add(ent);
+                var entrySpiral = AlignmentElement.Spiral(sLine, cur, heading, 0, j, curve.SpiralLength);
+                alignment._elements.Add(entrySpiral);
                 curve.StationHy = sLine + curve.SpiralLength;
-                curve.Hy = ent.At(curve.StationHy).Point;
+                curve.Hy = entrySpiral.At(curve.StationHy).Point;
                 sLine = curve.StationHy;
                 cur = curve.Hy;
-                tan0 = ent.At(curve.StationHy).Azimuth;
+                heading = entrySpiral.At(curve.StationHy).Azimuth;
             }
             else { curve.StationHy = sLine; curve.Hy = cur; }
 
@@ -253,50 +253,50 @@ public sealed class HorizontalAlignment
             double lc = curve.CurveLength - 2 * curve.SpiralLength;
             if (lc > 1e-9)
             {
-                var arc = AlignmentElement.Arc(sLine, cur, tan0, rSigned, lc);
-                aln._elements.Add(arc);
+                var arc = AlignmentElement.Arc(sLine, cur, heading, rSigned, lc);
+                alignment._elements.Add(arc);
                 sLine += lc;
                 cur = arc.At(sLine).Point;
-                tan0 = arc.At(sLine).Azimuth;
+                heading = arc.At(sLine).Azimuth;
             }
             curve.StationYh = sLine;
             curve.Yh = cur;
 
             if (curve.SpiralLength > 1e-9)
             {
-                // The exit spiral ramps curvature back from j to 0, leaving tan0 as the direction
+                // The exit spiral ramps curvature back from j to 0, leaving heading as the direction
                 // for the next straight.
-                var ext = AlignmentElement.Spiral(sLine, cur, tan0, j, 0, curve.SpiralLength);
-                aln._elements.Add(ext);
+                var exitSpiral = AlignmentElement.Spiral(sLine, cur, heading, j, 0, curve.SpiralLength);
+                alignment._elements.Add(exitSpiral);
                 sLine += curve.SpiralLength;
-                cur = ext.At(sLine).Point;
-                tan0 = ext.At(sLine).Azimuth;
+                cur = exitSpiral.At(sLine).Point;
+                heading = exitSpiral.At(sLine).Azimuth;
             }
             curve.StationHz = sLine;
             curve.Hz = cur;
             // QZ sits halfway along L from ZH. Its point is looked up through At, which already
             // covers this curve's elements.
             curve.StationQz = curve.StationZh + curve.CurveLength / 2;
-            curve.Qz = aln.At(curve.StationQz).Point;
+            curve.Qz = alignment.At(curve.StationQz).Point;
         }
 
         // 4) 沿最后一个交点方向的末段直线（任意终点/末桩设计）
-        double end = aln._elements.Count > 0 ? aln._elements[^1].EndStation : startStation;
+        double end = alignment._elements.Count > 0 ? alignment._elements[^1].EndStation : startStation;
         // The tail runs from the current point along the last direction. Without a tail, an
         // alignment must already have some elements.
         if (tailLength > 1e-9)
         {
-            aln._elements.Add(AlignmentElement.Line(end, cur, tan0, tailLength));
+            alignment._elements.Add(AlignmentElement.Line(end, cur, heading, tailLength));
         }
-        else if (aln._elements.Count == 0)
+        else if (alignment._elements.Count == 0)
         {
             error = "没有任何元素：请检查交点与半径设置"; return null;
         }
 
         // Curves are attached only on success, so a failed build never leaves partial curve data
         // behind.
-        aln._curves.AddRange(curves);
-        return aln;
+        alignment._curves.AddRange(curves);
+        return alignment;
     }
 
     /// <summary>
