@@ -132,9 +132,8 @@ public sealed class StationConverter
         // location the pre-break value is returned. With the example breaks, 500 gives 1500, 600
         // gives 1620 and 1000 gives 2010.
         double accumulated = 0;
-        foreach ((double locationCb, double delta) in _breaks)
+        foreach ((double location, double delta) in _breaks)
         {
-            double location = locationCb;
             if (continuous > location + 1e-9)
             {
                 accumulated += delta;
@@ -154,9 +153,8 @@ public sealed class StationConverter
         // the first break (1500) and stops at the second (2000), giving 600. A value such as 1995,
         // which ToDisplay produces for both 975 and 985, resolves to the earlier 975.
         double accumulated = 0;
-        foreach ((double locationCb, double delta) in _breaks)
+        foreach ((double location, double delta) in _breaks)
         {
-            double location = locationCb;
             double locationDisplay = _startStation + location + accumulated;
             if (display <= locationDisplay + 1e-9)
             {
@@ -178,10 +176,8 @@ public sealed class StationConverter
         // Only negative breaks are tested; positive ones just add to the running offset, so later
         // display values line up.
         double accumulated = 0;
-        foreach ((double locationCb, double deltaCb) in _breaks)
+        foreach ((double location, double delta) in _breaks)
         {
-            double location = locationCb;
-            double delta = deltaCb;
             if (delta >= 0)
             {
                 accumulated += delta;
@@ -219,10 +215,8 @@ public sealed class StationConverter
 
         double accumulated = 0;
         int index = 0;
-        foreach ((double locationCb, double deltaCb) in _breaks)
+        foreach ((double location, double delta) in _breaks)
         {
-            double location = locationCb;
-            double delta = deltaCb;
             index++;
             // Each line shows the break's continuous location and the display value just before
             // it.
