@@ -50,7 +50,7 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                 if (record == null) { error = "反序列化得到空对象"; return false; }
                 // Missing or non-positive versions count as version 1, and a blank id becomes
                 // "main", so older or partial JSON still loads.
-                if (record.Version <= 0) record.Version = 1;
+                if (record.Version <= 0) record.Version = AlignmentRecord.CurrentVersion;
                 if (string.IsNullOrWhiteSpace(record.Id)) record.Id = "main";
                 // Every absent collection is replaced with an empty one, so callers can iterate
                 // the record without null checks.

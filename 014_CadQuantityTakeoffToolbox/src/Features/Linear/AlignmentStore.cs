@@ -125,17 +125,17 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             {
                 record.Id = "main";
             }
-            record.Version = 1;
+            record.Version = AlignmentRecord.CurrentVersion;
             var dictionary = OpenDictionary(tr, database, createIfMissing: true);
             var json = AlignmentRecordCodec.ToJson(record);
             // The stored layout is one 1071 count followed by one 1000 entry per chunk of at most
             // 2000 characters, e.g. three chunks give 1071=3 and then three 1000 values; ReadOne
             // rejoins the 1000 values in this order.
-            var chunks = AlignmentRecordCodec.Split(json, 2000);
-            var values = new List<TypedValue> { new TypedValue(1071, chunks.Count) };
+            var chunks = AlignmentRecordCodec.Split(json, AlignmentRecordCodec.MaxChunkBytes);
+            var values = new List<TypedValue> { new TypedValue((int)DxfCode.ExtendedDataInteger32, chunks.Count) };
             foreach (var chunk in chunks)
             {
-                values.Add(new TypedValue(1000, chunk));
+                values.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, chunk));
             }
 
             // An existing entry is rewritten in place so its Xrecord keeps its object id; a new
@@ -285,7 +285,7 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                 {
                     switch (value.TypeCode)
                     {
-                        case 1000:
+                        case (short)DxfCode.ExtendedDataAsciiString:
                             if (value.Value is string text)
                             {
                                 chunks.Add(text);
@@ -293,8 +293,8 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                             break;
                         // Either integer code is accepted for the chunk count, and only the first
                         // one seen is kept.
-                        case 1070:
-                        case 1071:
+                        case (short)DxfCode.ExtendedDataInteger16:
+                        case (short)DxfCode.ExtendedDataInteger32:
                             if (expected < 0)
                             {
                                 expected = Convert.ToInt32(value.Value, CultureInfo.InvariantCulture);

@@ -328,7 +328,7 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
                 ? 0.0
                 : widenRecord.Width > 1e-6
                     ? widenRecord.Width
-                    : WideningEstimate.ByWheelbase(curve.Radius, 8.0, 4.0);
+                    : WideningEstimate.ByWheelbase(curve.Radius, WideningEstimate.DefaultWheelbase, WideningEstimate.DefaultRearOverhang);
             // Width priority is a positive recorded width, else the ByWheelbase estimate for the
             // curve radius; widenRecord is non-null inside this block because a null record yields
             // zero width.

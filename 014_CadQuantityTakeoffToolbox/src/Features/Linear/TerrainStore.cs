@@ -147,7 +147,7 @@ namespace CadQuantityTakeoffToolbox.Features.Linear
             {
                 record.Id = "terrain";
             }
-            record.Version = 1;
+            record.Version = TerrainRecord.CurrentVersion;
 
             var dictionary = OpenDictionary(transaction, database, true);
             List<string> chunks = TerrainRecordCodec.Split(TerrainRecordCodec.ToJson(record));
