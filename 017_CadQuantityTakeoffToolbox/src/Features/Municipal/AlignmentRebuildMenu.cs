@@ -110,8 +110,8 @@ internal static class AlignmentRebuildMenu
         if (input.Status != PromptStatus.OK) return null;
         // Returns null both on a cancelled prompt and on an unknown identifier, and Run then stops
         // without changing the drawing.
-        var picked2 = records.FirstOrDefault(record => string.Equals(record.Id, input.StringResult, StringComparison.OrdinalIgnoreCase));
-        if (picked2 == null) editor.WriteMessage($"\n没有这个标识：{input.StringResult}\n");
-        return picked2;
+        var chosen = records.FirstOrDefault(record => string.Equals(record.Id, input.StringResult, StringComparison.OrdinalIgnoreCase));
+        if (chosen == null) editor.WriteMessage($"\n没有这个标识：{input.StringResult}\n");
+        return chosen;
     }
 }

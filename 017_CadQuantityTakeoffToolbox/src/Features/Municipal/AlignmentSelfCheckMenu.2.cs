@@ -180,15 +180,15 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             Ok("se.bad.index.warns", p3.Warnings.Count > 0, null);
 
             // 超高改变了土石方面积。
-            string v3;
+            string profileMessage;
             // A single PI at station 2000, elevation 100 with a zero third argument gives a level
             // profile at 100; against flat ground at 95 every section is a 5 m fill, so any change
             // in fill area comes from the cross-section slopes alone.
-            VerticalAlignment s = VerticalAlignment.FromPi(0, 100,
-                new List<VerticalPi> { new VerticalPi(2000, 100, 0) }, 0, out v3);
-            Func<double, double, double> eg = delegate (double station, double offset) { return 95.0; };
-            RoadEarthworkResult normal = RoadEarthwork.Run(template, ha, s, eg, 10.0, null, null, null);
-            RoadEarthworkResult super = RoadEarthwork.Run(template, ha, s, eg, 10.0, null, full, null);
+            VerticalAlignment flatProfile = VerticalAlignment.FromPi(0, 100,
+                new List<VerticalPi> { new VerticalPi(2000, 100, 0) }, 0, out profileMessage);
+            Func<double, double, double> flatGround = delegate (double station, double offset) { return 95.0; };
+            RoadEarthworkResult normal = RoadEarthwork.Run(template, ha, flatProfile, flatGround, 10.0, null, null, null);
+            RoadEarthworkResult super = RoadEarthwork.Run(template, ha, flatProfile, flatGround, 10.0, null, full, null);
             // Math.Max(1, count) keeps the average at zero instead of dividing by zero when Run
             // returns no sections.
             double normalAvg = normal.Sections.Sum(delegate (RoadSectionResult section) { return section.FillArea; }) / Math.Max(1, normal.Sections.Count);
@@ -239,18 +239,18 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             RoadSectionTemplate template = new RoadSectionTemplate { HalfWidth = 5.0, ShoulderWidth = 1.0 };
             // The second argument picks the side: 1 for right, -1 for left. The right edge is half
             // width 5 plus widening 1.2 plus shoulder 1 = 7.2, and the left edge is 5 + 1 = 6.
-            double halfRightNkz = template.EdgeOffsetOf(qz, 1);
-            Ok("wd.edge.offset", Near(halfRightNkz, 5.0 + width + 1.0, 1e-9), halfRightNkz.ToString("0.###", CultureInfo.InvariantCulture));
+            double rightEdgeOffset = template.EdgeOffsetOf(qz, 1);
+            Ok("wd.edge.offset", Near(rightEdgeOffset, 5.0 + width + 1.0, 1e-9), rightEdgeOffset.ToString("0.###", CultureInfo.InvariantCulture));
             Ok("wd.other.edge.unchanged", Near(template.EdgeOffsetOf(qz, -1), 6.0, 1e-9), null);
 
             // 面积：计入加宽后填方面积变大。
             Func<double, double, double> flatGround = delegate (double station, double offset) { return 95.0; };
-            VerticalAlignment v4;
-            string v4Message;
-            v4 = VerticalAlignment.FromPi(0, 100,
-                new List<VerticalPi> { new VerticalPi(2000, 100, 0) }, 0, out v4Message);
-            RoadEarthworkResult withoutWd = RoadEarthwork.Run(template, ha, v4, flatGround, 10.0, null, null, null);
-            RoadEarthworkResult withWd = RoadEarthwork.Run(template, ha, v4, flatGround, 10.0, null, p, null);
+            VerticalAlignment flatProfile;
+            string profileMessage;
+            flatProfile = VerticalAlignment.FromPi(0, 100,
+                new List<VerticalPi> { new VerticalPi(2000, 100, 0) }, 0, out profileMessage);
+            RoadEarthworkResult withoutWd = RoadEarthwork.Run(template, ha, flatProfile, flatGround, 10.0, null, null, null);
+            RoadEarthworkResult withWd = RoadEarthwork.Run(template, ha, flatProfile, flatGround, 10.0, null, p, null);
             // Sections are matched to QZ within 0.01; if either run has no section that close, a
             // or b is null and the check fails with the "QZ section not found" detail rather than
             // throwing.

@@ -32,7 +32,7 @@ internal static partial class AlignmentSelfCheckMenu
             new AlignmentPi(new Pt2(0,   300), 500, 80),
             new AlignmentPi(new Pt2(300 * Math.Sin(AlignmentMath.DegToRad(30)), 300 + 300 * Math.Cos(AlignmentMath.DegToRad(30))), 0, 0),
         };
-        HorizontalAlignment? hz = HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0.0, out string? hzr);
+        HorizontalAlignment? hz = HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0.0, out string? hzError);
         VerticalAlignment? vz = VerticalAlignment.FromPi(0, 100, new List<VerticalPi>
         {
             new VerticalPi(200, 103, 5000),
@@ -114,8 +114,8 @@ internal static partial class AlignmentSelfCheckMenu
             new AlignmentPi(new Pt2(0, 300), 0, 0),
         };
         // Three collinear points along +Y give a straight line with no curves.
-        HorizontalAlignment? hz = HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0.0, out string? hzr);
-        if (hz == null) { Fail("s.alignment", hzr); return; }
+        HorizontalAlignment? hz = HorizontalAlignment.FromPi(0, new Pt2(0, 0), 0, pis, 0.0, out string? hzError);
+        if (hz == null) { Fail("s.alignment", hzError); return; }
 
         // A single point at elevation 100 keeps the design level at 100, so every station repeats
         // the 97.5 fill section above.

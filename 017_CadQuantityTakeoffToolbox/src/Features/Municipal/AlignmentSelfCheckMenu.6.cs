@@ -28,22 +28,22 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
             // -------------------------------------------- 转换往返 + 手算点
             var geom = new DrawingTransform(200, 200, -15, 90, 4, 4);
             // 手算：x=0 → 4+(0-(-15))*5=79；x=15 → 154；z=100 → 4+(100-90)*5=54；z=95 → 29。
-            var p00 = geom.ToScreen(0, 100);
+            var atCentre = geom.ToScreen(0, 100);
             // The model point equal to the transform's own minimum offset and elevation must land
             // exactly on the 4, 4 screen margin.
-            var p100 = geom.ToScreen(-15, 90);
-            var pa15 = geom.ToScreen(15, 95);
+            var atMinimum = geom.ToScreen(-15, 90);
+            var atRight = geom.ToScreen(15, 95);
             Ok("dw.transform.forward",
-                Near(p00.X, 79, 0.000000001) && Near(p00.Y, 54, 0.000000001)
-                && Near(p100.X, 4, 0.000000001) && Near(p100.Y, 4, 0.000000001)
-                && Near(pa15.X, 154, 0.000000001) && Near(pa15.Y, 29, 0.000000001),
-                $"({p00.X:0.###},{p00.Y:0.###}) ({p100.X:0.###},{p100.Y:0.###}) " +
-                $"({pa15.X:0.###},{pa15.Y:0.###})　期望 (79,54) (4,4) (154,29)");
+                Near(atCentre.X, 79, 0.000000001) && Near(atCentre.Y, 54, 0.000000001)
+                && Near(atMinimum.X, 4, 0.000000001) && Near(atMinimum.Y, 4, 0.000000001)
+                && Near(atRight.X, 154, 0.000000001) && Near(atRight.Y, 29, 0.000000001),
+                $"({atCentre.X:0.###},{atCentre.Y:0.###}) ({atMinimum.X:0.###},{atMinimum.Y:0.###}) " +
+                $"({atRight.X:0.###},{atRight.Y:0.###})　期望 (79,54) (4,4) (154,29)");
 
             // Inverting the hand-calculated screen point (79, 54) must give back offset 0 and
             // elevation 100.
-            bool okBack = geom.TryToModel(new Pt2(79, 54), out double ba, out double bz)
-                          && Near(ba, 0, 1e-9) && Near(bz, 100, 1e-9);
+            bool okBack = geom.TryToModel(new Pt2(79, 54), out double backOffset, out double backElevation)
+                          && Near(backOffset, 0, 1e-9) && Near(backElevation, 100, 1e-9);
             // Five offsets times three elevations give the 15 round trips named in the message.
             // worst keeps the largest absolute error on either axis, and s is reused across
             // iterations through ref.
@@ -54,13 +54,13 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal;
                 foreach (double z in new[] { 90, 93.125, 100 })
                 {
                     geom.TryToScreen(a, z, out s);
-                    geom.TryToModel(s, out double ra, out double rz);
-                    worst = Math.Max(worst, Math.Abs(ra - a));
-                    worst = Math.Max(worst, Math.Abs(rz - z));
+                    geom.TryToModel(s, out double roundOffset, out double roundElevation);
+                    worst = Math.Max(worst, Math.Abs(roundOffset - a));
+                    worst = Math.Max(worst, Math.Abs(roundElevation - z));
                 }
             }
             Ok("dw.transform.inverse", okBack && worst < 1e-9,
-                $"手算点反算 ({ba:0.####},{bz:0.####})，15 组往返最大误差 " +
+                $"手算点反算 ({backOffset:0.####},{backElevation:0.####})，15 组往返最大误差 " +
                 worst.ToString("0.##########E+0", CultureInfo.InvariantCulture));
 
             // ------------------------------------ 比例与竖向夸大

@@ -165,7 +165,7 @@ internal static class ProfileDrawingMenu
         }
         // Superelevation warnings print before the sheet is written, so they appear even if
         // writing fails.
-        foreach (string w2 in cross.Warnings) { ed.WriteMessage($"⚠ {w2}\n"); }
+        foreach (string warning in cross.Warnings) { ed.WriteMessage($"⚠ {warning}\n"); }
 
         // A null written result, or one that reports a failure, ends the command before the sheet
         // report is printed.
@@ -180,7 +180,7 @@ internal static class ProfileDrawingMenu
             $"{string.Join("、", written.Layers.Take(6))}"
             + (written.Layers.Count > 6 ? " …" : "") + "\n");
         // Sheet warnings are also capped at six lines.
-        foreach (string w2 in sheet.Warnings.Take(6)) { ed.WriteMessage($"⚠ {w2}\n"); }
+        foreach (string warning in sheet.Warnings.Take(6)) { ed.WriteMessage($"⚠ {warning}\n"); }
         if (written.Skipped > 0) { ed.WriteMessage($"{written.Skipped} 个退化图元被跳过\n"); }
     }
 

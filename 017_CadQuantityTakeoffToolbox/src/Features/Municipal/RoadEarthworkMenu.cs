@@ -190,11 +190,11 @@ internal static class RoadEarthworkMenu
 
         // Built only after the template prompts, since it takes the edited crown slope and half
         // width. It reaches the calculation only when HasAny is true; otherwise null is passed.
-        CrossSectionProfile profile2 = alignment.BuildCrossSections(horizontal, template.CrownSlope, template.HalfWidth);
-        if (profile2.HasAny)
+        CrossSectionProfile crossSections = alignment.BuildCrossSections(horizontal, template.CrownSlope, template.HalfWidth);
+        if (crossSections.HasAny)
         {
-            editor.WriteMessage($"\n超高/加宽：{profile2.CurveIndices.Count()} 个交点参与，关键桩号 {profile2.KeyStations.Count()} 个（已强制插入取样）\n");
-            foreach (string warning in profile2.Warnings)
+            editor.WriteMessage($"\n超高/加宽：{crossSections.CurveIndices.Count()} 个交点参与，关键桩号 {crossSections.KeyStations.Count()} 个（已强制插入取样）\n");
+            foreach (string warning in crossSections.Warnings)
             {
                 editor.WriteMessage($"⚠ {warning}\n");
             }
@@ -217,7 +217,7 @@ internal static class RoadEarthworkMenu
         }
 
         RoadEarthworkResult result = RoadEarthwork.Run(template, horizontal, profile, roadGround, spacing, null,
-            profile2.HasAny ? profile2 : null, extras);
+            crossSections.HasAny ? crossSections : null, extras);
 
         // ---- 输出 ----
         editor.WriteMessage($"\n{new string('─', 60)}\n");
