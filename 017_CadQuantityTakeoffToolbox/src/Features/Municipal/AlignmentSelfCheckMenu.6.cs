@@ -17,7 +17,7 @@ using CadQuantityTakeoffToolbox.Features.Linear;
 namespace CadQuantityTakeoffToolbox.Features.Municipal;
 	internal static partial class AlignmentSelfCheckMenu
 	{
-		#region 3b. 断面图 / 纵断面图：build、转换、底料 / 文字 / 表格
+		#region 断面图 / 纵断面图：build、转换、底料 / 文字 / 表格
 
         /// <summary>
         /// Tolerances differ by check: coordinates use 1e-9 or 1e-12, while a value read back from
