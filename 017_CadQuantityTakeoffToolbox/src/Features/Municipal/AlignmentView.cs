@@ -358,11 +358,11 @@ internal sealed class AlignmentView : UserControl
         page.Controls.Add(pavementBar, 0, 1);
 
         // —— 挡墙按钮条 ——
-        var wallBarB = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false, BackColor = SystemColors.Window, Padding = new Padding(2, 2, 0, 2) };
-        wallBarB.Controls.Add(new Label { Text = "挡墙：", AutoSize = true, Padding = new Padding(0, 8, 0, 0), Font = new Font("Microsoft YaHei UI", 9F, FontStyle.Bold) });
-        wallBarB.Controls.Add(MiniButton("＋ 加一段", 84, () => AddWallRow()));
-        wallBarB.Controls.Add(MiniButton("－ 删选中", 84, () => { RemoveSelected(_wallGrid); RecalcExtras(); }));
-        page.Controls.Add(wallBarB, 0, 2);
+        var wallBar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false, BackColor = SystemColors.Window, Padding = new Padding(2, 2, 0, 2) };
+        wallBar.Controls.Add(new Label { Text = "挡墙：", AutoSize = true, Padding = new Padding(0, 8, 0, 0), Font = new Font("Microsoft YaHei UI", 9F, FontStyle.Bold) });
+        wallBar.Controls.Add(MiniButton("＋ 加一段", 84, () => AddWallRow()));
+        wallBar.Controls.Add(MiniButton("－ 删选中", 84, () => { RemoveSelected(_wallGrid); RecalcExtras(); }));
+        page.Controls.Add(wallBar, 0, 2);
 
         // —— 挡墙表 ——
         _wallGrid = CreateGrid(

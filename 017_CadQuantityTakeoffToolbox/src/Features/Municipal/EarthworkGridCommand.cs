@@ -286,8 +286,8 @@ namespace CadQuantityTakeoffToolbox.Features.Municipal
             if (choice == "P")
             {
                 // The elevation prompt cannot abort; cancelling yields a flat design surface at 0.
-                double ref_ = PromptDouble(ed, "\n设计平面标高(米): ", 0);
-                z2 = GridInterpolator.ConstantField(ref_);
+                double planeElevation = PromptDouble(ed, "\n设计平面标高(米): ", 0);
+                z2 = GridInterpolator.ConstantField(planeElevation);
                 return true;
             }
             if (choice == "L")
