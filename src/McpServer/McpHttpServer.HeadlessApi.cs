@@ -1,6 +1,6 @@
 /*
  * AppendHeadlessApiTools of the older McpHttpServer (McpHttpServer.5.cs, left out of the build),
- * which the built ToolList (McpHttpServer.3.cs) calls in full tool-set mode: every route of the
+ * which the built ToolList (McpHttpServer.ToolCatalog.cs) calls in full tool-set mode: every route of the
  * headless API catalog becomes a tool, after the curated ones. Copied unchanged.
  */
 using System;
