@@ -477,7 +477,7 @@ namespace CadQuantityTakeoffToolbox
         /// <summary>
         /// Returns the geometric dimension required by a QuantityType operand.
         /// </summary>
-        public static int OperatorDimension(string token)
+        public static int OperandDimension(string token)
         {
             // Length, area and volume give 1, 2 and 3, counts give 0 and the Number family gives
             // -1.

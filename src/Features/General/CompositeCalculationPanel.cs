@@ -151,7 +151,7 @@ public class CompositeCalculationPanel : UserControl
         int next = 0;
         foreach (var token in XDataManager.TokenizeQuantityType(expr))
         {
-            int dim = XDataManager.OperatorDimension(token);
+            int dim = XDataManager.OperandDimension(token);
             if (dim == -2) { AddToken(token, token); continue; }
             // 汇总记号（如 LengthSum）按单个同维度操作数逐个载入其余句柄
             string single = token.EndsWith("Sum") ? token.Substring(0, token.Length - 3) : token;
@@ -168,7 +168,7 @@ public class CompositeCalculationPanel : UserControl
     {
         if (_tokens.Count == 0) return;
         int last = _tokens.Count - 1;
-        if (XDataManager.OperatorDimension(_tokens[last]) != -2) _handles.RemoveAt(_handles.Count - 1);
+        if (XDataManager.OperandDimension(_tokens[last]) != -2) _handles.RemoveAt(_handles.Count - 1);
         _tokens.RemoveAt(last);
         _shown.RemoveAt(last);
         RefreshFormula();
@@ -218,7 +218,7 @@ public class CompositeCalculationPanel : UserControl
     /// <summary>只有一种量纲的操作数时结果沿用该单位，否则不带单位。</summary>
     private string ResultUnit()
     {
-        var dims = _tokens.Select(XDataManager.OperatorDimension).Where(d => d >= 0).Distinct().ToList();
+        var dims = _tokens.Select(XDataManager.OperandDimension).Where(d => d >= 0).Distinct().ToList();
         return dims.Count == 1 ? UnitOf(dims[0]) : "";
     }
 

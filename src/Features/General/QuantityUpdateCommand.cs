@@ -312,7 +312,7 @@ internal static class QuantityUpdateCommand
         int missing = 0;
         foreach (string tk in exprTokens)
         {
-            int dim = XDataManager.OperatorDimension(tk);
+            int dim = XDataManager.OperandDimension(tk);
             // A dimension of -2 marks a token that is not an operator, such as literal text or an
             // arithmetic sign. It passes through to both strings unchanged.
             if (dim == -2)
