@@ -1,8 +1,9 @@
 /*
  * Pieces of the tool engine that its handlers call and no file declares: the view record shape and
  * copy of the named-view tools, the read-back check of ucs_named_restore, the description of a
- * visual style, the field get/set bodies (FieldGetRequest/FieldSetRequest under the names 16.cs
- * calls), the current layer of layer_merge, the whole-curve range helpers of the trim tool, and
+ * visual style, the field get/set bodies (FieldGetRequest/FieldSetRequest under the names
+ * McpToolEngine.SelectHyperlinkField.cs calls), the current layer of layer_merge, the whole-curve
+ * range helpers of the trim tool, and
  * the request objects whose fields were not declared: the layer edit (LayerSetRequest), the
  * Xrecord write, the section cut handed over as SolidSectionRequest and the table write
  * TableWriteRequest, whose writing body is here.
