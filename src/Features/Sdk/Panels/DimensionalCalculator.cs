@@ -423,10 +423,11 @@ public static class DimensionalCalculator
         int numStart = token.Length;
         while (numStart > 0 && (char.IsDigit(token[numStart - 1]) || token[numStart - 1] == '.')) numStart--;
         string baseName = token.Substring(0, numStart);
-        // The trailing run can include '.', so a token like "m2.5" makes int.Parse throw; Analyze
-        // catches this, but Compute does not.
-        int exp = numStart < token.Length ? int.Parse(token.Substring(numStart)) : 1;
-        return _baseDim.TryGetValue(baseName, out var dim)
+        // The trailing run can include '.', so a token like "m2.5" has no integer exponent and is
+        // not a unit.
+        int exp = 1;
+        bool expOk = numStart == token.Length || int.TryParse(token.Substring(numStart), out exp);
+        return expOk && _baseDim.TryGetValue(baseName, out var dim)
             ? (new DimVector(dim.Mass * exp, dim.Length * exp, dim.Time * exp), true)
             : (default(DimVector), false);
     }

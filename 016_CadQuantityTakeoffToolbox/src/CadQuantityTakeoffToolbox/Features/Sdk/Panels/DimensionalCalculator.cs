@@ -399,9 +399,9 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
             while (digitStart > 0 && (Char.IsDigit(token[digitStart - 1]) || token[digitStart - 1] == '.'))
                 digitStart--;
             var baseName = token[..digitStart];
-            // A digit suffix that contains '.' does not parse as an integer and throws here.
-            int power = digitStart < token.Length ? Int32.Parse(token[digitStart..]) : 1;
-            if (UnitDimensions.TryGetValue(baseName, out DimVector bv))
+            // A digit suffix that contains '.' does not parse as an integer, so the token is not a unit.
+            int power = 1;
+            if ((digitStart == token.Length || Int32.TryParse(token[digitStart..], out power)) && UnitDimensions.TryGetValue(baseName, out DimVector bv))
                 return (new DimVector(bv.Mass * power, bv.Length * power, bv.Time * power), true);
             return (new DimVector(0, 0, 0), false);
         }
