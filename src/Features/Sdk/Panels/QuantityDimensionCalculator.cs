@@ -17,8 +17,9 @@ public static class QuantityDimensionCalculator
         // StartsWith("m").
         if (u.Contains("m3") || u.Contains("m³") || u.Contains("立方")) return DimKind.Volume;
         if (u.Contains("m2") || u.Contains("m²") || u.Contains("平方")) return DimKind.Area;
-        // Any unit starting with "m" counts as length, including "mm".
-        if (u.StartsWith("m") || u.Contains("米") || u.Contains("延米")) return DimKind.Length;
+        // Any unit starting with "m" counts as length, including "mm", and so do "cm", "dm", "km"
+        // and "公里".
+        if (u.StartsWith("m") || u == "cm" || u == "dm" || u == "km" || u.Contains("米") || u.Contains("延米") || u.Contains("公里")) return DimKind.Length;
         // Only the bare unit "t" is taken as tonnes; Mass is reached only after the length and
         // area tests fail.
         if (u.Contains("kg") || u.Contains("千克") || u == "t" || u.Contains("吨")) return DimKind.Mass;

@@ -28,8 +28,9 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk.Panels
             // StartsWith("m") length rule, because "m3" also starts with "m".
             if (u.Contains("m3") || u.Contains("m³") || u.Contains("立方")) return DimKind.Volume;
             if (u.Contains("m2") || u.Contains("m²") || u.Contains("平方")) return DimKind.Area;
-            // Any unit starting with "m" counts as length here, including "mm".
-            if (u.StartsWith("m") || u.Contains("米")) return DimKind.Length;
+            // Any unit starting with "m" counts as length here, including "mm", and so do "cm", "dm",
+            // "km" and "公里".
+            if (u.StartsWith("m") || u == "cm" || u == "dm" || u == "km" || u.Contains("米") || u.Contains("公里")) return DimKind.Length;
             // The mass check comes after the length checks, and it matches the letter "t" only as
             // the whole unit.
             if (u.Contains("kg") || u.Contains("千克") || u == "t" || u.Contains("吨")) return DimKind.Mass;
