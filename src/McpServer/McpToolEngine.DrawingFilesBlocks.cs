@@ -140,6 +140,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             var dm=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
             var saved=new System.Collections.Generic.List<string>(); var skipped=new System.Collections.Generic.List<string>();
             var docs=new System.Collections.Generic.List<Autodesk.AutoCAD.ApplicationServices.Document>();
+            var kept=new System.Collections.Generic.List<Autodesk.AutoCAD.ApplicationServices.Document>(); // save wanted but not done: left open
             foreach (Autodesk.AutoCAD.ApplicationServices.Document d in dm) docs.Add(d);
             foreach (var d in docs) {
                 try {
@@ -151,13 +152,13 @@ namespace CadQuantityTakeoffToolbox.McpServer
                             d.Database.SaveAs(target, Autodesk.AutoCAD.DatabaseServices.DwgVersion.Current);
                             _lastSavePath[d.UnmanagedObject.ToInt64()]=target;
                             saved.Add(target);
-                        } else skipped.Add("unsaved untitled drawing skipped (no path): "+(d.Name??"?"));
+                        } else { skipped.Add("unsaved untitled drawing skipped (no path): "+(d.Name??"?")); kept.Add(d); }
                     }
-                } catch (Exception e) { skipped.Add((d.Name??"?")+": "+e.Message); }
+                } catch (Exception e) { skipped.Add((d.Name??"?")+": "+e.Message); if (save) kept.Add(d); }
             }
-            foreach (var d in docs) { try { Autodesk.AutoCAD.ApplicationServices.DocumentExtension.CloseAndDiscard(d); } catch {} }
-            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.Quit(); } catch (Exception e) { skipped.Add("quit: "+e.Message); }
-            return System.Text.Json.JsonSerializer.Serialize(new { ok=true, saved_paths=saved, skipped=skipped, closed=true });
+            foreach (var d in docs) { if (kept.Contains(d)) continue; try { Autodesk.AutoCAD.ApplicationServices.DocumentExtension.CloseAndDiscard(d); } catch {} }
+            if (kept.Count==0) { try { Autodesk.AutoCAD.ApplicationServices.Core.Application.Quit(); } catch (Exception e) { skipped.Add("quit: "+e.Message); } }
+            return System.Text.Json.JsonSerializer.Serialize(new { ok=kept.Count==0, saved_paths=saved, skipped=skipped, closed=kept.Count==0 });
         }
         public string DrawingClose(System.Text.Json.JsonElement args) {
             bool all=GetI(args,"all",0)!=0; bool save=GetI(args,"save",0)!=0;

@@ -534,7 +534,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
 
         /// <summary>Tool: system_quit — exits AutoCAD itself with an explicit save decision (default save,
         /// pass save=0 to discard): modified drawings are saved to their resolved target, every document is
-        /// closed, then AutoCAD is asked to quit.</summary>
+        /// closed, then AutoCAD is asked to quit. A drawing whose save fails stays open, and AutoCAD keeps
+        /// running.</summary>
         public string SystemQuit(JsonElement point)
         {
             // Saving is on by default, and any non-zero value counts as "save".
@@ -543,6 +544,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
             List<string> saved = new List<string>();
             List<string> skipped = new List<string>();
             List<Document> snapshot = new List<Document>();
+            List<Document> kept = new List<Document>(); // save wanted but not done: left open
             // The documents are copied first because closing them later changes the collection
             // while it is being enumerated.
             foreach (Document d in docs) { snapshot.Add(d); }
@@ -567,24 +569,28 @@ namespace CadQuantityTakeoffToolbox.McpServer
                             _lastSavePath[doc.UnmanagedObject.ToInt64()] = target;
                             saved.Add(target);
                         }
-                        else { skipped.Add("unsaved untitled drawing skipped (no path): " + (doc.Name ?? "?")); }
+                        else { skipped.Add("unsaved untitled drawing skipped (no path): " + (doc.Name ?? "?")); kept.Add(doc); }
                     }
                 }
-                catch (System.Exception ex) { skipped.Add((doc.Name ?? "?") + ": " + ex.Message); }
+                catch (System.Exception ex) { skipped.Add((doc.Name ?? "?") + ": " + ex.Message); if (save) kept.Add(doc); }
             }
             // Close documents before quitting — quitting with an open modified document triggers AutoCAD's own
             // "save changes to drawing?" dialog, which would hang this unattended tool.
             foreach (Document doc in snapshot)
             {
                 // Every document is closed without saving, because any wanted changes were saved
-                // above. Close errors are ignored.
+                // above; one whose save failed stays open. Close errors are ignored.
+                if (kept.Contains(doc)) { continue; }
                 try { DocumentExtension.CloseAndDiscard(doc); } catch { }
             }
-            try { AcadApp.Quit(); }
-            catch (System.Exception ex) { skipped.Add("quit: " + ex.Message); }
-            // ok is always true once the quit has been requested. Per-document problems appear
-            // only in "errors".
-            return JsonSerializer.Serialize(new { ok = true, saved = saved, errors = skipped, quitting = true });
+            if (kept.Count == 0)
+            {
+                try { AcadApp.Quit(); }
+                catch (System.Exception ex) { skipped.Add("quit: " + ex.Message); }
+            }
+            // ok is true once the quit has been requested; a drawing left open by a failed save
+            // stops the quit and gives ok false. Per-document problems appear in "errors".
+            return JsonSerializer.Serialize(new { ok = kept.Count == 0, saved = saved, errors = skipped, quitting = kept.Count == 0 });
         }
 
         /// <summary>DRAWING_CLOSE — close the ACTIVE document (or all of them with all=1) without quitting AutoCAD.
