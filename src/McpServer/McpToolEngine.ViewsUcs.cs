@@ -601,8 +601,8 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 // Twist is forced to 0, so a rotated view comes back upright in the new direction.
                 clone.ViewTwist = 0;
 
-                // 依据当前 target 和新视向重设 center（center 是 DCS 坐标，所以手动投影）
-                clone.CenterPoint = VwToDcs(clone.Target, clone);
+                // 依据当前 target 和新视向重设 center（center 是 DCS 坐标，DCS 原点即 target，所以置零）
+                clone.CenterPoint = Point2d.Origin;
 
                 // The push happens before SetCurrentView. The catch below pops it again, so a
                 // failed switch leaves no history entry.
