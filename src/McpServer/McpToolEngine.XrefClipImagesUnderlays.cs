@@ -81,11 +81,11 @@ public sealed partial class McpToolEngine
                     foreach (ObjectId brId in btr.GetBlockReferenceIds(true, true))
                     {
                         if (tr.GetObject(brId, OpenMode.ForRead) is not BlockReference br) continue;
-                        // Write access is needed because ApplyClip may create the extension
-                        // dictionary on the insert itself.
-                        br.UpgradeOpen();
                         try
                         {
+                            // Write access is needed because ApplyClip may create the extension
+                            // dictionary on the insert itself.
+                            br.UpgradeOpen();
                             // An exception is caught per insert and recorded as "handle:message",
                             // so the remaining inserts are still processed.
                             var ok = ApplyClip(tr, br, on, new Point2d(x, y), width, height);
