@@ -181,6 +181,38 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
             Assert.Equal(2000, after.GetProperty("height").GetDouble(), 6);
         }
 
+        [Fact]
+        public void ViewDirectionKeepsTheTargetInTheMiddle()
+        {
+            var doc = Cad.Open(Drawing);
+            doc.Editor.SetCurrentView(new Autodesk.AutoCAD.DatabaseServices.ViewTableRecord { Target = new Autodesk.AutoCAD.Geometry.Point3d(3000, 4000, 0), Height = 1000, Width = 1000 });
+            var center = Mcp.Call("view_set_direction", new { kind = "top" }).GetProperty("center");
+            // the centre is in display coordinates, whose origin is the target
+            Assert.Equal(new[] { 0.0, 0.0 }, new[] { "x", "y" }.Select(k => center.GetProperty(k).GetDouble()));
+        }
+
+        [Fact]
+        public void QuitWithSaveKeepsADrawingItCannotSave()
+        {
+            Cad.Start();
+            var dm = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var untitled = dm.Add("acad.dwt");
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("DBMOD", (short)1);
+            try
+            {
+                var r = Mcp.Call("system_quit", new { save = 1 });
+                Assert.False(r.GetProperty("ok").GetBoolean(), r.ToString());
+                Assert.Contains(untitled, dm.Cast<Autodesk.AutoCAD.ApplicationServices.Document>());
+                Assert.False(Autodesk.AutoCAD.StandIn.CadSession.QuitRequested);
+            }
+            finally
+            {
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("DBMOD", (short)0);
+                Autodesk.AutoCAD.StandIn.CadSession.QuitRequested = false;
+                if (dm.Cast<Autodesk.AutoCAD.ApplicationServices.Document>().Contains(untitled)) untitled.CloseAndDiscard();
+            }
+        }
+
         private const string Cross = "LINE handle=3A start=0,0,0 end=10,0,0\nLINE handle=3B start=5,-5,0 end=5,5,0\n";
 
         private static double[] Ends(string handle)
