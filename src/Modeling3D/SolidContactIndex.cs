@@ -482,6 +482,7 @@ namespace CadQuantityTakeoffToolbox.Modeling3D
                     if (area < opt.MinArea)
                     {
                         result.Suppressed++;
+                        return;
                     }
 
                     if (!opt.IncludeEmptyTouching)

@@ -27,6 +27,32 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
         }
 
         /// <summary>
+        /// Two boxes share a 1000 × 600 face (0.6 m²); with a minimum area of 1 m² the pair is
+        /// suppressed and not listed, even when touching pairs without area are asked for.
+        /// </summary>
+        [Fact]
+        public void ClashCheckDropsTwoBoxesTouchingBelowTheMinimumArea()
+        {
+            var doc = Support.Cad.Open(
+                "3DSOLID handle=B1 body=\"P[0,0,0;1,0,0;0,1,0;0,0,1000;0,0,0;1,0,0;0,0,0 1000,0,0 1000,1000,0 0,1000,0]\"\n" +
+                "3DSOLID handle=B2 body=\"P[1000,0,200;1,0,0;0,1,0;0,0,600;0,0,0;1,0,0;0,0,0 1000,0,0 1000,1000,0 0,1000,0]\"\n");
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(
+                    Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var solids = ms.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>()
+                    .Select(id => tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead))
+                    .OfType<Autodesk.AutoCAD.DatabaseServices.Solid3d>().ToList();
+                var result = Modeling3D.SolidContactIndex.Solve(solids,
+                    new Modeling3D.ContactSolveOptions { MinArea = 1e6, IncludeEmptyTouching = true });
+                Assert.Equal(1, result.FastPathPairs);
+                Assert.Equal(1, result.Suppressed);
+                Assert.Equal(0, result.Touching);
+                Assert.Empty(result.Pairs);
+            }
+        }
+
+        /// <summary>
         /// A 6 m × 0.5 m slab strip, 120 thick, runs through a 1 m × 1 m column: neither plan has a
         /// corner inside the other, yet the 0.5 m² they share is taken out of the slab (0.06 m³).
         /// </summary>
