@@ -185,17 +185,6 @@ public sealed class MepSystemCatalog
             if (!string.IsNullOrWhiteSpace(kw)) claims.Add(kw.Trim());
         if (existing != null && !string.Equals(existing.Name, incoming.Name, StringComparison.Ordinal))
             claims.Add(existing.Name);   // 改名：老名归入新定义，词典不留孤名
-        // Other systems drop keywords equal, after trimming and ignoring case, to a claimed word;
-        // e.g. a new system claiming "热水" strips it from 采暖. The edited system is skipped.
-        foreach (var other in Systems)
-        {
-            if (ReferenceEquals(other, existing)) continue;
-            var keep = (other.Keywords ?? Array.Empty<string>())
-                .Where(k => !claims.Contains((k ?? string.Empty).Trim())).ToArray();
-            if (keep.Length != (other.Keywords ?? Array.Empty<string>()).Length)
-                other.Keywords = keep;
-        }
-
         // 代号也要唯一
         var codeOwner = Systems.FirstOrDefault(s =>
             string.Equals(s.Code, incoming.Code, StringComparison.OrdinalIgnoreCase)
@@ -206,6 +195,17 @@ public sealed class MepSystemCatalog
         {
             error = $"代号「{incoming.Code}」已被「{codeOwner.Name}」占用";
             return null;
+        }
+
+        // Other systems drop keywords equal, after trimming and ignoring case, to a claimed word;
+        // e.g. a new system claiming "热水" strips it from 采暖. The edited system is skipped.
+        foreach (var other in Systems)
+        {
+            if (ReferenceEquals(other, existing)) continue;
+            var keep = (other.Keywords ?? Array.Empty<string>())
+                .Where(k => !claims.Contains((k ?? string.Empty).Trim())).ToArray();
+            if (keep.Length != (other.Keywords ?? Array.Empty<string>()).Length)
+                other.Keywords = keep;
         }
 
         if (existing == null)

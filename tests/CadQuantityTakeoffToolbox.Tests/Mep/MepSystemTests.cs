@@ -115,6 +115,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Mep
         }
 
         [Fact]
+        public void ASystemRefusedForATakenCodeLeavesTheOtherSystemsKeywords()
+        {
+            var catalog = Features.Mep.MepSystemCatalog.CreateBuiltIn();
+            var saved = catalog.Upsert(new Features.Mep.MepSystemDefinition { Name = "中水", Code = "J", Keywords = new[] { "热水" } },
+                null, out var error, out _);
+            Assert.Null(saved);
+            Assert.Equal("代号「J」已被「给水」占用", error);
+            Assert.Contains("热水", catalog.Find("采暖").Keywords);
+        }
+
+        [Fact]
         public void RenamingASystemMigratesTheComponentsOnTheDrawing()
         {
             ConnectedSystem();
