@@ -169,12 +169,13 @@ internal static class CostParamsCommand
             }
         }
 
-        // Also parse dictionary format
+        // Also parse dictionary format, joining the 1000 strings a long one is split over
+        var joined = new System.Text.StringBuilder();
         foreach (TypedValue tv in rb)
         {
             if (tv.TypeCode == 1000 && tv.Value != null)
             {
-                string raw = tv.Value.ToString()!;
+                string raw = joined.Append(tv.Value).ToString();
                 if (raw.StartsWith("{") && raw.EndsWith("}"))
                 {
                     try
@@ -223,9 +224,12 @@ internal static class CostParamsCommand
 
                 var rbItems = new List<TypedValue>
                 {
-                    new TypedValue(1001, CostParamsAppName),
-                    new TypedValue(1000, json)
+                    new TypedValue(1001, CostParamsAppName)
                 };
+                // One XData string holds at most 255 bytes, so a longer json is split over several
+                // 1000 strings, which the reader joins again.
+                foreach (var chunk in XDataManager.ChunkByBytes(json, 250))
+                    rbItems.Add(new TypedValue(1000, chunk));
                 // Assigning a buffer that holds only this app's groups replaces this app's XData.
                 // XData of other apps on the entity is left in place.
                 entity.XData = new ResultBuffer(rbItems.ToArray());

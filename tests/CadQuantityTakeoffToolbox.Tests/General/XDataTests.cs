@@ -63,6 +63,24 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void CostParametersKeepALongDescriptionWithinTheXDataStringLimit()
+        {
+            var doc = Job.OpenSample();
+            var description = string.Concat(Enumerable.Repeat("C30商品混凝土，泵送，含模板及支撑；", 6));
+            string shown = null;
+            System.Windows.Forms.DataGridViewCell Cell(System.Windows.Forms.Form f)
+            {
+                var grid = f.Controls.OfType<System.Windows.Forms.DataGridView>().Single();
+                return grid.Rows[0].Cells[grid.Columns.Cast<System.Windows.Forms.DataGridViewColumn>().First(c => c.HeaderText == "特征").Index];
+            }
+            using (new Ui().On("造价参数管理", f => { Cell(f).Value = description; Ui.Click(f, "写入 XData"); f.Close(); })) Job.Run("FZZJCS", "203");
+            using (new Ui().On("造价参数管理", f => { shown = Cell(f).Value?.ToString(); f.Close(); })) Job.Run("FZZJCS", "203");
+            var strings = Job.Get(doc, "203").GetXDataForApplication("FZZJCS").AsArray().Where(v => v.TypeCode == 1000).ToArray();
+            Assert.All(strings, v => Assert.True(System.Text.Encoding.UTF8.GetByteCount((string)v.Value) <= 255));
+            Assert.Equal(description, shown);
+        }
+
+        [Fact]
         public void ComponentPropertiesShowOnThePropertiesPaletteUntilSwitchedOff()
         {
             // a solid with the polyline's component name shows the same rows (the rows are registered per class)
