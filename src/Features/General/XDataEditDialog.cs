@@ -547,8 +547,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
             // only when no cell is selected. Duplicate and empty handles are skipped.
             SelectedRowHandles = selectedHandles;
             LocateRequestHandles = selectedHandles;   // 仅设置属性
-            // The dialog closes with result None rather than OK or Cancel, so the caller can tell
-            // a locate request apart and read LocateRequestHandles.
+            // Closing the modal dialog turns result None into Cancel; the caller tells a locate
+            // request apart by LocateRequestHandles, which it reads before the result.
             DialogResult = DialogResult.None;         // 保持对话框不自动关闭
             Close();                                  // 显式关闭
         }
