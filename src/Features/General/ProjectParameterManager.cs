@@ -80,7 +80,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                             tr.AddNewlyCreatedDBObject(copy, true);
                             dict.SetAt(SettingsKey, copy);
                             oldTreeDict.Remove(SettingsKey);
-                            oldTreeDict.Remove(LegacySettingsKey);
+                            if (oldTreeDict.Contains(LegacySettingsKey)) oldTreeDict.Remove(LegacySettingsKey);
                         }
                     }
                     if (dict == null || !dict.Contains(SettingsKey)) { tr.Commit(); return fallback; }

@@ -102,6 +102,19 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Equal(1, added.Nature);
         }
 
+        /// <summary>Stored parameter settings (v3 records): the WBS system column and the user columns named.</summary>
+        private static string Settings(string dict, params string[] users) =>
+            "XRECORD dict=" + dict + " key=0_settings data=\"1000:__ver;1070:3;1000:WBS编码;1070:1;1070:1;1070:0;1000:Wbs;1000:g0;1000:Text;1070:0;1000:;1000:系统参数;1000:"
+            + string.Concat(users.Select((u, i) => $";1000:{u};1070:0;1070:1;1070:0;1000:{u};1000:g{i + 1};1000:Text;1070:1;1000:;1000:类型参数;1000:")) + "\"";
+
+        [Fact]
+        public void BimParametersMoveFromTheOldBillDictionaryWithoutTheLegacyKey()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.BillOfQuantities", "强度等级"));
+            Assert.Equal(new[] { "WBS编码", "强度等级" }, ProjectParameterManager.LoadColumns(doc.Database).Select(c => c.Name));
+            Assert.Equal(new[] { "WBS编码", "强度等级" }, ProjectParameterManager.LoadColumns(doc.Database).Select(c => c.Name));
+        }
+
         [Fact]
         public void ComponentLibraryNewComponentGoesToTheDrawingAndTheProjectLibrary()
         {
