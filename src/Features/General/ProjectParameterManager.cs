@@ -731,6 +731,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                             if (raw.Length == 0 || raw.StartsWith("#")) continue;
                             var parts = raw.Split('\t');
                             var head = parts[0].Trim().ToUpperInvariant();
+                            if (head == "*META" || head == "META") continue; // 版本头, 非参数
                             if (head == "*GROUP" || head == "GROUP")
                             {
                                 if (parts.Length >= 3 && int.TryParse(parts[1].Trim(), out int gid))

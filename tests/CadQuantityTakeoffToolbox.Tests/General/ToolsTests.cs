@@ -116,6 +116,19 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void SharedParameterImportSkipsTheMetaHeader()
+        {
+            var doc = Job.OpenSample();
+            var file = Path.Combine(Job.TempDir(), "shared.txt");
+            File.WriteAllText(file, "# This is a Revit shared parameter file.\r\n*META\tVERSION\tMINVERSION\r\nMETA\t2\t1\r\n*GROUP\tID\tNAME\r\nGROUP\t1\t类型参数\r\n"
+                + "*PARAM\tGUID\tNAME\tDATATYPE\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\r\nPARAM\t5e2b8c1a-0d3f-4a7e-9b61-2f4c8d0e1a37\t强度等级\tTEXT\t1\t1\t\t1\r\n", System.Text.Encoding.Unicode);
+            using var ui = new Ui().On("导入共享参数", f => Ui.File(f, file)).OnModal("共享参数", f => f.Close());
+            ProjectParameterManager.ImportSharedParams();
+            Assert.Equal("强度等级", ProjectParameterManager.LoadColumns(doc.Database).Last().Name);
+            Assert.DoesNotContain(ProjectParameterManager.LoadColumns(doc.Database), c => c.Name.Contains("META"));
+        }
+
+        [Fact]
         public void ComponentLibraryNewComponentGoesToTheDrawingAndTheProjectLibrary()
         {
             var doc = Job.OpenSample();
