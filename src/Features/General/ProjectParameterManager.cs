@@ -318,6 +318,23 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     CadQuantityTakeoffToolbox.DialogStyle.DistributeColumnWidths(grid, dlg.ClientSize.Width, true);
                 }
 
+                // 重建表格前把表格中的编辑(名称/类型/数据类型/启用/隐藏)写回 cols, 以免丢失
+                void KeepEdits()
+                {
+                    for (int i = 0; i < cols.Count; i++)
+                    {
+                        var cells = grid.Rows[i].Cells;
+                        var nm = (cells["Name"].Value ?? "").ToString().Trim();
+                        if (nm.Length > 0) cols[i].Name = nm;
+                        if (!cols[i].IsSystem) cols[i].Nature = (cells["Type"].Value ?? "").ToString().Contains("实例") ? 2 : 1;
+                        var dtd = (cells["DataType"].Value ?? "").ToString();
+                        if (dtd.Length > 0) cols[i].DataType = DataTypeDisplayToValue.TryGetValue(dtd, out var dv) ? dv : dtd;
+                        bool en = (bool)cells["Enable"].Value, hd = (bool)cells["Hide"].Value;
+                        cols[i].Visible = en && !hd;
+                        cols[i].Deleted = !en;
+                    }
+                }
+
                 RefreshGrid();
                 dlg.Controls.Add(grid);
 
@@ -355,6 +372,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // 新增参数公共流程: 类型(1)/实例(2)
                 void AddNewParam(int nature, string title)
                 {
+                    KeepEdits();
                     var input = PromptNewParam(title);
                     if (input == null) return;
                     var nm = input.Value.nm;
@@ -388,12 +406,13 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     var row = grid.CurrentRow.Index;
                     if (row < 0 || row >= cols.Count) return;
                     if (cols[row].IsSystem) { MessageBox.Show("系统参数不可删除。", "BIM参数管理", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    KeepEdits();
                     pendingDeleteFields.Add(cols[row].Field);
                     cols.RemoveAt(row);
                     RefreshGrid();
                 };
-                btnUp.Click += (s, e) => MoveUserParam(cols, grid, -1);
-                btnDown.Click += (s, e) => MoveUserParam(cols, grid, 1);
+                btnUp.Click += (s, e) => { KeepEdits(); MoveUserParam(cols, grid, -1); };
+                btnDown.Click += (s, e) => { KeepEdits(); MoveUserParam(cols, grid, 1); };
                 dlg.Shown += (s, e) => CadQuantityTakeoffToolbox.DialogStyle.DistributeColumnWidths(grid, 0, false);
 
                 if (AcadApp.ShowModalDialog(dlg) != DialogResult.OK) return;

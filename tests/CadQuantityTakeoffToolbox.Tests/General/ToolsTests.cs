@@ -116,6 +116,26 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void BimParametersKeepGridEditsWhenAParameterIsAdded()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.Params", "强度等级", "抗渗等级"));
+            using var ui = new Ui()
+                .On("BIM参数管理", f =>
+                {
+                    var grid = Ui.All(f).OfType<DataGridView>().Single();
+                    grid.Rows[1].Cells["Name"].Value = "混凝土强度";
+                    grid.Rows[2].Cells["Hide"].Value = true;
+                    Ui.Click(f, "新增类型参数");
+                })
+                .When("", f => f.Modal && Ui.Find(f, "参数名") != null, f => { Ui.Set(f, "参数名", "浇筑部位"); Ui.Click(f, "确定"); })
+                .On("BIM参数管理", f => Ui.Click(f, "保存"));
+            Job.Run("BIMCSGL");
+            var cols = ProjectParameterManager.LoadColumns(doc.Database);
+            Assert.Equal(new[] { "WBS编码", "混凝土强度", "抗渗等级", "浇筑部位" }, cols.Select(c => c.Name));
+            Assert.False(cols.Single(c => c.Name == "抗渗等级").Visible);
+        }
+
+        [Fact]
         public void SharedParameterImportSkipsTheMetaHeader()
         {
             var doc = Job.OpenSample();
