@@ -415,6 +415,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 btnDown.Click += (s, e) => { KeepEdits(); MoveUserParam(cols, grid, 1); };
                 dlg.Shown += (s, e) => CadQuantityTakeoffToolbox.DialogStyle.DistributeColumnWidths(grid, 0, false);
 
+            show:  // 参数名重复时回到此处, 对话框带着编辑重新打开
                 if (AcadApp.ShowModalDialog(dlg) != DialogResult.OK) return;
 
                 // 收集结果
@@ -432,7 +433,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     if (!seenNames.Add(nm))
                     {
                         MessageBox.Show("参数名「" + nm + "」重复, 请改名后重新保存。", "BIM参数管理", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                        return;
+                        goto show;
                     }
                     var typ = (grid.Rows[i].Cells["Type"].Value ?? "类型参数").ToString();
                     int nat = cols[i].IsSystem ? cols[i].Nature : (typ.Contains("实例") ? 2 : 1);

@@ -107,6 +107,8 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             "XRECORD dict=" + dict + " key=0_settings data=\"1000:__ver;1070:3;1000:WBS编码;1070:1;1070:1;1070:0;1000:Wbs;1000:g0;1000:Text;1070:0;1000:;1000:系统参数;1000:"
             + string.Concat(users.Select((u, i) => $";1000:{u};1070:0;1070:1;1070:0;1000:{u};1000:g{i + 1};1000:Text;1070:1;1000:;1000:类型参数;1000:")) + "\"";
 
+        private static bool HasGrid(Form f) => Ui.All(f).OfType<DataGridView>().Any();
+
         [Fact]
         public void BimParametersMoveFromTheOldBillDictionaryWithoutTheLegacyKey()
         {
@@ -133,6 +135,31 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             var cols = ProjectParameterManager.LoadColumns(doc.Database);
             Assert.Equal(new[] { "WBS编码", "混凝土强度", "抗渗等级", "浇筑部位" }, cols.Select(c => c.Name));
             Assert.False(cols.Single(c => c.Name == "抗渗等级").Visible);
+        }
+
+        [Fact]
+        public void BimParametersWithTwoEqualNamesReopenForTheRename()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.Params", "强度等级", "抗渗等级"));
+            using var ui = new Ui()
+                .When("BIM参数管理", f => HasGrid(f), f =>
+                {
+                    var grid = Ui.All(f).OfType<DataGridView>().Single();
+                    grid.Rows[1].Cells["Name"].Value = "等级";
+                    grid.Rows[2].Cells["Name"].Value = "等级";
+                    grid.Rows[2].Cells["Hide"].Value = true;
+                    Ui.Click(f, "保存");
+                })
+                .When("BIM参数管理", f => f.Modal && !HasGrid(f), f => f.Close())   // 参数名「等级」重复
+                .When("BIM参数管理", f => HasGrid(f), f =>
+                {
+                    Ui.All(f).OfType<DataGridView>().Single().Rows[2].Cells["Name"].Value = "抗渗";
+                    Ui.Click(f, "保存");
+                });
+            Job.Run("BIMCSGL");
+            var cols = ProjectParameterManager.LoadColumns(doc.Database);
+            Assert.Equal(new[] { "WBS编码", "等级", "抗渗" }, cols.Select(c => c.Name));
+            Assert.False(cols.Single(c => c.Name == "抗渗").Visible);
         }
 
         [Fact]
