@@ -80,7 +80,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                             tr.AddNewlyCreatedDBObject(copy, true);
                             dict.SetAt(SettingsKey, copy);
                             oldTreeDict.Remove(SettingsKey);
-                            oldTreeDict.Remove(LegacySettingsKey);
+                            if (oldTreeDict.Contains(LegacySettingsKey)) oldTreeDict.Remove(LegacySettingsKey);
                         }
                     }
                     if (dict == null || !dict.Contains(SettingsKey)) { tr.Commit(); return fallback; }
@@ -318,6 +318,23 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     CadQuantityTakeoffToolbox.DialogStyle.DistributeColumnWidths(grid, dlg.ClientSize.Width, true);
                 }
 
+                // 重建表格前把表格中的编辑(名称/类型/数据类型/启用/隐藏)写回 cols, 以免丢失
+                void KeepEdits()
+                {
+                    for (int i = 0; i < cols.Count; i++)
+                    {
+                        var cells = grid.Rows[i].Cells;
+                        var nm = (cells["Name"].Value ?? "").ToString().Trim();
+                        if (nm.Length > 0) cols[i].Name = nm;
+                        if (!cols[i].IsSystem) cols[i].Nature = (cells["Type"].Value ?? "").ToString().Contains("实例") ? 2 : 1;
+                        var dtd = (cells["DataType"].Value ?? "").ToString();
+                        if (dtd.Length > 0) cols[i].DataType = DataTypeDisplayToValue.TryGetValue(dtd, out var dv) ? dv : dtd;
+                        bool en = (bool)cells["Enable"].Value, hd = (bool)cells["Hide"].Value;
+                        cols[i].Visible = en && !hd;
+                        cols[i].Deleted = !en;
+                    }
+                }
+
                 RefreshGrid();
                 dlg.Controls.Add(grid);
 
@@ -355,6 +372,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                 // 新增参数公共流程: 类型(1)/实例(2)
                 void AddNewParam(int nature, string title)
                 {
+                    KeepEdits();
                     var input = PromptNewParam(title);
                     if (input == null) return;
                     var nm = input.Value.nm;
@@ -388,14 +406,16 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     var row = grid.CurrentRow.Index;
                     if (row < 0 || row >= cols.Count) return;
                     if (cols[row].IsSystem) { MessageBox.Show("系统参数不可删除。", "BIM参数管理", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    KeepEdits();
                     pendingDeleteFields.Add(cols[row].Field);
                     cols.RemoveAt(row);
                     RefreshGrid();
                 };
-                btnUp.Click += (s, e) => MoveUserParam(cols, grid, -1);
-                btnDown.Click += (s, e) => MoveUserParam(cols, grid, 1);
+                btnUp.Click += (s, e) => { KeepEdits(); MoveUserParam(cols, grid, -1); };
+                btnDown.Click += (s, e) => { KeepEdits(); MoveUserParam(cols, grid, 1); };
                 dlg.Shown += (s, e) => CadQuantityTakeoffToolbox.DialogStyle.DistributeColumnWidths(grid, 0, false);
 
+            show:  // 参数名重复时回到此处, 对话框带着编辑重新打开
                 if (AcadApp.ShowModalDialog(dlg) != DialogResult.OK) return;
 
                 // 收集结果
@@ -413,7 +433,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     if (!seenNames.Add(nm))
                     {
                         MessageBox.Show("参数名「" + nm + "」重复, 请改名后重新保存。", "BIM参数管理", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                        return;
+                        goto show;
                     }
                     var typ = (grid.Rows[i].Cells["Type"].Value ?? "类型参数").ToString();
                     int nat = cols[i].IsSystem ? cols[i].Nature : (typ.Contains("实例") ? 2 : 1);
@@ -731,6 +751,7 @@ namespace CadQuantityTakeoffToolbox.Features.General
                             if (raw.Length == 0 || raw.StartsWith("#")) continue;
                             var parts = raw.Split('\t');
                             var head = parts[0].Trim().ToUpperInvariant();
+                            if (head == "*META" || head == "META") continue; // 版本头, 非参数
                             if (head == "*GROUP" || head == "GROUP")
                             {
                                 if (parts.Length >= 3 && int.TryParse(parts[1].Trim(), out int gid))

@@ -102,6 +102,79 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             Assert.Equal(1, added.Nature);
         }
 
+        /// <summary>Stored parameter settings (v3 records): the WBS system column and the user columns named.</summary>
+        private static string Settings(string dict, params string[] users) =>
+            "XRECORD dict=" + dict + " key=0_settings data=\"1000:__ver;1070:3;1000:WBS编码;1070:1;1070:1;1070:0;1000:Wbs;1000:g0;1000:Text;1070:0;1000:;1000:系统参数;1000:"
+            + string.Concat(users.Select((u, i) => $";1000:{u};1070:0;1070:1;1070:0;1000:{u};1000:g{i + 1};1000:Text;1070:1;1000:;1000:类型参数;1000:")) + "\"";
+
+        private static bool HasGrid(Form f) => Ui.All(f).OfType<DataGridView>().Any();
+
+        [Fact]
+        public void BimParametersMoveFromTheOldBillDictionaryWithoutTheLegacyKey()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.BillOfQuantities", "强度等级"));
+            Assert.Equal(new[] { "WBS编码", "强度等级" }, ProjectParameterManager.LoadColumns(doc.Database).Select(c => c.Name));
+            Assert.Equal(new[] { "WBS编码", "强度等级" }, ProjectParameterManager.LoadColumns(doc.Database).Select(c => c.Name));
+        }
+
+        [Fact]
+        public void BimParametersKeepGridEditsWhenAParameterIsAdded()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.Params", "强度等级", "抗渗等级"));
+            using var ui = new Ui()
+                .On("BIM参数管理", f =>
+                {
+                    var grid = Ui.All(f).OfType<DataGridView>().Single();
+                    grid.Rows[1].Cells["Name"].Value = "混凝土强度";
+                    grid.Rows[2].Cells["Hide"].Value = true;
+                    Ui.Click(f, "新增类型参数");
+                })
+                .When("", f => f.Modal && Ui.Find(f, "参数名") != null, f => { Ui.Set(f, "参数名", "浇筑部位"); Ui.Click(f, "确定"); })
+                .On("BIM参数管理", f => Ui.Click(f, "保存"));
+            Job.Run("BIMCSGL");
+            var cols = ProjectParameterManager.LoadColumns(doc.Database);
+            Assert.Equal(new[] { "WBS编码", "混凝土强度", "抗渗等级", "浇筑部位" }, cols.Select(c => c.Name));
+            Assert.False(cols.Single(c => c.Name == "抗渗等级").Visible);
+        }
+
+        [Fact]
+        public void BimParametersWithTwoEqualNamesReopenForTheRename()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.Params", "强度等级", "抗渗等级"));
+            using var ui = new Ui()
+                .When("BIM参数管理", f => HasGrid(f), f =>
+                {
+                    var grid = Ui.All(f).OfType<DataGridView>().Single();
+                    grid.Rows[1].Cells["Name"].Value = "等级";
+                    grid.Rows[2].Cells["Name"].Value = "等级";
+                    grid.Rows[2].Cells["Hide"].Value = true;
+                    Ui.Click(f, "保存");
+                })
+                .When("BIM参数管理", f => f.Modal && !HasGrid(f), f => f.Close())   // 参数名「等级」重复
+                .When("BIM参数管理", f => HasGrid(f), f =>
+                {
+                    Ui.All(f).OfType<DataGridView>().Single().Rows[2].Cells["Name"].Value = "抗渗";
+                    Ui.Click(f, "保存");
+                });
+            Job.Run("BIMCSGL");
+            var cols = ProjectParameterManager.LoadColumns(doc.Database);
+            Assert.Equal(new[] { "WBS编码", "等级", "抗渗" }, cols.Select(c => c.Name));
+            Assert.False(cols.Single(c => c.Name == "抗渗").Visible);
+        }
+
+        [Fact]
+        public void SharedParameterImportSkipsTheMetaHeader()
+        {
+            var doc = Job.OpenSample();
+            var file = Path.Combine(Job.TempDir(), "shared.txt");
+            File.WriteAllText(file, "# This is a Revit shared parameter file.\r\n*META\tVERSION\tMINVERSION\r\nMETA\t2\t1\r\n*GROUP\tID\tNAME\r\nGROUP\t1\t类型参数\r\n"
+                + "*PARAM\tGUID\tNAME\tDATATYPE\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\r\nPARAM\t5e2b8c1a-0d3f-4a7e-9b61-2f4c8d0e1a37\t强度等级\tTEXT\t1\t1\t\t1\r\n", System.Text.Encoding.Unicode);
+            using var ui = new Ui().On("导入共享参数", f => Ui.File(f, file)).OnModal("共享参数", f => f.Close());
+            ProjectParameterManager.ImportSharedParams();
+            Assert.Equal("强度等级", ProjectParameterManager.LoadColumns(doc.Database).Last().Name);
+            Assert.DoesNotContain(ProjectParameterManager.LoadColumns(doc.Database), c => c.Name.Contains("META"));
+        }
+
         [Fact]
         public void ComponentLibraryNewComponentGoesToTheDrawingAndTheProjectLibrary()
         {
