@@ -139,13 +139,18 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptEntityOptions : PromptEditorOptions
     {
         internal readonly List<Type> Allowed = new List<Type>();
-        internal string RejectMessage = "\n对象类型不允许。";
+        internal string RejectMessage;
         public PromptEntityOptions(string message) : base(message) { }
         public PromptEntityOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowNone { get; set; }
         public bool AllowObjectOnLockedLayer { get; set; }
         public void SetRejectMessage(string message) => RejectMessage = message;
-        public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add(type);
+        // as the host has it: the reject message must be set before a class is allowed
+        public void AddAllowedClass(Type type, bool exactMatch)
+        {
+            if (RejectMessage == null) throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "eNotApplicable: SetRejectMessage must come before AddAllowedClass");
+            Allowed.Add(type);
+        }
         public void RemoveAllowedClass(Type type) => Allowed.Remove(type);
     }
     public partial class PromptNestedEntityOptions : PromptEntityOptions
