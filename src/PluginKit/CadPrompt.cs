@@ -59,13 +59,13 @@ public static class CadPrompt
         var options = new PromptEntityOptions("\n选择" + what + ": ");
         if (allowed is { Length: > 0 })
         {
+            options.SetRejectMessage("\n" + what + "的类型不对，请重新选择");
             foreach (var item in allowed.Where(item => item != null))
             {
                 // false turns off exact matching, so subclasses of each allowed type are accepted
                 // too; null entries in allowed are skipped.
                 options.AddAllowedClass(item, false);
             }
-            options.SetRejectMessage("\n" + what + "的类型不对，请重新选择");
         }
 
         return ed.GetEntity(options);

@@ -70,6 +70,21 @@ namespace CadQuantityTakeoffToolbox.Tests.Core
             Assert.Equal(20, line.Value, 6);
         }
 
+        /// <summary>A pick limited to lines turns down the circle and takes the line given after it.</summary>
+        [Fact]
+        public void PickOfAnAllowedTypeRejectsOtherEntitiesAndTakesTheLine()
+        {
+            var doc = Cad.Open("HEADER insunits=4\nCIRCLE handle=2C center=0,0,0 radius=100\nLINE handle=2A start=0,0,0 end=4000,0,0\n");
+            Autodesk.AutoCAD.StandIn.CadSession.Input.PushFront(new[] { "2C", "2A" });
+            Cad.TakeOutput();
+
+            var result = CadQuantityTakeoffToolbox.PluginKit.CadPrompt.Pick(doc.Editor, "直线", typeof(Autodesk.AutoCAD.DatabaseServices.Line));
+
+            Assert.Equal(Autodesk.AutoCAD.EditorInput.PromptStatus.OK, result.Status);
+            Assert.Equal("2A", result.ObjectId.Handle.ToString());
+            Assert.Contains("直线的类型不对", Cad.TakeOutput());
+        }
+
         [Fact]
         public void ResultCsvReadsBackWhatWasWrittenAndNamesTheRowsItCannotRead()
         {
