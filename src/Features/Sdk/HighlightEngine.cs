@@ -86,50 +86,50 @@ namespace CadQuantityTakeoffToolbox.Features.Sdk
                     catch { /* skip invalid handles */ }
                 }
 
+                var entity3DCount = entity3DList.Count;
+                if (entity3DCount > 0)
+                {
+                    // Facet resolution divisor and total edge budget across all 3D entities.
+                    var facetDivisor = entity3DCount == 1 ? 10 : 20;
+                    var totalEdgeBudget = 1500;
+
+                    // Per-entity edge budget proportional to the squared extents diagonal.
+                    var extentsDiagonals = new double[entity3DCount];
+                    var diagonalSquareSum = 0.0;
+                    for (var i = 0; i < entity3DCount; i++)
+                    {
+                        var (_, e, _) = entity3DList[i];
+                        var ext = e.GeometricExtents;
+                        // This is the length of the bounding-box diagonal, not an area; it is squared only
+                        // when summed for the budget weights.
+                        extentsDiagonals[i] = (ext.MinPoint.GetVectorTo(ext.MaxPoint)).Length;
+                        diagonalSquareSum += extentsDiagonals[i] * extentsDiagonals[i];
+                    }
+
+                    for (var i = 0; i < entity3DCount; i++)
+                    {
+                        var diagonalSquared = extentsDiagonals[i] * extentsDiagonals[i];
+                        int perEntityEdges;
+                        if (diagonalSquared > 0 && diagonalSquareSum > 0)
+                        {
+                            // Share of the 1500-edge budget goes by squared diagonal, with a floor of
+                            // 50. Diagonals 3 and 4 give weights 9/25 and 16/25, so 540 and 960 edges.
+                            perEntityEdges = Math.Max(50,
+                                (int)(totalEdgeBudget * diagonalSquared / diagonalSquareSum));
+                        }
+                        else
+                        {
+                            // A zero or empty extents diagonal falls back to an even split, still at
+                            // least 50 edges each.
+                            perEntityEdges = Math.Max(50, totalEdgeBudget / entity3DCount);
+                        }
+
+                        var (id, entity, transform) = entity3DList[i];
+                        Collect3DEntityEdges(entity, id, transform, wireframePolylines, perEntityEdges, facetDivisor, extentsDiagonals[i]);
+                    }
+                }
+
                 tr.Commit();
-            }
-
-            var entity3DCount = entity3DList.Count;
-            if (entity3DCount > 0)
-            {
-                // Facet resolution divisor and total edge budget across all 3D entities.
-                var facetDivisor = entity3DCount == 1 ? 10 : 20;
-                var totalEdgeBudget = 1500;
-
-                // Per-entity edge budget proportional to the squared extents diagonal.
-                var extentsDiagonals = new double[entity3DCount];
-                var diagonalSquareSum = 0.0;
-                for (var i = 0; i < entity3DCount; i++)
-                {
-                    var (_, e, _) = entity3DList[i];
-                    var ext = e.GeometricExtents;
-                    // This is the length of the bounding-box diagonal, not an area; it is squared only
-                    // when summed for the budget weights.
-                    extentsDiagonals[i] = (ext.MinPoint.GetVectorTo(ext.MaxPoint)).Length;
-                    diagonalSquareSum += extentsDiagonals[i] * extentsDiagonals[i];
-                }
-
-                for (var i = 0; i < entity3DCount; i++)
-                {
-                    var diagonalSquared = extentsDiagonals[i] * extentsDiagonals[i];
-                    int perEntityEdges;
-                    if (diagonalSquared > 0 && diagonalSquareSum > 0)
-                    {
-                        // Share of the 1500-edge budget goes by squared diagonal, with a floor of
-                        // 50. Diagonals 3 and 4 give weights 9/25 and 16/25, so 540 and 960 edges.
-                        perEntityEdges = Math.Max(50,
-                            (int)(totalEdgeBudget * diagonalSquared / diagonalSquareSum));
-                    }
-                    else
-                    {
-                        // A zero or empty extents diagonal falls back to an even split, still at
-                        // least 50 edges each.
-                        perEntityEdges = Math.Max(50, totalEdgeBudget / entity3DCount);
-                    }
-
-                    var (id, entity, transform) = entity3DList[i];
-                    Collect3DEntityEdges(entity, id, transform, wireframePolylines, perEntityEdges, facetDivisor, extentsDiagonals[i]);
-                }
             }
 
             if (wireframeHandles.Count == 0 && wireframePolylines.Count == 0)
