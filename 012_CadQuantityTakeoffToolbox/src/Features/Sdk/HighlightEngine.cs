@@ -72,35 +72,35 @@ public static class HighlightEngine
                 }
                 catch { /* Best effort */ }
             }
-            tr.Commit();
-        }
 
-        // ── Mesh wireframe extraction ──────────────────────────────────────
-        // The triangle budget is shared among the 3D entities by their squared diagonal.
-        // Only extract DURING the short highlight period — released on ESC/toggle-off.
-        int count = Entity3DList.Count;
-        if (count > 0)
-        {
-            // A single entity is faceted with edges about diag/10; with several entities each is
-            // coarser at diag/20, which keeps the total vertex work lower.
-            int densityDiv = count <= 1 ? 10 : 20;
-            double[] diagSizes = new double[count];
-            double totalDiagSq = 0;
-            for (int i = 0; i < count; i++)
+            // ── Mesh wireframe extraction ──────────────────────────────────────
+            // The triangle budget is shared among the 3D entities by their squared diagonal.
+            // Only extract DURING the short highlight period — released on ESC/toggle-off.
+            int count = Entity3DList.Count;
+            if (count > 0)
             {
-                var ext = Entity3DList[i].entity.GeometricExtents;
-                diagSizes[i] = ext.MinPoint.GetVectorTo(ext.MaxPoint).Length;
-                totalDiagSq += diagSizes[i] * diagSizes[i];
+                // A single entity is faceted with edges about diag/10; with several entities each is
+                // coarser at diag/20, which keeps the total vertex work lower.
+                int densityDiv = count <= 1 ? 10 : 20;
+                double[] diagSizes = new double[count];
+                double totalDiagSq = 0;
+                for (int i = 0; i < count; i++)
+                {
+                    var ext = Entity3DList[i].entity.GeometricExtents;
+                    diagSizes[i] = ext.MinPoint.GetVectorTo(ext.MaxPoint).Length;
+                    totalDiagSq += diagSizes[i] * diagSizes[i];
+                }
+                for (int i = 0; i < count; i++)
+                {
+                    double diagSq = diagSizes[i] * diagSizes[i];
+                    int budgetTri = diagSq > 0 && totalDiagSq > 0
+                        ? Math.Max(50, (int)(1500.0 * diagSq / totalDiagSq))
+                        : Math.Max(50, 1500 / count);
+                    var (bid, ent3D, xform) = Entity3DList[i];
+                    TryExtractSubDMesh(ent3D, bid, xform, subdMeshData, budgetTri, densityDiv, diagSizes[i]);
+                }
             }
-            for (int i = 0; i < count; i++)
-            {
-                double diagSq = diagSizes[i] * diagSizes[i];
-                int budgetTri = diagSq > 0 && totalDiagSq > 0
-                    ? Math.Max(50, (int)(1500.0 * diagSq / totalDiagSq))
-                    : Math.Max(50, 1500 / count);
-                var (bid, ent3D, xform) = Entity3DList[i];
-                TryExtractSubDMesh(ent3D, bid, xform, subdMeshData, budgetTri, densityDiv, diagSizes[i]);
-            }
+            tr.Commit();
         }
 
         // Nothing resolved or meshed means there is nothing to highlight, so no overrule is
