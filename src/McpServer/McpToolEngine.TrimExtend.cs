@@ -482,8 +482,9 @@ public sealed partial class McpToolEngine
                         // fewer results than kept spans.
                         if (e != null) results.Add(new { originalHandle = c.Handle, success = true, mode = "rebuilt", code = "rebuilt", producedHandle = e.Handle.ToString(), kind = GeKindText(c.Kind), curveParamRange = new[] { Rnd(pr[0]), Rnd(pr[1]) }, pickInsideKept = pr[0] < sPick && sPick < pr[1], curveLength = Rnd(c.Length), outsideBoundaries = hits.Count, nearestOutParam = Rnd(hits[0].SA) });
                     }
-                    // Two kept spans replace the original, so the span with the pick goes with it.
-                    if (keep.Length == 2) tr.GetObject(c.Id, OpenMode.ForWrite).Erase();
+                    // Two kept spans, or a polyline's rebuilt span, replace the original, so the span
+                    // with the pick goes with it.
+                    if (keep.Length == 2 || c.Kind == GeKind.Polyline) tr.GetObject(c.Id, OpenMode.ForWrite).Erase();
                     continue;
                 }
                 if (outEnt == null)

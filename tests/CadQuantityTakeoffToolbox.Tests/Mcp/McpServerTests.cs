@@ -204,6 +204,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Mcp
         }
 
         [Fact]
+        public void TrimReplacesAPolylineByItsKeptSpan()
+        {
+            Cad.Open("LWPOLYLINE handle=5A vertices=0,0;10,0;10,10\nLINE handle=5B start=5,-5,0 end=5,5,0\n");
+            var r = Mcp.Call("entity_trim", new { handles = new[] { "5B" }, targets = new[] { "5A" }, pointX = 2, pointY = 0 });
+            var produced = r.GetProperty("results")[0].GetProperty("producedHandle").GetString();
+            var polylines = Mcp.Call("entity_list").GetProperty("entities").EnumerateArray().Where(e => e.GetProperty("type").GetString() == "Polyline").ToList();
+            Assert.Equal(new[] { produced }, polylines.Select(e => e.GetProperty("handle").GetString()));
+            Assert.Equal(5, polylines[0].GetProperty("vertices")[0][0].GetDouble(), 6);
+        }
+
+        [Fact]
         public void TrimCutsAnArcAtTheEdge()
         {
             Cad.Open("ARC handle=4A center=30,0,0 radius=5 start=0 end=3.141592653589793\nLINE handle=4B start=30,-10,0 end=30,10,0\n");
