@@ -425,6 +425,8 @@ public sealed partial class McpToolEngine
         // State changes only after the script reports success, so a failed begin leaves depth at 0
         // and a retry sends UNDO Begin again.
         var result = SendUndo("_BEgin");
+        // UNDO Back returns to a mark, not to the group start, so rollback needs a mark set here.
+        if (ScriptOk(result)) result = SendUndo("_Mark");
         if (!ScriptOk(result))
             return new
             {

@@ -2,9 +2,9 @@
 // the host's questions in order (detailed configuration, layout, page setup, device, and with the
 // detailed branch the paper, units, orientation, area, scale, offset, style table and line weight
 // questions), then whether to write to a file, its name, whether to save the changes to the page
-// setup and whether to proceed, and writes the file (PlotWriter). UNDO BEgin keeps the drawing as
-// it is, UNDO End closes the group, UNDO Back puts the drawing back as it was at BEgin, and UNDO
-// Control takes its second answer.
+// setup and whether to proceed, and writes the file (PlotWriter). UNDO Mark keeps the drawing as
+// it is, UNDO BEgin and End open and close a group (no mark, as in the host), UNDO Back puts the
+// drawing back as it was at the Mark, and UNDO Control takes its second answer.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -127,13 +127,13 @@ namespace Autodesk.AutoCAD.StandIn
             if (a == null) return;
             var t = a.Trim().TrimStart('_').ToUpperInvariant();
             var db = doc.Database;
-            if (t == "BE" || t == "BEGIN" || t == "M" || t == "MARK")
+            if (t == "M" || t == "MARK")
             {
                 UndoMarks[db] = db.TextImage();
                 return;
             }
             if (t == "C" || t == "CONTROL") { CadSession.ReadAnswer("\n输入 UNDO 控制选项 [全部(A)/无(N)/一个(O)/合并(C)/图层(L)] <全部>: "); return; }
-            if (t == "E" || t == "END" || t == "A" || t == "AUTO") return;
+            if (t == "BE" || t == "BEGIN" || t == "E" || t == "END" || t == "A" || t == "AUTO") return;
             if (t == "B" || t == "BACK")
             {
                 if (!UndoMarks.TryGetValue(db, out var image)) { CadSession.WriteMessage("\n没有可后退到的标记。\n"); return; }
@@ -148,7 +148,7 @@ namespace Autodesk.AutoCAD.StandIn
                 CadSession.WriteMessage("\n需要数目或选项关键字。\n");
                 return;
             }
-            CadSession.WriteMessage("\n替身的 UNDO 只回到 BEgin/Mark 标记（UNDO Back）；没有逐条命令的撤销记录。\n");
+            CadSession.WriteMessage("\n替身的 UNDO 只回到 Mark 标记（UNDO Back）；没有逐条命令的撤销记录。\n");
         }
     }
 }
