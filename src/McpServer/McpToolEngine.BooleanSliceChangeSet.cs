@@ -5,8 +5,8 @@
  * their own transaction. They commit only on success, so an early return or a thrown step leaves
  * the transaction disposed and nothing written. ClashCheck only forwards its arguments through
  * ToolboxBridge to the clash tool of another package. The change-set methods share _changeDepth
- * and _changeId and send UNDO Begin, End or Back through CommandScript, so ChangeBegin must come
- * before ChangeCommit or ChangeRollback.
+ * and _changeId and send UNDO Begin, Mark, End or Back through CommandScript, so ChangeBegin must
+ * come before ChangeCommit or ChangeRollback.
  */
 using System.Runtime.InteropServices;
 using System.Text.Json;
