@@ -5,8 +5,8 @@
  * their own transaction. They commit only on success, so an early return or a thrown step leaves
  * the transaction disposed and nothing written. ClashCheck only forwards its arguments through
  * ToolboxBridge to the clash tool of another package. The change-set methods share _changeDepth
- * and _changeId and send UNDO Begin, End or Back through CommandScript, so ChangeBegin must come
- * before ChangeCommit or ChangeRollback.
+ * and _changeId and send UNDO Begin, Mark, End or Back through CommandScript, so ChangeBegin must
+ * come before ChangeCommit or ChangeRollback.
  */
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -425,6 +425,8 @@ public sealed partial class McpToolEngine
         // State changes only after the script reports success, so a failed begin leaves depth at 0
         // and a retry sends UNDO Begin again.
         var result = SendUndo("_BEgin");
+        // UNDO Back returns to a mark, not to the group start, so rollback needs a mark set here.
+        if (ScriptOk(result)) result = SendUndo("_Mark");
         if (!ScriptOk(result))
             return new
             {
