@@ -327,7 +327,7 @@ namespace CadQuantityTakeoffToolbox.McpServer
                 ["path"] = P("string", "Target DXF path."),
                 ["format"] = P("string", "Only 'DXF' supported via API."),
             }, new List<string> { "path" }),
-            Tool("system_quit", "GRACEFUL shutdown used by deploy_plugin.ps1: optionally save modified drawings, close ALL documents (CloseAndDiscard), then Application.Quit() -- NO force-kill, NO save-prompt. Releases the DLL lock cleanly so new binaries can be copied. Args: {save?=true}. When save:false, discards ALL docs WITHOUT saving (use for redeploy where unsaved changes need not persist). Returns {ok, saved:[paths], errors, quitting:true}.", new Dictionary<string, object>
+            Tool("system_quit", "GRACEFUL shutdown used by deploy_plugin.ps1: optionally save modified drawings, close ALL documents (CloseAndDiscard), then Application.Quit() -- NO force-kill, NO save-prompt. Releases the DLL lock cleanly so new binaries can be copied. Args: {save?=true}. When save:false, discards ALL docs WITHOUT saving (use for redeploy where unsaved changes need not persist). With save, a modified drawing that cannot be saved stays open and AutoCAD does not quit (ok:false). Returns {ok, saved:[paths], errors, quitting:true}.", new Dictionary<string, object>
             {
                 ["save"] = P("boolean", "Save modified drawings before quit (default true). Set false to discard without saving."),
             }, null),
