@@ -172,9 +172,9 @@ public class EarthworkGrid
         }
         if (posCount == 1 || negCount == 1)
         {
-            int loneIdx = Array.FindIndex(sign, s => s != sign[0] && s != 0);
-            // If no non-zero sign differs from corner 0, this falls back to the first non-zero
-            // corner.
+            // The lone corner is the one that carries the sign only one corner has.
+            int loneIdx = Array.FindIndex(sign, s => s == (posCount == 1 ? 1 : -1));
+            // If no corner carries that sign, this falls back to the first non-zero corner.
             if (loneIdx < 0) loneIdx = Array.FindIndex(sign, s => s != 0);
             // The rotation puts the lone corner last, its two neighbours at 0 and 2, and the
             // opposite corner at 1, which is the layout the formulas below expect.

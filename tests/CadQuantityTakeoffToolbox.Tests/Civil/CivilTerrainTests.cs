@@ -215,5 +215,25 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         [Fact]
         public void GridEarthworkBoundaryDrawnClockwiseGivesTheSameVolume() =>
             Assert.Contains("净方量(挖-填): -42.50 m³", GridEarthworkOver("0,0;0,17;20,0"));
+
+        /// <summary>Grid earthwork (10 m) of one whole cell whose ground corners are given from (0,0) anticlockwise, design level 10.5 m.</summary>
+        private static string GridEarthworkOfOneCell(double z0, double z1, double z2, double z3)
+        {
+            Cad.Open(string.Format(CultureInfo.InvariantCulture, "HEADER insunits=6\nLWPOLYLINE handle=B6 layer=边界 closed=1 vertices=0,0;10,0;10,10;0,10\n" +
+                "POINT layer=GCD position=0,0,{0}\nPOINT layer=GCD position=10,0,{1}\nPOINT layer=GCD position=10,10,{2}\nPOINT layer=GCD position=0,10,{3}\n", z0, z1, z2, z3));
+            var log = Invoke("CADQTO_FGWTF", "B6", "10", "P", "layer=GCD", "P", "10.5", "N");
+            DropPalettes();
+            return log;
+        }
+
+        [Fact]
+        public void GridEarthworkCellWhoseFirstCornerIsLoneTakesThatCornerAsLone()
+        {
+            // Heights −0.5 at (0,0), else 0.5, 1.5, 0.5: the lone corner's pyramid 100 × 0.125 / 6 = 2.08 fill,
+            // the rest 100 / 6 × (0.5 + 1.5 + 1 − 0.5) + 2.08 = 52.08 cut.
+            var log = GridEarthworkOfOneCell(10, 11, 12, 11);
+            Assert.Contains("总挖方: 52.08 m³", log);
+            Assert.Contains("总填方: 2.08 m³", log);
+        }
     }
 }
