@@ -185,7 +185,8 @@ public class EarthworkGrid
             // With all four |h| = 1, v1 = a²/24 and v2 = 4a²/6 + a²/24.
             double v1 = area * Math.Pow(H2[3], 3) / (6.0 * (H2[0] + H2[3]) * (H2[2] + H2[3]));
             double v2 = area / 6.0 * (2.0 * H2[0] + H2[1] + 2.0 * H2[2] - H2[3]) + v1;
-            int majoritySign = Math.Sign(rotHeights[0]);
+            // The other corners are of the lone corner's opposite sign or zero.
+            int majoritySign = -Math.Sign(rotHeights[3]);
             int loneSign = Math.Sign(rotHeights[3]);
             if (majoritySign > 0) cell.Cut += v2; else if (majoritySign < 0) cell.Fill += v2;
             if (loneSign > 0) cell.Cut += v1; else if (loneSign < 0) cell.Fill += v1;

@@ -235,5 +235,15 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Contains("总挖方: 52.08 m³", log);
             Assert.Contains("总填方: 2.08 m³", log);
         }
+
+        [Fact]
+        public void GridEarthworkCellWithAZeroCornerBesideTheLoneOneKeepsTheRestsVolume()
+        {
+            // Heights −0.5, 0.5 (lone), 0, −0.5: the lone corner's pyramid 100 × 0.125 / (6 × 0.5) = 4.17 cut,
+            // the rest 100 / 6 × (0 + 0.5 + 1 − 0.5) + 4.17 = 20.83 fill.
+            var log = GridEarthworkOfOneCell(10, 11, 10.5, 10);
+            Assert.Contains("总挖方: 4.17 m³", log);
+            Assert.Contains("总填方: 20.83 m³", log);
+        }
     }
 }
