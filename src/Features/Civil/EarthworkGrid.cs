@@ -79,8 +79,10 @@ public class EarthworkGrid
                     heights[k] = z1s[k] - z2s[k];
 
                 // A cell counts as full only when all four corners test inside the boundary (a corner
-                // on it counts as inside); every other cell goes through clipping.
-                bool allInside = corners.All(corner => TinSurface.PointInPolygon(corner.X, corner.Y, _boundary, 1e-6));
+                // on it counts as inside) and no notch of the boundary cuts into it between them;
+                // every other cell goes through clipping.
+                bool allInside = corners.All(corner => TinSurface.PointInPolygon(corner.X, corner.Y, _boundary, 1e-6)) &&
+                    PolygonArea(ClipBoundaryByCell(_boundary, x0, y0, x1, y1)) >= (1.0 - 1e-6) * _gridWidth * _gridWidth;
 
                 EarthworkCell cell = new EarthworkCell
                 {

@@ -216,6 +216,17 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
         public void GridEarthworkBoundaryDrawnClockwiseGivesTheSameVolume() =>
             Assert.Contains("净方量(挖-填): -42.50 m³", GridEarthworkOver("0,0;0,17;20,0"));
 
+        [Fact]
+        public void GridEarthworkNotchBetweenACellsCornersMakesItAPartCell()
+        {
+            // The notch (13,20) (15,15) (17,20) leaves all four corners of the top right cell inside: 390 m²,
+            // net = 400 × (11.20 − 10.95) − 10 × (11.1833 − 10.95) = 88.17.
+            var log = GridEarthworkOver("0,0;20,0;20,20;17,20;15,15;13,20;0,20");
+            Assert.Contains("整格: 3   部分格: 1", log);
+            Assert.Contains("净方量(挖-填): 88.17 m³", log);
+            Assert.Contains("总面积: 390.00 m²", log);
+        }
+
         /// <summary>Grid earthwork (10 m) of one whole cell whose ground corners are given from (0,0) anticlockwise, design level 10.5 m.</summary>
         private static string GridEarthworkOfOneCell(double z0, double z1, double z2, double z3)
         {
