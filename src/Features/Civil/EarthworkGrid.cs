@@ -79,8 +79,10 @@ public class EarthworkGrid
                     heights[k] = z1s[k] - z2s[k];
 
                 // A cell counts as full only when all four corners test inside the boundary (a corner
-                // on it counts as inside); every other cell goes through clipping.
-                bool allInside = corners.All(corner => TinSurface.PointInPolygon(corner.X, corner.Y, _boundary, 1e-6));
+                // on it counts as inside) and no notch of the boundary cuts into it between them;
+                // every other cell goes through clipping.
+                bool allInside = corners.All(corner => TinSurface.PointInPolygon(corner.X, corner.Y, _boundary, 1e-6)) &&
+                    PolygonArea(ClipBoundaryByCell(_boundary, x0, y0, x1, y1)) >= (1.0 - 1e-6) * _gridWidth * _gridWidth;
 
                 EarthworkCell cell = new EarthworkCell
                 {
@@ -172,9 +174,9 @@ public class EarthworkGrid
         }
         if (posCount == 1 || negCount == 1)
         {
-            int loneIdx = Array.FindIndex(sign, s => s != sign[0] && s != 0);
-            // If no non-zero sign differs from corner 0, this falls back to the first non-zero
-            // corner.
+            // The lone corner is the one that carries the sign only one corner has.
+            int loneIdx = Array.FindIndex(sign, s => s == (posCount == 1 ? 1 : -1));
+            // If no corner carries that sign, this falls back to the first non-zero corner.
             if (loneIdx < 0) loneIdx = Array.FindIndex(sign, s => s != 0);
             // The rotation puts the lone corner last, its two neighbours at 0 and 2, and the
             // opposite corner at 1, which is the layout the formulas below expect.
@@ -185,7 +187,8 @@ public class EarthworkGrid
             // With all four |h| = 1, v1 = a²/24 and v2 = 4a²/6 + a²/24.
             double v1 = area * Math.Pow(H2[3], 3) / (6.0 * (H2[0] + H2[3]) * (H2[2] + H2[3]));
             double v2 = area / 6.0 * (2.0 * H2[0] + H2[1] + 2.0 * H2[2] - H2[3]) + v1;
-            int majoritySign = Math.Sign(rotHeights[0]);
+            // The other corners are of the lone corner's opposite sign or zero.
+            int majoritySign = -Math.Sign(rotHeights[3]);
             int loneSign = Math.Sign(rotHeights[3]);
             if (majoritySign > 0) cell.Cut += v2; else if (majoritySign < 0) cell.Fill += v2;
             if (loneSign > 0) cell.Cut += v1; else if (loneSign < 0) cell.Fill += v1;
