@@ -112,33 +112,20 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             palette.Hide();
         }
 
-        [Fact]
-        public void BillTreeExportMeasuresTheLengthOfALengthItem()
+        [Theory]
+        [InlineData("m")]
+        [InlineData("km")]
+        public void BillTreeExportMeasuresTheLengthOfALengthItem(string unit)
         {
             const string wall = " xdata:ProjectCode=\"1002:{;1000:010401001;1002:}\" xdata:ComponentName=\"1002:{;1000:砖墙;1002:}\"\n";
             Job.OpenSample("LINE start=0,5000,0 end=6000,5000,0" + wall + "LINE start=0,6000,0 end=3000,6000,0" + wall +
-                "XRECORD dict=CadQuantityTakeoffToolbox.BillOfQuantities key=2 data=\"1000:Name;1000:砖墙;1000:Code;1000:010401001;1000:Conv;1000:;1000:Params;1000:;1000:Feature;1000:;1000:Unit;1000:m;1000:Price;1000:100;1000:Qty;1000:\"");
+                "XRECORD dict=CadQuantityTakeoffToolbox.BillOfQuantities key=2 data=\"1000:Name;1000:砖墙;1000:Code;1000:010401001;1000:Conv;1000:;1000:Params;1000:;1000:Feature;1000:;1000:Unit;1000:" + unit + ";1000:Price;1000:100;1000:Qty;1000:\"");
             var export = Path.Combine(Job.TempDir(), "out.csv");
             Job.Run("GCLQDGL");
             var palette = Job.Window("工程量清单管理");
             using var ui = new Ui().On("导出工程量清单", f => Ui.File(f, export)).OnModal("导出完成", f => f.Close());
             Ui.Click(palette, "导出Excel");
-            Assert.Contains("2,010401001,砖墙,,m,,9,100,900,", File.ReadAllLines(export));
-            palette.Hide();
-        }
-
-        [Fact]
-        public void BillTreeExportMeasuresTheLengthOfAKilometreItem()
-        {
-            const string wall = " xdata:ProjectCode=\"1002:{;1000:010401001;1002:}\" xdata:ComponentName=\"1002:{;1000:砖墙;1002:}\"\n";
-            Job.OpenSample("LINE start=0,5000,0 end=6000,5000,0" + wall + "LINE start=0,6000,0 end=3000,6000,0" + wall +
-                "XRECORD dict=CadQuantityTakeoffToolbox.BillOfQuantities key=2 data=\"1000:Name;1000:砖墙;1000:Code;1000:010401001;1000:Conv;1000:;1000:Params;1000:;1000:Feature;1000:;1000:Unit;1000:km;1000:Price;1000:100;1000:Qty;1000:\"");
-            var export = Path.Combine(Job.TempDir(), "out.csv");
-            Job.Run("GCLQDGL");
-            var palette = Job.Window("工程量清单管理");
-            using var ui = new Ui().On("导出工程量清单", f => Ui.File(f, export)).OnModal("导出完成", f => f.Close());
-            Ui.Click(palette, "导出Excel");
-            Assert.Contains("2,010401001,砖墙,,km,,9,100,900,", File.ReadAllLines(export));
+            Assert.Contains("2,010401001,砖墙,," + unit + ",,9,100,900,", File.ReadAllLines(export));
             palette.Hide();
         }
 
