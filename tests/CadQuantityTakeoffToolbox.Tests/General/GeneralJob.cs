@@ -119,8 +119,10 @@ namespace CadQuantityTakeoffToolbox.Tests.General
             if (_steps.Count > 0)
             {
                 var (title, modal, ready, act) = _steps.Peek();
-                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && (f.Text ?? "").Contains(title) && (f.Modal || !modal));
-                if (form == null || ready != null && !ready(form))
+                var shown = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+                var form = shown.LastOrDefault(f => (f.Text ?? "").Contains(title) && (f.Modal || !modal));
+                // a window waits while a dialog opened over it is still up (a file dialog not yet answered)
+                if (form == null || shown.Skip(shown.IndexOf(form) + 1).Any(f => f.Modal) || ready != null && !ready(form))
                 {
                     // a step that never comes up: the open dialogs are cancelled so the job ends and the test fails
                     if ((DateTime.Now - _idleSince).TotalSeconds < 20) return;
