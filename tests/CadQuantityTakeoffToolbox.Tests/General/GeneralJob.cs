@@ -121,8 +121,11 @@ namespace CadQuantityTakeoffToolbox.Tests.General
                 var (title, modal, ready, act) = _steps.Peek();
                 var shown = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
                 var form = shown.LastOrDefault(f => (f.Text ?? "").Contains(title) && (f.Modal || !modal));
-                // a window waits while a dialog opened over it is still up (a file dialog not yet answered)
-                if (form == null || shown.Skip(shown.IndexOf(form) + 1).Any(f => f.Modal) || ready != null && !ready(form))
+                // a window waits while a dialog opened over it is still up (a file dialog not yet answered),
+                // and while a closed dialog's loop still runs: Mono ends it only at its next message, so
+                // an action posted now would run before that dialog's caller has taken its answer
+                var loops = new System.Diagnostics.StackTrace().GetFrames().Count(fr => fr.GetMethod() is var m && m.DeclaringType == typeof(Form) && m.Name == "ShowDialog" && m.GetParameters().Length == 1);
+                if (form == null || shown.Skip(shown.IndexOf(form) + 1).Any(f => f.Modal) || loops > shown.Count(f => f.Modal) || ready != null && !ready(form))
                 {
                     // a step that never comes up: the open dialogs are cancelled so the job ends and the test fails
                     if ((DateTime.Now - _idleSince).TotalSeconds < 20) return;
