@@ -172,7 +172,9 @@ public class EarthworkGrid
             else cell.Fill = vol;
             return;
         }
-        if (posCount == 1 || negCount == 1)
+        // A corner without elevation (NaN) sends the cell to the triangle path, which leaves out
+        // the triangles it touches; the formulas below would turn the totals into NaN.
+        if ((posCount == 1 || negCount == 1) && !heights.Any(double.IsNaN))
         {
             // The lone corner is the one that carries the sign only one corner has.
             int loneIdx = Array.FindIndex(sign, s => s == (posCount == 1 ? 1 : -1));
@@ -315,6 +317,9 @@ public class EarthworkGrid
 
     private void AccumulateTriangle(EarthworkCell cell, double ha, double hb, double hc, double area)
     {
+        // A vertex without elevation (NaN, which flags the cell as extrapolated) leaves the
+        // triangle out, so the rest of the grid is still computed.
+        if (double.IsNaN(ha + hb + hc)) return;
         int sa = Math.Sign(ha);
         int sb = Math.Sign(hb);
         int sc = Math.Sign(hc);
@@ -340,9 +345,10 @@ public class EarthworkGrid
             int s1 = (i == 0 ? sa : (i == 1 ? sb : sc));
             int s2 = (i == 0 ? sb : (i == 1 ? sc : sa));
             int s3 = (i == 0 ? sc : (i == 1 ? sa : sb));
-            // A lone vertex needs all three signs non-zero. Any zero height falls through to the
-            // signed-average branch.
-            if (s1 != 0 && s2 != 0 && s3 != 0 && s1 != s2 && s1 != s3)
+            // A lone vertex is non-zero and neither other vertex shares its sign, so a zero vertex
+            // between cut and fill still splits the triangle. Only same-sign and zero heights fall
+            // through to the signed-average branch.
+            if (s1 != 0 && s1 != s2 && s1 != s3)
             {
                 loneIdx = i;
                 break;
@@ -362,9 +368,9 @@ public class EarthworkGrid
         double hL = loneIdx == 0 ? ha : (loneIdx == 1 ? hb : hc);
         double hR = loneIdx == 0 ? hb : (loneIdx == 1 ? hc : ha);
         double hT = loneIdx == 0 ? hc : (loneIdx == 1 ? ha : hb);
-        // The denominators cannot be zero, because the lone vertex is strictly opposite in sign to
-        // both others. t1 and t2 are the fractions along the lone vertex's two edges where the
-        // height reaches zero.
+        // The denominators cannot be zero, because the lone vertex is non-zero and each other one
+        // is zero or of the opposite sign. t1 and t2 are the fractions along the lone vertex's two
+        // edges where the height reaches zero.
         double t1 = hL / (hL - hR);
         double t2 = hL / (hL - hT);
 
@@ -375,7 +381,7 @@ public class EarthworkGrid
         double loneVol = loneArea / 3.0 * Math.Abs(hL);
         double otherVol = Math.Abs(area / 3.0 * (hL + hR + hT) - loneArea / 3.0 * hL);
         int signL = Math.Sign(hL);
-        int signOther = Math.Sign(hR);
+        int signOther = -signL;
         if (signL > 0) cell.Cut += loneVol; else cell.Fill += loneVol;
         if (signOther > 0) cell.Cut += otherVol; else cell.Fill += otherVol;
     }

@@ -1,9 +1,11 @@
 // Terrain and earthwork (menu 2.x): a surface built from survey points, then analysed, compared
 // with a design level, coloured, contoured, measured and graded; the grid earthwork palette.
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
+using CadQuantityTakeoffToolbox.Features.Civil;
 using CadQuantityTakeoffToolbox.Tests.Support;
 using Xunit;
 using static CadQuantityTakeoffToolbox.Tests.Civil.CivilRig;
@@ -173,17 +175,36 @@ namespace CadQuantityTakeoffToolbox.Tests.Civil
             Assert.Contains("总填方: 100.00 m³", log);
         }
 
-        [Fact]
-        public void GridEarthworkSplitsAPartCellAtItsZeroLine()
+        [Theory]
+        // Four points on z = 10 + 0.1y (zero line y = 5); the triangle x + y ≤ 20 leaves one 20 m part cell:
+        // fill = ∫(20 − y)(0.5 − 0.1y)dy over 0..5 = 22.92, cut = 33.33 + 22.92 = 56.25.
+        [InlineData(10, 10, 12, 12, "56.25", "22.92")]
+        // Heights 0 at (0,0), 1 at (20,0), −1 at (0,20): the zero line runs to (10,10), 100 m² × 1 / 3 each side.
+        [InlineData(10.5, 11.5, 9.5, 10.5, "33.33", "33.33")]
+        public void GridEarthworkSplitsAPartCellAtItsZeroLine(double z0, double z1, double z2, double z3, string cut, string fill)
         {
-            // Four points on z = 10 + 0.1y, design level 10.5 m (zero line y = 5); the triangle x + y ≤ 20 leaves one
-            // 20 m part cell: fill = ∫(20 − y)(0.5 − 0.1y)dy over 0..5 = 22.92, cut = 33.33 + 22.92 = 56.25.
-            Cad.Open("HEADER insunits=6\nLWPOLYLINE handle=B4 layer=边界 closed=1 vertices=0,0;20,0;0,20\n" +
-                "POINT layer=GCD position=0,0,10\nPOINT layer=GCD position=20,0,10\nPOINT layer=GCD position=0,20,12\nPOINT layer=GCD position=20,20,12\n");
+            // Ground at (0,0), (20,0), (0,20) and (20,20); design level 10.5 m.
+            Cad.Open(string.Format(CultureInfo.InvariantCulture, "HEADER insunits=6\nLWPOLYLINE handle=B4 layer=边界 closed=1 vertices=0,0;20,0;0,20\n" +
+                "POINT layer=GCD position=0,0,{0}\nPOINT layer=GCD position=20,0,{1}\nPOINT layer=GCD position=0,20,{2}\nPOINT layer=GCD position=20,20,{3}\n", z0, z1, z2, z3));
             var log = Invoke("CADQTO_FGWTF", "B4", "20", "P", "layer=GCD", "P", "10.5", "N");
             DropPalettes();
-            Assert.Contains("总挖方: 56.25 m³", log);
-            Assert.Contains("总填方: 22.92 m³", log);
+            Assert.Contains($"总挖方: {cut} m³", log);
+            Assert.Contains($"总填方: {fill} m³", log);
+        }
+
+        [Fact]
+        public void GridEarthworkCornerWithoutElevationFlagsItsPartCellAndTheRestIsComputed()
+        {
+            // Height 1 everywhere but NaN at (40,0): the whole cell (400) and the upper part cell (200) are cut.
+            var result = new EarthworkGrid(new List<Point2D> { new Point2D(0, 0), new Point2D(40, 0), new Point2D(0, 40) }, 20,
+                (x, y) => x > 30 ? double.NaN : 1, GridInterpolator.ConstantField(0)).Compute();
+            Assert.Equal(600, result.TotalCut, 6);
+            Assert.True(result.Cells.Single(c => c.I == 1).Extrapolated);
+            // A whole cell of heights 1, NaN, −1, −1 keeps the triangle 1, −1, −1 (200 m²): cut 50 / 3, fill 250 / 3.
+            result = new EarthworkGrid(new List<Point2D> { new Point2D(0, 0), new Point2D(20, 0), new Point2D(20, 20), new Point2D(0, 20) }, 20,
+                (x, y) => x == 20 && y == 0 ? double.NaN : y > 10 ? -1 : 1, GridInterpolator.ConstantField(0)).Compute();
+            Assert.Equal(50.0 / 3, result.TotalCut, 6);
+            Assert.Equal(250.0 / 3, result.TotalFill, 6);
         }
 
         /// <summary>
