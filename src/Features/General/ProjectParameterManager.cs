@@ -29,10 +29,10 @@ namespace CadQuantityTakeoffToolbox.Features.General
         public static readonly string[] SysFieldOrder =
             { "Wbs", "Code", "Name", "Feature", "Unit", "Conv", "Qty", "Price", "Amount" };
 
-        // 数据类型下拉显示：通用类型仅「文本/数值」，类型专属类型另列
+        // 数据类型下拉显示：通用类型「文本/整数/数值」，类型专属类型另列
         public static readonly Dictionary<string, string> DataTypeDisplayToValue = new Dictionary<string, string>
         {
-            { "文本", "Text" }, { "数值", "Number" }
+            { "文本", "Text" }, { "整数", "Integer" }, { "数值", "Number" }
         };
         public static readonly Dictionary<string, string> DataTypeValueToDisplay =
             DataTypeDisplayToValue.ToDictionary(kv => kv.Value, kv => kv.Key);
@@ -299,6 +299,8 @@ namespace CadQuantityTakeoffToolbox.Features.General
                     var typ = column.Nature == 2 ? "实例参数" : "类型参数";
                     var dt0 = string.IsNullOrEmpty(column.DataType) ? "Text" : column.DataType;
                     var dtd = DataTypeValueToDisplay.TryGetValue(dt0, out var d0) ? d0 : dt0;
+                    // 类型专属类型(Length/Area/Volume/YesNo 等)另列入下拉, 单元格值须在下拉项中
+                    if (!cbDataType.Items.Contains(dtd)) cbDataType.Items.Add(dtd);
                     int r = grid.Rows.Add(index + 1, column.Name, nat, typ, dtd, !column.Deleted,
                         !column.Visible && !column.Deleted);
                     // 只读/可编辑按行设置

@@ -163,6 +163,24 @@ namespace CadQuantityTakeoffToolbox.Tests.General
         }
 
         [Fact]
+        public void BimParametersListAnImportedDataTypeAndStoreTheIntegerChoice()
+        {
+            var doc = Job.OpenSample(Settings("CadQuantityTakeoffToolbox.Params", "长度参数", "件数").Replace("g1;1000:Text", "g1;1000:Length"));
+            object[] items = null;
+            using var ui = new Ui().When("BIM参数管理", f => HasGrid(f), f =>
+            {
+                var grid = Ui.All(f).OfType<DataGridView>().Single();
+                items = ((DataGridViewComboBoxColumn)grid.Columns["DataType"]).Items.Cast<object>().ToArray();
+                grid.Rows[2].Cells["DataType"].Value = "整数";
+                Ui.Click(f, "保存");
+            });
+            Job.Run("BIMCSGL");
+            // A cell value outside its combo's items raises the grid's data error.
+            Assert.Contains("Length", items);
+            Assert.Equal(new[] { "Text", "Length", "Integer" }, ProjectParameterManager.LoadColumns(doc.Database).Select(c => c.DataType));
+        }
+
+        [Fact]
         public void SharedParameterImportSkipsTheMetaHeader()
         {
             var doc = Job.OpenSample();
